@@ -196,7 +196,7 @@ namespace SelveRa.EvbeLia
                         CheckFuzziness(character, _currentCharacterCollider, _supportTargetBoundsVector))
                     {
                         if (_aiBrain.AIActionState.CurrentState == AIStatus.AIActionStates.Patrolling ||
-                            _aiBrain.AIActionState.CurrentState == AIStatus.AIActionStates.Idle)
+                            _aiBrain.AIActionState.CurrentState == AIStatus.AIActionStates.Ready)
                         {
                             if (CheckRaycastable(character, _supportTargetBoundsVector))
                                 _hitList.Add(Physics2D.Raycast(_headTransform.position,

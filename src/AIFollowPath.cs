@@ -166,13 +166,13 @@ namespace SelveRa.EvbeLia
                 overrideParameters = overrideParameters || borderTrigger.borderInfo.OverrideParameters;
             }
 
-            // Comprobamos si tiene que actuar como una bala loca y está en Idle o Patrulling
-            if (_aiBrain.AIActionState.CurrentState == AIStatus.AIActionStates.Idle ||
+            // Comprobamos si tiene que actuar como una bala loca y está en Ready o Patrulling
+            if (_aiBrain.AIActionState.CurrentState == AIStatus.AIActionStates.Ready ||
                 _aiBrain.AIActionState.CurrentState == AIStatus.AIActionStates.Patrolling)
             {
-                // Idle only lasts one tick here. The enemy is moved to Patrolling and still
+                // Ready only lasts one tick here. The enemy is moved to Patrolling and still
                 // follows the path in the same call.
-                if (_aiBrain.AIActionState.CurrentState == AIStatus.AIActionStates.Idle)
+                if (_aiBrain.AIActionState.CurrentState == AIStatus.AIActionStates.Ready)
                 {
                     // Cambios de estados
                     _aiBrain.NextAIActionState = AIStatus.AIActionStates.Patrolling;
@@ -383,7 +383,7 @@ namespace SelveRa.EvbeLia
             }
             else if (_actualAction < _currentPathNode.NodeTypes.Count)
             {
-                if (_currentPathNode.NodeTypes[_actualAction] == AIPathNodeType.NodeType.Empty)
+                if (_currentPathNode.NodeTypes[_actualAction] == AIPathNodeType.NodeType.Basic)
                 {
                     // La IA vacía se la salta
                     _blockNodeChange = false;

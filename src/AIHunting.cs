@@ -267,7 +267,7 @@ namespace SelveRa.EvbeLia
             _currentEnemy = _aiBrain.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy();
             _lastKnownEnemyPosition = _aiBrain.AIPerceivedWorld.HuntingInfo.GetLastKnownEnemyPosition();
             
-            if (_aiBrain.AIActionState.CurrentState == AIStatus.AIActionStates.Idle ||
+            if (_aiBrain.AIActionState.CurrentState == AIStatus.AIActionStates.Ready ||
                 _aiBrain.AIActionState.CurrentState == AIStatus.AIActionStates.Patrolling ||
                 _aiBrain.AIActionState.CurrentState == AIStatus.AIActionStates.Searching)
             {
@@ -350,7 +350,7 @@ namespace SelveRa.EvbeLia
                 _possibleToreroJump = false;
                 _toreroJumpTarget = null;
                 
-                LevelManager.Instance.AddToreroJumpsStats();
+                LevelManager.Instance.AddToreroJumpsStats(1);
                 _currentToreroJumps++;
                 
                 // Uses == so the achievement event fires once, at the exact target count, and not
@@ -939,12 +939,12 @@ namespace SelveRa.EvbeLia
                 obstaclesRange = _chargeObstaclesDistanceAfterAttack;
             }
           
-            if (_aiBrain.AIPerceivedWorld.ObstacleInfo.ActualState == AIStatus.SensorObstacle.NoObstacle ||
+            if (_aiBrain.AIPerceivedWorld.ObstacleInfo.ActualState == AIStatus.SensorObstacle.None ||
                 _aiBrain.AIPerceivedWorld.ObstacleInfo.ActualState ==
                 AIStatus.SensorObstacle.Slope ||
                 _aiBrain.AIPerceivedWorld.ObstacleInfo.Distance > obstaclesRange)
             {
-                if (_aiBrain.AIPerceivedWorld.GapInfo.ActualState == AIStatus.SensorGap.NoGap ||
+                if (_aiBrain.AIPerceivedWorld.GapInfo.ActualState == AIStatus.SensorGap.None ||
                     _aiBrain.AIPerceivedWorld.GapInfo.Distance > obstaclesRange)
                 {                   
                     return true;

@@ -87,7 +87,7 @@ namespace SelveRa.EvbeLia
         /// Passes this controller to the manager, which writes the movement fields back into it.
         /// Returns whatever the manager reports.
         /// </summary>
-        public bool Move(Vector2 destination, Vector2 characterPosition, CharacterPhysicsController.CollisionInfo collisionInfo, bool fast)
+        public bool Move(Vector2 destination, Vector2 characterPosition, CharacterPhysicsController.CollisionInfo collisionInfo, bool fast = false)
         {
             return _managementMovement.Move(destination, characterPosition, collisionInfo, fast, this);
         }

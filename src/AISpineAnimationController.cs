@@ -8,7 +8,7 @@ namespace SelveRa.EvbeLia
 {
 	/// <summary>
 	/// Drives search, alert, hunt-idle, stomp and celebration animations by queueing requests on
-	/// the body channel, based on the brain's state.
+	/// the body override track (OVERRIDE_LOW_1), based on the brain's state.
 	/// </summary>
 	public class AISpineAnimationController : AIAnimationController
 	{
@@ -236,9 +236,9 @@ namespace SelveRa.EvbeLia
 						StopCoroutine(_huntIdleAnimationsCoroutine);
 					}
 					
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Clear();
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_searchStartAnimationRequest);
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_searchFrontIdleAnimationRequest);
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Clear();
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_searchStartAnimationRequest);
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_searchFrontIdleAnimationRequest);
 					_searchAnimationStarted = true;
 					_huntIdleAnimationStarted = false;
 
@@ -256,9 +256,9 @@ namespace SelveRa.EvbeLia
 				    && _searchInitialFlip != _brain.AIPerceivedWorld.SearchingInfo.ForceRayDirection
 				    && _searchCurrentFlip != _brain.AIPerceivedWorld.SearchingInfo.ForceRayDirection)
 				{
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Clear();
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_searchTurnBackAnimationRequest);
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_searchBackIdleAnimationRequest);
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Clear();
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_searchTurnBackAnimationRequest);
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_searchBackIdleAnimationRequest);
 					
 					_searchCurrentFlip = _brain.AIPerceivedWorld.SearchingInfo.ForceRayDirection;
 				}
@@ -267,32 +267,32 @@ namespace SelveRa.EvbeLia
 				    && _searchInitialFlip == _brain.AIPerceivedWorld.SearchingInfo.ForceRayDirection
 				    && _searchCurrentFlip != _brain.AIPerceivedWorld.SearchingInfo.ForceRayDirection)
 				{
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Clear();
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_searchTurnFrontAnimationRequest);
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_searchFrontIdleAnimationRequest);
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Clear();
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_searchTurnFrontAnimationRequest);
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_searchFrontIdleAnimationRequest);
 					
 					_searchCurrentFlip = _brain.AIPerceivedWorld.SearchingInfo.ForceRayDirection;
 				}
 			}
-			// NoAction is excluded, so the search pose is kept rather than ended when the AI
-			// briefly has no action.
+			// Paused is excluded, so the search pose is kept rather than ended when the AI
+			// is briefly paused.
 			if(_brain.AIActionState.CurrentState != AIStatus.AIActionStates.Searching
-			   && _brain.AIActionState.CurrentState != AIStatus.AIActionStates.NoAction
+			   && _brain.AIActionState.CurrentState != AIStatus.AIActionStates.Paused
 			   && _searchAnimationStarted)
 			{
 				// The end clip matches the side the head is facing, back or front, before the
 				// channel returns to empty.
 				if (_searchInitialFlip != _brain.AIPerceivedWorld.SearchingInfo.ForceRayDirection)
 				{
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Clear();
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_searchBackEndAnimationRequest);
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_searchEmptyAnimationRequest);
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Clear();
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_searchBackEndAnimationRequest);
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_searchEmptyAnimationRequest);
 				}
 				else
 				{
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Clear();
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_searchFrontEndAnimationRequest);
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_searchEmptyAnimationRequest);
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Clear();
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_searchFrontEndAnimationRequest);
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_searchEmptyAnimationRequest);
 				}
 				
 				_searchAnimationStarted = false;
@@ -314,9 +314,9 @@ namespace SelveRa.EvbeLia
 				            && transform.position.x > _brain.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy().transform.position.x))
 				    && !_alertAnimationStarted)
 				{
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Clear();
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_alertAnimationRequest);
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_alertEmptyAnimationRequest);
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Clear();
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_alertAnimationRequest);
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_alertEmptyAnimationRequest);
 
 					_alertAnimationStarted = true;
 				}
@@ -352,8 +352,8 @@ namespace SelveRa.EvbeLia
 				
 				if (_huntIdleAnimationStarted)
 				{
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Clear();
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_searchClearAnimationRequest);
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Clear();
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_searchClearAnimationRequest);
 					_huntIdleAnimationStarted = false;
 				}
 			}
@@ -410,9 +410,9 @@ namespace SelveRa.EvbeLia
 				{
 					if (_brain.AICharacter.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Idle)
 					{
-						_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Clear();
-						_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_huntIdleAnimationRequest);
-						_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_searchEmptyAnimationRequest);
+						_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Clear();
+						_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_huntIdleAnimationRequest);
+						_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_searchEmptyAnimationRequest);
 					}
 
 					timer = Random.Range(-_timeBetweenAnimations / 2.0f, _timeBetweenAnimations / 2.0f);
@@ -422,8 +422,8 @@ namespace SelveRa.EvbeLia
 				// plays over locomotion.
 				if (_brain.AICharacter.CharacterActionState.CurrentState != CharacterStatus.CharacterActionStates.Idle) {
 					
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Clear();
-					_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_searchClearAnimationRequest);
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Clear();
+					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_searchClearAnimationRequest);
 				}
 				
 				timer += Time.deltaTime;
@@ -453,9 +453,9 @@ namespace SelveRa.EvbeLia
 					.max.x + _brain.AICharacter.GetCharacterCollider().bounds.size.x / 2, 0.2f);
 			}
 			
-			_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Clear();
-			_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_stompAnimation);
-			_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Body].Add(_stompEmptyAnimation);
+			_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Clear();
+			_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_stompAnimation);
+			_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_stompEmptyAnimation);
 
 			// The hit collider is active only for the last 80% of the clip, starting after the
 			// first 20% of its duration.
@@ -483,7 +483,7 @@ namespace SelveRa.EvbeLia
 		/// <summary>
 		/// Waits between the start delay and the delay plus 0.5 s, so a group of enemies does not
 		/// celebrate in unison. It plays only if the character is idle at that moment, and it uses
-		/// the Empty channel.
+		/// a track of its own (OVERRIDE_LOW_2).
 		/// </summary>
 		private IEnumerator CelebrationIdleCoroutine()
 		{
@@ -492,9 +492,9 @@ namespace SelveRa.EvbeLia
 			yield return new WaitForSeconds(_celebrationStartDelay + Random.Range(0.0f, 0.5f));
 			if (_brain.AICharacter.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Idle)
 			{
-				_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Empty].Clear();
-				_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Empty].Add(_celebrationAnimationRequest);
-				_brain.AICharacter.NextAnimationDictionary[(int)CharacterStatus.AnimationChannelIndex.Empty].Add(_celebrationEmptyAnimationRequest);
+				_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_2].Clear();
+				_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_2].Add(_celebrationAnimationRequest);
+				_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_2].Add(_celebrationEmptyAnimationRequest);
 			}
 		}
 

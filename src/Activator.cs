@@ -221,8 +221,8 @@ namespace SelveRa.EvbeLia
                 
                 // Clearing before adding keeps exactly one walk request queued on layer 0,
                 // refreshed every frame.
-                _activator.NextAnimationDictionary[_Layer0].Clear();
-                _activator.NextAnimationDictionary[_Layer0].Add(_walkAnimationRequest);
+                _activator.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Clear();
+                _activator.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_walkAnimationRequest);
                 
                 timer += Time.deltaTime;
                 yield return waitForEndOfFrame;
@@ -264,15 +264,15 @@ namespace SelveRa.EvbeLia
             // The timer is reused from here on to bound the interaction animations.
             timer = 0f;
             _activator.NextCharacterState = CharacterStatus.CharacterActionStates.Interacting;
-            _activator.NextAnimationDictionary[_Layer0].Clear();
+            _activator.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Clear();
 
             if (_type == ActivatorType.Seven)
             {
-                _activator.NextAnimationDictionary[_Layer0].Add(_interactSevenLeverAnimationRequest);
+                _activator.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_interactSevenLeverAnimationRequest);
                 // This waits until the animator actually reports the lever state before timing it,
                 // so the duration below is measured from the real start.
-                while (_activator.CurrentAnimationStateDictionary[_Layer0] != CharacterStatus.CharacterAnimationStates.InteractWithSevenLever 
-                       && _activator.CurrentAnimationStateDictionary[_Layer0] != CharacterStatus.CharacterAnimationStates.LimpingActivate 
+                while (_activator.CurrentAnimationStateDictionary[(int)AnimationConstants.Tracks.BASE] != CharacterStatus.CharacterAnimationStates.InteractWithSevenLever 
+                       && _activator.CurrentAnimationStateDictionary[(int)AnimationConstants.Tracks.BASE] != CharacterStatus.CharacterAnimationStates.LimpingActivate 
                        && GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play)
                 {
                     yield return waitForEndOfFrame;
@@ -289,9 +289,9 @@ namespace SelveRa.EvbeLia
                 
                 // This ends when the clip finishes, when the state changes away, or when play
                 // stops, whichever comes first.
-                while ((_activator.CurrentAnimationStateDictionary[_Layer0] == CharacterStatus.CharacterAnimationStates.InteractWithSevenLever
-                        || _activator.CurrentAnimationStateDictionary[_Layer0] == CharacterStatus.CharacterAnimationStates.LimpingActivate)
-                       && timer < _activator.CurrentAnimationDictionary[_Layer0].Animation.Duration 
+                while ((_activator.CurrentAnimationStateDictionary[(int)AnimationConstants.Tracks.BASE] == CharacterStatus.CharacterAnimationStates.InteractWithSevenLever
+                        || _activator.CurrentAnimationStateDictionary[(int)AnimationConstants.Tracks.BASE] == CharacterStatus.CharacterAnimationStates.LimpingActivate)
+                       && timer < _activator.CurrentAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Animation.Duration 
                        && GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play)
                 {
                     timer += Time.deltaTime;
@@ -302,9 +302,9 @@ namespace SelveRa.EvbeLia
             {
                 // Start and idle are queued together, so the idle loop follows the start clip
                 // without another request.
-                _activator.NextAnimationDictionary[_Layer0].Add(_interactAILeverStartAnimationRequest);
-                _activator.NextAnimationDictionary[_Layer0].Add(_interactAILeverIdleAnimationRequest);
-                while (_activator.CurrentAnimationStateDictionary[_Layer0] != CharacterStatus.CharacterAnimationStates.InteractWithAILeverIdle 
+                _activator.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_interactAILeverStartAnimationRequest);
+                _activator.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_interactAILeverIdleAnimationRequest);
+                while (_activator.CurrentAnimationStateDictionary[(int)AnimationConstants.Tracks.BASE] != CharacterStatus.CharacterAnimationStates.InteractWithAILeverIdle 
                        && GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play)
                 {
                     yield return waitForEndOfFrame;
@@ -371,8 +371,8 @@ namespace SelveRa.EvbeLia
             // wait, so the end wait below is shortened by about _enemyLeverAnimationIdleTime.
             if (_type == ActivatorType.Enemy)
             {
-                _activator.NextAnimationDictionary[_Layer0].Add(_interactAILeverEndAnimationRequest);
-                while (_activator.CurrentAnimationStateDictionary[_Layer0] != CharacterStatus.CharacterAnimationStates.InteractWithAILeverEnd 
+                _activator.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_interactAILeverEndAnimationRequest);
+                while (_activator.CurrentAnimationStateDictionary[(int)AnimationConstants.Tracks.BASE] != CharacterStatus.CharacterAnimationStates.InteractWithAILeverEnd 
                        && GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play)
                 {
                     yield return waitForEndOfFrame;
@@ -387,7 +387,7 @@ namespace SelveRa.EvbeLia
                     yield return waitForEndOfFrame;
                 }
                 
-                while (_activator.CurrentAnimationStateDictionary[_Layer0] == CharacterStatus.CharacterAnimationStates.InteractWithAILeverEnd && timer < _activator.CurrentAnimationDictionary[_Layer0].Animation.Duration && GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play)
+                while (_activator.CurrentAnimationStateDictionary[(int)AnimationConstants.Tracks.BASE] == CharacterStatus.CharacterAnimationStates.InteractWithAILeverEnd && timer < _activator.CurrentAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Animation.Duration && GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play)
                 {
                     timer += Time.deltaTime;
                     yield return waitForEndOfFrame;

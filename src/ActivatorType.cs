@@ -9,5 +9,6 @@ namespace SelveRa.EvbeLia
     {
         Basic,
         Enemy,
+        Seven,
     }
 }

@@ -1,4 +1,3 @@
-using SelveRa.EvbeLia.Custom;
 using UnityEngine;
 
 namespace SelveRa.EvbeLia

@@ -226,8 +226,8 @@ namespace SelveRa.EvbeLia
 			
 			_status = BridgeStatus.Enable;
 
-			_visualEffects.ActivateBeam(_leftToRight, _numberPlates, _bridgePlateCollider);
-			_visualEffects.SwitchOffContainer();
+			_visualEffects.ActivateBeam(_leftToRight, _numberPlates, _bridgePlateCollider, true);
+			_visualEffects.SwitchOffContainer(true);
 
 			_movingDot.transform.rotation = Quaternion.Euler(0, 0, 0);
 
@@ -289,8 +289,8 @@ namespace SelveRa.EvbeLia
 			
 			_status = BridgeStatus.Disable;
 
-			_visualEffects.DeactivateBeam(_leftToRight, _numberPlates, _bridgePlateCollider);
-			_visualEffects.SwitchOnContainer();
+			_visualEffects.DeactivateBeam(_leftToRight, _numberPlates, _bridgePlateCollider, true);
+			_visualEffects.SwitchOnContainer(true);
 
 			_movingDot.transform.rotation = Quaternion.Euler(0, 0, 0);
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Cinemachine;
-using DeExtensions;
+using DG.DeExtensions;
 using MoreMountains.Tools;
 using UnityEngine;
 

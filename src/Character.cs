@@ -1,5 +1,3 @@
-using DamageType = Damageable.DamageType;
-using CharacterState = MoreMountains.Tools.MMState<CharacterStatus.CharacterActionStates>;
 using CharacterAction = CharacterStatus.CharacterActionStates;
 using CharacterMode = CharacterStatus.CharacterModes;
 
@@ -14,9 +12,6 @@ using Spine;
 using Spine.Unity;
 using SelveRa.EvbeLia;
 using System.Linq;
-using sh.saqoo.FUnity;
-using StateMachine;
-using CorgiExtensions;
 using System.Collections.Concurrent;
 using ThreadPriority = System.Threading.ThreadPriority;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SelveRa.Game.CharacterSelectBridge;
 using UnityEngine;
 
 namespace SelveRa.EvbeLia

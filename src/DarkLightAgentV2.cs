@@ -557,7 +557,7 @@ namespace SelveRa.EvbeLia
 
                 _soundEffects.PlayDeathEvent();
 
-                transform.position = _currentDarkNode.GridNode.position;
+                transform.position = (Vector3)_currentDarkNode.GridNode.position;
             }
         }
 
@@ -683,7 +683,7 @@ namespace SelveRa.EvbeLia
         {
             if (currentNode.FatherNode != null)
             {
-                Debug.DrawLine(currentNode.GridNode.position, currentNode.FatherNode.GridNode.position, branchColor);
+                Debug.DrawLine((Vector3)currentNode.GridNode.position, (Vector3)currentNode.FatherNode.GridNode.position, branchColor);
             }
 
             for (int a = 0; a < currentNode.ChildrenNodes.Count; a++)

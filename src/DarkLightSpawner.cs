@@ -208,7 +208,7 @@ namespace SelveRa.EvbeLia
             _currentObjectInstance = instance;
             _currentAgent = instance.GetComponent<DarkLightAgent>();
 
-            _currentAgent.Initialization(_darkLightSpawner: this, _traversableGraphName, _speedAgent, _sinusoidalSpeedSpread, _sinusoidalSpeedCycleTime, _darkLightPath, _invincible);
+            _currentAgent.Initialization(spawner: this, _traversableGraphName, _speedAgent, _sinusoidalSpeedSpread, _sinusoidalSpeedCycleTime, _darkLightPath, _invincible);
             //It is actived once the initialization phase is finish.
             _currentAgent.Active = _activeFromStart;
 

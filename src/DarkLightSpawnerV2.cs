@@ -220,7 +220,7 @@ namespace SelveRa.EvbeLia
                 yield return _waitForEndOfFrame;
             }
             ///If the game is starting from the game menu, it takes a little extra time to start to be sure that the main camera is not active in the game menu.
-            if (fromLoadEvent && GameManager.Instance.GameState.PreviousState == GameState.GameMenu)
+            if (fromLoadEvent && GameManager.Instance.GameState.PreviousState == GameStatus.GameStates.MainMenu)
             {
                 yield return new WaitForSeconds(_DELAY_START_FROM_MAIN_MENU);
             }            
@@ -254,7 +254,7 @@ namespace SelveRa.EvbeLia
             _currentObjectInstance.transform.localScale = new Vector3(1f, 1f, 1f);
             _currentAgent = _currentObjectInstance.GetComponent<DarkLightAgentV2>();
 
-            _currentAgent.Initialization(_darkLightSpawner: this, _traversableGraphName, _agentMovementPauseTime, _agentMovementTime, _numberNodesPerMovement, _darkLightPath, _invincible);
+            _currentAgent.Initialization(spawner: this, _traversableGraphName, _agentMovementPauseTime, _agentMovementTime, _numberNodesPerMovement, _darkLightPath, _invincible);
             //It is actived once the initialization phase is finish.
             if (_activeFromStart)
             {

@@ -70,7 +70,7 @@ namespace SelveRa.EvbeLia
 
             // Speeds are stored even on keyboard input, so switching back to a gamepad and
             // resuming picks them up.
-            if (Gamepad.current != null && InputDeviceManager.Instance.CurrentInputDevice != InputDevice.Keyboard)
+            if (Gamepad.current != null && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
             {
                 Gamepad.current.SetMotorSpeeds(leftMotor, rightMotor);
             }
@@ -155,7 +155,7 @@ namespace SelveRa.EvbeLia
 
             _currentVibrationPriority = (int)priority;
 
-            if (Gamepad.current != null && InputDeviceManager.Instance.CurrentInputDevice != InputDevice.Keyboard)
+            if (Gamepad.current != null && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
             {
                 Gamepad.current.SetMotorSpeeds(
                 InputStatus.VibrationPulsePresets[(int)pulseType].LeftMotorStrength * gainMultiplier,
@@ -183,7 +183,7 @@ namespace SelveRa.EvbeLia
                 yield return _w;
             }
 
-            if (Gamepad.current != null && InputDeviceManager.Instance.CurrentInputDevice != InputDevice.Keyboard)
+            if (Gamepad.current != null && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
             {
                 Gamepad.current.SetMotorSpeeds(0, 0);
             }
@@ -238,7 +238,7 @@ namespace SelveRa.EvbeLia
             {
                 if (duration == -1.0f)
                 {
-                    if (Gamepad.current != null && InputDeviceManager.Instance.CurrentInputDevice != InputDevice.Keyboard)
+                    if (Gamepad.current != null && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
                     {
                         Gamepad.current.SetMotorSpeeds(
                             Mathf.Lerp(
@@ -266,7 +266,7 @@ namespace SelveRa.EvbeLia
                 }
                 else
                 {
-                    if (Gamepad.current != null && InputDeviceManager.Instance.CurrentInputDevice != InputDevice.Keyboard)
+                    if (Gamepad.current != null && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
                     {
                         Gamepad.current.SetMotorSpeeds(
                             Mathf.Lerp(
@@ -334,7 +334,7 @@ namespace SelveRa.EvbeLia
 
             if (Gamepad.current != null)
             {
-                if (Gamepad.current is DualSenseGamepadHID && InputDeviceManager.Instance.CurrentInputDevice != InputDevice.Keyboard)
+                if (Gamepad.current is DualSenseGamepadHID && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
                 {
                     (Gamepad.current as DualSenseGamepadHID).PauseHaptics();
                 }
@@ -353,7 +353,7 @@ namespace SelveRa.EvbeLia
 
             if (Gamepad.current != null)
             {
-                if (Gamepad.current is DualSenseGamepadHID && InputDeviceManager.Instance.CurrentInputDevice != InputDevice.Keyboard)
+                if (Gamepad.current is DualSenseGamepadHID && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
                 {
                     (Gamepad.current as DualSenseGamepadHID).ResumeHaptics();
                 }

@@ -1,5 +1,5 @@
 using System.Collections;
-using DeExtensions;
+using DG.DeExtensions;
 using DG.Tweening;
 using Spine.Unity;
 using UnityEngine;
@@ -103,13 +103,13 @@ namespace SelveRa.EvbeLia
             // the reticle is Invisible or Unlocked. The early return skips the locked override for
             // this frame.
             if (_internalAimsight.enabled != (InputDeviceManager.Instance.CurrentInputDevice
-                                             != InputDeviceManager.InputDevices.GamePad))
+                                             == InputStatus.InputDevice.Keyboard))
             {
                 if (_lastStatus == AnimationConstants.AimsightStatus.Invisible ||
                     _lastStatus == AnimationConstants.AimsightStatus.Unlocked)
                 {
                     _internalAimsight.enabled = InputDeviceManager.Instance.CurrentInputDevice 
-                                                != InputDeviceManager.InputDevices.GamePad;
+                                                == InputStatus.InputDevice.Keyboard;
                     return;
                 }
             }
@@ -251,7 +251,7 @@ namespace SelveRa.EvbeLia
             vfx.StartEndInjectEffect(to);
         }
 
-        public void StopLightdriveEffects(LightBulletVisualEffects vfx, bool doesPulse, bool doesLeaveTrail)
+        public void StopLightdriveEffects(LightBulletVisualEffects vfx, bool doesPulse = false, bool doesLeaveTrail = false)
         {
             // Interrupts the looping lightdrive animation on track 0.
             _gunSkeleton.AnimationState.SetAnimation(0, _stopLightdriveAnim, false);

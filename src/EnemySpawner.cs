@@ -137,7 +137,7 @@ namespace SelveRa.EvbeLia
 
             if (_spawned)
             {
-                _currentObjectInstance.GetComponent<Character>().ResetCharacter(instantly: true);
+                _currentObjectInstance.GetComponent<Character>().ResetCharacter(Instantly: true);
                 _currentObjectInstance.GetComponent<AIBrain>().ResetAI();
                 _currentObjectInstance.GetComponent<AIBrain>().ResetToPrefabValues();
 

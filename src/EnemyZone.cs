@@ -197,7 +197,7 @@ namespace SelveRa.EvbeLia
             {
                 if (enemy.DarkLight.IsSpawned())
                 {
-                    enemy.DarkLight.ResetDarkLightAgent(instantly: false);
+                    enemy.DarkLight.ResetDarkLightAgent(respawn: false);
                 }
             }
         }
@@ -206,7 +206,7 @@ namespace SelveRa.EvbeLia
         {
             if (enemy.EnemyCharacter != null)
             {
-                if (enemy.EnemyCharacter.CharacterMode.CurrentState == CharacterStatus.CharacterModes.NonActive)
+                if (enemy.EnemyCharacter.CharacterMode.CurrentState == CharacterStatus.CharacterModes.None)
                 {
                     enemy.EnemyCharacter.PlayCharacter();
                 }
@@ -217,7 +217,7 @@ namespace SelveRa.EvbeLia
             {
                 if (enemy.Spawner.GetCurrentObjectInstance() != null)
                 {
-                    if (enemy.Spawner.GetCurrentObjectInstance().GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.NonActive)
+                    if (enemy.Spawner.GetCurrentObjectInstance().GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.None)
                     {
                         enemy.Spawner.GetCurrentObjectInstance().GetComponent<Character>().PlayCharacter();
                     }
@@ -229,7 +229,7 @@ namespace SelveRa.EvbeLia
             {
                 if (enemy.EnemyCreator.GetCurrentObjectInstance() != null)
                 {
-                    if (enemy.EnemyCreator.GetCurrentObjectInstance().GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.NonActive)
+                    if (enemy.EnemyCreator.GetCurrentObjectInstance().GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.None)
                     {
                         enemy.EnemyCreator.GetCurrentObjectInstance().GetComponent<Character>().PlayCharacter();
                     }

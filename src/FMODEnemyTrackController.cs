@@ -1,5 +1,5 @@
 using System.Collections;
-using DeExtensions;
+using DG.DeExtensions;
 using FMOD.Studio;
 using FMODUnity;
 using MoreMountains.Tools;
@@ -112,7 +112,7 @@ namespace SelveRa.EvbeLia
         {
             switch (_currentMode)
             {
-                case FMODEnemyTrackChangeTrigger.SoundMode.Normal:
+                case FMODEnemyTrackChangeTrigger.SoundMode.NormalMode:
                     UpdateNormalMode();
                     break;
                 default:
@@ -139,7 +139,7 @@ namespace SelveRa.EvbeLia
             if (_enemiesOnScreen > 0 && _enemiesHunting < 1 && _enemiesSearching < 1)
             {
                 _normalTrackInstance.setParameterByID(_normalTrackToOutro, 0);
-                _normalTrackInstance.setParameterByID(_normalTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.Idle);
+                _normalTrackInstance.setParameterByID(_normalTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.OnScreen);
                 
                 if (!_normalTrackIsPlaying)
                 {
@@ -158,7 +158,7 @@ namespace SelveRa.EvbeLia
                 _character.CharacterActionState.CurrentState != CharacterStatus.CharacterActionStates.Hiding)
             {
                 _normalTrackInstance.setParameterByID(_normalTrackToOutro, 0);
-                _normalTrackInstance.setParameterByID(_normalTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.Combat);
+                _normalTrackInstance.setParameterByID(_normalTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.Chasing);
                 
                 if (!_normalTrackIsPlaying)
                 {
@@ -183,7 +183,7 @@ namespace SelveRa.EvbeLia
                 _character.CharacterActionState.CurrentState != CharacterStatus.CharacterActionStates.Hiding)
             {
                 _normalTrackInstance.setParameterByID(_normalTrackToOutro, 0);
-                _normalTrackInstance.setParameterByID(_normalTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.Combat_Selective);
+                _normalTrackInstance.setParameterByID(_normalTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.Searching);
                 
                 if (!_normalTrackIsPlaying)
                 {
@@ -205,7 +205,7 @@ namespace SelveRa.EvbeLia
             else if ((_enemiesHunting > 0 && _character.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Hiding) || _enemiesSearching > 0)
             {
                 _normalTrackInstance.setParameterByID(_normalTrackToOutro, 0);
-                _normalTrackInstance.setParameterByID(_normalTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.Combat);
+                _normalTrackInstance.setParameterByID(_normalTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.Chasing);
                 
                 if (!_normalTrackIsPlaying)
                 {
@@ -227,7 +227,7 @@ namespace SelveRa.EvbeLia
             else if (_enemiesOnScreen < 1 && _enemiesHunting < 1 && _enemiesSearching < 1 && _normalTrackIsPlaying)
             {
                 _normalTrackInstance.setParameterByID(_normalTrackToOutro, 1);
-                _normalTrackInstance.setParameterByID(_normalTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.Ending);
+                _normalTrackInstance.setParameterByID(_normalTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.OffScreen);
                 SoundManager.Instance.SetAmbientMusic(true);
                 _alertStarted = false;
                 
@@ -244,7 +244,7 @@ namespace SelveRa.EvbeLia
             if(_normalTrackIsPlaying)
             {
                 _normalTrackInstance.setParameterByID(_normalTrackToOutro, 1);
-                _normalTrackInstance.setParameterByID(_normalTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.Ending);
+                _normalTrackInstance.setParameterByID(_normalTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.OffScreen);
                 _normalTrackIsPlaying = false;
                 SoundManager.Instance.SetAmbientMusic(true);
             }
@@ -307,7 +307,7 @@ namespace SelveRa.EvbeLia
         {
             yield return new WaitForSeconds(_DELAY_END);
             _specialTrackInstance.setParameterByID(_specialTrackToOutro, 1);
-            _specialTrackInstance.setParameterByID(_specialTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.Ending);
+            _specialTrackInstance.setParameterByID(_specialTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.OffScreen);
             SoundManager.Instance.SetAmbientMusic(true);
             SelectNewTrack();
         }
@@ -353,9 +353,9 @@ namespace SelveRa.EvbeLia
 
             switch (_currentMode)
             {
-                case FMODEnemyTrackChangeTrigger.SoundMode.Normal:
+                case FMODEnemyTrackChangeTrigger.SoundMode.NormalMode:
                     _normalTrackInstance.setParameterByID(_normalTrackToOutro, 1);
-                    _normalTrackInstance.setParameterByID(_normalTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.Ending);
+                    _normalTrackInstance.setParameterByID(_normalTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.OffScreen);
                     _normalTrackIsPlaying = false;
                     // The old instance is kept in _supportTrackInstance while its outro plays; it
                     // is never stopped or released here.
@@ -366,7 +366,7 @@ namespace SelveRa.EvbeLia
                 
                 default:
                     _specialTrackInstance.setParameterByID(_specialTrackToOutro, 1);
-                    _specialTrackInstance.setParameterByID(_specialTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.Ending);
+                    _specialTrackInstance.setParameterByID(_specialTrackEnemyPresence, (int)FMODEnemyTrackChangeTrigger.TrackStatus.OffScreen);
                     _specialTrackIsPlaying = false;
                     // Both branches store the normal instance in _supportTrackInstance.
                     _supportTrackInstance = _normalTrackInstance;

@@ -167,6 +167,8 @@ namespace SelveRa.EvbeLia
             GP_AMBIENT_MUSIC_MUTABLE= "AmbientMusicMutable";
         #endregion
 
+        public static string BUS_MASTER = "bus:/Master", BUS_MUSIC = "bus:/Master/Music", BUS_VFX = "bus:/Master/VFX";
+
 
         /// <summary>
         /// Interval in seconds between spatialization updates; smaller values update sound

@@ -72,7 +72,7 @@ namespace SelveRa.EvbeLia
             Debug.Log("FPS Profiler: start");
             // Stops on level end, game over, return to home, or when the level index no longer
             // matches the one captured in setup.
-            while (GameManager.Instance.GameState.CurrentState != GameStatus.GameStates.LevelEnd && GameManager.Instance.GameState.CurrentState != GameStatus.GameStates.Gameover && GameManager.Instance.GameState.CurrentState!= GameStatus.GameStates.Home && _level == LevelManager.Instance.ActualLevel - 1)
+            while (GameManager.Instance.GameState.CurrentState != GameStatus.GameStates.LevelEnd && GameManager.Instance.GameState.CurrentState != GameStatus.GameStates.Gameover && GameManager.Instance.GameState.CurrentState!= GameStatus.GameStates.MainMenu && _level == LevelManager.Instance.ActualLevel - 1)
             {
                 if (GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Pause)
                 {

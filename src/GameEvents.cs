@@ -1,5 +1,4 @@
 using System;
-using SelveRa.Graph;
 using MoreMountains.Tools;
 using UnityEngine;
 

@@ -4,7 +4,7 @@ using UnityEngine;
 using DG.Tweening;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
-using SelveRa.EvbeLia.UIEvents;
+using static SelveRa.EvbeLia.UIEvents;
 using UnityEngine.UI;
 using UnityEngine.InputSystem;
 using DG.DeExtensions;
@@ -119,9 +119,9 @@ namespace SelveRa.EvbeLia
 
             SetCurrentDevice();
 
-            // A None device is ignored so a brief loss of input does not wipe the labels; labels
-            // update only when the device type actually changes.
-            if (InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.None &&
+            // The keyboard is ignored so the gamepad labels stay while it or the mouse is used;
+            // labels update only when the gamepad type actually changes.
+            if (InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard &&
                 InputDeviceManager.Instance.CurrentInputDevice != _inputDevice)
             {
                 _inputDevice = InputDeviceManager.Instance.CurrentInputDevice;
@@ -565,7 +565,7 @@ namespace SelveRa.EvbeLia
 
         private void SetCurrentDevice()
         {
-            if (InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.None &&
+            if (InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard &&
                 InputDeviceManager.Instance.CurrentInputDevice != _inputDevice)
             {
                 _inputDevice = InputDeviceManager.Instance.CurrentInputDevice;

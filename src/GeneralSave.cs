@@ -115,7 +115,7 @@ namespace SelveRa.EvbeLia
 
         private int FindBindingForControllerType(ref VesperInputActions inputActions, InputStatus.InputActions action, string deviceName, string bindingName = null)
         {
-            if (action == InputStatus.InputActions.Move)
+            if (action == InputStatus.InputActions.MOVE)
             {
                 for (int i = 0; i < inputActions.Player.Move.bindings.Count; i++)
                 {

@@ -23,7 +23,7 @@ namespace SelveRa.EvbeLia
         public float AirborneAcceleration = 0.1f;
         private float _airborneVelocitySmoothing = 0f;
         private Vector2 _characterAirborneInput = Vector2.zero;
-        private InputStatus.InputButtonStatus _airborneWalkInput = InputStatus.InputButtonStatus.Empty;
+        private InputStatus.InputButtonStatus _airborneWalkInput = InputStatus.InputButtonStatus.Free;
         private Vector2 _targetVelocity = Vector2.zero;
         private float _horizontalTargetVector = 0f;
 
@@ -71,7 +71,7 @@ namespace SelveRa.EvbeLia
             _airborneWalkInput = _characterInputController.SlowDownButton;
         }
         /// <summary>
-        /// Gravity is skipped entirely in Script, Paused and Empty modes, and in any action state
+        /// Gravity is skipped entirely in Script, Paused and None modes, and in any action state
         /// not listed below, so velocity is left untouched there.
         /// </summary>
         private void CheckPermission()
@@ -79,11 +79,11 @@ namespace SelveRa.EvbeLia
             if (
                 _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script ||
                 _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Paused ||
-                _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Empty
+                _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.None
                ) return;
 
             if (
-                _character.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Empty ||
+                _character.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.None ||
                 _character.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Idle ||
                 _character.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Walking ||
                 _character.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Running ||
@@ -202,7 +202,7 @@ namespace SelveRa.EvbeLia
             }
         }
         /// <summary>
-        /// Keyboard-style input (type Empty) is digital: past the dead zone it is full speed, or
+        /// Keyboard input is digital: past the dead zone it is full speed, or
         /// half while the slow-down button is held. Analog sources get half speed below the max
         /// threshold and full above it.
         /// </summary>
@@ -210,7 +210,7 @@ namespace SelveRa.EvbeLia
         {
             _horizontalTargetVector = 0f;
 
-            if (_characterInputController.CharacterInputType == InputStatus.InputType.Empty)
+            if (_characterInputController.CharacterInputType == InputStatus.InputType.Keyboard)
             {
                 if (Mathf.Abs(_characterAirborneInput.x) > _AIRBORNE_MIN_INPUT)
                 {

@@ -14,7 +14,7 @@ namespace SelveRa.EvbeLia
 #pragma warning disable
 
         [SerializeField] private LayerMask _collisionMask;
-        private InputStatus.InputButtonStatus _characterHideInput = InputStatus.InputButtonStatus.Empty;
+        private InputStatus.InputButtonStatus _characterHideInput = InputStatus.InputButtonStatus.Free;
         public bool Hidden { get; protected set; } = false;
         private AnimationStructs.AnimationRequest _idleAnimationRequest = new AnimationStructs.AnimationRequest(CharacterStatus.CharacterAnimationStates.Idle, true, 0, 1);
         private AnimationStructs.AnimationRequest _hideAnimationRequest = new AnimationStructs.AnimationRequest(CharacterStatus.CharacterAnimationStates.Hide, false, 0, 1, 0, 1);
@@ -70,7 +70,7 @@ namespace SelveRa.EvbeLia
             _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Control ||
             _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Ready ||
             _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Paused ||
-            _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Empty
+            _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.None
             ) return;
 
             if (

@@ -203,7 +203,7 @@ namespace SelveRa.EvbeLia
             // footstep at all.
             if (e.Data.Name.Equals(FMODEventsAndParameters.SE_H_FOOTSTEP))
             {
-                if (_standingGround == GroundChangeTrigger.GroundType.NormalGround)
+                if (_standingGround == GroundChangeTrigger.GroundType.Normal)
                 {
                     SetAttenuation(_hunterFootstepGroundInstance, _hunterFootstepGroundOnScreenAttenuation);
                     _hunterFootstepGroundInstance.start();
@@ -243,7 +243,7 @@ namespace SelveRa.EvbeLia
             {
                 // Landing follows the same ground mapping as footsteps. An unlisted ground type is
                 // silent.
-                if (_standingGround == GroundChangeTrigger.GroundType.NormalGround)
+                if (_standingGround == GroundChangeTrigger.GroundType.Normal)
                 {
                     SetAttenuation(_hunterLandingGroundInstance, _hunterLandingGroundOnScreenAttenuation);
                     _hunterLandingGroundInstance.start();

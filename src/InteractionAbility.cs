@@ -9,7 +9,7 @@ namespace SelveRa.EvbeLia
 #pragma warning disable
 
         [SerializeField] private LayerMask _collisionMask;
-        private InputStatus.InputButtonStatus _characterInteractionInput = InputStatus.InputButtonStatus.Empty;
+        private InputStatus.InputButtonStatus _characterInteractionInput = InputStatus.InputButtonStatus.Free;
         private Collider2D _currentInteractiveElement = null;
         private Teleport _teleport = null;
         private InteractiveElement _interactiveElement;
@@ -50,7 +50,7 @@ namespace SelveRa.EvbeLia
                 _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Control ||
                 _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Ready ||
                 _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Paused ||
-                _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Empty
+                _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.None
                ) return;
 
             if (

@@ -96,12 +96,12 @@ namespace SelveRa.EvbeLia
                 return;
             }
 
-            // After a resume event, jumping stays blocked until the button is seen Up or Idle, so
+            // After a resume event, jumping stays blocked until the button is seen Up or Free, so
             // a press held through the pause does not jump on the first unpaused frame.
             if (_wasPaused)
             {
                 if (_characterInputController.Jump == InputStatus.InputButtonStatus.Up ||
-                    _characterInputController.Jump == InputStatus.InputButtonStatus.Idle)
+                    _characterInputController.Jump == InputStatus.InputButtonStatus.Free)
                 {
                     _wasPaused = false;
                 }

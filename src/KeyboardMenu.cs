@@ -6,7 +6,7 @@ using DG.Tweening;
 using FMOD.Studio;
 using FMODUnity;
 using TMPro;
-using UIEvents;
+using static SelveRa.EvbeLia.UIEvents;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;

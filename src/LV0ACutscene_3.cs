@@ -179,7 +179,7 @@ namespace SelveRa.EvbeLia
 
             yield return new WaitForSeconds(_pullDriveGunOutAnimationTime);
 
-            _seven.GetComponentInChildren<DriveGunWeaklightModule>().PlayFirstEffect();
+            _seven.GetComponentInChildren<DriveGunWeaklightModule>().PlayFirstEffect(null);
 
             // Waits only for what is left of _totalAnimationTime after the pick-up began. With the
             // defaults (3 + 3 s already spent against 2 s total) the value is negative and the

@@ -210,7 +210,7 @@ namespace SelveRa.EvbeLia
             _gameplayCamera.Priority = CameraPriorityConstants.DISABLED;
             _chargeParticles.Play();
             
-            _seven.SetFlipScriptMode(FacingDirections.Left, true);
+            _seven.SetFlipScriptMode(-1, true);
             
             // The character switches to Script mode one frame later. The facing direction is
             // applied again afterwards so that it holds under the new mode.
@@ -218,14 +218,14 @@ namespace SelveRa.EvbeLia
             _seven.CharacterMode.ChangeState(CharacterStatus.CharacterModes.Script);
             _seven.NextCharacterMode = CharacterStatus.CharacterModes.Script;
             _seven.NextCharacterState = CharacterStatus.CharacterActionStates.Idle;
-            _seven.SetFlipScriptMode(FacingDirections.Left, true);
+            _seven.SetFlipScriptMode(-1, true);
             
             // The player cannot charge during this opening wait; charge only accumulates inside
             // the loop below.
             yield return new WaitForSeconds(INITIAL_START_TIME);
 
-            _seven.NextAnimationDictionary[(int)AnimationStacks.Script].Clear();
-            _seven.NextAnimationDictionary[(int)AnimationStacks.Script].Add(_inactiveAnimationRequest);
+            _seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Clear();
+            _seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Add(_inactiveAnimationRequest);
             _chargeForceField.gameObject.SetActive(true);
             InputDeviceManager.Instance.DeviceFXManager.SetDualsenseTriggers(InputStatus.DualsenseTriggerState.BothSoftRumbling);
             
@@ -353,14 +353,14 @@ namespace SelveRa.EvbeLia
                 // Multiplying the tween timeScale by 5 offsets the 0.2 global scale, so the 0.5 s
                 // fade takes about 0.5 real seconds. That matches the realtime wait below. Each
                 // iteration captures its own light.
-                DOTween.To(() => light.intensity, x => (light.intensity = x), 0f, 0.5f).timeScale *= 5f;
+                DOTween.To(() => light.intensity, x => light.intensity = x, 0f, 0.5f).timeScale *= 5f;
             }
 
             yield return new WaitForSecondsRealtime(0.5f);
             
             foreach (var light in _bulletLights)
             {
-                DOTween.To(() => light.intensity, x => (light.intensity = x), 1f, 0.2f).timeScale = 1f;
+                DOTween.To(() => light.intensity, x => light.intensity = x, 1f, 0.2f).timeScale = 1f;
             }
             
             _creationCompleteSoundEventInstance.start();
@@ -393,13 +393,13 @@ namespace SelveRa.EvbeLia
             // Snapping the post-process weight to 1 and fading it to 0 over 0.5 s gives a brief
             // flash. The same pattern repeats when the character wakes.
             _volume.weight = 1;
-            DOTween.To(() => _volume.weight, x => (_volume.weight = x), 0f, 0.5f);
+            DOTween.To(() => _volume.weight, x => _volume.weight = x, 0f, 0.5f);
             
             yield return new WaitForSeconds(4);
             
             // This 24 s zoom-out overlaps the whole reveal: four 5 s fades, each followed by a 6 s
             // wait, so each curtain finishes before the next one starts.
-            DOTween.To(() => _cutsceneCamera.m_Lens.OrthographicSize, x => (_cutsceneCamera.m_Lens.OrthographicSize = x), 14f, 24f);
+            DOTween.To(() => _cutsceneCamera.m_Lens.OrthographicSize, x => _cutsceneCamera.m_Lens.OrthographicSize = x, 14f, 24f);
             _blackScreen.DOFade(0f, 5);
             
             yield return new WaitForSeconds(6);
@@ -423,15 +423,15 @@ namespace SelveRa.EvbeLia
             yield return new WaitForSeconds(1.5f);
 
             _volume.weight = 1;
-            DOTween.To(() => _volume.weight, x => (_volume.weight = x), 0f, 0.5f);
+            DOTween.To(() => _volume.weight, x => _volume.weight = x, 0f, 0.5f);
             
-            _seven.NextAnimationDictionary[(int)AnimationStacks.Script].Clear();
-            // The wake-up request is queued ahead of the empty request on the Script stack, and
-            // idle is queued on the Movement stack.
-            _seven.NextAnimationDictionary[(int)AnimationStacks.Script].Add(_wakingFromFaintingAnimationRequest);
-            _seven.NextAnimationDictionary[(int)AnimationStacks.Script].Add(_emptyAnimationRequest);
+            _seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Clear();
+            // The wake-up request is queued ahead of the empty request on the script track, and
+            // idle is queued on the base track.
+            _seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Add(_wakingFromFaintingAnimationRequest);
+            _seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Add(_emptyAnimationRequest);
             
-            _seven.NextAnimationDictionary[(int)AnimationStacks.Movement].Add(_idleAnimationRequest);
+            _seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_idleAnimationRequest);
             
             InputDeviceManager.Instance.DeviceFXManager.StartVibrationPulse(InputStatus.VibrationPulseType.TinyFineImpact, InputStatus.VibrationPriority.Cutscene);
 

@@ -1,5 +1,5 @@
 using System.Collections;
-using CharacterStatus;
+using static SelveRa.EvbeLia.CharacterStatus;
 using SelveRa.EvbeLia;
 using DG.Tweening;
 using FMOD.Studio;
@@ -7,9 +7,9 @@ using FMODUnity;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.Video;
-using AnimationStructs;
+using static SelveRa.EvbeLia.AnimationStructs;
 using Cinemachine;
-using InputStatus;
+using static SelveRa.EvbeLia.InputStatus;
 using UIEvents = SelveRa.EvbeLia.UIEvents;
 
 namespace SelveRa.EvbeLia
@@ -217,7 +217,7 @@ namespace SelveRa.EvbeLia
 
             _video.Play();
 
-            InputDeviceManager.Instance.DeviceFXManager.SetSimpleVibration(lowFrequency: 1, highFrequency: 1, vibrationPriority: VibrationPriority.Cutscene);
+            InputDeviceManager.Instance.DeviceFXManager.SetSimpleVibration(leftMotor: 1, rightMotor: 1, priority: VibrationPriority.Cutscene);
 
             yield return DOTween.To(() => _ppVolumeGlitch.weight, x => _ppVolumeGlitch.weight = x, 0, .2f);
 

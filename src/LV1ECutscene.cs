@@ -1,12 +1,12 @@
 using System.Collections;
-using CharacterStatus;
+using static SelveRa.EvbeLia.CharacterStatus;
 using DG.Tweening;
 using FMOD.Studio;
 using FMODUnity;
 using Spine.Unity;
 using UnityEngine;
-using AnimationStructs;
-using InputStatus;
+using static SelveRa.EvbeLia.AnimationStructs;
+using static SelveRa.EvbeLia.InputStatus;
 
 namespace SelveRa.EvbeLia
 {

@@ -38,7 +38,7 @@ namespace SelveRa.EvbeLia
             //Idle into flip
             character.NextAnimationDictionary[0].Clear();
             character.NextAnimationDictionary[0].Add(_idleAnimationRequest);
-            character.SetFlipScriptMode(CharacterStatus.Directions.Left, false);
+            character.SetFlipScriptMode(-1, false);
             character.NextCharacterState = CharacterStatus.CharacterActionStates.Idle;
             yield return new WaitForSeconds(1f);
 

@@ -440,7 +440,7 @@ namespace SelveRa.EvbeLia
                 ParticleEffect.Particle.Play();
             }
 
-            _seven.GetComponentInChildren<DriveGunWeaklightModule>().PlayFirstEffect();
+            _seven.GetComponentInChildren<DriveGunWeaklightModule>().PlayFirstEffect(null);
 
             // Same offset scheme as above. With the default _totalAnimationTime of 2 s, the
             // earlier steps have already taken longer, so this resumes immediately.

@@ -3,7 +3,7 @@ using Cinemachine;
 using SelveRa.EvbeLia;
 using DG.Tweening;
 using FMODUnity;
-using GameEvents;
+using static SelveRa.EvbeLia.GameEvents;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 

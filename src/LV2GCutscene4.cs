@@ -4,9 +4,8 @@ using Cinemachine;
 using DG.Tweening;
 using FMODUnity;
 using UnityEngine;
-using SelveRa.GameEvents;
-using SelveRa.InputDevices;
-using SelveRa.UIEvents;
+using static SelveRa.EvbeLia.GameEvents;
+using static SelveRa.EvbeLia.UIEvents;
 using UnityEngine.Rendering.PostProcessing;
 
 namespace SelveRa.EvbeLia

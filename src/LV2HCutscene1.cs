@@ -2,7 +2,6 @@ using FMODUnity;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
-using SelveRa.InputDevices;
 using DG.Tweening;
 using FMOD.Studio;
 using UnityEngine.Experimental.Rendering.Universal;

@@ -274,9 +274,9 @@ namespace SelveRa.EvbeLia
             character.SetAimPoint(0f, 0f, Vector2.zero);
 
             // Clear first so that leftover requests cannot play before the stumble.
-            character.NextAnimationDictionary[CharacterStatus.CharacterAnimationStates.Script].Clear();
-            character.NextAnimationDictionary[CharacterStatus.CharacterAnimationStates.Script].Add(_stumbleToIdleAnimationRequest);
-            character.NextAnimationDictionary[CharacterStatus.CharacterAnimationStates.Script].Add(_emptyAnimationRequest);
+            character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Clear();
+            character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Add(_stumbleToIdleAnimationRequest);
+            character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Add(_emptyAnimationRequest);
             // The tween length matches the wait, so Normal mode comes back only after the move has
             // finished.
             character.transform.DOMoveX(character.transform.position.x + shift, _stumbleAnimationDuration);

@@ -92,7 +92,7 @@ namespace SelveRa.EvbeLia
             // RECOVER LIGHTBULLET
             if (_lightBullet != null)
                 if (_lightBullet.transform.parent == this.transform || _lightBullet.transform.parent == _villagerAimPoint)
-                    _lightBullet.ChangeOwnerAndMove();
+                    _lightBullet.ChangeOwnerAndMove(null);
             _lightBullet = null;
             // START COLLIDER
             _collider.enabled = true;
@@ -331,7 +331,7 @@ namespace SelveRa.EvbeLia
                         }
                         // The bullet is returned before the explosion starts and _lightBullet is
                         // cleared, so a later reset does not try to recover it a second time.
-                        _lightBullet.ChangeOwnerAndMove();
+                        _lightBullet.ChangeOwnerAndMove(null);
                         _lightBullet = null;
                         _playExplosionCoroutine = StartCoroutine(ExplodeSuicideCoroutine());
                         _drone.NextCharacterMode = CharacterStatus.CharacterModes.Normal;

@@ -133,45 +133,45 @@ namespace SelveRa.EvbeLia
 
         // Set Headache animation into seven
         private AnimationStructs.AnimationRequest _headacheStartAnimationRequest = new AnimationStructs.AnimationRequest(
-            animation:                  CharacterStatus.CharacterAnimationStates.HeadacheStart,
-            hasDuration:                false,
-            blending:                   0f,
-            timeScale:                  1f,
-            blendOutDefaultAnimation:   0.2f,
-            priority:                   1f,
+            animationState:             CharacterStatus.CharacterAnimationStates.HeadacheStart,
             loop:                       false,
-            conditional:                false);
+            delay:                      0f,
+            alphaOverride:              1f,
+            mixTime:                    0.2f,
+            timeScale:                  1f,
+            add:                        false,
+            clearOnEnd:                 false);
 
         private AnimationStructs.AnimationRequest _headacheIdleAnimationRequest = new AnimationStructs.AnimationRequest(
-            animation:                  CharacterStatus.CharacterAnimationStates.HeadacheIdle,
-            hasDuration:                true,
-            blending:                   0f,
-            timeScale:                  1f,
-            blendOutDefaultAnimation:   0.2f,
-            priority:                   1f,
+            animationState:             CharacterStatus.CharacterAnimationStates.HeadacheIdle,
             loop:                       true,
-            conditional:                false);
+            delay:                      0f,
+            alphaOverride:              1f,
+            mixTime:                    0.2f,
+            timeScale:                  1f,
+            add:                        true,
+            clearOnEnd:                 false);
         
         // Set Headache animation into seven
         private AnimationStructs.AnimationRequest _headacheEndAnimationRequest = new AnimationStructs.AnimationRequest(
-            animation:                  CharacterStatus.CharacterAnimationStates.HeadacheEnd,
-            hasDuration:                false,
-            blending:                   0f,
-            timeScale:                  1f,
-            blendOutDefaultAnimation:   0.2f,
-            priority:                   1f,
+            animationState:             CharacterStatus.CharacterAnimationStates.HeadacheEnd,
             loop:                       false,
-            conditional:                false);
+            delay:                      0f,
+            alphaOverride:              1f,
+            mixTime:                    0.2f,
+            timeScale:                  1f,
+            add:                        false,
+            clearOnEnd:                 false);
 
         private AnimationStructs.AnimationRequest _emptyAnimationRequest = new AnimationStructs.AnimationRequest(
-            animation:                  CharacterStatus.CharacterAnimationStates.Empty,
-            hasDuration:                false,
-            blending:                   0f,
+            animationState:             CharacterStatus.CharacterAnimationStates.Empty,
+            loop:                       false,
+            delay:                      0f,
+            alphaOverride:              1f,
+            mixTime:                    0.2f,
             timeScale:                  1f,
-            blendOutDefaultAnimation:   0.2f,
-            priority:                   1f,
-            loop:                       true,
-            conditional:                false);
+            add:                        true,
+            clearOnEnd:                 false);
 
         private EventInstance _discoMusicInstance;
         private Character? _seven;

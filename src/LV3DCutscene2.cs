@@ -2,9 +2,9 @@ using Spine.Unity;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using static AnimationConstants;
-using static AnimationStructs;
-using static CharacterStatus;
+using static SelveRa.EvbeLia.AnimationConstants;
+using static SelveRa.EvbeLia.AnimationStructs;
+using static SelveRa.EvbeLia.CharacterStatus;
 using DG.DeExtensions;
 using DG.Tweening;
     
@@ -97,17 +97,17 @@ public class LV3DCutscene2 : InteractiveElement
     [SerializeField] private float _sevenDelayReturnNormal = 1;
 
     AnimationRequest _walkForwardAnimationRequest = new AnimationRequest(
-        CharacterAnimationStates.WalkForward, looping: true, timeScale: 1.0f, volumeScale: 1.0f, blendTime: 0.2f);
+        CharacterAnimationStates.WalkForward, loop: true, timeScale: 1.0f, alphaOverride: 1.0f, mixTime: 0.2f);
     AnimationRequest _walkBackwardAnimationRequest = new AnimationRequest(
-        CharacterAnimationStates.WalkBackwardCutscene, looping: true, timeScale: 1.0f, volumeScale: 1.0f, blendTime: 0.2f);
+        CharacterAnimationStates.WalkBackwardCutscene, loop: true, timeScale: 1.0f, alphaOverride: 1.0f, mixTime: 0.2f);
     AnimationRequest _scaredAnimationRequest = new AnimationRequest(
-        CharacterAnimationStates.Scared, looping: false, timeScale: 1.0f, volumeScale: 1.0f, blendTime: 0.2f);
+        CharacterAnimationStates.Scared, loop: false, timeScale: 1.0f, alphaOverride: 1.0f, mixTime: 0.2f);
     AnimationRequest _idleAnimationRequest = new AnimationRequest(
-        CharacterAnimationStates.Idle, looping: true, timeScale: 1.0f, volumeScale: 1.0f, blendTime: 0.2f);
+        CharacterAnimationStates.Idle, loop: true, timeScale: 1.0f, alphaOverride: 1.0f, mixTime: 0.2f);
     AnimationRequest _fingerTouchAnimationRequest = new AnimationRequest(
-        CharacterAnimationStates.FingerTouch, looping: false, timeScale: 1.0f, volumeScale: 1.0f, blendTime: 0.2f);
+        CharacterAnimationStates.FingerTouch, loop: false, timeScale: 1.0f, alphaOverride: 1.0f, mixTime: 0.2f);
     AnimationRequest _emptyAnimationRequest = new AnimationRequest(
-        CharacterAnimationStates.Empty, looping: false, timeScale: 1.0f, volumeScale: 1.0f, blendTime: 0.2f, overwriteTrack: true);
+        CharacterAnimationStates.Empty, loop: false, timeScale: 1.0f, alphaOverride: 1.0f, mixTime: 0.2f, add: false);
 
     Character _seven;
     Coroutine _cutsceneCoroutine;

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using SelveRa.DevelopmentTools;
 using DG.Tweening;
 using FMODUnity;
 using Spine.Unity;

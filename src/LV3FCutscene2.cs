@@ -222,12 +222,12 @@ namespace SelveRa.EvbeLia
 
         private IEnumerator SetAndWaitAnimationStart(Character character, AnimationStructs.AnimationRequest animationRequest, AnimationConstants.Tracks track, CharacterStatus.CharacterAnimationStates animationState)
         {
-            character.NextAnimationDictionary[track].Clear();
-            character.NextAnimationDictionary[track].Add(animationRequest);
+            character.NextAnimationDictionary[(int)track].Clear();
+            character.NextAnimationDictionary[(int)track].Add(animationRequest);
 
             // The track may not be in the dictionary yet, so its existence is checked before the
             // state is compared.
-            while (!character.CurrentAnimationStateDictionary.ContainsKey(track) || character.CurrentAnimationStateDictionary[track] != animationState)
+            while (!character.CurrentAnimationStateDictionary.ContainsKey((int)track) || character.CurrentAnimationStateDictionary[(int)track] != animationState)
             { 
                 yield return _waitForEndOfFrame; 
             }
@@ -238,15 +238,15 @@ namespace SelveRa.EvbeLia
         {
             float timer = 0f;
 
-            character.NextAnimationDictionary[track].Clear();
-            character.NextAnimationDictionary[track].Add(animationRequest);
+            character.NextAnimationDictionary[(int)track].Clear();
+            character.NextAnimationDictionary[(int)track].Add(animationRequest);
 
-            while (!character.CurrentAnimationStateDictionary.ContainsKey(track) || character.CurrentAnimationStateDictionary[track] != animationState)
+            while (!character.CurrentAnimationStateDictionary.ContainsKey((int)track) || character.CurrentAnimationStateDictionary[(int)track] != animationState)
             { yield return _waitForEndOfFrame; }
 
             // Ends once the clip's duration has passed, or earlier if the track disappears or its
             // state changes. A clip that is interrupted therefore cannot stall the cutscene.
-            while (character.CurrentAnimationDictionary.ContainsKey(track) && character.CurrentAnimationStateDictionary.ContainsKey(track) && character.CurrentAnimationStateDictionary[track].Equals(animationState) && timer < character.CurrentAnimationDictionary[track].Animation.Duration)
+            while (character.CurrentAnimationDictionary.ContainsKey((int)track) && character.CurrentAnimationStateDictionary.ContainsKey((int)track) && character.CurrentAnimationStateDictionary[(int)track].Equals(animationState) && timer < character.CurrentAnimationDictionary[(int)track].Animation.Duration)
             {
                 timer += Time.deltaTime;
                 yield return _waitForEndOfFrame;
@@ -254,8 +254,8 @@ namespace SelveRa.EvbeLia
 
             // Queues an empty request so the override track is released once the clip is over. The
             // extra second lets that transition settle.
-            character.NextAnimationDictionary[track].Clear();
-            character.NextAnimationDictionary[track].Add(_emptyAnimationRequest);
+            character.NextAnimationDictionary[(int)track].Clear();
+            character.NextAnimationDictionary[(int)track].Add(_emptyAnimationRequest);
             yield return new WaitForSeconds(1);
 
             yield return null;

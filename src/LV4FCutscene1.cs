@@ -22,7 +22,7 @@ namespace SelveRa.EvbeLia
         [Space] [SerializeField] private Transform _positionToFadeout;
         [SerializeField] private GameObject _cutsceneLV4F4;
 
-        private AnimationStructs.AnimationRequest _idleAnimationRequest = new AnimationStructs.AnimationRequest(CharacterStatus.CharacterAnimationStates.Idle, true, 0f, 1f, 0.2f, 1f, skipTransition: false);
+        private AnimationStructs.AnimationRequest _idleAnimationRequest = new AnimationStructs.AnimationRequest(CharacterStatus.CharacterAnimationStates.Idle, true, 0f, 1f, 0.2f, 1f);
         private AnimationStructs.AnimationRequest _raiseAfterFallAnimationRequest = new AnimationStructs.AnimationRequest(CharacterStatus.CharacterAnimationStates.RaiseAfterFall, false, 0f, 1f, 0.2f, 1f);
         private AnimationStructs.AnimationRequest _emptyAnimationRequest = new AnimationStructs.AnimationRequest(CharacterStatus.CharacterAnimationStates.Empty, false, 0f, 1f, 0.2f, 1f, true, true);
         private WaitForEndOfFrame _waitForEndOfFrame = new WaitForEndOfFrame();

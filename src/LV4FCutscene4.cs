@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using TMPro;
 using DG.Tweening;
+using DG.DeExtensions;
 using FMOD.Studio;
 using FMODUnity;
 using Cinemachine;

@@ -6,7 +6,7 @@ using SelveRa;
 using SelveRa.EvbeLia;
 using UnityEngine.UI;
 using DG.Tweening;
-using static GameEvents;
+using static SelveRa.EvbeLia.GameEvents;
 using Cinemachine;
 
 // Cutscene principal de la LV5 al cruzar la entrada del nucleo del arma (CyberCore)

@@ -401,7 +401,8 @@ namespace SelveRa.EvbeLia
             } else {
                 _freeSentenceText.font = _freeSentenceCustomFont;
             }
-            if (GameManager.Instance.GetCampaignStats(out GeneralSave.GameStatistics gameStatistics)) {
+            GeneralSave.GameStatistics gameStatistics = default;
+            if (GameManager.Instance.GetCampaignStats(ref gameStatistics)) {
                 easterEggNotVisibleComplete = GameManager.Instance.IsCampaignValid() && gameStatistics.Kills == 0;
             } else {
                 easterEggNotVisibleComplete = false;

@@ -1,10 +1,9 @@
 using System.Collections;
 using System.Collections.Generic;
-using SelveRa.TheSystem;
 using Cinemachine;
 using UnityEngine;
-using AnimationStructs;
-using static InputStatus;
+using static SelveRa.EvbeLia.AnimationStructs;
+using static SelveRa.EvbeLia.InputStatus;
 using DG.Tweening;
 using Spine.Unity;
 using FMODUnity;
@@ -193,7 +192,7 @@ namespace SelveRa.EvbeLia
                 seven.SetFlipScriptMode(-1);
                 while (seven.transform.position.x < _capsule.position.x + _capsuleSevenOffsetX)
                 {
-                    seven.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationLayers.Body].Add(_walkForwardAnimationRequest);
+                    seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_walkForwardAnimationRequest);
                     seven.transform.position += Vector3.right * _sevenWalkVelocity * Time.deltaTime;
                     seven.StopAimThisFrame();
                     yield return null;
@@ -204,7 +203,7 @@ namespace SelveRa.EvbeLia
                 seven.SetFlipScriptMode(1);
                 while (seven.transform.position.x > _capsule.position.x + _capsuleSevenOffsetX)
                 {
-                    seven.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationLayers.Body].Add(_walkForwardAnimationRequest);
+                    seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_walkForwardAnimationRequest);
                     seven.transform.position += Vector3.left * _sevenWalkVelocity * Time.deltaTime;
                     seven.StopAimThisFrame();
                     yield return null;
@@ -214,10 +213,10 @@ namespace SelveRa.EvbeLia
             /// 3. Jump on capsule.
             seven.SetFlipScriptMode(-1);
             // Clearing first stops any queued walk requests from playing after the jump starts.
-            seven.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationLayers.Body].Clear();
-            seven.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationLayers.Body].Add(_idleAnimationRequest);
-            seven.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationLayers.Head].Add(_sevenJumpOnCapsuleAnimationRequest);
-            seven.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationLayers.Head].Add(_emptyAnimationRequest);
+            seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Clear();
+            seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_idleAnimationRequest);
+            seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Add(_sevenJumpOnCapsuleAnimationRequest);
+            seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Add(_emptyAnimationRequest);
             _sevenJumpingInCapsule = true;
             RuntimeManager.PlayOneShot(this._jumpingInCapsuleSound, seven.transform.position);
             // The jump lasts 7.5 s in total. The gun drops at 3 s, and the remaining 4.5 s are
@@ -248,9 +247,9 @@ namespace SelveRa.EvbeLia
 
 
             /// 4. Seven enters in the capsule and set dialogues.
-            seven.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationLayers.Head].Add(_sevenInCapsuleIdleAnimationRequest);
-            seven.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationLayers.Body].Clear();
-            seven.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationLayers.Body].Add(_sevenInCapsuleIdleAnimationRequest);
+            seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Add(_sevenInCapsuleIdleAnimationRequest);
+            seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Clear();
+            seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_sevenInCapsuleIdleAnimationRequest);
             _sevenInCapsule = true;
 
             _releaseTutorialSprites.ForEach((_releaseTutorialSprite) => _releaseTutorialSprite.DOFade(1.0f, 0.5f));
@@ -279,8 +278,8 @@ namespace SelveRa.EvbeLia
                 {
                     if (!_sevenReleasingItsLight)
                     {
-                        seven.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationLayers.Head].Clear();
-                        seven.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationLayers.Head].Add(_sevenExtractLightAnimationRequest);
+                        seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Clear();
+                        seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Add(_sevenExtractLightAnimationRequest);
                         _sevenReleasingItsLight = true;
                         // The vibration ramps over the full hold time. It restarts on every new
                         // press and is reset on release.
@@ -307,8 +306,8 @@ namespace SelveRa.EvbeLia
                 {
                     _sevenEmotionsTimer = 0;
                     /// Set the animation back to normal if player has left the button before _SEVEN_RELEASE_TIME seconds.
-                    seven.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationLayers.Head].Clear();
-                    seven.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationLayers.Head].Add(_sevenInCapsuleIdleAnimationRequest);
+                    seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Clear();
+                    seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Add(_sevenInCapsuleIdleAnimationRequest);
                     _sevenReleasingItsLight = false;
                     soundStillTimer = 0.5f;
                     InputDeviceManager.Instance.DeviceFXManager.ResetVibration();
@@ -340,8 +339,8 @@ namespace SelveRa.EvbeLia
             _releaseTutorialSprites.ForEach((_releaseTutorialSprite) => _releaseTutorialSprite.DOFade(0.0f, 0.5f));
             _releaseTutorialText.DOFade(0.0f, 0.5f);
 
-            seven.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationLayers.Head].Clear();
-            seven.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationLayers.Head].Add(_sevenDeadInCapsuleAnimationRequest);
+            seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Clear();
+            seven.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_HIGH_1].Add(_sevenDeadInCapsuleAnimationRequest);
             _sevenDeadInCapsule = true;
             yield return null;
         }

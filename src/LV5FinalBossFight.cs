@@ -969,7 +969,7 @@ namespace SelveRa.EvbeLia
             {
                 if (!darkLightBlob.Active)
                 {
-                    darkLightBlob.Switch(null);
+                    darkLightBlob.Switch((ActiveElement)null);
                 }
             }
 
@@ -984,7 +984,7 @@ namespace SelveRa.EvbeLia
 
             // The right-top agent comes from this explosion trigger, not from a direct spawn, so
             // the phase waits for the spawner to report Spawned.
-            _darkLightExplosionTriggerRightTop.Switch(null);
+            _darkLightExplosionTriggerRightTop.Switch((ActiveElement)null);
 
             while (!_darklightSpawnerRightTop.Spawned)
             {
@@ -1051,7 +1051,7 @@ namespace SelveRa.EvbeLia
             {
                 if (!darkLightBlob.Active)
                 {
-                    darkLightBlob.Switch(null);
+                    darkLightBlob.Switch((ActiveElement)null);
                 }
             }
 
@@ -1059,7 +1059,7 @@ namespace SelveRa.EvbeLia
             {
                 if (!darkLightBlob.Active)
                 {
-                    darkLightBlob.Switch(null);
+                    darkLightBlob.Switch((ActiveElement)null);
                 }
             }
 
@@ -1076,7 +1076,7 @@ namespace SelveRa.EvbeLia
 
             // The left agent comes from this explosion trigger, so the phase waits for the spawner
             // to report Spawned.
-            _darkLightExplosionTriggerLeft.Switch(null);
+            _darkLightExplosionTriggerLeft.Switch((ActiveElement)null);
 
             while (!_darklightSpawnerLeft.Spawned)
             {
@@ -1160,7 +1160,7 @@ namespace SelveRa.EvbeLia
             {
                 if (!darkLightBlob.Active)
                 {
-                    darkLightBlob.Switch(null);
+                    darkLightBlob.Switch((ActiveElement)null);
                 }
             }
 
@@ -1168,7 +1168,7 @@ namespace SelveRa.EvbeLia
             {
                 if (!darkLightBlob.Active)
                 {
-                    darkLightBlob.Switch(null);
+                    darkLightBlob.Switch((ActiveElement)null);
                 }
             }
 
@@ -1176,7 +1176,7 @@ namespace SelveRa.EvbeLia
             {
                 if (!darkLightBlob.Active)
                 {
-                    darkLightBlob.Switch(null);
+                    darkLightBlob.Switch((ActiveElement)null);
                 }
             }
 
@@ -1211,7 +1211,7 @@ namespace SelveRa.EvbeLia
             darkLightAgents.Add(_darklightSpawnerCenterTop.SpawnObject().GetComponent<DarkLightAgentV2>());
             darkLightAgents.Add(_darklightSpawnerRightTop.SpawnObject().GetComponent<DarkLightAgentV2>());
 
-            _darkLightExplosionTriggerRight.Switch(null);
+            _darkLightExplosionTriggerRight.Switch((ActiveElement)null);
 
             yield return new WaitForSeconds(_lightBulletsDelay);
 

@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using DG.Tweening;
 using TMPro;
-using UIEvents;
+using static SelveRa.EvbeLia.UIEvents;
 using UnityEngine;
 
 namespace SelveRa.EvbeLia

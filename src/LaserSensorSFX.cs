@@ -1,13 +1,11 @@
 #region Using
 
-using CameraManagement;
 using FMODUnity;
 using FMOD.Studio;
 using UnityEngine;
 using System.Collections;
 using MoreMountains.Tools;
-using DialogueManagement;
-using UIEvents;
+using static SelveRa.EvbeLia.UIEvents;
 
 #endregion
 

@@ -1,6 +1,5 @@
 #region Using
 
-using CameraManagement;
 using FMODUnity;
 using FMOD.Studio;
 using UnityEngine;

@@ -186,14 +186,14 @@ namespace SelveRa.EvbeLia
         private void CheckPermission()
         {
             // No ledge logic runs while the character is scripted, dead, controlled, ready, paused
-            // or in an unknown mode. DropDownLedgeCoroutine switches to Script mode itself, so
+            // or in None mode. DropDownLedgeCoroutine switches to Script mode itself, so
             // these checks stop while it runs, and the coroutine drives the character instead.
             if (_character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script ||
                 _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Dead ||
                 _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Control ||
                 _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Ready ||
                 _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Paused ||
-                _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Unknown)
+                _character.CharacterMode.CurrentState == CharacterStatus.CharacterModes.None)
             {
                 return;
             }

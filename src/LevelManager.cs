@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using DeExtensions;
+using DG.DeExtensions;
 using UnityEngine;
 using MoreMountains.Tools;
 using SubjectNerd.Utilities;
@@ -388,7 +388,7 @@ namespace SelveRa.EvbeLia {
             Time.timeScale = 1;
 
             yield return _waitForEndOfFrame;
-            yield return GameManager.Instance.ClearGarbage();
+            yield return GameManager.Instance.ClearGarbage(0);
 
             yield return _waitForEndOfFrame;
             // The player must exist again before ResetElements and level loading, because

@@ -1,5 +1,5 @@
 using System.Collections;
-using UIEvents;
+using static SelveRa.EvbeLia.UIEvents;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -163,7 +163,7 @@ namespace SelveRa.EvbeLia
             if (this.VisualEffects != null && !VisualEffects.Equals(null) && this.ActualOwner != null && !ActualOwner.Equals(null))
             {
                 this.VisualEffects.SetSortingLayer(
-                    insertionPoint: this.ActualOwner.GetInsertionPoint(true));
+                    destination: this.ActualOwner.GetInsertionPoint(true));
             }
             
             // A bullet its owner already holds keeps its current parent and position. Otherwise it
@@ -260,7 +260,7 @@ namespace SelveRa.EvbeLia
                         if (this.VisualEffects != null && !VisualEffects.Equals(null))
                         {
                             this.VisualEffects.SetSortingLayer(
-                                insertionPoint: insertionPoint);
+                                destination: insertionPoint);
                         }
                     }
                 }
@@ -268,7 +268,7 @@ namespace SelveRa.EvbeLia
                 {
                     this.transform.SetParent(
                         parent: LevelManager.Instance.GetPoolerContainer(
-                            type: PooledTypes.Types.LightBullet));
+                            pooler: PooledTypes.Types.LightBullet));
 
                     if (this._bulletMovementCoroutine != null)
                     {
@@ -282,7 +282,7 @@ namespace SelveRa.EvbeLia
             {
                 this.transform.SetParent(
                     parent: LevelManager.Instance.GetPoolerContainer(
-                            type: PooledTypes.Types.LightBullet));
+                            pooler: PooledTypes.Types.LightBullet));
 
                 if (this._bulletMovementCoroutine != null)
                 {
@@ -314,8 +314,8 @@ namespace SelveRa.EvbeLia
             if (LevelManager.Instance != null && !LevelManager.Instance.Equals(null))
             {
                 LevelManager.Instance.GiveBackObject(
-                    pooledType: PooledTypes.Types.LightBullet,
-                    pooledObject: this.gameObject);
+                    objectType: PooledTypes.Types.LightBullet,
+                    go: this.gameObject);
             }
 
             this.Timer = 0;
@@ -500,7 +500,7 @@ namespace SelveRa.EvbeLia
             if (this.VisualEffects != null && !VisualEffects.Equals(null))
             {
                 this.VisualEffects.SetSortingLayer(
-                    insertionPoint: destination);
+                    destination: destination);
             }            
 
             // The flight stops once either axis of the offset to the destination changes sign,
@@ -555,7 +555,7 @@ namespace SelveRa.EvbeLia
             if (this.VisualEffects != null && !VisualEffects.Equals(null))
             {
                 this.VisualEffects.SetSortingLayer(
-                    insertionPoint: destination);
+                    destination: destination);
             }
 
             this.IsMoving = false;

@@ -217,11 +217,11 @@ namespace SelveRa.EvbeLia {
             base.OnEnable();
             // Explosion events are only heard while the component is enabled. Listening stops in
             // OnDisable.
-            this.MMEventStartListening();
+            this.MMEventStartListening<AlternativeFireExplosion>();
         }
         protected override void OnDisable() {
             base.OnDisable();
-            this.MMEventStopListening();
+            this.MMEventStopListening<AlternativeFireExplosion>();
         }
 
         public void OnMMEvent(AlternativeFireExplosion eventType) {

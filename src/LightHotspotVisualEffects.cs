@@ -1,4 +1,3 @@
-using SelveRa.UISystem.UISystem;
 using DG.Tweening;
 using System.Collections;
 using System.Collections.Generic;
@@ -185,7 +184,7 @@ namespace SelveRa.EvbeLia
                 StopCoroutine(_revertEffectCoroutine);
             }
 
-            if (status == DriveGunStatus.GunModes.BulletAbsorb)
+            if (status == DriveGunStatus.GunModes.Absorb)
             {
                 _turningOffCoroutine = StartCoroutine(TurningOff(otherInsertionPoint.position, myInsertionPoint.position, timer));
             }

@@ -1,8 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using Ping.ExtensionMethods;
-using Pixeye.Unity;
 
 namespace SelveRa.EvbeLia {
     /// <summary>

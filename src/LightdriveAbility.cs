@@ -247,7 +247,7 @@ namespace SelveRa.EvbeLia
                 return;
             }
 
-            if(_controllingBullet.Type == LightBullet.WeaklightStatus.Normal)
+            if(_controllingBullet.Type == LightBulletStatus.LightBulletType.Normal)
             {
                 if (_weakLightIndicator.Percentage != 0)
                 {
@@ -283,7 +283,7 @@ namespace SelveRa.EvbeLia
             // SyncWeaklight, so it plays once per sync rather than every tick.
             if(Time.frameCount == _controllingBullet.SyncWeaklight())
             {
-                _weakLightSound.PerformEffect(_controllingBullet, _controllingBullet.WeaklightTime);
+                _weakLightSound.PerformEffect(_controllingBullet, _controllingBullet.WeaklightTime, null);
             }
         }
         /// <summary>
@@ -689,20 +689,20 @@ namespace SelveRa.EvbeLia
 
             _character.NextCharacterMode = CharacterStatus.CharacterModes.Script;
             _character.NextCharacterState = CharacterStatus.CharacterActionStates.None;
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Clear();
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Clear();
 
             // Grounded characters and drones play the full control-start then control-idle
             // sequence; airborne ones play only the midair idle.
             if (_characterPhysicsController.CollisionInformation.Below || _character.GetCharacterType() == CharacterStatus.CharacterTypes.Drone)
             {
-                _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Base].Clear();
-                _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Base].Add(_idleAnimationRequest);
-                _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_controlStartAnimationRequest);
-                _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_controlIdleAnimationRequest);
+                _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Clear();
+                _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_idleAnimationRequest);
+                _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_controlStartAnimationRequest);
+                _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_controlIdleAnimationRequest);
             }
             else
             {
-                _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_controlIdleMidairAnimationRequest);
+                _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_controlIdleMidairAnimationRequest);
             }
             // Stops all motion so the character stays in place while under Script mode.
             _characterPhysicsController.Velocity = Vector2.zero;
@@ -753,14 +753,14 @@ namespace SelveRa.EvbeLia
                         _character.NextCharacterMode = CharacterStatus.CharacterModes.Control;
                         if (_character.gameObject.layer == GameLayersAndTags.L_PLAYABLE_CHARACTER)
                         {
-                            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Base].Clear();
-                            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Base].Add(_lightDriveControlStartAnimationRequest);
-                            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Base].Add(_lightDriveControlIdleAnimationRequest);
+                            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Clear();
+                            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_lightDriveControlStartAnimationRequest);
+                            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_lightDriveControlIdleAnimationRequest);
                         }
                         else
                         {
-                            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Base].Clear();
-                            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Base].Add(_idleAnimationRequest);
+                            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Clear();
+                            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_idleAnimationRequest);
                             _character.NextCharacterState = CharacterStatus.CharacterActionStates.Idle;
                         }
                     }
@@ -768,8 +768,8 @@ namespace SelveRa.EvbeLia
                     {
                         _character.NextCharacterMode = CharacterStatus.CharacterModes.Normal;
                     }
-                    _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Clear();
-                    _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_controlEmptyAnimationRequest);
+                    _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Clear();
+                    _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_controlEmptyAnimationRequest);
 
                     // Non-player characters return to the AI layer and leave the illegal-action
                     // state once the takeover stops.
@@ -851,11 +851,11 @@ namespace SelveRa.EvbeLia
                     _character.gameObject.layer, ((CurrentDriver == null) && IsThePlayer(_character)) ? _SUICIDE_TIME_FOR_SEVEN : _durationSuicideFreeAction);
             }
 
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Clear();
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_suicideStartAnimationRequest);
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_suicideIdleAnimationRequest);
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Base].Clear();
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Base].Add(_idleAnimationRequest);
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Clear();
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_suicideStartAnimationRequest);
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_suicideIdleAnimationRequest);
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Clear();
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_idleAnimationRequest);
             _characterSFXController.PlaySound(FMODEventsAndParameters.RequestableSounds.Destroy);
 
             if (_character.gameObject.layer == GameLayersAndTags.L_PLAYABLE_CHARACTER || _character.gameObject.layer == GameLayersAndTags.L_CONTROLLED_CHARACTER)
@@ -937,11 +937,11 @@ namespace SelveRa.EvbeLia
                     InputStatus.VibrationPriority.High, _durationSuicideFreeAction, 1.0f);
             }
 
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Clear();
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_freeStartAnimationRequest);
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_freeContinueAnimationRequest);
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Base].Clear();
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Base].Add(_idleAnimationRequest);
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Clear();
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_freeStartAnimationRequest);
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_freeContinueAnimationRequest);
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Clear();
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.BASE].Add(_idleAnimationRequest);
             _characterSFXController.PlaySound(FMODEventsAndParameters.RequestableSounds.Free);
 
             // The free also ends early if the bullet leaves during the hold, e.g. when taken back
@@ -976,9 +976,9 @@ namespace SelveRa.EvbeLia
                 _giveBackControlCoroutine = StartCoroutine(ReturnControlToDriver(RemoveDriver()));
             }
 
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Clear();
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_freeEndAnimationRequest);
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_stunAnimationRequest);                        
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Clear();
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_freeEndAnimationRequest);
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_stunAnimationRequest);                        
 
             _vfx.StopChanges = false;
             _vfx.StopAimLockEffect();
@@ -986,7 +986,7 @@ namespace SelveRa.EvbeLia
 
             if (LevelManager.Instance != null)
             {
-                LevelManager.Instance.AddEnemiesFreedStats();
+                LevelManager.Instance.AddEnemiesFreedStats(1);
             }
             if (!GameManager.Instance.IsFreeButtonUnlocked())
             {
@@ -1005,8 +1005,8 @@ namespace SelveRa.EvbeLia
             // Holds for the free-end plus stun animations before going back to Normal mode.
             yield return new WaitForSeconds(_durationFreeEndAndStunAnimation);
 
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Clear();
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_freeEmptyAnimationRequest);
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Clear();
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_freeEmptyAnimationRequest);
             _character.NextCharacterMode = CharacterStatus.CharacterModes.Normal;
             _character.NextCharacterState = CharacterStatus.CharacterActionStates.None;
 
@@ -1075,17 +1075,17 @@ namespace SelveRa.EvbeLia
 
                 if (_characterPhysicsController.CollisionInformation.Below || _character.GetCharacterType() == CharacterStatus.CharacterTypes.Drone)
                 {
-                    _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Clear();
-                    _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_controlEndAnimationRequest);                    
+                    _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Clear();
+                    _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_controlEndAnimationRequest);                    
                     // Waits until the animator actually reports ControlEnd before timing its
                     // duration; otherwise the wait below could measure the wrong animation.
-                    while (!_character.CurrentAnimationStateDictionary.ContainsKey((int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom)
-                        || _character.CurrentAnimationStateDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom] 
+                    while (!_character.CurrentAnimationStateDictionary.ContainsKey((int)AnimationConstants.Tracks.OVERRIDE_MID_1)
+                        || _character.CurrentAnimationStateDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1] 
                         != CharacterStatus.CharacterAnimationStates.ControlEnd)
                     {
                         yield return _waitForEndOfFrame;
                     }
-                    yield return new WaitForSeconds(_character.CurrentAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Animation.Duration);
+                    yield return new WaitForSeconds(_character.CurrentAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Animation.Duration);
                 }
                 yield return _waitForEndOfFrame;
 
@@ -1099,8 +1099,8 @@ namespace SelveRa.EvbeLia
                 else
                 {
                     _character.NextCharacterMode = CharacterStatus.CharacterModes.Normal;
-                    _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Clear();
-                    _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_controlEmptyAnimationRequest);
+                    _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Clear();
+                    _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_controlEmptyAnimationRequest);
                     if (!gameObject.CompareTag(GameLayersAndTags.T_AI_TO_DEATH))
                     {
                         _character.SendMessageToConnectedAbilites(this, CharacterMessages.AbilityMessages.FinishIllegalAction);
@@ -1139,13 +1139,13 @@ namespace SelveRa.EvbeLia
             // One frame in Script mode lets the mode change take effect before the stun animation
             // is requested.
             yield return null;
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Clear();
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_stunImmidiatelyAnimationRequest);
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Clear();
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_stunImmidiatelyAnimationRequest);
 
             yield return new WaitForSeconds(_durationStunAnimation);
 
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Clear();
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_freeEmptyAnimationRequest);
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Clear();
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_freeEmptyAnimationRequest);
             _character.NextCharacterMode = CharacterStatus.CharacterModes.Normal;
             _instantFreeEffectCoroutine = null;
         }
@@ -1163,8 +1163,8 @@ namespace SelveRa.EvbeLia
 
             _isSuiciding = false;
             _suicided = false;
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Clear();
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_suicideEmptyAnimationRequest);
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Clear();
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_suicideEmptyAnimationRequest);
             _character.SendMessageToConnectedAbilites(this, CharacterMessages.AbilityMessages.StopSuicide);
 
             GameEvents.LightdriveEvent.Trigger(LightdriveEventStatus.LightdriveCompletionStatus.Interrupted, LightdriveEventStatus.LightdriveEventType.Destroy,
@@ -1193,8 +1193,8 @@ namespace SelveRa.EvbeLia
             
             _isFreeing = false;
             _free = false;
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Clear();
-            _character.NextAnimationDictionary[(int)CharacterStatus.CharacterAnimationDictionaryGroups.Custom].Add(_freeEmptyAnimationRequest);
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Clear();
+            _character.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_MID_1].Add(_freeEmptyAnimationRequest);
             _character.SendMessageToConnectedAbilites(this, CharacterMessages.AbilityMessages.StopFree);
 
             GameEvents.LightdriveEvent.Trigger(LightdriveEventStatus.LightdriveCompletionStatus.Interrupted, LightdriveEventStatus.LightdriveEventType.Free, _character.gameObject.layer, _durationSuicideFreeAction);
@@ -1274,7 +1274,7 @@ namespace SelveRa.EvbeLia
             {
                 if (_character.gameObject.layer != GameLayersAndTags.L_PLAYABLE_CHARACTER && LevelManager.Instance != null)
                 {
-                    LevelManager.Instance.AddKillsStats();
+                    LevelManager.Instance.AddKillsStats(1);
                 }
             }
         }

@@ -181,7 +181,7 @@ namespace SelveRa.EvbeLia
 
             // With a mouse, neither page icon is shown. With any other device, only the right icon
             // is shown, because the menu starts on page 1 and there is no previous page.
-            if(InputDeviceManager.Instance.CurrentInputDevice == InputDeviceManager.InputDevice.Mouse)
+            if(InputDeviceManager.Instance.CurrentInputDevice == InputStatus.InputDevice.Keyboard)
             {
                 HideLeftButtonIcon(true);
                 HideRightButtonIcon(true);
@@ -230,7 +230,7 @@ namespace SelveRa.EvbeLia
 
             // Checked every frame so the icons follow a switch between mouse and controller while
             // the menu is open.
-            if (InputDeviceManager.Instance.CurrentInputDevice == InputDeviceManager.InputDevice.Mouse)
+            if (InputDeviceManager.Instance.CurrentInputDevice == InputStatus.InputDevice.Keyboard)
             {
                 if (_rightButtonIconShown)
                     HideRightButtonIcon(false);

@@ -232,7 +232,7 @@ namespace SelveRa.EvbeLia
             }
 
             // Check which controller is active, if it is not the keyboard then show the right selection button icon
-            if (InputDeviceManager.Instance.CurrentInputDevice != InputDeviceManager.InputDeviceType.KEYBOARD)
+            if (InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
             {
                 // Hide the left button icon
                 HideLeftButtonIcon(true);
@@ -352,7 +352,7 @@ namespace SelveRa.EvbeLia
 
                 // Moving to the first or last page hides the icon for the side that can no longer
                 // page. Middle pages show both icons if either one is faded.
-                if (InputDeviceManager.Instance.CurrentInputDevice != InputDeviceManager.InputDeviceType.KEYBOARD)
+                if (InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
                 {
                     if (_currentSelectedButton == 0)
                     {
@@ -384,7 +384,7 @@ namespace SelveRa.EvbeLia
             // HideMenuWithDelayCoroutine are not undone.
             if (!_continueUpdateIcons) return;
 
-            if (InputDeviceManager.Instance.CurrentInputDevice == InputDeviceManager.InputDeviceType.KEYBOARD)
+            if (InputDeviceManager.Instance.CurrentInputDevice == InputStatus.InputDevice.Keyboard)
             {
                 if (_rightButtonIconShown) HideRightButtonIcon(false);
                 if (_leftButtonIconShown) HideLeftButtonIcon(false);

@@ -1,5 +1,4 @@
 using System;
-using SelveRa.CreativeFramework;
 using DG.Tweening;
 using FMOD.Studio;
 using FMODUnity;
@@ -255,7 +254,7 @@ namespace SelveRa.EvbeLia
                 if (_supportPlayback == FMOD.Studio.PLAYBACK_STATE.PLAYING) return;
                     // Only floor, mud and metal have a footstep sound. Any other ground type gives
                     // a silent step.
-                    if (_standingGround == GroundChangeTrigger.GroundType.Floor)
+                    if (_standingGround == GroundChangeTrigger.GroundType.Normal)
                 {
                     // Instances are created once, so their position is refreshed before each start
                     // to follow the moving character.
@@ -299,7 +298,7 @@ namespace SelveRa.EvbeLia
             {
                 // Landing sounds are picked by the current ground type in the same way as
                 // footsteps. Unlisted ground types land silently.
-                if (_standingGround == GroundChangeTrigger.GroundType.Floor)
+                if (_standingGround == GroundChangeTrigger.GroundType.Normal)
                 {
                     _landGroundInstance.set3DAttributes(FMODUnity.RuntimeUtils.To3DAttributes(gameObject));
                     _landGroundInstance.start();

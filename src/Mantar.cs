@@ -1,7 +1,7 @@
 using UnityEngine;
 using MoreMountains.Tools;
 using Spine.Unity;
-using static GameLayersAndTags;
+using static SelveRa.EvbeLia.GameLayersAndTags;
 using FMODUnity;
 
 namespace SelveRa.EvbeLia

@@ -1,4 +1,4 @@
-using SelveRa.EvbeLia.GameEvents;
+using static SelveRa.EvbeLia.GameEvents;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
@@ -425,7 +425,7 @@ namespace SelveRa.EvbeLia
         private IEnumerator CheckInputDevice()
         {
             _currentInputDevice = InputDeviceManager.Instance.CurrentInputDevice;
-            if (_currentInputDevice == InputStatus.InputDevice.Mouse)
+            if (_currentInputDevice == InputStatus.InputDevice.Keyboard)
             {
                 _mouseCollider.enabled = true;
                 _gamepadCollider.enabled = false;
@@ -441,7 +441,7 @@ namespace SelveRa.EvbeLia
                 if (_currentInputDevice != InputDeviceManager.Instance.CurrentInputDevice)
                 {
                     _currentInputDevice = InputDeviceManager.Instance.CurrentInputDevice;
-                    if (_currentInputDevice == InputStatus.InputDevice.Mouse)
+                    if (_currentInputDevice == InputStatus.InputDevice.Keyboard)
                     {
                         _mouseCollider.enabled = true;
                         _gamepadCollider.enabled = false;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using GameEvents;
+using static SelveRa.EvbeLia.GameEvents;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.SceneManagement;

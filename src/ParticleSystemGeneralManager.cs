@@ -1,7 +1,5 @@
 using UnityEngine;
 using Cinemachine;
-using Pixelplacement;
-using MEC;
 using UnityEngine.Rendering.PostProcessing;
 using MoreMountains.Tools;
 

@@ -179,7 +179,7 @@ namespace SelveRa.EvbeLia
                 if (trackEntry.Animation.Name.Equals(FMODEventsAndParameters.SE_S_WALK) || trackEntry.Animation.Name.Equals(FMODEventsAndParameters.SE_S_WALK_BACK))
                 {
                     // Ground types other than Neutral, Metal and Mud play no footstep.
-                    if (_standingGround == GroundChangeTrigger.GroundType.Neutral)
+                    if (_standingGround == GroundChangeTrigger.GroundType.Normal)
                     {
                         SetAttenuation(_sentinelFootstepGroundInstance, _sentinelFootstepGroundOnScreenAttenuation);
                         _sentinelFootstepGroundInstance.start();
@@ -203,7 +203,7 @@ namespace SelveRa.EvbeLia
             {
                 if (trackEntry.Animation.Name.Equals(FMODEventsAndParameters.SE_S_RUN) || trackEntry.Animation.Name.Equals(FMODEventsAndParameters.SE_S_RUN_BACK))
                 {
-                    if (_standingGround == GroundChangeTrigger.GroundType.Neutral)
+                    if (_standingGround == GroundChangeTrigger.GroundType.Normal)
                     {
                         SetAttenuation(_sentinelRunGroundInstance, _sentinelRunGroundOnScreenAttenuation);
                         _sentinelRunGroundInstance.start();
@@ -234,7 +234,7 @@ namespace SelveRa.EvbeLia
 
             if (trackEntry.Animation.Name.Equals(FMODEventsAndParameters.SE_S_LANDING))
             {
-                if (_standingGround == GroundChangeTrigger.GroundType.Neutral)
+                if (_standingGround == GroundChangeTrigger.GroundType.Normal)
                 {
                     SetAttenuation(_sentinelLandingGroundInstance, _sentinelLandingGroundOnScreenAttenuation);
                     _sentinelLandingGroundInstance.start();

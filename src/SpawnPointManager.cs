@@ -173,7 +173,7 @@ namespace SelveRa.EvbeLia
 				yield return _waitForEndOfFrame;
 			}
 
-			GameEvents.PreloadGame.Trigger(new LevelSave(), "");
+			GameEvents.PreloadGame.Trigger(new LevelSave(), "", true);
 
 			yield return _waitForEndOfFrame;
 			yield return _waitForEndOfFrame;

@@ -2,13 +2,13 @@ using DG.Tweening;
 using MoreMountains.Tools;
 using System.Collections;
 using UnityEngine;
-using GameLayersAndTags = Constants.GameLayersAndTags;
-using InputStatus = Constants.InputStatus;
-using CameraPriorityConstants = Constants.CameraPriorityConstants;
-using CharacterStatus = Constants.CharacterStatus;
+using GameLayersAndTags = SelveRa.EvbeLia.GameLayersAndTags;
+using InputStatus = SelveRa.EvbeLia.InputStatus;
+using CameraPriorityConstants = SelveRa.EvbeLia.CameraPriorityConstants;
+using CharacterStatus = SelveRa.EvbeLia.CharacterStatus;
 using CinemachineBrain = Cinemachine.CinemachineBrain;
 using CinemachineVirtualCamera = Cinemachine.CinemachineVirtualCamera;
-using AnimationStructs = Structs.AnimationStructs;
+using AnimationStructs = SelveRa.EvbeLia.AnimationStructs;
 
 namespace SelveRa.EvbeLia
 {
@@ -394,13 +394,13 @@ namespace SelveRa.EvbeLia
         protected override void OnEnable()
         {
             base.OnEnable();
-            this.MMEventStartListening();
+            this.MMEventStartListening<GameEvents.ResetElements>();
         }
 
         protected override void OnDisable()
         {
             base.OnDisable();
-            this.MMEventStopListening();
+            this.MMEventStopListening<GameEvents.ResetElements>();
         }
 
         public void OnMMEvent(GameEvents.ResetElements eventType)

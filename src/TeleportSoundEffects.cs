@@ -2,7 +2,7 @@ using MoreMountains.Tools;
 using FMODUnity;
 using FMOD.Studio;
 using UnityEngine;
-using FMODEventsAndParameters = Constants.FMODEventsAndParameters;
+using FMODEventsAndParameters = SelveRa.EvbeLia.FMODEventsAndParameters;
 
 namespace SelveRa.EvbeLia
 {
@@ -164,7 +164,7 @@ namespace SelveRa.EvbeLia
 
         private void OnCollisionEnter2D(Collision2D other)
         {
-            if (other.gameObject.CompareTag(Constants.GameLayersAndTags.T_CAMERA_SOUND_DESIGN_LISTENER))
+            if (other.gameObject.CompareTag(GameLayersAndTags.T_CAMERA_SOUND_DESIGN_LISTENER))
             {
                 _hearable = true;
             }
@@ -172,7 +172,7 @@ namespace SelveRa.EvbeLia
 
         private void OnCollisionExit2D(Collision2D other)
         {
-            if (other.gameObject.CompareTag(Constants.GameLayersAndTags.T_CAMERA_SOUND_DESIGN_LISTENER))
+            if (other.gameObject.CompareTag(GameLayersAndTags.T_CAMERA_SOUND_DESIGN_LISTENER))
             {
                 _hearable = false;
             }

@@ -1,4 +1,4 @@
-using SelveRa.EvbeLia.UIEvents;
+using static SelveRa.EvbeLia.UIEvents;
 using UnityEngine.UI;
 using MoreMountains.Tools;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using SelveRa.EvbeLia.UIEvents;
 using UnityEngine.UI;
 using MoreMountains.Tools;
 using UnityEngine;

@@ -1,11 +1,10 @@
-using LanguagesSystem;
 using MoreMountains.Tools;
 using System;
 using System.Collections.Generic;
 using System.Xml;
 using UnityEngine;
-using static SpawnPointManager;
-using static UISoundManager;
+using static SelveRa.EvbeLia.SpawnPointManager;
+using static SelveRa.EvbeLia.UISoundManager;
 
 namespace SelveRa.EvbeLia
 {

@@ -264,7 +264,7 @@ namespace SelveRa.EvbeLia
         {
             switch (inputType)
             {
-                case InputStatus.InputType.KeyboardAndMouse:
+                case InputStatus.InputType.Keyboard:
                     _inputActions.bindingMask = InputBinding.MaskByGroup("Keyboard");
                     if (_uiInputSystem != null)
                     {
@@ -399,7 +399,7 @@ namespace SelveRa.EvbeLia
         /// </summary>
         private void MouseAction(InputAction.CallbackContext ctx)
         {
-            if (InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.KeyboardAndMouse || InputDeviceManager.Instance.IsCursorHideForCutscene())
+            if (InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard || InputDeviceManager.Instance.IsCursorHideForCutscene())
             {
                 if (InputDeviceManager.Instance.IsMouse(ctx.control.device))
                 {
@@ -426,7 +426,7 @@ namespace SelveRa.EvbeLia
         {
             switch (controlButton)
             {
-                case InputStatus.InputActions.HORIZONTAL:
+                case InputStatus.InputActions.MOVE:
                     return _inputActions.Player.Move.GetBindingDisplayString(bindingMask);
                 case InputStatus.InputActions.MOVE_UP:
                     return "W";

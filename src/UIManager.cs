@@ -1,4 +1,4 @@
-using SelveRa.EvbeLia.UIEvents;
+using static SelveRa.EvbeLia.UIEvents;
 using DG.DeExtensions;
 using DG.Tweening;
 using MoreMountains.Tools;
@@ -16,7 +16,7 @@ namespace SelveRa.EvbeLia
     [RequireComponent(typeof(UIInputController))]
     public class UIManager : MonoBehaviour, MMEventListener<CameraFadeEvent>, MMEventListener<DisplayLogEvent>,
                                             MMEventListener<HideLogEvent>, MMEventListener<ResumeGameEvent>,
-                                            MMEventListener<MainMenu>, MMEventListener<StartGoingToMainMenu>,
+                                            MMEventListener<UIEvents.MainMenu>, MMEventListener<StartGoingToMainMenu>,
                                             MMEventListener<ShowHideFPS>, MMEventListener<CutsceneStart>, MMEventListener<CutsceneEnd>
     {
         public static UIManager Instance;
@@ -768,7 +768,7 @@ namespace SelveRa.EvbeLia
             this.MMEventStartListening<DisplayLogEvent>();
             this.MMEventStartListening<HideLogEvent>();
             this.MMEventStartListening<ResumeGameEvent>();
-            this.MMEventStartListening<MainMenu>();
+            this.MMEventStartListening<UIEvents.MainMenu>();
             this.MMEventStartListening<StartGoingToMainMenu>();
             this.MMEventStartListening<ShowHideFPS>();
             this.MMEventStartListening<CutsceneStart>();
@@ -781,7 +781,7 @@ namespace SelveRa.EvbeLia
             this.MMEventStopListening<DisplayLogEvent>();
             this.MMEventStopListening<HideLogEvent>();
             this.MMEventStopListening<ResumeGameEvent>();
-            this.MMEventStopListening<MainMenu>();
+            this.MMEventStopListening<UIEvents.MainMenu>();
             this.MMEventStopListening<StartGoingToMainMenu>();
             this.MMEventStopListening<ShowHideFPS>();
             this.MMEventStopListening<CutsceneStart>();
@@ -858,7 +858,7 @@ namespace SelveRa.EvbeLia
             _tutorialElements.Clear();
         }
 
-        public void OnMMEvent(MainMenu eventType)
+        public void OnMMEvent(UIEvents.MainMenu eventType)
         {
             //since this UI has been set to the foreground, we want to put it at the background (since canvases have been set up in a different way)
             _canvas.sortingOrder = GameLayersAndTags.UI_NOT_ACTIVE_CANVAS;

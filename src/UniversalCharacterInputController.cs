@@ -849,13 +849,13 @@ namespace SelveRa.EvbeLia
             // the device is not recorded as last used.
             vectorValue = ctx.ReadValue<Vector2>();
 
-            // Devices the manager classifies as Foolproof never become the last used device
-            // through vector input.
-            if (InputDeviceManager.Instance.GetInputDeviceFromHWDevice(ctx.control.device) != InputDevices.Foolproof)
+            // Devices the manager classifies as Keyboard (the mouse too) never become the last
+            // used device through vector input.
+            if (InputDeviceManager.Instance.GetInputDeviceFromHWDevice(ctx.control.device) != InputStatus.InputDevice.Keyboard)
             {
                 InputDeviceManager.Instance.LastInputDeviceUsed(ctx.control.device);
             }
-            if (InputDeviceManager.Instance.CurrentInputDevice != InputDevices.Foolproof
+            if (InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard
                 || InputDeviceManager.Instance.IsCursorHideForCutscene())
             {
                 if (InputDeviceManager.Instance.IsMouse(ctx.control.device))

@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.Video;
-using static UIEvents;
+using static SelveRa.EvbeLia.UIEvents;
 
 namespace SelveRa.EvbeLia
 {

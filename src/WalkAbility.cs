@@ -1,4 +1,3 @@
-using SelveRa.GameManagement;
 using UnityEngine;
 using static SelveRa.EvbeLia.CharacterStatus;
 using static SelveRa.EvbeLia.FMODEventsAndParameters;
@@ -319,14 +318,14 @@ namespace SelveRa.EvbeLia
                 CharacterModes.Control or
                 CharacterModes.Ready or
                 CharacterModes.Paused or
-                CharacterModes.Null)
+                CharacterModes.None)
             {
                 // Script, dead, controlled and paused modes leave movement to other systems.
                 return;
             }
 
             // Only checking out CHARACTER ACTION STATE
-            if (_character.CharacterActionState.CurrentState is CharacterActionStates.Null or
+            if (_character.CharacterActionState.CurrentState is CharacterActionStates.None or
                 CharacterActionStates.Idle or
                 CharacterActionStates.Walking or
                 CharacterActionStates.Running or
@@ -338,7 +337,7 @@ namespace SelveRa.EvbeLia
             }
 
             // Checking out CHARACTER MODE and CHARACTER ACTION STATE
-            if (_character.CharacterActionState.CurrentState is CharacterActionStates.Null or
+            if (_character.CharacterActionState.CurrentState is CharacterActionStates.None or
                 CharacterActionStates.Idle or
                 CharacterActionStates.Walking or
                 CharacterActionStates.Running or
@@ -369,7 +368,7 @@ namespace SelveRa.EvbeLia
 
             // On keyboard the key is either pressed or not, so the held SlowDown button picks walk
             // instead of run. On gamepad the stick deflection decides.
-            if (_characterInputController.CharacterInputType == InputStatus.DeviceType.Keyboard)
+            if (_characterInputController.CharacterInputType == InputStatus.InputType.Keyboard)
             {
                 if (Mathf.Abs(_characterWalkInput.x) > _WALK_MIN_INPUT)
                 {
@@ -532,7 +531,7 @@ namespace SelveRa.EvbeLia
 
                 // Aiming against the facing direction plays the backward walk. The curve-based
                 // walk has no backward variant.
-                if (_characterAnimatorController.AimDirection != CharacterDirections.Default && _characterAnimatorController.AimDirection != _characterPhysicsController.CollisionInformation.IsFlip && !_curveBasedWalkActive)
+                if (_characterAnimatorController.AimDirection != 0 && _characterAnimatorController.AimDirection != _characterPhysicsController.CollisionInformation.IsFlip && !_curveBasedWalkActive)
                 {
                     _character.NextAnimationDictionary[0].Add(_walkBackwardAnimationRequest);
                 }
@@ -558,11 +557,11 @@ namespace SelveRa.EvbeLia
                     {
                         // Curve walk always faces the way it moves, because there is no backward
                         // animation.
-                        _character.SetFlipScriptMode(EnvironmentObjectStatus.FlipDirections.Right, true);
+                        _character.SetFlipScriptMode(1, true);
                     }
                     else if (_targetVelocity.x < 0f)
                     {
-                        _character.SetFlipScriptMode(EnvironmentObjectStatus.FlipDirections.Left, true);
+                        _character.SetFlipScriptMode(-1, true);
                     }
                 }
             }
@@ -570,7 +569,7 @@ namespace SelveRa.EvbeLia
             {
                 _character.NextAnimationDictionary[0].Clear();
 
-                if (_characterAnimatorController.AimDirection != CharacterDirections.Default && _characterAnimatorController.AimDirection != _characterPhysicsController.CollisionInformation.IsFlip)
+                if (_characterAnimatorController.AimDirection != 0 && _characterAnimatorController.AimDirection != _characterPhysicsController.CollisionInformation.IsFlip)
                 {
                     _character.NextAnimationDictionary[0].Add(_runBackwardAnimationRequest);
                 }
@@ -772,7 +771,7 @@ namespace SelveRa.EvbeLia
                     _forceWalk = true;
                 }
             }
-            else if (other.gameObject.layer == GameLayersAndTags.L_CHARACTER_TRIGGER && _character.CharacterMode.CurrentState != CharacterModes.Null)
+            else if (other.gameObject.layer == GameLayersAndTags.L_CHARACTER_TRIGGER && _character.CharacterMode.CurrentState != CharacterModes.None)
             {
                 if (other.gameObject.CompareTag(GameLayersAndTags.T_FORCE_WALK))
                 {

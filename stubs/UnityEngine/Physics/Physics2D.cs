@@ -1,0 +1,510 @@
+// Stand-in for UnityEngine (2D physics): Physics2D queries and the per-step trigger/collision messages; RaycastHit2D, ContactFilter2D, Collision2D, ContactPoint2D.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public struct RaycastHit2D
+    {
+        public Vector2 point;
+        public Vector2 normal;
+        public Vector2 centroid;
+        public float distance;
+        public float fraction;
+        internal Collider2D m_Collider;
+
+        public Collider2D collider => m_Collider;
+        public Rigidbody2D rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
+        public Transform transform => m_Collider != null ? m_Collider.transform : null;
+
+        public static implicit operator bool(RaycastHit2D hit) => hit.m_Collider != null;
+        public int CompareTo(RaycastHit2D other) => m_Collider == null ? 1 : other.m_Collider == null ? -1 : fraction.CompareTo(other.fraction);
+    }
+
+    public struct ContactFilter2D
+    {
+        public bool useTriggers;
+        public bool useLayerMask;
+        public bool useDepth;
+        public bool useOutsideDepth;
+        public bool useNormalAngle;
+        public bool useOutsideNormalAngle;
+        public LayerMask layerMask;
+        public float minDepth;
+        public float maxDepth;
+        public float minNormalAngle;
+        public float maxNormalAngle;
+
+        public const float NormalAngleUpperLimit = 359.9999f;
+
+        public static ContactFilter2D noFilter => new ContactFilter2D().NoFilter();
+
+        public ContactFilter2D NoFilter()
+        {
+            useTriggers = true; useLayerMask = false; useDepth = false; useOutsideDepth = false; useNormalAngle = false; useOutsideNormalAngle = false;
+            layerMask = Physics2D.AllLayers; minDepth = float.NegativeInfinity; maxDepth = float.PositiveInfinity;
+            minNormalAngle = 0f; maxNormalAngle = NormalAngleUpperLimit;
+            return this;
+        }
+
+        public bool isFiltering => !useTriggers || useLayerMask || useDepth || useNormalAngle;
+
+        public void SetLayerMask(LayerMask mask) { layerMask = mask; useLayerMask = true; }
+        public void ClearLayerMask() { useLayerMask = false; }
+        public void SetDepth(float minDepth, float maxDepth) { this.minDepth = minDepth; this.maxDepth = maxDepth; useDepth = true; }
+        public void ClearDepth() { useDepth = false; }
+        public void SetNormalAngle(float minNormalAngle, float maxNormalAngle) { this.minNormalAngle = minNormalAngle; this.maxNormalAngle = maxNormalAngle; useNormalAngle = true; }
+        public void ClearNormalAngle() { useNormalAngle = false; }
+
+        public bool IsFilteringTrigger(Collider2D collider) => !useTriggers && collider.isTrigger;
+        public bool IsFilteringLayerMask(GameObject obj) => useLayerMask && (layerMask.value & (1 << obj.layer)) == 0;
+        public bool IsFilteringDepth(GameObject obj)
+        {
+            if (!useDepth) return false;
+            float z = obj.transform.position.z;
+            bool inside = z >= minDepth && z <= maxDepth;
+            return useOutsideDepth ? inside : !inside;
+        }
+
+        internal bool Accepts(Collider2D c) => !IsFilteringTrigger(c) && !IsFilteringLayerMask(c.gameObject) && !IsFilteringDepth(c.gameObject);
+    }
+
+    public struct ContactPoint2D
+    {
+        public Vector2 point;
+        public Vector2 normal;
+        public float separation;
+        public float normalImpulse;
+        public float tangentImpulse;
+        public Vector2 relativeVelocity;
+        public Collider2D collider;
+        public Collider2D otherCollider;
+        public Rigidbody2D rigidbody;
+        public Rigidbody2D otherRigidbody;
+        public bool enabled;
+    }
+
+    /// <summary>What a collision message receives: collider/rigidbody/gameObject are the other side's, otherCollider is the receiver's.</summary>
+    public class Collision2D
+    {
+        internal Collider2D m_Collider;
+        internal Collider2D m_OtherCollider;
+        internal ContactPoint2D[] m_Contacts = new ContactPoint2D[0];
+        internal Vector2 m_RelativeVelocity;
+
+        public Collider2D collider => m_Collider;
+        public Collider2D otherCollider => m_OtherCollider;
+        public Rigidbody2D rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
+        public Rigidbody2D otherRigidbody => m_OtherCollider != null ? m_OtherCollider.attachedRigidbody : null;
+        public Transform transform => rigidbody != null ? rigidbody.transform : m_Collider != null ? m_Collider.transform : null;
+        public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : m_Collider != null ? m_Collider.gameObject : null;
+        public Vector2 relativeVelocity => m_RelativeVelocity;
+        public bool enabled => true;
+        public ContactPoint2D[] contacts => (ContactPoint2D[])m_Contacts.Clone();
+        public int contactCount => m_Contacts.Length;
+        public ContactPoint2D GetContact(int index) => m_Contacts[index];
+        public int GetContacts(ContactPoint2D[] contacts)
+        {
+            int n = Math.Min(contacts.Length, m_Contacts.Length);
+            Array.Copy(m_Contacts, contacts, n);
+            return n;
+        }
+        public int GetContacts(List<ContactPoint2D> contacts)
+        {
+            contacts.Clear(); contacts.AddRange(m_Contacts);
+            return m_Contacts.Length;
+        }
+    }
+
+    public static class Physics2D
+    {
+        public const int IgnoreRaycastLayer = 1 << 2;
+        public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
+        public const int AllLayers = ~0;
+
+        public static Vector2 gravity = new Vector2(0f, -9.81f);
+        public static bool queriesHitTriggers = true;
+        public static bool queriesStartInColliders = true;
+        public static bool callbacksOnDisable = true;
+        public static bool autoSyncTransforms = true;
+
+        private static readonly int[] s_LayerCollisionMasks = NewMatrix();
+        private static readonly HashSet<(Collider2D, Collider2D)> s_IgnoredPairs = new HashSet<(Collider2D, Collider2D)>();
+        private static readonly Dictionary<(Collider2D, Collider2D), bool> s_Contacts = new Dictionary<(Collider2D, Collider2D), bool>();
+        private static bool s_Registered;
+
+        static Physics2D() { Init(); }
+
+        /// <summary>Hooks the fixed-step physics into the engine loop (called on first use; idempotent).</summary>
+        public static void Init()
+        {
+            if (s_Registered) return;
+            s_Registered = true;
+            EngineLoop.PhysicsStep += Step;
+            EngineLoop.OnReset += ResetState;
+        }
+
+        private static int[] NewMatrix()
+        {
+            var m = new int[32];
+            for (int i = 0; i < 32; i++) m[i] = AllLayers;
+            return m;
+        }
+
+        /// <summary>Back to the defaults (called by EngineLoop.Reset).</summary>
+        public static void ResetState()
+        {
+            for (int i = 0; i < 32; i++) s_LayerCollisionMasks[i] = AllLayers;
+            s_IgnoredPairs.Clear();
+            s_Contacts.Clear();
+            gravity = new Vector2(0f, -9.81f);
+            queriesHitTriggers = true;
+            queriesStartInColliders = true;
+        }
+
+        // ------------------------------------------------------------------ layer matrix / ignore pairs
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        {
+            if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31) throw new ArgumentOutOfRangeException("layer");
+            if (ignore) { s_LayerCollisionMasks[layer1] &= ~(1 << layer2); s_LayerCollisionMasks[layer2] &= ~(1 << layer1); }
+            else { s_LayerCollisionMasks[layer1] |= 1 << layer2; s_LayerCollisionMasks[layer2] |= 1 << layer1; }
+        }
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => (s_LayerCollisionMasks[layer1] & (1 << layer2)) == 0;
+        public static int GetLayerCollisionMask(int layer) => s_LayerCollisionMasks[layer];
+        public static void SetLayerCollisionMask(int layer, int layerMask)
+        {
+            for (int other = 0; other < 32; other++) IgnoreLayerCollision(layer, other, (layerMask & (1 << other)) == 0);
+        }
+
+        private static (Collider2D, Collider2D) Key(Collider2D a, Collider2D b)
+            => a.GetInstanceID() <= b.GetInstanceID() ? (a, b) : (b, a);
+
+        public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore = true)
+        {
+            if (collider1 is null || collider2 is null) throw new ArgumentNullException(collider1 is null ? nameof(collider1) : nameof(collider2));
+            if (ignore) s_IgnoredPairs.Add(Key(collider1, collider2)); else s_IgnoredPairs.Remove(Key(collider1, collider2));
+        }
+        public static bool GetIgnoreCollision(Collider2D collider1, Collider2D collider2) => s_IgnoredPairs.Contains(Key(collider1, collider2));
+
+        // ------------------------------------------------------------------ collider set
+        internal static bool IsLive(Collider2D c)
+            => c != null && c.enabled && c.gameObject != null && c.gameObject.activeInHierarchy;
+
+        internal static List<Collider2D> LiveColliders()
+        {
+            var r = new List<Collider2D>();
+            foreach (Collider2D c in Object.FindObjectsOfType<Collider2D>())
+                if (IsLive(c)) r.Add(c);
+            return r;
+        }
+
+        private static bool PassesQuery(Collider2D c, int layerMask, float minDepth, float maxDepth)
+        {
+            if ((layerMask & (1 << c.gameObject.layer)) == 0) return false;
+            if (c.isTrigger && !queriesHitTriggers) return false;
+            float z = c.transform.position.z;
+            return z >= minDepth && z <= maxDepth;
+        }
+
+        // ------------------------------------------------------------------ ray casts
+        private static List<RaycastHit2D> RaycastList(Vector2 origin, Vector2 direction, float distance, int layerMask, float minDepth, float maxDepth)
+        {
+            var hits = new List<RaycastHit2D>();
+            Vector2 dir = direction.normalized;
+            if (dir.sqrMagnitude < 1e-12f) return hits;
+            if (distance < 0f) distance = 0f;
+            foreach (Collider2D c in LiveColliders())
+            {
+                if (!PassesQuery(c, layerMask, minDepth, maxDepth)) continue;
+                Shape2D s = c.GetShape();
+                if (!queriesStartInColliders && s.Contains(origin)) continue;
+                if (s.Raycast(origin, dir, distance, out float t, out Vector2 n))
+                {
+                    Vector2 p = origin + dir * t;
+                    hits.Add(new RaycastHit2D
+                    {
+                        m_Collider = c, point = p, centroid = p, normal = n, distance = t,
+                        fraction = float.IsInfinity(distance) || distance <= 0f ? (distance <= 0f ? 0f : t) : t / distance
+                    });
+                }
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
+        }
+
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction)
+            => Raycast(origin, direction, float.PositiveInfinity, DefaultRaycastLayers, float.NegativeInfinity, float.PositiveInfinity);
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance)
+            => Raycast(origin, direction, distance, DefaultRaycastLayers, float.NegativeInfinity, float.PositiveInfinity);
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask)
+            => Raycast(origin, direction, distance, layerMask, float.NegativeInfinity, float.PositiveInfinity);
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask, float minDepth)
+            => Raycast(origin, direction, distance, layerMask, minDepth, float.PositiveInfinity);
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask, float minDepth, float maxDepth)
+        {
+            var l = RaycastList(origin, direction, distance, layerMask, minDepth, maxDepth);
+            return l.Count > 0 ? l[0] : default;
+        }
+        public static int Raycast(Vector2 origin, Vector2 direction, ContactFilter2D contactFilter, RaycastHit2D[] results, float distance = float.PositiveInfinity)
+        {
+            var l = RaycastList(origin, direction, distance, AllLayers, float.NegativeInfinity, float.PositiveInfinity);
+            l.RemoveAll(h => !contactFilter.Accepts(h.collider));
+            return CopyTo(l, results);
+        }
+        public static int Raycast(Vector2 origin, Vector2 direction, ContactFilter2D contactFilter, List<RaycastHit2D> results, float distance = float.PositiveInfinity)
+        {
+            var l = RaycastList(origin, direction, distance, AllLayers, float.NegativeInfinity, float.PositiveInfinity);
+            l.RemoveAll(h => !contactFilter.Accepts(h.collider));
+            results.Clear(); results.AddRange(l);
+            return l.Count;
+        }
+
+        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => RaycastList(origin, direction, distance, layerMask, minDepth, maxDepth).ToArray();
+
+        public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results, float distance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => CopyTo(RaycastList(origin, direction, distance, layerMask, minDepth, maxDepth), results);
+
+        public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers,
+            float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+        {
+            var l = RaycastList(start, end - start, (end - start).magnitude, layerMask, minDepth, maxDepth);
+            return l.Count > 0 ? l[0] : default;
+        }
+        public static RaycastHit2D[] LinecastAll(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers,
+            float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => RaycastList(start, end - start, (end - start).magnitude, layerMask, minDepth, maxDepth).ToArray();
+
+        private static int CopyTo<T>(List<T> l, T[] results)
+        {
+            int n = Math.Min(l.Count, results.Length);
+            for (int i = 0; i < n; i++) results[i] = l[i];
+            return n;
+        }
+
+        // ------------------------------------------------------------------ shape casts
+        private static List<RaycastHit2D> ShapeCastList(Shape2D moving, Vector2 origin, Vector2 direction, float distance, int layerMask, float minDepth, float maxDepth)
+        {
+            var hits = new List<RaycastHit2D>();
+            Vector2 dir = direction.normalized;
+            if (dir.sqrMagnitude < 1e-12f) return hits;
+            foreach (Collider2D c in LiveColliders())
+            {
+                if (!PassesQuery(c, layerMask, minDepth, maxDepth)) continue;
+                Shape2D target = c.GetShape();
+                if (!queriesStartInColliders && Shape2D.Overlaps(target, moving)) continue;
+                Shape2D swept = Shape2D.MinkowskiForCast(target, moving, origin);
+                if (swept.Raycast(origin, dir, distance, out float t, out Vector2 n))
+                {
+                    Vector2 centroid = origin + dir * t;
+                    hits.Add(new RaycastHit2D
+                    {
+                        m_Collider = c, centroid = centroid, point = target.ClosestPoint(centroid), normal = n, distance = t,
+                        fraction = float.IsInfinity(distance) || distance <= 0f ? (distance <= 0f ? 0f : t) : t / distance
+                    });
+                }
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
+        }
+
+        public static RaycastHit2D CircleCast(Vector2 origin, float radius, Vector2 direction, float distance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+        {
+            var l = ShapeCastList(Shape2D.Circle(origin, radius), origin, direction, distance, layerMask, minDepth, maxDepth);
+            return l.Count > 0 ? l[0] : default;
+        }
+        public static RaycastHit2D[] CircleCastAll(Vector2 origin, float radius, Vector2 direction, float distance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => ShapeCastList(Shape2D.Circle(origin, radius), origin, direction, distance, layerMask, minDepth, maxDepth).ToArray();
+
+        public static RaycastHit2D BoxCast(Vector2 origin, Vector2 size, float angle, Vector2 direction, float distance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+        {
+            var l = ShapeCastList(Shape2D.Box(origin, size, angle), origin, direction, distance, layerMask, minDepth, maxDepth);
+            return l.Count > 0 ? l[0] : default;
+        }
+        public static RaycastHit2D[] BoxCastAll(Vector2 origin, Vector2 size, float angle, Vector2 direction, float distance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => ShapeCastList(Shape2D.Box(origin, size, angle), origin, direction, distance, layerMask, minDepth, maxDepth).ToArray();
+
+        // ------------------------------------------------------------------ overlaps
+        private static List<Collider2D> OverlapList(Shape2D shape, int layerMask, float minDepth, float maxDepth)
+        {
+            var r = new List<Collider2D>();
+            foreach (Collider2D c in LiveColliders())
+                if (PassesQuery(c, layerMask, minDepth, maxDepth) && Shape2D.Overlaps(shape, c.GetShape())) r.Add(c);
+            return r;
+        }
+        private static Collider2D First(List<Collider2D> l) => l.Count > 0 ? l[0] : null;
+
+        public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => First(OverlapList(Shape2D.Circle(point, 0f), layerMask, minDepth, maxDepth));
+        public static Collider2D[] OverlapPointAll(Vector2 point, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => OverlapList(Shape2D.Circle(point, 0f), layerMask, minDepth, maxDepth).ToArray();
+        public static int OverlapPointNonAlloc(Vector2 point, Collider2D[] results, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => CopyTo(OverlapList(Shape2D.Circle(point, 0f), layerMask, minDepth, maxDepth), results);
+
+        public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => First(OverlapList(Shape2D.Circle(point, radius), layerMask, minDepth, maxDepth));
+        public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => OverlapList(Shape2D.Circle(point, radius), layerMask, minDepth, maxDepth).ToArray();
+        public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => CopyTo(OverlapList(Shape2D.Circle(point, radius), layerMask, minDepth, maxDepth), results);
+
+        public static Collider2D OverlapBox(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => First(OverlapList(Shape2D.Box(point, size, angle), layerMask, minDepth, maxDepth));
+        public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => OverlapList(Shape2D.Box(point, size, angle), layerMask, minDepth, maxDepth).ToArray();
+        public static int OverlapBoxNonAlloc(Vector2 point, Vector2 size, float angle, Collider2D[] results, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => CopyTo(OverlapList(Shape2D.Box(point, size, angle), layerMask, minDepth, maxDepth), results);
+
+        public static Collider2D OverlapArea(Vector2 pointA, Vector2 pointB, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => First(OverlapList(Shape2D.Box((pointA + pointB) * 0.5f, pointB - pointA, 0f), layerMask, minDepth, maxDepth));
+        public static Collider2D[] OverlapAreaAll(Vector2 pointA, Vector2 pointB, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
+            => OverlapList(Shape2D.Box((pointA + pointB) * 0.5f, pointB - pointA, 0f), layerMask, minDepth, maxDepth).ToArray();
+
+        public static int OverlapCollider(Collider2D collider, ContactFilter2D contactFilter, Collider2D[] results) => collider.OverlapCollider(contactFilter, results);
+        public static int OverlapCollider(Collider2D collider, ContactFilter2D contactFilter, List<Collider2D> results) => collider.OverlapCollider(contactFilter, results);
+
+        public static bool IsTouching(Collider2D collider1, Collider2D collider2) => collider1.IsTouching(collider2);
+        public static bool IsTouchingLayers(Collider2D collider, int layerMask = AllLayers) => collider.IsTouchingLayers(layerMask);
+
+        public static ColliderDistance2D Distance(Collider2D colliderA, Collider2D colliderB)
+        {
+            var r = new ColliderDistance2D();
+            if (!IsLive(colliderA) || !IsLive(colliderB)) return r;
+            Shape2D a = colliderA.GetShape(), b = colliderB.GetShape();
+            r.isValid = true;
+            r.pointB = b.ClosestPoint(a.Centroid);
+            r.pointA = a.ClosestPoint(r.pointB);
+            r.distance = Shape2D.Distance(a, b);
+            Vector2 n = r.pointB - r.pointA;
+            r.normal = n.sqrMagnitude > 1e-12f ? n.normalized : (b.Centroid - a.Centroid).normalized;
+            return r;
+        }
+
+        // ------------------------------------------------------------------ the fixed step
+        private static bool CanContact(Collider2D a, Rigidbody2D ra, Collider2D b, Rigidbody2D rb)
+        {
+            if (ra == null && rb == null) return false;
+            if (ra != null && ra == rb) return false;
+            if ((ra != null && !ra.simulated) || (rb != null && !rb.simulated)) return false;
+            if (GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer)) return false;
+            if (s_IgnoredPairs.Count > 0 && s_IgnoredPairs.Contains(Key(a, b))) return false;
+            return true;
+        }
+
+        /// <summary>Integrates the rigidbodies, then sends trigger/collision enter, stay and exit messages.</summary>
+        public static void Step()
+        {
+            float dt = Time.fixedDeltaTime;
+            foreach (Rigidbody2D body in Object.FindObjectsOfType<Rigidbody2D>())
+                if (body != null) body.Step(dt);
+
+            List<Collider2D> live = LiveColliders();
+            int n = live.Count;
+            var shapes = new Dictionary<Collider2D, Shape2D>();
+            var bodies = new Rigidbody2D[n];
+            var boxes = new Bounds[n];
+            for (int i = 0; i < n; i++)
+            {
+                Shape2D sh = live[i].GetShape();
+                shapes[live[i]] = sh;
+                boxes[i] = sh.Bounds(0f);
+                boxes[i].Expand(2e-5f);
+                bodies[i] = live[i].attachedRigidbody;
+            }
+
+            var current = new Dictionary<(Collider2D, Collider2D), bool>();
+            for (int i = 0; i < n; i++)
+            {
+                for (int j = i + 1; j < n; j++)
+                {
+                    if (bodies[i] == null && bodies[j] == null) continue;
+                    if (!boxes[i].Intersects(boxes[j])) continue;
+                    Collider2D a = live[i], b = live[j];
+                    if (!CanContact(a, bodies[i], b, bodies[j])) continue;
+                    if (!Shape2D.Overlaps(shapes[a], shapes[b])) continue;
+                    current[Key(a, b)] = a.isTrigger || b.isTrigger;
+                }
+            }
+
+            var messages = new List<Action>();
+            foreach (var kv in current)
+            {
+                var (a, b) = kv.Key;
+                bool trigger = kv.Value;
+                bool existed = s_Contacts.TryGetValue(kv.Key, out bool wasTrigger) && wasTrigger == trigger;
+                if (s_Contacts.ContainsKey(kv.Key) && !existed) Queue(messages, a, b, wasTrigger, "Exit", shapes);
+                Queue(messages, a, b, trigger, existed ? "Stay" : "Enter", shapes);
+            }
+            foreach (var kv in s_Contacts)
+            {
+                if (current.ContainsKey(kv.Key)) continue;
+                var (a, b) = kv.Key;
+                Queue(messages, a, b, kv.Value, "Exit", shapes);
+            }
+            s_Contacts.Clear();
+            foreach (var kv in current) s_Contacts[kv.Key] = kv.Value;
+
+            foreach (Action m in messages)
+            {
+                try { m(); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+
+        private static void Queue(List<Action> messages, Collider2D a, Collider2D b, bool trigger, string phase, Dictionary<Collider2D, Shape2D> shapes)
+        {
+            if (trigger)
+            {
+                string method = "OnTrigger" + phase + "2D";
+                messages.Add(() => Send(a, method, b));
+                messages.Add(() => Send(b, method, a));
+            }
+            else
+            {
+                string method = "OnCollision" + phase + "2D";
+                Collision2D ca = MakeCollision(a, b, shapes), cb = MakeCollision(b, a, shapes);
+                messages.Add(() => Send(a, method, ca));
+                messages.Add(() => Send(b, method, cb));
+            }
+        }
+
+        /// <summary>Sends to the receiver collider's object and, when different, to its rigidbody's object.</summary>
+        private static void Send(Collider2D receiver, string method, object arg)
+        {
+            if (receiver == null || receiver.gameObject == null) return;
+            GameObject go = receiver.gameObject;
+            EngineLoop.SendMessageTo(go, method, arg);
+            Rigidbody2D rb = receiver.attachedRigidbody;
+            if (rb != null && rb.gameObject != go) EngineLoop.SendMessageTo(rb.gameObject, method, arg);
+        }
+
+        private static Collision2D MakeCollision(Collider2D self, Collider2D other, Dictionary<Collider2D, Shape2D> shapes)
+        {
+            var col = new Collision2D { m_Collider = other, m_OtherCollider = self };
+            Rigidbody2D rs = self.attachedRigidbody, ro = other.attachedRigidbody;
+            Vector2 vs = rs != null ? rs.velocity : Vector2.zero, vo = ro != null ? ro.velocity : Vector2.zero;
+            col.m_RelativeVelocity = vo - vs;
+            if (shapes.TryGetValue(self, out Shape2D ss) && shapes.TryGetValue(other, out Shape2D so))
+            {
+                Vector2 p = so.ClosestPoint(ss.Centroid);
+                Vector2 n = ss.Centroid - p;
+                n = n.sqrMagnitude > 1e-12f ? n.normalized : (ss.Centroid - so.Centroid).sqrMagnitude > 1e-12f ? (ss.Centroid - so.Centroid).normalized : Vector2.up;
+                col.m_Contacts = new[]
+                {
+                    new ContactPoint2D
+                    {
+                        point = p, normal = n, separation = -Shape2D.Distance(ss, so), relativeVelocity = col.m_RelativeVelocity,
+                        collider = other, otherCollider = self, rigidbody = ro, otherRigidbody = rs, enabled = true
+                    }
+                };
+            }
+            return col;
+        }
+    }
+}
