@@ -1,5 +1,5 @@
-using CharacterAction = CharacterStatus.CharacterActionStates;
-using CharacterMode = CharacterStatus.CharacterModes;
+using CharacterAction = SelveRa.EvbeLia.CharacterStatus.CharacterActionStates;
+using CharacterMode = SelveRa.EvbeLia.CharacterStatus.CharacterModes;
 
 using System;
 using System.Collections.Generic;

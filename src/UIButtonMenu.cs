@@ -37,9 +37,17 @@ namespace SelveRa.EvbeLia
 		/// </summary>
 		public void ForceSelect()
 		{
-			if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject)
+			EventSystem eventSystem = EventSystem.current;
+			// Called from a select handler (LogsMenu following this button's own selection): the
+			// event system takes no other selection until the current one is done.
+			if (eventSystem == null || eventSystem.alreadySelecting)
 			{
-				EventSystem.current.SetSelectedGameObject(null);
+				return;
+			}
+
+			if (eventSystem.currentSelectedGameObject == gameObject)
+			{
+				eventSystem.SetSelectedGameObject(null);
 			}
 			Select();
 		}

@@ -16,11 +16,8 @@ namespace UnityEngine
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
         public static float fixedTime => s_FixedTime;
         public static float fixedUnscaledDeltaTime => s_FixedDeltaTime;
-        public static float smoothDeltaTime => s_DeltaTime;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static int frameCount => s_FrameCount;
         public static float realtimeSinceStartup => s_Realtime;
-        public static double realtimeSinceStartupAsDouble => s_Realtime;
         public static float timeSinceLevelLoad => s_Time - s_TimeAtLevelLoad;
         public static bool inFixedTimeStep => s_InFixedStep;
 
@@ -66,7 +63,6 @@ namespace UnityEngine
             s_DeltaTime = s_UnscaledDeltaTime = s_Time = s_UnscaledTime = s_FixedTime = s_Realtime = s_TimeAtLevelLoad = 0f;
             s_FrameCount = 0;
             s_InFixedStep = false;
-            maximumDeltaTime = 1f / 3f;
         }
     }
 }
