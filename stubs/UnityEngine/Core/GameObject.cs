@@ -116,13 +116,22 @@ namespace UnityEngine
                 EngineLoop.ComponentAdded(rt);
                 return rt;
             }
-            foreach (Type req in RequiredTypes(componentType))
-                if (GetComponent(req) == null && !req.IsAbstract && !req.IsInterface) AddComponent(req);
+            // A type already being added here is not added again: requirements may form a cycle.
+            m_Adding.Add(componentType);
+            try
+            {
+                foreach (Type req in RequiredTypes(componentType))
+                    if (GetComponent(req) == null && !req.IsAbstract && !req.IsInterface
+                        && !m_Adding.Exists(t => req.IsAssignableFrom(t))) AddComponent(req);
+            }
+            finally { m_Adding.Remove(componentType); }
             Component c = CreateComponentInstance(componentType);
             m_Components.Add(c);
             EngineLoop.ComponentAdded(c);
             return c;
         }
+
+        readonly List<Type> m_Adding = new List<Type>();
 
         static readonly Dictionary<Type, Type[]> s_Required = new Dictionary<Type, Type[]>();
 
