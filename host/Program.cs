@@ -35,16 +35,19 @@ namespace Host
             }
 
             Console.WriteLine("== Boot: master scene, save folder " + Path.GetFullPath(saveFolder));
+            SceneManager.sceneLoaded += (scene, mode) => Console.WriteLine("-- frame " + Time.frameCount + ": scene " + scene.name + " loaded (" + mode + ")");
+            SceneManager.sceneUnloaded += scene => Console.WriteLine("-- frame " + Time.frameCount + ": scene " + scene.name + " unloaded");
             MasterScene.Boot(saveFolder);
 
+            // The splash plays while the master scene loads the save files and its menu scene.
             int bootFrames = 0;
-            while (bootFrames < BootFrameCap && !(GameManager.Instance != null && GameManager.Instance.FilesLoaded))
+            while (bootFrames < BootFrameCap && !BootDone())
             {
                 EngineLoop.RunFrame();
                 bootFrames++;
             }
-            Console.WriteLine("== " + bootFrames + " frames until the files were loaded"
-                + (GameManager.Instance != null && GameManager.Instance.FilesLoaded ? "" : " (not loaded: gave up)"));
+            Console.WriteLine("== " + bootFrames + " frames until the files and the menu scene were loaded"
+                + (BootDone() ? "" : " (not done: gave up)"));
 
             // The splash animation's last event.
             Console.WriteLine("== Splash screen ends: SplashScreenScript.LoadMainMenu()");
@@ -58,6 +61,9 @@ namespace Host
             PrintState(saveFolder);
             return 0;
         }
+
+        static bool BootDone() => GameManager.Instance != null && GameManager.Instance.FilesLoaded
+            && SceneManager.GetSceneByName(MasterScene.MainMenuScene).isLoaded;
 
         static void PrintState(string saveFolder)
         {
