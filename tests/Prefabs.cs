@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using Spine.Unity;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace SelveRa.EvbeLia.Tests
+{
+    /// <summary>
+    /// The game's character prefabs (engine assets, absent here), built as the prefabs hold them:
+    /// the components with plain values, blank placeholders for art (animations, particles,
+    /// sprites, lights) and child transforms. Each prefab is an inactive root, so nothing in it
+    /// wakes until it is instantiated.
+    /// </summary>
+    public static class Prefabs
+    {
+        static readonly int GroundMask = 1 << GameLayersAndTags.L_GROUND;
+
+        /// <summary>The player character, Seven (layer PlayableCharacter, tag Player).</summary>
+        public static GameObject Player()
+        {
+            GameObject go = new GameObject("Player");
+            go.SetActive(false);
+            go.layer = GameLayersAndTags.L_PLAYABLE_CHARACTER;
+            go.tag = GameLayersAndTags.T_PLAYER;
+
+            BoxCollider2D box = go.AddComponent<BoxCollider2D>();
+            box.size = new Vector2(0.8f, 2f);
+            box.offset = new Vector2(0f, 1f);
+            go.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            go.AddComponent<UUID>();
+
+            // Skeleton with the bones the animation controller overrides.
+            GameObject skeleton = Child(go, "Skeleton");
+            SkeletonAnimation skeletonAnimation = skeleton.AddComponent<SkeletonAnimation>();
+            foreach (string bone in new[] { OverridableBones.RIGHT_SHOULDER, OverridableBones.SPINEUP, OverridableBones.SPINEDOWN,
+                                            OverridableBones.LEFT_HAND_IK, OverridableBones.NECK })
+            {
+                GameObject b = Child(skeleton, bone);
+                b.AddComponent<SkeletonUtilityBone>().boneName = bone;
+                b.AddComponent<BoneFollower>();
+                b.AddComponent<CharacterBoneController>();
+            }
+
+            UniversalCharacterInputController input = go.AddComponent<UniversalCharacterInputController>();   // brings the AIBrain
+            input.InitialCharacterInputType = InputStatus.InputType.Keyboard;
+            go.AddComponent<AIAnimationController>();
+            go.AddComponent<AISoundController>();
+            Set(go.AddComponent<GroundedCharacterPhysicsController>(), "CollisionMask", (LayerMask)GroundMask);
+            go.AddComponent<EquipmentAbility>();
+            Set(go.AddComponent<MainCharacterAnimationControllerV2>(), "_skeletonAnimation", skeletonAnimation);
+            go.AddComponent<CharacterVisualEffects>();
+            go.AddComponent<MainCharacterSFXController>();
+
+            Character character = go.AddComponent<Character>();
+            Set(character, "_characterType", CharacterStatus.CharacterTypes.Seven);
+            Set(character, "_activeOnStart", true);
+
+            go.AddComponent<WalkAbility>();
+            go.AddComponent<JumpAbility>();
+            go.AddComponent<GravityAbility>();
+            Set(go.AddComponent<LedgeGrabAbility>(), "_collisionMask", (LayerMask)GroundMask);
+            Set(go.AddComponent<HideAbility>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_DARK_ZONE));
+            go.AddComponent<MeleeAbility>();
+            Set(go.AddComponent<InteractionAbility>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_INTERACTIVE));
+            Set(go.AddComponent<DieAbility>(), "_collisionMask",
+                (LayerMask)((1 << GameLayersAndTags.L_AI_CHARACTER) | (1 << GameLayersAndTags.L_CONTROLLED_CHARACTER) | (1 << GameLayersAndTags.L_DARK_LIGHT)));
+            go.AddComponent<LightdriveAbility>();
+            go.AddComponent<FactionTagAbility>();
+
+            Finish(go);
+            return go;
+        }
+
+        /// <summary>A static box of ground the grounded physics collides with.</summary>
+        public static GameObject Ground(Vector2 center, Vector2 size)
+        {
+            GameObject go = new GameObject("Ground");
+            go.layer = GameLayersAndTags.L_GROUND;
+            go.isStatic = true;
+            go.transform.position = center;
+            go.AddComponent<BoxCollider2D>().size = size;
+            return go;
+        }
+
+        /// <summary>
+        /// Makes Prefabs.Player() the LevelManager's player prefab of a booted game, in the
+        /// scene's prefab folder, and the parked player instance the scene holds an instance of it.
+        /// </summary>
+        public static GameObject UsePlayerPrefab()
+        {
+            LevelManager levelManager = LevelManager.Instance;
+            FieldInfo field = typeof(LevelManager).GetField("_playerPrefab", BindingFlags.Instance | BindingFlags.NonPublic);
+            GameObject old = (GameObject)field.GetValue(levelManager);
+            GameObject prefab = Player();
+            prefab.transform.SetParent(old.transform.parent, false);
+            field.SetValue(levelManager, prefab);
+
+            Object.Destroy(levelManager.PlayerInstance);
+            GameObject player = Object.Instantiate(prefab, Vector3.zero, Quaternion.identity, levelManager.transform);
+            player.name = "Player";
+            player.SetActive(false);
+            levelManager.PlayerInstance = player;
+            return prefab;
+        }
+
+        // ------------------------------------------------------------------ helpers
+
+        static GameObject Child(GameObject parent, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            go.layer = parent.layer;
+            return go;
+        }
+
+        static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
+
+        /// <summary>
+        /// What deserializing the prefab gives the fields left unset (as the host does for the
+        /// scene), then a blank placeholder for every asset or part the prefab would reference.
+        /// </summary>
+        static void Finish(GameObject root)
+        {
+            var done = new HashSet<Component>();
+            while (true)
+            {
+                var pending = new List<Component>();
+                foreach (Component c in root.GetComponentsInChildren<Component>(true))
+                    if (c != null && done.Add(c)) pending.Add(c);
+                if (pending.Count == 0) break;
+                foreach (Component c in pending)
+                {
+                    FillFields.Invoke(null, new object[] { c, 0 });
+                    Placeholders(c);
+                }
+            }
+        }
+
+        static readonly MethodInfo FillFields = typeof(Host.MasterScene).GetMethod("FillFields", BindingFlags.Static | BindingFlags.NonPublic);
+
+        static void Placeholders(Component c)
+        {
+            for (Type t = c.GetType(); t != null && t.Assembly == typeof(Character).Assembly; t = t.BaseType)
+            {
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (f.IsStatic || f.IsInitOnly || !typeof(Object).IsAssignableFrom(f.FieldType)) continue;
+                    if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
+                    if (f.GetCustomAttribute<HideInInspector>() != null) continue;
+                    if ((Object)f.GetValue(c) != null) continue;
+                    object value = Placeholder(c.gameObject, f.Name.TrimStart('_'), f.FieldType);
+                    if (value != null) f.SetValue(c, value);
+                }
+            }
+        }
+
+        static object Placeholder(GameObject owner, string name, Type type)
+        {
+            if (type == typeof(GameObject)) return Child(owner, name);
+            if (type == typeof(Transform)) return Child(owner, name).transform;
+            if (type == typeof(Collider2D)) type = typeof(BoxCollider2D);
+            if (typeof(Component).IsAssignableFrom(type))
+                return type.IsAbstract ? null : Child(owner, name).AddComponent(type);
+            if (typeof(ScriptableObject).IsAssignableFrom(type))
+            {
+                ScriptableObject asset = ScriptableObject.CreateInstance(type);
+                asset.name = name;
+                return asset;
+            }
+            if (type == typeof(Shader)) return Shader.Find(name);
+            if (type == typeof(Material)) return new Material(Shader.Find(name)) { name = name };
+            ConstructorInfo ctor = type.GetConstructor(Type.EmptyTypes);
+            if (ctor == null) return null;
+            var obj = (Object)ctor.Invoke(null);
+            obj.name = name;
+            return obj;
+        }
+    }
+}
