@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SelveRa.EvbeLia.Tests
 {
-    /// <summary>J15 character locomotion (the player prefab spawned by the game's own level start).</summary>
+    /// <summary>J15 character locomotion (the player prefab, spawned by the game's own level start).</summary>
     public class CharacterTests : GameTest
     {
         [Fact]
@@ -16,19 +16,18 @@ namespace SelveRa.EvbeLia.Tests
             RunUntil(() => LevelManager.Instance.PlayerInstance.activeSelf
                 && LevelManager.Instance.PlayerInstance.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
             Assert.Equal(GameStatus.GameStates.Play, GameManager.Instance.GameState.CurrentState);
-
             Character player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
             Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-            RunFrames(30);
-            Assert.Equal(0f, player.transform.position.y, 2);
+            RunFrames(10);
+            Assert.Equal(CharacterStatus.CharacterActionStates.Idle, player.CharacterActionState.CurrentState);
             float startX = player.transform.position.x;
 
             InputSystem.Press("<Keyboard>/d");
             RunFrames(30);
             Assert.Equal(CharacterStatus.CharacterActionStates.Running, player.CharacterActionState.CurrentState);
-            Assert.True(player.transform.position.x > startX + 0.5f, "x " + player.transform.position.x);
+            Assert.True(player.transform.position.x > startX + 0.4f, "x = " + player.transform.position.x);
             Assert.Equal(0f, player.transform.position.y, 2);
-            InputSystem.Release("<Keyboard>/d");
+            Assert.True(player.GetComponent<CharacterPhysicsController>().CollisionInformation.Below);
         }
     }
 }

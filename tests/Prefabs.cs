@@ -48,18 +48,17 @@ namespace SelveRa.EvbeLia.Tests
             go.AddComponent<AIAnimationController>();
             go.AddComponent<AISoundController>();
             Set(go.AddComponent<GroundedCharacterPhysicsController>(), "CollisionMask", (LayerMask)GroundMask);
-            go.AddComponent<EquipmentAbility>();
-            Set(go.AddComponent<MainCharacterAnimationControllerV2>(), "_skeletonAnimation", skeletonAnimation);
-            go.AddComponent<CharacterVisualEffects>();
             go.AddComponent<MainCharacterSFXController>();
+            // Brings the EquipmentAbility it requires, and that the Character with its visual effects.
+            Set(go.AddComponent<MainCharacterAnimationControllerV2>(), "_skeletonAnimation", skeletonAnimation);
 
-            Character character = go.AddComponent<Character>();
+            Character character = go.GetComponent<Character>();
             Set(character, "_characterType", CharacterStatus.CharacterTypes.Seven);
             Set(character, "_activeOnStart", true);
 
             go.AddComponent<WalkAbility>();
-            go.AddComponent<JumpAbility>();
             go.AddComponent<GravityAbility>();
+            go.AddComponent<JumpAbility>();
             Set(go.AddComponent<LedgeGrabAbility>(), "_collisionMask", (LayerMask)GroundMask);
             Set(go.AddComponent<HideAbility>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_DARK_ZONE));
             go.AddComponent<MeleeAbility>();
@@ -130,6 +129,9 @@ namespace SelveRa.EvbeLia.Tests
                 foreach (Component c in root.GetComponentsInChildren<Component>(true))
                     if (c != null && done.Add(c)) pending.Add(c);
                 if (pending.Count == 0) break;
+                // Sprite renderers show their (blank) art.
+                foreach (Component c in pending)
+                    if (c is SpriteRenderer sr && sr.sprite == null) sr.sprite = Sprite.CreatePlaceholder(c.name);
                 foreach (Component c in pending)
                 {
                     FillFields.Invoke(null, new object[] { c, 0 });
@@ -169,6 +171,7 @@ namespace SelveRa.EvbeLia.Tests
                 asset.name = name;
                 return asset;
             }
+            if (type == typeof(Sprite)) return Sprite.CreatePlaceholder(name);
             if (type == typeof(Shader)) return Shader.Find(name);
             if (type == typeof(Material)) return new Material(Shader.Find(name)) { name = name };
             ConstructorInfo ctor = type.GetConstructor(Type.EmptyTypes);
