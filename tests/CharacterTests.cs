@@ -12,12 +12,12 @@ namespace SelveRa.EvbeLia.Tests
         {
             Boot();
             Prefabs.UsePlayerPrefab();
+            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
             GameManager.Instance.PlayLevel(1);
             RunUntil(() => LevelManager.Instance.PlayerInstance.activeSelf
                 && LevelManager.Instance.PlayerInstance.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
             Assert.Equal(GameStatus.GameStates.Play, GameManager.Instance.GameState.CurrentState);
             Character player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
             RunFrames(10);
             Assert.Equal(CharacterStatus.CharacterActionStates.Idle, player.CharacterActionState.CurrentState);
             float startX = player.transform.position.x;

@@ -61,13 +61,39 @@ namespace SelveRa.EvbeLia.Tests
             go.AddComponent<JumpAbility>();
             Set(go.AddComponent<LedgeGrabAbility>(), "_collisionMask", (LayerMask)GroundMask);
             Set(go.AddComponent<HideAbility>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_DARK_ZONE));
-            go.AddComponent<MeleeAbility>();
+            // The weapon: off until an attack, hits the victims' DieAbility through OnCollisionEnter2D.
+            GameObject weapon = Child(go, "MeleeCollider");
+            weapon.tag = GameLayersAndTags.T_CHARACTER_WEAPON;
+            BoxCollider2D weaponBox = weapon.AddComponent<BoxCollider2D>();
+            weaponBox.offset = new Vector2(0.8f, 1f);
+            weaponBox.size = new Vector2(1f, 1f);
+            weaponBox.enabled = false;
+            go.AddComponent<MeleeAbility>().MeleeCollider = weaponBox;
             Set(go.AddComponent<InteractionAbility>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_INTERACTIVE));
             Set(go.AddComponent<DieAbility>(), "_collisionMask",
                 (LayerMask)((1 << GameLayersAndTags.L_AI_CHARACTER) | (1 << GameLayersAndTags.L_CONTROLLED_CHARACTER) | (1 << GameLayersAndTags.L_DARK_LIGHT)));
             go.AddComponent<LightdriveAbility>();
             go.AddComponent<FactionTagAbility>();
 
+            Finish(go);
+            return go;
+        }
+
+        /// <summary>
+        /// The player's drive gun, as the DriveGun pool makes it: the equipment with its donut
+        /// indicators, effects, muzzle and alternative fire.
+        /// </summary>
+        public static GameObject DriveGun()
+        {
+            GameObject go = new GameObject("DriveGun");
+            go.SetActive(false);
+            go.layer = GameLayersAndTags.L_EQUIPMENT;
+            DriveGunEquipment gun = go.AddComponent<DriveGunEquipment>();
+            Set(gun, "_insertionPoint", Child(go, "InsertionPoint").transform);
+            Set(gun, "_donutManager", go.AddComponent<DonutManager>());
+            go.AddComponent<DriveGunVisualEffects>();
+            go.AddComponent<DriveGunSoundEffects>();
+            Set(gun, "_alternativeFire", Child(go, "AlternativeFire").AddComponent<DriveGunAlternativeFire>());
             Finish(go);
             return go;
         }
@@ -102,6 +128,25 @@ namespace SelveRa.EvbeLia.Tests
             player.SetActive(false);
             levelManager.PlayerInstance = player;
             return prefab;
+        }
+
+        /// <summary>
+        /// Makes Prefabs.DriveGun() the prefab of the LevelManager's DriveGun pool. Call it before
+        /// the level starts (GameManager.PlayLevel...), which builds the level's pools from their
+        /// prefabs; EquipmentAbility then mounts a gun from that pool on its EquipmentTransform.
+        /// </summary>
+        public static GameObject UseDriveGunPrefab()
+        {
+            foreach (ObjectManager manager in LevelManager.Instance.GetComponents<ObjectManager>())
+            {
+                if (manager.ManagerType != PooledTypes.Types.DriveGun) continue;
+                FieldInfo field = typeof(ObjectManager).GetField("_objectPrefab", BindingFlags.Instance | BindingFlags.NonPublic);
+                GameObject prefab = DriveGun();
+                prefab.transform.SetParent(((GameObject)field.GetValue(manager)).transform.parent, false);
+                field.SetValue(manager, prefab);
+                return prefab;
+            }
+            return null;
         }
 
         // ------------------------------------------------------------------ helpers
@@ -164,7 +209,13 @@ namespace SelveRa.EvbeLia.Tests
             if (type == typeof(Transform)) return Child(owner, name).transform;
             if (type == typeof(Collider2D)) type = typeof(BoxCollider2D);
             if (typeof(Component).IsAssignableFrom(type))
-                return type.IsAbstract ? null : Child(owner, name).AddComponent(type);
+            {
+                if (type.IsAbstract) return null;
+                GameObject part = Child(owner, name);
+                // A referenced prefab (an asset) is kept inactive, as prefabs are.
+                if (name.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase)) part.SetActive(false);
+                return part.AddComponent(type);
+            }
             if (typeof(ScriptableObject).IsAssignableFrom(type))
             {
                 ScriptableObject asset = ScriptableObject.CreateInstance(type);
