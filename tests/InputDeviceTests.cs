@@ -1,0 +1,149 @@
+using System.Collections.Generic;
+using System.Linq;
+using MoreMountains.Tools;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace SelveRa.EvbeLia.Tests
+{
+    /// <summary>J30: input device detection and announcement, saved bindings, rumble.</summary>
+    public class InputDeviceTests : GameTest
+    {
+        private class Announcements : MMEventListener<GameEvents.InputDeviceChange>
+        {
+            public readonly List<InputDevice> Devices = new List<InputDevice>();
+            public Announcements() { this.MMEventStartListening<GameEvents.InputDeviceChange>(); }
+            public void OnMMEvent(GameEvents.InputDeviceChange e) => Devices.Add(e.NewInputDevice);
+        }
+
+        static Gamepad PlugPad(string name)
+        {
+            var pad = new Gamepad(name);
+            InputSystem.AddDevice(pad);
+            InputDeviceManager.Instance.LastInputDeviceUsed(pad);
+            return pad;
+        }
+
+        [Fact]
+        public void APluggedPadIsAnnouncedAndItsRemovalFallsBackToTheKeyboard()
+        {
+            var heard = new Announcements();
+            Boot();
+            RunFrames(1);
+            Assert.Equal(new InputDevice[] { null }, heard.Devices);
+            Assert.Equal(InputStatus.InputType.Keyboard, InputDeviceManager.Instance.CurrentInputType);
+
+            var pad = new Gamepad("DualSenseGamepadHID");
+            InputSystem.AddDevice(pad);
+            Assert.Same(pad, heard.Devices.Last());
+            Assert.Equal(InputStatus.InputType.Gamepad, InputDeviceManager.Instance.CurrentInputType);
+            InputDeviceManager.Instance.LastInputDeviceUsed(pad);
+            Assert.Equal(InputStatus.InputDevice.PS, InputDeviceManager.Instance.CurrentInputDevice);
+
+            InputSystem.RemoveDevice(pad);
+            Assert.Null(heard.Devices.Last());
+            Assert.Equal(InputStatus.InputType.Keyboard, InputDeviceManager.Instance.CurrentInputType);
+            heard.MMEventStopListening<GameEvents.InputDeviceChange>();
+        }
+
+        [Fact]
+        public void DeviceFamiliesComeFromTheNameInListOrder()
+        {
+            Boot();
+            var expected = new Dictionary<string, InputStatus.InputDevice>
+            {
+                ["Mouse"] = InputStatus.InputDevice.Keyboard,
+                ["XInputControllerWindows"] = InputStatus.InputDevice.Xbox,
+                ["DualShock4GamepadHID"] = InputStatus.InputDevice.PS,
+                ["Switch Pro Controller"] = InputStatus.InputDevice.SwitchPro,
+                ["NintendoSwitchJoyCon"] = InputStatus.InputDevice.Switch,
+                ["Stadia Controller rev. A"] = InputStatus.InputDevice.Stadia,
+                ["GenericHIDPad"] = InputStatus.InputDevice.Gamepad,
+            };
+            foreach (var pair in expected)
+                Assert.Equal(pair.Value, InputDeviceManager.Instance.GetInputDeviceFromHWDevice(new InputDevice(pair.Key, "HID")));
+
+            // A Stadia pad is no Gamepad to the Input System, yet it is announced as one.
+            var heard = new Announcements();
+            var stadia = new InputDevice("Stadia Controller rev. A", "HID");
+            InputSystem.AddDevice(stadia);
+            Assert.Same(stadia, heard.Devices.Last());
+            Assert.Equal(InputStatus.InputType.Gamepad, InputDeviceManager.Instance.CurrentInputType);
+            heard.MMEventStopListening<GameEvents.InputDeviceChange>();
+        }
+
+        [Fact]
+        public void ASavedBindingOverrideIsAppliedOnTheNextBoot()
+        {
+            Boot();
+            RunFrames(2);
+            InputActionMap map = InputDeviceManager.Instance.CharacterInputAction.asset.FindActionMap("Player");
+            int jump = map.bindings.ToList().FindIndex(b => b.path == "<Keyboard>/space");
+            System.Guid id = map.bindings[jump].id;
+            map.ApplyBindingOverride(jump, new InputBinding { overridePath = "<Keyboard>/w" });
+            GameManager.Instance.SaveKeyBinding();
+            Assert.Equal("<Keyboard>/w", Assert.Single(GameManager.Instance.GetInputBinding())
+                .Value);
+            WaitForSaves();
+
+            EngineLoop.Reset();
+            Boot();
+            RunFrames(2);
+            map = InputDeviceManager.Instance.CharacterInputAction.asset.FindActionMap("Player");
+            InputBinding applied = map.bindings.Single(b => b.id == id);
+            Assert.Equal("<Keyboard>/w", applied.overridePath);
+            Assert.Equal(1, map.bindings.Count(b => !string.IsNullOrEmpty(b.overridePath)));
+        }
+
+        [Fact]
+        public void RumblePresetsFollowPriorityAndTheVibrationSetting()
+        {
+            Boot();
+            Gamepad pad = PlugPad("XInputControllerWindows");
+            DeviceFXManager fx = InputDeviceManager.Instance.DeviceFXManager;
+
+            fx.StartVibrationPulse(InputStatus.VibrationPulseType.HighImpact, InputStatus.VibrationPriority.Mid);
+            Assert.Equal((0.7f, 0.7f), (pad.lowFrequencyMotorSpeed, pad.highFrequencyMotorSpeed));
+            fx.StartVibrationPulse(InputStatus.VibrationPulseType.TinyImpact, InputStatus.VibrationPriority.Low);
+            Assert.Equal(0.7f, pad.lowFrequencyMotorSpeed);
+            RunFrames(30);
+            Assert.Equal(0f, pad.lowFrequencyMotorSpeed);
+            fx.StartVibrationPulse(InputStatus.VibrationPulseType.TinyGrossImpact, InputStatus.VibrationPriority.Low, 0.5f);
+            Assert.Equal((0.25f, 0f), (pad.lowFrequencyMotorSpeed, pad.highFrequencyMotorSpeed));
+            fx.ResetVibration();
+
+            fx.StartVibrationWave(InputStatus.VibrationWaveType.ConstantHigh, InputStatus.VibrationPriority.High);
+            RunFrames(3);
+            Assert.Equal(1f, pad.lowFrequencyMotorSpeed);
+            InputDeviceManager.Instance.LastInputDeviceUsed(Keyboard.current);
+            Assert.Equal(0f, pad.lowFrequencyMotorSpeed);
+
+            InputDeviceManager.Instance.LastInputDeviceUsed(pad);
+            GameManager.Instance.ChangeVibrationSettings(false);
+            fx.SetSimpleVibration(0.3f, 0.3f);
+            Assert.Equal(0f, pad.lowFrequencyMotorSpeed);
+            WaitForSaves();
+        }
+
+        [Fact]
+        public void PausingTheGameStopsTheRumbleAndResumingRestoresIt()
+        {
+            Boot();
+            Gamepad pad = PlugPad("XInputControllerWindows");
+            GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
+            InputDeviceManager.Instance.DeviceFXManager.SetSimpleVibration(0.4f, 0.6f);
+
+            InputSystem.Press("<Gamepad>/start");
+            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Pause, 5);
+            InputSystem.Release("<Gamepad>/start");
+            Assert.Equal((0f, 0f), (pad.lowFrequencyMotorSpeed, pad.highFrequencyMotorSpeed));
+
+            RunFrames(60);
+            InputSystem.Press("<Gamepad>/start");
+            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play, 5);
+            InputSystem.Release("<Gamepad>/start");
+            Assert.Equal((0.4f, 0.6f), (pad.lowFrequencyMotorSpeed, pad.highFrequencyMotorSpeed));
+        }
+    }
+}
