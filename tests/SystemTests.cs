@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Spine.Unity;
 using TMPro;
 using UnityEngine;
@@ -23,12 +22,11 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         /// <summary>A trigger zone of the given component, and a moving body that enters it on the next physics step.</summary>
-        static T Zone<T>(string tag = "Untagged") where T : Component
+        static T Zone<T>() where T : Component
         {
             var zone = new GameObject("Zone");
             zone.AddComponent<BoxCollider2D>().isTrigger = true;
-            T component = zone.AddComponent<T>();
-            return component;
+            return zone.AddComponent<T>();
         }
 
         static GameObject Body(string tag = "Untagged")
@@ -238,7 +236,6 @@ namespace SelveRa.EvbeLia.Tests
         {
             Boot();
             Assert.True(iCUEManager.Instance.Initialized);
-            new GameObject("Zone").AddComponent<BoxCollider2D>();
 
             var other = new GameObject("iCUE 2");
             other.SetActive(false);
