@@ -39,10 +39,12 @@ namespace SelveRa.EvbeLia
 
         /// <summary>
         /// Normal mode toggles through the base and switches every attached element. Mono mode only
-        /// switches elements whose state differs, so repeated presses leave them unchanged.
+        /// switches elements whose state differs, so repeated presses leave them unchanged. The
+        /// press animation plays before the logic runs; a load toggles only the plate's own state.
         /// </summary>
-        protected override void Activate()
+        void Activate(bool withEffects)
         {
+            if (withEffects) { _visualEffects.Press(); }
             if (!_monoAction)
             {
                 base.Activate();
@@ -62,15 +64,6 @@ namespace SelveRa.EvbeLia
                     }
                 }
             }
-        }
-
-        /// <summary>
-        /// Plays the press animation before the logic runs.
-        /// </summary>
-        void Activate(bool withEffects)
-        {
-            if (withEffects) { _visualEffects.Press(); }
-            Activate();
         }
 
         /// <summary>
