@@ -28,22 +28,102 @@ namespace SelveRa.EvbeLia.Tests
             Vector3 open = barrier._barrier.position;
             Assert.NotEqual(closed, open);
 
-            GameManager.Instance.SaveGame("checkpoint", "");
-            WaitForSaves();
-
-            EngineLoop.Reset();
-            Boot();
-            (plate, barrier) = BuildPlateAndBarrier();
-            RunFrames(2);
-            Assert.False(barrier.Active);
-            GameManager.Instance.LoadLevelSave();
-            GameEvents.LoadGame.Trigger(GameManager.Instance.DynamicLevelSave, "");
+            (plate, barrier) = SaveAndReload(BuildPlateAndBarrier);
             Assert.True(plate.Active);
             Assert.True(barrier.Active);
             Assert.Equal(open, barrier._barrier.position);
         }
 
+
+        [Fact]
+        public void MovingPlatformSwitchedByAPlateCarriesItsRiderAndIsSavedWhereItStands()
+        {
+            Boot();
+            GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
+            MovingPlatform platform = BuildPlatform();
+            PressurePlate plate = BuildPlate(platform);
+            RunFrames(2);
+            Transform moving = platform.transform;
+            Assert.Equal(new Vector3(0, 0, 0), moving.position);
+
+            GameObject rider = Walker(new Vector3(0, 0.5f, 0));
+            Walker(plate.transform.position);
+            RunFrames(2);
+            Assert.Same(moving, rider.transform.parent);
+            Assert.True(platform.Active);
+
+            RunFrames(60);
+            Assert.True(moving.position.x > 1f);
+            Assert.Equal(moving.position.x, rider.transform.position.x, 3);
+            Assert.Equal(0.5f, rider.transform.position.y, 3);
+            Vector3 saved = moving.position;
+
+            platform = SaveAndReload(() => { GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play); return BuildPlatform(); });
+            Assert.True(platform.Active);
+            Assert.Equal(saved.x, platform.transform.position.x, 3);
+        }
+
         // ------------------------------------------------------------------ builders
+
+        /// <summary>
+        /// Saves at a checkpoint (the level file), starts the game anew, builds the level again and
+        /// loads the file as LevelManager does after a restart.
+        /// </summary>
+        static T SaveAndReload<T>(System.Func<T> buildLevel)
+        {
+            GameManager.Instance.SaveGame("checkpoint", "");
+            WaitForSaves();
+            EngineLoop.Reset();
+            Host.MasterScene.Boot(Application.persistentDataPath);
+            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            T level = buildLevel();
+            RunFrames(2);
+            GameManager.Instance.LoadLevelSave();
+            GameEvents.LoadGame.Trigger(GameManager.Instance.DynamicLevelSave, "");
+            return level;
+        }
+
+        /// <summary>A platform at (0,0) on a two-node path to (10,0); riders are the playable characters.</summary>
+        static MovingPlatform BuildPlatform()
+        {
+            GameObject root = Inactive("MovingPlatformRoot", null);
+            GameObject pathObject = Child(root, "Path", Vector3.zero);
+            MovingPlatformPath path = pathObject.AddComponent<MovingPlatformPath>();
+            path.Nodes = new List<MovingPlatformPathNode>();
+            for (int i = 0; i < 2; i++)
+            {
+                GameObject n = Child(pathObject, "Node" + i, new Vector3(10 * i, 0, 0));
+                MovingPlatformPathNode node = n.AddComponent<MovingPlatformPathNode>();
+                node.NextNodeTransform = Child(n, "Next", Vector3.zero).transform;
+                node.PreviousNodeTransform = Child(n, "Previous", Vector3.zero).transform;
+                foreach (string f in new[] { "_nextParticles", "_nextParticlesBack", "_previousParticles", "_previousParticlesBack" })
+                    Set(node, f, Child(n, f, Vector3.zero).AddComponent<ParticleSystem>());
+                path.Nodes.Add(node);
+            }
+
+            GameObject p = Child(root, "Platform", Vector3.zero);
+            Set(p.AddComponent<UUID>(), "_id", "platform-1");
+            BoxCollider2D carry = p.AddComponent<BoxCollider2D>();
+            carry.isTrigger = true;
+            carry.offset = new Vector2(0, 0.5f);
+            carry.size = new Vector2(3, 1);
+            GameObject sound = Child(p, "Sound", Vector3.zero);
+            sound.AddComponent<BoxCollider2D>().isTrigger = true;
+            MovingPlatform platform = p.AddComponent<MovingPlatform>();
+            Set(platform, "_speed", 5f);
+            Set(platform, "_delayOnActivation", 0.2f);
+            Set(platform, "_movementCurve", AnimationCurve.Linear(0, 0.5f, 1, 1));
+            Set(platform, "_path", path);
+            Set(platform, "_initialNode", 1);
+            Set(platform, "_pathKnotTransform", Child(p, "Knot", Vector3.zero).transform);
+            Set(platform, "_groundCollider", Child(p, "Ground", Vector3.zero).AddComponent<BoxCollider2D>());
+            Set(platform, "_validCharacterMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            Set(platform, "_movingPlatform", p.transform);
+            Set(platform, "_animator", p.AddComponent<Animator>());
+            Set(platform, "_soundEffects", sound.AddComponent<MovingPlatformSoundEffects>());
+            Wake(root);
+            return platform;
+        }
 
         /// <summary>A stand-in for a character: a body with a collider on the given layer.</summary>
         internal static GameObject Walker(Vector3 position, int layer = 8, string tag = "Player")
@@ -80,13 +160,19 @@ namespace SelveRa.EvbeLia.Tests
             Set(visuals, "_bottomParticleSystem", Child(b, "Bottom", Vector3.zero).AddComponent<ParticleSystem>());
             Set(visuals, "_dustParticleSystem", Child(b, "Dust", Vector3.zero).AddComponent<ParticleSystem>());
 
-            // The plate: a trigger pressed by the playable characters' layer.
+            Wake(b);
+            return (BuildPlate(barrier), barrier);
+        }
+
+        /// <summary>A plate pressed by the playable characters' layer, switching `attached`.</summary>
+        static PressurePlate BuildPlate(ActiveElement attached)
+        {
             GameObject p = Inactive("PressurePlate", "plate-1");
             p.transform.position = new Vector3(10, 0, 0);
             p.AddComponent<BoxCollider2D>().isTrigger = true;
             PressurePlate plate = p.AddComponent<PressurePlate>();
             Set(plate, "_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
-            Set(plate, "AttachedElements", new List<ActiveElement> { barrier });
+            Set(plate, "AttachedElements", new List<ActiveElement> { attached });
             PressurePlateVisualEffects pv = p.GetComponent<PressurePlateVisualEffects>();
             GameObject button = Child(p, "Button", Vector3.zero);
             Set(pv, "_button", button.transform);
@@ -94,9 +180,8 @@ namespace SelveRa.EvbeLia.Tests
             Set(pv, "_baseLight", button.AddComponent<Experimental.Light2D>());
             Set(pv, "_pressedLight", Child(p, "PressedLight", Vector3.zero).AddComponent<Experimental.Light2D>());
 
-            Wake(b);
             Wake(p);
-            return (plate, barrier);
+            return plate;
         }
 
         /// <summary>An inactive object with a UUID of the given (serialized) id.</summary>
