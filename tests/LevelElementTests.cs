@@ -69,7 +69,7 @@ namespace SelveRa.EvbeLia.Tests
         /// Saves at a checkpoint (the level file), starts the game anew, builds the level again and
         /// loads the file as LevelManager does after a restart.
         /// </summary>
-        static T SaveAndReload<T>(System.Func<T> buildLevel)
+        internal static T SaveAndReload<T>(System.Func<T> buildLevel)
         {
             GameManager.Instance.SaveGame("checkpoint", "");
             WaitForSaves();
