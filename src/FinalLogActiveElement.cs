@@ -99,9 +99,8 @@ namespace SelveRa.EvbeLia
                     int count = 0;
                     foreach (SpriteRenderer sprite in _sprites)
                     {
-                        // Lights sprites 0.._currentNumber, one more than Switch does for the same
-                        // count.
-                        if (count <= _currentNumber)
+                        // Lights the same sprites as Switch does for the same count.
+                        if (count <= _currentNumber - 1)
                         {
                             sprite.SetAlpha(1);
                         }

@@ -41,7 +41,7 @@ namespace SelveRa.EvbeLia.Tests
             Boot();
             GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
             MovingPlatform platform = BuildPlatform();
-            PressurePlate plate = BuildPlate(platform);
+            PressurePlate plate = BuildPlate(platform, "plate-1", new Vector3(10, 0, 0));
             RunFrames(2);
             Transform moving = platform.transform;
             Assert.Equal(new Vector3(0, 0, 0), moving.position);
@@ -61,6 +61,33 @@ namespace SelveRa.EvbeLia.Tests
             platform = SaveAndReload(() => { GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play); return BuildPlatform(); });
             Assert.True(platform.Active);
             Assert.Equal(saved.x, platform.transform.position.x, 3);
+        }
+
+        [Fact]
+        public void CombinationDigitsSetByPlatesCrackTheCodeAndLoadWithTheirLitSprites()
+        {
+            Boot();
+            var (first, second, container) = BuildCombination();
+            PressurePlate firstPlate = BuildPlate(first, "plate-1", new Vector3(20, 0, 0));
+            PressurePlate secondPlate = BuildPlate(second, "plate-2", new Vector3(30, 0, 0));
+            RunFrames(2);
+            GameObject walker = Walker(new Vector3(0, 10, 0));
+            foreach (PressurePlate plate in new[] { firstPlate, firstPlate, secondPlate })
+            {
+                walker.transform.position = plate.transform.position;
+                RunFrames(2);
+                walker.transform.position = new Vector3(0, 10, 0);
+                RunFrames(2);
+            }
+            Assert.True(first.Active && second.Active && container.Active);
+            Assert.True(Logged("You just unlocked: CRACK_CORE_CODE"));
+            RunFrames(30);
+            Assert.Equal(2, Lit(first));
+
+            (first, second, container) = SaveAndReload(BuildCombination);
+            Assert.True(first.Active && second.Active);
+            Assert.Equal(2, Lit(first));
+            Assert.Equal(1, Lit(second));
         }
 
         // ------------------------------------------------------------------ builders
@@ -161,14 +188,14 @@ namespace SelveRa.EvbeLia.Tests
             Set(visuals, "_dustParticleSystem", Child(b, "Dust", Vector3.zero).AddComponent<ParticleSystem>());
 
             Wake(b);
-            return (BuildPlate(barrier), barrier);
+            return (BuildPlate(barrier, "plate-1", new Vector3(10, 0, 0)), barrier);
         }
 
         /// <summary>A plate pressed by the playable characters' layer, switching `attached`.</summary>
-        static PressurePlate BuildPlate(ActiveElement attached)
+        static PressurePlate BuildPlate(ActiveElement attached, string id, Vector3 position)
         {
-            GameObject p = Inactive("PressurePlate", "plate-1");
-            p.transform.position = new Vector3(10, 0, 0);
+            GameObject p = Inactive("PressurePlate", id);
+            p.transform.position = position;
             p.AddComponent<BoxCollider2D>().isTrigger = true;
             PressurePlate plate = p.AddComponent<PressurePlate>();
             Set(plate, "_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
@@ -182,6 +209,37 @@ namespace SelveRa.EvbeLia.Tests
 
             Wake(p);
             return plate;
+        }
+
+        /// <summary>Two digits of the core code (2 and 1) and the container that checks them.</summary>
+        static (FinalLogActiveElement, FinalLogActiveElement, FinalLogActiveElementContainer) BuildCombination()
+        {
+            GameObject c = Inactive("CodeContainer", "code");
+            FinalLogActiveElementContainer container = c.AddComponent<FinalLogActiveElementContainer>();
+            var digits = new List<ActiveElement>();
+            for (int d = 0; d < 2; d++)
+            {
+                GameObject g = Inactive("Digit" + d, "digit-" + d);
+                FinalLogActiveElement digit = g.AddComponent<FinalLogActiveElement>();
+                var sprites = new SpriteRenderer[9];
+                for (int i = 0; i < 9; i++) sprites[i] = Child(g, "Light" + i, Vector3.zero).AddComponent<SpriteRenderer>();
+                Set(digit, "_sprites", sprites);
+                Set(digit, "_mysecretNumber", 2 - d);
+                Set(digit, "AttachedElements", new List<ActiveElement> { container });
+                digits.Add(digit);
+                Wake(g);
+            }
+            Set(container, "_myCombination", digits);
+            Wake(c);
+            return ((FinalLogActiveElement)digits[0], (FinalLogActiveElement)digits[1], container);
+        }
+
+        static int Lit(FinalLogActiveElement digit)
+        {
+            int lit = 0;
+            foreach (SpriteRenderer sprite in digit.GetComponentsInChildren<SpriteRenderer>())
+                if (sprite.color.a > 0.99f) lit++;
+            return lit;
         }
 
         /// <summary>An inactive object with a UUID of the given (serialized) id.</summary>
