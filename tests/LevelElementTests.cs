@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Reflection;
 using Experimental = UnityEngine.Experimental.Rendering.Universal;
 using UnityEngine;
+using UnityEngine.Playables;
+using UnityEngine.Timeline;
 using Xunit;
 using static Host.MasterScene;
 
@@ -88,6 +90,37 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(first.Active && second.Active);
             Assert.Equal(2, Lit(first));
             Assert.Equal(1, Lit(second));
+        }
+
+        [Fact]
+        public void TimelineElementsPlayWhenSwitchedAndLoadIntoTheirFinalPose()
+        {
+            Boot();
+            var (machine, cutscene) = BuildTimelineElements();
+            PressurePlate plate = BuildPlate(machine, "plate-1", new Vector3(10, 0, 0));
+            RunFrames(2);
+            PlayableDirector machineDirector = machine.GetComponent<PlayableDirector>();
+            Assert.Equal(PlayState.Paused, machineDirector.state);
+
+            Walker(plate.transform.position);
+            Walker(cutscene.transform.position);
+            RunFrames(2);
+            Assert.Equal("Activation", machineDirector.playableAsset.name);
+            Assert.Equal(PlayState.Playing, Director(cutscene, "Event").state);
+            RunFrames(70);
+            Assert.Equal("ActiveLoop", machineDirector.playableAsset.name);
+            Assert.Equal(PlayState.Playing, machineDirector.state);
+            Assert.Equal(PlayState.Playing, Director(cutscene, "End").state);
+            Assert.False(cutscene.GetComponent<Collider2D>().enabled);
+
+            (machine, cutscene) = SaveAndReload(BuildTimelineElements);
+            machineDirector = machine.GetComponent<PlayableDirector>();
+            Assert.True(machine.Active && cutscene.Active);
+            Assert.Equal("ActiveLoop", machineDirector.playableAsset.name);
+            Assert.Equal(PlayState.Playing, machineDirector.state);
+            Assert.Equal(PlayState.Playing, Director(cutscene, "End").state);
+            Assert.Equal(PlayState.Paused, Director(cutscene, "Start").state);
+            Assert.False(cutscene.GetComponent<Collider2D>().enabled);
         }
 
         // ------------------------------------------------------------------ builders
@@ -241,6 +274,39 @@ namespace SelveRa.EvbeLia.Tests
                 if (sprite.color.a > 0.99f) lit++;
             return lit;
         }
+
+        /// <summary>A machine animated by timelines and a cutscene trigger with its three directors.</summary>
+        static (GenericActiveElementAnimator, PlayableDirectorTrigger) BuildTimelineElements()
+        {
+            GameObject m = Inactive("Machine", "machine-1");
+            GenericActiveElementAnimator machine = m.AddComponent<GenericActiveElementAnimator>();
+            Set(machine, "_activationTimeline", Timeline("Activation", 1));
+            Set(machine, "_activeLoopTimeline", Timeline("ActiveLoop", 2));
+            Wake(m);
+
+            GameObject c = Inactive("CutsceneTrigger", "cutscene-1");
+            c.transform.position = new Vector3(-10, 0, 0);
+            c.AddComponent<BoxCollider2D>().isTrigger = true;
+            PlayableDirectorTrigger cutscene = c.AddComponent<PlayableDirectorTrigger>();
+            foreach (string part in new[] { "Start", "Event", "End" })
+            {
+                PlayableDirector director = Child(c, part, Vector3.zero).AddComponent<PlayableDirector>();
+                director.playableAsset = Timeline(part, 1);
+                Set(cutscene, "_" + part.ToLower() + "Playable", director);
+            }
+            Wake(c);
+            return (machine, cutscene);
+        }
+
+        static TimelineAsset Timeline(string name, double duration)
+        {
+            TimelineAsset asset = ScriptableObject.CreateInstance<TimelineAsset>();
+            asset.name = name;
+            asset.duration = duration;
+            return asset;
+        }
+
+        static PlayableDirector Director(Component owner, string part) => owner.transform.Find(part).GetComponent<PlayableDirector>();
 
         /// <summary>An inactive object with a UUID of the given (serialized) id.</summary>
         internal static GameObject Inactive(string name, string id)
