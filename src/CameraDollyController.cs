@@ -226,15 +226,15 @@ namespace SelveRa.EvbeLia
             else
             {
                 _virtualCamera.Priority = CameraPriorityConstants.DISABLED;
+            }
 
-                // Inactive dolly cameras still get back their saved path position. It is matched
-                // by UUID from the list each dolly camera wrote on save.
-                foreach (LevelSave.DollyCamera dollyCamera in eventType.GameSave.DollyCameras)
+            // Every dolly camera gets back its saved path position (the dolly places the camera
+            // from it). It is matched by UUID from the list each dolly camera wrote on save.
+            foreach (LevelSave.DollyCamera dollyCamera in eventType.GameSave.DollyCameras)
+            {
+                if (dollyCamera.CameraUUID.Equals(CameraUUID))
                 {
-                    if (dollyCamera.CameraUUID.Equals(CameraUUID))
-                    {
-                        _dolly.m_PathPosition = dollyCamera.PathPosition;
-                    }
+                    _dolly.m_PathPosition = dollyCamera.PathPosition;
                 }
             }
         }

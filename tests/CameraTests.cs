@@ -40,6 +40,54 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(30f, Camera.main.transform.position.x, 3);
         }
 
+        [Fact]
+        public void DollyCameraFollowsItsNewTargetAlongThePathAndLoadsWhereItWas()
+        {
+            Boot();
+            GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
+            CameraDollyController dolly = DollyCamera();
+            RunFrames(2);
+            GameObject target = Walker(new Vector3(0, 0, 0), GameLayersAndTags.L_PLAYABLE_CHARACTER, "Untagged");
+            GameEvents.ChangeTargetOnCamera.Trigger(target);
+            target.transform.position = new Vector3(25, 0, 0);
+            RunFrames(120);
+            float followed = Camera.main.transform.position.x;
+            Assert.InRange(followed, 10f, 25f);
+
+            dolly = SaveAndReload(() =>
+            {
+                GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
+                LevelManager.Instance.PlayerInstance.transform.position = new Vector3(25, 0, 0);
+                return DollyCamera();
+            });
+            Assert.Contains(GameManager.Instance.DynamicLevelSave.DollyCameras, d => d.CameraUUID == "dolly-1");
+            RunFrames(2);
+            // Back on the saved stretch of the path at once (not sliding in from its start).
+            Assert.InRange(Camera.main.transform.position.x, followed - 2.5f, followed + 2.5f);
+        }
+
+        [Fact]
+        public void StoredCameraComesBackLiveWhereItWasStored()
+        {
+            Boot();
+            var (first, second, zone) = BuildTwoScreens();
+            RunFrames(2);
+            CameraManager.Instance.StoreCurrentCameraInfo();
+            Assert.Same(first, CameraManager.Instance.StoredCameraInfo.Controller);
+
+            GameObject body = Walker(new Vector3(30, 0, 0), GameLayersAndTags.L_CONTROLLED_CHARACTER, "Untagged");
+            RunFrames(3);
+            Assert.Same(second.gameObject, Brain.ActiveVirtualCamera.VirtualCameraGameObject);
+
+            // The controlled body is let go (it leaves the zone), then the stored camera comes back.
+            Object.Destroy(body);
+            RunFrames(2);
+            CameraManager.Instance.ActivateStoredCamera();
+            RunFrames(2);
+            Assert.Same(first.gameObject, Brain.ActiveVirtualCamera.VirtualCameraGameObject);
+            Assert.Equal(0f, Camera.main.transform.position.x, 3);
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>
@@ -59,6 +107,29 @@ namespace SelveRa.EvbeLia.Tests
             zone.NewVirtualCamera = second.GetComponent<CinemachineVirtualCamera>();
             Wake(z);
             return (first, second, zone);
+        }
+
+        /// <summary>A live dolly camera on a straight path from (0,0) to (40,0), lens 5 all along.</summary>
+        static CameraDollyController DollyCamera()
+        {
+            GameObject track = new GameObject("Track");
+            CinemachineSmoothPath path = track.AddComponent<CinemachineSmoothPath>();
+            path.m_Waypoints = new[]
+            {
+                new CinemachineSmoothPath.Waypoint { position = new Vector3(0, 0, -10) },
+                new CinemachineSmoothPath.Waypoint { position = new Vector3(40, 0, -10) },
+            };
+            GameObject go = Inactive("DollyCamera", "dolly-1");
+            CinemachineVirtualCamera vcam = go.AddComponent<CinemachineVirtualCamera>();
+            vcam.m_Lens.OrthographicSize = 5;
+            vcam.Priority = CameraPriorityConstants.ACTIVE;
+            vcam.AddCinemachineComponent<CinemachineTrackedDolly>().m_Path = path;
+            CameraDollyController controller = go.AddComponent<CameraDollyController>();
+            controller.FocusXPercentage = 0.2f;
+            controller.FocusYPercentage = 0.5f;
+            controller.WaypointOrtographicSize = new[] { 5f, 5f };
+            Wake(go);
+            return controller;
         }
 
         static CameraFixedController FixedCamera(string id, Vector3 position, int priority)
