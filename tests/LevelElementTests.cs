@@ -123,6 +123,51 @@ namespace SelveRa.EvbeLia.Tests
             Assert.False(cutscene.GetComponent<Collider2D>().enabled);
         }
 
+        [Fact]
+        public void LightningBarrierSwitchedOffByAPlateStaysOffAfterLoad()
+        {
+            Boot();
+            LightningBarrier lightning = BuildLightningBarrier();
+            PressurePlate plate = BuildPlate(lightning, "plate-1", new Vector3(10, 0, 0));
+            RunFrames(2);
+            Assert.True(lightning.Active);
+            Assert.True(lightning.GetComponent<Collider2D>().enabled);
+
+            Walker(plate.transform.position);
+            RunFrames(2);
+            Assert.False(lightning.Active);
+            Assert.False(lightning.GetComponent<Collider2D>().enabled);
+
+            lightning = SaveAndReload(BuildLightningBarrier);
+            Assert.False(lightning.Active);
+            Assert.False(lightning.GetComponent<Collider2D>().enabled);
+            Assert.True(lightning.transform.Find("Idle").GetComponent<ParticleSystem>().isPlaying);
+        }
+
+        [Fact]
+        public void ContextualBarrierOpensOnlyForAIOrControlledCharacters()
+        {
+            Boot();
+            ContextualBarrier barrier = BuildContextualBarrier();
+            RunFrames(2);
+            Collider2D death = barrier.transform.Find("Death").GetComponent<Collider2D>();
+            Assert.True(death.enabled);
+
+            GameObject player = Walker(new Vector3(-10, 0, 0));
+            player.transform.position = barrier.transform.position;
+            RunFrames(2);
+            Assert.True(death.enabled);
+
+            GameObject controlled = Walker(new Vector3(-10, 0, 0), GameLayersAndTags.L_CONTROLLED_CHARACTER, "Untagged");
+            controlled.transform.position = barrier.transform.position;
+            RunFrames(2);
+            Assert.False(death.enabled);
+
+            controlled.transform.position = new Vector3(-10, 0, 0);
+            RunFrames(2);
+            Assert.True(death.enabled);
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>
@@ -307,6 +352,50 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         static PlayableDirector Director(Component owner, string part) => owner.transform.Find(part).GetComponent<PlayableDirector>();
+
+        /// <summary>A lightning barrier, on at start, whose own trigger is the death collider.</summary>
+        static LightningBarrier BuildLightningBarrier()
+        {
+            GameObject l = Inactive("LightningBarrier", "lightning-1");
+            l.AddComponent<BoxCollider2D>().isTrigger = true;
+            LightningBarrier lightning = l.AddComponent<LightningBarrier>();
+            lightning.ActiveOnStart = true;
+            Set(lightning, "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            LightningBarrierVisualEffects vfx = l.GetComponent<LightningBarrierVisualEffects>();
+            Set(vfx, "_particleActiveEffects", new List<ParticleSystem> { Child(l, "Lightning", Vector3.zero).AddComponent<ParticleSystem>() });
+            Set(vfx, "_particleNotActiveEffects", new List<ParticleSystem> { Child(l, "Idle", Vector3.zero).AddComponent<ParticleSystem>() });
+            Set(vfx, "_collisionLight", Child(l, "CollisionLight", Vector3.zero).AddComponent<Experimental.Light2D>());
+            Set(vfx, "_collisionParticles", Child(l, "Collision", Vector3.zero).AddComponent<ParticleSystem>());
+            Set(vfx, "_smokeParticles", Child(l, "Smoke", Vector3.zero).AddComponent<ParticleSystem>());
+            Wake(l);
+            return lightning;
+        }
+
+        /// <summary>A contextual barrier at (5,0), on at start, tracking playable, AI and controlled characters.</summary>
+        static ContextualBarrier BuildContextualBarrier()
+        {
+            GameObject c = Inactive("ContextualBarrier", "contextual-1");
+            c.transform.position = new Vector3(5, 0, 0);
+            c.AddComponent<BoxCollider2D>().isTrigger = true;
+            ContextualBarrier barrier = c.AddComponent<ContextualBarrier>();
+            barrier.ActiveOnStart = true;
+            Set(barrier, "_collisionMask", (LayerMask)((1 << GameLayersAndTags.L_PLAYABLE_CHARACTER)
+                | (1 << GameLayersAndTags.L_AI_CHARACTER) | (1 << GameLayersAndTags.L_CONTROLLED_CHARACTER)));
+            GameObject death = Child(c, "Death", Vector3.zero);
+            death.tag = GameLayersAndTags.T_DEATH_LIGHTNING;
+            BoxCollider2D deathCollider = death.AddComponent<BoxCollider2D>();
+            deathCollider.isTrigger = true;
+            deathCollider.size = new Vector2(0.2f, 1);
+            Set(barrier, "_deathCollider", deathCollider);
+            ContextualBarrierVisualEffects vfx = c.GetComponent<ContextualBarrierVisualEffects>();
+            Set(vfx, "_topForceField", Child(c, "Top", Vector3.zero).AddComponent<ParticleSystemForceField>());
+            Set(vfx, "_bottomForceField", Child(c, "Bottom", Vector3.zero).AddComponent<ParticleSystemForceField>());
+            Set(vfx, "_collisionLight", Child(c, "CollisionLight", Vector3.zero).AddComponent<Experimental.Light2D>());
+            Set(vfx, "_collisionParticles", Child(c, "Collision", Vector3.zero).AddComponent<ParticleSystem>());
+            Set(vfx, "_smokeParticles", Child(c, "Smoke", Vector3.zero).AddComponent<ParticleSystem>());
+            Wake(c);
+            return barrier;
+        }
 
         /// <summary>An inactive object with a UUID of the given (serialized) id.</summary>
         internal static GameObject Inactive(string name, string id)
