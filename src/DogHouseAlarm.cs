@@ -64,6 +64,19 @@ namespace SelveRa.EvbeLia
             }
         }
 
+        /// <summary>
+        /// The switch a load or ActiveOnStart makes lights the alarm as the linked switches do.
+        /// </summary>
+        protected override void Switch()
+        {
+            base.Switch();
+
+            if (Active)
+            {
+                ChangeLightStatus();
+            }
+        }
+
         void Update()
         {
             if (Active)

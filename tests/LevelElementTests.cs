@@ -168,6 +168,31 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(death.enabled);
         }
 
+        [Fact]
+        public void AlarmAndPersistentSoundSwitchedOnByAPlateComeBackOnAfterLoad()
+        {
+            Boot();
+            var (alarm, sound) = BuildAlarmAndSound();
+            PressurePlate plate = BuildPlate(alarm, "plate-1", new Vector3(10, 0, 0));
+            Set(plate, "AttachedElements", new List<ActiveElement> { alarm, sound });
+            RunFrames(2);
+            Experimental.Light2D light = alarm.GetComponentInChildren<Experimental.Light2D>();
+            Assert.Equal(0f, light.intensity, 3);
+
+            Walker(plate.transform.position);
+            RunFrames(30);
+            Assert.True(alarm.Active && sound.Active);
+            Assert.Equal(1f, light.intensity, 3);
+            Assert.True(sound.GetComponent<FMODUnity.StudioEventEmitter>().IsPlaying());
+
+            (alarm, sound) = SaveAndReload(BuildAlarmAndSound);
+            RunFrames(30);
+            light = alarm.GetComponentInChildren<Experimental.Light2D>();
+            Assert.True(alarm.Active);
+            Assert.Equal(1f, light.intensity, 3);
+            Assert.True(sound.GetComponent<FMODUnity.StudioEventEmitter>().IsPlaying());
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>
@@ -395,6 +420,27 @@ namespace SelveRa.EvbeLia.Tests
             Set(vfx, "_smokeParticles", Child(c, "Smoke", Vector3.zero).AddComponent<ParticleSystem>());
             Wake(c);
             return barrier;
+        }
+
+        /// <summary>A dog-house alarm with one light, and a persistent sound element.</summary>
+        static (DogHouseAlarm, FMODActiveElementEventTrigger) BuildAlarmAndSound()
+        {
+            GameObject a = Inactive("DogHouseAlarm", "alarm-1");
+            DogHouseAlarm alarm = a.AddComponent<DogHouseAlarm>();
+            GameObject rotating = Child(a, "RotatingLight", Vector3.zero);
+            Experimental.Light2D light = rotating.AddComponent<Experimental.Light2D>();
+            light.intensity = 0;
+            Set(alarm, "_lights", new List<Experimental.Light2D> { light });
+            Set(alarm, "_rotatingLight", rotating.transform);
+            Set(alarm, "_tweenTime", 0.2f);
+            Wake(a);
+
+            GameObject f = Inactive("AlarmSound", "alarm-sound-1");
+            f.AddComponent<FMODUnity.StudioEventEmitter>().Event = "event:/Alarm";
+            FMODActiveElementEventTrigger sound = f.AddComponent<FMODActiveElementEventTrigger>();
+            Set(sound, "_persistent", true);
+            Wake(f);
+            return (alarm, sound);
         }
 
         /// <summary>An inactive object with a UUID of the given (serialized) id.</summary>
