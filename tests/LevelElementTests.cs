@@ -270,7 +270,6 @@ namespace SelveRa.EvbeLia.Tests
             // The barrier: the door moves between its two end points.
             GameObject b = Inactive("Barrier", "barrier-1");
             b.transform.position = new Vector3(5, 0, 0);
-            b.GetComponent<BoxCollider2D>();
             BoxCollider2D proximity = b.AddComponent<BoxCollider2D>();
             proximity.isTrigger = true;
             proximity.size = new Vector2(4, 4);
