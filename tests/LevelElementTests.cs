@@ -1,0 +1,470 @@
+using System.Collections.Generic;
+using System.Reflection;
+using Experimental = UnityEngine.Experimental.Rendering.Universal;
+using UnityEngine;
+using UnityEngine.Playables;
+using UnityEngine.Timeline;
+using Xunit;
+using static Host.MasterScene;
+
+namespace SelveRa.EvbeLia.Tests
+{
+    /// <summary>J24 level elements: switched by attached elements or triggers, saved and loaded by UUID.</summary>
+    public class LevelElementTests : GameTest
+    {
+        [Fact]
+        public void PressurePlateOpensBarrierAndTheStateSurvivesSaveAndLoad()
+        {
+            Boot();
+            var (plate, barrier) = BuildPlateAndBarrier();
+            RunFrames(2);
+            Assert.False(barrier.Active);
+            Vector3 closed = barrier._barrier.position;
+
+            GameObject walker = Walker(new Vector3(10, 0, 0));
+            walker.transform.position = plate.transform.position;
+            RunFrames(2);
+            Assert.True(plate.Active);
+            Assert.True(barrier.Active);
+            RunUntil(() => barrier.GetState() == Barrier.State.Open, 400);
+            Vector3 open = barrier._barrier.position;
+            Assert.NotEqual(closed, open);
+
+            (plate, barrier) = SaveAndReload(BuildPlateAndBarrier);
+            Assert.True(plate.Active);
+            Assert.True(barrier.Active);
+            Assert.Equal(open, barrier._barrier.position);
+        }
+
+
+        [Fact]
+        public void MovingPlatformSwitchedByAPlateCarriesItsRiderAndIsSavedWhereItStands()
+        {
+            Boot();
+            GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
+            MovingPlatform platform = BuildPlatform();
+            PressurePlate plate = BuildPlate(platform, "plate-1", new Vector3(10, 0, 0));
+            RunFrames(2);
+            Transform moving = platform.transform;
+            Assert.Equal(new Vector3(0, 0, 0), moving.position);
+
+            GameObject rider = Walker(new Vector3(0, 0.5f, 0));
+            Walker(plate.transform.position);
+            RunFrames(2);
+            Assert.Same(moving, rider.transform.parent);
+            Assert.True(platform.Active);
+
+            RunFrames(60);
+            Assert.True(moving.position.x > 1f);
+            Assert.Equal(moving.position.x, rider.transform.position.x, 3);
+            Assert.Equal(0.5f, rider.transform.position.y, 3);
+            Vector3 saved = moving.position;
+
+            platform = SaveAndReload(() => { GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play); return BuildPlatform(); });
+            Assert.True(platform.Active);
+            Assert.Equal(saved.x, platform.transform.position.x, 3);
+        }
+
+        [Fact]
+        public void CombinationDigitsSetByPlatesCrackTheCodeAndLoadWithTheirLitSprites()
+        {
+            Boot();
+            var (first, second, container) = BuildCombination();
+            PressurePlate firstPlate = BuildPlate(first, "plate-1", new Vector3(20, 0, 0));
+            PressurePlate secondPlate = BuildPlate(second, "plate-2", new Vector3(30, 0, 0));
+            RunFrames(2);
+            GameObject walker = Walker(new Vector3(0, 10, 0));
+            foreach (PressurePlate plate in new[] { firstPlate, firstPlate, secondPlate })
+            {
+                walker.transform.position = plate.transform.position;
+                RunFrames(2);
+                walker.transform.position = new Vector3(0, 10, 0);
+                RunFrames(2);
+            }
+            Assert.True(first.Active && second.Active && container.Active);
+            Assert.True(Logged("You just unlocked: CRACK_CORE_CODE"));
+            RunFrames(30);
+            Assert.Equal(2, Lit(first));
+
+            (first, second, container) = SaveAndReload(BuildCombination);
+            Assert.True(first.Active && second.Active);
+            Assert.Equal(2, Lit(first));
+            Assert.Equal(1, Lit(second));
+        }
+
+        [Fact]
+        public void TimelineElementsPlayWhenSwitchedAndLoadIntoTheirFinalPose()
+        {
+            Boot();
+            var (machine, cutscene) = BuildTimelineElements();
+            PressurePlate plate = BuildPlate(machine, "plate-1", new Vector3(10, 0, 0));
+            RunFrames(2);
+            PlayableDirector machineDirector = machine.GetComponent<PlayableDirector>();
+            Assert.Equal(PlayState.Paused, machineDirector.state);
+
+            Walker(plate.transform.position);
+            Walker(cutscene.transform.position);
+            RunFrames(2);
+            Assert.Equal("Activation", machineDirector.playableAsset.name);
+            Assert.Equal(PlayState.Playing, Director(cutscene, "Event").state);
+            RunFrames(70);
+            Assert.Equal("ActiveLoop", machineDirector.playableAsset.name);
+            Assert.Equal(PlayState.Playing, machineDirector.state);
+            Assert.Equal(PlayState.Playing, Director(cutscene, "End").state);
+            Assert.False(cutscene.GetComponent<Collider2D>().enabled);
+
+            (machine, cutscene) = SaveAndReload(BuildTimelineElements);
+            machineDirector = machine.GetComponent<PlayableDirector>();
+            Assert.True(machine.Active && cutscene.Active);
+            Assert.Equal("ActiveLoop", machineDirector.playableAsset.name);
+            Assert.Equal(PlayState.Playing, machineDirector.state);
+            Assert.Equal(PlayState.Playing, Director(cutscene, "End").state);
+            Assert.Equal(PlayState.Paused, Director(cutscene, "Start").state);
+            Assert.False(cutscene.GetComponent<Collider2D>().enabled);
+        }
+
+        [Fact]
+        public void LightningBarrierSwitchedOffByAPlateStaysOffAfterLoad()
+        {
+            Boot();
+            LightningBarrier lightning = BuildLightningBarrier();
+            PressurePlate plate = BuildPlate(lightning, "plate-1", new Vector3(10, 0, 0));
+            RunFrames(2);
+            Assert.True(lightning.Active);
+            Assert.True(lightning.GetComponent<Collider2D>().enabled);
+
+            Walker(plate.transform.position);
+            RunFrames(2);
+            Assert.False(lightning.Active);
+            Assert.False(lightning.GetComponent<Collider2D>().enabled);
+
+            lightning = SaveAndReload(BuildLightningBarrier);
+            Assert.False(lightning.Active);
+            Assert.False(lightning.GetComponent<Collider2D>().enabled);
+            Assert.True(lightning.transform.Find("Idle").GetComponent<ParticleSystem>().isPlaying);
+        }
+
+        [Fact]
+        public void ContextualBarrierOpensOnlyForAIOrControlledCharacters()
+        {
+            Boot();
+            ContextualBarrier barrier = BuildContextualBarrier();
+            RunFrames(2);
+            Collider2D death = barrier.transform.Find("Death").GetComponent<Collider2D>();
+            Assert.True(death.enabled);
+
+            GameObject player = Walker(new Vector3(-10, 0, 0));
+            player.transform.position = barrier.transform.position;
+            RunFrames(2);
+            Assert.True(death.enabled);
+
+            GameObject controlled = Walker(new Vector3(-10, 0, 0), GameLayersAndTags.L_CONTROLLED_CHARACTER, "Untagged");
+            controlled.transform.position = barrier.transform.position;
+            RunFrames(2);
+            Assert.False(death.enabled);
+
+            controlled.transform.position = new Vector3(-10, 0, 0);
+            RunFrames(2);
+            Assert.True(death.enabled);
+        }
+
+        [Fact]
+        public void AlarmAndPersistentSoundSwitchedOnByAPlateComeBackOnAfterLoad()
+        {
+            Boot();
+            var (alarm, sound) = BuildAlarmAndSound();
+            PressurePlate plate = BuildPlate(alarm, "plate-1", new Vector3(10, 0, 0));
+            Set(plate, "AttachedElements", new List<ActiveElement> { alarm, sound });
+            RunFrames(2);
+            Experimental.Light2D light = alarm.GetComponentInChildren<Experimental.Light2D>();
+            Assert.Equal(0f, light.intensity, 3);
+
+            Walker(plate.transform.position);
+            RunFrames(30);
+            Assert.True(alarm.Active && sound.Active);
+            Assert.Equal(1f, light.intensity, 3);
+            Assert.True(sound.GetComponent<FMODUnity.StudioEventEmitter>().IsPlaying());
+
+            (alarm, sound) = SaveAndReload(BuildAlarmAndSound);
+            RunFrames(30);
+            light = alarm.GetComponentInChildren<Experimental.Light2D>();
+            Assert.True(alarm.Active);
+            Assert.Equal(1f, light.intensity, 3);
+            Assert.True(sound.GetComponent<FMODUnity.StudioEventEmitter>().IsPlaying());
+        }
+
+        // ------------------------------------------------------------------ builders
+
+        /// <summary>
+        /// Saves at a checkpoint (the level file), starts the game anew, builds the level again and
+        /// loads the file as LevelManager does after a restart.
+        /// </summary>
+        internal static T SaveAndReload<T>(System.Func<T> buildLevel)
+        {
+            GameManager.Instance.SaveGame("checkpoint", "");
+            WaitForSaves();
+            EngineLoop.Reset();
+            Host.MasterScene.Boot(Application.persistentDataPath);
+            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            T level = buildLevel();
+            RunFrames(2);
+            GameManager.Instance.LoadLevelSave();
+            GameEvents.LoadGame.Trigger(GameManager.Instance.DynamicLevelSave, "");
+            return level;
+        }
+
+        /// <summary>A platform at (0,0) on a two-node path to (10,0); riders are the playable characters.</summary>
+        static MovingPlatform BuildPlatform()
+        {
+            GameObject root = Inactive("MovingPlatformRoot", null);
+            GameObject pathObject = Child(root, "Path", Vector3.zero);
+            MovingPlatformPath path = pathObject.AddComponent<MovingPlatformPath>();
+            path.Nodes = new List<MovingPlatformPathNode>();
+            for (int i = 0; i < 2; i++)
+            {
+                GameObject n = Child(pathObject, "Node" + i, new Vector3(10 * i, 0, 0));
+                MovingPlatformPathNode node = n.AddComponent<MovingPlatformPathNode>();
+                node.NextNodeTransform = Child(n, "Next", Vector3.zero).transform;
+                node.PreviousNodeTransform = Child(n, "Previous", Vector3.zero).transform;
+                foreach (string f in new[] { "_nextParticles", "_nextParticlesBack", "_previousParticles", "_previousParticlesBack" })
+                    Set(node, f, Child(n, f, Vector3.zero).AddComponent<ParticleSystem>());
+                path.Nodes.Add(node);
+            }
+
+            GameObject p = Child(root, "Platform", Vector3.zero);
+            Set(p.AddComponent<UUID>(), "_id", "platform-1");
+            BoxCollider2D carry = p.AddComponent<BoxCollider2D>();
+            carry.isTrigger = true;
+            carry.offset = new Vector2(0, 0.5f);
+            carry.size = new Vector2(3, 1);
+            GameObject sound = Child(p, "Sound", Vector3.zero);
+            sound.AddComponent<BoxCollider2D>().isTrigger = true;
+            MovingPlatform platform = p.AddComponent<MovingPlatform>();
+            Set(platform, "_speed", 5f);
+            Set(platform, "_delayOnActivation", 0.2f);
+            Set(platform, "_movementCurve", AnimationCurve.Linear(0, 0.5f, 1, 1));
+            Set(platform, "_path", path);
+            Set(platform, "_initialNode", 1);
+            Set(platform, "_pathKnotTransform", Child(p, "Knot", Vector3.zero).transform);
+            Set(platform, "_groundCollider", Child(p, "Ground", Vector3.zero).AddComponent<BoxCollider2D>());
+            Set(platform, "_validCharacterMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            Set(platform, "_movingPlatform", p.transform);
+            Set(platform, "_animator", p.AddComponent<Animator>());
+            Set(platform, "_soundEffects", sound.AddComponent<MovingPlatformSoundEffects>());
+            Wake(root);
+            return platform;
+        }
+
+        /// <summary>A stand-in for a character: a body with a collider on the given layer.</summary>
+        internal static GameObject Walker(Vector3 position, int layer = 8, string tag = "Player")
+        {
+            var go = new GameObject("Walker") { layer = layer, tag = tag };
+            go.transform.position = position;
+            go.AddComponent<BoxCollider2D>().size = new Vector2(1, 2);
+            go.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            return go;
+        }
+
+        static (PressurePlate, Barrier) BuildPlateAndBarrier()
+        {
+            // The barrier: the door moves between its two end points.
+            GameObject b = Inactive("Barrier", "barrier-1");
+            b.transform.position = new Vector3(5, 0, 0);
+            BoxCollider2D proximity = b.AddComponent<BoxCollider2D>();
+            proximity.isTrigger = true;
+            proximity.size = new Vector2(4, 4);
+            BarrierSoundEffects sound = b.AddComponent<BarrierSoundEffects>();
+            Barrier barrier = b.AddComponent<Barrier>();
+            GameObject door = Child(b, "Door", new Vector3(0, -3, 0));
+            Set(barrier, "_barrier", door.transform);
+            Set(barrier, "_activePosition", Child(b, "Active", Vector3.zero).transform);
+            Set(barrier, "_notActivePosition", Child(b, "NotActive", new Vector3(0, -3, 0)).transform);
+            Set(barrier, "_barrierCollider", door.AddComponent<BoxCollider2D>());
+            Set(barrier, "_barrierProximityCollider", proximity);
+            Set(barrier, "_speedCompleteMovementCurve", AnimationCurve.Linear(0, 0, 1, 1));
+            Set(barrier, "_soundEffects", sound);
+            BarrierVisualEffects visuals = b.GetComponent<BarrierVisualEffects>();
+            Set(visuals, "_light", door.AddComponent<SpriteRenderer>());
+            Set(visuals, "_flashPointLight", Child(b, "Flash", Vector3.zero).AddComponent<SpriteRenderer>());
+            Set(visuals, "_bottomParticleSystem", Child(b, "Bottom", Vector3.zero).AddComponent<ParticleSystem>());
+            Set(visuals, "_dustParticleSystem", Child(b, "Dust", Vector3.zero).AddComponent<ParticleSystem>());
+
+            Wake(b);
+            return (BuildPlate(barrier, "plate-1", new Vector3(10, 0, 0)), barrier);
+        }
+
+        /// <summary>A plate pressed by the playable characters' layer, switching `attached`.</summary>
+        static PressurePlate BuildPlate(ActiveElement attached, string id, Vector3 position)
+        {
+            GameObject p = Inactive("PressurePlate", id);
+            p.transform.position = position;
+            p.AddComponent<BoxCollider2D>().isTrigger = true;
+            PressurePlate plate = p.AddComponent<PressurePlate>();
+            Set(plate, "_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            Set(plate, "AttachedElements", new List<ActiveElement> { attached });
+            PressurePlateVisualEffects pv = p.GetComponent<PressurePlateVisualEffects>();
+            GameObject button = Child(p, "Button", Vector3.zero);
+            Set(pv, "_button", button.transform);
+            Set(pv, "_pressedTransform", Child(p, "Pressed", new Vector3(0, -0.2f, 0)).transform);
+            Set(pv, "_baseLight", button.AddComponent<Experimental.Light2D>());
+            Set(pv, "_pressedLight", Child(p, "PressedLight", Vector3.zero).AddComponent<Experimental.Light2D>());
+
+            Wake(p);
+            return plate;
+        }
+
+        /// <summary>Two digits of the core code (2 and 1) and the container that checks them.</summary>
+        static (FinalLogActiveElement, FinalLogActiveElement, FinalLogActiveElementContainer) BuildCombination()
+        {
+            GameObject c = Inactive("CodeContainer", "code");
+            FinalLogActiveElementContainer container = c.AddComponent<FinalLogActiveElementContainer>();
+            var digits = new List<ActiveElement>();
+            for (int d = 0; d < 2; d++)
+            {
+                GameObject g = Inactive("Digit" + d, "digit-" + d);
+                FinalLogActiveElement digit = g.AddComponent<FinalLogActiveElement>();
+                var sprites = new SpriteRenderer[9];
+                for (int i = 0; i < 9; i++) sprites[i] = Child(g, "Light" + i, Vector3.zero).AddComponent<SpriteRenderer>();
+                Set(digit, "_sprites", sprites);
+                Set(digit, "_mysecretNumber", 2 - d);
+                Set(digit, "AttachedElements", new List<ActiveElement> { container });
+                digits.Add(digit);
+                Wake(g);
+            }
+            Set(container, "_myCombination", digits);
+            Wake(c);
+            return ((FinalLogActiveElement)digits[0], (FinalLogActiveElement)digits[1], container);
+        }
+
+        static int Lit(FinalLogActiveElement digit)
+        {
+            int lit = 0;
+            foreach (SpriteRenderer sprite in digit.GetComponentsInChildren<SpriteRenderer>())
+                if (sprite.color.a > 0.99f) lit++;
+            return lit;
+        }
+
+        /// <summary>A machine animated by timelines and a cutscene trigger with its three directors.</summary>
+        static (GenericActiveElementAnimator, PlayableDirectorTrigger) BuildTimelineElements()
+        {
+            GameObject m = Inactive("Machine", "machine-1");
+            GenericActiveElementAnimator machine = m.AddComponent<GenericActiveElementAnimator>();
+            Set(machine, "_activationTimeline", Timeline("Activation", 1));
+            Set(machine, "_activeLoopTimeline", Timeline("ActiveLoop", 2));
+            Wake(m);
+
+            GameObject c = Inactive("CutsceneTrigger", "cutscene-1");
+            c.transform.position = new Vector3(-10, 0, 0);
+            c.AddComponent<BoxCollider2D>().isTrigger = true;
+            PlayableDirectorTrigger cutscene = c.AddComponent<PlayableDirectorTrigger>();
+            foreach (string part in new[] { "Start", "Event", "End" })
+            {
+                PlayableDirector director = Child(c, part, Vector3.zero).AddComponent<PlayableDirector>();
+                director.playableAsset = Timeline(part, 1);
+                Set(cutscene, "_" + part.ToLower() + "Playable", director);
+            }
+            Wake(c);
+            return (machine, cutscene);
+        }
+
+        static TimelineAsset Timeline(string name, double duration)
+        {
+            TimelineAsset asset = ScriptableObject.CreateInstance<TimelineAsset>();
+            asset.name = name;
+            asset.duration = duration;
+            return asset;
+        }
+
+        static PlayableDirector Director(Component owner, string part) => owner.transform.Find(part).GetComponent<PlayableDirector>();
+
+        /// <summary>A lightning barrier, on at start, whose own trigger is the death collider.</summary>
+        static LightningBarrier BuildLightningBarrier()
+        {
+            GameObject l = Inactive("LightningBarrier", "lightning-1");
+            l.AddComponent<BoxCollider2D>().isTrigger = true;
+            LightningBarrier lightning = l.AddComponent<LightningBarrier>();
+            lightning.ActiveOnStart = true;
+            Set(lightning, "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            LightningBarrierVisualEffects vfx = l.GetComponent<LightningBarrierVisualEffects>();
+            Set(vfx, "_particleActiveEffects", new List<ParticleSystem> { Child(l, "Lightning", Vector3.zero).AddComponent<ParticleSystem>() });
+            Set(vfx, "_particleNotActiveEffects", new List<ParticleSystem> { Child(l, "Idle", Vector3.zero).AddComponent<ParticleSystem>() });
+            Set(vfx, "_collisionLight", Child(l, "CollisionLight", Vector3.zero).AddComponent<Experimental.Light2D>());
+            Set(vfx, "_collisionParticles", Child(l, "Collision", Vector3.zero).AddComponent<ParticleSystem>());
+            Set(vfx, "_smokeParticles", Child(l, "Smoke", Vector3.zero).AddComponent<ParticleSystem>());
+            Wake(l);
+            return lightning;
+        }
+
+        /// <summary>A contextual barrier at (5,0), on at start, tracking playable, AI and controlled characters.</summary>
+        static ContextualBarrier BuildContextualBarrier()
+        {
+            GameObject c = Inactive("ContextualBarrier", "contextual-1");
+            c.transform.position = new Vector3(5, 0, 0);
+            c.AddComponent<BoxCollider2D>().isTrigger = true;
+            ContextualBarrier barrier = c.AddComponent<ContextualBarrier>();
+            barrier.ActiveOnStart = true;
+            Set(barrier, "_collisionMask", (LayerMask)((1 << GameLayersAndTags.L_PLAYABLE_CHARACTER)
+                | (1 << GameLayersAndTags.L_AI_CHARACTER) | (1 << GameLayersAndTags.L_CONTROLLED_CHARACTER)));
+            GameObject death = Child(c, "Death", Vector3.zero);
+            death.tag = GameLayersAndTags.T_DEATH_LIGHTNING;
+            BoxCollider2D deathCollider = death.AddComponent<BoxCollider2D>();
+            deathCollider.isTrigger = true;
+            deathCollider.size = new Vector2(0.2f, 1);
+            Set(barrier, "_deathCollider", deathCollider);
+            ContextualBarrierVisualEffects vfx = c.GetComponent<ContextualBarrierVisualEffects>();
+            Set(vfx, "_topForceField", Child(c, "Top", Vector3.zero).AddComponent<ParticleSystemForceField>());
+            Set(vfx, "_bottomForceField", Child(c, "Bottom", Vector3.zero).AddComponent<ParticleSystemForceField>());
+            Set(vfx, "_collisionLight", Child(c, "CollisionLight", Vector3.zero).AddComponent<Experimental.Light2D>());
+            Set(vfx, "_collisionParticles", Child(c, "Collision", Vector3.zero).AddComponent<ParticleSystem>());
+            Set(vfx, "_smokeParticles", Child(c, "Smoke", Vector3.zero).AddComponent<ParticleSystem>());
+            Wake(c);
+            return barrier;
+        }
+
+        /// <summary>A dog-house alarm with one light, and a persistent sound element.</summary>
+        static (DogHouseAlarm, FMODActiveElementEventTrigger) BuildAlarmAndSound()
+        {
+            GameObject a = Inactive("DogHouseAlarm", "alarm-1");
+            DogHouseAlarm alarm = a.AddComponent<DogHouseAlarm>();
+            GameObject rotating = Child(a, "RotatingLight", Vector3.zero);
+            Experimental.Light2D light = rotating.AddComponent<Experimental.Light2D>();
+            light.intensity = 0;
+            Set(alarm, "_lights", new List<Experimental.Light2D> { light });
+            Set(alarm, "_rotatingLight", rotating.transform);
+            Set(alarm, "_tweenTime", 0.2f);
+            Wake(a);
+
+            GameObject f = Inactive("AlarmSound", "alarm-sound-1");
+            f.AddComponent<FMODUnity.StudioEventEmitter>().Event = "event:/Alarm";
+            FMODActiveElementEventTrigger sound = f.AddComponent<FMODActiveElementEventTrigger>();
+            Set(sound, "_persistent", true);
+            Wake(f);
+            return (alarm, sound);
+        }
+
+        /// <summary>An inactive object with a UUID of the given (serialized) id.</summary>
+        internal static GameObject Inactive(string name, string id)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            if (id != null) Set(go.AddComponent<UUID>(), "_id", id);
+            return go;
+        }
+
+        internal static GameObject Child(GameObject parent, string name, Vector3 localPosition)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            go.transform.localPosition = localPosition;
+            return go;
+        }
+
+        /// <summary>Fills the serialized defaults the scene file gives, then wakes the object.</summary>
+        internal static void Wake(GameObject go)
+        {
+            typeof(Host.MasterScene).GetMethod("FillSerializedDefaults", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { go });
+            go.SetActive(true);
+        }
+    }
+}
