@@ -133,8 +133,7 @@ namespace SelveRa.EvbeLia
             while (i < _previousNodeParticles.Count)
             {
                 // This list gets the velocity x of each previous-node particle appended after the
-                // next-node entries, but ManageCentralNode reads it from index 0 for those
-                // particles, so those reads land on the next-node values stored first.
+                // next-node entries; ManageCentralNode reads them past those entries.
                 _initialPositionNodeParticle.Add(_previousNodeParticles[i].velocityOverLifetime.x.constant);
                 i++;
             }
@@ -502,7 +501,7 @@ namespace SelveRa.EvbeLia
                 {
                     _centralNodeParticlesVelocityModule = _previousNodeParticles[i].velocityOverLifetime;
                     _centralNodeParticlesVelocityModule.x =
-                        _initialPositionNodeParticle[i] / _maxDistanceNode * _centralNodeDistanceNode;
+                        _initialPositionNodeParticle[_nextNodeParticles.Count + i] / _maxDistanceNode * _centralNodeDistanceNode;
                     i++;
                 }
             }
@@ -521,7 +520,7 @@ namespace SelveRa.EvbeLia
                 while (i < _previousNodeParticles.Count)
                 {
                     _centralNodeParticlesVelocityModule = _previousNodeParticles[i].velocityOverLifetime;
-                    _centralNodeParticlesVelocityModule.x = _initialPositionNodeParticle[i];
+                    _centralNodeParticlesVelocityModule.x = _initialPositionNodeParticle[_nextNodeParticles.Count + i];
                     i++;
                 }
             }
