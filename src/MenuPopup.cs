@@ -131,7 +131,7 @@ namespace SelveRa.EvbeLia
 
             // Runs once the final fade ends: with default times 0.5 + 0.4 + 0.4 + 0.2 = 1.5
             // seconds after hiding starts.
-            _openSequence.OnComplete(() => { HideMenu(nextMenu); HideDel.Invoke(); });
+            _openSequence.OnComplete(() => { HideMenu(nextMenu); HideDel?.Invoke(); });
 
             _openSequence.Play().SetUpdate(true);
 

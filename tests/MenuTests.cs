@@ -1,0 +1,271 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Xml;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+using static Host.MasterScene;
+
+namespace SelveRa.EvbeLia.Tests
+{
+    /// <summary>J8 pause, J9 settings, J10 localisation, J11 logs, J12 statistics, J13 credits.</summary>
+    public class MenuTests : GameTest
+    {
+        // ------------------------------------------------------------------ J8 pause
+
+        [Fact]
+        public void EscapeOnTheKeyboardPausesTheGameAndContinueResumesIt()
+        {
+            Boot();
+            PauseMenu pause = Object.FindObjectOfType<PauseMenu>(true);
+            FillScene(pause);
+            // SetupGameCoroutine's state change (the rest of the level start needs the player prefab).
+            GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
+
+            InputSystem.Press("<Keyboard>/escape");
+            RunFrames(2);
+            Assert.Equal(GameStatus.GameStates.Pause, GameManager.Instance.GameState.CurrentState);
+            Assert.Equal(0f, Time.timeScale);
+            Assert.True(pause.gameObject.activeSelf);
+
+            InputSystem.Release("<Keyboard>/escape");
+            RunFrames(2);
+            pause.Continue();
+            Assert.Equal(GameStatus.GameStates.Play, GameManager.Instance.GameState.CurrentState);
+            Assert.Equal(1f, Time.timeScale);
+            RunUntil(() => !pause.gameObject.activeSelf, 120);
+        }
+
+        // ------------------------------------------------------------------ J9 settings
+
+        [Fact]
+        public void SettingsMenusApplyTheirValuesAndKeepThemInTheGeneralSave()
+        {
+            Boot();
+            SettingsMenu settings = Make<SettingsMenu>("Settings", null, false);
+            AudioMenu audio = Make<AudioMenu>("Audio", m => Set(m, "_optionsMenu", settings), false);
+            VideoMenu video = Make<VideoMenu>("Video", m => Set(m, "_optionsMenu", settings), false);
+            LanguageMenu language = Make<LanguageMenu>("Language", m => Set(m, "_optionsMenu", settings), false);
+            Set(settings, "_audioMenu", audio);
+            Set(settings, "_videoMenu", video);
+            Set(settings, "_languageMenu", language);
+            Slider master = Field<Slider>(audio, "_masterVolumeSlider");
+            master.onValueChanged.AddListener(_ => audio.ChangeMasterVolume(master));
+            Slider gamma = Field<Slider>(video, "_gammaSlider");
+            gamma.onValueChanged.AddListener(_ => video.ChangeBrightness(gamma));
+            settings.ShowMenu();
+
+            Open(settings, settings.GoToAudioMenu, audio);
+            master.value = 0.3f;
+            RunFrames(1);
+            FMODUnity.RuntimeManager.GetBus("bus:/Master").getVolume(out float live);
+            Assert.Equal(0.3f, live);
+            Open(audio, audio.BackToOptions, settings);
+
+            Open(settings, settings.GoToVideoMenu, video);
+            bool grain = GameManager.Instance.GetGrainSettings(), vsync = GameManager.Instance.GetVSyncSettings();
+            video.ChangeGrainSetting();
+            video.ChangeVSyncSetting();
+            video.ChangeSpeedrunSetting();
+            Assert.Equal(vsync ? 0 : 1, QualitySettings.vSyncCount);
+            gamma.value = 0.8f;
+            Open(video, video.BackToOptions, settings);
+
+            Open(settings, settings.GoToLanguageMenu, language);
+            language.ChangeLanguage((int)SettingsStatus.Language.de);
+            WaitForSaves();
+
+            EngineLoop.Reset();
+            Boot();
+            GeneralSave save = Object.FindObjectOfType<FileManagement>().GeneralSaveData;
+            Assert.Equal(0.3f, save.MasterVolume);
+            Assert.Equal(!grain, save.GrainEffect);
+            Assert.Equal(!vsync, save.VSync);
+            Assert.True(save.SpeedrunSetting);
+            Assert.Equal(0.8f, save.GammaValue);
+            Assert.Equal(SettingsStatus.Language.de, GameManager.Instance.CurrentLanguage);
+            FMODUnity.RuntimeManager.GetBus("bus:/Master").getVolume(out live);
+            Assert.Equal(0.3f, live);
+        }
+
+        [Fact]
+        public void RebindingToATakenKeySwapsTheKeysAndTheSecretFreeKeyIsRefused()
+        {
+            Boot();
+            ActionButtonImage jump = Make<ActionButtonImage>("Jump", b => b.Action = InputStatus.InputActions.JUMP);
+            ActionButtonImage activate = Make<ActionButtonImage>("Activate", b => b.Action = InputStatus.InputActions.ACTIVATE);
+            KeyboardMenu menu = Make<KeyboardMenu>("Keyboard", m => Set(m, "_actionButtonImages",
+                new System.Collections.Generic.List<ActionButtonImage> { jump, activate }), false);
+            menu.ShowMenu();
+            RunFrames(2);
+            Button jumpButton = jump.gameObject.AddComponent<Button>();
+
+            Rebind(menu, jump, jumpButton, "<Keyboard>/e");
+            Assert.Equal("<Keyboard>/e", KeyOf(InputStatus.InputActions.JUMP));
+            Assert.Equal("<Keyboard>/space", KeyOf(InputStatus.InputActions.ACTIVATE));
+            WaitForSaves();
+            Assert.Equal(2, GameManager.Instance.GetInputBinding().Count);
+
+            GameObject secret = Field<GameObject>(menu, "_secretScreen");
+            secret.SetActive(false);
+            Rebind(menu, jump, jumpButton, "<Keyboard>/x");
+            Assert.True(secret.activeSelf);
+            Assert.Equal("<Keyboard>/e", KeyOf(InputStatus.InputActions.JUMP));
+
+            GameManager.Instance.UnlockFreeButton();
+            Rebind(menu, jump, jumpButton, "<Keyboard>/x");
+            Assert.Equal("<Keyboard>/x", KeyOf(InputStatus.InputActions.JUMP));
+            Assert.Equal("<Keyboard>/e", KeyOf(InputStatus.InputActions.FREE));
+        }
+
+        [Fact]
+        public void DeletingSaveDataClearsProgressAndBindingsButKeepsTheSettings()
+        {
+            Boot();
+            GameManager game = GameManager.Instance;
+            FileManagement files = Object.FindObjectOfType<FileManagement>();
+            files.CreateCampaignFile(true);
+            game.ChangeLanguage(SettingsStatus.Language.fr);
+            game.ChangeAudioSettings(0.4f, 0.5f, 0.6f);
+            game.UnlockLog(3);
+            game.UnlockFreeButton();
+            InputDeviceManager.Instance.BindNewKeyToAction(InputStatus.InputActions.JUMP, InputStatus.InputDevice.Keyboard, "<Keyboard>/k");
+            game.SaveKeyBinding();
+
+            SettingsMenu settings = Make<SettingsMenu>("Settings", null, false);
+            ConfirmMenu confirm = Make<ConfirmMenu>("Confirm", null, false);
+            Set(settings, "_confirmMenu", confirm);
+            settings.ShowMenu();
+            RunFrames(2);
+            settings.DeleteSaveDataFileData();
+            RunFrames(120);
+            confirm.SetYes();
+            Assert.True(game.HasCampaignFile());
+            RunFrames(120);
+            confirm.SetYes();
+            RunUntil(() => !confirm.gameObject.activeSelf, 300);
+            WaitForSaves();
+
+            EngineLoop.Reset();
+            Boot();
+            game = GameManager.Instance;
+            Assert.False(game.HasCampaignFile());
+            Assert.False(File.Exists(Path.Combine(SaveFolder, "CampaignSave.save")));
+            Assert.Equal(0, game.GetUnlockedLogs());
+            Assert.False(game.IsFreeButtonUnlocked());
+            Assert.Empty(game.GetInputBinding());
+            Assert.Equal(SettingsStatus.Language.fr, game.CurrentLanguage);
+            Assert.Equal(0.6f, game.GetVFXVolume());
+        }
+
+        // ------------------------------------------------------------------ J10 localisation
+
+        [Fact]
+        public void MenuTextFollowsTheLanguageWithItsFont()
+        {
+            Boot();
+            var korean = ScriptableObject.CreateInstance<TMP_FontAsset>();
+            Set(UITextsManager.Instance, "_fontForLanguages", new System.Collections.Generic.List<UITextsManager.FontForLanguage>
+                { new UITextsManager.FontForLanguage { Language = SettingsStatus.Language.kr, Font = korean } });
+            TextMeshProUGUI label = Make<TextUIElementV2>("Settings label", t => t.SetKeyText(UIIdMenuTexts.Keys.SETTINGS)).GetComponent<TextMeshProUGUI>();
+            Assert.Equal("Settings", label.text);
+
+            GameManager.Instance.ChangeLanguage(SettingsStatus.Language.it);
+            Assert.Equal(UITextsManager.Instance.GetTextMenu("SETTINGS", SettingsStatus.Language.it), label.text);
+            Assert.NotEqual("Settings", label.text);
+            GameManager.Instance.ChangeLanguage(SettingsStatus.Language.kr);
+            Assert.Same(korean, label.font);
+        }
+
+        // ------------------------------------------------------------------ builders
+
+        /// <summary>Clicks `go` on `from` and runs until `to` is open and takes input.</summary>
+        static void Open(Menu from, Action go, Menu to)
+        {
+            RunUntil(() => !from.IsJustOpened(), 60);
+            go();
+            RunUntil(() => to.gameObject.activeSelf && !to.IsJustOpened() && !from.gameObject.activeSelf, 300);
+        }
+
+        /// <summary>Clicks the action's button (StartNewBinding) and presses `key` on the keyboard.</summary>
+        static void Rebind(KeyboardMenu menu, ActionButtonImage action, Button button, string key)
+        {
+            UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(button.gameObject);
+            menu.StartNewBinding(action);
+            InputSystem.Press(key);
+            RunFrames(2);
+            InputSystem.Release(key);
+            RunFrames(2);
+        }
+
+        static string KeyOf(InputStatus.InputActions action)
+        {
+            InputDeviceManager.Instance.GetKeyBinding(action, InputStatus.InputDevice.Keyboard, out InputBinding binding, out _);
+            return binding.effectivePath;
+        }
+
+        static T Field<T>(object target, string name)
+        {
+            for (Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                if (f != null) return (T)f.GetValue(target);
+            }
+            throw new MissingFieldException(target.GetType().Name, name);
+        }
+
+        /// <summary>
+        /// Builds a UI object with T as a scene would hold it: inactive until its fields are set,
+        /// missing art and parts as blank placeholders, then `setup`, then woken.
+        /// </summary>
+        static T Make<T>(string name, Action<T> setup = null, bool active = true) where T : Component
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            go.AddComponent<RectTransform>();
+            if (typeof(TextUIElementV2).IsAssignableFrom(typeof(T))) go.AddComponent<TextMeshProUGUI>();
+            T c = go.AddComponent<T>();
+            if (c is Menu) Set(c, "_menu", go);
+            FillScene(c);
+            setup?.Invoke(c);
+            go.SetActive(active);
+            return c;
+        }
+
+        /// <summary>Gives every unset serialized field of a game component a blank placeholder (menus excepted).</summary>
+        static void FillScene(Component c, int depth = 0)
+        {
+            for (Type t = c.GetType(); t != null && t.Assembly == typeof(GameManager).Assembly; t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
+                    if (f.GetValue(c) is object v && !(v is Object o && o == null)) continue;
+                    Type ft = f.FieldType;
+                    if (ft == typeof(string)) f.SetValue(c, "");
+                    else if (ft == typeof(Sprite)) f.SetValue(c, Sprite.CreatePlaceholder(f.Name));
+                    else if (ft == typeof(GameObject)) f.SetValue(c, Child(c, f.Name));
+                    else if (typeof(Component).IsAssignableFrom(ft) && !ft.IsAbstract && !typeof(Menu).IsAssignableFrom(ft)
+                             && (ft.Assembly != typeof(GameManager).Assembly || depth < 2))
+                    {
+                        GameObject child = Child(c, f.Name);
+                        if (typeof(TextUIElementV2).IsAssignableFrom(ft)) child.AddComponent<TextMeshProUGUI>();
+                        Component part = child.GetComponent(ft) ?? child.AddComponent(ft);
+                        if (ft.Assembly == typeof(GameManager).Assembly) FillScene(part, depth + 1);
+                        f.SetValue(c, part);
+                    }
+                }
+        }
+
+        static GameObject Child(Component parent, string name)
+        {
+            var go = new GameObject(name);
+            go.AddComponent<RectTransform>();
+            go.transform.SetParent(parent.transform, false);
+            return go;
+        }
+    }
+}
