@@ -805,7 +805,7 @@ namespace SelveRa.EvbeLia
             // Logs are ignored while a loading screen is up, so the game is not paused under it.
             if (_loadingScreen.IsShowingScreen) { return; }
             GameManager.Instance.PauseGame();
-            _logMenu.SetLog(eventType.LogNode);
+            _logMenu.SetLog(eventType.LogNode, false);
             _logMenu.ShowMenu();
             ShowFrameMenuLines(_frameMenuLinesFadeTime, false);
             HideMenuGrid(_frameMenuLinesFadeTime);

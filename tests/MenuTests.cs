@@ -21,8 +21,7 @@ namespace SelveRa.EvbeLia.Tests
         public void EscapeOnTheKeyboardPausesTheGameAndContinueResumesIt()
         {
             Boot();
-            PauseMenu pause = Object.FindObjectOfType<PauseMenu>(true);
-            FillScene(pause);
+            PauseMenu pause = Object.FindObjectOfType<PauseMenu>();
             // SetupGameCoroutine's state change (the rest of the level start needs the player prefab).
             GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
 
@@ -30,14 +29,14 @@ namespace SelveRa.EvbeLia.Tests
             RunFrames(2);
             Assert.Equal(GameStatus.GameStates.Pause, GameManager.Instance.GameState.CurrentState);
             Assert.Equal(0f, Time.timeScale);
-            Assert.True(pause.gameObject.activeSelf);
+            Assert.True(Shown(pause));
 
             InputSystem.Release("<Keyboard>/escape");
             RunFrames(2);
             pause.Continue();
             Assert.Equal(GameStatus.GameStates.Play, GameManager.Instance.GameState.CurrentState);
             Assert.Equal(1f, Time.timeScale);
-            RunUntil(() => !pause.gameObject.activeSelf, 120);
+            RunUntil(() => !Shown(pause), 120);
         }
 
         // ------------------------------------------------------------------ J9 settings
@@ -46,10 +45,10 @@ namespace SelveRa.EvbeLia.Tests
         public void SettingsMenusApplyTheirValuesAndKeepThemInTheGeneralSave()
         {
             Boot();
-            SettingsMenu settings = Make<SettingsMenu>("Settings", null, false);
-            AudioMenu audio = Make<AudioMenu>("Audio", m => Set(m, "_optionsMenu", settings), false);
-            VideoMenu video = Make<VideoMenu>("Video", m => Set(m, "_optionsMenu", settings), false);
-            LanguageMenu language = Make<LanguageMenu>("Language", m => Set(m, "_optionsMenu", settings), false);
+            SettingsMenu settings = Make<SettingsMenu>("Settings", null);
+            AudioMenu audio = Make<AudioMenu>("Audio", m => Set(m, "_optionsMenu", settings));
+            VideoMenu video = Make<VideoMenu>("Video", m => Set(m, "_optionsMenu", settings));
+            LanguageMenu language = Make<LanguageMenu>("Language", m => Set(m, "_optionsMenu", settings));
             Set(settings, "_audioMenu", audio);
             Set(settings, "_videoMenu", video);
             Set(settings, "_languageMenu", language);
@@ -99,7 +98,7 @@ namespace SelveRa.EvbeLia.Tests
             ActionButtonImage jump = Make<ActionButtonImage>("Jump", b => b.Action = InputStatus.InputActions.JUMP);
             ActionButtonImage activate = Make<ActionButtonImage>("Activate", b => b.Action = InputStatus.InputActions.ACTIVATE);
             KeyboardMenu menu = Make<KeyboardMenu>("Keyboard", m => Set(m, "_actionButtonImages",
-                new System.Collections.Generic.List<ActionButtonImage> { jump, activate }), false);
+                new System.Collections.Generic.List<ActionButtonImage> { jump, activate }));
             menu.ShowMenu();
             RunFrames(2);
             Button jumpButton = jump.gameObject.AddComponent<Button>();
@@ -136,8 +135,8 @@ namespace SelveRa.EvbeLia.Tests
             InputDeviceManager.Instance.BindNewKeyToAction(InputStatus.InputActions.JUMP, InputStatus.InputDevice.Keyboard, "<Keyboard>/k");
             game.SaveKeyBinding();
 
-            SettingsMenu settings = Make<SettingsMenu>("Settings", null, false);
-            ConfirmMenu confirm = Make<ConfirmMenu>("Confirm", null, false);
+            SettingsMenu settings = Make<SettingsMenu>("Settings", null);
+            ConfirmMenu confirm = Make<ConfirmMenu>("Confirm", null);
             Set(settings, "_confirmMenu", confirm);
             settings.ShowMenu();
             RunFrames(2);
@@ -147,7 +146,7 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(game.HasCampaignFile());
             RunFrames(120);
             confirm.SetYes();
-            RunUntil(() => !confirm.gameObject.activeSelf, 300);
+            RunUntil(() => !Shown(confirm), 300);
             WaitForSaves();
 
             EngineLoop.Reset();
@@ -181,6 +180,50 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Same(korean, label.font);
         }
 
+        // ------------------------------------------------------------------ J11 logs
+
+        [Fact]
+        public void APickedUpLogIsUnlockedShownOverThePausedGameAndReturnResumes()
+        {
+            Boot();
+            LogMenu log = Object.FindObjectOfType<LogMenu>();
+            FillScene(log);
+            Set(log, "_pageButtonPrefab", Make<UIPageLogButton>("PageButton", null, false).gameObject);
+            Menu logs = Make<Menu>("Logs", null);
+            Set(log, "_logsMenu", logs);
+            GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
+
+            // What LoreContainer (list 1, index 2) does once Seven has picked it up.
+            GameManager.Instance.UnlockLog(2);
+            UIEvents.DisplayLogEvent.Trigger(LoadLog(1, 2));
+            Assert.Equal(GameStatus.GameStates.Pause, GameManager.Instance.GameState.CurrentState);
+            Assert.True(Shown(log));
+            Assert.Equal("LOG 02", Field<TextMeshProUGUI>(log, "_logNumber").text);
+
+            RunUntil(() => !log.IsJustOpened(), 60);
+            InputSystem.Press("<Keyboard>/backspace");
+            RunUntil(() => !Shown(log), 120);
+            Assert.Equal(GameStatus.GameStates.Play, GameManager.Instance.GameState.CurrentState);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.True(GameManager.Instance.IsLogUnlocked(2));
+
+            // Its own back control closes a picked-up log without opening the logs list.
+            InputSystem.Release("<Keyboard>/backspace");
+            UIEvents.DisplayLogEvent.Trigger(LoadLog(1, 2));
+            RunUntil(() => !log.IsJustOpened(), 60);
+            log.BackToLogsMenu();
+            RunUntil(() => !Shown(log), 120);
+            Assert.False(Shown(logs));
+        }
+
+        /// <summary>A log node as LoreContainer and UILogButton load it.</summary>
+        static XmlNode LoadLog(int list, int index)
+        {
+            var xml = new XmlDocument();
+            xml.LoadXml(Resources.Load<TextAsset>("Logs/liv-" + list + "-" + GameManager.Instance.CurrentLanguage).text);
+            return xml.SelectSingleNode("/log-list/log[@index='" + index + "']");
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>Clicks `go` on `from` and runs until `to` is open and takes input.</summary>
@@ -188,7 +231,7 @@ namespace SelveRa.EvbeLia.Tests
         {
             RunUntil(() => !from.IsJustOpened(), 60);
             go();
-            RunUntil(() => to.gameObject.activeSelf && !to.IsJustOpened() && !from.gameObject.activeSelf, 300);
+            RunUntil(() => Shown(to) && !to.IsJustOpened() && !Shown(from), 300);
         }
 
         /// <summary>Clicks the action's button (StartNewBinding) and presses `key` on the keyboard.</summary>
@@ -201,6 +244,8 @@ namespace SelveRa.EvbeLia.Tests
             InputSystem.Release(key);
             RunFrames(2);
         }
+
+        static bool Shown(Menu menu) => Field<GameObject>(menu, "_menu").activeSelf;
 
         static string KeyOf(InputStatus.InputActions action)
         {
@@ -229,7 +274,12 @@ namespace SelveRa.EvbeLia.Tests
             go.AddComponent<RectTransform>();
             if (typeof(TextUIElementV2).IsAssignableFrom(typeof(T))) go.AddComponent<TextMeshProUGUI>();
             T c = go.AddComponent<T>();
-            if (c is Menu) Set(c, "_menu", go);
+            if (c is Menu)
+            {
+                GameObject panel = Child(c, "Panel");
+                panel.SetActive(false);
+                Set(c, "_menu", panel);
+            }
             FillScene(c);
             setup?.Invoke(c);
             go.SetActive(active);
