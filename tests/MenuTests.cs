@@ -216,6 +216,49 @@ namespace SelveRa.EvbeLia.Tests
             Assert.False(Shown(logs));
         }
 
+        [Fact]
+        public void TheLogsMenuOpensOnlyUnlockedLogsAndTheirPagesTurn()
+        {
+            Boot();
+            Object.FindObjectOfType<FileManagement>().GeneralSaveData.UnlockedLevels.Add(2);
+            GameManager.Instance.UnlockLog(2);
+            LogMenu log = Make<LogMenu>("Log", m => Set(m, "_pageButtonPrefab", Make<UIPageLogButton>("PageButton", null, false).gameObject));
+            LogsMenu logs = null;
+            UILogButton first = Make<UILogButton>("Log 1", b => { Set(b, "_index", 1); Set(b, "_logsMenu", logs); }, false);
+            UILogButton second = Make<UILogButton>("Log 2", b => Set(b, "_index", 2), false);
+            UIMapButton level2 = Make<UIMapButton>("LV1", b => Set(b, "_levelIndex", 2));
+            UIMap map = Make<UIMap>("Map", m => Set(m, "_mapHotspots", new System.Collections.Generic.List<Image>
+                { Make<Image>("LV0"), Make<Image>("LV1") }));
+            logs = Make<LogsMenu>("Logs", m =>
+            {
+                Set(m, "_logMenu", log);
+                Set(m, "_selectorButtons", new System.Collections.Generic.List<UIButtonMenu> { level2 });
+                Set(m, "_logButtons", new System.Collections.Generic.List<UILogButton> { first, second });
+                Set(m, "_selectionImages", new System.Collections.Generic.List<Image>());
+            });
+            Set(first, "_logsMenu", logs);
+            Set(second, "_logsMenu", logs);
+            Set(log, "_logsMenu", logs);
+
+            logs.ShowMenu();
+            RunFrames(30);
+            Assert.Equal(1f, Field<System.Collections.Generic.List<Image>>(map, "_mapHotspots")[1].color.a, 1);
+            first.ReadLog();
+            RunFrames(60);
+            Assert.False(Shown(log));
+            second.ReadLog();
+            RunUntil(() => Shown(log) && !Shown(logs), 120);
+            TextMeshProUGUI text = Field<TextMeshProUGUI>(log, "_logText");
+            Assert.Equal("LOG 02", Field<TextMeshProUGUI>(log, "_logNumber").text);
+
+            RunUntil(() => !Field<bool>(log, "_changingText"), 300);
+            Assert.Contains("page 1", text.text);
+            InputSystem.Press("<Keyboard>/e");
+            RunFrames(2);
+            RunUntil(() => !Field<bool>(log, "_changingText"), 300);
+            Assert.Contains("page 2", text.text);
+        }
+
         /// <summary>A log node as LoreContainer and UILogButton load it.</summary>
         static XmlNode LoadLog(int list, int index)
         {
