@@ -22,8 +22,7 @@ namespace SelveRa.EvbeLia.Tests
         {
             Boot();
             PauseMenu pause = Object.FindObjectOfType<PauseMenu>();
-            // SetupGameCoroutine's state change (the rest of the level start needs the player prefab).
-            GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
+            StartPlaying();
 
             InputSystem.Press("<Keyboard>/escape");
             RunFrames(2);
@@ -37,6 +36,29 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(GameStatus.GameStates.Play, GameManager.Instance.GameState.CurrentState);
             Assert.Equal(1f, Time.timeScale);
             RunUntil(() => !Shown(pause), 120);
+        }
+
+        [Fact]
+        public void PauseMenuMainMenuSavesTheRunAndLeavesThePause()
+        {
+            Boot();
+            PauseMenu pause = Object.FindObjectOfType<PauseMenu>();
+            StartPlaying();
+            LevelManager.Instance.AddKillsStats(2);
+            InputSystem.Press("<Keyboard>/escape");
+            RunUntil(() => Shown(pause) && !pause.IsJustOpened(), 60);
+
+            pause.GoToMainMenu();
+            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.MainMenu, 300);
+            Assert.Equal(1f, Time.timeScale);
+            RunUntil(() => !Shown(pause), 120);
+            WaitForSaves();
+
+            EngineLoop.Reset();
+            Boot();
+            var stats = new GeneralSave.GameStatistics();
+            GameManager.Instance.GetGeneralStats(ref stats);
+            Assert.Equal(2, stats.Kills);
         }
 
         // ------------------------------------------------------------------ J9 settings
@@ -161,6 +183,43 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(0.6f, game.GetVFXVolume());
         }
 
+        // ------------------------------------------------------------------ J12 statistics
+
+        [Fact]
+        public void PlayStatisticsGoToTheRunAndTheGeneralSaveAndTheMenuShowsThem()
+        {
+            Boot();
+            StartPlaying();
+            RunFrames(60);
+            LevelManager level = LevelManager.Instance;
+            level.AddKillsStats(2);
+            level.AddToreroJumpsStats(3);
+            level.AddTotalDistanceStats(42.5f);
+            Assert.Equal(2, level.TempStats.Kills);
+            Assert.Equal(3, level.TempStats.ToreroJumps);
+            Assert.InRange(level.TempStats.TotalTime, 0.9f, 1.1f);
+            var stats = new GeneralSave.GameStatistics();
+            Assert.True(GameManager.Instance.GetGeneralStats(ref stats));
+            Assert.Equal(2, stats.Kills);
+            Assert.Equal(42.5f, stats.TotalDistance);
+            Assert.Equal(level.TempStats.TotalTime, stats.TotalTime);
+
+            StatisticsMenu menu = Make<StatisticsMenu>("Statistics", m =>
+            {
+                Set(Field<TextUIElementV2Progressive>(m, "_generalText"), "_buildOnStart", false);
+                Set(Field<TextUIElementV2Progressive>(m, "_campaignText"), "_buildOnStart", false);
+            });
+            menu.ShowMenu();
+            TextUIElementV2Progressive general = Field<TextUIElementV2Progressive>(menu, "_generalText");
+            RunFrames(2);
+            Assert.Equal(TextUIElementV2Progressive.Status.Building, general.State);
+            string shown = Field<string>(general, "_originalText");   // the text being written out
+            Assert.Contains(UITextsManager.Instance.GetTextMenu("KILLS") + ": 2", shown);
+            Assert.Contains(UITextsManager.Instance.GetTextMenu("TORERO_JUMPS") + ": 3", shown);
+            Assert.Contains(UITextsManager.Instance.GetTextMenu("TOTAL_DISTANCE") + ": 42m", shown);
+            Assert.Contains(UITextsManager.Instance.GetTextMenu("TOTAL_TIME") + ": 00:00:0", shown);
+        }
+
         // ------------------------------------------------------------------ J10 localisation
 
         [Fact]
@@ -191,7 +250,7 @@ namespace SelveRa.EvbeLia.Tests
             Set(log, "_pageButtonPrefab", Make<UIPageLogButton>("PageButton", null, false).gameObject);
             Menu logs = Make<Menu>("Logs", null);
             Set(log, "_logsMenu", logs);
-            GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
+            StartPlaying();
 
             // What LoreContainer (list 1, index 2) does once Seven has picked it up.
             GameManager.Instance.UnlockLog(2);
@@ -268,6 +327,17 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         // ------------------------------------------------------------------ builders
+
+        /// <summary>
+        /// What SetupGameCoroutine does for level 2 short of the player and its scenes (the player
+        /// prefab is not built yet): the level, its pools, state Play.
+        /// </summary>
+        static void StartPlaying()
+        {
+            LevelManager.Instance.ActualLevel = 2;
+            LevelManager.Instance.SetupLevelObjectPoolers(Object.FindObjectOfType<ScenesList>().GetLevelPoolers(2));
+            GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
+        }
 
         /// <summary>Clicks `go` on `from` and runs until `to` is open and takes input.</summary>
         static void Open(Menu from, Action go, Menu to)
