@@ -220,6 +220,76 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Contains(UITextsManager.Instance.GetTextMenu("TOTAL_TIME") + ": 00:00:0", shown);
         }
 
+        // ------------------------------------------------------------------ J13 credits
+
+        [Fact]
+        public void CreditsScrollThroughTheZonesAndFlickerAwayAndBackOnHeldButtons()
+        {
+            Boot();
+            TextMeshProUGUI name = null, role = null;
+            CreditsMenu credits = Make<CreditsMenu>("Credits", m =>
+            {
+                RectTransform container = Field<RectTransform>(m, "_container");
+                role = Make<TextMeshProUGUI>("Role");
+                name = Make<TextMeshProUGUI>("Name");
+                role.transform.SetParent(container, false);
+                name.transform.SetParent(container, false);
+                Set(m, "_roles", new System.Collections.Generic.List<TextMeshProUGUI> { role });
+                Set(m, "_names", new System.Collections.Generic.List<TextMeshProUGUI> { name });
+                foreach (string zone in new[] { "_fadeInZone", "_fadeOutZone" })
+                {
+                    RectTransform z = Field<RectTransform>(m, zone);
+                    z.sizeDelta = new Vector2(100f, 200f);
+                    z.pivot = new Vector2(0.5f, 0f);
+                    z.position = new Vector3(0f, zone == "_fadeInZone" ? 0f : 600f, 0f);
+                }
+                Set(m, "_velocity", 100f);
+                Set(m, "_flickerDelay", 0.25f);
+                Set(m, "_flickerTime", 0.25f);
+            });
+            credits.ShowMenu();
+            RunFrames(60);                                   // the container rises 100 into the fade-in zone
+            Assert.True(role.alpha > 0.9f && name.alpha > 0.9f);
+
+            InputSystem.Press("<Mouse>/leftButton");         // EquipmentButton1 held: the names flicker out
+            RunFrames(60);
+            InputSystem.Release("<Mouse>/leftButton");
+            RunFrames(5);
+            Assert.Equal(0f, name.alpha);
+            Assert.True(role.alpha > 0.9f);
+
+            InputSystem.Press("<Mouse>/rightButton");        // EquipmentButton2 held: they come back
+            RunFrames(60);
+            InputSystem.Release("<Mouse>/rightButton");
+            RunFrames(5);
+            Assert.True(name.alpha > 0.9f);
+
+            RunUntil(() => !Field<bool>(credits, "_activeScrolling"), 900);   // past the fade-out zone
+            Assert.True(role.rectTransform.position.y > 800f);
+            Assert.True(role.alpha < 0.1f && name.alpha < 0.1f);
+        }
+
+        [Fact]
+        public void ClickingACreditsLinkOpensItsId()
+        {
+            Boot();
+            TextMeshProUGUI text = null;
+            HyperlinkText link = Make<HyperlinkText>("Link", h =>
+            {
+                text = h.GetComponent<TextMeshProUGUI>();
+                text.rectTransform.sizeDelta = new Vector2(200f, 40f);
+                text.text = "Music <link=\"https://example.org/music\">here</link>";
+                Set(h, "pTextMeshPro", text);
+            });
+            Application.OpenedURLs.Clear();
+            Input.SetMousePosition(new Vector3(-90f, 0f, 0f));     // over "Music"
+            link.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+            Assert.Empty(Application.OpenedURLs);
+            Input.SetMousePosition(new Vector3(90f, 0f, 0f));      // over "here"
+            link.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+            Assert.Equal(new[] { "https://example.org/music" }, Application.OpenedURLs);
+        }
+
         // ------------------------------------------------------------------ J10 localisation
 
         [Fact]
