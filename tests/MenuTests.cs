@@ -61,6 +61,41 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(2, stats.Kills);
         }
 
+        [Fact]
+        public void PauseSubmenusKeepTheGamePausedAndComeBackToThePauseMenu()
+        {
+            Boot();
+            PauseMenu pause = Object.FindObjectOfType<PauseMenu>();
+            SettingsMenu settings = Make<SettingsMenu>("Settings", m => Set(m, "_mainMenu", pause));
+            Menu logs = Make<Menu>("Logs");
+            ConfirmMenu confirm = Make<ConfirmMenu>("Confirm");
+            Set(pause, "_settingsMenu", settings);
+            Set(pause, "_logsMenu", logs);
+            Set(pause, "_confirmMenu", confirm);
+            StartPlaying();
+            InputSystem.Press("<Keyboard>/escape");
+            RunUntil(() => Shown(pause) && !pause.IsJustOpened(), 60);
+            InputSystem.Release("<Keyboard>/escape");
+
+            Open(pause, pause.GoToSettings, settings);
+            InputSystem.Press("<Keyboard>/backspace");          // Return in the settings goes back
+            RunUntil(() => Shown(pause) && !Shown(settings), 120);
+            InputSystem.Release("<Keyboard>/backspace");
+            Assert.Equal(GameStatus.GameStates.Pause, GameManager.Instance.GameState.CurrentState);
+
+            Open(pause, pause.GoToLogs, logs);
+            Assert.Equal(0f, Time.timeScale);
+
+            Open(logs, () => logs.HideMenuWithDelay(pause), pause);
+            pause.RestartLevel();
+            RunUntil(() => Shown(confirm), 60);
+            RunFrames(120);
+            confirm.SetNo();
+            RunUntil(() => !Shown(confirm), 300);
+            Assert.Equal(GameStatus.GameStates.Pause, GameManager.Instance.GameState.CurrentState);
+            Assert.True(Shown(pause));
+        }
+
         // ------------------------------------------------------------------ J9 settings
 
         [Fact]
