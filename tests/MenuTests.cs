@@ -179,6 +179,50 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void GamepadRebindingSwapsButtonsAndRefusesTheSecretFreeButton()
+        {
+            Boot();
+            InputSystem.AddDevice<Gamepad>("XInputControllerWindows");
+            RunFrames(2);
+            InputDeviceManager.Instance.LastInputDeviceUsed(Gamepad.current);   // the pad was used last
+            Assert.Equal(InputStatus.InputDevice.Xbox, InputDeviceManager.Instance.CurrentInputDevice);
+            ActionButtonImage jump = Make<ActionButtonImage>("Jump", b => b.Action = InputStatus.InputActions.JUMP);
+            ActionButtonImage activate = Make<ActionButtonImage>("Activate", b => b.Action = InputStatus.InputActions.ACTIVATE);
+            GamepadMenu menu = Make<GamepadMenu>("Gamepad", m => Set(m, "_actionButtonImages",
+                new System.Collections.Generic.List<ActionButtonImage> { jump, activate }));
+            menu.ShowMenu();
+            RunFrames(2);
+            Button jumpButton = jump.gameObject.AddComponent<Button>();
+
+            UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(jumpButton.gameObject);
+            menu.StartNewBinding(jump);
+            Press("<Gamepad>/buttonNorth");
+            Assert.Equal("<Gamepad>/buttonNorth", PadKeyOf(InputStatus.InputActions.JUMP));
+            Assert.Equal("<Gamepad>/buttonSouth", PadKeyOf(InputStatus.InputActions.ACTIVATE));
+
+            GameObject secret = Field<GameObject>(menu, "_secretScreen");
+            secret.SetActive(false);
+            menu.StartNewBinding(jump);
+            Press("<Gamepad>/leftShoulder");
+            Assert.True(secret.activeSelf);
+            Assert.Equal("<Gamepad>/buttonNorth", PadKeyOf(InputStatus.InputActions.JUMP));
+        }
+
+        static void Press(string control)
+        {
+            InputSystem.Press(control);
+            RunFrames(2);
+            InputSystem.Release(control);
+            RunFrames(2);
+        }
+
+        static string PadKeyOf(InputStatus.InputActions action)
+        {
+            InputDeviceManager.Instance.GetKeyBinding(action, InputStatus.InputDevice.Gamepad, out InputBinding binding, out _);
+            return binding.effectivePath;
+        }
+
+        [Fact]
         public void DeletingSaveDataClearsProgressAndBindingsButKeepsTheSettings()
         {
             Boot();
