@@ -12,7 +12,7 @@ using static Host.MasterScene;
 
 namespace SelveRa.EvbeLia.Tests
 {
-    /// <summary>J8 pause, J9 settings, J10 localisation, J11 logs, J12 statistics, J13 credits.</summary>
+    /// <summary>J8 pause, J10 localisation, J11 logs, J12 statistics, J13 credits (J9 in SettingsTests); the menu builders.</summary>
     public class MenuTests : GameTest
     {
         // ------------------------------------------------------------------ J8 pause
@@ -94,172 +94,6 @@ namespace SelveRa.EvbeLia.Tests
             RunUntil(() => !Shown(confirm), 300);
             Assert.Equal(GameStatus.GameStates.Pause, GameManager.Instance.GameState.CurrentState);
             Assert.True(Shown(pause));
-        }
-
-        // ------------------------------------------------------------------ J9 settings
-
-        [Fact]
-        public void SettingsMenusApplyTheirValuesAndKeepThemInTheGeneralSave()
-        {
-            Boot();
-            SettingsMenu settings = Make<SettingsMenu>("Settings", null);
-            AudioMenu audio = Make<AudioMenu>("Audio", m => Set(m, "_optionsMenu", settings));
-            VideoMenu video = Make<VideoMenu>("Video", m => Set(m, "_optionsMenu", settings));
-            LanguageMenu language = Make<LanguageMenu>("Language", m => Set(m, "_optionsMenu", settings));
-            Set(settings, "_audioMenu", audio);
-            Set(settings, "_videoMenu", video);
-            Set(settings, "_languageMenu", language);
-            Slider master = Field<Slider>(audio, "_masterVolumeSlider");
-            master.onValueChanged.AddListener(_ => audio.ChangeMasterVolume(master));
-            Slider gamma = Field<Slider>(video, "_gammaSlider");
-            gamma.onValueChanged.AddListener(_ => video.ChangeBrightness(gamma));
-            settings.ShowMenu();
-
-            Open(settings, settings.GoToAudioMenu, audio);
-            master.value = 0.3f;
-            RunFrames(1);
-            FMODUnity.RuntimeManager.GetBus("bus:/Master").getVolume(out float live);
-            Assert.Equal(0.3f, live);
-            Open(audio, audio.BackToOptions, settings);
-
-            Open(settings, settings.GoToVideoMenu, video);
-            bool grain = GameManager.Instance.GetGrainSettings(), vsync = GameManager.Instance.GetVSyncSettings();
-            video.ChangeGrainSetting();
-            video.ChangeVSyncSetting();
-            video.ChangeSpeedrunSetting();
-            Assert.Equal(vsync ? 0 : 1, QualitySettings.vSyncCount);
-            gamma.value = 0.8f;
-            Open(video, video.BackToOptions, settings);
-
-            Open(settings, settings.GoToLanguageMenu, language);
-            language.ChangeLanguage((int)SettingsStatus.Language.de);
-            WaitForSaves();
-
-            EngineLoop.Reset();
-            Boot();
-            GeneralSave save = Object.FindObjectOfType<FileManagement>().GeneralSaveData;
-            Assert.Equal(0.3f, save.MasterVolume);
-            Assert.Equal(!grain, save.GrainEffect);
-            Assert.Equal(!vsync, save.VSync);
-            Assert.True(save.SpeedrunSetting);
-            Assert.Equal(0.8f, save.GammaValue);
-            Assert.Equal(SettingsStatus.Language.de, GameManager.Instance.CurrentLanguage);
-            FMODUnity.RuntimeManager.GetBus("bus:/Master").getVolume(out live);
-            Assert.Equal(0.3f, live);
-        }
-
-        [Fact]
-        public void RebindingToATakenKeySwapsTheKeysAndTheSecretFreeKeyIsRefused()
-        {
-            Boot();
-            ActionButtonImage jump = Make<ActionButtonImage>("Jump", b => b.Action = InputStatus.InputActions.JUMP);
-            ActionButtonImage activate = Make<ActionButtonImage>("Activate", b => b.Action = InputStatus.InputActions.ACTIVATE);
-            KeyboardMenu menu = Make<KeyboardMenu>("Keyboard", m => Set(m, "_actionButtonImages",
-                new System.Collections.Generic.List<ActionButtonImage> { jump, activate }));
-            menu.ShowMenu();
-            RunFrames(2);
-            Button jumpButton = jump.gameObject.AddComponent<Button>();
-
-            Rebind(menu, jump, jumpButton, "<Keyboard>/e");
-            Assert.Equal("<Keyboard>/e", KeyOf(InputStatus.InputActions.JUMP));
-            Assert.Equal("<Keyboard>/space", KeyOf(InputStatus.InputActions.ACTIVATE));
-            WaitForSaves();
-            Assert.Equal(2, GameManager.Instance.GetInputBinding().Count);
-
-            GameObject secret = Field<GameObject>(menu, "_secretScreen");
-            secret.SetActive(false);
-            Rebind(menu, jump, jumpButton, "<Keyboard>/x");
-            Assert.True(secret.activeSelf);
-            Assert.Equal("<Keyboard>/e", KeyOf(InputStatus.InputActions.JUMP));
-
-            GameManager.Instance.UnlockFreeButton();
-            Rebind(menu, jump, jumpButton, "<Keyboard>/x");
-            Assert.Equal("<Keyboard>/x", KeyOf(InputStatus.InputActions.JUMP));
-            Assert.Equal("<Keyboard>/e", KeyOf(InputStatus.InputActions.FREE));
-        }
-
-        [Fact]
-        public void GamepadRebindingSwapsButtonsAndRefusesTheSecretFreeButton()
-        {
-            Boot();
-            InputSystem.AddDevice<Gamepad>("XInputControllerWindows");
-            RunFrames(2);
-            InputDeviceManager.Instance.LastInputDeviceUsed(Gamepad.current);   // the pad was used last
-            Assert.Equal(InputStatus.InputDevice.Xbox, InputDeviceManager.Instance.CurrentInputDevice);
-            ActionButtonImage jump = Make<ActionButtonImage>("Jump", b => b.Action = InputStatus.InputActions.JUMP);
-            ActionButtonImage activate = Make<ActionButtonImage>("Activate", b => b.Action = InputStatus.InputActions.ACTIVATE);
-            GamepadMenu menu = Make<GamepadMenu>("Gamepad", m => Set(m, "_actionButtonImages",
-                new System.Collections.Generic.List<ActionButtonImage> { jump, activate }));
-            menu.ShowMenu();
-            RunFrames(2);
-            Button jumpButton = jump.gameObject.AddComponent<Button>();
-
-            UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(jumpButton.gameObject);
-            menu.StartNewBinding(jump);
-            Press("<Gamepad>/buttonNorth");
-            Assert.Equal("<Gamepad>/buttonNorth", PadKeyOf(InputStatus.InputActions.JUMP));
-            Assert.Equal("<Gamepad>/buttonSouth", PadKeyOf(InputStatus.InputActions.ACTIVATE));
-
-            GameObject secret = Field<GameObject>(menu, "_secretScreen");
-            secret.SetActive(false);
-            menu.StartNewBinding(jump);
-            Press("<Gamepad>/leftShoulder");
-            Assert.True(secret.activeSelf);
-            Assert.Equal("<Gamepad>/buttonNorth", PadKeyOf(InputStatus.InputActions.JUMP));
-        }
-
-        static void Press(string control)
-        {
-            InputSystem.Press(control);
-            RunFrames(2);
-            InputSystem.Release(control);
-            RunFrames(2);
-        }
-
-        static string PadKeyOf(InputStatus.InputActions action)
-        {
-            InputDeviceManager.Instance.GetKeyBinding(action, InputStatus.InputDevice.Gamepad, out InputBinding binding, out _);
-            return binding.effectivePath;
-        }
-
-        [Fact]
-        public void DeletingSaveDataClearsProgressAndBindingsButKeepsTheSettings()
-        {
-            Boot();
-            GameManager game = GameManager.Instance;
-            FileManagement files = Object.FindObjectOfType<FileManagement>();
-            files.CreateCampaignFile(true);
-            game.ChangeLanguage(SettingsStatus.Language.fr);
-            game.ChangeAudioSettings(0.4f, 0.5f, 0.6f);
-            game.UnlockLog(3);
-            game.UnlockFreeButton();
-            InputDeviceManager.Instance.BindNewKeyToAction(InputStatus.InputActions.JUMP, InputStatus.InputDevice.Keyboard, "<Keyboard>/k");
-            game.SaveKeyBinding();
-
-            SettingsMenu settings = Make<SettingsMenu>("Settings", null);
-            ConfirmMenu confirm = Make<ConfirmMenu>("Confirm", null);
-            Set(settings, "_confirmMenu", confirm);
-            settings.ShowMenu();
-            RunFrames(2);
-            settings.DeleteSaveDataFileData();
-            RunFrames(120);
-            confirm.SetYes();
-            Assert.True(game.HasCampaignFile());
-            RunFrames(120);
-            confirm.SetYes();
-            RunUntil(() => !Shown(confirm), 300);
-            WaitForSaves();
-
-            EngineLoop.Reset();
-            Boot();
-            game = GameManager.Instance;
-            Assert.False(game.HasCampaignFile());
-            Assert.False(File.Exists(Path.Combine(SaveFolder, "CampaignSave.save")));
-            Assert.Equal(0, game.GetUnlockedLogs());
-            Assert.False(game.IsFreeButtonUnlocked());
-            Assert.Empty(game.GetInputBinding());
-            Assert.Equal(SettingsStatus.Language.fr, game.CurrentLanguage);
-            Assert.Equal(0.6f, game.GetVFXVolume());
         }
 
         // ------------------------------------------------------------------ J12 statistics
@@ -397,7 +231,7 @@ namespace SelveRa.EvbeLia.Tests
             LogMenu log = Object.FindObjectOfType<LogMenu>();
             FillScene(log);
             Set(log, "_pageButtonPrefab", Make<UIPageLogButton>("PageButton", null, false).gameObject);
-            Menu logs = Make<Menu>("Logs", null);
+            Menu logs = Make<Menu>("Logs");
             Set(log, "_logsMenu", logs);
             StartPlaying();
 
@@ -481,7 +315,7 @@ namespace SelveRa.EvbeLia.Tests
         /// What SetupGameCoroutine does for level 2 short of the player and its scenes (the player
         /// prefab is not built yet): the level, its pools, state Play.
         /// </summary>
-        static void StartPlaying()
+        internal static void StartPlaying()
         {
             LevelManager.Instance.ActualLevel = 2;
             LevelManager.Instance.SetupLevelObjectPoolers(Object.FindObjectOfType<ScenesList>().GetLevelPoolers(2));
@@ -489,33 +323,16 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         /// <summary>Clicks `go` on `from` and runs until `to` is open and takes input.</summary>
-        static void Open(Menu from, Action go, Menu to)
+        internal static void Open(Menu from, Action go, Menu to)
         {
             RunUntil(() => !from.IsJustOpened(), 60);
             go();
             RunUntil(() => Shown(to) && !to.IsJustOpened() && !Shown(from), 300);
         }
 
-        /// <summary>Clicks the action's button (StartNewBinding) and presses `key` on the keyboard.</summary>
-        static void Rebind(KeyboardMenu menu, ActionButtonImage action, Button button, string key)
-        {
-            UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(button.gameObject);
-            menu.StartNewBinding(action);
-            InputSystem.Press(key);
-            RunFrames(2);
-            InputSystem.Release(key);
-            RunFrames(2);
-        }
+        internal static bool Shown(Menu menu) => Field<GameObject>(menu, "_menu").activeSelf;
 
-        static bool Shown(Menu menu) => Field<GameObject>(menu, "_menu").activeSelf;
-
-        static string KeyOf(InputStatus.InputActions action)
-        {
-            InputDeviceManager.Instance.GetKeyBinding(action, InputStatus.InputDevice.Keyboard, out InputBinding binding, out _);
-            return binding.effectivePath;
-        }
-
-        static T Field<T>(object target, string name)
+        internal static T Field<T>(object target, string name)
         {
             for (Type t = target.GetType(); t != null; t = t.BaseType)
             {
@@ -529,7 +346,7 @@ namespace SelveRa.EvbeLia.Tests
         /// Builds a UI object with T as a scene would hold it: inactive until its fields are set,
         /// missing art and parts as blank placeholders, then `setup`, then woken.
         /// </summary>
-        static T Make<T>(string name, Action<T> setup = null, bool active = true) where T : Component
+        internal static T Make<T>(string name, Action<T> setup = null, bool active = true) where T : Component
         {
             var go = new GameObject(name);
             go.SetActive(false);
@@ -549,7 +366,7 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         /// <summary>Gives every unset serialized field of a game component a blank placeholder (menus excepted).</summary>
-        static void FillScene(Component c, int depth = 0)
+        internal static void FillScene(Component c, int depth = 0)
         {
             for (Type t = c.GetType(); t != null && t.Assembly == typeof(GameManager).Assembly; t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -572,7 +389,7 @@ namespace SelveRa.EvbeLia.Tests
                 }
         }
 
-        static GameObject Child(Component parent, string name)
+        internal static GameObject Child(Component parent, string name)
         {
             var go = new GameObject(name);
             go.AddComponent<RectTransform>();
