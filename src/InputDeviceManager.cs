@@ -325,7 +325,9 @@ namespace SelveRa.EvbeLia
         public void LastInputDeviceUsed(InputDevice lastInputDevice)
         {
             CurrentHWInputDevice = lastInputDevice;
+            InputStatus.InputDevice previousInputDevice = CurrentInputDevice;
             CurrentInputDevice = GetInputDeviceFromHWDevice(lastInputDevice);
+            if (CurrentInputDevice != previousInputDevice) UIEvents.ChangeInputDevice.Trigger();
 
             // Keyboard input shows the cursor and stops any running vibration. Every other family
             // hides the cursor but leaves vibration alone.
