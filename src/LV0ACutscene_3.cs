@@ -196,6 +196,7 @@ namespace SelveRa.EvbeLia
 
 
             yield return new WaitForEndOfFrame();
+            UIEvents.CutsceneEnd.Trigger();
             InputDeviceManager.Instance.ShowCursorAfterCutscene();
 
             yield return null;
