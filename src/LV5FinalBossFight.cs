@@ -969,7 +969,7 @@ namespace SelveRa.EvbeLia
             {
                 if (!darkLightBlob.Active)
                 {
-                    darkLightBlob.Switch((ActiveElement)null);
+                    darkLightBlob.ActivateClouds();
                 }
             }
 
@@ -1051,7 +1051,7 @@ namespace SelveRa.EvbeLia
             {
                 if (!darkLightBlob.Active)
                 {
-                    darkLightBlob.Switch((ActiveElement)null);
+                    darkLightBlob.ActivateClouds();
                 }
             }
 
@@ -1059,7 +1059,7 @@ namespace SelveRa.EvbeLia
             {
                 if (!darkLightBlob.Active)
                 {
-                    darkLightBlob.Switch((ActiveElement)null);
+                    darkLightBlob.ActivateClouds();
                 }
             }
 
@@ -1160,7 +1160,7 @@ namespace SelveRa.EvbeLia
             {
                 if (!darkLightBlob.Active)
                 {
-                    darkLightBlob.Switch((ActiveElement)null);
+                    darkLightBlob.ActivateClouds();
                 }
             }
 
@@ -1168,7 +1168,7 @@ namespace SelveRa.EvbeLia
             {
                 if (!darkLightBlob.Active)
                 {
-                    darkLightBlob.Switch((ActiveElement)null);
+                    darkLightBlob.ActivateClouds();
                 }
             }
 
@@ -1176,7 +1176,7 @@ namespace SelveRa.EvbeLia
             {
                 if (!darkLightBlob.Active)
                 {
-                    darkLightBlob.Switch((ActiveElement)null);
+                    darkLightBlob.ActivateClouds();
                 }
             }
 
