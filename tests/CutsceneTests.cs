@@ -63,31 +63,7 @@ namespace SelveRa.EvbeLia.Tests
         [Fact]
         public void FreeIsRefusedAfterKillsAndDestroyEndsTheCampaignThroughTheCredits()
         {
-            Host.MasterScene.Boot(Application.persistentDataPath);
-            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
-            // The saved campaign reached the last level with one kill.
-            FileManagement files = GameManager.Instance.GetComponent<FileManagement>();
-            files.CreateCampaignFile();
-            files.CampaignSaveData.ActualLevel = Host.MasterScene.LevelFirstScenes.Length;
-            GeneralSave.GameStatistics stats = files.CampaignSaveData.Statistics;
-            stats.Kills = 1;
-            files.CampaignSaveData.Statistics = stats;
-            FinalRoom room = FinalRoom.Build();
-            Character player = StartLevel(() => GameManager.Instance.Continue(), gun: true);
-            player.AddEquipment();
-            player.GetEquipment().GetComponent<DriveGunEquipment>().InitializeCompanion();
-            this.MMEventStartListening<UIEvents.CutsceneStart>();
-            this.MMEventStartListening<UIEvents.CutsceneEnd>();
-
-            InputSystem.Press("<Keyboard>/e");
-            RunFrames(2);
-            InputSystem.Release("<Keyboard>/e");
-            Assert.Equal(1, _starts);
-            // Seven walks into the capsule and gives her light while the release button is held.
-            RunUntil(() => player.transform.position.x >= 1.2f, 120);
-            InputSystem.Press("<Mouse>/rightButton");
-            RunUntil(() => room.Animator.GetFloat("TimerNoInput") > 0f, 1500);
-            InputSystem.Release("<Mouse>/rightButton");
+            FinalRoom room = ReachTheChoice(kills: 1);
 
             // Free is refused (a kill): a refusal sentence instead of the freeing hold.
             InputSystem.Press("<Keyboard>/x");
@@ -107,6 +83,48 @@ namespace SelveRa.EvbeLia.Tests
             ExecuteEvents.Execute(events.currentSelectedGameObject, new BaseEventData(events), ExecuteEvents.submitHandler);
             RunUntil(() => GameManager.Instance.IsCampaignCompleted(), 600);
             Assert.True(_ends >= 1);
+        }
+
+        [Fact]
+        public void FreeIsHeldToTheFreeingEndingOnAValidCampaignWithoutKills()
+        {
+            FinalRoom room = ReachTheChoice(kills: 0);
+            InputSystem.Press("<Keyboard>/x");
+            RunUntil(() => room.Animator.GetFloat("TimerFree") > 0f, 10);
+            RunUntil(() => room.LightBulletAnimatorPivot.activeSelf, 300);   // the freeing ending (C) has begun
+            Assert.True(string.IsNullOrEmpty(room.FreeSentence.text), room.FreeSentence.text);
+        }
+
+        /// <summary>
+        /// A saved campaign at the last level with the given kills; Seven activates the capsule,
+        /// walks in and gives her light (release button held) until the Free/Destroy choice.
+        /// </summary>
+        FinalRoom ReachTheChoice(int kills)
+        {
+            Host.MasterScene.Boot(Application.persistentDataPath);
+            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            FileManagement files = GameManager.Instance.GetComponent<FileManagement>();
+            files.CreateCampaignFile();
+            files.CampaignSaveData.ActualLevel = Host.MasterScene.LevelFirstScenes.Length;
+            GeneralSave.GameStatistics stats = files.CampaignSaveData.Statistics;
+            stats.Kills = kills;
+            files.CampaignSaveData.Statistics = stats;
+            FinalRoom room = FinalRoom.Build();
+            Character player = StartLevel(() => GameManager.Instance.Continue(), gun: true);
+            player.AddEquipment();
+            player.GetEquipment().GetComponent<DriveGunEquipment>().InitializeCompanion();
+            this.MMEventStartListening<UIEvents.CutsceneStart>();
+            this.MMEventStartListening<UIEvents.CutsceneEnd>();
+
+            InputSystem.Press("<Keyboard>/e");
+            RunFrames(2);
+            InputSystem.Release("<Keyboard>/e");
+            Assert.Equal(1, _starts);
+            RunUntil(() => player.transform.position.x >= 1.2f, 120);
+            InputSystem.Press("<Mouse>/rightButton");
+            RunUntil(() => room.Animator.GetFloat("TimerNoInput") > 0f, 1500);
+            InputSystem.Release("<Mouse>/rightButton");
+            return room;
         }
 
         // ------------------------------------------------------------------ builders
@@ -162,6 +180,7 @@ namespace SelveRa.EvbeLia.Tests
             public LV5EFinalCutscene Cutscene;
             public TMPro.TextMeshPro FreeSentence;
             public FinalCredits Credits;
+            public GameObject LightBulletAnimatorPivot;
 
             public static FinalRoom Build()
             {
@@ -206,6 +225,7 @@ namespace SelveRa.EvbeLia.Tests
                 room.FreeSentence = (TMPro.TextMeshPro)typeof(LV5EFinalCutscene).GetField("_freeSentenceText", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(room.Cutscene);
                 room.Credits = (FinalCredits)typeof(LV5EFinalCutscene).GetField("_finalCredits", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(room.Cutscene);
                 room.Credits.gameObject.SetActive(false);
+                room.LightBulletAnimatorPivot = (GameObject)typeof(LV5EFinalCutscene).GetField("_lightBulletAnimatorPivot", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(room.Cutscene);
                 room.Animator.Play("CapsuleOpen", room.Animator.GetLayerIndex("Capsule"));
                 root.SetActive(true);
                 return room;
