@@ -88,6 +88,71 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(0f, Camera.main.transform.position.x, 3);
         }
 
+        [Fact]
+        public void ThreatNearTheScreenEdgeGetsAMarkerOnThatEdgeUntilItLeaves()
+        {
+            Boot();
+            Prefabs.UsePlayerPrefab();
+            GameManager.Instance.PlayLevel(1);
+            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play
+                && LevelManager.Instance.PlayerInstance.activeSelf, 600);
+            CameraThreatManager threats = Object.FindObjectOfType<CameraThreatManager>();
+            RunFrames(2);
+            Assert.False(Logged("Exception"));   // the player is in the tracked box
+            int tracked = threats.GetComponentsInChildren<CameraThreatVFX>().Length;
+
+            // An enemy just right of the screen (half width 8.9), inside the tracked box.
+            Vector3 center = Camera.main.transform.position;
+            GameObject enemy = Walker(new Vector3(center.x + 10, center.y + 1, 0), GameLayersAndTags.L_AI_CHARACTER, "Untagged");
+            RunFrames(3);
+            CameraThreatVFX[] markers = threats.GetComponentsInChildren<CameraThreatVFX>();
+            Assert.Equal(tracked + 1, markers.Length);
+            CameraThreatVFX marker = markers[markers.Length - 1];
+            Assert.Equal(180f, marker.transform.eulerAngles.z, 2);
+            Assert.Equal(threats.GetComponent<BoxCollider2D>().bounds.max.x - 6f, marker.transform.position.x, 2);
+
+            enemy.transform.position = new Vector3(center.x + 40, center.y, 0);
+            RunFrames(3);
+            Assert.Equal(tracked, threats.GetComponentsInChildren<CameraThreatVFX>().Length);
+        }
+
+        [Fact]
+        public void ScreensNotOf16By9AreLetterboxedOrPillarboxed()
+        {
+            Boot();
+            Camera.main.gameObject.AddComponent<CameraResolution>();
+            Screen.SetSize(1440, 1080);
+            RunFrames(1);
+            Assert.Equal(new Rect(0, 0.125f, 1, 0.75f), Camera.main.rect);
+
+            Screen.SetSize(2560, 1080);
+            RunFrames(1);
+            Assert.Equal(0.75f, Camera.main.rect.width, 3);
+            Assert.Equal(0.125f, Camera.main.rect.x, 3);
+        }
+
+        [Fact]
+        public void ParallaxLayerFollowsTheLiveCameraByItsSpeed()
+        {
+            Boot();
+            var (first, second, zone) = BuildTwoScreens();
+            first.gameObject.AddComponent<ParallaxCamera>();
+            second.gameObject.AddComponent<ParallaxCamera>();
+            GameObject layer = new GameObject("FarLayer");
+            ParallaxElement parallax = layer.AddComponent<ParallaxElement>();
+            parallax.HorizontalSpeed = 0.5f;
+            parallax.VerticalSpeed = 0f;
+            parallax.FullParallaxSize = 5f;
+            RunFrames(2);
+            Assert.Equal(0f, layer.transform.position.x, 3);
+
+            Walker(new Vector3(30, 0, 0), GameLayersAndTags.L_CONTROLLED_CHARACTER, "Untagged");
+            RunFrames(3);
+            Assert.Equal(30f, Camera.main.transform.position.x, 3);
+            Assert.Equal(15f, layer.transform.position.x, 3);
+            Assert.Equal(Vector3.one, layer.transform.localScale);
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>
