@@ -193,7 +193,78 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(sound.GetComponent<FMODUnity.StudioEventEmitter>().IsPlaying());
         }
 
+        [Fact]
+        public void GiantBarrierOpenedByAPlateHidesItsMachineryAndStaysOpenAfterLoad()
+        {
+            Boot();
+            GiantBarrier giant = BuildGiantBarrier();
+            PressurePlate plate = BuildPlate(giant, "plate-1", new Vector3(10, 0, 0));
+            RunFrames(2);
+            Assert.True(giant.Active);   // closed
+            Transform body = giant.transform.Find("Top/_dx1");
+            Vector3 closedBody = body.localPosition;
+
+            Walker(plate.transform.position);
+            RunFrames(2);
+            Assert.False(giant.Active);
+            Assert.False(giant.transform.Find("Machinery").GetComponent<Collider2D>().enabled);
+            Assert.True(Laser(giant, "Close").isPlaying);
+            RunFrames(8 * 60 + 10);
+            Assert.False(Laser(giant, "Close").isPlaying);
+            Assert.True(Laser(giant, "Opening").isPlaying);
+            Assert.False(giant._soundCollider.enabled);
+            Assert.NotEqual(closedBody, body.localPosition);
+
+            giant = SaveAndReload(BuildGiantBarrier);
+            RunFrames(8 * 60 + 10);
+            Assert.False(giant.Active);
+            Assert.False(giant.transform.Find("Machinery").GetComponent<Collider2D>().enabled);
+            Assert.True(Laser(giant, "Opening").isPlaying);
+            Assert.False(Laser(giant, "Close").isPlaying);
+        }
+
         // ------------------------------------------------------------------ builders
+
+        static ParticleSystem Laser(GiantBarrier giant, string name) => giant.transform.Find(name).GetComponent<ParticleSystem>();
+
+        /// <summary>A giant barrier, closed at start, with its two emitters and the machinery it hides when opening.</summary>
+        static GiantBarrier BuildGiantBarrier()
+        {
+            GameObject g = Inactive("GiantBarrier", "giant-1");
+            g.AddComponent<BoxCollider2D>().isTrigger = true;
+            GiantBarrierMachinery machinery = g.AddComponent<GiantBarrierMachinery>();
+            GameObject machine = Child(g, "Machinery", Vector3.zero);
+            Set(machinery, "_colliderMachinery", machine.AddComponent<BoxCollider2D>());
+            Set(machinery, "_machinery", machine);
+            Set(machinery, "_manholeCoverLeft", Child(g, "CoverLeft", Vector3.zero));
+            Set(machinery, "_manholeCoverRight", Child(g, "CoverRight", Vector3.zero));
+            GiantBarrier giant = g.AddComponent<GiantBarrier>();
+            giant.ActiveOnStart = true;
+            giant._barrierOpening = "event:/GiantBarrier/Opening";
+            giant._soundCollider = Child(g, "Sound", Vector3.zero).AddComponent<BoxCollider2D>();
+            Set(giant, "_closeLaser", Child(g, "Close", Vector3.zero).AddComponent<ParticleSystem>());
+            Set(giant, "_openingLaser", Child(g, "Opening", Vector3.zero).AddComponent<ParticleSystem>());
+            foreach (string side in new[] { "Top", "Bottom" })
+            {
+                GameObject e = Child(g, side, Vector3.zero);
+                GiantBarrierEmitter emitter = e.AddComponent<GiantBarrierEmitter>();
+                Set(emitter, "_centralBody", Child(e, "centralBody", Vector3.zero).transform);
+                foreach (string part in new[] { "_sx", "_dx" })
+                    for (int i = 1; i <= 9; i++)
+                    {
+                        GameObject piece = Child(e, part + i, Vector3.zero);
+                        Set(emitter, part + i, piece.transform);
+                        if (i != 2 && i != 5 && i != 9) Set(emitter, part + i + "Particles", piece.AddComponent<ParticleSystem>());
+                    }
+                Set(emitter, "_lightEmitter", e.AddComponent<Experimental.Light2D>());
+                Set(emitter, "_lensFlare", e.AddComponent<SpriteRenderer>());
+                Set(emitter, "_smokeParticle", Child(e, "Smoke", Vector3.zero).AddComponent<ParticleSystem>());
+                Set(giant, side == "Top" ? "_topEmitter" : "_bottomEmitter", emitter);
+            }
+            Wake(g);
+            return giant;
+        }
+
 
         /// <summary>
         /// Saves at a checkpoint (the level file), starts the game anew, builds the level again and
