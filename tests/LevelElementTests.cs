@@ -223,7 +223,161 @@ namespace SelveRa.EvbeLia.Tests
             Assert.False(Laser(giant, "Close").isPlaying);
         }
 
+        [Fact]
+        public void LaserSensorRunsAlongItsRailsArmsOnAnEntrantAndStaysOffAfterLoadWhenSwitchedOff()
+        {
+            Boot();
+            GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
+            LaserSensor sensor = BuildLaserSensor();
+            PressurePlate plate = BuildPlate(sensor, "plate-1", new Vector3(20, 0, 0));
+            RunFrames(2);
+            Transform laser = sensor.transform.Find("Laser");
+            BoxCollider2D death = laser.GetComponent<BoxCollider2D>();
+            Assert.False(death.enabled);
+            RunFrames(120);
+            Assert.InRange(laser.localPosition.x, 0.1f, 2f);
+
+            // Someone steps in: the laser arms at once; standing still (no moving character) it disarms.
+            GameObject walker = Walker(new Vector3(1, 0, 0));
+            RunFrames(2);
+            Assert.True(death.enabled);
+            Assert.Equal(GameLayersAndTags.T_DEATH_LIGHTNING_SENSOR, death.tag);
+            RunFrames(60);
+            Assert.False(death.enabled);
+
+            walker.transform.position = plate.transform.position;
+            RunFrames(2);
+            Assert.False(sensor.Active);
+            Assert.False(sensor.GetComponent<BoxCollider2D>().enabled);
+
+            sensor = SaveAndReload(() => { GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play); return BuildLaserSensor(); });
+            Assert.False(sensor.Active);
+            Assert.False(sensor.GetComponent<BoxCollider2D>().enabled);
+        }
+
+        [Fact]
+        public void StormBuildsWhileThePlayerIsInsideAndWindsDownWhenItLeaves()
+        {
+            Boot();
+            StormEvent storm = BuildStorm();
+            RunFrames(2);
+            ParticleSystem Particles(string name) => storm.transform.Find(name).GetComponent<ParticleSystem>();
+            Collider2D peak = storm.transform.Find("Peak").GetComponent<Collider2D>();
+
+            GameObject player = Walker(Vector3.zero);
+            RunFrames(2);
+            Assert.True(Particles("Snow").isPlaying && Particles("Wind").isPlaying);
+            Assert.False(Particles("Fog").isPlaying);
+            RunFrames(65);
+            Assert.True(Particles("Fog").isPlaying && Particles("SnowVertical").isPlaying);
+            Assert.False(peak.enabled);
+            RunFrames(65);
+            Assert.True(peak.enabled);
+
+            player.transform.position = new Vector3(50, 0, 0);
+            RunFrames(2);
+            Assert.False(peak.enabled);
+            RunFrames(65);
+            Assert.False(Particles("Snow").isPlaying || Particles("Wind").isPlaying || Particles("Fog").isPlaying);
+        }
+
+        [Fact]
+        public void PersistentSoundParameterSetByAPlateIsSetAgainAfterLoad()
+        {
+            Boot();
+            FMODActiveElementParameterTrigger parameter = BuildSoundParameter();
+            PressurePlate plate = BuildPlate(parameter, "plate-1", new Vector3(10, 0, 0));
+            RunFrames(2);
+            Assert.Equal(0f, Intensity(parameter));
+
+            Walker(plate.transform.position);
+            RunFrames(2);
+            Assert.True(parameter.Active);
+            Assert.Equal(1f, Intensity(parameter));
+
+            parameter = SaveAndReload(BuildSoundParameter);
+            Assert.True(parameter.Active);
+            Assert.Equal(1f, Intensity(parameter));
+        }
+
         // ------------------------------------------------------------------ builders
+
+        /// <summary>A laser sensor at (0,0), on at start, over 5 rails of 0.5 (a 2-unit run to the right).</summary>
+        static LaserSensor BuildLaserSensor()
+        {
+            GameObject l = Inactive("LaserSensor", "laser-1");
+            BoxCollider2D activation = l.AddComponent<BoxCollider2D>();
+            activation.isTrigger = true;
+            LaserSensor sensor = l.AddComponent<LaserSensor>();
+            sensor.ActiveOnStart = true;
+            Set(sensor, "_characterLayerMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            Set(sensor, "_numberRails", 5);
+            Set(sensor, "_movementCurve", AnimationCurve.Linear(0, 0, 1, 0.5f));
+            GameObject laser = Child(l, "Laser", Vector3.zero);
+            laser.tag = GameLayersAndTags.T_DEATH_LIGHTNING_SENSOR;
+            BoxCollider2D death = laser.AddComponent<BoxCollider2D>();
+            death.isTrigger = true;
+            death.size = new Vector2(0.2f, 1);
+            Set(sensor, "_laser", laser.transform);
+            Set(sensor, "_deathCollider", death);
+            Set(sensor, "_activationCollider", activation);
+            SpriteRenderer rail = Child(l, "Rail", Vector3.zero).AddComponent<SpriteRenderer>();
+            rail.sprite = Sprite.Create(new Texture2D(50, 50), new Rect(0, 0, 50, 50), new Vector2(0.5f, 0.5f), 100);
+            Set(sensor, "_railSample", rail);
+            Set(sensor, "_topRailEffect", Child(l, "TopRail", Vector3.zero).transform);
+            Set(sensor, "_bottomRailEffect", Child(l, "BottomRail", Vector3.zero).transform);
+            Set(sensor, "_topEmitter", Child(l, "TopEmitter", Vector3.zero));
+            Set(sensor, "_bottomEmitter", Child(l, "BottomEmitter", Vector3.zero));
+            Set(sensor, "_laserActivatedParticles", new List<ParticleSystem> { Child(laser, "On", Vector3.zero).AddComponent<ParticleSystem>() });
+            Set(sensor, "_laserDeactivatedParticles", new List<ParticleSystem> { Child(laser, "Off", Vector3.zero).AddComponent<ParticleSystem>() });
+            Set(l.GetComponent<LaserSensorSFX>(), "_collider", activation);
+            LaserSensorVisualEffects vfx = l.GetComponent<LaserSensorVisualEffects>();
+            Set(vfx, "_lightTopEmitter", Child(l, "TopLight", Vector3.zero).AddComponent<SpriteRenderer>());
+            Set(vfx, "_lightBottomEmitter", Child(l, "BottomLight", Vector3.zero).AddComponent<SpriteRenderer>());
+            Set(vfx, "_deathFlash", Child(l, "DeathFlash", Vector3.zero).AddComponent<Experimental.Light2D>());
+            Wake(l);
+            return sensor;
+        }
+
+        /// <summary>A storm zone around (0,0): one second of light weather, then 1.5 s storms.</summary>
+        static StormEvent BuildStorm()
+        {
+            GameObject s = Inactive("Storm", "storm-1");
+            s.AddComponent<BoxCollider2D>().isTrigger = true;
+            s.GetComponent<BoxCollider2D>().size = new Vector2(10, 10);
+            StormEvent storm = s.AddComponent<StormEvent>();
+            Set(storm, "_timeBeforeFirstStorm", 1f);
+            Set(storm, "_timeStorm", 1.5f);
+            storm._stormSound = "event:/Storm";
+            foreach (var (field, name) in new[] { ("_windParticles", "Wind"), ("_snowParticlesHorizontal", "Snow"), ("_snowParticlesVertical", "SnowVertical"), ("_fogParticles", "Fog") })
+                Set(storm, field, Child(s, name, Vector3.zero).AddComponent<ParticleSystem>());
+            GameObject peak = Child(s, "Peak", Vector3.zero);
+            Set(storm, "_characterTrigger", peak.AddComponent<BoxCollider2D>());
+            Wake(s);
+            return storm;
+        }
+
+        /// <summary>A persistent parameter element setting "Intensity" = 1 on a playing sound.</summary>
+        static FMODActiveElementParameterTrigger BuildSoundParameter()
+        {
+            GameObject e = new GameObject("Wind sound");
+            FMODUnity.StudioEventEmitter emitter = e.AddComponent<FMODUnity.StudioEventEmitter>();
+            emitter.Event = "event:/Wind";
+            emitter.Play();
+            GameObject p = Inactive("WindParameter", "parameter-1");
+            FMODUnity.StudioParameterTrigger trigger = p.AddComponent<FMODUnity.StudioParameterTrigger>();
+            trigger.Emitters = new[] { new FMODUnity.EmitterRef { Target = emitter, Params = new[] { new FMODUnity.ParamRef { Name = "Intensity", Value = 1 } } } };
+            FMODActiveElementParameterTrigger parameter = p.AddComponent<FMODActiveElementParameterTrigger>();
+            Set(parameter, "_persistent", true);
+            Wake(p);
+            return parameter;
+        }
+
+        static float Intensity(FMODActiveElementParameterTrigger parameter)
+        {
+            parameter.GetComponent<FMODUnity.StudioParameterTrigger>().Emitters[0].Target.EventInstance.getParameterByName("Intensity", out float value);
+            return value;
+        }
 
         static ParticleSystem Laser(GiantBarrier giant, string name) => giant.transform.Find(name).GetComponent<ParticleSystem>();
 
