@@ -300,6 +300,30 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(1f, Intensity(parameter));
         }
 
+        [Fact]
+        public void BridgeUnfoldsItsPooledPlatesWhenAPlateIsPressedAndLoadsLaidOut()
+        {
+            Boot();
+            Bridge bridge = BuildBridge();
+            PressurePlate plate = BuildPlate(bridge, "plate-1", new Vector3(20, 0, 0));
+            RunFrames(2);
+            BridgePlate[] plates = bridge.GetComponentsInChildren<BridgePlate>();
+            Assert.Equal(3, plates.Length);
+            Assert.All(plates, p => Assert.False(p.GetComponent<BoxCollider2D>().enabled));
+
+            Walker(plate.transform.position);
+            RunUntil(() => bridge.transform.Find("Start").GetComponentsInChildren<BridgePlate>().Length == 3, 600);
+            Assert.True(bridge.Active);
+            Assert.Equal(new[] { 0.5f, 1.5f, 2.5f }, System.Array.ConvertAll(bridge.transform.Find("Start").GetComponentsInChildren<BridgePlate>(), p => p.transform.localPosition.x));
+            Assert.All(plates, p => Assert.True(p.GetComponent<BoxCollider2D>().enabled));
+
+            bridge = SaveAndReload(BuildBridge);
+            Assert.True(bridge.Active);
+            BridgePlate[] laid = bridge.transform.Find("Start").GetComponentsInChildren<BridgePlate>();
+            Assert.Equal(3, laid.Length);
+            Assert.All(laid, p => Assert.True(p.GetComponent<BoxCollider2D>().enabled));
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>A laser sensor at (0,0), on at start, over 5 rails of 0.5 (a 2-unit run to the right).</summary>
@@ -377,6 +401,64 @@ namespace SelveRa.EvbeLia.Tests
         {
             parameter.GetComponent<FMODUnity.StudioParameterTrigger>().Emitters[0].Target.EventInstance.getParameterByName("Intensity", out float value);
             return value;
+        }
+
+        /// <summary>
+        /// A folded bridge of three 1-unit plates opening to the right; the level's BridgePlate pool
+        /// (set up as a level start does) makes its plates from the plate prefab.
+        /// </summary>
+        static Bridge BuildBridge()
+        {
+            UsePoolPrefab(PooledTypes.Types.BridgePlate, BridgePlatePrefab());
+            LevelManager.Instance.SetupLevelObjectPoolers(new List<PooledTypes.Types> { PooledTypes.Types.BridgePlate });
+            GameObject b = Inactive("Bridge", "bridge-1");
+            b.AddComponent<BridgeSoundEffects>();
+            Bridge bridge = b.AddComponent<Bridge>();
+            Set(bridge, "_numberPlates", 3);
+            Set(bridge, "_offsetStackY", 0.2f);
+            BoxCollider2D plateCollider = Child(b, "PlateSample", Vector3.zero).AddComponent<BoxCollider2D>();
+            plateCollider.size = new Vector2(1, 0.5f);
+            plateCollider.enabled = false;
+            Set(bridge, "_bridgePlateCollider", plateCollider);
+            Set(bridge, "_slider", Child(b, "Slider", Vector3.zero));
+            Set(bridge, "_startPoint", Child(b, "Start", Vector3.zero));
+            Set(bridge, "_safeCollider", Child(b, "Safe", Vector3.zero).AddComponent<BoxCollider2D>());
+            Set(bridge, "_movingDot", Child(b, "Dot", Vector3.zero));
+            BridgeVisualEffects vfx = b.GetComponent<BridgeVisualEffects>();
+            foreach (string f in new[] { "_frontContainer", "_backContainer", "_startEmitter", "_endEmitter" })
+                Set(vfx, f, Child(b, f, Vector3.zero));
+            Set(vfx, "_laserBeam", Child(b, "Beam", Vector3.zero).AddComponent<LineRenderer>());
+            foreach (string f in new[] { "_startParticles", "_endParticles", "_smallSmoke", "_bigSmoke" })
+                Set(vfx, f, Child(b, f, Vector3.zero).AddComponent<ParticleSystem>());
+            Set(vfx, "_endLight", Child(b, "EndLight", Vector3.zero).AddComponent<Experimental.Light2D>());
+            Wake(b);
+            return bridge;
+        }
+
+        /// <summary>The bridge plate prefab: lights, pressure particles, a pressure and a ground collider.</summary>
+        static GameObject BridgePlatePrefab()
+        {
+            GameObject p = new GameObject("BridgePlate");
+            p.SetActive(false);
+            BridgePlate plate = p.AddComponent<BridgePlate>();
+            BoxCollider2D ground = p.AddComponent<BoxCollider2D>();
+            ground.size = new Vector2(1, 0.5f);
+            Set(plate, "_groundCollider", ground);
+            BoxCollider2D pressure = Child(p, "Pressure", Vector3.zero).AddComponent<BoxCollider2D>();
+            pressure.isTrigger = true;
+            Set(plate, "_pressureCollider", pressure);
+            foreach (string f in new[] { "_bottomLight", "_flashLight", "_leftHalo", "_rightHalo", "_pressureNeon", "_pressureNeonHalo" })
+                Set(plate, f, Child(p, f, Vector3.zero).AddComponent<SpriteRenderer>());
+            Set(plate, "_pressureParticleSystem", Child(p, "Particles", Vector3.zero).AddComponent<ParticleSystem>());
+            typeof(Host.MasterScene).GetMethod("FillSerializedDefaults", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { p });
+            return p;
+        }
+
+        /// <summary>Makes `prefab` the prefab of the LevelManager's pool of `type` (a prefab of the master scene).</summary>
+        static void UsePoolPrefab(PooledTypes.Types type, GameObject prefab)
+        {
+            foreach (ObjectManager manager in LevelManager.Instance.GetComponents<ObjectManager>())
+                if (manager.ManagerType == type) Set(manager, "_objectPrefab", prefab);
         }
 
         static ParticleSystem Laser(GiantBarrier giant, string name) => giant.transform.Find(name).GetComponent<ParticleSystem>();
