@@ -193,7 +193,314 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(sound.GetComponent<FMODUnity.StudioEventEmitter>().IsPlaying());
         }
 
+        [Fact]
+        public void GiantBarrierOpenedByAPlateHidesItsMachineryAndStaysOpenAfterLoad()
+        {
+            Boot();
+            GiantBarrier giant = BuildGiantBarrier();
+            PressurePlate plate = BuildPlate(giant, "plate-1", new Vector3(10, 0, 0));
+            RunFrames(2);
+            Assert.True(giant.Active);   // closed
+            Transform body = giant.transform.Find("Top/_dx1");
+            Vector3 closedBody = body.localPosition;
+
+            Walker(plate.transform.position);
+            RunFrames(2);
+            Assert.False(giant.Active);
+            Assert.False(giant.transform.Find("Machinery").GetComponent<Collider2D>().enabled);
+            Assert.True(Laser(giant, "Close").isPlaying);
+            RunFrames(8 * 60 + 10);
+            Assert.False(Laser(giant, "Close").isPlaying);
+            Assert.True(Laser(giant, "Opening").isPlaying);
+            Assert.False(giant._soundCollider.enabled);
+            Assert.NotEqual(closedBody, body.localPosition);
+
+            giant = SaveAndReload(BuildGiantBarrier);
+            RunFrames(8 * 60 + 10);
+            Assert.False(giant.Active);
+            Assert.False(giant.transform.Find("Machinery").GetComponent<Collider2D>().enabled);
+            Assert.True(Laser(giant, "Opening").isPlaying);
+            Assert.False(Laser(giant, "Close").isPlaying);
+        }
+
+        [Fact]
+        public void LaserSensorRunsAlongItsRailsArmsOnAnEntrantAndStaysOffAfterLoadWhenSwitchedOff()
+        {
+            Boot();
+            GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
+            LaserSensor sensor = BuildLaserSensor();
+            PressurePlate plate = BuildPlate(sensor, "plate-1", new Vector3(20, 0, 0));
+            RunFrames(2);
+            Transform laser = sensor.transform.Find("Laser");
+            BoxCollider2D death = laser.GetComponent<BoxCollider2D>();
+            Assert.False(death.enabled);
+            RunFrames(120);
+            Assert.InRange(laser.localPosition.x, 0.1f, 2f);
+
+            // Someone steps in: the laser arms at once; standing still (no moving character) it disarms.
+            GameObject walker = Walker(new Vector3(1, 0, 0));
+            RunFrames(2);
+            Assert.True(death.enabled);
+            Assert.Equal(GameLayersAndTags.T_DEATH_LIGHTNING_SENSOR, death.tag);
+            RunFrames(60);
+            Assert.False(death.enabled);
+
+            walker.transform.position = plate.transform.position;
+            RunFrames(2);
+            Assert.False(sensor.Active);
+            Assert.False(sensor.GetComponent<BoxCollider2D>().enabled);
+
+            sensor = SaveAndReload(() => { GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play); return BuildLaserSensor(); });
+            Assert.False(sensor.Active);
+            Assert.False(sensor.GetComponent<BoxCollider2D>().enabled);
+        }
+
+        [Fact]
+        public void StormBuildsWhileThePlayerIsInsideAndWindsDownWhenItLeaves()
+        {
+            Boot();
+            StormEvent storm = BuildStorm();
+            RunFrames(2);
+            ParticleSystem Particles(string name) => storm.transform.Find(name).GetComponent<ParticleSystem>();
+            Collider2D peak = storm.transform.Find("Peak").GetComponent<Collider2D>();
+
+            GameObject player = Walker(Vector3.zero);
+            RunFrames(2);
+            Assert.True(Particles("Snow").isPlaying && Particles("Wind").isPlaying);
+            Assert.False(Particles("Fog").isPlaying);
+            RunFrames(65);
+            Assert.True(Particles("Fog").isPlaying && Particles("SnowVertical").isPlaying);
+            Assert.False(peak.enabled);
+            RunFrames(65);
+            Assert.True(peak.enabled);
+
+            player.transform.position = new Vector3(50, 0, 0);
+            RunFrames(2);
+            Assert.False(peak.enabled);
+            RunFrames(65);
+            Assert.False(Particles("Snow").isPlaying || Particles("Wind").isPlaying || Particles("Fog").isPlaying);
+        }
+
+        [Fact]
+        public void PersistentSoundParameterSetByAPlateIsSetAgainAfterLoad()
+        {
+            Boot();
+            FMODActiveElementParameterTrigger parameter = BuildSoundParameter();
+            PressurePlate plate = BuildPlate(parameter, "plate-1", new Vector3(10, 0, 0));
+            RunFrames(2);
+            Assert.Equal(0f, Intensity(parameter));
+
+            Walker(plate.transform.position);
+            RunFrames(2);
+            Assert.True(parameter.Active);
+            Assert.Equal(1f, Intensity(parameter));
+
+            parameter = SaveAndReload(BuildSoundParameter);
+            Assert.True(parameter.Active);
+            Assert.Equal(1f, Intensity(parameter));
+        }
+
+        [Fact]
+        public void BridgeUnfoldsItsPooledPlatesWhenAPlateIsPressedAndLoadsLaidOut()
+        {
+            Boot();
+            Bridge bridge = BuildBridge();
+            PressurePlate plate = BuildPlate(bridge, "plate-1", new Vector3(20, 0, 0));
+            RunFrames(2);
+            BridgePlate[] plates = bridge.GetComponentsInChildren<BridgePlate>();
+            Assert.Equal(3, plates.Length);
+            Assert.All(plates, p => Assert.False(p.GetComponent<BoxCollider2D>().enabled));
+
+            Walker(plate.transform.position);
+            RunUntil(() => bridge.transform.Find("Start").GetComponentsInChildren<BridgePlate>().Length == 3, 600);
+            Assert.True(bridge.Active);
+            Assert.Equal(new[] { 0.5f, 1.5f, 2.5f }, System.Array.ConvertAll(bridge.transform.Find("Start").GetComponentsInChildren<BridgePlate>(), p => p.transform.localPosition.x));
+            Assert.All(plates, p => Assert.True(p.GetComponent<BoxCollider2D>().enabled));
+
+            bridge = SaveAndReload(BuildBridge);
+            Assert.True(bridge.Active);
+            BridgePlate[] laid = bridge.transform.Find("Start").GetComponentsInChildren<BridgePlate>();
+            Assert.Equal(3, laid.Length);
+            Assert.All(laid, p => Assert.True(p.GetComponent<BoxCollider2D>().enabled));
+        }
+
         // ------------------------------------------------------------------ builders
+
+        /// <summary>A laser sensor at (0,0), on at start, over 5 rails of 0.5 (a 2-unit run to the right).</summary>
+        static LaserSensor BuildLaserSensor()
+        {
+            GameObject l = Inactive("LaserSensor", "laser-1");
+            BoxCollider2D activation = l.AddComponent<BoxCollider2D>();
+            activation.isTrigger = true;
+            LaserSensor sensor = l.AddComponent<LaserSensor>();
+            sensor.ActiveOnStart = true;
+            Set(sensor, "_characterLayerMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            Set(sensor, "_numberRails", 5);
+            Set(sensor, "_movementCurve", AnimationCurve.Linear(0, 0, 1, 0.5f));
+            GameObject laser = Child(l, "Laser", Vector3.zero);
+            laser.tag = GameLayersAndTags.T_DEATH_LIGHTNING_SENSOR;
+            BoxCollider2D death = laser.AddComponent<BoxCollider2D>();
+            death.isTrigger = true;
+            death.size = new Vector2(0.2f, 1);
+            Set(sensor, "_laser", laser.transform);
+            Set(sensor, "_deathCollider", death);
+            Set(sensor, "_activationCollider", activation);
+            SpriteRenderer rail = Child(l, "Rail", Vector3.zero).AddComponent<SpriteRenderer>();
+            rail.sprite = Sprite.Create(new Texture2D(50, 50), new Rect(0, 0, 50, 50), new Vector2(0.5f, 0.5f), 100);
+            Set(sensor, "_railSample", rail);
+            Set(sensor, "_topRailEffect", Child(l, "TopRail", Vector3.zero).transform);
+            Set(sensor, "_bottomRailEffect", Child(l, "BottomRail", Vector3.zero).transform);
+            Set(sensor, "_topEmitter", Child(l, "TopEmitter", Vector3.zero));
+            Set(sensor, "_bottomEmitter", Child(l, "BottomEmitter", Vector3.zero));
+            Set(sensor, "_laserActivatedParticles", new List<ParticleSystem> { Child(laser, "On", Vector3.zero).AddComponent<ParticleSystem>() });
+            Set(sensor, "_laserDeactivatedParticles", new List<ParticleSystem> { Child(laser, "Off", Vector3.zero).AddComponent<ParticleSystem>() });
+            Set(l.GetComponent<LaserSensorSFX>(), "_collider", activation);
+            LaserSensorVisualEffects vfx = l.GetComponent<LaserSensorVisualEffects>();
+            Set(vfx, "_lightTopEmitter", Child(l, "TopLight", Vector3.zero).AddComponent<SpriteRenderer>());
+            Set(vfx, "_lightBottomEmitter", Child(l, "BottomLight", Vector3.zero).AddComponent<SpriteRenderer>());
+            Set(vfx, "_deathFlash", Child(l, "DeathFlash", Vector3.zero).AddComponent<Experimental.Light2D>());
+            Wake(l);
+            return sensor;
+        }
+
+        /// <summary>A storm zone around (0,0): one second of light weather, then 1.5 s storms.</summary>
+        static StormEvent BuildStorm()
+        {
+            GameObject s = Inactive("Storm", "storm-1");
+            s.AddComponent<BoxCollider2D>().isTrigger = true;
+            s.GetComponent<BoxCollider2D>().size = new Vector2(10, 10);
+            StormEvent storm = s.AddComponent<StormEvent>();
+            Set(storm, "_timeBeforeFirstStorm", 1f);
+            Set(storm, "_timeStorm", 1.5f);
+            storm._stormSound = "event:/Storm";
+            foreach (var (field, name) in new[] { ("_windParticles", "Wind"), ("_snowParticlesHorizontal", "Snow"), ("_snowParticlesVertical", "SnowVertical"), ("_fogParticles", "Fog") })
+                Set(storm, field, Child(s, name, Vector3.zero).AddComponent<ParticleSystem>());
+            GameObject peak = Child(s, "Peak", Vector3.zero);
+            Set(storm, "_characterTrigger", peak.AddComponent<BoxCollider2D>());
+            Wake(s);
+            return storm;
+        }
+
+        /// <summary>A persistent parameter element setting "Intensity" = 1 on a playing sound.</summary>
+        static FMODActiveElementParameterTrigger BuildSoundParameter()
+        {
+            GameObject e = new GameObject("Wind sound");
+            FMODUnity.StudioEventEmitter emitter = e.AddComponent<FMODUnity.StudioEventEmitter>();
+            emitter.Event = "event:/Wind";
+            emitter.Play();
+            GameObject p = Inactive("WindParameter", "parameter-1");
+            FMODUnity.StudioParameterTrigger trigger = p.AddComponent<FMODUnity.StudioParameterTrigger>();
+            trigger.Emitters = new[] { new FMODUnity.EmitterRef { Target = emitter, Params = new[] { new FMODUnity.ParamRef { Name = "Intensity", Value = 1 } } } };
+            FMODActiveElementParameterTrigger parameter = p.AddComponent<FMODActiveElementParameterTrigger>();
+            Set(parameter, "_persistent", true);
+            Wake(p);
+            return parameter;
+        }
+
+        static float Intensity(FMODActiveElementParameterTrigger parameter)
+        {
+            parameter.GetComponent<FMODUnity.StudioParameterTrigger>().Emitters[0].Target.EventInstance.getParameterByName("Intensity", out float value);
+            return value;
+        }
+
+        /// <summary>
+        /// A folded bridge of three 1-unit plates opening to the right; the level's BridgePlate pool
+        /// (set up as a level start does) makes its plates from the plate prefab.
+        /// </summary>
+        static Bridge BuildBridge()
+        {
+            UsePoolPrefab(PooledTypes.Types.BridgePlate, BridgePlatePrefab());
+            LevelManager.Instance.SetupLevelObjectPoolers(new List<PooledTypes.Types> { PooledTypes.Types.BridgePlate });
+            GameObject b = Inactive("Bridge", "bridge-1");
+            b.AddComponent<BridgeSoundEffects>();
+            Bridge bridge = b.AddComponent<Bridge>();
+            Set(bridge, "_numberPlates", 3);
+            Set(bridge, "_offsetStackY", 0.2f);
+            BoxCollider2D plateCollider = Child(b, "PlateSample", Vector3.zero).AddComponent<BoxCollider2D>();
+            plateCollider.size = new Vector2(1, 0.5f);
+            plateCollider.enabled = false;
+            Set(bridge, "_bridgePlateCollider", plateCollider);
+            Set(bridge, "_slider", Child(b, "Slider", Vector3.zero));
+            Set(bridge, "_startPoint", Child(b, "Start", Vector3.zero));
+            Set(bridge, "_safeCollider", Child(b, "Safe", Vector3.zero).AddComponent<BoxCollider2D>());
+            Set(bridge, "_movingDot", Child(b, "Dot", Vector3.zero));
+            BridgeVisualEffects vfx = b.GetComponent<BridgeVisualEffects>();
+            foreach (string f in new[] { "_frontContainer", "_backContainer", "_startEmitter", "_endEmitter" })
+                Set(vfx, f, Child(b, f, Vector3.zero));
+            Set(vfx, "_laserBeam", Child(b, "Beam", Vector3.zero).AddComponent<LineRenderer>());
+            foreach (string f in new[] { "_startParticles", "_endParticles", "_smallSmoke", "_bigSmoke" })
+                Set(vfx, f, Child(b, f, Vector3.zero).AddComponent<ParticleSystem>());
+            Set(vfx, "_endLight", Child(b, "EndLight", Vector3.zero).AddComponent<Experimental.Light2D>());
+            Wake(b);
+            return bridge;
+        }
+
+        /// <summary>The bridge plate prefab: lights, pressure particles, a pressure and a ground collider.</summary>
+        static GameObject BridgePlatePrefab()
+        {
+            GameObject p = new GameObject("BridgePlate");
+            p.SetActive(false);
+            BridgePlate plate = p.AddComponent<BridgePlate>();
+            BoxCollider2D ground = p.AddComponent<BoxCollider2D>();
+            ground.size = new Vector2(1, 0.5f);
+            Set(plate, "_groundCollider", ground);
+            BoxCollider2D pressure = Child(p, "Pressure", Vector3.zero).AddComponent<BoxCollider2D>();
+            pressure.isTrigger = true;
+            Set(plate, "_pressureCollider", pressure);
+            foreach (string f in new[] { "_bottomLight", "_flashLight", "_leftHalo", "_rightHalo", "_pressureNeon", "_pressureNeonHalo" })
+                Set(plate, f, Child(p, f, Vector3.zero).AddComponent<SpriteRenderer>());
+            Set(plate, "_pressureParticleSystem", Child(p, "Particles", Vector3.zero).AddComponent<ParticleSystem>());
+            typeof(Host.MasterScene).GetMethod("FillSerializedDefaults", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { p });
+            return p;
+        }
+
+        /// <summary>Makes `prefab` the prefab of the LevelManager's pool of `type` (a prefab of the master scene).</summary>
+        static void UsePoolPrefab(PooledTypes.Types type, GameObject prefab)
+        {
+            foreach (ObjectManager manager in LevelManager.Instance.GetComponents<ObjectManager>())
+                if (manager.ManagerType == type) Set(manager, "_objectPrefab", prefab);
+        }
+
+        static ParticleSystem Laser(GiantBarrier giant, string name) => giant.transform.Find(name).GetComponent<ParticleSystem>();
+
+        /// <summary>A giant barrier, closed at start, with its two emitters and the machinery it hides when opening.</summary>
+        static GiantBarrier BuildGiantBarrier()
+        {
+            GameObject g = Inactive("GiantBarrier", "giant-1");
+            g.AddComponent<BoxCollider2D>().isTrigger = true;
+            GiantBarrierMachinery machinery = g.AddComponent<GiantBarrierMachinery>();
+            GameObject machine = Child(g, "Machinery", Vector3.zero);
+            Set(machinery, "_colliderMachinery", machine.AddComponent<BoxCollider2D>());
+            Set(machinery, "_machinery", machine);
+            Set(machinery, "_manholeCoverLeft", Child(g, "CoverLeft", Vector3.zero));
+            Set(machinery, "_manholeCoverRight", Child(g, "CoverRight", Vector3.zero));
+            GiantBarrier giant = g.AddComponent<GiantBarrier>();
+            giant.ActiveOnStart = true;
+            giant._barrierOpening = "event:/GiantBarrier/Opening";
+            giant._soundCollider = Child(g, "Sound", Vector3.zero).AddComponent<BoxCollider2D>();
+            Set(giant, "_closeLaser", Child(g, "Close", Vector3.zero).AddComponent<ParticleSystem>());
+            Set(giant, "_openingLaser", Child(g, "Opening", Vector3.zero).AddComponent<ParticleSystem>());
+            foreach (string side in new[] { "Top", "Bottom" })
+            {
+                GameObject e = Child(g, side, Vector3.zero);
+                GiantBarrierEmitter emitter = e.AddComponent<GiantBarrierEmitter>();
+                Set(emitter, "_centralBody", Child(e, "centralBody", Vector3.zero).transform);
+                foreach (string part in new[] { "_sx", "_dx" })
+                    for (int i = 1; i <= 9; i++)
+                    {
+                        GameObject piece = Child(e, part + i, Vector3.zero);
+                        Set(emitter, part + i, piece.transform);
+                        if (i != 2 && i != 5 && i != 9) Set(emitter, part + i + "Particles", piece.AddComponent<ParticleSystem>());
+                    }
+                Set(emitter, "_lightEmitter", e.AddComponent<Experimental.Light2D>());
+                Set(emitter, "_lensFlare", e.AddComponent<SpriteRenderer>());
+                Set(emitter, "_smokeParticle", Child(e, "Smoke", Vector3.zero).AddComponent<ParticleSystem>());
+                Set(giant, side == "Top" ? "_topEmitter" : "_bottomEmitter", emitter);
+            }
+            Wake(g);
+            return giant;
+        }
+
 
         /// <summary>
         /// Saves at a checkpoint (the level file), starts the game anew, builds the level again and
