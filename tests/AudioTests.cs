@@ -1,7 +1,10 @@
 using System.Linq;
+using System.Reflection;
 using FMOD.Studio;
 using FMODUnity;
+using Spine.Unity;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 using static Host.MasterScene;
 using Object = UnityEngine.Object;
@@ -108,6 +111,60 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(((float)FMODEnemyTrackChangeTrigger.TrackStatus.OffScreen, 1f), (Track(epic).Item2, Track(epic).Item3));
             Assert.Equal(0f, Global(FMODEventsAndParameters.GP_AMBIENT_MUSIC_MUTABLE));
             Assert.Equal(PLAYBACK_STATE.STOPPED, Track(Latest("event:/Music/Enemies/Epic")).Item1);
+        }
+
+        static bool Playing(string path) => RuntimeManager.CreatedInstances.Any(i =>
+        {
+            i.getDescription(out EventDescription d);
+            d.getPath(out string p);
+            return p == path && Track(i).Item1 == PLAYBACK_STATE.PLAYING;
+        });
+
+        // The player prefab's skeleton animation as its asset holds it.
+        static Spine.Animation Animation(GameObject player, string field, string name, params float[] steps)
+        {
+            var asset = (AnimationReferenceAsset)typeof(MainCharacterAnimationControllerV2)
+                .GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(player.GetComponent<MainCharacterAnimationControllerV2>());
+            asset.Animation = new Spine.Animation(name, 0.6f);
+            foreach (float t in steps) asset.Animation.Events.Add(new Spine.Event(t, new Spine.EventData(FMODEventsAndParameters.SE_M_FOOTSTEP)));
+            return asset.Animation;
+        }
+
+        [Fact]
+        public void SevenStepsJumpsAndLandsWithTheSoundsOfTheGroundUnderHer()
+        {
+            Boot();
+            GameObject prefab = Prefabs.UsePlayerPrefab();
+            MainCharacterSFXController sfx = prefab.GetComponent<MainCharacterSFXController>();
+            (sfx._footstepNormal, sfx._footstepMud, sfx._jump, sfx._landGround, sfx._landMud) =
+                ("event:/Seven/Step", "event:/Seven/StepMud", "event:/Seven/Jump", "event:/Seven/Land", "event:/Seven/LandMud");
+            Animation(prefab, "_runForwardNoGun", "nogun_run", 0.1f, 0.4f);
+            Animation(prefab, "_jumpRunStartNoGun", FMODEventsAndParameters.SE_M_NOGUN_JUMP_2);
+            Animation(prefab, "_landNoGun", FMODEventsAndParameters.SE_M_NOGUN_LANDING);
+            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            var mud = new GameObject("Mud");
+            mud.SetActive(false);
+            mud.transform.position = new Vector3(6f, 1f, 0f);
+            BoxCollider2D zone = mud.AddComponent<BoxCollider2D>();
+            (zone.size, zone.isTrigger) = (new Vector2(8f, 2f), true);
+            GroundChangeTrigger ground = mud.AddComponent<GroundChangeTrigger>();
+            Set(ground, "_newTipe", GroundChangeTrigger.GroundType.Mud);
+            Set(ground, "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            mud.SetActive(true);
+
+            GameManager.Instance.PlayLevel(1);
+            RunUntil(() => LevelManager.Instance.PlayerInstance.activeSelf && LevelManager.Instance.PlayerInstance
+                .GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => Playing("event:/Seven/Step"), 30);
+            Assert.False(Playing("event:/Seven/StepMud"));
+            RunUntil(() => Playing("event:/Seven/StepMud"), 120);
+
+            InputSystem.Press("<Keyboard>/space");
+            RunUntil(() => Playing("event:/Seven/Jump"), 10);
+            InputSystem.Release("<Keyboard>/space");
+            RunUntil(() => Playing("event:/Seven/LandMud"), 120);
+            Assert.False(Playing("event:/Seven/Land"));
         }
 
         [Fact]
