@@ -212,7 +212,7 @@ namespace SelveRa.EvbeLia
             _slopeSoundInstance = FMODUnity.RuntimeManager.CreateInstance(_slopeSound);
             _slopeSoundInstance.set3DAttributes(FMODUnity.RuntimeUtils.To3DAttributes(gameObject));
          
-            _deathDarkLightInstance = FMODUnity.RuntimeManager.CreateInstance(_deathDarkLight);
+            _deathDarkLightInstance = FMODUnity.RuntimeManager.CreateInstance(_darkLightDeathSound);
             _deathDarkLightInstance.set3DAttributes(FMODUnity.RuntimeUtils.To3DAttributes(gameObject));
             
             _freeInstance = FMODUnity.RuntimeManager.CreateInstance(_free);
@@ -446,8 +446,8 @@ namespace SelveRa.EvbeLia
             }
             else if (soundName == FMODEventsAndParameters.RequestableSounds.DarkLight)
             {
-                // The DarkLight request plays through its own instance, separate from the one used
-                // by the dark light death animation, so both can sound at the same time.
+                // The DarkLight request plays its own event, apart from the dark light death
+                // animation's sound.
                 _deathDarkLightInstance.set3DAttributes(FMODUnity.RuntimeUtils.To3DAttributes(gameObject));
                 _deathDarkLightInstance.start();
             }

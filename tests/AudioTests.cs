@@ -113,6 +113,32 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(PLAYBACK_STATE.STOPPED, Track(Latest("event:/Music/Enemies/Epic")).Item1);
         }
 
+        /// <summary>
+        /// Makes Prefabs.Player() (Seven, with her sound events and the given animations of
+        /// her skeleton asset) the player prefab, lays a floor plus the given zone and starts level 1.
+        /// </summary>
+        static Character StartLevelWithSeven(GameObject zone = null, params (string field, string name, float[] steps)[] animations)
+        {
+            GameObject prefab = Prefabs.UsePlayerPrefab();
+            MainCharacterSFXController sfx = prefab.GetComponent<MainCharacterSFXController>();
+            (sfx._footstepNormal, sfx._footstepMud, sfx._jump, sfx._landGround, sfx._landMud) =
+                ("event:/Seven/Step", "event:/Seven/StepMud", "event:/Seven/Jump", "event:/Seven/Land", "event:/Seven/LandMud");
+            (sfx._deathDarkLight, sfx._darkLightDeathSound) = ("event:/Seven/DeathDarkLight", "event:/Seven/DarkLightDeath");
+            foreach (var (field, name, steps) in animations)
+            {
+                var asset = (AnimationReferenceAsset)typeof(MainCharacterAnimationControllerV2)
+                    .GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(prefab.GetComponent<MainCharacterAnimationControllerV2>());
+                asset.Animation = new Spine.Animation(name, 0.6f);
+                foreach (float t in steps) asset.Animation.Events.Add(new Spine.Event(t, new Spine.EventData(FMODEventsAndParameters.SE_M_FOOTSTEP)));
+            }
+            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            zone?.SetActive(true);
+            GameManager.Instance.PlayLevel(1);
+            RunUntil(() => LevelManager.Instance.PlayerInstance.activeSelf && LevelManager.Instance.PlayerInstance
+                .GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
+            return LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+        }
+
         static bool Playing(string path) => RuntimeManager.CreatedInstances.Any(i =>
         {
             i.getDescription(out EventDescription d);
@@ -120,41 +146,22 @@ namespace SelveRa.EvbeLia.Tests
             return p == path && Track(i).Item1 == PLAYBACK_STATE.PLAYING;
         });
 
-        // The player prefab's skeleton animation as its asset holds it.
-        static Spine.Animation Animation(GameObject player, string field, string name, params float[] steps)
-        {
-            var asset = (AnimationReferenceAsset)typeof(MainCharacterAnimationControllerV2)
-                .GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(player.GetComponent<MainCharacterAnimationControllerV2>());
-            asset.Animation = new Spine.Animation(name, 0.6f);
-            foreach (float t in steps) asset.Animation.Events.Add(new Spine.Event(t, new Spine.EventData(FMODEventsAndParameters.SE_M_FOOTSTEP)));
-            return asset.Animation;
-        }
-
         [Fact]
         public void SevenStepsJumpsAndLandsWithTheSoundsOfTheGroundUnderHer()
         {
             Boot();
-            GameObject prefab = Prefabs.UsePlayerPrefab();
-            MainCharacterSFXController sfx = prefab.GetComponent<MainCharacterSFXController>();
-            (sfx._footstepNormal, sfx._footstepMud, sfx._jump, sfx._landGround, sfx._landMud) =
-                ("event:/Seven/Step", "event:/Seven/StepMud", "event:/Seven/Jump", "event:/Seven/Land", "event:/Seven/LandMud");
-            Animation(prefab, "_runForwardNoGun", "nogun_run", 0.1f, 0.4f);
-            Animation(prefab, "_jumpRunStartNoGun", FMODEventsAndParameters.SE_M_NOGUN_JUMP_2);
-            Animation(prefab, "_landNoGun", FMODEventsAndParameters.SE_M_NOGUN_LANDING);
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
             var mud = new GameObject("Mud");
             mud.SetActive(false);
             mud.transform.position = new Vector3(6f, 1f, 0f);
-            BoxCollider2D zone = mud.AddComponent<BoxCollider2D>();
-            (zone.size, zone.isTrigger) = (new Vector2(8f, 2f), true);
+            BoxCollider2D area = mud.AddComponent<BoxCollider2D>();
+            (area.size, area.isTrigger) = (new Vector2(8f, 2f), true);
             GroundChangeTrigger ground = mud.AddComponent<GroundChangeTrigger>();
             Set(ground, "_newTipe", GroundChangeTrigger.GroundType.Mud);
             Set(ground, "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
-            mud.SetActive(true);
+            StartLevelWithSeven(mud, ("_runForwardNoGun", "nogun_run", new[] { 0.1f, 0.4f }),
+                ("_jumpRunStartNoGun", FMODEventsAndParameters.SE_M_NOGUN_JUMP_2, new float[0]),
+                ("_landNoGun", FMODEventsAndParameters.SE_M_NOGUN_LANDING, new float[0]));
 
-            GameManager.Instance.PlayLevel(1);
-            RunUntil(() => LevelManager.Instance.PlayerInstance.activeSelf && LevelManager.Instance.PlayerInstance
-                .GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
             InputSystem.Press("<Keyboard>/d");
             RunUntil(() => Playing("event:/Seven/Step"), 30);
             Assert.False(Playing("event:/Seven/StepMud"));
@@ -165,6 +172,17 @@ namespace SelveRa.EvbeLia.Tests
             InputSystem.Release("<Keyboard>/space");
             RunUntil(() => Playing("event:/Seven/LandMud"), 120);
             Assert.False(Playing("event:/Seven/Land"));
+        }
+
+        [Fact]
+        public void TouchingADarkLightBlobPlaysSevensDarkLightDeathSound()
+        {
+            Boot();
+            Character seven = StartLevelWithSeven();
+            var blob = new GameObject("Blob") { layer = GameLayersAndTags.L_DARK_LIGHT, tag = GameLayersAndTags.T_DARK_LIGHT_BLOB };
+            blob.transform.position = seven.transform.position + Vector3.up;
+            blob.AddComponent<BoxCollider2D>();
+            RunUntil(() => Playing("event:/Seven/DarkLightDeath"), 10);
         }
 
         [Fact]
