@@ -1,7 +1,10 @@
 using System.Linq;
+using System.Reflection;
 using FMOD.Studio;
 using FMODUnity;
+using Spine.Unity;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 using static Host.MasterScene;
 using Object = UnityEngine.Object;
@@ -108,6 +111,78 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(((float)FMODEnemyTrackChangeTrigger.TrackStatus.OffScreen, 1f), (Track(epic).Item2, Track(epic).Item3));
             Assert.Equal(0f, Global(FMODEventsAndParameters.GP_AMBIENT_MUSIC_MUTABLE));
             Assert.Equal(PLAYBACK_STATE.STOPPED, Track(Latest("event:/Music/Enemies/Epic")).Item1);
+        }
+
+        /// <summary>
+        /// Makes Prefabs.Player() (Seven, with her sound events and the given animations of
+        /// her skeleton asset) the player prefab, lays a floor plus the given zone and starts level 1.
+        /// </summary>
+        static Character StartLevelWithSeven(GameObject zone = null, params (string field, string name, float[] steps)[] animations)
+        {
+            GameObject prefab = Prefabs.UsePlayerPrefab();
+            MainCharacterSFXController sfx = prefab.GetComponent<MainCharacterSFXController>();
+            (sfx._footstepNormal, sfx._footstepMud, sfx._jump, sfx._landGround, sfx._landMud) =
+                ("event:/Seven/Step", "event:/Seven/StepMud", "event:/Seven/Jump", "event:/Seven/Land", "event:/Seven/LandMud");
+            (sfx._deathDarkLight, sfx._darkLightDeathSound) = ("event:/Seven/DeathDarkLight", "event:/Seven/DarkLightDeath");
+            foreach (var (field, name, steps) in animations)
+            {
+                var asset = (AnimationReferenceAsset)typeof(MainCharacterAnimationControllerV2)
+                    .GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(prefab.GetComponent<MainCharacterAnimationControllerV2>());
+                asset.Animation = new Spine.Animation(name, 0.6f);
+                foreach (float t in steps) asset.Animation.Events.Add(new Spine.Event(t, new Spine.EventData(FMODEventsAndParameters.SE_M_FOOTSTEP)));
+            }
+            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            zone?.SetActive(true);
+            GameManager.Instance.PlayLevel(1);
+            RunUntil(() => LevelManager.Instance.PlayerInstance.activeSelf && LevelManager.Instance.PlayerInstance
+                .GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
+            return LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+        }
+
+        static bool Playing(string path) => RuntimeManager.CreatedInstances.Any(i =>
+        {
+            i.getDescription(out EventDescription d);
+            d.getPath(out string p);
+            return p == path && Track(i).Item1 == PLAYBACK_STATE.PLAYING;
+        });
+
+        [Fact]
+        public void SevenStepsJumpsAndLandsWithTheSoundsOfTheGroundUnderHer()
+        {
+            Boot();
+            var mud = new GameObject("Mud");
+            mud.SetActive(false);
+            mud.transform.position = new Vector3(6f, 1f, 0f);
+            BoxCollider2D area = mud.AddComponent<BoxCollider2D>();
+            (area.size, area.isTrigger) = (new Vector2(8f, 2f), true);
+            GroundChangeTrigger ground = mud.AddComponent<GroundChangeTrigger>();
+            Set(ground, "_newTipe", GroundChangeTrigger.GroundType.Mud);
+            Set(ground, "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            StartLevelWithSeven(mud, ("_runForwardNoGun", "nogun_run", new[] { 0.1f, 0.4f }),
+                ("_jumpRunStartNoGun", FMODEventsAndParameters.SE_M_NOGUN_JUMP_2, new float[0]),
+                ("_landNoGun", FMODEventsAndParameters.SE_M_NOGUN_LANDING, new float[0]));
+
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => Playing("event:/Seven/Step"), 30);
+            Assert.False(Playing("event:/Seven/StepMud"));
+            RunUntil(() => Playing("event:/Seven/StepMud"), 120);
+
+            InputSystem.Press("<Keyboard>/space");
+            RunUntil(() => Playing("event:/Seven/Jump"), 10);
+            InputSystem.Release("<Keyboard>/space");
+            RunUntil(() => Playing("event:/Seven/LandMud"), 120);
+            Assert.False(Playing("event:/Seven/Land"));
+        }
+
+        [Fact]
+        public void TouchingADarkLightBlobPlaysSevensDarkLightDeathSound()
+        {
+            Boot();
+            Character seven = StartLevelWithSeven();
+            var blob = new GameObject("Blob") { layer = GameLayersAndTags.L_DARK_LIGHT, tag = GameLayersAndTags.T_DARK_LIGHT_BLOB };
+            blob.transform.position = seven.transform.position + Vector3.up;
+            blob.AddComponent<BoxCollider2D>();
+            RunUntil(() => Playing("event:/Seven/DarkLightDeath"), 10);
         }
 
         [Fact]
