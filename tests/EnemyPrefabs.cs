@@ -1,0 +1,130 @@
+using System.Reflection;
+using Spine.Unity;
+using UnityEngine;
+
+namespace SelveRa.EvbeLia.Tests
+{
+    /// <summary>
+    /// The game's enemy prefabs (engine assets, absent here), built as the prefabs hold them, in
+    /// the style of Prefabs: the components with plain values, blank placeholders for the art.
+    /// Each prefab is an inactive root.
+    /// </summary>
+    public static class EnemyPrefabs
+    {
+        static readonly int GroundMask = 1 << GameLayersAndTags.L_GROUND;
+        /// <summary>What the vision rays stop at: ground and the characters of the player's side.</summary>
+        static readonly int SightMask = GroundMask | (1 << GameLayersAndTags.L_PLAYABLE_CHARACTER) | (1 << GameLayersAndTags.L_CONTROLLED_CHARACTER);
+
+        /// <summary>
+        /// The Sentinel: a walking enemy (layer AICharacter) with an AI brain, vision, gap,
+        /// obstacle and path sensors, and the patrol, hunting and searching drives.
+        /// </summary>
+        public static GameObject Sentinel()
+        {
+            GameObject go = new GameObject("Sentinel");
+            go.SetActive(false);
+            go.layer = GameLayersAndTags.L_AI_CHARACTER;
+            go.tag = GameLayersAndTags.T_AI_ENEMY_FACTION;
+
+            BoxCollider2D box = go.AddComponent<BoxCollider2D>();
+            box.size = new Vector2(0.8f, 2f);
+            box.offset = new Vector2(0f, 1f);
+            go.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            go.AddComponent<UUID>();
+            go.AddComponent<Pathfinding.Seeker>();
+
+            GameObject skeleton = Child(go, "Skeleton");
+            SkeletonAnimation skeletonAnimation = skeleton.AddComponent<SkeletonAnimation>();
+            Transform head = Child(skeleton, "Head").transform;
+            head.localPosition = new Vector3(0f, 1.7f, 0f);
+            // The bones the animation controller overrides.
+            foreach (string bone in new[] { OverridableBones.RIGHT_SHOULDER, OverridableBones.SPINEUP, OverridableBones.SPINEDOWN })
+            {
+                GameObject b = Child(skeleton, bone);
+                b.AddComponent<SkeletonUtilityBone>().boneName = bone;
+                b.AddComponent<BoneFollower>();
+                b.AddComponent<CharacterBoneController>();
+            }
+            Set(go.AddComponent<FrameRateLimiter>(), "_skeletonAnimation", skeletonAnimation);
+
+            UniversalCharacterInputController input = go.AddComponent<UniversalCharacterInputController>();   // brings the AIBrain
+            input.InitialCharacterInputType = InputStatus.InputType.AI;
+            AIBrain brain = go.GetComponent<AIBrain>();
+            brain.ActiveFromStart = true;
+            brain.JumpLenght = 3f;
+            brain.JumpHeight = 1.5f;
+            brain.JumpDownHeight = 3f;
+            brain.GapProximity = 0.5f;
+            brain.ObstacleProximity = 0.5f;
+            brain.MinDistanceMelee = 1f;
+            brain.MagicVisionTime = 1f;
+            go.AddComponent<AISpineAnimationController>();
+            go.AddComponent<AIFMODSoundController>();
+            Set(go.AddComponent<GroundedCharacterPhysicsController>(), "CollisionMask", (LayerMask)GroundMask);
+            go.AddComponent<SentinelCharacterSFXController>();
+            Set(go.AddComponent<SentinelCharacterAnimationControllerV2>(), "_skeletonAnimation", skeletonAnimation);
+            go.AddComponent<Character>();
+            Set(go.GetComponent<Character>(), "_characterType", CharacterStatus.CharacterTypes.Sentinel);
+
+            go.AddComponent<WalkAbility>();
+            go.AddComponent<GravityAbility>();
+            go.AddComponent<JumpAbility>();
+            GameObject weapon = Child(go, "MeleeCollider");
+            weapon.tag = GameLayersAndTags.T_CHARACTER_WEAPON;
+            BoxCollider2D weaponBox = weapon.AddComponent<BoxCollider2D>();
+            weaponBox.offset = new Vector2(0.8f, 1f);
+            weaponBox.size = new Vector2(1f, 1f);
+            weaponBox.enabled = false;
+            go.AddComponent<MeleeAbility>().MeleeCollider = weaponBox;
+            Set(go.AddComponent<DieAbility>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+
+            // Sensors, then drives, in the order the brain runs them.
+            AIEnemyRaySensor eyes = go.AddComponent<AIEnemyRaySensor>();
+            Set(eyes, "_obstacleCollisionMask", (LayerMask)GroundMask);
+            Set(eyes, "_enemyCollisionMask", (LayerMask)SightMask);
+            Set(eyes, "_headTransform", head);
+            AIGapRaySensor gaps = go.AddComponent<AIGapRaySensor>();
+            Set(gaps, "_characterCollider", box);
+            Set(gaps, "_obstacleCollisionMask", (LayerMask)GroundMask);
+            AIObstacleRaySensor obstacles = go.AddComponent<AIObstacleRaySensor>();
+            Set(obstacles, "_characterCollider", box);
+            Set(obstacles, "_obstacleCollisionMask", (LayerMask)GroundMask);
+            Set(go.AddComponent<AIPathSensor>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_AI_TRIGGER));
+            go.AddComponent<AIFollowPath>();
+            Set(go.AddComponent<AIHunting>(), "_characterCollider", box);
+            go.AddComponent<AISearching>();
+
+            Finish(go);
+            return go;
+        }
+
+        /// <summary>Makes the prefab the one the LevelManager pools for the type (before the level start builds the pools).</summary>
+        public static GameObject UsePrefab(PooledTypes.Types type, GameObject prefab)
+        {
+            foreach (ObjectManager manager in LevelManager.Instance.GetComponents<ObjectManager>())
+            {
+                if (manager.ManagerType != type) continue;
+                FieldInfo field = typeof(ObjectManager).GetField("_objectPrefab", BindingFlags.Instance | BindingFlags.NonPublic);
+                prefab.transform.SetParent(((GameObject)field.GetValue(manager)).transform.parent, false);
+                field.SetValue(manager, prefab);
+            }
+            return prefab;
+        }
+
+        // ------------------------------------------------------------------ helpers
+
+        static GameObject Child(GameObject parent, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            go.layer = parent.layer;
+            return go;
+        }
+
+        static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
+
+        /// <summary>Prefabs' own finishing: deserialized defaults, then blank placeholders for the art.</summary>
+        static void Finish(GameObject root)
+            => typeof(Prefabs).GetMethod("Finish", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { root });
+    }
+}
