@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 using Xunit;
@@ -12,14 +13,18 @@ namespace SelveRa.EvbeLia.Tests
         const string Level = "LV0A";   // the first scene of level 1
 
         /// <summary>Boots, uses the player prefab and starts level 1, whose scene the builder fills; runs until the player plays.</summary>
-        Character StartLevel(Action<Scene> buildLevel)
+        Character StartLevel(Action<Scene> buildLevel, Action eachFrame = null)
         {
             SceneManager.RegisterSceneBuilder(Level, buildLevel);
             Boot();
             Prefabs.UsePlayerPrefab();
             GameManager.Instance.PlayLevel(1);
-            RunUntil(() => LevelManager.Instance.PlayerInstance.activeSelf
-                && LevelManager.Instance.PlayerInstance.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
+            RunUntil(() =>
+            {
+                eachFrame?.Invoke();
+                return LevelManager.Instance.PlayerInstance.activeSelf
+                    && LevelManager.Instance.PlayerInstance.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal;
+            }, 600);
             return LevelManager.Instance.PlayerInstance.GetComponent<Character>();
         }
 
@@ -54,10 +59,20 @@ namespace SelveRa.EvbeLia.Tests
             return path;
         }
 
+        /// <summary>The states the brain went through, each once, in order, recorded while frames run.</summary>
+        static Action Record(Func<AIBrain> brain, System.Collections.Generic.List<AIStatus.AIActionStates> states) => () =>
+        {
+            AIBrain b = brain();
+            if (b != null && b.AIActionState != null && (states.Count == 0 || states[^1] != b.AIActionState.CurrentState))
+                states.Add(b.AIActionState.CurrentState);
+        };
+
         [Fact]
         public void PatrollingSentinelSeesThePlayerAndHuntsHim()
         {
             AIBrain sentinel = null;
+            var states = new System.Collections.Generic.List<AIStatus.AIActionStates>();
+            Action record = Record(() => sentinel, states);
             Character player = StartLevel(scene =>
             {
                 Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
@@ -66,12 +81,76 @@ namespace SelveRa.EvbeLia.Tests
                 Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
                 // Faces right, away from the player: it sees him once its patrol turns it round.
                 sentinel = Place(prefab, new Vector3(7f, 0f, 0f)).GetComponent<AIBrain>();
+            }, record);
+            RunUntil(() => { record(); return sentinel.AIActionState.CurrentState == AIStatus.AIActionStates.Hunting; }, 300);
+            RunFrames(60);
+
+            Assert.Equal(new[] { AIStatus.AIActionStates.Patrolling, AIStatus.AIActionStates.Alerting, AIStatus.AIActionStates.Hunting },
+                states.GetRange(states.Count - 3, 3));
+            Assert.Same(player, sentinel.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+            Assert.True(sentinel.transform.position.x < 6.5f, "the sentinel goes for the player: x = " + sentinel.transform.position.x);
+        }
+
+        [Fact]
+        public void AHiddenPlayerIsUnseenUntilHeLeavesHiding()
+        {
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject shadow = new GameObject("DarkZone");
+                shadow.layer = GameLayersAndTags.L_DARK_ZONE;
+                shadow.transform.position = new Vector3(0f, 1f, 0f);
+                shadow.AddComponent<BoxCollider2D>().size = new Vector2(2f, 2f);
             });
-            var states = new System.Collections.Generic.List<string>();
-            for (int i = 0; i < 300; i++) { RunFrames(1); string st = sentinel.AIActionState.CurrentState + " x=" + sentinel.transform.position.x.ToString("F2") + " mode=" + sentinel.AICharacter.CharacterMode.CurrentState; if (states.Count == 0 || !states[^1].Contains(":" + sentinel.AIActionState.CurrentState + " ")) states.Add(i + ":" + st); if (i % 30 == 0) states.Add(i + "!" + st + " act=" + sentinel.AICharacter.CharacterActionState.CurrentState + " h=" + sentinel.AIOutputController.HorizontalMovementOutput+ " f=" + sentinel.AIPerceivedWorld.CollisionInfo.IsFlip); }
-            lock (Debug.Logs) foreach (var l in new System.Collections.Generic.HashSet<string>(Debug.Logs)) Console.WriteLine("LOG " + l.Replace("\n", " || "));
-            foreach (var s in states) Console.WriteLine("ST " + s);
-            RunUntil(() => sentinel.AIActionState.CurrentState == AIStatus.AIActionStates.Hunting, 600);
+            RunFrames(10);
+            InputSystem.Press("<Keyboard>/c");
+            RunUntil(() => player.CompareTag(GameLayersAndTags.T_PLAYER_HIDDEN), 120);
+
+            GameObject prefab = EnemyPrefabs.Sentinel();
+            Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
+            AIBrain sentinel = Place(prefab, new Vector3(-5f, 0f, 0f)).GetComponent<AIBrain>();   // facing the player
+            RunFrames(120);
+            Assert.Equal(AIStatus.AIActionStates.Patrolling, sentinel.AIActionState.CurrentState);
+            Assert.Null(sentinel.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+
+            InputSystem.Release("<Keyboard>/c");
+            RunUntil(() => sentinel.AIActionState.CurrentState == AIStatus.AIActionStates.Alerting, 30);
+            Assert.Same(player, sentinel.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+        }
+
+        [Fact]
+        public void PerceivedGapsAndObstaclesAreTheMajorityOfTheLastThreeSamples()
+        {
+            var world = new AIPerceivedWorld();
+            world.Reset();
+            world.CollisionInfo.Below = true;
+            world.CollisionInfo.IsFlip = 1;
+
+            world.AddGapCheck(AIStatus.SensorGap.NotJumpable, 2f, 4f);
+            Assert.Equal(AIStatus.SensorGap.NotJumpable, world.GapInfo.ActualState);
+            world.AddGapCheck(AIStatus.SensorGap.None, 0f, 0f);      // a tie goes to the later value
+            Assert.Equal(AIStatus.SensorGap.NotJumpable, world.GapInfo.ActualState);
+            world.AddGapCheck(AIStatus.SensorGap.None, 0f, 0f);
+            Assert.Equal(AIStatus.SensorGap.None, world.GapInfo.ActualState);
+            Assert.Equal(2f, world.GapInfo.Distance);                 // the last real measure is kept
+            world.AddGapCheck(AIStatus.SensorGap.NotJumpable, 3f, 5f);   // the first sample leaves the window
+            Assert.Equal(AIStatus.SensorGap.None, world.GapInfo.ActualState);
+            world.AddGapCheck(AIStatus.SensorGap.NotJumpable, 3f, 5f);
+            Assert.Equal(AIStatus.SensorGap.NotJumpable, world.GapInfo.ActualState);
+
+            // Turning round drops the old samples.
+            world.CollisionInfo.IsFlip = -1;
+            world.AddGapCheck(AIStatus.SensorGap.None, 0f, 0f);
+            Assert.Equal(AIStatus.SensorGap.None, world.GapInfo.ActualState);
+            Assert.Equal(0f, world.GapInfo.Distance);
+
+            // The slope angle counts only while the vote says Slope.
+            world.AddObstacleCheck(AIStatus.SensorObstacle.Slope, 4f, 30f);
+            Assert.Equal(30f, world.ObstacleInfo.SlopeAngle);
+            world.AddObstacleCheck(AIStatus.SensorObstacle.Jumpable, 2f, 0f);
+            world.AddObstacleCheck(AIStatus.SensorObstacle.Jumpable, 2f, 0f);
+            Assert.Equal(AIStatus.SensorObstacle.Jumpable, world.ObstacleInfo.ActualState);
+            Assert.Equal(0f, world.ObstacleInfo.SlopeAngle);
         }
 
         static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
