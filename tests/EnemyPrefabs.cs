@@ -1,6 +1,7 @@
 using System.Reflection;
 using Spine.Unity;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace SelveRa.EvbeLia.Tests
 {
@@ -76,7 +77,15 @@ namespace SelveRa.EvbeLia.Tests
             weaponBox.size = new Vector2(1f, 1f);
             weaponBox.enabled = false;
             go.AddComponent<MeleeAbility>().MeleeCollider = weaponBox;
-            Set(go.AddComponent<DieAbility>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            GameObject stomp = Child(go, "MeleeStompCollider");
+            stomp.tag = GameLayersAndTags.T_CHARACTER_WEAPON;
+            BoxCollider2D stompBox = stomp.AddComponent<BoxCollider2D>();
+            stompBox.offset = new Vector2(0.8f, 0f);
+            stompBox.enabled = false;
+            Set(go.GetComponent<AISpineAnimationController>(), "_meleeStompCollider", stompBox);
+            // Killed by Seven's weapon, by controlled characters, by dark light and by the death zones (AI triggers).
+            Set(go.AddComponent<DieAbility>(), "_collisionMask", (LayerMask)((1 << GameLayersAndTags.L_PLAYABLE_CHARACTER) | (1 << GameLayersAndTags.L_CONTROLLED_CHARACTER)
+                | (1 << GameLayersAndTags.L_DARK_LIGHT) | (1 << GameLayersAndTags.L_AI_TRIGGER)));
 
             // Sensors, then drives, in the order the brain runs them.
             AIEnemyRaySensor eyes = go.AddComponent<AIEnemyRaySensor>();
@@ -94,6 +103,19 @@ namespace SelveRa.EvbeLia.Tests
             Set(go.AddComponent<AIHunting>(), "_characterCollider", box);
             go.AddComponent<AISearching>();
 
+            Finish(go);
+            // No fixed path is assigned on the prefab.
+            Object.DestroyImmediate(brain.FixedAIPath.gameObject);
+            brain.FixedAIPath = null;
+            return go;
+        }
+
+        /// <summary>The edge marker the camera shows for a threat near the screen (pooled as CameraThreat).</summary>
+        public static GameObject CameraThreat()
+        {
+            GameObject go = new GameObject("CameraThreat");
+            go.SetActive(false);
+            go.AddComponent<CameraThreatVFX>();
             Finish(go);
             return go;
         }

@@ -8,16 +8,22 @@ using Xunit;
 namespace SelveRa.EvbeLia.Tests
 {
     /// <summary>J21 enemy AI, J22 enemy spawning, J23 dark light.</summary>
-    public class EnemyTests : GameTest
+    public class EnemyTests : GameTest, MoreMountains.Tools.MMEventListener<GameEvents.CharacterDeathEvent>
     {
+        readonly System.Collections.Generic.List<string> _deaths = new System.Collections.Generic.List<string>();
+
+        public void OnMMEvent(GameEvents.CharacterDeathEvent e) => _deaths.Add(e.CharacterUUID);
+
         const string Level = "LV0A";   // the first scene of level 1
 
         /// <summary>Boots, uses the player prefab and starts level 1, whose scene the builder fills; runs until the player plays.</summary>
-        Character StartLevel(Action<Scene> buildLevel, Action eachFrame = null)
+        Character StartLevel(Action<Scene> buildLevel, Action eachFrame = null, Action pools = null)
         {
             SceneManager.RegisterSceneBuilder(Level, buildLevel);
             Boot();
             Prefabs.UsePlayerPrefab();
+            EnemyPrefabs.UsePrefab(PooledTypes.Types.CameraThreat, EnemyPrefabs.CameraThreat());
+            pools?.Invoke();
             GameManager.Instance.PlayLevel(1);
             RunUntil(() =>
             {
@@ -91,6 +97,60 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(sentinel.transform.position.x < 6.5f, "the sentinel goes for the player: x = " + sentinel.transform.position.x);
         }
 
+        /// <summary>An enemy spawner as the level scene holds it: its UUID, the pooled type, spawn on start.</summary>
+        static EnemySpawner Spawner(Vector3 position, PooledTypes.Types type, bool respawnOnDeath)
+        {
+            GameObject go = new GameObject("EnemySpawner");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<UUID>();
+            EnemySpawner spawner = go.AddComponent<EnemySpawner>();
+            Set(spawner, "_pooledType", type);
+            Set(spawner, "_respawnOnDeath", respawnOnDeath);
+            Set(spawner, "_activeFromStart", true);
+            go.SetActive(true);
+            return spawner;
+        }
+
+        [Fact]
+        public void SpawnerSpawnsItsEnemyAndRespawnsItAfterItsDeath()
+        {
+            EnemySpawner spawner = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = Spawner(new Vector3(6f, 0f, 0f), PooledTypes.Types.Sentinel, true);
+            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
+            Character sentinel = spawner.CurrentSpawnedObject.GetComponent<Character>();
+            Assert.True(spawner.Spawned);
+            Assert.True(sentinel.IsActive());
+            Assert.Equal(6f, sentinel.transform.position.x, 1);
+
+            // It falls into a death zone.
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
+            GameObject pit = new GameObject("DeathFall");
+            pit.layer = GameLayersAndTags.L_AI_TRIGGER;
+            pit.tag = GameLayersAndTags.T_DEATH_FALL;
+            pit.transform.position = sentinel.transform.position + Vector3.up;
+            pit.AddComponent<BoxCollider2D>().isTrigger = true;
+            RunUntil(() => _deaths.Contains(sentinel.CharacterID), 60);
+            Object.Destroy(pit);
+            Assert.Equal(CharacterStatus.CharacterModes.Dead, sentinel.CharacterMode.CurrentState);
+
+            // After the pooling back time the spawner gives it back and spawns a live one.
+            RunUntil(() => spawner.CurrentSpawnedObject != null && spawner.CurrentSpawnedObject.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 180);
+            Character respawned = spawner.CurrentSpawnedObject.GetComponent<Character>();
+            RunFrames(30);
+            Assert.True(respawned.IsActive());
+            Assert.Equal(6f, respawned.transform.position.x, 1);
+            Assert.Equal(AIStatus.AIActionStates.Patrolling, respawned.GetComponent<AIBrain>().AIActionState.CurrentState);
+
+            // The save keeps the spawner's spawned flag.
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.EnemySpawnersDictionary[spawner.SpawnerUUID]);
+        }
+
         [Fact]
         public void AHiddenPlayerIsUnseenUntilHeLeavesHiding()
         {
@@ -116,6 +176,13 @@ namespace SelveRa.EvbeLia.Tests
             InputSystem.Release("<Keyboard>/c");
             RunUntil(() => sentinel.AIActionState.CurrentState == AIStatus.AIActionStates.Alerting, 30);
             Assert.Same(player, sentinel.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+        }
+
+        [Fact]
+        public void Probe()
+        {
+            GameObject p = EnemyPrefabs.Sentinel();
+            foreach (Transform t in p.GetComponentsInChildren<Transform>(true)) Console.WriteLine("CH " + t.name + " : " + string.Join(",", System.Linq.Enumerable.Select(t.GetComponents<Component>(), c => c.GetType().Name)));
         }
 
         [Fact]
@@ -157,6 +224,8 @@ namespace SelveRa.EvbeLia.Tests
 
         public override void Dispose()
         {
+            lock (Debug.Logs) foreach (var l in new System.Collections.Generic.HashSet<string>(Debug.Logs)) if (l.Contains("Exception") || l.StartsWith("Error")) Console.WriteLine("LOG " + l.Replace("\n", " || ").Substring(0, Math.Min(600, l.Length)));
+            MoreMountains.Tools.MMEventManager.RemoveListener<GameEvents.CharacterDeathEvent>(this);
             SceneManager.RegisterSceneBuilder(Level, null);
             base.Dispose();
         }
