@@ -110,6 +110,49 @@ namespace SelveRa.EvbeLia.Tests
             return go;
         }
 
+        /// <summary>
+        /// The dark light agent (pooled as DarkLightAgent): layer DarkLight, tag Dark Light Agent,
+        /// with its A* seeker, visual and sound effects.
+        /// </summary>
+        public static GameObject DarkLightAgent()
+        {
+            GameObject go = new GameObject("DarkLightAgent");
+            go.SetActive(false);
+            go.layer = GameLayersAndTags.L_DARK_LIGHT;
+            go.tag = GameLayersAndTags.T_DARK_LIGHT_AGENT;
+            BoxCollider2D box = go.AddComponent<BoxCollider2D>();
+            box.size = new Vector2(0.5f, 0.5f);
+            box.isTrigger = true;
+            go.AddComponent<Pathfinding.Seeker>();
+            go.AddComponent<DarkLightAgentSoundEffects>();
+            DarkLightAgentV2 agent = go.AddComponent<DarkLightAgentV2>();   // brings its visual effects and UUID
+            Set(agent, "_groundAndSevenMask", (LayerMask)(GroundMask | (1 << GameLayersAndTags.L_PLAYABLE_CHARACTER)));
+            Set(agent, "_boundsCollider", box);
+            Finish(go);
+            return go;
+        }
+
+        /// <summary>
+        /// A node of the dark light trail (pooled as DarkLightNode): layer DarkLight, tag Dark
+        /// Light Node; light (layer LightZone) cuts it.
+        /// </summary>
+        public static GameObject DarkLightNode()
+        {
+            GameObject go = new GameObject("DarkLightNode");
+            go.SetActive(false);
+            go.layer = GameLayersAndTags.L_DARK_LIGHT;
+            go.tag = GameLayersAndTags.T_DARK_LIGHT_NODE;
+            go.AddComponent<UUID>();
+            BoxCollider2D box = go.AddComponent<BoxCollider2D>();
+            box.size = new Vector2(1f, 1f);
+            DarkLightNodeV2 node = go.AddComponent<DarkLightNodeV2>();
+            Set(node, "_collider", box);
+            Set(node, "_lightLayerMask", (LayerMask)(1 << GameLayersAndTags.L_LIGHT_ZONE));
+            Set(node, "_pgGroundMask", (LayerMask)GroundMask);
+            Finish(go);
+            return go;
+        }
+
         /// <summary>The edge marker the camera shows for a threat near the screen (pooled as CameraThreat).</summary>
         public static GameObject CameraThreat()
         {

@@ -151,6 +151,74 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(save.EnemySpawnersDictionary[spawner.SpawnerUUID]);
         }
 
+        /// <summary>
+        /// The level's walkable grid for the dark light (the graph DarkLightSpawnerV2 names), in the
+        /// master scene's A* object as the level data holds it; ground makes its nodes unwalkable.
+        /// </summary>
+        static Pathfinding.GridGraph DarkLightGraph(Vector3 center, int width, int depth)
+        {
+            var graph = (Pathfinding.GridGraph)AstarPath.active.data.AddGraph(typeof(Pathfinding.GridGraph));
+            graph.name = "TraversableWalkable";
+            graph.center = center;
+            graph.width = width;
+            graph.depth = depth;
+            graph.collision.mask = 1 << GameLayersAndTags.L_GROUND;
+            graph.collision.diameter = 0.9f;
+            return graph;
+        }
+
+        /// <summary>A dark light spawner as the level scene holds it: its source collider and effects.</summary>
+        static DarkLightSpawnerV2 DarkLightSpawner(Vector3 position)
+        {
+            GameObject go = new GameObject("DarkLightSpawner");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<UUID>();
+            DarkLightSpawnerV2 spawner = go.AddComponent<DarkLightSpawnerV2>();
+            Set(spawner, "_activeFromStart", true);
+            Set(spawner, "_lightZoneMask", (LayerMask)(1 << GameLayersAndTags.L_LIGHT_ZONE));
+            Set(spawner, "_sourceCollider", go.AddComponent<CircleCollider2D>());
+            GameObject source = new GameObject("SourceVFX");
+            source.transform.SetParent(go.transform, false);
+            Set(spawner, "_sourceVfx", source.AddComponent<DarkLightSourceVisualEffectsV2>());
+            go.SetActive(true);
+            return spawner;
+        }
+
+        [Fact]
+        public void DarkLightAgentGrowsItsTrailAlongAnAStarPathToThePlayer()
+        {
+            DarkLightSpawnerV2 spawner = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = DarkLightSpawner(new Vector3(-6f, 1f, 0f));
+            }, pools: () =>
+            {
+                DarkLightGraph(new Vector3(0f, 2f, 0f), 20, 6);
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
+            });
+            DarkLightAgentV2 agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgentV2>();
+            Assert.Equal(new Vector3(-6f, 1f, 0f), agent.transform.position);
+            Assert.True(agent.Active);
+
+            // It follows its A* path to the player, leaving a trail of dark nodes on the grid, and its touch kills him.
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
+            RunUntil(() => _deaths.Contains(player.CharacterID), 900);
+            Assert.Equal(DieAbility.DeathType.DarkLight, player.GetComponent<DieAbility>().LastDeathType);
+            var trail = new System.Collections.Generic.List<DarkLightNodeSupport>();
+            for (DarkLightNodeSupport node = agent.GetCurrentNode(); node != null; node = node.FatherNode) trail.Add(node);
+            Assert.Same(agent.GetRootNode(), trail[^1]);
+            Assert.True(trail.Count >= 5, "trail of " + trail.Count);
+            for (int i = 0; i < trail.Count; i++)
+            {
+                Assert.Equal(GameLayersAndTags.AS_T_DARK_LIGHT_GROUND, trail[i].GridNode.Tag);
+                if (i > 0) Assert.True(Vector3.Distance((Vector3)trail[i].GridNode.position, (Vector3)trail[i - 1].GridNode.position) < 1.5f);
+            }
+            Assert.Equal(trail.Count, Object.FindObjectsOfType<DarkLightNodeV2>().Length);
+        }
+
         [Fact]
         public void AHiddenPlayerIsUnseenUntilHeLeavesHiding()
         {
@@ -176,13 +244,6 @@ namespace SelveRa.EvbeLia.Tests
             InputSystem.Release("<Keyboard>/c");
             RunUntil(() => sentinel.AIActionState.CurrentState == AIStatus.AIActionStates.Alerting, 30);
             Assert.Same(player, sentinel.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
-        }
-
-        [Fact]
-        public void Probe()
-        {
-            GameObject p = EnemyPrefabs.Sentinel();
-            foreach (Transform t in p.GetComponentsInChildren<Transform>(true)) Console.WriteLine("CH " + t.name + " : " + string.Join(",", System.Linq.Enumerable.Select(t.GetComponents<Component>(), c => c.GetType().Name)));
         }
 
         [Fact]
