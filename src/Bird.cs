@@ -420,6 +420,7 @@ namespace SelveRa.EvbeLia
                     _flyingBirdSkeleton.gameObject.SetActive(false);
                     _peckingBirdSkeleton.gameObject.SetActive(false);
                     _collider.enabled = false;
+                    _state = State.Disable;
                 }
             }
         }

@@ -99,6 +99,7 @@ namespace SelveRa.EvbeLia.Tests
             Set(obstacles, "_characterCollider", box);
             Set(obstacles, "_obstacleCollisionMask", (LayerMask)GroundMask);
             Set(go.AddComponent<AIPathSensor>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_AI_TRIGGER));
+            go.AddComponent<AIActivateOnScreen>();
             go.AddComponent<AIFollowPath>();
             Set(go.AddComponent<AIHunting>(), "_characterCollider", box);
             go.AddComponent<AISearching>();

@@ -1,4 +1,5 @@
 using System;
+using Spine.Unity;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
@@ -14,23 +15,25 @@ namespace SelveRa.EvbeLia.Tests
 
         public void OnMMEvent(GameEvents.CharacterDeathEvent e) => _deaths.Add(e.CharacterUUID);
 
-        const string Level = "LV0A";   // the first scene of level 1
+        static readonly string[] Levels = Host.MasterScene.LevelFirstScenes;
 
-        /// <summary>Boots, uses the player prefab and starts level 1, whose scene the builder fills; runs until the player plays.</summary>
-        Character StartLevel(Action<Scene> buildLevel, Action eachFrame = null, Action pools = null)
+        /// <summary>Boots, uses the player prefab and starts the level, whose first scene the builder fills; runs until the player plays.</summary>
+        Character StartLevel(Action<Scene> buildLevel, Action eachFrame = null, Action pools = null, int level = 1)
         {
-            SceneManager.RegisterSceneBuilder(Level, buildLevel);
+            SceneManager.RegisterSceneBuilder(Levels[level - 1], buildLevel);
             Boot();
             Prefabs.UsePlayerPrefab();
             EnemyPrefabs.UsePrefab(PooledTypes.Types.CameraThreat, EnemyPrefabs.CameraThreat());
             pools?.Invoke();
-            GameManager.Instance.PlayLevel(1);
+            GameManager.Instance.PlayLevel(level);
             RunUntil(() =>
             {
                 eachFrame?.Invoke();
                 return LevelManager.Instance.PlayerInstance.activeSelf
                     && LevelManager.Instance.PlayerInstance.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal;
             }, 600);
+            // The live virtual camera holds the main camera in front of the level plane.
+            CameraManager.Instance.CameraMain.transform.position = new Vector3(0f, 0f, -10f);
             return LevelManager.Instance.PlayerInstance.GetComponent<Character>();
         }
 
@@ -220,6 +223,96 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void EnemyZoneWakesItsEnemyWhileThePlayerIsInside()
+        {
+            EnemySpawner spawner = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = Spawner(new Vector3(8f, 0f, 0f), PooledTypes.Types.Sentinel, false);
+                Set(spawner, "_activeFromStart", false);
+                GameObject zone = new GameObject("EnemyZone");
+                zone.SetActive(false);
+                zone.transform.position = new Vector3(6f, 1f, 0f);
+                BoxCollider2D box = zone.AddComponent<BoxCollider2D>();
+                box.isTrigger = true;
+                box.size = new Vector2(6f, 4f);
+                Set(zone.AddComponent<EnemyZone>(), "_enemies", new System.Collections.Generic.List<EnemyZone.Enemy> { new EnemyZone.Enemy { Spawner = spawner } });
+                zone.SetActive(true);
+            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
+            Character sentinel = spawner.CurrentSpawnedObject.GetComponent<Character>();
+            AIBrain brain = sentinel.GetComponent<AIBrain>();
+            RunFrames(60);
+            Assert.False(sentinel.IsActive());
+            Assert.Equal(AIStatus.AIActionStates.WaitActivation, brain.AIActionState.CurrentState);
+
+            // The player walks into the zone: the enemy wakes and, on screen, starts.
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => sentinel.IsActive(), 300);
+            InputSystem.Release("<Keyboard>/d");
+            RunUntil(() => brain.AIActionState.CurrentState != AIStatus.AIActionStates.WaitActivation, 120);
+
+            // He walks out: after the zone's delay the enemy sleeps again.
+            InputSystem.Press("<Keyboard>/a");
+            RunUntil(() => player.transform.position.x < 2f, 300);
+            InputSystem.Release("<Keyboard>/a");
+            RunFrames(100);
+            Assert.False(sentinel.IsActive());
+        }
+
+        /// <summary>A pecking bird as the level scene holds it: a trigger, its pecking and flying skeletons.</summary>
+        static Bird PeckingBird(Vector3 position)
+        {
+            GameObject go = new GameObject("Bird");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<CircleCollider2D>().isTrigger = true;
+            go.AddComponent<UUID>();
+            Bird bird = go.AddComponent<Bird>();
+            foreach (string part in new[] { "_peckingBirdSkeleton", "_flyingBirdSkeleton" })
+            {
+                GameObject skeleton = new GameObject(part);
+                skeleton.transform.SetParent(go.transform, false);
+                Set(bird, part, skeleton.AddComponent<SkeletonAnimation>());
+            }
+            Set(bird, "_flightMinAngle", 45f);
+            Set(bird, "_flightMaxAngle", 135f);
+            Set(bird, "_flightAccelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            Set(bird, "_flyingAnimationDecelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            go.SetActive(true);
+            return bird;
+        }
+
+        [Fact]
+        public void BirdTakesOffWhenThePlayerComesAndStaysFlownThroughSaves()
+        {
+            Bird bird = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                bird = PeckingBird(new Vector3(3f, 0.3f, 0f));
+            }, level: 2);
+            GameManager.Instance.CreateDynamicLevelSave("", "");   // a checkpoint passed
+            RunFrames(150);
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => Logged("You just scared one bird"), 300);
+            InputSystem.Release("<Keyboard>/d");
+            RunFrames(120);
+            Assert.True(Logged("You just unlocked: SCARE_BIRD"));
+            Assert.True(bird.transform.position.y > 1f, "the bird flies off: " + bird.transform.position);
+
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.BirdsActivatedDictionary[bird.ElementID]);
+            // Loading that save keeps it gone, and so does the next save.
+            GameEvents.LoadGame.Trigger(save, "");
+            Assert.False(bird.GetComponent<Collider2D>().enabled);
+            LevelSave next = new LevelSave();
+            GameEvents.SaveGame.Trigger(next, "");
+            Assert.True(next.BirdsActivatedDictionary[bird.ElementID]);
+        }
+
+        [Fact]
         public void AHiddenPlayerIsUnseenUntilHeLeavesHiding()
         {
             Character player = StartLevel(scene =>
@@ -287,7 +380,7 @@ namespace SelveRa.EvbeLia.Tests
         {
             lock (Debug.Logs) foreach (var l in new System.Collections.Generic.HashSet<string>(Debug.Logs)) if (l.Contains("Exception") || l.StartsWith("Error")) Console.WriteLine("LOG " + l.Replace("\n", " || ").Substring(0, Math.Min(600, l.Length)));
             MoreMountains.Tools.MMEventManager.RemoveListener<GameEvents.CharacterDeathEvent>(this);
-            SceneManager.RegisterSceneBuilder(Level, null);
+            foreach (string level in Levels) SceneManager.RegisterSceneBuilder(level, null);
             base.Dispose();
         }
     }
