@@ -1,0 +1,387 @@
+using System;
+using Spine.Unity;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
+using Xunit;
+
+namespace SelveRa.EvbeLia.Tests
+{
+    /// <summary>J21 enemy AI, J22 enemy spawning, J23 dark light.</summary>
+    public class EnemyTests : GameTest, MoreMountains.Tools.MMEventListener<GameEvents.CharacterDeathEvent>
+    {
+        readonly System.Collections.Generic.List<string> _deaths = new System.Collections.Generic.List<string>();
+
+        public void OnMMEvent(GameEvents.CharacterDeathEvent e) => _deaths.Add(e.CharacterUUID);
+
+        static readonly string[] Levels = Host.MasterScene.LevelFirstScenes;
+
+        /// <summary>Boots, uses the player prefab and starts the level, whose first scene the builder fills; runs until the player plays.</summary>
+        Character StartLevel(Action<Scene> buildLevel, Action eachFrame = null, Action pools = null, int level = 1)
+        {
+            SceneManager.RegisterSceneBuilder(Levels[level - 1], buildLevel);
+            Boot();
+            Prefabs.UsePlayerPrefab();
+            EnemyPrefabs.UsePrefab(PooledTypes.Types.CameraThreat, EnemyPrefabs.CameraThreat());
+            pools?.Invoke();
+            GameManager.Instance.PlayLevel(level);
+            RunUntil(() =>
+            {
+                eachFrame?.Invoke();
+                return LevelManager.Instance.PlayerInstance.activeSelf
+                    && LevelManager.Instance.PlayerInstance.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal;
+            }, 600);
+            // The live virtual camera holds the main camera in front of the level plane.
+            CameraManager.Instance.CameraMain.transform.position = new Vector3(0f, 0f, -10f);
+            return LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+        }
+
+        static GameObject Place(GameObject prefab, Vector3 position)
+        {
+            GameObject go = Object.Instantiate(prefab, position, Quaternion.identity);
+            go.SetActive(true);
+            return go;
+        }
+
+        /// <summary>
+        /// A ground patrol path (layer AITrigger, tag AI Path) over the nodes' x positions at
+        /// height y; its collider covers them, so an enemy inside takes it.
+        /// </summary>
+        static AIPath PatrolPath(float y, params float[] xs)
+        {
+            GameObject go = new GameObject("AIPath");
+            go.layer = GameLayersAndTags.L_AI_TRIGGER;
+            go.tag = GameLayersAndTags.T_AI_PATH;
+            float min = Mathf.Min(xs), max = Mathf.Max(xs);
+            go.transform.position = new Vector3((min + max) / 2f, y + 1f, 0f);
+            go.AddComponent<BoxCollider2D>().size = new Vector2(max - min + 2f, 2f);
+            AIPath path = go.AddComponent<AIPath>();
+            path.Nodes = new System.Collections.Generic.List<AIPathNode>();
+            foreach (float x in xs)
+            {
+                var node = new GameObject("Node");
+                node.transform.SetParent(go.transform, false);
+                node.transform.position = new Vector3(x, y, 0f);
+                path.Nodes.Add(new AIPathNode { NodeTransform = node.transform, NodeTypes = new System.Collections.Generic.List<AIPathNodeType.NodeType> { AIPathNodeType.NodeType.Basic } });
+            }
+            return path;
+        }
+
+        /// <summary>The states the brain went through, each once, in order, recorded while frames run.</summary>
+        static Action Record(Func<AIBrain> brain, System.Collections.Generic.List<AIStatus.AIActionStates> states) => () =>
+        {
+            AIBrain b = brain();
+            if (b != null && b.AIActionState != null && (states.Count == 0 || states[^1] != b.AIActionState.CurrentState))
+                states.Add(b.AIActionState.CurrentState);
+        };
+
+        [Fact]
+        public void PatrollingSentinelSeesThePlayerAndHuntsHim()
+        {
+            AIBrain sentinel = null;
+            var states = new System.Collections.Generic.List<AIStatus.AIActionStates>();
+            Action record = Record(() => sentinel, states);
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                PatrolPath(0f, 5f, 11f);
+                GameObject prefab = EnemyPrefabs.Sentinel();
+                Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
+                // Faces right, away from the player: it sees him once its patrol turns it round.
+                sentinel = Place(prefab, new Vector3(7f, 0f, 0f)).GetComponent<AIBrain>();
+            }, record);
+            RunUntil(() => { record(); return sentinel.AIActionState.CurrentState == AIStatus.AIActionStates.Hunting; }, 300);
+            RunFrames(60);
+
+            Assert.Equal(new[] { AIStatus.AIActionStates.Patrolling, AIStatus.AIActionStates.Alerting, AIStatus.AIActionStates.Hunting },
+                states.GetRange(states.Count - 3, 3));
+            Assert.Same(player, sentinel.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+            Assert.True(sentinel.transform.position.x < 6.5f, "the sentinel goes for the player: x = " + sentinel.transform.position.x);
+        }
+
+        /// <summary>An enemy spawner as the level scene holds it: its UUID, the pooled type, spawn on start.</summary>
+        static EnemySpawner Spawner(Vector3 position, PooledTypes.Types type, bool respawnOnDeath)
+        {
+            GameObject go = new GameObject("EnemySpawner");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<UUID>();
+            EnemySpawner spawner = go.AddComponent<EnemySpawner>();
+            Set(spawner, "_pooledType", type);
+            Set(spawner, "_respawnOnDeath", respawnOnDeath);
+            Set(spawner, "_activeFromStart", true);
+            go.SetActive(true);
+            return spawner;
+        }
+
+        [Fact]
+        public void SpawnerSpawnsItsEnemyAndRespawnsItAfterItsDeath()
+        {
+            EnemySpawner spawner = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = Spawner(new Vector3(6f, 0f, 0f), PooledTypes.Types.Sentinel, true);
+            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
+            Character sentinel = spawner.CurrentSpawnedObject.GetComponent<Character>();
+            Assert.True(spawner.Spawned);
+            Assert.True(sentinel.IsActive());
+            Assert.Equal(6f, sentinel.transform.position.x, 1);
+
+            // It falls into a death zone.
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
+            GameObject pit = new GameObject("DeathFall");
+            pit.layer = GameLayersAndTags.L_AI_TRIGGER;
+            pit.tag = GameLayersAndTags.T_DEATH_FALL;
+            pit.transform.position = sentinel.transform.position + Vector3.up;
+            pit.AddComponent<BoxCollider2D>().isTrigger = true;
+            RunUntil(() => _deaths.Contains(sentinel.CharacterID), 60);
+            Object.Destroy(pit);
+            Assert.Equal(CharacterStatus.CharacterModes.Dead, sentinel.CharacterMode.CurrentState);
+
+            // After the pooling back time the spawner gives it back and spawns a live one.
+            RunUntil(() => spawner.CurrentSpawnedObject != null && spawner.CurrentSpawnedObject.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 180);
+            Character respawned = spawner.CurrentSpawnedObject.GetComponent<Character>();
+            RunFrames(30);
+            Assert.True(respawned.IsActive());
+            Assert.Equal(6f, respawned.transform.position.x, 1);
+            Assert.Equal(AIStatus.AIActionStates.Patrolling, respawned.GetComponent<AIBrain>().AIActionState.CurrentState);
+
+            // The save keeps the spawner's spawned flag.
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.EnemySpawnersDictionary[spawner.SpawnerUUID]);
+        }
+
+        /// <summary>
+        /// The level's walkable grid for the dark light (the graph DarkLightSpawnerV2 names), in the
+        /// master scene's A* object as the level data holds it; ground makes its nodes unwalkable.
+        /// </summary>
+        static Pathfinding.GridGraph DarkLightGraph(Vector3 center, int width, int depth)
+        {
+            var graph = (Pathfinding.GridGraph)AstarPath.active.data.AddGraph(typeof(Pathfinding.GridGraph));
+            graph.name = "TraversableWalkable";
+            graph.center = center;
+            graph.width = width;
+            graph.depth = depth;
+            graph.collision.mask = 1 << GameLayersAndTags.L_GROUND;
+            graph.collision.diameter = 0.9f;
+            return graph;
+        }
+
+        /// <summary>A dark light spawner as the level scene holds it: its source collider and effects.</summary>
+        static DarkLightSpawnerV2 DarkLightSpawner(Vector3 position)
+        {
+            GameObject go = new GameObject("DarkLightSpawner");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<UUID>();
+            DarkLightSpawnerV2 spawner = go.AddComponent<DarkLightSpawnerV2>();
+            Set(spawner, "_activeFromStart", true);
+            Set(spawner, "_lightZoneMask", (LayerMask)(1 << GameLayersAndTags.L_LIGHT_ZONE));
+            Set(spawner, "_sourceCollider", go.AddComponent<CircleCollider2D>());
+            GameObject source = new GameObject("SourceVFX");
+            source.transform.SetParent(go.transform, false);
+            Set(spawner, "_sourceVfx", source.AddComponent<DarkLightSourceVisualEffectsV2>());
+            go.SetActive(true);
+            return spawner;
+        }
+
+        [Fact]
+        public void DarkLightAgentGrowsItsTrailAlongAnAStarPathToThePlayer()
+        {
+            DarkLightSpawnerV2 spawner = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = DarkLightSpawner(new Vector3(-6f, 1f, 0f));
+            }, pools: () =>
+            {
+                DarkLightGraph(new Vector3(0f, 2f, 0f), 20, 6);
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
+            });
+            DarkLightAgentV2 agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgentV2>();
+            Assert.Equal(new Vector3(-6f, 1f, 0f), agent.transform.position);
+            Assert.True(agent.Active);
+
+            // It follows its A* path to the player, leaving a trail of dark nodes on the grid, and its touch kills him.
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
+            RunUntil(() => _deaths.Contains(player.CharacterID), 900);
+            Assert.Equal(DieAbility.DeathType.DarkLight, player.GetComponent<DieAbility>().LastDeathType);
+            var trail = new System.Collections.Generic.List<DarkLightNodeSupport>();
+            for (DarkLightNodeSupport node = agent.GetCurrentNode(); node != null; node = node.FatherNode) trail.Add(node);
+            Assert.Same(agent.GetRootNode(), trail[^1]);
+            Assert.True(trail.Count >= 5, "trail of " + trail.Count);
+            for (int i = 0; i < trail.Count; i++)
+            {
+                Assert.Equal(GameLayersAndTags.AS_T_DARK_LIGHT_GROUND, trail[i].GridNode.Tag);
+                if (i > 0) Assert.True(Vector3.Distance((Vector3)trail[i].GridNode.position, (Vector3)trail[i - 1].GridNode.position) < 1.5f);
+            }
+            Assert.Equal(trail.Count, Object.FindObjectsOfType<DarkLightNodeV2>().Length);
+        }
+
+        [Fact]
+        public void EnemyZoneWakesItsEnemyWhileThePlayerIsInside()
+        {
+            EnemySpawner spawner = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = Spawner(new Vector3(8f, 0f, 0f), PooledTypes.Types.Sentinel, false);
+                Set(spawner, "_activeFromStart", false);
+                GameObject zone = new GameObject("EnemyZone");
+                zone.SetActive(false);
+                zone.transform.position = new Vector3(6f, 1f, 0f);
+                BoxCollider2D box = zone.AddComponent<BoxCollider2D>();
+                box.isTrigger = true;
+                box.size = new Vector2(6f, 4f);
+                Set(zone.AddComponent<EnemyZone>(), "_enemies", new System.Collections.Generic.List<EnemyZone.Enemy> { new EnemyZone.Enemy { Spawner = spawner } });
+                zone.SetActive(true);
+            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
+            Character sentinel = spawner.CurrentSpawnedObject.GetComponent<Character>();
+            AIBrain brain = sentinel.GetComponent<AIBrain>();
+            RunFrames(60);
+            Assert.False(sentinel.IsActive());
+            Assert.Equal(AIStatus.AIActionStates.WaitActivation, brain.AIActionState.CurrentState);
+
+            // The player walks into the zone: the enemy wakes and, on screen, starts.
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => sentinel.IsActive(), 300);
+            InputSystem.Release("<Keyboard>/d");
+            RunUntil(() => brain.AIActionState.CurrentState != AIStatus.AIActionStates.WaitActivation, 120);
+
+            // He walks out: after the zone's delay the enemy sleeps again.
+            InputSystem.Press("<Keyboard>/a");
+            RunUntil(() => player.transform.position.x < 2f, 300);
+            InputSystem.Release("<Keyboard>/a");
+            RunFrames(100);
+            Assert.False(sentinel.IsActive());
+        }
+
+        /// <summary>A pecking bird as the level scene holds it: a trigger, its pecking and flying skeletons.</summary>
+        static Bird PeckingBird(Vector3 position)
+        {
+            GameObject go = new GameObject("Bird");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<CircleCollider2D>().isTrigger = true;
+            go.AddComponent<UUID>();
+            Bird bird = go.AddComponent<Bird>();
+            foreach (string part in new[] { "_peckingBirdSkeleton", "_flyingBirdSkeleton" })
+            {
+                GameObject skeleton = new GameObject(part);
+                skeleton.transform.SetParent(go.transform, false);
+                Set(bird, part, skeleton.AddComponent<SkeletonAnimation>());
+            }
+            Set(bird, "_flightMinAngle", 45f);
+            Set(bird, "_flightMaxAngle", 135f);
+            Set(bird, "_flightAccelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            Set(bird, "_flyingAnimationDecelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            go.SetActive(true);
+            return bird;
+        }
+
+        [Fact]
+        public void BirdTakesOffWhenThePlayerComesAndStaysFlownThroughSaves()
+        {
+            Bird bird = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                bird = PeckingBird(new Vector3(3f, 0.3f, 0f));
+            }, level: 2);
+            GameManager.Instance.CreateDynamicLevelSave("", "");   // a checkpoint passed
+            RunFrames(150);
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => Logged("You just scared one bird"), 300);
+            InputSystem.Release("<Keyboard>/d");
+            RunFrames(120);
+            Assert.True(Logged("You just unlocked: SCARE_BIRD"));
+            Assert.True(bird.transform.position.y > 1f, "the bird flies off: " + bird.transform.position);
+
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.BirdsActivatedDictionary[bird.ElementID]);
+            // Loading that save keeps it gone, and so does the next save.
+            GameEvents.LoadGame.Trigger(save, "");
+            Assert.False(bird.GetComponent<Collider2D>().enabled);
+            LevelSave next = new LevelSave();
+            GameEvents.SaveGame.Trigger(next, "");
+            Assert.True(next.BirdsActivatedDictionary[bird.ElementID]);
+        }
+
+        [Fact]
+        public void AHiddenPlayerIsUnseenUntilHeLeavesHiding()
+        {
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject shadow = new GameObject("DarkZone");
+                shadow.layer = GameLayersAndTags.L_DARK_ZONE;
+                shadow.transform.position = new Vector3(0f, 1f, 0f);
+                shadow.AddComponent<BoxCollider2D>().size = new Vector2(2f, 2f);
+            });
+            RunFrames(10);
+            InputSystem.Press("<Keyboard>/c");
+            RunUntil(() => player.CompareTag(GameLayersAndTags.T_PLAYER_HIDDEN), 120);
+
+            GameObject prefab = EnemyPrefabs.Sentinel();
+            Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
+            AIBrain sentinel = Place(prefab, new Vector3(-5f, 0f, 0f)).GetComponent<AIBrain>();   // facing the player
+            RunFrames(120);
+            Assert.Equal(AIStatus.AIActionStates.Patrolling, sentinel.AIActionState.CurrentState);
+            Assert.Null(sentinel.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+
+            InputSystem.Release("<Keyboard>/c");
+            RunUntil(() => sentinel.AIActionState.CurrentState == AIStatus.AIActionStates.Alerting, 30);
+            Assert.Same(player, sentinel.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+        }
+
+        [Fact]
+        public void PerceivedGapsAndObstaclesAreTheMajorityOfTheLastThreeSamples()
+        {
+            var world = new AIPerceivedWorld();
+            world.Reset();
+            world.CollisionInfo.Below = true;
+            world.CollisionInfo.IsFlip = 1;
+
+            world.AddGapCheck(AIStatus.SensorGap.NotJumpable, 2f, 4f);
+            Assert.Equal(AIStatus.SensorGap.NotJumpable, world.GapInfo.ActualState);
+            world.AddGapCheck(AIStatus.SensorGap.None, 0f, 0f);      // a tie goes to the later value
+            Assert.Equal(AIStatus.SensorGap.NotJumpable, world.GapInfo.ActualState);
+            world.AddGapCheck(AIStatus.SensorGap.None, 0f, 0f);
+            Assert.Equal(AIStatus.SensorGap.None, world.GapInfo.ActualState);
+            Assert.Equal(2f, world.GapInfo.Distance);                 // the last real measure is kept
+            world.AddGapCheck(AIStatus.SensorGap.NotJumpable, 3f, 5f);   // the first sample leaves the window
+            Assert.Equal(AIStatus.SensorGap.None, world.GapInfo.ActualState);
+            world.AddGapCheck(AIStatus.SensorGap.NotJumpable, 3f, 5f);
+            Assert.Equal(AIStatus.SensorGap.NotJumpable, world.GapInfo.ActualState);
+
+            // Turning round drops the old samples.
+            world.CollisionInfo.IsFlip = -1;
+            world.AddGapCheck(AIStatus.SensorGap.None, 0f, 0f);
+            Assert.Equal(AIStatus.SensorGap.None, world.GapInfo.ActualState);
+            Assert.Equal(0f, world.GapInfo.Distance);
+
+            // The slope angle counts only while the vote says Slope.
+            world.AddObstacleCheck(AIStatus.SensorObstacle.Slope, 4f, 30f);
+            Assert.Equal(30f, world.ObstacleInfo.SlopeAngle);
+            world.AddObstacleCheck(AIStatus.SensorObstacle.Jumpable, 2f, 0f);
+            world.AddObstacleCheck(AIStatus.SensorObstacle.Jumpable, 2f, 0f);
+            Assert.Equal(AIStatus.SensorObstacle.Jumpable, world.ObstacleInfo.ActualState);
+            Assert.Equal(0f, world.ObstacleInfo.SlopeAngle);
+        }
+
+        static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
+
+        public override void Dispose()
+        {
+            lock (Debug.Logs) foreach (var l in new System.Collections.Generic.HashSet<string>(Debug.Logs)) if (l.Contains("Exception") || l.StartsWith("Error")) Console.WriteLine("LOG " + l.Replace("\n", " || ").Substring(0, Math.Min(600, l.Length)));
+            MoreMountains.Tools.MMEventManager.RemoveListener<GameEvents.CharacterDeathEvent>(this);
+            foreach (string level in Levels) SceneManager.RegisterSceneBuilder(level, null);
+            base.Dispose();
+        }
+    }
+}
