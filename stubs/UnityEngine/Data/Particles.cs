@@ -32,7 +32,9 @@ namespace UnityEngine
     /// <summary>
     /// A particle system kept as data: Play/Stop/Pause drive isPlaying; while playing it emits at its emission rate, and
     /// every particle (emitted that way or by Emit) ages and moves each frame until its lifetime runs out.
+    /// As in the engine, a particle system always comes with its renderer.
     /// </summary>
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component, IDataTicked
     {
         // ------------------------------------------------------------------ curves and gradients

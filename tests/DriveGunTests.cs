@@ -1,0 +1,265 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Object = UnityEngine.Object;
+using Xunit;
+
+namespace SelveRa.EvbeLia.Tests
+{
+    /// <summary>
+    /// J19 drive gun and light bullets, J20 lightdrive: the player's gun (given by the level start),
+    /// light containers of the level scene and the pooled light bullets, driven through the input.
+    /// </summary>
+    public class DriveGunTests : GameTest
+    {
+        // ------------------------------------------------------------------ J19
+
+        [Fact]
+        public void PlayerAbsorbsABulletFromALampAndReleasesItIntoAnother()
+        {
+            LightContainerElement full = null, empty = null;
+            Character player = StartLevel(1, scene =>
+            {
+                full = Lamp("Full", new Vector2(4f, 2f), 1);
+                empty = Lamp("Empty", new Vector2(-4f, 2f), 0);
+            });
+            DriveGunEquipment gun = (DriveGunEquipment)player.GetEquipment();
+            LightBullet bullet = full.GetBullet();
+            Assert.True(full.Active);
+            Assert.Equal(GameLayersAndTags.L_LIGHT_CONTAINER_FULL, full.gameObject.layer);
+            Assert.Equal(GameLayersAndTags.L_LIGHT_CONTAINER_EMPTY, empty.gameObject.layer);
+
+            // Hold the left button on the full lamp: after its lightdrive time the bullet flies to the gun.
+            Hold("<Mouse>/leftButton", full.transform.position, 90);
+            Assert.Equal(1, gun.GetCurrentBulletCount());
+            Assert.Same(bullet, gun.GetBullet());
+            Assert.Same(gun, bullet.ActualOwner);
+            Assert.Same(full, bullet.OriginalSource);
+            Assert.False(full.Active);
+            Assert.Equal(GameLayersAndTags.L_LIGHT_CONTAINER_EMPTY, full.gameObject.layer);
+            Assert.Equal(1, Stats().AbsorbedBullets);
+
+            // Hold the right button on the empty lamp: the bullet goes there.
+            Hold("<Mouse>/rightButton", empty.transform.position, 90);
+            Assert.Equal(0, gun.GetCurrentBulletCount());
+            Assert.Same(empty, bullet.ActualOwner);
+            Assert.True(empty.Active);
+            Assert.Equal(GameLayersAndTags.L_LIGHT_CONTAINER_FULL, empty.gameObject.layer);
+            Assert.Equal(1, Stats().ReleasedBullets);
+            RunUntil(() => !bullet.IsMoving, 120);
+            Assert.Equal((Vector2)empty.transform.position, (Vector2)bullet.transform.position);
+        }
+
+        // ------------------------------------------------------------------ J20
+
+        [Fact]
+        public void PlayerControlsAnEnemyWithItsInputThenFreesIt()
+        {
+            LightContainerElement lamp = null;
+            Character enemy = null;
+            Character player = StartLevel(1, scene =>
+            {
+                lamp = Lamp("Lamp", new Vector2(4f, 2f), 1);
+                enemy = Enemy(new Vector2(-5f, 0f));
+            });
+            LightBullet bullet = lamp.GetBullet();
+            Hold("<Mouse>/leftButton", lamp.transform.position, 70);
+
+            // Release the bullet into the enemy: it is taken over and follows the player's input.
+            Hold("<Mouse>/rightButton", enemy.transform.position + Vector3.up, 10);
+            LightdriveAbility lightdrive = enemy.GetComponent<LightdriveAbility>();
+            RunUntil(() => lightdrive.CurrentDriver == player && enemy.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 300);
+            Assert.Same(lightdrive, bullet.ActualOwner);
+            Assert.Equal(GameLayersAndTags.L_CONTROLLED_CHARACTER, enemy.gameObject.layer);
+            Assert.Equal(CharacterStatus.CharacterModes.Control, player.CharacterMode.CurrentState);
+            Assert.Equal(1, Stats().ControlledEnemies);
+            float x = enemy.transform.position.x;
+            InputSystem.Press("<Keyboard>/d");
+            RunFrames(30);
+            InputSystem.Release("<Keyboard>/d");
+            Assert.True(enemy.transform.position.x > x + 0.4f, "x = " + enemy.transform.position.x);
+            Assert.Equal(0f, player.transform.position.x, 2);
+
+            // Holding Free frees it: the bullet goes back to its lamp, the player gets control back.
+            Assert.False(GameManager.Instance.IsFreeButtonUnlocked());
+            InputSystem.Press("<Keyboard>/x");
+            RunUntil(() => Stats().EnemiesFreed == 1, 120);
+            InputSystem.Release("<Keyboard>/x");
+            Assert.True(GameManager.Instance.IsFreeButtonUnlocked());
+            Assert.Same(lamp, bullet.ActualOwner);
+            Assert.Equal(GameLayersAndTags.L_AI_CHARACTER, enemy.gameObject.layer);
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 300);
+            Assert.Null(lightdrive.CurrentDriver);
+        }
+
+        // ------------------------------------------------------------------ builders
+
+        /// <summary>
+        /// Boots, puts the player, drive gun and light bullet prefabs in place, builds the level's
+        /// first scene with `build` and plays the level with a gun of `maxBullets` bullets; returns
+        /// the player once it is armed and in control.
+        /// </summary>
+        Character StartLevel(int maxBullets, Action<UnityEngine.SceneManagement.Scene> build)
+        {
+            Boot();
+            // The gun is mounted at arm height, on the hand the prefab's EquipmentTransform is.
+            Prefabs.UsePlayerPrefab().GetComponent<EquipmentAbility>().EquipmentTransform.localPosition = new Vector3(0.3f, 1.2f, 0f);
+            LevelManager.Instance.PlayerInstance.GetComponent<EquipmentAbility>().EquipmentTransform.localPosition = new Vector3(0.3f, 1.2f, 0f);
+            Prefabs.UseDriveGunPrefab();
+            UseLightBulletPrefab();
+            var levels = GameManager.Instance.GetComponent<ScenesList>().Levels;
+            ScenesList.ScenesLevel level = levels[0];
+            level.MaxBulletCountOnStart = maxBullets;
+            levels[0] = level;
+            UnityEngine.SceneManagement.SceneManager.RegisterSceneBuilder(Host.MasterScene.LevelFirstScenes[0], scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                build(scene);
+            });
+            GameManager.Instance.PlayLevel(1);
+            Character player = null;
+            RunUntil(() => (player = LevelManager.Instance.PlayerInstance.GetComponent<Character>()) != null
+                && LevelManager.Instance.PlayerInstance.activeSelf && player.HasEquipment()
+                && player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 900);
+            RunFrames(5);
+            return player;
+        }
+
+        /// <summary>Points the mouse at a world point and holds a button for `frames` frames, then lets go.</summary>
+        static void Hold(string button, Vector3 target, int frames)
+        {
+            Aim(target);
+            InputSystem.Press(button);
+            for (int i = 0; i < frames; i++)
+            {
+                Aim(target);
+                EngineLoop.RunFrame();
+            }
+            InputSystem.Release(button);
+            RunFrames(2);
+        }
+
+        static void Dbg()
+        {
+            var c = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            var gun = c.GetEquipment();
+            var inp = c.GetComponent<CharacterInputController>();
+            object F(object o, string n) => o.GetType().GetField(n, BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(o);
+            Console.WriteLine($"f{Time.frameCount} mode={c.CharacterMode.CurrentState} act={c.CharacterActionState.CurrentState} gun={((DriveGunEquipment)gun).GunMode.CurrentState} aiming={F(gun,"_aiming")} hit={((DriveGunEquipment)gun).GetCurrentHit().collider?.name} b1={inp.EquipmentButton1} b2={inp.EquipmentButton2} aim={inp.AimInput} idle={inp.KeyboardIdleAim} type={inp.CharacterInputType} pos={c.transform.position} ip={gun.transform.position}");
+        }
+
+        static void Dump()
+        {
+            var seen = new HashSet<string>();
+            lock (Debug.Logs) foreach (var l in Debug.Logs) { var t = l.Substring(0, Math.Min(700, l.Length)).Replace("\n", " | "); if (seen.Add(t)) Console.WriteLine("LOG " + t); }
+        }
+
+        static GeneralSave.GameStatistics Stats()
+        {
+            var stats = new GeneralSave.GameStatistics();
+            GameManager.Instance.GetGeneralStats(ref stats);
+            return stats;
+        }
+
+        static void Aim(Vector3 target)
+        {
+            Vector3 screen = CameraManager.Instance.CameraMain.WorldToScreenPoint(target);
+            InputSystem.SetValue("<Mouse>/position", new Vector2(screen.x, screen.y));
+        }
+
+        /// <summary>The light bullet, as the LightBullet pool's prefab holds it.</summary>
+        static GameObject LightBulletPrefab()
+        {
+            GameObject go = new GameObject("LightBullet");
+            go.SetActive(false);
+            go.layer = GameLayersAndTags.L_LIGHT_BULLET;
+            LightBullet bullet = go.AddComponent<LightBullet>();
+            Host.MasterScene.Set(bullet, "SpeedAccelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            FinishPrefab(go);
+            return go;
+        }
+
+        static void UseLightBulletPrefab()
+        {
+            foreach (ObjectManager manager in LevelManager.Instance.GetComponents<ObjectManager>())
+            {
+                if (manager.ManagerType != PooledTypes.Types.LightBullet) continue;
+                FieldInfo field = typeof(ObjectManager).GetField("_objectPrefab", BindingFlags.Instance | BindingFlags.NonPublic);
+                GameObject prefab = LightBulletPrefab();
+                prefab.transform.SetParent(((GameObject)field.GetValue(manager)).transform.parent, false);
+                field.SetValue(manager, prefab);
+            }
+        }
+
+        /// <summary>A lamp (LightContainerElement, a light bullet source) of the level scene holding `bullets`.</summary>
+        static LightContainerElement Lamp(string name, Vector2 position, int bullets, int max = 1)
+        {
+            GameObject go = new GameObject(name);
+            go.SetActive(false);
+            go.tag = GameLayersAndTags.T_LIGHT_BULLET_SOURCE;
+            go.transform.position = position;
+            go.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1f);
+            LightContainerElement lamp = go.AddComponent<LightContainerElement>();
+            Host.MasterScene.Set(lamp, "_maxBulletsCount", max);
+            Host.MasterScene.Set(lamp, "_donutManager", go.GetComponent<DonutManager>());
+            lamp.ActiveOnStart = bullets > 0;
+            lamp.BulletsCountOnStart = bullets;
+            FinishPrefab(go);
+            go.SetActive(true);
+            return lamp;
+        }
+
+        /// <summary>
+        /// A minimal enemy of the level scene: an AI character (layer AI, enemy faction) that can
+        /// be taken over (LightdriveAbility), walk, fall and die.
+        /// </summary>
+        static Character Enemy(Vector2 position)
+        {
+            GameObject go = new GameObject("Enemy");
+            go.SetActive(false);
+            go.layer = GameLayersAndTags.L_AI_CHARACTER;
+            go.tag = GameLayersAndTags.T_AI_ENEMY_FACTION;
+            go.transform.position = position;
+            BoxCollider2D box = go.AddComponent<BoxCollider2D>();
+            box.size = new Vector2(0.8f, 2f);
+            box.offset = new Vector2(0f, 1f);
+            go.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            go.AddComponent<UUID>();
+            GameObject skeleton = new GameObject("Skeleton");
+            skeleton.transform.SetParent(go.transform, false);
+            foreach (string bone in new[] { OverridableBones.RIGHT_SHOULDER, OverridableBones.SPINEUP, OverridableBones.SPINEDOWN })
+            {
+                GameObject b = new GameObject(bone);
+                b.transform.SetParent(skeleton.transform, false);
+                b.AddComponent<Spine.Unity.SkeletonUtilityBone>().boneName = bone;
+                b.AddComponent<Spine.Unity.BoneFollower>();
+                b.AddComponent<CharacterBoneController>();
+            }
+            go.AddComponent<FrameRateLimiter>();
+            UniversalCharacterInputController input = go.AddComponent<UniversalCharacterInputController>();
+            input.InitialCharacterInputType = InputStatus.InputType.AI;
+            go.AddComponent<AIAnimationController>();
+            go.AddComponent<AISoundController>();
+            Host.MasterScene.Set(go.AddComponent<GroundedCharacterPhysicsController>(), "CollisionMask", (LayerMask)(1 << GameLayersAndTags.L_GROUND));
+            go.AddComponent<SentinelCharacterSFXController>();
+            Host.MasterScene.Set(go.AddComponent<SentinelCharacterAnimationControllerV2>(), "_skeletonAnimation", skeleton.AddComponent<Spine.Unity.SkeletonAnimation>());
+            go.AddComponent<WalkAbility>();   // brings the Character
+            Character character = go.GetComponent<Character>();
+            Host.MasterScene.Set(character, "_characterType", CharacterStatus.CharacterTypes.Sentinel);
+            Host.MasterScene.Set(character, "_activeOnStart", true);
+            go.AddComponent<GravityAbility>();
+            Host.MasterScene.Set(go.AddComponent<DieAbility>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            go.AddComponent<LightdriveAbility>();
+            go.AddComponent<FactionTagAbility>();
+            FinishPrefab(go);
+            go.SetActive(true);
+            return character;
+        }
+
+        /// <summary>Fills what the asset leaves unset, as Prefabs does for its prefabs.</summary>
+        static void FinishPrefab(GameObject go)
+            => typeof(Prefabs).GetMethod("Finish", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { go });
+    }
+}
