@@ -722,6 +722,11 @@ namespace SelveRa.EvbeLia
                 }
                 if (IsPlayerDriven(Character))
                 {
+                    // The camera the player leaves is stored: it comes back when control returns.
+                    if (CameraManager.Instance != null)
+                    {
+                        CameraManager.Instance.StoreCurrentCameraInfo();
+                    }
                     GameEvents.LightdriveDistanceEvent.Trigger(target.transform, Character.transform, lightdrive.MaxControlDistance);
                     if (LevelManager.Instance != null && !target.CompareTag(GameLayersAndTags.T_PLAYER))
                     {

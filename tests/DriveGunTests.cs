@@ -94,6 +94,51 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Null(lightdrive.CurrentDriver);
         }
 
+        [Fact]
+        public void InADemoFreeIsRefusedButDestroyKillsTheControlledEnemy()
+        {
+            LightContainerElement lamp = null;
+            Character enemy = null;
+            Character player = StartLevel(1, scene =>
+            {
+                lamp = Lamp("Lamp", new Vector2(4f, 2f), 1);
+                enemy = Enemy(new Vector2(-5f, 0f));
+            }, demo: true);
+            LightBullet bullet = lamp.GetBullet();
+            LightdriveAbility lightdrive = enemy.GetComponent<LightdriveAbility>();
+            Hold("<Mouse>/leftButton", lamp.transform.position, 70);
+            Hold("<Mouse>/rightButton", enemy.transform.position + Vector3.up, 10);
+            RunUntil(() => lightdrive.CurrentDriver == player && enemy.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 300);
+
+            InputSystem.Press("<Keyboard>/x");
+            RunFrames(120);
+            InputSystem.Release("<Keyboard>/x");
+            Assert.Same(player, lightdrive.CurrentDriver);
+            Assert.Equal(0, Stats().EnemiesFreed);
+            Assert.False(GameManager.Instance.IsFreeButtonUnlocked());
+
+            // Holding Suicide destroys it: it dies, the kill is counted and the bullet goes home.
+            InputSystem.Press("<Keyboard>/r");
+            RunUntil(() => enemy.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Dead, 120);
+            InputSystem.Release("<Keyboard>/r");
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 300);
+            Assert.Equal(1, Stats().Kills);
+            Assert.Same(lamp, bullet.ActualOwner);
+            Assert.Null(lightdrive.CurrentDriver);
+        }
+
+        [Fact]
+        public void PlayerWithNoTargetSelfDestructsWhileSuicideIsHeld()
+        {
+            Character player = StartLevel(0, scene => { });
+            InputSystem.Press("<Keyboard>/r");
+            RunFrames(90);
+            Assert.Equal(CharacterStatus.CharacterModes.Normal, player.CharacterMode.CurrentState);
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Dead, 120);
+            InputSystem.Release("<Keyboard>/r");
+            Assert.True(GameManager.Instance.IsDeathUnlocked(DieAbility.DeathType.Suicide));
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>
@@ -101,9 +146,10 @@ namespace SelveRa.EvbeLia.Tests
         /// first scene with `build` and plays the level with a gun of `maxBullets` bullets; returns
         /// the player once it is armed and in control.
         /// </summary>
-        Character StartLevel(int maxBullets, Action<UnityEngine.SceneManagement.Scene> build)
+        Character StartLevel(int maxBullets, Action<UnityEngine.SceneManagement.Scene> build, bool demo = false)
         {
             Boot();
+            Host.MasterScene.Set(GameManager.Instance, "_isDemo", demo);
             // The gun is mounted at arm height, on the hand the prefab's EquipmentTransform is.
             Prefabs.UsePlayerPrefab().GetComponent<EquipmentAbility>().EquipmentTransform.localPosition = new Vector3(0.3f, 1.2f, 0f);
             LevelManager.Instance.PlayerInstance.GetComponent<EquipmentAbility>().EquipmentTransform.localPosition = new Vector3(0.3f, 1.2f, 0f);
@@ -116,12 +162,15 @@ namespace SelveRa.EvbeLia.Tests
             UnityEngine.SceneManagement.SceneManager.RegisterSceneBuilder(Host.MasterScene.LevelFirstScenes[0], scene =>
             {
                 Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject vcam = new GameObject("Virtual Camera");
+                vcam.transform.position = new Vector3(0f, 2f, -10f);
+                vcam.AddComponent<CameraBaseController>();
                 build(scene);
             });
             GameManager.Instance.PlayLevel(1);
             Character player = null;
             RunUntil(() => (player = LevelManager.Instance.PlayerInstance.GetComponent<Character>()) != null
-                && LevelManager.Instance.PlayerInstance.activeSelf && player.HasEquipment()
+                && LevelManager.Instance.PlayerInstance.activeSelf && player.HasEquipment() == maxBullets > 0
                 && player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 900);
             RunFrames(5);
             return player;
