@@ -52,6 +52,61 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal((Vector2)empty.transform.position, (Vector2)bullet.transform.position);
         }
 
+        [Fact]
+        public void FullGunRefusesToAbsorbAndFullLampRefusesARelease()
+        {
+            LightContainerElement first = null, second = null;
+            Character player = StartLevel(1, scene =>
+            {
+                first = Lamp("First", new Vector2(4f, 2f), 1);
+                second = Lamp("Second", new Vector2(-4f, 2f), 1);
+            });
+            DriveGunEquipment gun = (DriveGunEquipment)player.GetEquipment();
+            Hold("<Mouse>/leftButton", first.transform.position, 70);
+            LightBullet held = gun.GetBullet();
+            LightBullet other = second.GetBullet();
+
+            Hold("<Mouse>/leftButton", second.transform.position, 70);
+            Hold("<Mouse>/rightButton", second.transform.position, 70);
+            Assert.Equal(1, gun.GetCurrentBulletCount());
+            Assert.Same(held, gun.GetBullet());
+            Assert.Equal(new[] { other }, second.Bullets);
+            Assert.Equal(1, Stats().AbsorbedBullets);
+            Assert.Equal(0, Stats().ReleasedBullets);
+        }
+
+        [Fact]
+        public void AlternativeFireWithThreeBulletsSendsThemBackToTheirLamp()
+        {
+            LightContainerElement lamp = null;
+            Character player = StartLevel(3, scene => lamp = Lamp("Lamp", new Vector2(4f, 2f), 3, 3));
+            DriveGunEquipment gun = (DriveGunEquipment)player.GetEquipment();
+            Assert.True(gun.GetCompanion().gameObject.activeSelf);
+            var bullets = new List<LightBullet>(lamp.Bullets);
+            Hold("<Mouse>/leftButton", lamp.transform.position, 70);
+            Assert.Equal(GameLayersAndTags.L_LIGHT_CONTAINER, lamp.gameObject.layer);
+            Hold("<Mouse>/leftButton", lamp.transform.position, 70);
+            Hold("<Mouse>/leftButton", lamp.transform.position, 70);
+            Assert.Equal(3, gun.GetCurrentBulletCount());
+            Assert.Equal(GameLayersAndTags.L_LIGHT_CONTAINER_EMPTY, lamp.gameObject.layer);
+
+            // Both buttons held: the charge ends in the explosion, and the light goes home.
+            Vector3? explosion = null;
+            var listener = new ExplosionListener(p => explosion = p);
+            Aim(lamp.transform.position);
+            InputSystem.Press("<Mouse>/leftButton");
+            InputSystem.Press("<Mouse>/rightButton");
+            RunUntil(() => explosion != null, 240);
+            InputSystem.Release("<Mouse>/leftButton");
+            InputSystem.Release("<Mouse>/rightButton");
+            listener.Stop();
+            RunFrames(2);
+            Assert.Equal(0, gun.GetCurrentBulletCount());
+            Assert.Equal(3, lamp.BulletsCount);
+            Assert.All(bullets, b => Assert.Same(lamp, b.ActualOwner));
+            Assert.Equal(1, Stats().AlternativeFires);
+        }
+
         // ------------------------------------------------------------------ J20
 
         [Fact]
@@ -140,6 +195,14 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         // ------------------------------------------------------------------ builders
+
+        sealed class ExplosionListener : MoreMountains.Tools.MMEventListener<GameEvents.AlternativeFireExplosion>
+        {
+            readonly Action<Vector3> _heard;
+            public ExplosionListener(Action<Vector3> heard) { _heard = heard; MoreMountains.Tools.EventRegister.MMEventStartListening<GameEvents.AlternativeFireExplosion>(this); }
+            public void Stop() => MoreMountains.Tools.EventRegister.MMEventStopListening<GameEvents.AlternativeFireExplosion>(this);
+            public void OnMMEvent(GameEvents.AlternativeFireExplosion e) => _heard(e.ExplosionOrigin);
+        }
 
         /// <summary>
         /// Boots, puts the player, drive gun and light bullet prefabs in place, builds the level's
