@@ -107,6 +107,26 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(1, Stats().AlternativeFires);
         }
 
+        [Fact]
+        public void RestartFromTheCheckpointGivesTheGunBackWithItsBullet()
+        {
+            Character player = StartLevel(2, scene => Lamp("Lamp", new Vector2(4f, 2f), 1));
+            Hold("<Mouse>/leftButton", new Vector3(4f, 2f), 70);
+            GameManager.Instance.SaveGame("checkpoint", "");
+            LevelManager.Instance.RestartFromGameSave();
+            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Loading, 300);
+            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play, 1200);
+
+            player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            LightContainerElement lamp = Object.FindObjectOfType<LightContainerElement>();
+            DriveGunEquipment gun = (DriveGunEquipment)player.GetEquipment();
+            Assert.Equal(2, gun.GetMaxBullet());
+            Assert.Equal(1, gun.GetCurrentBulletCount());
+            Assert.Same(lamp, gun.GetBullet().OriginalSource);
+            Assert.Equal(0, lamp.BulletsCount);
+            Assert.True(gun.GetCompanion().gameObject.activeSelf);
+        }
+
         // ------------------------------------------------------------------ J20
 
         [Fact]
@@ -312,6 +332,7 @@ namespace SelveRa.EvbeLia.Tests
             go.SetActive(false);
             go.tag = GameLayersAndTags.T_LIGHT_BULLET_SOURCE;
             go.transform.position = position;
+            Host.MasterScene.Set(go.AddComponent<UUID>(), "_id", "lamp-" + name);
             go.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1f);
             LightContainerElement lamp = go.AddComponent<LightContainerElement>();
             Host.MasterScene.Set(lamp, "_maxBulletsCount", max);
