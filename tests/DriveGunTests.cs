@@ -127,6 +127,35 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(gun.GetCompanion().gameObject.activeSelf);
         }
 
+        [Fact]
+        public void LightReleasedIntoAMachinerySwitchesOnItsHotspotAndAbsorbingItSwitchesItOff()
+        {
+            LightContainerElement lamp = null;
+            LightMachinery machinery = null;
+            LightHotspot hotspot = null;
+            Character player = StartLevel(1, scene =>
+            {
+                lamp = Lamp("Lamp", new Vector2(4f, 2f), 1);
+                hotspot = Container<LightHotspot>("Hotspot", new Vector2(-6f, 6f), 0);
+                machinery = Container<LightMachinery>("Machinery", new Vector2(-4f, 2f), 0, 1, hotspot);
+            });
+            Collider2D cone = (Collider2D)typeof(LightHotspot).GetField("_lightConeCollider", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(hotspot);
+            Assert.False(hotspot.Active);
+            Assert.False(cone.enabled);
+            Hold("<Mouse>/leftButton", lamp.transform.position, 70);
+
+            Hold("<Mouse>/rightButton", machinery.transform.position, 70);
+            Assert.True(machinery.Active);
+            Assert.True(hotspot.Active);
+            Assert.True(cone.enabled);
+
+            Hold("<Mouse>/leftButton", machinery.transform.position, 70);
+            Assert.Equal(1, ((DriveGunEquipment)player.GetEquipment()).GetCurrentBulletCount());
+            Assert.False(machinery.Active);
+            Assert.False(hotspot.Active);
+            Assert.False(cone.enabled);
+        }
+
         // ------------------------------------------------------------------ J20
 
         [Fact]
@@ -327,21 +356,47 @@ namespace SelveRa.EvbeLia.Tests
 
         /// <summary>A lamp (LightContainerElement, a light bullet source) of the level scene holding `bullets`.</summary>
         static LightContainerElement Lamp(string name, Vector2 position, int bullets, int max = 1)
+            => Container<LightContainerElement>(name, position, bullets, max);
+
+        /// <summary>A light container of the level scene (a light bullet source) holding `bullets`.</summary>
+        static T Container<T>(string name, Vector2 position, int bullets, int max = 1, params ActiveElement[] attached) where T : LightContainerElement
         {
             GameObject go = new GameObject(name);
             go.SetActive(false);
             go.tag = GameLayersAndTags.T_LIGHT_BULLET_SOURCE;
             go.transform.position = position;
-            Host.MasterScene.Set(go.AddComponent<UUID>(), "_id", "lamp-" + name);
+            Host.MasterScene.Set(go.AddComponent<UUID>(), "_id", "container-" + name);
             go.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1f);
-            LightContainerElement lamp = go.AddComponent<LightContainerElement>();
-            Host.MasterScene.Set(lamp, "_maxBulletsCount", max);
-            Host.MasterScene.Set(lamp, "_donutManager", go.GetComponent<DonutManager>());
-            lamp.ActiveOnStart = bullets > 0;
-            lamp.BulletsCountOnStart = bullets;
+            T container = go.AddComponent<T>();
+            Host.MasterScene.Set(container, "_maxBulletsCount", max);
+            Host.MasterScene.Set(container, "_donutManager", go.GetComponent<DonutManager>());
+            Host.MasterScene.Set(container, "AttachedElements", new List<ActiveElement>(attached));
+            container.ActiveOnStart = bullets > 0;
+            container.BulletsCountOnStart = bullets;
+            if (go.TryGetComponent(out LightMachineryVisualEffects machinery))
+            {
+                // A light, a flash and halos for each bullet the machinery holds.
+                Host.MasterScene.Set(machinery, "_insertionLightList", Parts<UnityEngine.Experimental.Rendering.Universal.Light2D>(go, "InsertionLight", max));
+                Host.MasterScene.Set(machinery, "_flashPointLightList", Parts<UnityEngine.Experimental.Rendering.Universal.Light2D>(go, "FlashLight", max));
+                Host.MasterScene.Set(machinery, "_secondaryLightList", Parts<SpriteRenderer>(go, "SecondaryLight", max));
+                Host.MasterScene.Set(machinery, "_mainHaloList", Parts<SpriteRenderer>(go, "MainHalo", max));
+                Host.MasterScene.Set(machinery, "_secondaryHaloList", Parts<SpriteRenderer>(go, "SecondaryHalo", max));
+            }
             FinishPrefab(go);
             go.SetActive(true);
-            return lamp;
+            return container;
+        }
+
+        static List<T> Parts<T>(GameObject owner, string name, int count) where T : Component
+        {
+            var parts = new List<T>();
+            for (int i = 0; i < count; i++)
+            {
+                GameObject part = new GameObject(name + i);
+                part.transform.SetParent(owner.transform, false);
+                parts.Add(part.AddComponent<T>());
+            }
+            return parts;
         }
 
         /// <summary>
