@@ -156,6 +156,40 @@ namespace SelveRa.EvbeLia.Tests
             Assert.False(cone.enabled);
         }
 
+        [Fact]
+        public void AntiLightSendsABulletThatCrossesItBackToItsSource()
+        {
+            LightContainerElement source = null, target = null;
+            AntiLight antiLight = null;
+            Character player = StartLevel(1, scene =>
+            {
+                source = Lamp("Source", new Vector2(4f, 2f), 1);
+                target = Lamp("Target", new Vector2(-4f, 2f), 0);
+                GameObject line = new GameObject("AntiLight");
+                line.SetActive(false);
+                line.transform.position = new Vector3(-2f, 2f, 0f);
+                Host.MasterScene.Set(line.AddComponent<UUID>(), "_id", "antilight");
+                BoxCollider2D box = line.AddComponent<BoxCollider2D>();
+                box.size = new Vector2(0.5f, 10f);
+                box.isTrigger = true;
+                antiLight = line.AddComponent<AntiLight>();
+                antiLight.InitiallyActive = true;
+                Host.MasterScene.Set(antiLight, "_activationMask", (LayerMask)(1 << GameLayersAndTags.L_LIGHT_BULLET));
+                FinishPrefab(line);
+                line.SetActive(true);
+            });
+            LightBullet bullet = source.GetBullet();
+            Hold("<Mouse>/leftButton", source.transform.position, 70);
+            Hold("<Mouse>/rightButton", target.transform.position, 70);
+            Assert.Same(target, bullet.ActualOwner);
+
+            RunUntil(() => bullet.ActualOwner == (LightBulletContainer)source, 120);
+            Assert.False(target.Active);
+            Assert.True(source.Active);
+            RunUntil(() => !bullet.IsMoving, 120);
+            Assert.Equal((Vector2)source.transform.position, (Vector2)bullet.transform.position);
+        }
+
         // ------------------------------------------------------------------ J20
 
         [Fact]
@@ -336,6 +370,10 @@ namespace SelveRa.EvbeLia.Tests
             GameObject go = new GameObject("LightBullet");
             go.SetActive(false);
             go.layer = GameLayersAndTags.L_LIGHT_BULLET;
+            CircleCollider2D trigger = go.AddComponent<CircleCollider2D>();
+            trigger.isTrigger = true;
+            trigger.radius = 0.2f;
+            go.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
             LightBullet bullet = go.AddComponent<LightBullet>();
             Host.MasterScene.Set(bullet, "SpeedAccelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
             FinishPrefab(go);
