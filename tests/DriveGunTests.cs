@@ -40,6 +40,9 @@ namespace SelveRa.EvbeLia.Tests
             Assert.False(full.Active);
             Assert.Equal(GameLayersAndTags.L_LIGHT_CONTAINER_EMPTY, full.gameObject.layer);
             Assert.Equal(1, Stats().AbsorbedBullets);
+            // The bullet indicators follow the bullet.
+            Assert.Same(bullet, gun.GetComponent<DonutManager>().GetDonutAtIndex(0).Bullet);
+            Assert.Null(full.GetComponent<DonutManager>().GetDonutAtIndex(0).Bullet);
 
             // Hold the right button on the empty lamp: the bullet goes there.
             Hold("<Mouse>/rightButton", empty.transform.position, 90);
@@ -48,6 +51,8 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(empty.Active);
             Assert.Equal(GameLayersAndTags.L_LIGHT_CONTAINER_FULL, empty.gameObject.layer);
             Assert.Equal(1, Stats().ReleasedBullets);
+            Assert.Null(gun.GetComponent<DonutManager>().GetDonutAtIndex(0).Bullet);
+            Assert.Same(bullet, empty.GetComponent<DonutManager>().GetDonutAtIndex(0).Bullet);
             RunUntil(() => !bullet.IsMoving, 120);
             Assert.Equal((Vector2)empty.transform.position, (Vector2)bullet.transform.position);
         }
@@ -154,6 +159,29 @@ namespace SelveRa.EvbeLia.Tests
             Assert.False(machinery.Active);
             Assert.False(hotspot.Active);
             Assert.False(cone.enabled);
+        }
+
+        [Fact]
+        public void LightReleasedIntoAMineArmsItAndAbsorbingItDisarmsIt()
+        {
+            LightContainerElement lamp = null;
+            Mine mine = null;
+            Character player = StartLevel(1, scene =>
+            {
+                lamp = Lamp("Lamp", new Vector2(4f, 2f), 1);
+                mine = Container<Mine>("Mine", new Vector2(-4f, 2f), 0);
+            });
+            Collider2D death = (Collider2D)typeof(Mine).GetField("_deathCollider", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(mine);
+            Assert.False(death.enabled);
+            Hold("<Mouse>/leftButton", lamp.transform.position, 70);
+
+            Hold("<Mouse>/rightButton", mine.transform.position, 70);
+            Assert.True(mine.Active);
+            Assert.True(death.enabled);
+
+            Hold("<Mouse>/leftButton", mine.transform.position, 70);
+            Assert.False(mine.Active);
+            Assert.False(death.enabled);
         }
 
         [Fact]
@@ -334,21 +362,6 @@ namespace SelveRa.EvbeLia.Tests
             }
             InputSystem.Release(button);
             RunFrames(2);
-        }
-
-        static void Dbg()
-        {
-            var c = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
-            var gun = c.GetEquipment();
-            var inp = c.GetComponent<CharacterInputController>();
-            object F(object o, string n) => o.GetType().GetField(n, BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(o);
-            Console.WriteLine($"f{Time.frameCount} mode={c.CharacterMode.CurrentState} act={c.CharacterActionState.CurrentState} gun={((DriveGunEquipment)gun).GunMode.CurrentState} aiming={F(gun,"_aiming")} hit={((DriveGunEquipment)gun).GetCurrentHit().collider?.name} b1={inp.EquipmentButton1} b2={inp.EquipmentButton2} aim={inp.AimInput} idle={inp.KeyboardIdleAim} type={inp.CharacterInputType} pos={c.transform.position} ip={gun.transform.position}");
-        }
-
-        static void Dump()
-        {
-            var seen = new HashSet<string>();
-            lock (Debug.Logs) foreach (var l in Debug.Logs) { var t = l.Substring(0, Math.Min(700, l.Length)).Replace("\n", " | "); if (seen.Add(t)) Console.WriteLine("LOG " + t); }
         }
 
         static GeneralSave.GameStatistics Stats()
