@@ -81,6 +81,27 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void WeakLightGoesBackToItsLampWhenItsTimerRunsOut()
+        {
+            LightContainerElement lamp = null;
+            Character player = StartLevel(1, scene =>
+            {
+                lamp = Lamp("Lamp", new Vector2(4f, 2f), 1, weakLightTimer: 2f);
+            });
+            DriveGunEquipment gun = (DriveGunEquipment)player.GetEquipment();
+            LightBullet bullet = lamp.GetBullet();
+            Assert.Equal(LightBulletStatus.LightBulletType.Weak, bullet.Type);
+            Hold("<Mouse>/leftButton", lamp.transform.position, 70);
+            Assert.Same(gun, bullet.ActualOwner);
+
+            RunFrames(60);
+            Assert.Same(gun, bullet.ActualOwner);
+            RunUntil(() => bullet.ActualOwner == (LightBulletContainer)lamp, 90);
+            Assert.Equal(0, gun.GetCurrentBulletCount());
+            Assert.True(lamp.Active);
+        }
+
+        [Fact]
         public void AlternativeFireWithThreeBulletsSendsThemBackToTheirLamp()
         {
             LightContainerElement lamp = null;
@@ -142,7 +163,7 @@ namespace SelveRa.EvbeLia.Tests
             {
                 lamp = Lamp("Lamp", new Vector2(4f, 2f), 1);
                 hotspot = Container<LightHotspot>("Hotspot", new Vector2(-6f, 6f), 0);
-                machinery = Container<LightMachinery>("Machinery", new Vector2(-4f, 2f), 0, 1, hotspot);
+                machinery = Container<LightMachinery>("Machinery", new Vector2(-4f, 2f), 0, 1, 0f, hotspot);
             });
             Collider2D cone = (Collider2D)typeof(LightHotspot).GetField("_lightConeCollider", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(hotspot);
             Assert.False(hotspot.Active);
@@ -406,11 +427,11 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         /// <summary>A lamp (LightContainerElement, a light bullet source) of the level scene holding `bullets`.</summary>
-        static LightContainerElement Lamp(string name, Vector2 position, int bullets, int max = 1)
-            => Container<LightContainerElement>(name, position, bullets, max);
+        static LightContainerElement Lamp(string name, Vector2 position, int bullets, int max = 1, float weakLightTimer = 0f)
+            => Container<LightContainerElement>(name, position, bullets, max, weakLightTimer);
 
         /// <summary>A light container of the level scene (a light bullet source) holding `bullets`.</summary>
-        static T Container<T>(string name, Vector2 position, int bullets, int max = 1, params ActiveElement[] attached) where T : LightContainerElement
+        static T Container<T>(string name, Vector2 position, int bullets, int max = 1, float weakLightTimer = 0f, params ActiveElement[] attached) where T : LightContainerElement
         {
             GameObject go = new GameObject(name);
             go.SetActive(false);
@@ -422,6 +443,11 @@ namespace SelveRa.EvbeLia.Tests
             Host.MasterScene.Set(container, "_maxBulletsCount", max);
             Host.MasterScene.Set(container, "_donutManager", go.GetComponent<DonutManager>());
             Host.MasterScene.Set(container, "AttachedElements", new List<ActiveElement>(attached));
+            if (weakLightTimer > 0f)
+            {
+                Host.MasterScene.Set(container, "_bulletsType", LightBulletStatus.LightBulletType.Weak);
+                Host.MasterScene.Set(container, "_sourceWeakLightTimer", weakLightTimer);
+            }
             container.ActiveOnStart = bullets > 0;
             container.BulletsCountOnStart = bullets;
             if (go.TryGetComponent(out LightMachineryVisualEffects machinery))
