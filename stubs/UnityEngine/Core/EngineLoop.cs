@@ -265,6 +265,8 @@ namespace UnityEngine
             foreach (Component c in list)
             {
                 if (c.m_Destroyed || c.m_Started) continue;
+                // As in the engine, an object destroyed before its Start (e.g. in Awake) gets no Start.
+                if (c.m_DestroyPending || c.m_GameObject.m_DestroyPending) continue;
                 if (!c.m_Running) continue; // started when enabled again
                 c.m_Started = true;
                 object r = CallMessage(c, "Start");
