@@ -58,6 +58,15 @@ namespace SelveRa.EvbeLia
                 yield return null;
             }
 
+            foreach (string scene in _sceneToActivateVisuals)
+            {
+                GameEvents.ActivateVisuals.Trigger(UnityEngine.SceneManagement.SceneManager.GetSceneByName(scene).path);
+            }
+            foreach (string scene in _sceneToDeactivateVisuals)
+            {
+                GameEvents.DeactivateVisuals.Trigger(UnityEngine.SceneManagement.SceneManager.GetSceneByName(scene).path);
+            }
+
             _loading = false;
         }
 
