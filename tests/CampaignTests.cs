@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
-using Xunit.Abstractions;
 using Object = UnityEngine.Object;
 
 namespace SelveRa.EvbeLia.Tests
@@ -17,10 +16,6 @@ namespace SelveRa.EvbeLia.Tests
     /// </summary>
     public class CampaignTests : GameTest
     {
-        readonly ITestOutputHelper _out;
-        public CampaignTests(ITestOutputHelper o) { _out = o; }
-        void DumpLogs() { lock (Debug.Logs) foreach (var l in Debug.Logs) _out.WriteLine(l); }
-
         [Fact]
         public void NewGameFromTheMainMenuStartsTheCampaignAtLevelOne()
         {
@@ -32,7 +27,7 @@ namespace SelveRa.EvbeLia.Tests
             Assert.False(continueButton.interactable);
 
             menu.NewAventure();
-            try { RunUntil(PlayerInControl, 600); } finally { DumpLogs(); }
+            RunUntil(PlayerInControl, 600);
             WaitForSaves();
             FileManagement files = Object.FindObjectOfType<FileManagement>();
             files.LoadCampaignFile();
@@ -95,6 +90,15 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(1, LevelManager.Instance.TempStats.Deaths);
             Assert.Equal(1, files.GeneralSaveData.Statistics.Deaths);
             Assert.Contains(DieAbility.DeathType.Fall, files.GeneralSaveData.UnlockedDeaths);
+
+            // Restarting the level (pause menu) drops the checkpoint and starts from the level's start.
+            GameManager.Instance.RestartCurrentLevel();
+            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Loading || !PlayerInControl(), 300);
+            RunUntil(PlayerInControl, 900);
+            player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            Assert.Equal(0f, player.transform.position.x, 2);
+            Assert.False(GameManager.Instance.HasLevelFile());
+            Assert.Equal(1, LevelManager.Instance.ActualLevel);
         }
 
         [Fact]
@@ -172,9 +176,7 @@ namespace SelveRa.EvbeLia.Tests
             RunWalkingRightUntil(() => SceneLevelManager.Instance.SceneAlreadyLoaded("LV0B") && backdrop.activeSelf);
             Assert.True(backdrop.transform.GetChild(0).gameObject.activeSelf);
             RunUntil(() => !SceneLevelManager.Instance.SceneAlreadyLoaded("LV0A"), 600);
-            try {
             RunUntil(() => SceneLevelManager.Instance.SceneAlreadyLoaded("LV0C") && lv0bVisuals.transform.GetChild(0).gameObject.activeSelf, 900);
-            } finally { _out.WriteLine(string.Join(",", SceneLevelManager.Instance.GetActiveScenes()) + " x=" + LevelManager.Instance.PlayerInstance.transform.position + " vis=" + lv0bVisuals.activeSelf + lv0bVisuals.transform.GetChild(0).gameObject.activeSelf); }
             InputSystem.Release("<Keyboard>/d");
             Assert.Equal(new List<string> { "LV0B", "LV0C" }, SceneLevelManager.Instance.GetActiveScenes());
             Assert.False(SceneLevelManager.Instance.WaitLoading);
@@ -281,7 +283,6 @@ namespace SelveRa.EvbeLia.Tests
 
         public override void Dispose()
         {
-            DumpLogs();
             foreach (string name in _levels) UnityEngine.SceneManagement.SceneManager.RegisterSceneBuilder(name, null);
             base.Dispose();
         }
