@@ -276,6 +276,23 @@ namespace SelveRa.EvbeLia.Tests
             Assert.False(GameManager.Instance.IsCampaignCompleted());
         }
 
+        [Fact]
+        public void ALevelWithBulletsOnStartGivesThePlayerTheDriveGun()
+        {
+            Boot();
+            UsePlayer();
+            Prefabs.UseDriveGunPrefab();
+            Level("LV1A", root => { });
+            ScenesList.ScenesLevel level = Object.FindObjectOfType<ScenesList>().Levels[1];
+            level.MaxBulletCountOnStart = 2;
+            Object.FindObjectOfType<ScenesList>().Levels[1] = level;
+            GameManager.Instance.PlayLevel(2);
+            RunUntil(() => PlayerInControl() && LevelManager.Instance.PlayerInstance.GetComponent<Character>().GetEquipment() is DriveGunEquipment, 600);
+            DriveGunEquipment gun = (DriveGunEquipment)LevelManager.Instance.PlayerInstance.GetComponent<Character>().GetEquipment();
+            Assert.Equal(2, gun.GetMaxBullet());
+            Assert.NotNull(gun.GetCompanion());
+        }
+
         // ------------------------------------------------------------------ builders
 
 
