@@ -194,7 +194,7 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
-        public void TheLevelStartsAtTheFirstSpawnPointAndAFadeTriggerWarpsThePlayer()
+        public void TheLevelStartsAtTheFirstSpawnPointAndWarpsMoveThePlayer()
         {
             Transform destination = null;
             Level("LV0A", root =>
@@ -222,6 +222,14 @@ namespace SelveRa.EvbeLia.Tests
             RunUntil(PlayerInControl, 600);
             Character player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
             Assert.Equal(1f, player.transform.position.x, 2);
+
+            // Debug key 4 (a debug build) warps to the next spawn point, wrapping round to the first.
+            Input.SetKey(KeyCode.Alpha4, true);
+            RunFrames(1);
+            Input.SetKey(KeyCode.Alpha4, false);
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 60);
+            RunUntil(PlayerInControl, 600);
+            Assert.Equal(-3f, player.transform.position.x, 2);
 
             RunWalkingRightUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script);
             InputSystem.Release("<Keyboard>/d");
