@@ -301,6 +301,25 @@ namespace SelveRa.EvbeLia.Tests
             Assert.NotNull(gun.GetCompanion());
         }
 
+        [Fact]
+        public void ACheckpointDoesNotSaveWhileAnEnemyHuntsUnlessItAlwaysSaves()
+        {
+            Level("LV0A", root =>
+            {
+                Checkpoint(root, "checkpoint-1", 2f);
+                Set(Checkpoint(root, "checkpoint-2", 5f), "_alwaysSave", true);
+            });
+            StartCampaign();
+            SoundManager.Instance.AISoundManager.AddHuntingAI("hunter");
+            Transform player = LevelManager.Instance.PlayerInstance.transform;
+            RunWalkingRightUntil(() => player.position.x > 3.5f);
+            RunFrames(2);
+            Assert.False(GameManager.Instance.HasLevelFile());
+            RunUntil(() => GameManager.Instance.HasLevelFile(), 300);
+            InputSystem.Release("<Keyboard>/d");
+            Assert.Equal("checkpoint-2", GameManager.Instance.DynamicLevelSave.CheckpointUUID);
+        }
+
         // ------------------------------------------------------------------ builders
 
 
