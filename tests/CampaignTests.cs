@@ -389,10 +389,11 @@ namespace SelveRa.EvbeLia.Tests
             Set(go.AddComponent<UUID>(), "_id", id);
             SaveGameTrigger trigger = go.AddComponent<SaveGameTrigger>();
             Set(trigger, "_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
-            Set(trigger, "_icon", new GameObject("Icon").AddComponent<SpriteRenderer>());
+            GameObject icon = new GameObject("Icon");
+            icon.transform.SetParent(go.transform, false);
+            Set(trigger, "_icon", icon.AddComponent<SpriteRenderer>());
             return trigger;
         }
-
 
         /// <summary>An inactive container of visuals with two inactive children.</summary>
         static GameObject Visuals(GameObject root, string name)
