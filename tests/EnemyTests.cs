@@ -9,8 +9,13 @@ using Xunit;
 namespace SelveRa.EvbeLia.Tests
 {
     /// <summary>J21 enemy AI, J22 enemy spawning, J23 dark light.</summary>
-    public class EnemyTests : GameTest, MoreMountains.Tools.MMEventListener<GameEvents.CharacterDeathEvent>
+    public class EnemyTests : GameTest, MoreMountains.Tools.MMEventListener<GameEvents.CharacterDeathEvent>,
+        MoreMountains.Tools.MMEventListener<GameEvents.NearDarkLightEvent>
     {
+        float _nearestDarkLight = float.PositiveInfinity;
+
+        public void OnMMEvent(GameEvents.NearDarkLightEvent e) => _nearestDarkLight = Mathf.Min(_nearestDarkLight, e.CurrentDistance);
+
         readonly System.Collections.Generic.List<string> _deaths = new System.Collections.Generic.List<string>();
 
         public void OnMMEvent(GameEvents.CharacterDeathEvent e) => _deaths.Add(e.CharacterUUID);
@@ -203,6 +208,18 @@ namespace SelveRa.EvbeLia.Tests
                 EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
             });
             DarkLightAgentV2 agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgentV2>();
+            // The player's dark light sense: a trigger circle on a child of his.
+            GameObject sense = new GameObject("DarkLightDistance");
+            sense.SetActive(false);
+            sense.layer = player.gameObject.layer;
+            sense.transform.SetParent(player.transform, false);
+            sense.transform.localPosition = Vector3.up;
+            CircleCollider2D senseCircle = sense.AddComponent<CircleCollider2D>();
+            senseCircle.isTrigger = true;
+            senseCircle.radius = 4f;
+            sense.AddComponent<DarkLightDistanceController>();
+            sense.SetActive(true);
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.NearDarkLightEvent>(this);
             Assert.Equal(new Vector3(-6f, 1f, 0f), agent.transform.position);
             Assert.True(agent.Active);
 
@@ -210,6 +227,7 @@ namespace SelveRa.EvbeLia.Tests
             MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
             RunUntil(() => _deaths.Contains(player.CharacterID), 900);
             Assert.Equal(DieAbility.DeathType.DarkLight, player.GetComponent<DieAbility>().LastDeathType);
+            Assert.True(_nearestDarkLight < 2f, "nearest dark light sensed at " + _nearestDarkLight);
             var trail = new System.Collections.Generic.List<DarkLightNodeSupport>();
             for (DarkLightNodeSupport node = agent.GetCurrentNode(); node != null; node = node.FatherNode) trail.Add(node);
             Assert.Same(agent.GetRootNode(), trail[^1]);
@@ -312,6 +330,59 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(next.BirdsActivatedDictionary[bird.ElementID]);
         }
 
+        static int TrailLength(DarkLightAgentV2 agent)
+        {
+            int n = 0;
+            for (DarkLightNodeSupport node = agent.GetCurrentNode(); node != null && node.Alive; node = node.FatherNode) n++;
+            return n;
+        }
+
+        /// <summary>A light (layer LightZone) of the given size put down at the position.</summary>
+        static GameObject Light(Vector3 position, float size)
+        {
+            GameObject light = new GameObject("Light");
+            light.layer = GameLayersAndTags.L_LIGHT_ZONE;
+            light.transform.position = position;
+            light.AddComponent<BoxCollider2D>().size = new Vector2(size, size);
+            light.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            return light;
+        }
+
+        [Fact]
+        public void LightOnTheTrailRootKillsTheAgentWhichRespawnsUnlessItsSpawnerIsLit()
+        {
+            DarkLightSpawnerV2 spawner = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = DarkLightSpawner(new Vector3(-8f, 1f, 0f));
+                Set(spawner, "_respawnOnDeath", true);
+            }, pools: () =>
+            {
+                DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
+            });
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
+            DarkLightAgentV2 agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgentV2>();
+            RunUntil(() => TrailLength(agent) >= 3, 600);
+
+            // A small light on the root, clear of the spawner: the agent dies and a new one starts.
+            GameObject light = Light((Vector3)agent.GetRootNode().GridNode.position, 0.2f);
+            RunUntil(() => _deaths.Contains(agent.DarkAgentID), 10);
+            Object.Destroy(light);
+            RunUntil(() => spawner.CurrentSpawnedObject != null && TrailLength(spawner.CurrentSpawnedObject.GetComponent<DarkLightAgentV2>()) >= 2, 600);
+            agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgentV2>();
+            Assert.False(agent.Dead);
+
+            // A light over the root and the spawner: the agent dies for good.
+            _deaths.Clear();
+            Light(spawner.transform.position, 2f);
+            RunUntil(() => _deaths.Contains(agent.DarkAgentID), 10);
+            RunFrames(120);
+            Assert.False(spawner.IsSpawned());
+        }
+
         [Fact]
         public void AHiddenPlayerIsUnseenUntilHeLeavesHiding()
         {
@@ -380,6 +451,7 @@ namespace SelveRa.EvbeLia.Tests
         {
             lock (Debug.Logs) foreach (var l in new System.Collections.Generic.HashSet<string>(Debug.Logs)) if (l.Contains("Exception") || l.StartsWith("Error")) Console.WriteLine("LOG " + l.Replace("\n", " || ").Substring(0, Math.Min(600, l.Length)));
             MoreMountains.Tools.MMEventManager.RemoveListener<GameEvents.CharacterDeathEvent>(this);
+            MoreMountains.Tools.MMEventManager.RemoveListener<GameEvents.NearDarkLightEvent>(this);
             foreach (string level in Levels) SceneManager.RegisterSceneBuilder(level, null);
             base.Dispose();
         }
