@@ -384,6 +384,53 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void BlownBreakableWallOpensTheGraphAndLetsItsDarkLightOut()
+        {
+            DarkLightSpawnerV2 spawner = null;
+            DarkLightExplosionTriggerActiveElement breakable = null;
+            Pathfinding.GridGraph graph = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = DarkLightSpawner(new Vector3(-8f, 1f, 0f));
+                Set(spawner, "_spawnOnStart", false);
+                GameObject wall = Prefabs.Ground(new Vector2(-5f, 2f), new Vector2(1f, 4f));
+                GameObject rubble = new GameObject("Rubble");
+                rubble.SetActive(false);
+                GameObject go = new GameObject("BreakableWall");
+                go.SetActive(false);
+                go.transform.position = new Vector3(-5f, 2f, 0f);
+                go.AddComponent<UUID>();
+                BoxCollider2D panel = go.AddComponent<BoxCollider2D>();
+                panel.isTrigger = true;
+                panel.size = new Vector2(2f, 4f);
+                breakable = go.AddComponent<DarkLightExplosionTriggerActiveElement>();
+                Set(breakable, "_intactWalls", new System.Collections.Generic.List<GameObject> { wall });
+                Set(breakable, "_destroyedWalls", new System.Collections.Generic.List<GameObject> { rubble });
+                Set(breakable, "_darkLightSpawner", spawner);
+                Set(breakable, "_foregroundPanel", panel);
+                Set(breakable, "_explosionParticles", new System.Collections.Generic.List<ParticleSystem>());
+                go.SetActive(true);
+            }, pools: () =>
+            {
+                graph = DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
+            });
+            Pathfinding.GraphNode AtWall() => AstarPath.active.GetNearest(new Vector3(-5f, 1.5f, 0f)).node;
+            RunUntil(() => graph.nodes != null && Logged("Scanned all graphs"), 120);
+            Assert.False(AtWall().Walkable);
+            Assert.False(spawner.IsSpawned());
+
+            breakable.Switch((ActiveElement)null);
+            RunUntil(() => AtWall().Walkable, 120);
+            Assert.True(spawner.IsSpawned());
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.ActiveElementsDictionary[breakable.GetComponent<UUID>().ID]);
+        }
+
+        [Fact]
         public void AHiddenPlayerIsUnseenUntilHeLeavesHiding()
         {
             Character player = StartLevel(scene =>
