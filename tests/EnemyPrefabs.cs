@@ -13,16 +13,21 @@ namespace SelveRa.EvbeLia.Tests
     public static class EnemyPrefabs
     {
         static readonly int GroundMask = 1 << GameLayersAndTags.L_GROUND;
-        /// <summary>What the vision rays stop at: ground and the characters of the player's side.</summary>
-        static readonly int SightMask = GroundMask | (1 << GameLayersAndTags.L_PLAYABLE_CHARACTER) | (1 << GameLayersAndTags.L_CONTROLLED_CHARACTER);
 
         /// <summary>
-        /// The Sentinel: a walking enemy (layer AICharacter) with an AI brain, vision, gap,
-        /// obstacle and path sensors, and the patrol, hunting and searching drives.
+        /// The Sentinel: a walking enemy (layer AICharacter) with an AI brain, its vision (the V2
+        /// rays the hunting drive reads), gap, obstacle and path sensors, and the activation,
+        /// patrol, hunting, searching and alarm drives.
         /// </summary>
-        public static GameObject Sentinel()
+        public static GameObject Sentinel() => Walker("Sentinel", CharacterStatus.CharacterTypes.Sentinel);
+
+        /// <summary>The Hunter: a walking enemy built like the Sentinel.</summary>
+        public static GameObject Hunter() => Walker("Hunter", CharacterStatus.CharacterTypes.Hunter);
+
+        static GameObject Walker(string name, CharacterStatus.CharacterTypes type)
         {
-            GameObject go = new GameObject("Sentinel");
+            bool hunter = type == CharacterStatus.CharacterTypes.Hunter;
+            GameObject go = new GameObject(name);
             go.SetActive(false);
             go.layer = GameLayersAndTags.L_AI_CHARACTER;
             go.tag = GameLayersAndTags.T_AI_ENEMY_FACTION;
@@ -62,10 +67,18 @@ namespace SelveRa.EvbeLia.Tests
             go.AddComponent<AISpineAnimationController>();
             go.AddComponent<AIFMODSoundController>();
             Set(go.AddComponent<GroundedCharacterPhysicsController>(), "CollisionMask", (LayerMask)GroundMask);
-            go.AddComponent<SentinelCharacterSFXController>();
-            Set(go.AddComponent<SentinelCharacterAnimationControllerV2>(), "_skeletonAnimation", skeletonAnimation);
+            if (hunter)
+            {
+                go.AddComponent<HunterCharacterSFXController>();
+                Set(go.AddComponent<HunterCharacterAnimationControllerV2>(), "_skeletonAnimation", skeletonAnimation);
+            }
+            else
+            {
+                go.AddComponent<SentinelCharacterSFXController>();
+                Set(go.AddComponent<SentinelCharacterAnimationControllerV2>(), "_skeletonAnimation", skeletonAnimation);
+            }
             go.AddComponent<Character>();
-            Set(go.GetComponent<Character>(), "_characterType", CharacterStatus.CharacterTypes.Sentinel);
+            Set(go.GetComponent<Character>(), "_characterType", type);
 
             go.AddComponent<WalkAbility>();
             go.AddComponent<GravityAbility>();
@@ -88,9 +101,9 @@ namespace SelveRa.EvbeLia.Tests
                 | (1 << GameLayersAndTags.L_DARK_LIGHT) | (1 << GameLayersAndTags.L_AI_TRIGGER)));
 
             // Sensors, then drives, in the order the brain runs them.
-            AIEnemyRaySensor eyes = go.AddComponent<AIEnemyRaySensor>();
-            Set(eyes, "_obstacleCollisionMask", (LayerMask)GroundMask);
-            Set(eyes, "_enemyCollisionMask", (LayerMask)SightMask);
+            AIEnemyRaySensorV2 eyes = go.AddComponent<AIEnemyRaySensorV2>();
+            Set(eyes, "_hittableMask", (LayerMask)GroundMask);
+            Set(eyes, "_enemiesMask", (LayerMask)((1 << GameLayersAndTags.L_PLAYABLE_CHARACTER) | (1 << GameLayersAndTags.L_CONTROLLED_CHARACTER)));
             Set(eyes, "_headTransform", head);
             AIGapRaySensor gaps = go.AddComponent<AIGapRaySensor>();
             Set(gaps, "_characterCollider", box);
@@ -102,7 +115,8 @@ namespace SelveRa.EvbeLia.Tests
             go.AddComponent<AIActivateOnScreen>();
             go.AddComponent<AIFollowPath>();
             Set(go.AddComponent<AIHunting>(), "_characterCollider", box);
-            go.AddComponent<AISearching>();
+            go.AddComponent<AISearchingV2>();
+            go.AddComponent<AISignalEnemy>();
 
             Finish(go);
             // No fixed path is assigned on the prefab.

@@ -33,14 +33,17 @@ namespace SelveRa.EvbeLia.Tests
             GameManager.Instance.PlayLevel(level);
             RunUntil(() =>
             {
+                HoldCamera();
                 eachFrame?.Invoke();
                 return LevelManager.Instance.PlayerInstance.activeSelf
                     && LevelManager.Instance.PlayerInstance.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal;
             }, 600);
-            // The live virtual camera holds the main camera in front of the level plane.
-            CameraManager.Instance.CameraMain.transform.position = new Vector3(0f, 0f, -10f);
+            HoldCamera();
             return LevelManager.Instance.PlayerInstance.GetComponent<Character>();
         }
+
+        /// <summary>The live virtual camera holds the main camera over the origin, in front of the level plane.</summary>
+        static void HoldCamera() => CameraManager.Instance.CameraMain.transform.position = new Vector3(0f, 0f, -10f);
 
         static GameObject Place(GameObject prefab, Vector3 position)
         {
@@ -82,7 +85,7 @@ namespace SelveRa.EvbeLia.Tests
         };
 
         [Fact]
-        public void PatrollingSentinelSeesThePlayerAndHuntsHim()
+        public void PatrollingSentinelSeesThePlayerHuntsHimDownAndKillsHim()
         {
             AIBrain sentinel = null;
             var states = new System.Collections.Generic.List<AIStatus.AIActionStates>();
@@ -90,19 +93,20 @@ namespace SelveRa.EvbeLia.Tests
             Character player = StartLevel(scene =>
             {
                 Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-                PatrolPath(0f, 5f, 11f);
+                PatrolPath(0f, 2f, 5.5f);
                 GameObject prefab = EnemyPrefabs.Sentinel();
                 Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
                 // Faces right, away from the player: it sees him once its patrol turns it round.
-                sentinel = Place(prefab, new Vector3(7f, 0f, 0f)).GetComponent<AIBrain>();
+                sentinel = Place(prefab, new Vector3(4f, 0f, 0f)).GetComponent<AIBrain>();
             }, record);
-            RunUntil(() => { record(); return sentinel.AIActionState.CurrentState == AIStatus.AIActionStates.Hunting; }, 300);
-            RunFrames(60);
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
+            RunUntil(() => { record(); return _deaths.Contains(player.CharacterID); }, 900);
 
             Assert.Equal(new[] { AIStatus.AIActionStates.Patrolling, AIStatus.AIActionStates.Alerting, AIStatus.AIActionStates.Hunting },
-                states.GetRange(states.Count - 3, 3));
-            Assert.Same(player, sentinel.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
-            Assert.True(sentinel.transform.position.x < 6.5f, "the sentinel goes for the player: x = " + sentinel.transform.position.x);
+                states.GetRange(states.IndexOf(AIStatus.AIActionStates.Alerting) - 1, 3));
+            Assert.Contains(AIStatus.AIActionStates.Attacking, states);
+            Assert.Equal(DieAbility.DeathType.Melee, player.GetComponent<DieAbility>().LastDeathType);
+            Assert.True(Mathf.Abs(sentinel.transform.position.x) <= 1f, "killed at arm's length: x = " + sentinel.transform.position.x);
         }
 
         /// <summary>An enemy spawner as the level scene holds it: its UUID, the pooled type, spawn on start.</summary>
@@ -428,6 +432,25 @@ namespace SelveRa.EvbeLia.Tests
             LevelSave save = new LevelSave();
             GameEvents.SaveGame.Trigger(save, "");
             Assert.True(save.ActiveElementsDictionary[breakable.GetComponent<UUID>().ID]);
+        }
+
+        [Fact]
+        public void AnAlertedEnemysAlarmShowsThePlayerToAnotherFacingAway()
+        {
+            AIBrain watcher = null, other = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject prefab = EnemyPrefabs.Hunter();
+                Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
+                watcher = Place(prefab, new Vector3(-7f, 0f, 0f)).GetComponent<AIBrain>();   // faces the player
+                other = Place(prefab, new Vector3(6f, 0f, 0f)).GetComponent<AIBrain>();      // has its back to him
+            });
+            RunUntil(() => other.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy() != null, 300);
+            Assert.Same(player, other.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+            Assert.Equal(1, other.AICharacter.IsFlip());
+            Assert.Same(player, watcher.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+            Assert.Equal(AIStatus.AIActionStates.Alerting, watcher.AIActionState.CurrentState);
         }
 
         [Fact]
