@@ -24,9 +24,15 @@ namespace SelveRa.EvbeLia.Tests
         /// <summary>The Hunter: a walking enemy built like the Sentinel.</summary>
         public static GameObject Hunter() => Walker("Hunter", CharacterStatus.CharacterTypes.Hunter);
 
+        /// <summary>The Drone: a flying enemy that moves along the A* graph named DroneGraph.</summary>
+        public static GameObject Drone() => Walker("Drone", CharacterStatus.CharacterTypes.Drone);
+
+        public const string DroneGraph = "DroneGraph";
+
         static GameObject Walker(string name, CharacterStatus.CharacterTypes type)
         {
             bool hunter = type == CharacterStatus.CharacterTypes.Hunter;
+            bool drone = type == CharacterStatus.CharacterTypes.Drone;
             GameObject go = new GameObject(name);
             go.SetActive(false);
             go.layer = GameLayersAndTags.L_AI_CHARACTER;
@@ -64,10 +70,17 @@ namespace SelveRa.EvbeLia.Tests
             brain.ObstacleProximity = 0.5f;
             brain.MinDistanceMelee = 1f;
             brain.MagicVisionTime = 1f;
+            if (drone) brain.DroneGraphName = DroneGraph;
             go.AddComponent<AISpineAnimationController>();
             go.AddComponent<AIFMODSoundController>();
-            Set(go.AddComponent<GroundedCharacterPhysicsController>(), "CollisionMask", (LayerMask)GroundMask);
-            if (hunter)
+            if (drone) Set(go.AddComponent<FlyingCharacterPhysicsController>(), "CollisionMask", (LayerMask)GroundMask);
+            else Set(go.AddComponent<GroundedCharacterPhysicsController>(), "CollisionMask", (LayerMask)GroundMask);
+            if (drone)
+            {
+                go.AddComponent<DroneCharacterSFXController>();
+                Set(go.AddComponent<DroneCharacterAnimationControllerV2>(), "_skeletonAnimation", skeletonAnimation);
+            }
+            else if (hunter)
             {
                 go.AddComponent<HunterCharacterSFXController>();
                 Set(go.AddComponent<HunterCharacterAnimationControllerV2>(), "_skeletonAnimation", skeletonAnimation);
@@ -80,9 +93,13 @@ namespace SelveRa.EvbeLia.Tests
             go.AddComponent<Character>();
             Set(go.GetComponent<Character>(), "_characterType", type);
 
-            go.AddComponent<WalkAbility>();
-            go.AddComponent<GravityAbility>();
-            go.AddComponent<JumpAbility>();
+            if (drone) go.AddComponent<FlyAbility>();
+            else
+            {
+                go.AddComponent<WalkAbility>();
+                go.AddComponent<GravityAbility>();
+                go.AddComponent<JumpAbility>();
+            }
             GameObject weapon = Child(go, "MeleeCollider");
             weapon.tag = GameLayersAndTags.T_CHARACTER_WEAPON;
             BoxCollider2D weaponBox = weapon.AddComponent<BoxCollider2D>();
@@ -105,12 +122,15 @@ namespace SelveRa.EvbeLia.Tests
             Set(eyes, "_hittableMask", (LayerMask)GroundMask);
             Set(eyes, "_enemiesMask", (LayerMask)((1 << GameLayersAndTags.L_PLAYABLE_CHARACTER) | (1 << GameLayersAndTags.L_CONTROLLED_CHARACTER)));
             Set(eyes, "_headTransform", head);
-            AIGapRaySensor gaps = go.AddComponent<AIGapRaySensor>();
-            Set(gaps, "_characterCollider", box);
-            Set(gaps, "_obstacleCollisionMask", (LayerMask)GroundMask);
-            AIObstacleRaySensor obstacles = go.AddComponent<AIObstacleRaySensor>();
-            Set(obstacles, "_characterCollider", box);
-            Set(obstacles, "_obstacleCollisionMask", (LayerMask)GroundMask);
+            if (!drone)
+            {
+                AIGapRaySensor gaps = go.AddComponent<AIGapRaySensor>();
+                Set(gaps, "_characterCollider", box);
+                Set(gaps, "_obstacleCollisionMask", (LayerMask)GroundMask);
+                AIObstacleRaySensor obstacles = go.AddComponent<AIObstacleRaySensor>();
+                Set(obstacles, "_characterCollider", box);
+                Set(obstacles, "_obstacleCollisionMask", (LayerMask)GroundMask);
+            }
             Set(go.AddComponent<AIPathSensor>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_AI_TRIGGER));
             go.AddComponent<AIActivateOnScreen>();
             go.AddComponent<AIFollowPath>();

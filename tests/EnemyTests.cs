@@ -454,6 +454,37 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void HuntingDroneFliesAlongItsOwnAStarGraph()
+        {
+            AIBrain drone = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject prefab = EnemyPrefabs.Drone();
+                Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
+                drone = Place(prefab, new Vector3(-7f, 1f, 0f)).GetComponent<AIBrain>();
+            }, pools: () =>
+            {
+                DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);   // another graph of the level
+                var graph = (Pathfinding.GridGraph)AstarPath.active.data.AddGraph(typeof(Pathfinding.GridGraph));
+                graph.name = EnemyPrefabs.DroneGraph;
+                graph.center = new Vector3(0f, 2.25f, 0f);
+                graph.width = 24;
+                graph.depth = 6;
+                graph.collision.mask = 1 << GameLayersAndTags.L_GROUND;
+            });
+            RunUntil(() => drone.AIActionState.CurrentState == AIStatus.AIActionStates.Hunting, 300);
+            float startX = drone.transform.position.x;
+            RunFrames(120);
+
+            Assert.Same(player, drone.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+            Assert.True(drone.transform.position.x > startX + 0.3f, "x = " + drone.transform.position.x);
+            Pathfinding.Path path = drone.Seeker.GetCurrentPath();
+            Assert.False(path.error);
+            Assert.All(path.path, node => Assert.Equal(EnemyPrefabs.DroneGraph, node.Graph.name));
+        }
+
+        [Fact]
         public void AHiddenPlayerIsUnseenUntilHeLeavesHiding()
         {
             Character player = StartLevel(scene =>
