@@ -550,7 +550,6 @@ namespace SelveRa.EvbeLia.Tests
 
         public override void Dispose()
         {
-            lock (Debug.Logs) foreach (var l in new System.Collections.Generic.HashSet<string>(Debug.Logs)) if (l.Contains("Exception") || l.StartsWith("Error")) Console.WriteLine("LOG " + l.Replace("\n", " || ").Substring(0, Math.Min(600, l.Length)));
             MoreMountains.Tools.MMEventManager.RemoveListener<GameEvents.CharacterDeathEvent>(this);
             MoreMountains.Tools.MMEventManager.RemoveListener<GameEvents.NearDarkLightEvent>(this);
             foreach (string level in Levels) SceneManager.RegisterSceneBuilder(level, null);
