@@ -484,6 +484,53 @@ namespace SelveRa.EvbeLia.Tests
             Assert.All(path.path, node => Assert.Equal(EnemyPrefabs.DroneGraph, node.Graph.name));
         }
 
+        /// <summary>A dark light blob as the level scene holds it (layer DarkLight, tag Dark Light Blob), on from the start.</summary>
+        static DarkLightBlob Blob(Vector3 position)
+        {
+            GameObject go = new GameObject("DarkLightBlob");
+            go.SetActive(false);
+            go.layer = GameLayersAndTags.L_DARK_LIGHT;
+            go.tag = GameLayersAndTags.T_DARK_LIGHT_BLOB;
+            go.transform.position = position;
+            go.AddComponent<UUID>();
+            BoxCollider2D box = go.AddComponent<BoxCollider2D>();
+            box.size = new Vector2(1f, 2f);
+            DarkLightBlob blob = go.AddComponent<DarkLightBlob>();
+            blob.ActiveOnStart = true;
+            Set(blob, "_collider", box);
+            Set(blob, "_sfx", go.AddComponent<DarkLightAgentSoundEffects>());
+            Set(blob, "_lnNodes", new DarkLightBlob.LittleNode[0]);
+            Set(blob, "_deathFadeCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            go.SetActive(true);
+            return blob;
+        }
+
+        [Fact]
+        public void DarkLightBlobKillsOnTouchAndAlternativeFireClearsTheOnesOnScreen()
+        {
+            DarkLightBlob near = null, far = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(60f, 1f));
+                near = Blob(new Vector3(2f, 1f, 0f));
+                far = Blob(new Vector3(-20f, 1f, 0f));
+            });
+            Assert.True(near.Active);
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
+            RunFrames(10);
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => _deaths.Contains(player.CharacterID), 240);
+            InputSystem.Release("<Keyboard>/d");
+            Assert.Equal(DieAbility.DeathType.DarkLight, player.GetComponent<DieAbility>().LastDeathType);
+
+            GameEvents.AlternativeFireExplosion.Trigger(player.transform.position);
+            RunFrames(60);
+            Assert.False(near.Active);
+            Assert.False(near.GetComponent<Collider2D>().enabled);
+            Assert.True(far.Active);
+            Assert.True(far.GetComponent<Collider2D>().enabled);
+        }
+
         [Fact]
         public void AHiddenPlayerIsUnseenUntilHeLeavesHiding()
         {
