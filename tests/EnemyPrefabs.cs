@@ -188,6 +188,27 @@ namespace SelveRa.EvbeLia.Tests
             return go;
         }
 
+        /// <summary>
+        /// An enemy creator (a level object, built the same way): the engine that prints an
+        /// enemy of the pooled type when its active element is switched, with its effects.
+        /// Inactive until placed.
+        /// </summary>
+        public static EnemyCreatorEngine EnemyCreator(PooledTypes.Types type, Vector3 position)
+        {
+            GameObject go = new GameObject("EnemyCreator");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<BoxCollider2D>().isTrigger = true;
+            EnemyCreatorEngine engine = go.AddComponent<EnemyCreatorEngine>();   // brings its effects and UUID
+            Set(engine, "_pooledType", type);
+            Set(engine, "_spawnOnStart", false);
+            Set(engine, "_activeFromStart", true);
+            Set(engine, "_buildTime", 1f);
+            go.AddComponent<EnemyCreatorActiveElement>();
+            Finish(go);
+            return engine;
+        }
+
         /// <summary>The edge marker the camera shows for a threat near the screen (pooled as CameraThreat).</summary>
         public static GameObject CameraThreat()
         {

@@ -532,6 +532,36 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void EnemyCreatorPrintsOneEnemyWhenSwitched()
+        {
+            EnemyCreatorEngine creator = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                creator = EnemyPrefabs.EnemyCreator(PooledTypes.Types.Sentinel, new Vector3(6f, 0f, 0f));
+                creator.gameObject.SetActive(true);
+            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
+            Assert.False(creator.Spawned);
+
+            // Its lever switches it: after the build the enemy comes out and patrols.
+            EnemyCreatorActiveElement element = creator.GetComponent<EnemyCreatorActiveElement>();
+            element.Switch((ActiveElement)null);
+            RunUntil(() => creator.Spawned, 180);
+            GameObject enemy = creator.CurrentSpawnedObject;
+            RunUntil(() => enemy.GetComponent<AIBrain>().AIActionState.CurrentState == AIStatus.AIActionStates.Patrolling, 60);
+            Assert.True(enemy.GetComponent<Character>().IsActive());
+            Assert.Equal(6f, enemy.transform.position.x, 1);
+
+            // While it lives, switching again prints no other.
+            element.Switch((ActiveElement)null);
+            RunFrames(180);
+            Assert.Same(enemy, creator.CurrentSpawnedObject);
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.EnemySpawnersDictionary[creator.SpawnerUUID]);
+        }
+
+        [Fact]
         public void AHiddenPlayerIsUnseenUntilHeLeavesHiding()
         {
             Character player = StartLevel(scene =>
