@@ -84,6 +84,8 @@ namespace SelveRa.EvbeLia.Tests
                 states.Add(b.AIActionState.CurrentState);
         };
 
+        // ------------------------------------------------------------------ J21 enemy AI
+
         [Fact]
         public void PatrollingSentinelSeesThePlayerHuntsHimDownAndKillsHim()
         {
@@ -108,6 +110,120 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(DieAbility.DeathType.Melee, player.GetComponent<DieAbility>().LastDeathType);
             Assert.True(Mathf.Abs(sentinel.transform.position.x) <= 1f, "killed at arm's length: x = " + sentinel.transform.position.x);
         }
+
+        [Fact]
+        public void AHiddenPlayerIsUnseenUntilHeLeavesHiding()
+        {
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject shadow = new GameObject("DarkZone");
+                shadow.layer = GameLayersAndTags.L_DARK_ZONE;
+                shadow.transform.position = new Vector3(0f, 1f, 0f);
+                shadow.AddComponent<BoxCollider2D>().size = new Vector2(2f, 2f);
+            });
+            RunFrames(10);
+            InputSystem.Press("<Keyboard>/c");
+            RunUntil(() => player.CompareTag(GameLayersAndTags.T_PLAYER_HIDDEN), 120);
+
+            GameObject prefab = EnemyPrefabs.Sentinel();
+            Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
+            AIBrain sentinel = Place(prefab, new Vector3(-5f, 0f, 0f)).GetComponent<AIBrain>();   // facing the player
+            RunFrames(120);
+            Assert.Equal(AIStatus.AIActionStates.Patrolling, sentinel.AIActionState.CurrentState);
+            Assert.Null(sentinel.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+
+            InputSystem.Release("<Keyboard>/c");
+            RunUntil(() => sentinel.AIActionState.CurrentState == AIStatus.AIActionStates.Alerting, 30);
+            Assert.Same(player, sentinel.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+        }
+
+        [Fact]
+        public void PerceivedGapsAndObstaclesAreTheMajorityOfTheLastThreeSamples()
+        {
+            var world = new AIPerceivedWorld();
+            world.Reset();
+            world.CollisionInfo.Below = true;
+            world.CollisionInfo.IsFlip = 1;
+
+            world.AddGapCheck(AIStatus.SensorGap.NotJumpable, 2f, 4f);
+            Assert.Equal(AIStatus.SensorGap.NotJumpable, world.GapInfo.ActualState);
+            world.AddGapCheck(AIStatus.SensorGap.None, 0f, 0f);      // a tie goes to the later value
+            Assert.Equal(AIStatus.SensorGap.NotJumpable, world.GapInfo.ActualState);
+            world.AddGapCheck(AIStatus.SensorGap.None, 0f, 0f);
+            Assert.Equal(AIStatus.SensorGap.None, world.GapInfo.ActualState);
+            Assert.Equal(2f, world.GapInfo.Distance);                 // the last real measure is kept
+            world.AddGapCheck(AIStatus.SensorGap.NotJumpable, 3f, 5f);   // the first sample leaves the window
+            Assert.Equal(AIStatus.SensorGap.None, world.GapInfo.ActualState);
+            world.AddGapCheck(AIStatus.SensorGap.NotJumpable, 3f, 5f);
+            Assert.Equal(AIStatus.SensorGap.NotJumpable, world.GapInfo.ActualState);
+
+            // Turning round drops the old samples.
+            world.CollisionInfo.IsFlip = -1;
+            world.AddGapCheck(AIStatus.SensorGap.None, 0f, 0f);
+            Assert.Equal(AIStatus.SensorGap.None, world.GapInfo.ActualState);
+            Assert.Equal(0f, world.GapInfo.Distance);
+
+            // The slope angle counts only while the vote says Slope.
+            world.AddObstacleCheck(AIStatus.SensorObstacle.Slope, 4f, 30f);
+            Assert.Equal(30f, world.ObstacleInfo.SlopeAngle);
+            world.AddObstacleCheck(AIStatus.SensorObstacle.Jumpable, 2f, 0f);
+            world.AddObstacleCheck(AIStatus.SensorObstacle.Jumpable, 2f, 0f);
+            Assert.Equal(AIStatus.SensorObstacle.Jumpable, world.ObstacleInfo.ActualState);
+            Assert.Equal(0f, world.ObstacleInfo.SlopeAngle);
+        }
+
+        [Fact]
+        public void AnAlertedEnemysAlarmShowsThePlayerToAnotherFacingAway()
+        {
+            AIBrain watcher = null, other = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject prefab = EnemyPrefabs.Hunter();
+                Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
+                watcher = Place(prefab, new Vector3(-7f, 0f, 0f)).GetComponent<AIBrain>();   // faces the player
+                other = Place(prefab, new Vector3(6f, 0f, 0f)).GetComponent<AIBrain>();      // has its back to him
+            });
+            RunUntil(() => other.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy() != null, 300);
+            Assert.Same(player, other.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+            Assert.Equal(1, other.AICharacter.IsFlip());
+            Assert.Same(player, watcher.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+            Assert.Equal(AIStatus.AIActionStates.Alerting, watcher.AIActionState.CurrentState);
+        }
+
+        [Fact]
+        public void HuntingDroneFliesAlongItsOwnAStarGraph()
+        {
+            AIBrain drone = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject prefab = EnemyPrefabs.Drone();
+                Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
+                drone = Place(prefab, new Vector3(-7f, 1f, 0f)).GetComponent<AIBrain>();
+            }, pools: () =>
+            {
+                DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);   // another graph of the level
+                var graph = (Pathfinding.GridGraph)AstarPath.active.data.AddGraph(typeof(Pathfinding.GridGraph));
+                graph.name = EnemyPrefabs.DroneGraph;
+                graph.center = new Vector3(0f, 2.25f, 0f);
+                graph.width = 24;
+                graph.depth = 6;
+                graph.collision.mask = 1 << GameLayersAndTags.L_GROUND;
+            });
+            RunUntil(() => drone.AIActionState.CurrentState == AIStatus.AIActionStates.Hunting, 300);
+            float startX = drone.transform.position.x;
+            RunFrames(120);
+
+            Assert.Same(player, drone.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+            Assert.True(drone.transform.position.x > startX + 0.3f, "x = " + drone.transform.position.x);
+            Pathfinding.Path path = drone.Seeker.GetCurrentPath();
+            Assert.False(path.error);
+            Assert.All(path.path, node => Assert.Equal(EnemyPrefabs.DroneGraph, node.Graph.name));
+        }
+
+        // ------------------------------------------------------------------ J22 spawning, zones, fauna
 
         /// <summary>An enemy spawner as the level scene holds it: its UUID, the pooled type, spawn on start.</summary>
         static EnemySpawner Spawner(Vector3 position, PooledTypes.Types type, bool respawnOnDeath)
@@ -162,6 +278,128 @@ namespace SelveRa.EvbeLia.Tests
             GameEvents.SaveGame.Trigger(save, "");
             Assert.True(save.EnemySpawnersDictionary[spawner.SpawnerUUID]);
         }
+
+        [Fact]
+        public void EnemyZoneWakesItsEnemyWhileThePlayerIsInside()
+        {
+            EnemySpawner spawner = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = Spawner(new Vector3(8f, 0f, 0f), PooledTypes.Types.Sentinel, false);
+                Set(spawner, "_activeFromStart", false);
+                GameObject zone = new GameObject("EnemyZone");
+                zone.SetActive(false);
+                zone.transform.position = new Vector3(6f, 1f, 0f);
+                BoxCollider2D box = zone.AddComponent<BoxCollider2D>();
+                box.isTrigger = true;
+                box.size = new Vector2(6f, 4f);
+                Set(zone.AddComponent<EnemyZone>(), "_enemies", new System.Collections.Generic.List<EnemyZone.Enemy> { new EnemyZone.Enemy { Spawner = spawner } });
+                zone.SetActive(true);
+            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
+            Character sentinel = spawner.CurrentSpawnedObject.GetComponent<Character>();
+            AIBrain brain = sentinel.GetComponent<AIBrain>();
+            RunFrames(60);
+            Assert.False(sentinel.IsActive());
+            Assert.Equal(AIStatus.AIActionStates.WaitActivation, brain.AIActionState.CurrentState);
+
+            // The player walks into the zone: the enemy wakes and, on screen, starts.
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => sentinel.IsActive(), 300);
+            InputSystem.Release("<Keyboard>/d");
+            RunUntil(() => brain.AIActionState.CurrentState != AIStatus.AIActionStates.WaitActivation, 120);
+
+            // He walks out: after the zone's delay the enemy sleeps again.
+            InputSystem.Press("<Keyboard>/a");
+            RunUntil(() => player.transform.position.x < 2f, 300);
+            InputSystem.Release("<Keyboard>/a");
+            RunFrames(100);
+            Assert.False(sentinel.IsActive());
+        }
+
+        [Fact]
+        public void EnemyCreatorPrintsOneEnemyWhenSwitched()
+        {
+            EnemyCreatorEngine creator = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                creator = EnemyPrefabs.EnemyCreator(PooledTypes.Types.Sentinel, new Vector3(6f, 0f, 0f));
+                creator.gameObject.SetActive(true);
+            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
+            Assert.False(creator.Spawned);
+
+            // Its lever switches it: after the build the enemy comes out and patrols.
+            EnemyCreatorActiveElement element = creator.GetComponent<EnemyCreatorActiveElement>();
+            element.Switch((ActiveElement)null);
+            RunUntil(() => creator.Spawned, 180);
+            GameObject enemy = creator.CurrentSpawnedObject;
+            RunUntil(() => enemy.GetComponent<AIBrain>().AIActionState.CurrentState == AIStatus.AIActionStates.Patrolling, 60);
+            Assert.True(enemy.GetComponent<Character>().IsActive());
+            Assert.Equal(6f, enemy.transform.position.x, 1);
+
+            // While it lives, switching again prints no other.
+            element.Switch((ActiveElement)null);
+            RunFrames(180);
+            Assert.Same(enemy, creator.CurrentSpawnedObject);
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.EnemySpawnersDictionary[creator.SpawnerUUID]);
+        }
+
+        /// <summary>A pecking bird as the level scene holds it: a trigger, its pecking and flying skeletons.</summary>
+        static Bird PeckingBird(Vector3 position)
+        {
+            GameObject go = new GameObject("Bird");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<CircleCollider2D>().isTrigger = true;
+            go.AddComponent<UUID>();
+            Bird bird = go.AddComponent<Bird>();
+            foreach (string part in new[] { "_peckingBirdSkeleton", "_flyingBirdSkeleton" })
+            {
+                GameObject skeleton = new GameObject(part);
+                skeleton.transform.SetParent(go.transform, false);
+                Set(bird, part, skeleton.AddComponent<SkeletonAnimation>());
+            }
+            Set(bird, "_flightMinAngle", 45f);
+            Set(bird, "_flightMaxAngle", 135f);
+            Set(bird, "_flightAccelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            Set(bird, "_flyingAnimationDecelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            go.SetActive(true);
+            return bird;
+        }
+
+        [Fact]
+        public void BirdTakesOffWhenThePlayerComesAndStaysFlownThroughSaves()
+        {
+            Bird bird = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                bird = PeckingBird(new Vector3(3f, 0.3f, 0f));
+            }, level: 2);
+            GameManager.Instance.CreateDynamicLevelSave("", "");   // a checkpoint passed
+            RunFrames(150);
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => Logged("You just scared one bird"), 300);
+            InputSystem.Release("<Keyboard>/d");
+            RunFrames(120);
+            Assert.True(Logged("You just unlocked: SCARE_BIRD"));
+            Assert.True(bird.transform.position.y > 1f, "the bird flies off: " + bird.transform.position);
+
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.BirdsActivatedDictionary[bird.ElementID]);
+            // Loading that save keeps it gone, and so does the next save.
+            GameEvents.LoadGame.Trigger(save, "");
+            Assert.False(bird.GetComponent<Collider2D>().enabled);
+            LevelSave next = new LevelSave();
+            GameEvents.SaveGame.Trigger(next, "");
+            Assert.True(next.BirdsActivatedDictionary[bird.ElementID]);
+        }
+
+        // ------------------------------------------------------------------ J23 dark light
 
         /// <summary>
         /// The level's walkable grid for the dark light (the graph DarkLightSpawnerV2 names), in the
@@ -242,96 +480,6 @@ namespace SelveRa.EvbeLia.Tests
                 if (i > 0) Assert.True(Vector3.Distance((Vector3)trail[i].GridNode.position, (Vector3)trail[i - 1].GridNode.position) < 1.5f);
             }
             Assert.Equal(trail.Count, Object.FindObjectsOfType<DarkLightNodeV2>().Length);
-        }
-
-        [Fact]
-        public void EnemyZoneWakesItsEnemyWhileThePlayerIsInside()
-        {
-            EnemySpawner spawner = null;
-            Character player = StartLevel(scene =>
-            {
-                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-                spawner = Spawner(new Vector3(8f, 0f, 0f), PooledTypes.Types.Sentinel, false);
-                Set(spawner, "_activeFromStart", false);
-                GameObject zone = new GameObject("EnemyZone");
-                zone.SetActive(false);
-                zone.transform.position = new Vector3(6f, 1f, 0f);
-                BoxCollider2D box = zone.AddComponent<BoxCollider2D>();
-                box.isTrigger = true;
-                box.size = new Vector2(6f, 4f);
-                Set(zone.AddComponent<EnemyZone>(), "_enemies", new System.Collections.Generic.List<EnemyZone.Enemy> { new EnemyZone.Enemy { Spawner = spawner } });
-                zone.SetActive(true);
-            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
-            Character sentinel = spawner.CurrentSpawnedObject.GetComponent<Character>();
-            AIBrain brain = sentinel.GetComponent<AIBrain>();
-            RunFrames(60);
-            Assert.False(sentinel.IsActive());
-            Assert.Equal(AIStatus.AIActionStates.WaitActivation, brain.AIActionState.CurrentState);
-
-            // The player walks into the zone: the enemy wakes and, on screen, starts.
-            InputSystem.Press("<Keyboard>/d");
-            RunUntil(() => sentinel.IsActive(), 300);
-            InputSystem.Release("<Keyboard>/d");
-            RunUntil(() => brain.AIActionState.CurrentState != AIStatus.AIActionStates.WaitActivation, 120);
-
-            // He walks out: after the zone's delay the enemy sleeps again.
-            InputSystem.Press("<Keyboard>/a");
-            RunUntil(() => player.transform.position.x < 2f, 300);
-            InputSystem.Release("<Keyboard>/a");
-            RunFrames(100);
-            Assert.False(sentinel.IsActive());
-        }
-
-        /// <summary>A pecking bird as the level scene holds it: a trigger, its pecking and flying skeletons.</summary>
-        static Bird PeckingBird(Vector3 position)
-        {
-            GameObject go = new GameObject("Bird");
-            go.SetActive(false);
-            go.transform.position = position;
-            go.AddComponent<CircleCollider2D>().isTrigger = true;
-            go.AddComponent<UUID>();
-            Bird bird = go.AddComponent<Bird>();
-            foreach (string part in new[] { "_peckingBirdSkeleton", "_flyingBirdSkeleton" })
-            {
-                GameObject skeleton = new GameObject(part);
-                skeleton.transform.SetParent(go.transform, false);
-                Set(bird, part, skeleton.AddComponent<SkeletonAnimation>());
-            }
-            Set(bird, "_flightMinAngle", 45f);
-            Set(bird, "_flightMaxAngle", 135f);
-            Set(bird, "_flightAccelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
-            Set(bird, "_flyingAnimationDecelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
-            go.SetActive(true);
-            return bird;
-        }
-
-        [Fact]
-        public void BirdTakesOffWhenThePlayerComesAndStaysFlownThroughSaves()
-        {
-            Bird bird = null;
-            Character player = StartLevel(scene =>
-            {
-                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-                bird = PeckingBird(new Vector3(3f, 0.3f, 0f));
-            }, level: 2);
-            GameManager.Instance.CreateDynamicLevelSave("", "");   // a checkpoint passed
-            RunFrames(150);
-            InputSystem.Press("<Keyboard>/d");
-            RunUntil(() => Logged("You just scared one bird"), 300);
-            InputSystem.Release("<Keyboard>/d");
-            RunFrames(120);
-            Assert.True(Logged("You just unlocked: SCARE_BIRD"));
-            Assert.True(bird.transform.position.y > 1f, "the bird flies off: " + bird.transform.position);
-
-            LevelSave save = new LevelSave();
-            GameEvents.SaveGame.Trigger(save, "");
-            Assert.True(save.BirdsActivatedDictionary[bird.ElementID]);
-            // Loading that save keeps it gone, and so does the next save.
-            GameEvents.LoadGame.Trigger(save, "");
-            Assert.False(bird.GetComponent<Collider2D>().enabled);
-            LevelSave next = new LevelSave();
-            GameEvents.SaveGame.Trigger(next, "");
-            Assert.True(next.BirdsActivatedDictionary[bird.ElementID]);
         }
 
         static int TrailLength(DarkLightAgentV2 agent)
@@ -434,56 +582,6 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(save.ActiveElementsDictionary[breakable.GetComponent<UUID>().ID]);
         }
 
-        [Fact]
-        public void AnAlertedEnemysAlarmShowsThePlayerToAnotherFacingAway()
-        {
-            AIBrain watcher = null, other = null;
-            Character player = StartLevel(scene =>
-            {
-                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-                GameObject prefab = EnemyPrefabs.Hunter();
-                Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
-                watcher = Place(prefab, new Vector3(-7f, 0f, 0f)).GetComponent<AIBrain>();   // faces the player
-                other = Place(prefab, new Vector3(6f, 0f, 0f)).GetComponent<AIBrain>();      // has its back to him
-            });
-            RunUntil(() => other.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy() != null, 300);
-            Assert.Same(player, other.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
-            Assert.Equal(1, other.AICharacter.IsFlip());
-            Assert.Same(player, watcher.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
-            Assert.Equal(AIStatus.AIActionStates.Alerting, watcher.AIActionState.CurrentState);
-        }
-
-        [Fact]
-        public void HuntingDroneFliesAlongItsOwnAStarGraph()
-        {
-            AIBrain drone = null;
-            Character player = StartLevel(scene =>
-            {
-                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-                GameObject prefab = EnemyPrefabs.Drone();
-                Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
-                drone = Place(prefab, new Vector3(-7f, 1f, 0f)).GetComponent<AIBrain>();
-            }, pools: () =>
-            {
-                DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);   // another graph of the level
-                var graph = (Pathfinding.GridGraph)AstarPath.active.data.AddGraph(typeof(Pathfinding.GridGraph));
-                graph.name = EnemyPrefabs.DroneGraph;
-                graph.center = new Vector3(0f, 2.25f, 0f);
-                graph.width = 24;
-                graph.depth = 6;
-                graph.collision.mask = 1 << GameLayersAndTags.L_GROUND;
-            });
-            RunUntil(() => drone.AIActionState.CurrentState == AIStatus.AIActionStates.Hunting, 300);
-            float startX = drone.transform.position.x;
-            RunFrames(120);
-
-            Assert.Same(player, drone.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
-            Assert.True(drone.transform.position.x > startX + 0.3f, "x = " + drone.transform.position.x);
-            Pathfinding.Path path = drone.Seeker.GetCurrentPath();
-            Assert.False(path.error);
-            Assert.All(path.path, node => Assert.Equal(EnemyPrefabs.DroneGraph, node.Graph.name));
-        }
-
         /// <summary>A dark light blob as the level scene holds it (layer DarkLight, tag Dark Light Blob), on from the start.</summary>
         static DarkLightBlob Blob(Vector3 position)
         {
@@ -529,98 +627,6 @@ namespace SelveRa.EvbeLia.Tests
             Assert.False(near.GetComponent<Collider2D>().enabled);
             Assert.True(far.Active);
             Assert.True(far.GetComponent<Collider2D>().enabled);
-        }
-
-        [Fact]
-        public void EnemyCreatorPrintsOneEnemyWhenSwitched()
-        {
-            EnemyCreatorEngine creator = null;
-            StartLevel(scene =>
-            {
-                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-                creator = EnemyPrefabs.EnemyCreator(PooledTypes.Types.Sentinel, new Vector3(6f, 0f, 0f));
-                creator.gameObject.SetActive(true);
-            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
-            Assert.False(creator.Spawned);
-
-            // Its lever switches it: after the build the enemy comes out and patrols.
-            EnemyCreatorActiveElement element = creator.GetComponent<EnemyCreatorActiveElement>();
-            element.Switch((ActiveElement)null);
-            RunUntil(() => creator.Spawned, 180);
-            GameObject enemy = creator.CurrentSpawnedObject;
-            RunUntil(() => enemy.GetComponent<AIBrain>().AIActionState.CurrentState == AIStatus.AIActionStates.Patrolling, 60);
-            Assert.True(enemy.GetComponent<Character>().IsActive());
-            Assert.Equal(6f, enemy.transform.position.x, 1);
-
-            // While it lives, switching again prints no other.
-            element.Switch((ActiveElement)null);
-            RunFrames(180);
-            Assert.Same(enemy, creator.CurrentSpawnedObject);
-            LevelSave save = new LevelSave();
-            GameEvents.SaveGame.Trigger(save, "");
-            Assert.True(save.EnemySpawnersDictionary[creator.SpawnerUUID]);
-        }
-
-        [Fact]
-        public void AHiddenPlayerIsUnseenUntilHeLeavesHiding()
-        {
-            Character player = StartLevel(scene =>
-            {
-                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-                GameObject shadow = new GameObject("DarkZone");
-                shadow.layer = GameLayersAndTags.L_DARK_ZONE;
-                shadow.transform.position = new Vector3(0f, 1f, 0f);
-                shadow.AddComponent<BoxCollider2D>().size = new Vector2(2f, 2f);
-            });
-            RunFrames(10);
-            InputSystem.Press("<Keyboard>/c");
-            RunUntil(() => player.CompareTag(GameLayersAndTags.T_PLAYER_HIDDEN), 120);
-
-            GameObject prefab = EnemyPrefabs.Sentinel();
-            Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
-            AIBrain sentinel = Place(prefab, new Vector3(-5f, 0f, 0f)).GetComponent<AIBrain>();   // facing the player
-            RunFrames(120);
-            Assert.Equal(AIStatus.AIActionStates.Patrolling, sentinel.AIActionState.CurrentState);
-            Assert.Null(sentinel.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
-
-            InputSystem.Release("<Keyboard>/c");
-            RunUntil(() => sentinel.AIActionState.CurrentState == AIStatus.AIActionStates.Alerting, 30);
-            Assert.Same(player, sentinel.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
-        }
-
-        [Fact]
-        public void PerceivedGapsAndObstaclesAreTheMajorityOfTheLastThreeSamples()
-        {
-            var world = new AIPerceivedWorld();
-            world.Reset();
-            world.CollisionInfo.Below = true;
-            world.CollisionInfo.IsFlip = 1;
-
-            world.AddGapCheck(AIStatus.SensorGap.NotJumpable, 2f, 4f);
-            Assert.Equal(AIStatus.SensorGap.NotJumpable, world.GapInfo.ActualState);
-            world.AddGapCheck(AIStatus.SensorGap.None, 0f, 0f);      // a tie goes to the later value
-            Assert.Equal(AIStatus.SensorGap.NotJumpable, world.GapInfo.ActualState);
-            world.AddGapCheck(AIStatus.SensorGap.None, 0f, 0f);
-            Assert.Equal(AIStatus.SensorGap.None, world.GapInfo.ActualState);
-            Assert.Equal(2f, world.GapInfo.Distance);                 // the last real measure is kept
-            world.AddGapCheck(AIStatus.SensorGap.NotJumpable, 3f, 5f);   // the first sample leaves the window
-            Assert.Equal(AIStatus.SensorGap.None, world.GapInfo.ActualState);
-            world.AddGapCheck(AIStatus.SensorGap.NotJumpable, 3f, 5f);
-            Assert.Equal(AIStatus.SensorGap.NotJumpable, world.GapInfo.ActualState);
-
-            // Turning round drops the old samples.
-            world.CollisionInfo.IsFlip = -1;
-            world.AddGapCheck(AIStatus.SensorGap.None, 0f, 0f);
-            Assert.Equal(AIStatus.SensorGap.None, world.GapInfo.ActualState);
-            Assert.Equal(0f, world.GapInfo.Distance);
-
-            // The slope angle counts only while the vote says Slope.
-            world.AddObstacleCheck(AIStatus.SensorObstacle.Slope, 4f, 30f);
-            Assert.Equal(30f, world.ObstacleInfo.SlopeAngle);
-            world.AddObstacleCheck(AIStatus.SensorObstacle.Jumpable, 2f, 0f);
-            world.AddObstacleCheck(AIStatus.SensorObstacle.Jumpable, 2f, 0f);
-            Assert.Equal(AIStatus.SensorObstacle.Jumpable, world.ObstacleInfo.ActualState);
-            Assert.Equal(0f, world.ObstacleInfo.SlopeAngle);
         }
 
         static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
