@@ -13,16 +13,27 @@ namespace SelveRa.EvbeLia.Tests
     public static class EnemyPrefabs
     {
         static readonly int GroundMask = 1 << GameLayersAndTags.L_GROUND;
-        /// <summary>What the vision rays stop at: ground and the characters of the player's side.</summary>
-        static readonly int SightMask = GroundMask | (1 << GameLayersAndTags.L_PLAYABLE_CHARACTER) | (1 << GameLayersAndTags.L_CONTROLLED_CHARACTER);
 
         /// <summary>
-        /// The Sentinel: a walking enemy (layer AICharacter) with an AI brain, vision, gap,
-        /// obstacle and path sensors, and the patrol, hunting and searching drives.
+        /// The Sentinel: a walking enemy (layer AICharacter) with an AI brain, its vision (the V2
+        /// rays the hunting drive reads), gap, obstacle and path sensors, and the activation,
+        /// patrol, hunting, searching and alarm drives.
         /// </summary>
-        public static GameObject Sentinel()
+        public static GameObject Sentinel() => Walker("Sentinel", CharacterStatus.CharacterTypes.Sentinel);
+
+        /// <summary>The Hunter: a walking enemy built like the Sentinel.</summary>
+        public static GameObject Hunter() => Walker("Hunter", CharacterStatus.CharacterTypes.Hunter);
+
+        /// <summary>The Drone: a flying enemy that moves along the A* graph named DroneGraph.</summary>
+        public static GameObject Drone() => Walker("Drone", CharacterStatus.CharacterTypes.Drone);
+
+        public const string DroneGraph = "DroneGraph";
+
+        static GameObject Walker(string name, CharacterStatus.CharacterTypes type)
         {
-            GameObject go = new GameObject("Sentinel");
+            bool hunter = type == CharacterStatus.CharacterTypes.Hunter;
+            bool drone = type == CharacterStatus.CharacterTypes.Drone;
+            GameObject go = new GameObject(name);
             go.SetActive(false);
             go.layer = GameLayersAndTags.L_AI_CHARACTER;
             go.tag = GameLayersAndTags.T_AI_ENEMY_FACTION;
@@ -59,17 +70,36 @@ namespace SelveRa.EvbeLia.Tests
             brain.ObstacleProximity = 0.5f;
             brain.MinDistanceMelee = 1f;
             brain.MagicVisionTime = 1f;
+            if (drone) brain.DroneGraphName = DroneGraph;
             go.AddComponent<AISpineAnimationController>();
             go.AddComponent<AIFMODSoundController>();
-            Set(go.AddComponent<GroundedCharacterPhysicsController>(), "CollisionMask", (LayerMask)GroundMask);
-            go.AddComponent<SentinelCharacterSFXController>();
-            Set(go.AddComponent<SentinelCharacterAnimationControllerV2>(), "_skeletonAnimation", skeletonAnimation);
+            if (drone) Set(go.AddComponent<FlyingCharacterPhysicsController>(), "CollisionMask", (LayerMask)GroundMask);
+            else Set(go.AddComponent<GroundedCharacterPhysicsController>(), "CollisionMask", (LayerMask)GroundMask);
+            if (drone)
+            {
+                go.AddComponent<DroneCharacterSFXController>();
+                Set(go.AddComponent<DroneCharacterAnimationControllerV2>(), "_skeletonAnimation", skeletonAnimation);
+            }
+            else if (hunter)
+            {
+                go.AddComponent<HunterCharacterSFXController>();
+                Set(go.AddComponent<HunterCharacterAnimationControllerV2>(), "_skeletonAnimation", skeletonAnimation);
+            }
+            else
+            {
+                go.AddComponent<SentinelCharacterSFXController>();
+                Set(go.AddComponent<SentinelCharacterAnimationControllerV2>(), "_skeletonAnimation", skeletonAnimation);
+            }
             go.AddComponent<Character>();
-            Set(go.GetComponent<Character>(), "_characterType", CharacterStatus.CharacterTypes.Sentinel);
+            Set(go.GetComponent<Character>(), "_characterType", type);
 
-            go.AddComponent<WalkAbility>();
-            go.AddComponent<GravityAbility>();
-            go.AddComponent<JumpAbility>();
+            if (drone) go.AddComponent<FlyAbility>();
+            else
+            {
+                go.AddComponent<WalkAbility>();
+                go.AddComponent<GravityAbility>();
+                go.AddComponent<JumpAbility>();
+            }
             GameObject weapon = Child(go, "MeleeCollider");
             weapon.tag = GameLayersAndTags.T_CHARACTER_WEAPON;
             BoxCollider2D weaponBox = weapon.AddComponent<BoxCollider2D>();
@@ -88,21 +118,25 @@ namespace SelveRa.EvbeLia.Tests
                 | (1 << GameLayersAndTags.L_DARK_LIGHT) | (1 << GameLayersAndTags.L_AI_TRIGGER)));
 
             // Sensors, then drives, in the order the brain runs them.
-            AIEnemyRaySensor eyes = go.AddComponent<AIEnemyRaySensor>();
-            Set(eyes, "_obstacleCollisionMask", (LayerMask)GroundMask);
-            Set(eyes, "_enemyCollisionMask", (LayerMask)SightMask);
+            AIEnemyRaySensorV2 eyes = go.AddComponent<AIEnemyRaySensorV2>();
+            Set(eyes, "_hittableMask", (LayerMask)GroundMask);
+            Set(eyes, "_enemiesMask", (LayerMask)((1 << GameLayersAndTags.L_PLAYABLE_CHARACTER) | (1 << GameLayersAndTags.L_CONTROLLED_CHARACTER)));
             Set(eyes, "_headTransform", head);
-            AIGapRaySensor gaps = go.AddComponent<AIGapRaySensor>();
-            Set(gaps, "_characterCollider", box);
-            Set(gaps, "_obstacleCollisionMask", (LayerMask)GroundMask);
-            AIObstacleRaySensor obstacles = go.AddComponent<AIObstacleRaySensor>();
-            Set(obstacles, "_characterCollider", box);
-            Set(obstacles, "_obstacleCollisionMask", (LayerMask)GroundMask);
+            if (!drone)
+            {
+                AIGapRaySensor gaps = go.AddComponent<AIGapRaySensor>();
+                Set(gaps, "_characterCollider", box);
+                Set(gaps, "_obstacleCollisionMask", (LayerMask)GroundMask);
+                AIObstacleRaySensor obstacles = go.AddComponent<AIObstacleRaySensor>();
+                Set(obstacles, "_characterCollider", box);
+                Set(obstacles, "_obstacleCollisionMask", (LayerMask)GroundMask);
+            }
             Set(go.AddComponent<AIPathSensor>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_AI_TRIGGER));
             go.AddComponent<AIActivateOnScreen>();
             go.AddComponent<AIFollowPath>();
             Set(go.AddComponent<AIHunting>(), "_characterCollider", box);
-            go.AddComponent<AISearching>();
+            go.AddComponent<AISearchingV2>();
+            go.AddComponent<AISignalEnemy>();
 
             Finish(go);
             // No fixed path is assigned on the prefab.
@@ -152,6 +186,27 @@ namespace SelveRa.EvbeLia.Tests
             Set(node, "_pgGroundMask", (LayerMask)GroundMask);
             Finish(go);
             return go;
+        }
+
+        /// <summary>
+        /// An enemy creator (a level object, built the same way): the engine that prints an
+        /// enemy of the pooled type when its active element is switched, with its effects.
+        /// Inactive until placed.
+        /// </summary>
+        public static EnemyCreatorEngine EnemyCreator(PooledTypes.Types type, Vector3 position)
+        {
+            GameObject go = new GameObject("EnemyCreator");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<BoxCollider2D>().isTrigger = true;
+            EnemyCreatorEngine engine = go.AddComponent<EnemyCreatorEngine>();   // brings its effects and UUID
+            Set(engine, "_pooledType", type);
+            Set(engine, "_spawnOnStart", false);
+            Set(engine, "_activeFromStart", true);
+            Set(engine, "_buildTime", 1f);
+            go.AddComponent<EnemyCreatorActiveElement>();
+            Finish(go);
+            return engine;
         }
 
         /// <summary>The edge marker the camera shows for a threat near the screen (pooled as CameraThreat).</summary>

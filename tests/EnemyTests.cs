@@ -9,8 +9,13 @@ using Xunit;
 namespace SelveRa.EvbeLia.Tests
 {
     /// <summary>J21 enemy AI, J22 enemy spawning, J23 dark light.</summary>
-    public class EnemyTests : GameTest, MoreMountains.Tools.MMEventListener<GameEvents.CharacterDeathEvent>
+    public class EnemyTests : GameTest, MoreMountains.Tools.MMEventListener<GameEvents.CharacterDeathEvent>,
+        MoreMountains.Tools.MMEventListener<GameEvents.NearDarkLightEvent>
     {
+        float _nearestDarkLight = float.PositiveInfinity;
+
+        public void OnMMEvent(GameEvents.NearDarkLightEvent e) => _nearestDarkLight = Mathf.Min(_nearestDarkLight, e.CurrentDistance);
+
         readonly System.Collections.Generic.List<string> _deaths = new System.Collections.Generic.List<string>();
 
         public void OnMMEvent(GameEvents.CharacterDeathEvent e) => _deaths.Add(e.CharacterUUID);
@@ -28,14 +33,17 @@ namespace SelveRa.EvbeLia.Tests
             GameManager.Instance.PlayLevel(level);
             RunUntil(() =>
             {
+                HoldCamera();
                 eachFrame?.Invoke();
                 return LevelManager.Instance.PlayerInstance.activeSelf
                     && LevelManager.Instance.PlayerInstance.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal;
             }, 600);
-            // The live virtual camera holds the main camera in front of the level plane.
-            CameraManager.Instance.CameraMain.transform.position = new Vector3(0f, 0f, -10f);
+            HoldCamera();
             return LevelManager.Instance.PlayerInstance.GetComponent<Character>();
         }
+
+        /// <summary>The live virtual camera holds the main camera over the origin, in front of the level plane.</summary>
+        static void HoldCamera() => CameraManager.Instance.CameraMain.transform.position = new Vector3(0f, 0f, -10f);
 
         static GameObject Place(GameObject prefab, Vector3 position)
         {
@@ -76,8 +84,10 @@ namespace SelveRa.EvbeLia.Tests
                 states.Add(b.AIActionState.CurrentState);
         };
 
+        // ------------------------------------------------------------------ J21 enemy AI
+
         [Fact]
-        public void PatrollingSentinelSeesThePlayerAndHuntsHim()
+        public void PatrollingSentinelSeesThePlayerHuntsHimDownAndKillsHim()
         {
             AIBrain sentinel = null;
             var states = new System.Collections.Generic.List<AIStatus.AIActionStates>();
@@ -85,231 +95,20 @@ namespace SelveRa.EvbeLia.Tests
             Character player = StartLevel(scene =>
             {
                 Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-                PatrolPath(0f, 5f, 11f);
+                PatrolPath(0f, 2f, 5.5f);
                 GameObject prefab = EnemyPrefabs.Sentinel();
                 Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
                 // Faces right, away from the player: it sees him once its patrol turns it round.
-                sentinel = Place(prefab, new Vector3(7f, 0f, 0f)).GetComponent<AIBrain>();
+                sentinel = Place(prefab, new Vector3(4f, 0f, 0f)).GetComponent<AIBrain>();
             }, record);
-            RunUntil(() => { record(); return sentinel.AIActionState.CurrentState == AIStatus.AIActionStates.Hunting; }, 300);
-            RunFrames(60);
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
+            RunUntil(() => { record(); return _deaths.Contains(player.CharacterID); }, 900);
 
             Assert.Equal(new[] { AIStatus.AIActionStates.Patrolling, AIStatus.AIActionStates.Alerting, AIStatus.AIActionStates.Hunting },
-                states.GetRange(states.Count - 3, 3));
-            Assert.Same(player, sentinel.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
-            Assert.True(sentinel.transform.position.x < 6.5f, "the sentinel goes for the player: x = " + sentinel.transform.position.x);
-        }
-
-        /// <summary>An enemy spawner as the level scene holds it: its UUID, the pooled type, spawn on start.</summary>
-        static EnemySpawner Spawner(Vector3 position, PooledTypes.Types type, bool respawnOnDeath)
-        {
-            GameObject go = new GameObject("EnemySpawner");
-            go.SetActive(false);
-            go.transform.position = position;
-            go.AddComponent<UUID>();
-            EnemySpawner spawner = go.AddComponent<EnemySpawner>();
-            Set(spawner, "_pooledType", type);
-            Set(spawner, "_respawnOnDeath", respawnOnDeath);
-            Set(spawner, "_activeFromStart", true);
-            go.SetActive(true);
-            return spawner;
-        }
-
-        [Fact]
-        public void SpawnerSpawnsItsEnemyAndRespawnsItAfterItsDeath()
-        {
-            EnemySpawner spawner = null;
-            StartLevel(scene =>
-            {
-                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-                spawner = Spawner(new Vector3(6f, 0f, 0f), PooledTypes.Types.Sentinel, true);
-            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
-            Character sentinel = spawner.CurrentSpawnedObject.GetComponent<Character>();
-            Assert.True(spawner.Spawned);
-            Assert.True(sentinel.IsActive());
-            Assert.Equal(6f, sentinel.transform.position.x, 1);
-
-            // It falls into a death zone.
-            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
-            GameObject pit = new GameObject("DeathFall");
-            pit.layer = GameLayersAndTags.L_AI_TRIGGER;
-            pit.tag = GameLayersAndTags.T_DEATH_FALL;
-            pit.transform.position = sentinel.transform.position + Vector3.up;
-            pit.AddComponent<BoxCollider2D>().isTrigger = true;
-            RunUntil(() => _deaths.Contains(sentinel.CharacterID), 60);
-            Object.Destroy(pit);
-            Assert.Equal(CharacterStatus.CharacterModes.Dead, sentinel.CharacterMode.CurrentState);
-
-            // After the pooling back time the spawner gives it back and spawns a live one.
-            RunUntil(() => spawner.CurrentSpawnedObject != null && spawner.CurrentSpawnedObject.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 180);
-            Character respawned = spawner.CurrentSpawnedObject.GetComponent<Character>();
-            RunFrames(30);
-            Assert.True(respawned.IsActive());
-            Assert.Equal(6f, respawned.transform.position.x, 1);
-            Assert.Equal(AIStatus.AIActionStates.Patrolling, respawned.GetComponent<AIBrain>().AIActionState.CurrentState);
-
-            // The save keeps the spawner's spawned flag.
-            LevelSave save = new LevelSave();
-            GameEvents.SaveGame.Trigger(save, "");
-            Assert.True(save.EnemySpawnersDictionary[spawner.SpawnerUUID]);
-        }
-
-        /// <summary>
-        /// The level's walkable grid for the dark light (the graph DarkLightSpawnerV2 names), in the
-        /// master scene's A* object as the level data holds it; ground makes its nodes unwalkable.
-        /// </summary>
-        static Pathfinding.GridGraph DarkLightGraph(Vector3 center, int width, int depth)
-        {
-            var graph = (Pathfinding.GridGraph)AstarPath.active.data.AddGraph(typeof(Pathfinding.GridGraph));
-            graph.name = "TraversableWalkable";
-            graph.center = center;
-            graph.width = width;
-            graph.depth = depth;
-            graph.collision.mask = 1 << GameLayersAndTags.L_GROUND;
-            graph.collision.diameter = 0.9f;
-            return graph;
-        }
-
-        /// <summary>A dark light spawner as the level scene holds it: its source collider and effects.</summary>
-        static DarkLightSpawnerV2 DarkLightSpawner(Vector3 position)
-        {
-            GameObject go = new GameObject("DarkLightSpawner");
-            go.SetActive(false);
-            go.transform.position = position;
-            go.AddComponent<UUID>();
-            DarkLightSpawnerV2 spawner = go.AddComponent<DarkLightSpawnerV2>();
-            Set(spawner, "_activeFromStart", true);
-            Set(spawner, "_lightZoneMask", (LayerMask)(1 << GameLayersAndTags.L_LIGHT_ZONE));
-            Set(spawner, "_sourceCollider", go.AddComponent<CircleCollider2D>());
-            GameObject source = new GameObject("SourceVFX");
-            source.transform.SetParent(go.transform, false);
-            Set(spawner, "_sourceVfx", source.AddComponent<DarkLightSourceVisualEffectsV2>());
-            go.SetActive(true);
-            return spawner;
-        }
-
-        [Fact]
-        public void DarkLightAgentGrowsItsTrailAlongAnAStarPathToThePlayer()
-        {
-            DarkLightSpawnerV2 spawner = null;
-            Character player = StartLevel(scene =>
-            {
-                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-                spawner = DarkLightSpawner(new Vector3(-6f, 1f, 0f));
-            }, pools: () =>
-            {
-                DarkLightGraph(new Vector3(0f, 2f, 0f), 20, 6);
-                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
-                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
-            });
-            DarkLightAgentV2 agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgentV2>();
-            Assert.Equal(new Vector3(-6f, 1f, 0f), agent.transform.position);
-            Assert.True(agent.Active);
-
-            // It follows its A* path to the player, leaving a trail of dark nodes on the grid, and its touch kills him.
-            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
-            RunUntil(() => _deaths.Contains(player.CharacterID), 900);
-            Assert.Equal(DieAbility.DeathType.DarkLight, player.GetComponent<DieAbility>().LastDeathType);
-            var trail = new System.Collections.Generic.List<DarkLightNodeSupport>();
-            for (DarkLightNodeSupport node = agent.GetCurrentNode(); node != null; node = node.FatherNode) trail.Add(node);
-            Assert.Same(agent.GetRootNode(), trail[^1]);
-            Assert.True(trail.Count >= 5, "trail of " + trail.Count);
-            for (int i = 0; i < trail.Count; i++)
-            {
-                Assert.Equal(GameLayersAndTags.AS_T_DARK_LIGHT_GROUND, trail[i].GridNode.Tag);
-                if (i > 0) Assert.True(Vector3.Distance((Vector3)trail[i].GridNode.position, (Vector3)trail[i - 1].GridNode.position) < 1.5f);
-            }
-            Assert.Equal(trail.Count, Object.FindObjectsOfType<DarkLightNodeV2>().Length);
-        }
-
-        [Fact]
-        public void EnemyZoneWakesItsEnemyWhileThePlayerIsInside()
-        {
-            EnemySpawner spawner = null;
-            Character player = StartLevel(scene =>
-            {
-                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-                spawner = Spawner(new Vector3(8f, 0f, 0f), PooledTypes.Types.Sentinel, false);
-                Set(spawner, "_activeFromStart", false);
-                GameObject zone = new GameObject("EnemyZone");
-                zone.SetActive(false);
-                zone.transform.position = new Vector3(6f, 1f, 0f);
-                BoxCollider2D box = zone.AddComponent<BoxCollider2D>();
-                box.isTrigger = true;
-                box.size = new Vector2(6f, 4f);
-                Set(zone.AddComponent<EnemyZone>(), "_enemies", new System.Collections.Generic.List<EnemyZone.Enemy> { new EnemyZone.Enemy { Spawner = spawner } });
-                zone.SetActive(true);
-            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
-            Character sentinel = spawner.CurrentSpawnedObject.GetComponent<Character>();
-            AIBrain brain = sentinel.GetComponent<AIBrain>();
-            RunFrames(60);
-            Assert.False(sentinel.IsActive());
-            Assert.Equal(AIStatus.AIActionStates.WaitActivation, brain.AIActionState.CurrentState);
-
-            // The player walks into the zone: the enemy wakes and, on screen, starts.
-            InputSystem.Press("<Keyboard>/d");
-            RunUntil(() => sentinel.IsActive(), 300);
-            InputSystem.Release("<Keyboard>/d");
-            RunUntil(() => brain.AIActionState.CurrentState != AIStatus.AIActionStates.WaitActivation, 120);
-
-            // He walks out: after the zone's delay the enemy sleeps again.
-            InputSystem.Press("<Keyboard>/a");
-            RunUntil(() => player.transform.position.x < 2f, 300);
-            InputSystem.Release("<Keyboard>/a");
-            RunFrames(100);
-            Assert.False(sentinel.IsActive());
-        }
-
-        /// <summary>A pecking bird as the level scene holds it: a trigger, its pecking and flying skeletons.</summary>
-        static Bird PeckingBird(Vector3 position)
-        {
-            GameObject go = new GameObject("Bird");
-            go.SetActive(false);
-            go.transform.position = position;
-            go.AddComponent<CircleCollider2D>().isTrigger = true;
-            go.AddComponent<UUID>();
-            Bird bird = go.AddComponent<Bird>();
-            foreach (string part in new[] { "_peckingBirdSkeleton", "_flyingBirdSkeleton" })
-            {
-                GameObject skeleton = new GameObject(part);
-                skeleton.transform.SetParent(go.transform, false);
-                Set(bird, part, skeleton.AddComponent<SkeletonAnimation>());
-            }
-            Set(bird, "_flightMinAngle", 45f);
-            Set(bird, "_flightMaxAngle", 135f);
-            Set(bird, "_flightAccelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
-            Set(bird, "_flyingAnimationDecelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
-            go.SetActive(true);
-            return bird;
-        }
-
-        [Fact]
-        public void BirdTakesOffWhenThePlayerComesAndStaysFlownThroughSaves()
-        {
-            Bird bird = null;
-            Character player = StartLevel(scene =>
-            {
-                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-                bird = PeckingBird(new Vector3(3f, 0.3f, 0f));
-            }, level: 2);
-            GameManager.Instance.CreateDynamicLevelSave("", "");   // a checkpoint passed
-            RunFrames(150);
-            InputSystem.Press("<Keyboard>/d");
-            RunUntil(() => Logged("You just scared one bird"), 300);
-            InputSystem.Release("<Keyboard>/d");
-            RunFrames(120);
-            Assert.True(Logged("You just unlocked: SCARE_BIRD"));
-            Assert.True(bird.transform.position.y > 1f, "the bird flies off: " + bird.transform.position);
-
-            LevelSave save = new LevelSave();
-            GameEvents.SaveGame.Trigger(save, "");
-            Assert.True(save.BirdsActivatedDictionary[bird.ElementID]);
-            // Loading that save keeps it gone, and so does the next save.
-            GameEvents.LoadGame.Trigger(save, "");
-            Assert.False(bird.GetComponent<Collider2D>().enabled);
-            LevelSave next = new LevelSave();
-            GameEvents.SaveGame.Trigger(next, "");
-            Assert.True(next.BirdsActivatedDictionary[bird.ElementID]);
+                states.GetRange(states.IndexOf(AIStatus.AIActionStates.Alerting) - 1, 3));
+            Assert.Contains(AIStatus.AIActionStates.Attacking, states);
+            Assert.Equal(DieAbility.DeathType.Melee, player.GetComponent<DieAbility>().LastDeathType);
+            Assert.True(Mathf.Abs(sentinel.transform.position.x) <= 1f, "killed at arm's length: x = " + sentinel.transform.position.x);
         }
 
         [Fact]
@@ -374,12 +173,468 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(0f, world.ObstacleInfo.SlopeAngle);
         }
 
+        [Fact]
+        public void AnAlertedEnemysAlarmShowsThePlayerToAnotherFacingAway()
+        {
+            AIBrain watcher = null, other = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject prefab = EnemyPrefabs.Hunter();
+                Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
+                watcher = Place(prefab, new Vector3(-7f, 0f, 0f)).GetComponent<AIBrain>();   // faces the player
+                other = Place(prefab, new Vector3(6f, 0f, 0f)).GetComponent<AIBrain>();      // has its back to him
+            });
+            RunUntil(() => other.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy() != null, 300);
+            Assert.Same(player, other.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+            Assert.Equal(1, other.AICharacter.IsFlip());
+            Assert.Same(player, watcher.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+            Assert.Equal(AIStatus.AIActionStates.Alerting, watcher.AIActionState.CurrentState);
+        }
+
+        [Fact]
+        public void HuntingDroneFliesAlongItsOwnAStarGraph()
+        {
+            AIBrain drone = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject prefab = EnemyPrefabs.Drone();
+                Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
+                drone = Place(prefab, new Vector3(-7f, 1f, 0f)).GetComponent<AIBrain>();
+            }, pools: () =>
+            {
+                DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);   // another graph of the level
+                var graph = (Pathfinding.GridGraph)AstarPath.active.data.AddGraph(typeof(Pathfinding.GridGraph));
+                graph.name = EnemyPrefabs.DroneGraph;
+                graph.center = new Vector3(0f, 2.25f, 0f);
+                graph.width = 24;
+                graph.depth = 6;
+                graph.collision.mask = 1 << GameLayersAndTags.L_GROUND;
+            });
+            RunUntil(() => drone.AIActionState.CurrentState == AIStatus.AIActionStates.Hunting, 300);
+            float startX = drone.transform.position.x;
+            RunFrames(120);
+
+            Assert.Same(player, drone.AIPerceivedWorld.HuntingInfo.GetCurrentEnemy());
+            Assert.True(drone.transform.position.x > startX + 0.3f, "x = " + drone.transform.position.x);
+            Pathfinding.Path path = drone.Seeker.GetCurrentPath();
+            Assert.False(path.error);
+            Assert.All(path.path, node => Assert.Equal(EnemyPrefabs.DroneGraph, node.Graph.name));
+        }
+
+        // ------------------------------------------------------------------ J22 spawning, zones, fauna
+
+        /// <summary>An enemy spawner as the level scene holds it: its UUID, the pooled type, spawn on start.</summary>
+        static EnemySpawner Spawner(Vector3 position, PooledTypes.Types type, bool respawnOnDeath)
+        {
+            GameObject go = new GameObject("EnemySpawner");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<UUID>();
+            EnemySpawner spawner = go.AddComponent<EnemySpawner>();
+            Set(spawner, "_pooledType", type);
+            Set(spawner, "_respawnOnDeath", respawnOnDeath);
+            Set(spawner, "_activeFromStart", true);
+            go.SetActive(true);
+            return spawner;
+        }
+
+        [Fact]
+        public void SpawnerSpawnsItsEnemyAndRespawnsItAfterItsDeath()
+        {
+            EnemySpawner spawner = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = Spawner(new Vector3(6f, 0f, 0f), PooledTypes.Types.Sentinel, true);
+            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
+            Character sentinel = spawner.CurrentSpawnedObject.GetComponent<Character>();
+            Assert.True(spawner.Spawned);
+            Assert.True(sentinel.IsActive());
+            Assert.Equal(6f, sentinel.transform.position.x, 1);
+
+            // It falls into a death zone.
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
+            GameObject pit = new GameObject("DeathFall");
+            pit.layer = GameLayersAndTags.L_AI_TRIGGER;
+            pit.tag = GameLayersAndTags.T_DEATH_FALL;
+            pit.transform.position = sentinel.transform.position + Vector3.up;
+            pit.AddComponent<BoxCollider2D>().isTrigger = true;
+            RunUntil(() => _deaths.Contains(sentinel.CharacterID), 60);
+            Object.Destroy(pit);
+            Assert.Equal(CharacterStatus.CharacterModes.Dead, sentinel.CharacterMode.CurrentState);
+
+            // After the pooling back time the spawner gives it back and spawns a live one.
+            RunUntil(() => spawner.CurrentSpawnedObject != null && spawner.CurrentSpawnedObject.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 180);
+            Character respawned = spawner.CurrentSpawnedObject.GetComponent<Character>();
+            RunFrames(30);
+            Assert.True(respawned.IsActive());
+            Assert.Equal(6f, respawned.transform.position.x, 1);
+            Assert.Equal(AIStatus.AIActionStates.Patrolling, respawned.GetComponent<AIBrain>().AIActionState.CurrentState);
+
+            // The save keeps the spawner's spawned flag.
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.EnemySpawnersDictionary[spawner.SpawnerUUID]);
+        }
+
+        [Fact]
+        public void EnemyZoneWakesItsEnemyWhileThePlayerIsInside()
+        {
+            EnemySpawner spawner = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = Spawner(new Vector3(8f, 0f, 0f), PooledTypes.Types.Sentinel, false);
+                Set(spawner, "_activeFromStart", false);
+                GameObject zone = new GameObject("EnemyZone");
+                zone.SetActive(false);
+                zone.transform.position = new Vector3(6f, 1f, 0f);
+                BoxCollider2D box = zone.AddComponent<BoxCollider2D>();
+                box.isTrigger = true;
+                box.size = new Vector2(6f, 4f);
+                Set(zone.AddComponent<EnemyZone>(), "_enemies", new System.Collections.Generic.List<EnemyZone.Enemy> { new EnemyZone.Enemy { Spawner = spawner } });
+                zone.SetActive(true);
+            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
+            Character sentinel = spawner.CurrentSpawnedObject.GetComponent<Character>();
+            AIBrain brain = sentinel.GetComponent<AIBrain>();
+            RunFrames(60);
+            Assert.False(sentinel.IsActive());
+            Assert.Equal(AIStatus.AIActionStates.WaitActivation, brain.AIActionState.CurrentState);
+
+            // The player walks into the zone: the enemy wakes and, on screen, starts.
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => sentinel.IsActive(), 300);
+            InputSystem.Release("<Keyboard>/d");
+            RunUntil(() => brain.AIActionState.CurrentState != AIStatus.AIActionStates.WaitActivation, 120);
+
+            // He walks out: after the zone's delay the enemy sleeps again.
+            InputSystem.Press("<Keyboard>/a");
+            RunUntil(() => player.transform.position.x < 2f, 300);
+            InputSystem.Release("<Keyboard>/a");
+            RunFrames(100);
+            Assert.False(sentinel.IsActive());
+        }
+
+        [Fact]
+        public void EnemyCreatorPrintsOneEnemyWhenSwitched()
+        {
+            EnemyCreatorEngine creator = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                creator = EnemyPrefabs.EnemyCreator(PooledTypes.Types.Sentinel, new Vector3(6f, 0f, 0f));
+                creator.gameObject.SetActive(true);
+            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
+            Assert.False(creator.Spawned);
+
+            // Its lever switches it: after the build the enemy comes out and patrols.
+            EnemyCreatorActiveElement element = creator.GetComponent<EnemyCreatorActiveElement>();
+            element.Switch((ActiveElement)null);
+            RunUntil(() => creator.Spawned, 180);
+            GameObject enemy = creator.CurrentSpawnedObject;
+            RunUntil(() => enemy.GetComponent<AIBrain>().AIActionState.CurrentState == AIStatus.AIActionStates.Patrolling, 60);
+            Assert.True(enemy.GetComponent<Character>().IsActive());
+            Assert.Equal(6f, enemy.transform.position.x, 1);
+
+            // While it lives, switching again prints no other.
+            element.Switch((ActiveElement)null);
+            RunFrames(180);
+            Assert.Same(enemy, creator.CurrentSpawnedObject);
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.EnemySpawnersDictionary[creator.SpawnerUUID]);
+        }
+
+        /// <summary>A pecking bird as the level scene holds it: a trigger, its pecking and flying skeletons.</summary>
+        static Bird PeckingBird(Vector3 position)
+        {
+            GameObject go = new GameObject("Bird");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<CircleCollider2D>().isTrigger = true;
+            go.AddComponent<UUID>();
+            Bird bird = go.AddComponent<Bird>();
+            foreach (string part in new[] { "_peckingBirdSkeleton", "_flyingBirdSkeleton" })
+            {
+                GameObject skeleton = new GameObject(part);
+                skeleton.transform.SetParent(go.transform, false);
+                Set(bird, part, skeleton.AddComponent<SkeletonAnimation>());
+            }
+            Set(bird, "_flightMinAngle", 45f);
+            Set(bird, "_flightMaxAngle", 135f);
+            Set(bird, "_flightAccelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            Set(bird, "_flyingAnimationDecelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            go.SetActive(true);
+            return bird;
+        }
+
+        [Fact]
+        public void BirdTakesOffWhenThePlayerComesAndStaysFlownThroughSaves()
+        {
+            Bird bird = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                bird = PeckingBird(new Vector3(3f, 0.3f, 0f));
+            }, level: 2);
+            GameManager.Instance.CreateDynamicLevelSave("", "");   // a checkpoint passed
+            RunFrames(150);
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => Logged("You just scared one bird"), 300);
+            InputSystem.Release("<Keyboard>/d");
+            RunFrames(120);
+            Assert.True(Logged("You just unlocked: SCARE_BIRD"));
+            Assert.True(bird.transform.position.y > 1f, "the bird flies off: " + bird.transform.position);
+
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.BirdsActivatedDictionary[bird.ElementID]);
+            // Loading that save keeps it gone, and so does the next save.
+            GameEvents.LoadGame.Trigger(save, "");
+            Assert.False(bird.GetComponent<Collider2D>().enabled);
+            LevelSave next = new LevelSave();
+            GameEvents.SaveGame.Trigger(next, "");
+            Assert.True(next.BirdsActivatedDictionary[bird.ElementID]);
+        }
+
+        // ------------------------------------------------------------------ J23 dark light
+
+        /// <summary>
+        /// The level's walkable grid for the dark light (the graph DarkLightSpawnerV2 names), in the
+        /// master scene's A* object as the level data holds it; ground makes its nodes unwalkable.
+        /// </summary>
+        static Pathfinding.GridGraph DarkLightGraph(Vector3 center, int width, int depth)
+        {
+            var graph = (Pathfinding.GridGraph)AstarPath.active.data.AddGraph(typeof(Pathfinding.GridGraph));
+            graph.name = "TraversableWalkable";
+            graph.center = center;
+            graph.width = width;
+            graph.depth = depth;
+            graph.collision.mask = 1 << GameLayersAndTags.L_GROUND;
+            graph.collision.diameter = 0.9f;
+            return graph;
+        }
+
+        /// <summary>A dark light spawner as the level scene holds it: its source collider and effects.</summary>
+        static DarkLightSpawnerV2 DarkLightSpawner(Vector3 position)
+        {
+            GameObject go = new GameObject("DarkLightSpawner");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<UUID>();
+            DarkLightSpawnerV2 spawner = go.AddComponent<DarkLightSpawnerV2>();
+            Set(spawner, "_activeFromStart", true);
+            Set(spawner, "_lightZoneMask", (LayerMask)(1 << GameLayersAndTags.L_LIGHT_ZONE));
+            Set(spawner, "_sourceCollider", go.AddComponent<CircleCollider2D>());
+            GameObject source = new GameObject("SourceVFX");
+            source.transform.SetParent(go.transform, false);
+            Set(spawner, "_sourceVfx", source.AddComponent<DarkLightSourceVisualEffectsV2>());
+            go.SetActive(true);
+            return spawner;
+        }
+
+        [Fact]
+        public void DarkLightAgentGrowsItsTrailAlongAnAStarPathToThePlayer()
+        {
+            DarkLightSpawnerV2 spawner = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = DarkLightSpawner(new Vector3(-6f, 1f, 0f));
+            }, pools: () =>
+            {
+                DarkLightGraph(new Vector3(0f, 2f, 0f), 20, 6);
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
+            });
+            DarkLightAgentV2 agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgentV2>();
+            // The player's dark light sense: a trigger circle on a child of his.
+            GameObject sense = new GameObject("DarkLightDistance");
+            sense.SetActive(false);
+            sense.layer = player.gameObject.layer;
+            sense.transform.SetParent(player.transform, false);
+            sense.transform.localPosition = Vector3.up;
+            CircleCollider2D senseCircle = sense.AddComponent<CircleCollider2D>();
+            senseCircle.isTrigger = true;
+            senseCircle.radius = 4f;
+            sense.AddComponent<DarkLightDistanceController>();
+            sense.SetActive(true);
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.NearDarkLightEvent>(this);
+            Assert.Equal(new Vector3(-6f, 1f, 0f), agent.transform.position);
+            Assert.True(agent.Active);
+
+            // It follows its A* path to the player, leaving a trail of dark nodes on the grid, and its touch kills him.
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
+            RunUntil(() => _deaths.Contains(player.CharacterID), 900);
+            Assert.Equal(DieAbility.DeathType.DarkLight, player.GetComponent<DieAbility>().LastDeathType);
+            Assert.True(_nearestDarkLight < 2f, "nearest dark light sensed at " + _nearestDarkLight);
+            var trail = new System.Collections.Generic.List<DarkLightNodeSupport>();
+            for (DarkLightNodeSupport node = agent.GetCurrentNode(); node != null; node = node.FatherNode) trail.Add(node);
+            Assert.Same(agent.GetRootNode(), trail[^1]);
+            Assert.True(trail.Count >= 5, "trail of " + trail.Count);
+            for (int i = 0; i < trail.Count; i++)
+            {
+                Assert.Equal(GameLayersAndTags.AS_T_DARK_LIGHT_GROUND, trail[i].GridNode.Tag);
+                if (i > 0) Assert.True(Vector3.Distance((Vector3)trail[i].GridNode.position, (Vector3)trail[i - 1].GridNode.position) < 1.5f);
+            }
+            Assert.Equal(trail.Count, Object.FindObjectsOfType<DarkLightNodeV2>().Length);
+        }
+
+        static int TrailLength(DarkLightAgentV2 agent)
+        {
+            int n = 0;
+            for (DarkLightNodeSupport node = agent.GetCurrentNode(); node != null && node.Alive; node = node.FatherNode) n++;
+            return n;
+        }
+
+        /// <summary>A light (layer LightZone) of the given size put down at the position.</summary>
+        static GameObject Light(Vector3 position, float size)
+        {
+            GameObject light = new GameObject("Light");
+            light.layer = GameLayersAndTags.L_LIGHT_ZONE;
+            light.transform.position = position;
+            light.AddComponent<BoxCollider2D>().size = new Vector2(size, size);
+            light.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            return light;
+        }
+
+        [Fact]
+        public void LightOnTheTrailRootKillsTheAgentWhichRespawnsUnlessItsSpawnerIsLit()
+        {
+            DarkLightSpawnerV2 spawner = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = DarkLightSpawner(new Vector3(-8f, 1f, 0f));
+                Set(spawner, "_respawnOnDeath", true);
+            }, pools: () =>
+            {
+                DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
+            });
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
+            DarkLightAgentV2 agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgentV2>();
+            RunUntil(() => TrailLength(agent) >= 3, 600);
+
+            // A small light on the root, clear of the spawner: the agent dies and a new one starts.
+            GameObject light = Light((Vector3)agent.GetRootNode().GridNode.position, 0.2f);
+            RunUntil(() => _deaths.Contains(agent.DarkAgentID), 10);
+            Object.Destroy(light);
+            RunUntil(() => spawner.CurrentSpawnedObject != null && TrailLength(spawner.CurrentSpawnedObject.GetComponent<DarkLightAgentV2>()) >= 2, 600);
+            agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgentV2>();
+            Assert.False(agent.Dead);
+
+            // A light over the root and the spawner: the agent dies for good.
+            _deaths.Clear();
+            Light(spawner.transform.position, 2f);
+            RunUntil(() => _deaths.Contains(agent.DarkAgentID), 10);
+            RunFrames(120);
+            Assert.False(spawner.IsSpawned());
+        }
+
+        [Fact]
+        public void BlownBreakableWallOpensTheGraphAndLetsItsDarkLightOut()
+        {
+            DarkLightSpawnerV2 spawner = null;
+            DarkLightExplosionTriggerActiveElement breakable = null;
+            Pathfinding.GridGraph graph = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = DarkLightSpawner(new Vector3(-8f, 1f, 0f));
+                Set(spawner, "_spawnOnStart", false);
+                GameObject wall = Prefabs.Ground(new Vector2(-5f, 2f), new Vector2(1f, 4f));
+                GameObject rubble = new GameObject("Rubble");
+                rubble.SetActive(false);
+                GameObject go = new GameObject("BreakableWall");
+                go.SetActive(false);
+                go.transform.position = new Vector3(-5f, 2f, 0f);
+                go.AddComponent<UUID>();
+                BoxCollider2D panel = go.AddComponent<BoxCollider2D>();
+                panel.isTrigger = true;
+                panel.size = new Vector2(2f, 4f);
+                breakable = go.AddComponent<DarkLightExplosionTriggerActiveElement>();
+                Set(breakable, "_intactWalls", new System.Collections.Generic.List<GameObject> { wall });
+                Set(breakable, "_destroyedWalls", new System.Collections.Generic.List<GameObject> { rubble });
+                Set(breakable, "_darkLightSpawner", spawner);
+                Set(breakable, "_foregroundPanel", panel);
+                Set(breakable, "_explosionParticles", new System.Collections.Generic.List<ParticleSystem>());
+                go.SetActive(true);
+            }, pools: () =>
+            {
+                graph = DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
+            });
+            Pathfinding.GraphNode AtWall() => AstarPath.active.GetNearest(new Vector3(-5f, 1.5f, 0f)).node;
+            RunUntil(() => graph.nodes != null && Logged("Scanned all graphs"), 120);
+            Assert.False(AtWall().Walkable);
+            Assert.False(spawner.IsSpawned());
+
+            breakable.Switch((ActiveElement)null);
+            RunUntil(() => AtWall().Walkable, 120);
+            Assert.True(spawner.IsSpawned());
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.ActiveElementsDictionary[breakable.GetComponent<UUID>().ID]);
+        }
+
+        /// <summary>A dark light blob as the level scene holds it (layer DarkLight, tag Dark Light Blob), on from the start.</summary>
+        static DarkLightBlob Blob(Vector3 position)
+        {
+            GameObject go = new GameObject("DarkLightBlob");
+            go.SetActive(false);
+            go.layer = GameLayersAndTags.L_DARK_LIGHT;
+            go.tag = GameLayersAndTags.T_DARK_LIGHT_BLOB;
+            go.transform.position = position;
+            go.AddComponent<UUID>();
+            BoxCollider2D box = go.AddComponent<BoxCollider2D>();
+            box.size = new Vector2(1f, 2f);
+            DarkLightBlob blob = go.AddComponent<DarkLightBlob>();
+            blob.ActiveOnStart = true;
+            Set(blob, "_collider", box);
+            Set(blob, "_sfx", go.AddComponent<DarkLightAgentSoundEffects>());
+            Set(blob, "_lnNodes", new DarkLightBlob.LittleNode[0]);
+            Set(blob, "_deathFadeCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            go.SetActive(true);
+            return blob;
+        }
+
+        [Fact]
+        public void DarkLightBlobKillsOnTouchAndAlternativeFireClearsTheOnesOnScreen()
+        {
+            DarkLightBlob near = null, far = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(60f, 1f));
+                near = Blob(new Vector3(2f, 1f, 0f));
+                far = Blob(new Vector3(-20f, 1f, 0f));
+            });
+            Assert.True(near.Active);
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
+            RunFrames(10);
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => _deaths.Contains(player.CharacterID), 240);
+            InputSystem.Release("<Keyboard>/d");
+            Assert.Equal(DieAbility.DeathType.DarkLight, player.GetComponent<DieAbility>().LastDeathType);
+
+            GameEvents.AlternativeFireExplosion.Trigger(player.transform.position);
+            RunFrames(60);
+            Assert.False(near.Active);
+            Assert.False(near.GetComponent<Collider2D>().enabled);
+            Assert.True(far.Active);
+            Assert.True(far.GetComponent<Collider2D>().enabled);
+        }
+
         static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
 
         public override void Dispose()
         {
-            lock (Debug.Logs) foreach (var l in new System.Collections.Generic.HashSet<string>(Debug.Logs)) if (l.Contains("Exception") || l.StartsWith("Error")) Console.WriteLine("LOG " + l.Replace("\n", " || ").Substring(0, Math.Min(600, l.Length)));
             MoreMountains.Tools.MMEventManager.RemoveListener<GameEvents.CharacterDeathEvent>(this);
+            MoreMountains.Tools.MMEventManager.RemoveListener<GameEvents.NearDarkLightEvent>(this);
             foreach (string level in Levels) SceneManager.RegisterSceneBuilder(level, null);
             base.Dispose();
         }
