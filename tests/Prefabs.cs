@@ -214,6 +214,8 @@ namespace SelveRa.EvbeLia.Tests
                 GameObject part = Child(owner, name);
                 // A referenced prefab (an asset) is kept inactive, as prefabs are.
                 if (name.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase)) part.SetActive(false);
+                // A blank collider stands on a neutral layer: it must not touch zones as its owner.
+                if (typeof(Collider2D).IsAssignableFrom(type)) part.layer = 0;
                 return part.AddComponent(type);
             }
             if (typeof(ScriptableObject).IsAssignableFrom(type))

@@ -94,3 +94,31 @@ namespace SelveRa.EvbeLia.Tests
         }
     }
 }
+namespace SelveRa.EvbeLia.Tests
+{
+    public partial class CutsceneLevel0to2Tests
+    {
+        [Theory]
+        [InlineData("LV2ACutscene1")] [InlineData("LV2CMicroInteraction1")] [InlineData("LV2ECutscene")] [InlineData("LV2ECutsceneElevator")]
+        [InlineData("LV2GCutscene0")] [InlineData("LV2GCutscene1")] [InlineData("LV2GCutscene2")] [InlineData("LV2GCutscene3")] [InlineData("LV2GCutscene4")] [InlineData("LV2GCutscene5")]
+        [InlineData("LV2HCutscene1")] [InlineData("LV2HCutscene2")] [InlineData("LV2HCutscene3")] [InlineData("LV2HCutscene4")] [InlineData("LV2HCutscene4_ImpulseIncreaser")] [InlineData("LV2HCutscene5")]
+        public void P_Sweep(string name)
+        {
+            Type t = typeof(Character).Assembly.GetType("SelveRa.EvbeLia." + name);
+            Component c = null;
+            StartLevel(s => {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                var m = typeof(CutsceneLevel0to2Tests).GetMethod("Scene", BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(t);
+                var vals = new List<(string, object)>();
+                if (t.GetField("_activationMask", BindingFlags.Instance | BindingFlags.NonPublic) != null) vals.Add(("_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER)));
+                c = (Component)m.Invoke(null, new object[] { new Vector3(0.3f, 1, 0), (Vector2?)new Vector2(0.5f, 2), vals.ToArray() });
+                if (c is InteractiveElement) c.gameObject.layer = GameLayersAndTags.L_INTERACTIVE;
+            });
+            try {
+                RunFrames(10);
+                if (c is InteractiveElement) { UnityEngine.InputSystem.InputSystem.Press("<Keyboard>/e"); RunFrames(2); UnityEngine.InputSystem.InputSystem.Release("<Keyboard>/e"); }
+                for (int i = 0; i < 60 * 40 && !(_starts > 0 && _ends >= _starts); i++) RunFrames(1);
+            } finally { Dump(80, name); System.IO.File.AppendAllText("/tmp/i18b/" + name + ".log", $"mode={Player.CharacterMode.CurrentState} active={(c as ActiveElement)?.Active} x={Player.transform.position}\n"); }
+        }
+    }
+}
