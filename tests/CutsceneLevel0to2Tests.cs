@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using MoreMountains.Tools;
+using UnityEngine.InputSystem;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -15,6 +16,124 @@ namespace SelveRa.EvbeLia.Tests
         int _starts, _ends;
         public void OnMMEvent(UIEvents.CutsceneStart e) => _starts++;
         public void OnMMEvent(UIEvents.CutsceneEnd e) => _ends++;
+
+        [Fact]
+        public void PrologueRunsFromTheArrivalThroughTheAmbushAndTheCollapseToTheNextLevelsAwakening()
+        {
+            LV0ACutscene_2 ambush = null;
+            LV0ACutscene_4 collapse = null;
+            LV1ACutscene awakening = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                // The arrival character's prefab (an asset: kept under an inactive folder).
+                GameObject folder = new GameObject("Prefabs");
+                folder.SetActive(false);
+                GameObject i0b = Prefabs.Player();
+                i0b.name = "I0b";
+                Set(i0b.GetComponent<Character>(), "_characterType", CharacterStatus.CharacterTypes.I0b);
+                i0b.transform.SetParent(folder.transform, false);
+                i0b.SetActive(true);
+                Scene<LV0ACutscene_1>(Vector3.zero, null, ("_i0bPrefab", i0b), ("_startTransform", Point(-3f)), ("_endTransform", Point(0f)));
+                ambush = Scene<LV0ACutscene_2>(new Vector3(3f, 1f, 0f), new Vector2(1f, 2f));
+                collapse = Scene<LV0ACutscene_4>(new Vector3(8f, 0f, 0f), null, ("_aftermathTransform", Point(8f)),
+                    ("_darkLightNodes", new List<Transform> { Point(9f), Point(10f), Point(11f) }));
+            }, mode: ScenesList.LevelStartMode.Cutscene, pools: () => Prefabs.UseDriveGunPrefab(), start: () => GameManager.Instance.NewCampaign());
+            SceneManager.RegisterSceneBuilder(Host.MasterScene.LevelFirstScenes[1], scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                awakening = Scene<LV1ACutscene>(Vector3.zero, null);
+            });
+
+            // The arrival: I0b stands in for the player, walks in through the barrier and is handed control.
+            RunUntil(() => Player.name == "I0b(Clone)", 300);
+            Character i0b = Player;
+            ambush.SignalRestart();   // the ambush timeline's first signal holds it at its start pose
+            RunFrames(60 * 12);
+            RunUntil(() => i0b.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 300);
+            Assert.Equal(0f, i0b.transform.position.x, 1);
+            // The ambush: I0b walks into its zone; the timeline's last signals end it.
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => _starts == 1, 300);
+            InputSystem.Release("<Keyboard>/d");
+            RunFrames(120);
+            ambush.SignalRestart();
+            ambush.SignalFinish();
+            Assert.Equal(1, _ends);
+            RunUntil(() => i0b.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 60 * 16);
+            // The collapse, each step called by its timeline; I0b holds the gun of the pickup by then.
+            i0b.AddEquipment(EquipmentAbility.InitialEquipmentType.DriveGun);
+            collapse.StartEvbeLia();
+            RunFrames(60);
+            collapse.StartAftermath();
+            RunFrames(60);
+            collapse.ReviveI0b();
+            RunFrames(120);
+            collapse.StartMainTitlesSequence();
+            RunFrames(30);
+            collapse.LoadNextLevel();
+            // The next level starts with Seven back as the player, charging his light with both equipment buttons.
+            RunUntil(() => LevelManager.Instance.ActualLevel == 2 && awakening != null && _starts == 4, 60 * 10);
+            Assert.True(Logged("COMPLETE_PROLOGUE"));
+            Assert.Equal(CharacterStatus.CharacterTypes.Seven, Player.GetCharacterType());
+            InputSystem.Press("<Mouse>/leftButton");
+            InputSystem.Press("<Mouse>/rightButton");
+            RunUntil(() => _ends == 4, 60 * 70);
+            Assert.Equal(CharacterStatus.CharacterModes.Normal, Player.CharacterMode.CurrentState);
+        }
+
+        [Fact]
+        public void GunRackArmsSevenAndTheCoreCutsceneTakesSevenHimselfFromItsZone()
+        {
+            LV2ECutscene rack = null;
+            Character seven = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject go = new GameObject("DriveGunRack");
+                go.SetActive(false);
+                go.layer = GameLayersAndTags.L_INTERACTIVE;
+                go.transform.position = new Vector3(0.85f, 1f, 0f);
+                go.AddComponent<BoxCollider2D>().size = new Vector2(1f, 2f);
+                go.AddComponent<UUID>();
+                rack = go.AddComponent<LV2ECutscene>();
+                Set(rack, "AttachedElements", new List<ActiveElement>());
+                Set(rack, "_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+                Set(rack, "_sevenPosition", Point(1f));
+                // The room's fixed camera.
+                GameObject camera = new GameObject("FixedCamera");
+                camera.AddComponent<CameraFixedController>();
+                Set(rack, "_camera", camera.GetComponent<Cinemachine.CinemachineVirtualCamera>());
+                Finish(go);
+                go.SetActive(true);
+                Scene<LV2GCutscene4>(new Vector3(4f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER)));
+            }, pools: () =>
+            {
+                // The gun prefab holds its weaklight module.
+                GameObject gun = Prefabs.UseDriveGunPrefab();
+                gun.AddComponent<DriveGunWeaklightModule>();
+                Finish(gun);
+            });
+
+            RunFrames(10);
+            InputSystem.Press("<Keyboard>/e");
+            RunFrames(2);
+            InputSystem.Release("<Keyboard>/e");
+            Assert.Equal(1, _starts);
+            RunUntil(() => _ends == 1, 60 * 30);
+            Assert.True(seven.GetComponent<EquipmentAbility>().CurrentEquipment is DriveGunEquipment);
+            Assert.True(Logged("OBTAIN_DRIVEGUN"));
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.InteractiveElementsDictionary[rack.ElementID]);
+
+            // Seven walks into the core's zone: the cutscene takes him (not a part of him) and ends.
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => seven.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 300);
+            InputSystem.Release("<Keyboard>/d");
+            RunUntil(() => _ends == 2, 60 * 10);
+            RunUntil(() => seven.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 300);
+            Assert.False(Logged("Exception"));
+        }
 
         // ------------------------------------------------------------------ builders
 
