@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using MoreMountains.Tools;
+using UnityEngine.InputSystem;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace SelveRa.EvbeLia.Tests
+{
+    /// <summary>J27: the cutscenes of levels 0 to 2, built as their scenes hold them and run from their triggers to their end.</summary>
+    public partial class CutsceneLevel0to2Tests : GameTest, MMEventListener<UIEvents.CutsceneStart>, MMEventListener<UIEvents.CutsceneEnd>
+    {
+        int _starts, _ends;
+        public void OnMMEvent(UIEvents.CutsceneStart e) => _starts++;
+        public void OnMMEvent(UIEvents.CutsceneEnd e) => _ends++;
+
+        [Fact]
+        public void PrologueRunsFromTheArrivalThroughTheAmbushAndTheCollapseToTheNextLevelsAwakening()
+        {
+            LV0ACutscene_2 ambush = null;
+            LV0ACutscene_4 collapse = null;
+            LV1ACutscene awakening = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                // The arrival character's prefab (an asset: kept under an inactive folder).
+                GameObject folder = new GameObject("Prefabs");
+                folder.SetActive(false);
+                GameObject i0b = Prefabs.Player();
+                i0b.name = "I0b";
+                Set(i0b.GetComponent<Character>(), "_characterType", CharacterStatus.CharacterTypes.I0b);
+                i0b.transform.SetParent(folder.transform, false);
+                i0b.SetActive(true);
+                Scene<LV0ACutscene_1>(Vector3.zero, null, ("_i0bPrefab", i0b), ("_startTransform", Point(-3f)), ("_endTransform", Point(0f)));
+                ambush = Scene<LV0ACutscene_2>(new Vector3(3f, 1f, 0f), new Vector2(1f, 2f));
+                collapse = Scene<LV0ACutscene_4>(new Vector3(8f, 0f, 0f), null, ("_aftermathTransform", Point(8f)),
+                    ("_darkLightNodes", new List<Transform> { Point(9f), Point(10f), Point(11f) }));
+            }, mode: ScenesList.LevelStartMode.Cutscene, pools: () => Prefabs.UseDriveGunPrefab(), start: () => GameManager.Instance.NewCampaign());
+            SceneManager.RegisterSceneBuilder(Host.MasterScene.LevelFirstScenes[1], scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                awakening = Scene<LV1ACutscene>(Vector3.zero, null);
+            });
+
+            // The arrival: I0b stands in for the player, walks in through the barrier and is handed control.
+            RunUntil(() => Player.name == "I0b(Clone)", 300);
+            Character i0b = Player;
+            ambush.SignalRestart();   // the ambush timeline's first signal holds it at its start pose
+            RunFrames(60 * 12);
+            RunUntil(() => i0b.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 300);
+            Assert.Equal(0f, i0b.transform.position.x, 1);
+            // The ambush: I0b walks into its zone; the timeline's last signals end it.
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => _starts == 1, 300);
+            InputSystem.Release("<Keyboard>/d");
+            RunFrames(120);
+            ambush.SignalRestart();
+            ambush.SignalFinish();
+            Assert.Equal(1, _ends);
+            RunUntil(() => i0b.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 60 * 16);
+            // The collapse, each step called by its timeline; I0b holds the gun of the pickup by then.
+            i0b.AddEquipment(EquipmentAbility.InitialEquipmentType.DriveGun);
+            collapse.StartEvbeLia();
+            RunFrames(60);
+            collapse.StartAftermath();
+            RunFrames(60);
+            collapse.ReviveI0b();
+            RunFrames(120);
+            collapse.StartMainTitlesSequence();
+            RunFrames(30);
+            collapse.LoadNextLevel();
+            // The next level starts with Seven back as the player, charging his light with both equipment buttons.
+            RunUntil(() => LevelManager.Instance.ActualLevel == 2 && awakening != null && _starts == 4, 60 * 10);
+            Assert.True(Logged("COMPLETE_PROLOGUE"));
+            Assert.Equal(CharacterStatus.CharacterTypes.Seven, Player.GetCharacterType());
+            InputSystem.Press("<Mouse>/leftButton");
+            InputSystem.Press("<Mouse>/rightButton");
+            RunUntil(() => _ends == 4, 60 * 70);
+            Assert.Equal(CharacterStatus.CharacterModes.Normal, Player.CharacterMode.CurrentState);
+        }
+
+        [Fact]
+        public void GunRackArmsSevenAndTheCoreCutsceneTakesSevenHimselfFromItsZone()
+        {
+            LV2ECutscene rack = null;
+            Character seven = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject go = new GameObject("DriveGunRack");
+                go.SetActive(false);
+                go.layer = GameLayersAndTags.L_INTERACTIVE;
+                go.transform.position = new Vector3(0.85f, 1f, 0f);
+                go.AddComponent<BoxCollider2D>().size = new Vector2(1f, 2f);
+                go.AddComponent<UUID>();
+                rack = go.AddComponent<LV2ECutscene>();
+                Set(rack, "AttachedElements", new List<ActiveElement>());
+                Set(rack, "_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+                Set(rack, "_sevenPosition", Point(1f));
+                // The room's fixed camera.
+                GameObject camera = new GameObject("FixedCamera");
+                camera.AddComponent<CameraFixedController>();
+                Set(rack, "_camera", camera.GetComponent<Cinemachine.CinemachineVirtualCamera>());
+                Finish(go);
+                go.SetActive(true);
+                Scene<LV2GCutscene4>(new Vector3(4f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER)));
+            }, pools: () =>
+            {
+                // The gun prefab holds its weaklight module.
+                GameObject gun = Prefabs.UseDriveGunPrefab();
+                gun.AddComponent<DriveGunWeaklightModule>();
+                Finish(gun);
+            });
+
+            RunFrames(10);
+            InputSystem.Press("<Keyboard>/e");
+            RunFrames(2);
+            InputSystem.Release("<Keyboard>/e");
+            Assert.Equal(1, _starts);
+            RunUntil(() => _ends == 1, 60 * 30);
+            Assert.True(seven.GetComponent<EquipmentAbility>().CurrentEquipment is DriveGunEquipment);
+            Assert.True(Logged("OBTAIN_DRIVEGUN"));
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.InteractiveElementsDictionary[rack.ElementID]);
+
+            // Seven walks into the core's zone: the cutscene takes him (not a part of him) and ends.
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => seven.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 300);
+            InputSystem.Release("<Keyboard>/d");
+            RunUntil(() => _ends == 2, 60 * 10);
+            RunUntil(() => seven.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 300);
+            Assert.False(Logged("Exception"));
+        }
+
+        // ------------------------------------------------------------------ builders
+
+        /// <summary>Boots, uses the player prefab, starts the level whose first scene the builder fills; runs until the level has started.</summary>
+        Character StartLevel(Action<Scene> build, int level = 1, ScenesList.LevelStartMode mode = ScenesList.LevelStartMode.Normal, Action pools = null, Action start = null)
+        {
+            SceneManager.RegisterSceneBuilder(Host.MasterScene.LevelFirstScenes[level - 1], build);
+            Boot();
+            Prefabs.UsePlayerPrefab();
+            pools?.Invoke();
+            // The level list asset's start mode of the level.
+            var levels = (List<ScenesList.ScenesLevel>)typeof(ScenesList).GetField("_levels", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(GameManager.Instance.GetComponent<ScenesList>());
+            for (int i = level - 1; i < levels.Count; i++)
+            {
+                ScenesList.ScenesLevel entry = levels[i];
+                entry.StartMode = mode;
+                levels[i] = entry;
+            }
+            this.MMEventStartListening<UIEvents.CutsceneStart>();
+            this.MMEventStartListening<UIEvents.CutsceneEnd>();
+            (start ?? (() => GameManager.Instance.PlayLevel(level)))();
+            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play && LevelManager.Instance.PlayerInstance.activeSelf, 600);
+            if (mode == ScenesList.LevelStartMode.Normal)
+                RunUntil(() => Player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
+            CameraManager.Instance.CameraMain.transform.position = new Vector3(0f, 0f, -10f);
+            return Player;
+        }
+
+        static Character Player => LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+
+        /// <summary>
+        /// A scene object with the cutscene component T: a trigger box (when size is given), its UUID, the given
+        /// serialized values, then blank placeholders for what else it references. Active when returned.
+        /// </summary>
+        static T Scene<T>(Vector3 position, Vector2? trigger, params (string field, object value)[] values) where T : Component
+        {
+            GameObject go = new GameObject(typeof(T).Name);
+            go.SetActive(false);
+            go.transform.position = position;
+            if (trigger != null)
+            {
+                BoxCollider2D box = go.AddComponent<BoxCollider2D>();
+                box.size = trigger.Value;
+                box.isTrigger = true;
+            }
+            go.AddComponent<UUID>();
+            T c = go.AddComponent<T>();
+            if (c is ActiveElement) Set(c, "AttachedElements", new List<ActiveElement>());
+            foreach (var (field, value) in values) Set(c, field, value);
+            Finish(go);
+            go.SetActive(true);
+            return c;
+        }
+
+        static Transform Point(float x, float y = 0f)
+        {
+            var t = new GameObject("Point").transform;
+            t.position = new Vector3(x, y, 0f);
+            return t;
+        }
+
+        static void Finish(GameObject root) =>
+            typeof(Prefabs).GetMethod("Finish", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { root });
+
+        static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
+
+        public override void Dispose()
+        {
+            this.MMEventStopListening<UIEvents.CutsceneStart>();
+            this.MMEventStopListening<UIEvents.CutsceneEnd>();
+            base.Dispose();
+        }
+    }
+}
