@@ -130,7 +130,7 @@ namespace SelveRa.EvbeLia.Tests
         // ------------------------------------------------------------------ builders
 
         /// <summary>Boots, starts level 1 with the player prefab on a floor and waits for control.</summary>
-        static Character StartLevelWithPlayer(bool gun = false)
+        internal static Character StartLevelWithPlayer(bool gun = false)
         {
             Host.MasterScene.Boot(Application.persistentDataPath);
             RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
@@ -138,7 +138,7 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         /// <summary>The player prefab (with its eye bone) on a floor; starts the level and waits for control.</summary>
-        static Character StartLevel(System.Action start, bool gun)
+        internal static Character StartLevel(System.Action start, bool gun)
         {
             foreach (GameObject seven in new[] { Prefabs.UsePlayerPrefab(), LevelManager.Instance.PlayerInstance })
                 Child(seven.transform.Find("Skeleton").gameObject, OverridableBones.EYE).AddComponent<Spine.Unity.SkeletonUtilityBone>().boneName = OverridableBones.EYE;
@@ -167,7 +167,7 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         /// <summary>Blank placeholders for what a prefab built here references (as Prefabs does).</summary>
-        static void Finish(GameObject prefab) =>
+        internal static void Finish(GameObject prefab) =>
             typeof(Prefabs).GetMethod("Finish", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { prefab });
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace SelveRa.EvbeLia.Tests
             }
         }
 
-        static GameObject Child(GameObject parent, string name)
+        internal static GameObject Child(GameObject parent, string name)
         {
             GameObject go = new GameObject(name);
             go.transform.SetParent(parent.transform, false);
