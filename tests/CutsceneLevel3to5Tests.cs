@@ -75,6 +75,13 @@ namespace SelveRa.EvbeLia.Tests
             return t;
         }
 
+        /// <summary>The animations (name, duration) the skeleton's art holds.</summary>
+        internal static void Art(Spine.Unity.SkeletonAnimation skeleton, params (string name, float duration)[] animations)
+        {
+            if (skeleton.skeletonDataAsset == null) skeleton.skeletonDataAsset = ScriptableObject.CreateInstance<Spine.Unity.SkeletonDataAsset>();
+            foreach (var a in animations) skeleton.skeletonDataAsset.GetSkeletonData(true).Animations.Add(new Spine.Animation(a.name, a.duration));
+        }
+
         static void Walk(Func<bool> until, int frames = 600)
         {
             InputSystem.Press("<Keyboard>/d");
