@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using MoreMountains.Tools;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -10,24 +9,55 @@ using Object = UnityEngine.Object;
 namespace SelveRa.EvbeLia.Tests
 {
     /// <summary>J27 cutscenes of levels 3 to 5, the generic triggers and the final boss fight.</summary>
-    public class CutsceneLevel3to5Tests : GameTest, MMEventListener<UIEvents.CutsceneStart>, MMEventListener<UIEvents.CutsceneEnd>
+    public class CutsceneLevel3to5Tests : GameTest
     {
-        int _starts, _ends;
-        public void OnMMEvent(UIEvents.CutsceneStart e) => _starts++;
-        public void OnMMEvent(UIEvents.CutsceneEnd e) => _ends++;
+        static readonly string[] Spawners = { "_darklightSpawnerLeft", "_darklightSpawnerLeftTop", "_darklightSpawnerCenterTop", "_darklightSpawnerRightTop" };
+
+        [Fact]
+        public void FinalBossFightRunsItsFourPhasesToTheMidSave()
+        {
+            Host.MasterScene.Boot(Application.persistentDataPath);
+            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+            EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
+            Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: true);
+            player.AddEquipment();
+            KeepPlayerStandInsOut(player);
+            LV5FinalBossFight fight = Build<LV5FinalBossFight>(1.5f);
+            fight.gameObject.AddComponent<UnityEngine.Playables.PlayableDirector>();
+            foreach (string f in Spawners) Set(Get<DarkLightSpawnerV2>(fight, f), "_pooledType", PooledTypes.Types.DarkLightAgent);
+            foreach (string f in new[] { "_firstPhaseTimeline", "_secondPhaseTimeline", "_thirdPhaseTimeline", "_fourthPhaseTimeline", "_fifthPhaseTimeline" })
+                Get<UnityEngine.Timeline.TimelineAsset>(fight, f).duration = 0.5;
+            GameObject blob = CutsceneTests.Child(fight.gameObject, "Blob");
+            blob.AddComponent<UUID>();
+            DarkLightBlob cloud = blob.AddComponent<DarkLightBlob>();
+            CutsceneTests.Finish(blob);
+            Get<List<DarkLightBlob>>(fight, "_firstPhaseBlobs").Add(cloud);
+            fight.gameObject.SetActive(true);
+            RunFrames(2);
+
+            Walk(() => player.transform.position.x > 1.2f);
+            RunUntil(() => Get<DarkLightSpawnerV2>(fight, "_darklightSpawnerLeftTop").Spawned, 600);
+            // The hotspots' light kills each dark light agent the phases spawn.
+            for (int i = 0; i < 10 && Get<int>(fight, "_end") == 0; i++)
+            {
+                foreach (string f in Spawners)
+                    Get<DarkLightSpawnerV2>(fight, f).CurrentSpawnedObject?.SetActive(false);
+                RunFrames(200);
+                if (Logged("START PHASE 2")) Assert.True(cloud.Active);
+            }
+            Assert.True(Logged("START PHASE 2"));
+            GameManager.Instance.SaveGame("checkpoint", "");
+            Assert.Equal(1, GameManager.Instance.DynamicLevelSave.Cutscenes[fight.GetComponent<UUID>().ID]);
+        }
 
         // ------------------------------------------------------------------ builders
 
-        /// <summary>Level 1 started with the player prefab on a floor; listens to the cutscene events.</summary>
-        Character Level(bool gun = false)
+        /// <summary>The prefab's blank stand-in colliders (on the player's layer) stay out of the trigger zones.</summary>
+        static void KeepPlayerStandInsOut(Character player)
         {
-            Character player = CutsceneTests.StartLevelWithPlayer(gun);
-            // The prefab's blank stand-in colliders (on the player's layer) stay out of the trigger zones.
             foreach (Collider2D c in player.GetComponentsInChildren<Collider2D>(true))
                 if (c.gameObject != player.gameObject && !c.CompareTag(GameLayersAndTags.T_CHARACTER_WEAPON)) c.enabled = false;
-            this.MMEventStartListening<UIEvents.CutsceneStart>();
-            this.MMEventStartListening<UIEvents.CutsceneEnd>();
-            return player;
         }
 
         /// <summary>
@@ -35,7 +65,7 @@ namespace SelveRa.EvbeLia.Tests
         /// activates it): its serialized references (also those its custom inspector sets) get blank
         /// placeholders; set the values that matter before activating.
         /// </summary>
-        static T BuildI<T>(float x, float width = 1f) where T : Component
+        static T Build<T>(float x, float width = 1f) where T : Component
         {
             GameObject go = new GameObject(typeof(T).Name);
             go.SetActive(false);
@@ -66,21 +96,7 @@ namespace SelveRa.EvbeLia.Tests
             throw new MissingFieldException(target.GetType().Name, field);
         }
 
-        internal static void Set(object target, string field, object value) => TutorialTests.Set(target, field, value);
-
-        static Transform At(Component c, string field, float x)
-        {
-            Transform t = Get<Transform>(c, field);
-            t.position = new Vector3(x, 0f, 0f);
-            return t;
-        }
-
-        /// <summary>The animations (name, duration) the skeleton's art holds.</summary>
-        internal static void Art(Spine.Unity.SkeletonAnimation skeleton, params (string name, float duration)[] animations)
-        {
-            if (skeleton.skeletonDataAsset == null) skeleton.skeletonDataAsset = ScriptableObject.CreateInstance<Spine.Unity.SkeletonDataAsset>();
-            foreach (var a in animations) skeleton.skeletonDataAsset.GetSkeletonData(true).Animations.Add(new Spine.Animation(a.name, a.duration));
-        }
+        static void Set(object target, string field, object value) => TutorialTests.Set(target, field, value);
 
         static void Walk(Func<bool> until, int frames = 600)
         {
@@ -89,16 +105,5 @@ namespace SelveRa.EvbeLia.Tests
             InputSystem.Release("<Keyboard>/d");
         }
 
-        internal Character LevelP(bool gun=false) => Level(gun);
-        internal static T G<T>(object o, string f) => Get<T>(o, f);
-        internal static Transform AtP(Component c, string f, float x) => At(c, f, x);
-        internal static void WalkP(Func<bool> u, int n = 600) => Walk(u, n);
-        internal static new T Build<T>(float x, float w = 1f) where T : Component => BuildI<T>(x, w);
-        public override void Dispose()
-        {
-            this.MMEventStopListening<UIEvents.CutsceneStart>();
-            this.MMEventStopListening<UIEvents.CutsceneEnd>();
-            base.Dispose();
-        }
     }
 }

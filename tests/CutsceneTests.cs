@@ -130,7 +130,7 @@ namespace SelveRa.EvbeLia.Tests
         // ------------------------------------------------------------------ builders
 
         /// <summary>Boots, starts level 1 with the player prefab on a floor and waits for control.</summary>
-        internal static Character StartLevelWithPlayer(bool gun = false)
+        static Character StartLevelWithPlayer(bool gun = false)
         {
             Host.MasterScene.Boot(Application.persistentDataPath);
             RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);

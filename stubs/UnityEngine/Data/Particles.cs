@@ -33,6 +33,7 @@ namespace UnityEngine
     /// A particle system kept as data: Play/Stop/Pause drive isPlaying; while playing it emits at its emission rate, and
     /// every particle (emitted that way or by Emit) ages and moves each frame until its lifetime runs out.
     /// </summary>
+    [RequireComponent(typeof(ParticleSystemRenderer))]   // the engine adds its renderer with it
     public sealed class ParticleSystem : Component, IDataTicked
     {
         // ------------------------------------------------------------------ curves and gradients
