@@ -86,8 +86,7 @@ namespace SelveRa.EvbeLia
 
         private void TrackInitialization(ref EventInstance trackInstance, ref PARAMETER_ID trackEnemyPresence, ref PARAMETER_ID trackToOutro, string track)
         {
-            // Runs on every track change, so the character is fetched again each time; if it is
-            // missing, the Hiding checks in UpdateNormalMode have no character to read.
+            // Runs on every track change, so the character is fetched again each time.
             if(!LevelManager.Instance.PlayerInstance.TryGetComponent(out _character)) Debug.Log("No character available");
             
             trackInstance = RuntimeManager.CreateInstance(track);
@@ -110,6 +109,8 @@ namespace SelveRa.EvbeLia
         /// </summary>
         private void Update()
         {
+            // Each level start replaces the player instance (LevelManager.DestroyPoolersAndResetPlayer).
+            if (_character == null) LevelManager.Instance.PlayerInstance.TryGetComponent(out _character);
             switch (_currentMode)
             {
                 case FMODEnemyTrackChangeTrigger.SoundMode.NormalMode:

@@ -113,6 +113,17 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(PLAYBACK_STATE.STOPPED, Track(Latest("event:/Music/Enemies/Epic")).Item1);
         }
 
+        [Fact]
+        public void AnEnemyHuntingInAPlayedLevelSetsTheEnemyTrackToSearching()
+        {
+            Boot();
+            StartLevelWithSeven();
+            SoundManager.Instance.AISoundManager.AddHuntingAI("hunter-1");
+            RunFrames(2);
+            Assert.Contains(RuntimeManager.CreatedInstances, i => i.isValid()
+                && Track(i) == (PLAYBACK_STATE.PLAYING, (float)FMODEnemyTrackChangeTrigger.TrackStatus.Searching, 0f));
+        }
+
         /// <summary>
         /// Makes Prefabs.Player() (Seven, with her sound events and the given animations of
         /// her skeleton asset) the player prefab, lays a floor plus the given zone and starts level 1.

@@ -70,6 +70,7 @@ namespace SelveRa.EvbeLia.Tests
         public void StoredCameraComesBackLiveWhereItWasStored()
         {
             Boot();
+            Prefabs.UseLevelPools();
             var (first, second, zone) = BuildTwoScreens();
             RunFrames(2);
             CameraManager.Instance.StoreCurrentCameraInfo();
@@ -135,6 +136,7 @@ namespace SelveRa.EvbeLia.Tests
         public void ParallaxLayerFollowsTheLiveCameraByItsSpeed()
         {
             Boot();
+            Prefabs.UseLevelPools();
             var (first, second, zone) = BuildTwoScreens();
             first.gameObject.AddComponent<ParallaxCamera>();
             second.gameObject.AddComponent<ParallaxCamera>();

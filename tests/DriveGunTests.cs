@@ -371,6 +371,12 @@ namespace SelveRa.EvbeLia.Tests
             return player;
         }
 
+        public override void Dispose()
+        {
+            UnityEngine.SceneManagement.SceneManager.RegisterSceneBuilder(Host.MasterScene.LevelFirstScenes[0], null);
+            base.Dispose();
+        }
+
         /// <summary>Points the mouse at a world point and holds a button for `frames` frames, then lets go.</summary>
         static void Hold(string button, Vector3 target, int frames)
         {

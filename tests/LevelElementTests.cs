@@ -259,6 +259,7 @@ namespace SelveRa.EvbeLia.Tests
         public void StormBuildsWhileThePlayerIsInsideAndWindsDownWhenItLeaves()
         {
             Boot();
+            Prefabs.UseLevelPools();
             StormEvent storm = BuildStorm();
             RunFrames(2);
             ParticleSystem Particles(string name) => storm.transform.Find(name).GetComponent<ParticleSystem>();

@@ -76,6 +76,11 @@ namespace SelveRa.EvbeLia.Tests
             go.AddComponent<FactionTagAbility>();
 
             Finish(go);
+            // The prefab assigns no fixed path and no lightdrive container collider.
+            Object.DestroyImmediate(go.GetComponent<AIBrain>().FixedAIPath.gameObject);
+            go.GetComponent<AIBrain>().FixedAIPath = null;
+            Object.DestroyImmediate(go.transform.Find("containerCollider").gameObject);
+            Set(go.GetComponent<LightdriveAbility>(), "_containerCollider", null);
             return go;
         }
 
@@ -129,6 +134,10 @@ namespace SelveRa.EvbeLia.Tests
             levelManager.PlayerInstance = player;
             return prefab;
         }
+
+        /// <summary>Builds level 1's object pools as its start does, for level parts built in a booted game (the camera marks them from its pool).</summary>
+        public static void UseLevelPools()
+            => LevelManager.Instance.SetupLevelObjectPoolers(GameManager.Instance.GetComponent<ScenesList>().GetLevelPoolers(1));
 
         /// <summary>
         /// Makes Prefabs.DriveGun() the prefab of the LevelManager's DriveGun pool. Call it before

@@ -43,6 +43,7 @@ namespace SelveRa.EvbeLia.Tests
         public void AchievementTriggerUnlocksOnceAfterItsDelay()
         {
             Boot();
+            Prefabs.UseLevelPools();
             var trigger = Zone<AchievementTrigger>();
             Set(trigger, "_achievement", AchievementEvent.AchievementTypes.CompleteLevel3);
             Set(trigger, "_delay", 0.5f);
