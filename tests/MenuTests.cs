@@ -96,6 +96,66 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(Shown(pause));
         }
 
+        [Fact]
+        public void PauseMenuRestartsFromTheCheckpointAndAConfirmedRestartStartsTheLevelAgain()
+        {
+            Boot();
+            PauseMenu pause = Object.FindObjectOfType<PauseMenu>();
+            ConfirmMenu confirm = Make<ConfirmMenu>("Confirm");
+            Set(pause, "_confirmMenu", confirm);
+            Character seven = StartLevelWithSeven();
+            Walk(20);
+            Vector3 checkpoint = seven.transform.position;
+            Assert.True(checkpoint.x > 0.3f);
+            GameManager.Instance.SaveGame("checkpoint", "");       // as a SaveGameTrigger does
+            Walk(20);
+            LevelManager.Instance.AddKillsStats(1);
+
+            OpenPause(pause);
+            pause.RestartCheckpoint();
+            Assert.Equal(GameStatus.GameStates.Play, GameManager.Instance.GameState.CurrentState);
+            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Loading, 300);
+            seven = Restarted();
+            Assert.Equal(checkpoint.x, seven.transform.position.x, 2);
+            Assert.Equal(0, LevelManager.Instance.TempStats.Kills);   // the run as saved
+            Assert.False(Shown(pause));
+
+            OpenPause(pause);
+            pause.RestartLevel();
+            RunUntil(() => Shown(confirm) && !confirm.IsJustOpened(), 120);
+            confirm.SetYes();
+            RunUntil(() => Object.FindObjectOfType<LoadingScreen>().IsShowingScreen, 120);
+            seven = Restarted();
+            Assert.Equal(0f, seven.transform.position.x, 2);           // back at the level's start
+            Assert.False(GameManager.Instance.HasLevelFile());
+            Assert.False(Shown(pause) || Shown(confirm));
+        }
+
+        static void Walk(int frames)
+        {
+            InputSystem.Press("<Keyboard>/d");
+            RunFrames(frames);
+            InputSystem.Release("<Keyboard>/d");
+            RunFrames(10);
+        }
+
+        static void OpenPause(PauseMenu pause)
+        {
+            InputSystem.Press("<Keyboard>/escape");
+            RunUntil(() => Shown(pause) && !pause.IsJustOpened(), 60);
+            InputSystem.Release("<Keyboard>/escape");
+        }
+
+        /// <summary>Runs until the restarted level is in Play with Seven in control again.</summary>
+        static Character Restarted()
+        {
+            Character Seven() => LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play && Seven().gameObject.activeSelf
+                           && Seven().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal
+                           && !Object.FindObjectOfType<LoadingScreen>().IsShowingScreen, 900);
+            return Seven();
+        }
+
         // ------------------------------------------------------------------ J12 statistics
 
         [Fact]
@@ -225,7 +285,7 @@ namespace SelveRa.EvbeLia.Tests
         // ------------------------------------------------------------------ J11 logs
 
         [Fact]
-        public void APickedUpLogIsUnlockedShownOverThePausedGameAndReturnResumes()
+        public void SevenPicksUpALogWhichIsUnlockedShownOverThePausedGameAndReturnResumes()
         {
             Boot();
             LogMenu log = Object.FindObjectOfType<LogMenu>();
@@ -233,29 +293,46 @@ namespace SelveRa.EvbeLia.Tests
             Set(log, "_pageButtonPrefab", Make<UIPageLogButton>("PageButton", null, false).gameObject);
             Menu logs = Make<Menu>("Logs");
             Set(log, "_logsMenu", logs);
-            StartPlaying();
+            Character seven = StartLevelWithSeven();
+            LoreContainer container = LoreContainerAt(new Vector2(0.5f, 1f), list: 1, index: 2);
+            RunFrames(2);
 
-            // What LoreContainer (list 1, index 2) does once Seven has picked it up.
-            GameManager.Instance.UnlockLog(2);
-            UIEvents.DisplayLogEvent.Trigger(LoadLog(1, 2));
+            InputSystem.Press("<Keyboard>/e");                       // Activate, standing at the container
+            RunFrames(2);
+            InputSystem.Release("<Keyboard>/e");
+            Assert.Equal(CharacterStatus.CharacterModes.Script, seven.CharacterMode.CurrentState);
+            RunUntil(() => Shown(log), 300);
             Assert.Equal(GameStatus.GameStates.Pause, GameManager.Instance.GameState.CurrentState);
-            Assert.True(Shown(log));
+            Assert.Equal(0f, Time.timeScale);
             Assert.Equal("LOG 02", Field<TextMeshProUGUI>(log, "_logNumber").text);
+            Assert.True(GameManager.Instance.IsLogUnlocked(2));
+            Assert.True(Logged("You currently have 1 unlocked Logs."));
+            Assert.True(seven.transform.position.x < 0f);             // it stepped back to face the container
 
             RunUntil(() => !log.IsJustOpened(), 60);
             InputSystem.Press("<Keyboard>/backspace");
             RunUntil(() => !Shown(log), 120);
+            InputSystem.Release("<Keyboard>/backspace");
             Assert.Equal(GameStatus.GameStates.Play, GameManager.Instance.GameState.CurrentState);
             Assert.Equal(1f, Time.timeScale);
-            Assert.True(GameManager.Instance.IsLogUnlocked(2));
+            RunUntil(() => seven.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 120);
+            InputSystem.Press("<Keyboard>/e");                       // a read container is not picked up again
+            RunFrames(2);
+            InputSystem.Release("<Keyboard>/e");
+            RunFrames(30);
+            Assert.False(Shown(log));
 
-            // Its own back control closes a picked-up log without opening the logs list.
-            InputSystem.Release("<Keyboard>/backspace");
+            // Its own back control closes a picked-up log without opening the logs list; Return then
+            // leaves the game running.
             UIEvents.DisplayLogEvent.Trigger(LoadLog(1, 2));
             RunUntil(() => !log.IsJustOpened(), 60);
             log.BackToLogsMenu();
             RunUntil(() => !Shown(log), 120);
             Assert.False(Shown(logs));
+            InputSystem.Press("<Keyboard>/backspace");
+            RunFrames(2);
+            Assert.Equal(GameStatus.GameStates.Play, GameManager.Instance.GameState.CurrentState);
+            Assert.Equal(1f, Time.timeScale);
         }
 
         [Fact]
@@ -320,6 +397,43 @@ namespace SelveRa.EvbeLia.Tests
             LevelManager.Instance.ActualLevel = 2;
             LevelManager.Instance.SetupLevelObjectPoolers(Object.FindObjectOfType<ScenesList>().GetLevelPoolers(2));
             GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
+        }
+
+        /// <summary>
+        /// Level 1 started by the game with the player prefab (its skeleton with Seven's finger
+        /// bone, which the log pickup holds the flare on), on a floor, until Seven has control and the
+        /// intro screen is gone.
+        /// </summary>
+        internal static Character StartLevelWithSeven()
+        {
+            var finger = new GameObject(OverridableBones.LEFT_HAND_FINGER);
+            finger.transform.SetParent(Prefabs.UsePlayerPrefab().transform.Find("Skeleton"), false);
+            finger.AddComponent<Spine.Unity.SkeletonUtilityBone>().boneName = OverridableBones.LEFT_HAND_FINGER;
+            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            GameManager.Instance.PlayLevel(1);
+            Character Seven() => LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            RunUntil(() => Seven().gameObject.activeSelf && Seven().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal
+                           && !Object.FindObjectOfType<LoadingScreen>().IsShowingScreen, 900);
+            return Seven();
+        }
+
+        /// <summary>A lore container of the level (layer Interactive) holding log `index` of list `list`.</summary>
+        static LoreContainer LoreContainerAt(Vector2 position, int list, int index)
+        {
+            var go = new GameObject("LoreContainer");
+            go.SetActive(false);
+            go.layer = GameLayersAndTags.L_INTERACTIVE;
+            go.transform.position = position;
+            go.AddComponent<BoxCollider2D>().size = new Vector2(0.6f, 1f);
+            Set(go.AddComponent<UUID>(), "_id", "lore-" + list + "-" + index);
+            LoreContainer container = go.AddComponent<LoreContainer>();
+            FillScene(container);
+            Set(container, "_loglist", list);
+            Set(container, "_logIndex", index);
+            Set(container, "_horizontalDistance", 1f);
+            Set(container, "_logRetrivalAnimation", ScriptableObject.CreateInstance<Spine.Unity.AnimationReferenceAsset>());
+            go.SetActive(true);
+            return container;
         }
 
         /// <summary>Clicks `go` on `from` and runs until `to` is open and takes input.</summary>
