@@ -128,6 +128,7 @@ namespace SelveRa.EvbeLia.Tests
             seven = Restarted();
             Assert.Equal(0f, seven.transform.position.x, 2);           // back at the level's start
             Assert.False(GameManager.Instance.HasLevelFile());
+            Assert.Equal(1f, Time.timeScale);
             Assert.False(Shown(pause) || Shown(confirm));
         }
 
@@ -308,6 +309,8 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(GameManager.Instance.IsLogUnlocked(2));
             Assert.True(Logged("You currently have 1 unlocked Logs."));
             Assert.True(seven.transform.position.x < 0f);             // it stepped back to face the container
+            RunUntil(() => !Field<bool>(log, "_changingText"), 120);   // its first page written out
+            Assert.Contains("page 1", Field<TextMeshProUGUI>(log, "_logText").text);
 
             RunUntil(() => !log.IsJustOpened(), 60);
             InputSystem.Press("<Keyboard>/backspace");
