@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 namespace SelveRa.EvbeLia.Tests
 {
     /// <summary>J27 cutscenes of levels 3 to 5, the generic triggers and the final boss fight.</summary>
-    public class CutsceneLevel3to5Tests : GameTest
+    public partial class CutsceneLevel3to5Tests : GameTest
     {
         static readonly string[] Spawners = { "_darklightSpawnerLeft", "_darklightSpawnerLeftTop", "_darklightSpawnerCenterTop", "_darklightSpawnerRightTop" };
 

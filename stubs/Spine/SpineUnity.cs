@@ -64,6 +64,7 @@ namespace Spine.Unity
     }
 
     /// <summary>Holds the Skeleton of its skeletonDataAsset (built on first use or by Initialize).</summary>
+    [RequireComponent(typeof(MeshRenderer))]
     public class SkeletonRenderer : MonoBehaviour
     {
         // Runtime state per component instance (not copied when the component is cloned).
