@@ -135,3 +135,85 @@ namespace SelveRa.EvbeLia.Tests
         }
     }
 }
+namespace SelveRa.EvbeLia.Tests
+{
+    public partial class CutsceneLevel3to5Tests
+    {
+        /// <summary>The scene's curves (0 to 1 over the normalised time) on every curve field left empty.</summary>
+        static void Curves(object c)
+        {
+            for (Type t = c.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                    if (f.FieldType == typeof(AnimationCurve) && (f.GetValue(c) == null || ((AnimationCurve)f.GetValue(c)).length == 0))
+                        f.SetValue(c, AnimationCurve.Linear(0f, 0f, 1f, 1f));
+        }
+
+        [Fact]
+        public void S_LV3D2()
+        {
+            Character p = Level();
+            var counter = new Counter();
+            var c = Build<LV3DCutscene2>(2f);
+            Curves(c);
+            c.gameObject.SetActive(true);
+            Get<Transform>(c, "_sevenPositionToStartCutscene").position = new Vector3(1f, 0, 0);
+            Get<GameObject>(c, "_six").transform.position = new Vector3(-1f, 6f, 0);
+            Get<Transform>(c, "_sixFinalPosition").position = new Vector3(-1f, 0f, 0);
+            Get<Transform>(c, "_sixHead").position = new Vector3(-1.5f, 0.5f, 0);
+            Get<Transform>(c, "_companionFirstPositionOnCamera").position = new Vector3(0f, 4f, 0);
+            Get<Transform>(c, "_companionToSixPosition").position = new Vector3(-1f, 2f, 0);
+            Get<Transform>(c, "_companionToSevenPosition1").position = new Vector3(1f, 3f, 0);
+            Get<Transform>(c, "_companionToSevenPosition2").position = new Vector3(2f, 2.5f, 0);
+            RunFrames(2);
+            Walk(() => counter.Starts == 1, 300);
+            for (int i = 0; i < 60 && counter.Ends == 0; i++) { RunFrames(60); if (i % 5 == 0) Log($"{i} {p.CharacterMode.CurrentState} {p.CharacterActionState.CurrentState} {string.Join(",", p.CurrentAnimationStateDictionary)} x={p.transform.position.x}"); }
+            DumpErrors();
+            Assert.Equal(1, counter.Ends);
+            RunFrames(5);
+            Assert.Equal(CharacterStatus.CharacterModes.Normal, p.CharacterMode.CurrentState);
+            GameManager.Instance.SaveGame("checkpoint", "");
+            Assert.True(GameManager.Instance.DynamicLevelSave.InteractiveElementsDictionary[c.ElementID]);
+        }
+    }
+}
+namespace SelveRa.EvbeLia.Tests
+{
+    public partial class CutsceneLevel3to5Tests
+    {
+        [Fact]
+        public void S_LV3B()
+        {
+            Character p = Level(pools: () =>
+            {
+                GameObject drone = EnemyPrefabs.Drone();
+                drone.AddComponent<EquipmentAbility>().InitialEquipment = EquipmentAbility.InitialEquipmentType.DroneDrivegun;
+                drone.GetComponent<AIBrain>().MaxDistanceDriveGun = 6f;
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.Drone, drone);
+                GameObject droneGun = EnemyPrefabs.UsePrefab(PooledTypes.Types.DroneDrivegun, Prefabs.DriveGun());
+                Set(droneGun.GetComponent<DriveGunEquipment>(), "_bulletsOnStart", 1);
+                Set(droneGun.GetComponent<DriveGunEquipment>(), "_maxBullets", 1);
+            });
+            var c = Build<LV3BCutscene1>(2f);
+            var villager = Get<Spine.Unity.SkeletonAnimation>(c, "_villager");
+            villager.transform.position = new Vector3(-2f, 0f, 0f);
+            Set(c, "_villagerRunAnimationName", "run"); Set(c, "_villagerStartControlAnimationName", "startControl"); Set(c, "_villagerIdleControlAnimationName", "idleControl");
+            Set(c, "_villagerEndControlAnimationName", "endControl"); Set(c, "_villagerStartSuicideAnimationName", "startSuicide"); Set(c, "_villagerIdleSuicideAnimationName", "idleSuicide");
+            Set(c, "_villagerAfraidAnimationName", "afraid");
+            villager.skeletonDataAsset = Skeleton("villager", ("run", 1f), ("startControl", 1f), ("idleControl", 1f), ("endControl", 1f), ("startSuicide", 1f), ("idleSuicide", 1f), ("afraid", 1f));
+            EnemySpawner spawner = Get<EnemySpawner>(c, "_enemySpawner");
+            spawner.transform.position = new Vector3(4f, 3f, 0f);
+            Set(spawner, "_pooledType", PooledTypes.Types.Drone);
+            Set(spawner, "_spawnOnStart", false);
+            Set(spawner, "_activeFromStart", true);
+            Curves(c);
+            c.gameObject.SetActive(true);
+            RunFrames(2);
+            Walk(() => spawner.Spawned, 300);
+            Character drone = spawner.CurrentSpawnedObject.GetComponent<Character>();
+            for (int i = 0; i < 40; i++) { RunFrames(30); Log($"{i} drone {drone.CharacterMode.CurrentState} x={drone.transform.position.x} villager x={villager.transform.position.x} {villager.AnimationName} end={Get<int>(c, "_end")}"); if (Get<int>(c, "_end") != 0) break; }
+            DumpErrors();
+            GameManager.Instance.SaveGame("checkpoint", "");
+            Assert.Equal(1, GameManager.Instance.DynamicLevelSave.Cutscenes[c.GetComponent<UUID>().ID]);
+        }
+    }
+}
