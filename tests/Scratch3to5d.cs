@@ -217,3 +217,46 @@ namespace SelveRa.EvbeLia.Tests
         }
     }
 }
+namespace SelveRa.EvbeLia.Tests
+{
+    public partial class CutsceneLevel3to5Tests
+    {
+        [Fact]
+        public void S_LV4F()
+        {
+            Character p = Level(pools: () => typeof(EnemyTests).GetMethod("DarkLightGraph", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { new Vector3(0f, 2f, 0f), 30, 6 }));
+            var counter = new Counter();
+            var f1 = Build<LV4FCutscene1>(2f);
+            foreach (string f in new[] { "_darklightSpawnerL", "_darklightSpawnerR" })
+            {
+                Set(Get<DarkLightSpawnerV2>(f1, f), "_pooledType", PooledTypes.Types.DarkLightAgent);
+                Set(Get<DarkLightSpawnerV2>(f1, f), "_spawnOnStart", false);
+                Set(Get<DarkLightSpawnerV2>(f1, f), "_activeFromStart", true);
+            }
+            var f4 = Build<LV4FCutscene4>(12f);
+            Set(f1, "_cutsceneLV4F4", f4.gameObject);
+            Set(f1, "_delayFadeOut", 0.5f); Set(f1, "_fadeOutTime", 0.5f);
+            // The fade-to-spawnpoint zone the respawn point stands in.
+            var fade = Build<FadeToSpawnpointTrigger>(18f);
+            Set(fade, "_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            Set(fade, "_timeToReturnNormalMode", 0.5f);
+            GameObject cam = new GameObject("FixedCamera"); cam.AddComponent<CameraFixedController>();
+            fade.NewVirtualCamera = cam.GetComponent<Cinemachine.CinemachineVirtualCamera>();
+            fade.gameObject.SetActive(true);
+            f1.gameObject.SetActive(true);
+            f4.gameObject.SetActive(true);
+            Get<DarkLightSpawnerV2>(f1, "_darklightSpawnerL").transform.position = new Vector3(-3f, 1f, 0f);
+            Get<DarkLightSpawnerV2>(f1, "_darklightSpawnerR").transform.position = new Vector3(9f, 1f, 0f);
+            Get<Transform>(f1, "_positionToFadeout").position = new Vector3(18f, 0f, 0f);
+            Get<Transform>(fade, "_destinationTransform").position = new Vector3(17f, 0f, 0f);
+            RunFrames(2);
+            Log("f4 active after start: " + f4.gameObject.activeSelf);
+            Walk(() => counter.Starts == 1, 300);
+            for (int i = 0; i < 30; i++) { RunFrames(30); if (i == 9) InputSystem.Release("<Keyboard>/d"); Log($"{i} {p.CharacterMode.CurrentState} {p.CharacterActionState.CurrentState} {string.Join(",", p.CurrentAnimationStateDictionary)} x={p.transform.position.x}"); }
+            DumpErrors();
+            Log("f4 active: " + f4.gameObject.activeSelf);
+            GameManager.Instance.SaveGame("checkpoint", "");
+            Assert.True(GameManager.Instance.DynamicLevelSave.InteractiveElementsDictionary[f1.ElementID]);
+        }
+    }
+}
