@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 namespace SelveRa.EvbeLia.Tests
 {
     /// <summary>J27 cutscenes of levels 3 to 5, the generic triggers and the final boss fight.</summary>
-    public partial class CutsceneLevel3to5Tests : GameTest
+    public class CutsceneLevel3to5Tests : GameTest
     {
         static readonly string[] Spawners = { "_darklightSpawnerLeft", "_darklightSpawnerLeftTop", "_darklightSpawnerCenterTop", "_darklightSpawnerRightTop" };
 
@@ -49,6 +49,40 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(Logged("START PHASE 2"));
             GameManager.Instance.SaveGame("checkpoint", "");
             Assert.Equal(1, GameManager.Instance.DynamicLevelSave.Cutscenes[fight.GetComponent<UUID>().ID]);
+        }
+
+        [Fact]
+        public void LV3GVisionFlickersThePastWithItsCharactersAndGivesControlBack()
+        {
+            Host.MasterScene.Boot(Application.persistentDataPath);
+            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: false);
+            KeepPlayerStandInsOut(player);
+            int starts = 0, ends = 0;
+            var counter = new CutsceneCounter(() => starts++, () => ends++);
+            LV3GCutscene1 vision = Build<LV3GCutscene1>(2f);
+            // The androids' skeletons and the animation indices the custom inspector picks from them.
+            var civilian = Skeleton("civilian", "pushed", "scared", "scaredLoop", "walk");
+            var warrior = Skeleton("warrior", "idle", "pointing", "pointingIdle", "pushing", "walking");
+            foreach (string f in new[] { "_civilian1", "_civilian2", "_civilian3" }) Get<Spine.Unity.SkeletonAnimation>(vision, f).skeletonDataAsset = civilian;
+            foreach (string f in new[] { "_warrior1", "_warrior2", "_warrior3" }) Get<Spine.Unity.SkeletonAnimation>(vision, f).skeletonDataAsset = warrior;
+            string[] indices = { "_civBeingPushedAnimationIndex", "_civBeingScaredAnimationIndex", "_civBeingScaredLoopAnimationIndex", "_civWalkCycleAnimationIndex",
+                                 "_warIdleAnimationIndex", "_warPointingAnimationIndex", "_warPointingIdleAnimationIndex", "_warPushingAnimationIndex", "_warWalkingAnimationIndex" };
+            for (int i = 0; i < indices.Length; i++) Set(vision, indices[i], i < 4 ? i : i - 4);
+            Set(vision, "_walkTime", 1f);
+            Set(vision, "_flickerOldStuffStartDuration", 1f);
+            vision.gameObject.SetActive(true);
+            Get<Transform>(vision, "_playCutscenePosition").position = new Vector3(2.5f, 0f, 0f);
+            RunFrames(2);
+
+            Walk(() => starts == 1, 300);
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 120);
+            RunUntil(() => ends == 1, 60 * 20);
+            Assert.False(Get<Spine.Unity.SkeletonAnimation>(vision, "_warrior1").GetComponent<MeshRenderer>().enabled);   // the past is gone again
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 10);
+            GameManager.Instance.SaveGame("checkpoint", "");
+            Assert.True(GameManager.Instance.DynamicLevelSave.InteractiveElementsDictionary[vision.ElementID]);
+            counter.Stop();
         }
 
         // ------------------------------------------------------------------ builders
@@ -97,6 +131,34 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         static void Set(object target, string field, object value) => TutorialTests.Set(target, field, value);
+
+        /// <summary>A character's skeleton data asset holding the named animations (1 s each).</summary>
+        static Spine.Unity.SkeletonDataAsset Skeleton(string name, params string[] animations)
+        {
+            var asset = ScriptableObject.CreateInstance<Spine.Unity.SkeletonDataAsset>();
+            asset.name = name;
+            foreach (string a in animations) asset.GetSkeletonData(true).Animations.Add(new Spine.Animation(a, 1f));
+            return asset;
+        }
+
+        sealed class CutsceneCounter : MoreMountains.Tools.MMEventListener<UIEvents.CutsceneStart>, MoreMountains.Tools.MMEventListener<UIEvents.CutsceneEnd>
+        {
+            readonly Action _start, _end;
+            public CutsceneCounter(Action start, Action end)
+            {
+                _start = start;
+                _end = end;
+                MoreMountains.Tools.EventRegister.MMEventStartListening<UIEvents.CutsceneStart>(this);
+                MoreMountains.Tools.EventRegister.MMEventStartListening<UIEvents.CutsceneEnd>(this);
+            }
+            public void OnMMEvent(UIEvents.CutsceneStart e) => _start();
+            public void OnMMEvent(UIEvents.CutsceneEnd e) => _end();
+            public void Stop()
+            {
+                MoreMountains.Tools.EventRegister.MMEventStopListening<UIEvents.CutsceneStart>(this);
+                MoreMountains.Tools.EventRegister.MMEventStopListening<UIEvents.CutsceneEnd>(this);
+            }
+        }
 
         static void Walk(Func<bool> until, int frames = 600)
         {
