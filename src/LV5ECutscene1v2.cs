@@ -405,6 +405,7 @@ namespace SelveRa.EvbeLia
             base.ResetElement();
             if (_cutsceneCoroutine != null) {
                 StopCoroutine(_cutsceneCoroutine);
+                _cutsceneCoroutine = null;
             }
             // The running coroutine is stopped and the animator is sent to its stopped state.
             // Changes already made to cameras, character mode and cursor are not undone here.

@@ -1364,11 +1364,11 @@ namespace SelveRa.EvbeLia
             CharacterInputController input = _seven.gameObject.GetComponent<CharacterInputController>();
             Vector3 startingPosition = _seven.transform.position;
 
-            // Waits until Seven is neither using equipment nor in Ready or Normal mode before
+            // Waits until Seven is free (not using equipment, in Ready or Normal mode) before
             // forcing Script mode.
             while (_seven.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.UsingEquipment ||
-                _seven.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Ready ||
-                _seven.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal)
+                (_seven.CharacterMode.CurrentState != CharacterStatus.CharacterModes.Ready &&
+                _seven.CharacterMode.CurrentState != CharacterStatus.CharacterModes.Normal))
             {
                 yield return null;
             }
