@@ -4,6 +4,7 @@ using System.Reflection;
 using MoreMountains.Tools;
 using UnityEngine.InputSystem;
 using UnityEngine;
+using UnityEngine.Experimental.Rendering.Universal;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -135,6 +136,71 @@ namespace SelveRa.EvbeLia.Tests
             Assert.False(Logged("Exception"));
         }
 
+        [Fact]
+        public void TremorsShakeTheLevel2HCorridorAsSevenWalksThroughIt()
+        {
+            Collider2D walk1 = null, walk2 = null, walk3 = null;
+            Light2D hotspot = null;
+            SpriteRenderer column = null;
+            Animator lamp = null, fall = null, crumble = null;
+            LV2HCutscene3_FallingColumn falling = null;
+            LV2HCutscene4_ImpulseGenerator generator = null;
+            LayerMask seven = 1 << GameLayersAndTags.L_PLAYABLE_CHARACTER;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(20f, -0.5f), new Vector2(60f, 1f));
+                hotspot = new GameObject("Hotspot").AddComponent<Light2D>();
+                column = new GameObject("Column").AddComponent<SpriteRenderer>();
+                Scene<LV2HCutscene1>(new Vector3(2f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", seven), ("_forceWalkCollider", walk1 = ForceWalk(3f)),
+                    ("_hotspotLights", new List<Light2D> { hotspot }));
+                lamp = new GameObject("Lamp").AddComponent<Animator>();
+                Scene<LV2HCutscene2>(new Vector3(6f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", seven), ("_forceWalkCollider", walk2 = ForceWalk(7f)),
+                    ("_lampAnimator", lamp), ("_columnSprites", new List<SpriteRenderer> { column }));
+                // The falling column: its animator calls the landing impulse by an animation event.
+                falling = Scene<LV2HCutscene3_FallingColumn>(new Vector3(12f, 3f, 0f), null);
+                falling.gameObject.AddComponent<Cinemachine.CinemachineImpulseSource>();
+                fall = falling.gameObject.AddComponent<Animator>();
+                Scene<LV2HCutscene3>(new Vector3(10f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", seven), ("_forceWalkCollider", walk3 = ForceWalk(11f)),
+                    ("_columnFallingAnimator", fall));
+                // The shaking hall: its generator, and a step that strengthens and quickens it.
+                generator = Scene<LV2HCutscene4_ImpulseGenerator>(new Vector3(18f, 4f, 0f), null);
+                Scene<LV2HCutscene4>(new Vector3(18.5f, 1f, 0f), new Vector2(3f, 2f), ("_activationMask", seven), ("_ImpulseGenerator", generator));
+                Scene<LV2HCutscene4_ImpulseIncreaser>(new Vector3(19f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", seven),
+                    ("_newStrength", 3f), ("_newTimeBetweenImpulses", 0.5f));
+                generator.TimeBetweenImpulses = 6f;
+                crumble = new GameObject("Crumble").AddComponent<Animator>();
+                Scene<LV2HCutscene5>(new Vector3(21.5f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", seven), ("_crumbleAnimator", crumble));
+            });
+            var impulses = Cinemachine.CinemachineImpulseManager.Instance.m_GeneratedEvents;
+
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => walk1.enabled, 300);
+            RunUntil(() => !walk1.enabled, 70);
+            RunUntil(() => walk2.enabled, 300);
+            Assert.True(lamp.GetBool("Trigger"));
+            RunUntil(() => !walk2.enabled, 130);
+            RunUntil(() => column.color == Color.white, 120);
+            RunUntil(() => walk3.enabled, 300);
+            RunUntil(() => Player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 60);
+            float from = Player.transform.position.x;
+            RunUntil(() => fall.GetBool("Trigger"), 70);
+            int before = impulses.Count;
+            falling.GenerateImpulseOnLanding();
+            Assert.Equal(before + 1, impulses.Count);
+            RunUntil(() => Player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 70);
+            Assert.InRange(Player.transform.position.x - from, 5.7f, 6.2f);
+            RunUntil(() => !walk3.enabled, 70);
+            // The hall shakes every 6 s, then every 0.5 s at strength 3 from the step on, and stops once Seven leaves it.
+            RunUntil(() => generator.ImpulseStrength == 3f, 300);
+            RunUntil(() => crumble.GetBool("Trigger"), 300);
+            Assert.Contains(impulses, e => e.m_AmplitudeGain == 3f);
+            InputSystem.Release("<Keyboard>/d");
+            before = impulses.Count;
+            RunFrames(120);
+            Assert.Equal(before, impulses.Count);
+            Assert.False(Logged("Exception"));
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>Boots, uses the player prefab, starts the level whose first scene the builder fills; runs until the level has started.</summary>
@@ -186,6 +252,19 @@ namespace SelveRa.EvbeLia.Tests
             Finish(go);
             go.SetActive(true);
             return c;
+        }
+
+        /// <summary>A forced-walk zone (a character trigger) the tremors switch on.</summary>
+        static Collider2D ForceWalk(float x)
+        {
+            GameObject go = new GameObject("ForceWalk");
+            go.layer = GameLayersAndTags.L_CHARACTER_TRIGGER;
+            go.tag = GameLayersAndTags.T_FORCE_WALK;
+            go.transform.position = new Vector3(x, 1f, 0f);
+            BoxCollider2D box = go.AddComponent<BoxCollider2D>();
+            box.size = new Vector2(1f, 2f);
+            box.isTrigger = true;
+            return box;
         }
 
         static Transform Point(float x, float y = 0f)
