@@ -165,9 +165,8 @@ namespace SelveRa.EvbeLia.Tests
                 // The shaking hall: its generator, and a step that strengthens and quickens it.
                 generator = Scene<LV2HCutscene4_ImpulseGenerator>(new Vector3(18f, 4f, 0f), null);
                 Scene<LV2HCutscene4>(new Vector3(18.5f, 1f, 0f), new Vector2(3f, 2f), ("_activationMask", seven), ("_ImpulseGenerator", generator));
-                Scene<LV2HCutscene4_ImpulseIncreaser>(new Vector3(19f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", seven),
+                Scene<LV2HCutscene4_ImpulseIncreaser>(new Vector3(18f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", seven),
                     ("_newStrength", 3f), ("_newTimeBetweenImpulses", 0.5f));
-                generator.TimeBetweenImpulses = 6f;
                 crumble = new GameObject("Crumble").AddComponent<Animator>();
                 Scene<LV2HCutscene5>(new Vector3(21.5f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", seven), ("_crumbleAnimator", crumble));
             });
@@ -190,7 +189,7 @@ namespace SelveRa.EvbeLia.Tests
             RunUntil(() => Player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 70);
             Assert.InRange(Player.transform.position.x - from, 5.7f, 6.2f);
             RunUntil(() => !walk3.enabled, 70);
-            // The hall shakes every 6 s, then every 0.5 s at strength 3 from the step on, and stops once Seven leaves it.
+            // The hall shakes every second, then every 0.5 s at strength 3 from the step on, and stops once Seven leaves it.
             RunUntil(() => generator.ImpulseStrength == 3f, 300);
             RunUntil(() => crumble.GetBool("Trigger"), 300);
             Assert.Contains(impulses, e => e.m_AmplitudeGain == 3f);
