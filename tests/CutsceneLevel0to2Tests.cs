@@ -200,6 +200,49 @@ namespace SelveRa.EvbeLia.Tests
             Assert.False(Logged("Exception"));
         }
 
+        [Fact]
+        public void CoreVisionsChainFromTheHeadacheToSevenRisingAndAreSaved()
+        {
+            var chain = new List<ActiveElement>();
+            Collider2D barrier = null;
+            LayerMask seven = 1 << GameLayersAndTags.L_PLAYABLE_CHARACTER;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                // The core pulses while its screen relay is in view; Seven is walked to his headache.
+                chain.Add(Scene<LV2GCutscene0>(new Vector3(2f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", seven),
+                    ("_headachePosition", Point(3f)), ("_screenRelayPosition", Point(1f, 1f)), ("_delayEmptyAnimation", 1f)));
+                // Three visions and Seven's rise, each started by its delay once Seven stands in their zone.
+                var sprite = new GameObject("Reflection").AddComponent<SpriteRenderer>();
+                chain.Add(Scene<LV2GCutscene1>(new Vector3(4f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", seven), ("_delayStart", 0.5f),
+                    ("_duration", 2f), ("_ppChangeSceneDelay", 1.5f), ("_reflectiveObjects", new[] { new LV2GCutscene1.ReflectiveObject { ObjectSprite = sprite, MaxAlpha = 1f } })));
+                chain.Add(Scene<LV2GCutscene2>(new Vector3(4f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", seven), ("_delayStart", 3f),
+                    ("_duration", 2f), ("_ppChangeSceneDelay", 1.5f), ("_reflectiveObjects", new[] { new LV2GCutscene2.ReflectiveObject { ObjectSprite = sprite, MaxAlpha = 1f } })));
+                chain.Add(Scene<LV2GCutscene3>(new Vector3(4f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", seven), ("_delayStart", 5.5f),
+                    ("_duration", 2f), ("_ppChangeSceneDelay", 1.5f), ("_reflectiveObjects", new[] { new LV2GCutscene3.ReflectiveObject { ObjectSprite = sprite, MaxAlpha = 1f } }),
+                    ("_sentinelLights", new[] { new LV2GCutscene3.SentinelLight { ObjectSprite = sprite, MaxAlpha = 1f, FlashDuration = 0.2f, DelayBetweenFlashes = 0.2f, SwitchOnAt = 1f, FlashCurve = AnimationCurve.Linear(0f, 0f, 1f, 1f) } })));
+                chain.Add(Scene<LV2GCutscene4>(new Vector3(4f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", seven), ("_delayStart", 8f),
+                    ("_duration", 2f), ("_ppVolumeGlitchChangeSceneDelay", 1.5f), ("_raiseAnimationDuration", 1f),
+                    ("_corePulses", new[] { new LV2GCutscene4.CorePulse { Sprites = new List<SpriteRenderer> { sprite }, MaxAlpha = 1f, Duration = 0.5f } })));
+                barrier = ForceWalk(5f);
+                chain.Add(Scene<LV2GCutscene5>(new Vector3(7f, 1f, 0f), new Vector2(1f, 2f), ("_forceWalkCollider", barrier)));
+            });
+
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => _starts == 1, 300);
+            RunUntil(() => Player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 300);
+            InputSystem.Release("<Keyboard>/d");
+            RunUntil(() => _ends == 1, 60 * 14);
+            Assert.Equal(CharacterStatus.CharacterModes.Normal, Player.CharacterMode.CurrentState);
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => !barrier.enabled, 300);
+            InputSystem.Release("<Keyboard>/d");
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.All(chain, c => Assert.True(save.ActiveElementsDictionary[c.ElementID]));
+            Assert.False(Logged("Exception"));
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>Boots, uses the player prefab, starts the level whose first scene the builder fills; runs until the level has started.</summary>
