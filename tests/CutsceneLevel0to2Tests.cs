@@ -243,6 +243,75 @@ namespace SelveRa.EvbeLia.Tests
             Assert.False(Logged("Exception"));
         }
 
+        [Fact]
+        public void ElevatorRideShowsThreeArmedEnemiesPassingAndTheSecondFallingIntoTheShaft()
+        {
+            var spawners = new EnemySpawner[3];
+            Light2D sight = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                Prefabs.Ground(new Vector2(-6f, 2.5f), new Vector2(20f, 1f));   // the upper floor, the first enemy's
+                for (int i = 0; i < 3; i++)
+                {
+                    GameObject go = new GameObject("EnemySpawner");
+                    go.SetActive(false);
+                    go.transform.position = new Vector3(3f + 2f * i, i == 0 ? 3f : 0f, 0f);
+                    go.AddComponent<UUID>();
+                    spawners[i] = go.AddComponent<EnemySpawner>();
+                    Set(spawners[i], "_pooledType", PooledTypes.Types.Sentinel);
+                    Set(spawners[i], "_activeFromStart", true);
+                    go.SetActive(true);
+                }
+                // Their guard path (layer AITrigger, tag AI Path).
+                GameObject path = new GameObject("AIPath");
+                path.layer = GameLayersAndTags.L_AI_TRIGGER;
+                path.tag = GameLayersAndTags.T_AI_PATH;
+                path.transform.position = new Vector3(5f, 2f, 0f);
+                path.AddComponent<BoxCollider2D>().size = new Vector2(6f, 6f);
+                path.AddComponent<AIPath>().Nodes = new List<AIPathNode> { new AIPathNode { NodeTransform = Point(5f), NodeTypes = new List<AIPathNodeType.NodeType> { AIPathNodeType.NodeType.Basic } } };
+                // The elevator shaft on the left: a fall that kills.
+                GameObject shaft = new GameObject("DeathFall");
+                shaft.layer = GameLayersAndTags.L_AI_TRIGGER;
+                shaft.tag = GameLayersAndTags.T_DEATH_FALL;
+                shaft.transform.position = new Vector3(-6f, 1f, 0f);
+                shaft.AddComponent<BoxCollider2D>().isTrigger = true;
+                sight = new GameObject("SightLight").AddComponent<Light2D>();
+                LV2ECutsceneElevator elevator = Scene<LV2ECutsceneElevator>(new Vector3(1f, 1f, 0f), new Vector2(1f, 2f),
+                    ("_enemy1", spawners[0]), ("_enemy2", spawners[1]), ("_enemy3", spawners[2]), ("_lightSightEnemy2", sight));
+                sight.transform.SetParent(elevator.transform, false);
+            }, pools: () =>
+            {
+                // Armed sentinels: their equipment mounts the enemy drive gun.
+                GameObject sentinel = EnemyPrefabs.Sentinel();
+                sentinel.AddComponent<EquipmentAbility>().InitialEquipment = EquipmentAbility.InitialEquipmentType.EnemyDrivegun;
+                Finish(sentinel);
+                AIBrain brain = sentinel.GetComponent<AIBrain>();   // no fixed path is assigned on the prefab
+                Object.DestroyImmediate(brain.FixedAIPath.gameObject);
+                brain.FixedAIPath = null;
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, sentinel);
+                EnemyPrefabs.UsePrefab(PooledTypes.Types.EnemyDrivegun, Prefabs.DriveGun());
+            });
+            Character[] enemies = Array.ConvertAll(spawners, s => s.CurrentSpawnedObject.GetComponent<Character>());
+
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => enemies[2].CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 120);
+            InputSystem.Release("<Keyboard>/d");
+            Assert.Equal(1f, sight.intensity);
+            Assert.Equal(enemies[1].GetEquipment().transform, sight.transform.parent);
+            // The first walks out of view, the second backs into the shaft; the third stays.
+            RunUntil(() => enemies[1].CharacterMode.CurrentState == CharacterStatus.CharacterModes.Dead, 300);
+            RunFrames(2);
+            Assert.Equal(0f, sight.intensity);
+            // The first stops once out of view.
+            RunUntil(() => !GeometryUtility.TestPlanesAABB(CameraManager.Instance.StoredCameraInfo.Planes, enemies[0].GetCharacterCollider().bounds), 300);
+            float gone = enemies[0].transform.position.x;
+            RunFrames(30);
+            Assert.Equal(gone, enemies[0].transform.position.x, 1);
+            Assert.Equal(CharacterStatus.CharacterModes.Script, enemies[2].CharacterMode.CurrentState);
+            Assert.False(Logged("Exception"));
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>Boots, uses the player prefab, starts the level whose first scene the builder fills; runs until the level has started.</summary>
