@@ -12,6 +12,10 @@ namespace SelveRa.EvbeLia
 
         private bool _used;
 
+        private void OnEnable() => this.MMEventStartListening<GameEvents.LoadGame>();
+
+        private void OnDisable() => this.MMEventStopListening<GameEvents.LoadGame>();
+
         private void OnTriggerEnter2D(Collider2D other)
         {
             // _used makes the hunters trigger only on the first matching entry until a load resets

@@ -312,6 +312,29 @@ namespace SelveRa.EvbeLia.Tests
             Assert.False(Logged("Exception"));
         }
 
+        [Fact]
+        public void HuntersReactToSevenOnceUntilALoadReArmsTheirZone()
+        {
+            Animator hunter = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                hunter = new GameObject("HunterAnimator").AddComponent<Animator>();
+                Scene<LV2ACutscene1>(new Vector3(1.5f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER)),
+                    ("_hunterAnimators", new List<Animator> { hunter }));
+            });
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => hunter.GetBool("Trigger"), 120);
+            InputSystem.Release("<Keyboard>/d");
+            GameEvents.LoadGame.Trigger(new LevelSave(), "");
+            Assert.False(hunter.GetBool("Trigger"));
+            // Seven goes back out and in: the zone reacts again.
+            Player.transform.position = new Vector3(-3f, 0f, 0f);
+            RunFrames(5);
+            Player.transform.position = new Vector3(1.5f, 0f, 0f);
+            RunUntil(() => hunter.GetBool("Trigger"), 10);
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>Boots, uses the player prefab, starts the level whose first scene the builder fills; runs until the level has started.</summary>
