@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using MoreMountains.Tools;
+using Spine.Unity;
 using UnityEngine.InputSystem;
 using UnityEngine;
 using UnityEngine.Experimental.Rendering.Universal;
@@ -333,6 +334,92 @@ namespace SelveRa.EvbeLia.Tests
             RunFrames(5);
             Player.transform.position = new Vector3(1.5f, 0f, 0f);
             RunUntil(() => hunter.GetBool("Trigger"), 10);
+        }
+
+        [Fact]
+        public void HunterBreaksThePlatformUnderSevenWhoWakesUpBelow()
+        {
+            LV2DCutscene1 breaking = null;
+            EnemySpawner spawner = null;
+            LayerMask sevenMask = 1 << GameLayersAndTags.L_PLAYABLE_CHARACTER, hunterMask = 1 << GameLayersAndTags.L_AI_CHARACTER;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(6f, -0.5f), new Vector2(8f, 1f));
+                Prefabs.Ground(new Vector2(0f, -34f), new Vector2(40f, 1f));
+                // The moving platform Seven stands on, with its shield (off until it closes).
+                GameObject platform = new GameObject("MovingPlatform");
+                Transform floor = Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(4f, 1f)).transform;
+                floor.SetParent(platform.transform, true);
+                Collider2D Shield(float x, float y, float w, float h)
+                {
+                    GameObject part = Prefabs.Ground(new Vector2(x, y), new Vector2(w, h));
+                    part.transform.SetParent(platform.transform, true);
+                    part.GetComponent<Collider2D>().enabled = false;
+                    return part.GetComponent<Collider2D>();
+                }
+                breaking = Scene<LV2DCutscene1>(new Vector3(3f, 1f, 0f), new Vector2(12f, 2f), ("_activationMask", (LayerMask)(sevenMask | hunterMask)),
+                    ("_platform", platform.transform), ("_platformTopCollider", Shield(0f, 2.6f, 4f, 0.2f)),
+                    ("_platformLeftCollider", Shield(-2.1f, 1.25f, 0.2f, 2.5f)), ("_platformRightCollider", Shield(2.1f, 1.25f, 0.2f, 2.5f)),
+                    ("_maxPositionHunter", Point(4f)), ("_rightHunterPositionScript", Point(6f)), ("_rightHunterPosition", Point(3f)));
+                // The hunter patrols towards the platform and passes a motion sensor that starts the cutscene.
+                GameObject sensor = new GameObject("MotionSensor");
+                sensor.SetActive(false);
+                sensor.transform.position = new Vector3(6.5f, 1f, 0f);
+                sensor.AddComponent<BoxCollider2D>().isTrigger = true;
+                sensor.AddComponent<UUID>();
+                sensor.AddComponent<MotionSensorSFX>();
+                Set(sensor.AddComponent<MotionSensor>(), "_activationMask", hunterMask);
+                Set(sensor.GetComponent<MotionSensor>(), "AttachedElements", new List<ActiveElement> { breaking });
+                Finish(sensor);
+                sensor.SetActive(true);
+                GameObject go = new GameObject("HunterSpawner");
+                go.SetActive(false);
+                go.transform.position = new Vector3(8f, 0f, 0f);
+                go.AddComponent<UUID>();
+                spawner = go.AddComponent<EnemySpawner>();
+                Set(spawner, "_pooledType", PooledTypes.Types.Hunter);
+                Set(spawner, "_activeFromStart", true);
+                go.SetActive(true);
+                GameObject path = new GameObject("AIPath");
+                path.layer = GameLayersAndTags.L_AI_TRIGGER;
+                path.tag = GameLayersAndTags.T_AI_PATH;
+                path.transform.position = new Vector3(6f, 1f, 0f);
+                path.AddComponent<BoxCollider2D>().size = new Vector2(6f, 2f);
+                path.AddComponent<AIPath>().Nodes = new List<AIPathNode> { Node(8f), Node(4f) };
+                // Below: Seven, fallen with the platform, faints and wakes up; a human flips him over.
+                var human = new GameObject("Human").AddComponent<SkeletonAnimation>();
+                GameObject camera = new GameObject("SpawnCamera");
+                camera.AddComponent<CameraFixedController>();
+                var fade = new GameObject("FadeToSpawnpoint").AddComponent<FadeToSpawnpointTrigger>();
+                Set(fade, "_destinationTransform", Point(0f, -30f));
+                fade.NewVirtualCamera = camera.GetComponent<Cinemachine.CinemachineVirtualCamera>();
+                GameObject save = new GameObject("SaveTrigger");
+                save.AddComponent<BoxCollider2D>().enabled = false;
+                Scene<LV2DCutscene2>(new Vector3(0f, -28f, 0f), new Vector2(4f, 2f), ("_activationMask", sevenMask), ("_humanSkeleton", human),
+                    ("_flipAnimation", Anim("Flip", 1f)), ("_idleAnimation", Anim("Idle", 1f)), ("_wakingFromFaintingAnimation", Anim("WakingFromFainting", 1.5f)),
+                    ("_trigger", fade), ("_saveTrigger", save.GetComponent<Collider2D>()));
+            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Hunter, EnemyPrefabs.Hunter()));
+            Character hunter = spawner.CurrentSpawnedObject.GetComponent<Character>();
+
+            RunUntil(() => _starts == 1, 600);
+            RunUntil(() => hunter.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 600);
+            RunUntil(() => _ends == 1, 60 * 40);
+            Assert.True(Player.transform.position.y < -25f);   // fallen with the platform to the floor below
+            RunUntil(() => Player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 60);
+            LevelSave levelSave = new LevelSave();
+            GameEvents.SaveGame.Trigger(levelSave, "");
+            Assert.True(levelSave.ActiveElementsDictionary[breaking.ElementID]);
+            Assert.False(Logged("Exception"));
+        }
+
+        static AIPathNode Node(float x) => new AIPathNode { NodeTransform = Point(x), NodeTypes = new List<AIPathNodeType.NodeType> { AIPathNodeType.NodeType.Basic } };
+
+        /// <summary>An animation reference of the skeleton art, with the animation's duration.</summary>
+        static AnimationReferenceAsset Anim(string name, float duration)
+        {
+            var asset = ScriptableObject.CreateInstance<AnimationReferenceAsset>();
+            asset.Animation = new Spine.Animation(name, duration);
+            return asset;
         }
 
         // ------------------------------------------------------------------ builders
