@@ -57,10 +57,15 @@ namespace SelveRa.EvbeLia.Tests
             Set(character, "_activeOnStart", true);
 
             go.AddComponent<WalkAbility>();
-            go.AddComponent<GravityAbility>();
+            GravityAbility gravity = go.AddComponent<GravityAbility>();
+            gravity.AirborneMovement = true;
+            gravity.Friction = true;   // what stops the player once no key is held
+            gravity.FrictionDeceleration = 0.2f;
             go.AddComponent<JumpAbility>();
-            Set(go.AddComponent<LedgeGrabAbility>(), "_collisionMask", (LayerMask)GroundMask);
-            Set(go.AddComponent<HideAbility>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_DARK_ZONE));
+            LedgeGrabAbility ledgeGrab = go.AddComponent<LedgeGrabAbility>();
+            Set(ledgeGrab, "_collisionMask", (LayerMask)GroundMask);
+            Set(ledgeGrab, "_climbOffset", new Vector2(0.8f, 0f));   // a body width onto the ledge
+            Set(go.AddComponent<HideAbility>(), "_collisionMask", (LayerMask)((1 << GameLayersAndTags.L_DARK_ZONE) | (1 << GameLayersAndTags.L_LIGHT_ZONE)));
             // The weapon: off until an attack, hits the victims' DieAbility through OnCollisionEnter2D.
             GameObject weapon = Child(go, "MeleeCollider");
             weapon.tag = GameLayersAndTags.T_CHARACTER_WEAPON;
@@ -68,7 +73,9 @@ namespace SelveRa.EvbeLia.Tests
             weaponBox.offset = new Vector2(0.8f, 1f);
             weaponBox.size = new Vector2(1f, 1f);
             weaponBox.enabled = false;
-            go.AddComponent<MeleeAbility>().MeleeCollider = weaponBox;
+            MeleeAbility melee = go.AddComponent<MeleeAbility>();
+            melee.MeleeCollider = weaponBox;
+            melee.DurationAttack = 0.3f;
             Set(go.AddComponent<InteractionAbility>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_INTERACTIVE));
             Set(go.AddComponent<DieAbility>(), "_collisionMask",
                 (LayerMask)((1 << GameLayersAndTags.L_AI_CHARACTER) | (1 << GameLayersAndTags.L_CONTROLLED_CHARACTER) | (1 << GameLayersAndTags.L_DARK_LIGHT)));
@@ -165,7 +172,7 @@ namespace SelveRa.EvbeLia.Tests
         /// What deserializing the prefab gives the fields left unset (as the host does for the
         /// scene), then a blank placeholder for every asset or part the prefab would reference.
         /// </summary>
-        static void Finish(GameObject root)
+        internal static void Finish(GameObject root)
         {
             var done = new HashSet<Component>();
             while (true)
