@@ -1,20 +1,20 @@
+using System.Collections.Generic;
+using MoreMountains.Tools;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
-using Xunit.Abstractions;
 using Action = SelveRa.EvbeLia.CharacterStatus.CharacterActionStates;
+using Mode = SelveRa.EvbeLia.CharacterStatus.CharacterModes;
 
 namespace SelveRa.EvbeLia.Tests
 {
     /// <summary>
-    /// J15 character locomotion: the player prefab, spawned by the game's own level start on ground
-    /// made of colliders, driven by keys on the stand-in keyboard (VesperInputActions "Player" map).
+    /// J15 locomotion, J16 hide, J17 melee: the player prefab, spawned by the game's own level
+    /// start on ground made of colliders, driven by keys on the stand-in keyboard
+    /// (VesperInputActions "Player" map).
     /// </summary>
-    public class CharacterTests : GameTest
+    public class CharacterTests : PlayerTest
     {
-        readonly ITestOutputHelper _out;
-        public CharacterTests(ITestOutputHelper output) { _out = output; }
-
         // ------------------------------------------------------------------ J15
 
         [Fact]
@@ -151,10 +151,114 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(Action.Walking, player.CharacterActionState.CurrentState);
         }
 
-        // ------------------------------------------------------------------ builders
+        // ------------------------------------------------------------------ J16
+
+        [Fact]
+        public void HidingInADarkZoneSetsTheHiddenTagUntilTheKeyIsLetGo()
+        {
+            var heard = new Heard<GameEvents.CharacterHideStatusChange>();
+            Character player = StartPlayer();
+            Area(new Vector2(0f, 1f), new Vector2(4f, 3f), GameLayersAndTags.L_DARK_ZONE);
+            RunFrames(5);
+            Assert.Contains(heard.Events, e => e.CanHide);
+
+            InputSystem.Press("<Keyboard>/c");
+            RunFrames(5);
+            Assert.True(player.GetComponent<HideAbility>().Hidden);
+            Assert.Equal(Action.Hiding, player.CharacterActionState.CurrentState);
+            Assert.Equal(GameLayersAndTags.T_PLAYER_HIDDEN, player.tag);
+
+            InputSystem.Release("<Keyboard>/c");
+            RunFrames(3);
+            Assert.False(player.GetComponent<HideAbility>().Hidden);
+            Assert.Equal(GameLayersAndTags.T_PLAYER, player.tag);
+            Assert.Equal(Action.Idle, player.CharacterActionState.CurrentState);
+        }
+
+        [Fact]
+        public void HidingOutOfTheDarkUnderALightOrSeenOnCameraKeepsThePlayerTag()
+        {
+            var light = new Heard<GameEvents.SevenUnderLight>();
+            Character player = StartPlayer();
+            InputSystem.Press("<Keyboard>/c");
+            RunFrames(5);
+            Assert.True(player.GetComponent<HideAbility>().Hidden);
+            Assert.Equal(GameLayersAndTags.T_PLAYER, player.tag);   // no dark zone
+
+            Area(new Vector2(0f, 1f), new Vector2(4f, 3f), GameLayersAndTags.L_DARK_ZONE);
+            RunFrames(5);
+            Assert.Equal(GameLayersAndTags.T_PLAYER_HIDDEN, player.tag);
+
+            GameObject lamp = Area(new Vector2(0f, 1f), new Vector2(2f, 3f), GameLayersAndTags.L_LIGHT_ZONE);
+            RunFrames(5);
+            Assert.Contains(light.Events, e => e.IsUnderLight);
+            Assert.Equal(GameLayersAndTags.T_PLAYER, player.tag);
+            lamp.transform.position = new Vector3(10f, 1f, 0f);   // the light moves off
+            RunFrames(5);
+            Assert.Contains(light.Events, e => !e.IsUnderLight);
+            Assert.Equal(GameLayersAndTags.T_PLAYER_HIDDEN, player.tag);
+
+            GameEvents.CharacterObservationEvent.Trigger("sentinel", player.CharacterID, true, null);
+            RunFrames(1);
+            Assert.Equal(GameLayersAndTags.T_PLAYER, player.tag);
+            RunFrames(3);
+            Assert.Equal(GameLayersAndTags.T_PLAYER_HIDDEN, player.tag);
+        }
+
+        // ------------------------------------------------------------------ J17
+
+        [Fact]
+        public void MeleeKillsAnEnemyInReachAndCountsTheKill()
+        {
+            var deaths = new Heard<GameEvents.CharacterDeathEvent>();
+            Boot();
+            Prefabs.UsePlayerPrefab();
+            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            Character near = Enemy(new Vector2(1.2f, 0f));
+            Character far = Enemy(new Vector2(3f, 0f));
+            Character player = Play();
+            Assert.Equal(Mode.Normal, near.CharacterMode.CurrentState);
+            int kills = LevelManager.Instance.TempStats.Kills;
+
+            InputSystem.Press("<Keyboard>/f");
+            RunFrames(2);
+            InputSystem.Release("<Keyboard>/f");
+            Assert.True(player.GetComponent<MeleeAbility>().MeleeCollider.enabled);
+            RunFrames(30);
+
+            Assert.Equal(Mode.Dead, near.CharacterMode.CurrentState);
+            Assert.Equal(DieAbility.DeathType.Melee, near.GetComponent<DieAbility>().LastDeathType);
+            Assert.Contains(deaths.Events, e => e.CharacterUUID == near.CharacterID);
+            Assert.Equal(kills + 1, LevelManager.Instance.TempStats.Kills);
+            Assert.Equal(Mode.Normal, far.CharacterMode.CurrentState);
+            Assert.False(player.GetComponent<MeleeAbility>().MeleeCollider.enabled);
+            Assert.Equal(Action.Idle, player.CharacterActionState.CurrentState);
+        }
+
+        [Fact]
+        public void AnEnemyWeaponKillsThePlayerWithoutCountingAKill()
+        {
+            Boot();
+            Prefabs.UsePlayerPrefab();
+            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            Character enemy = Enemy(new Vector2(1.2f, 0f));
+            Character player = Play();
+            int kills = LevelManager.Instance.TempStats.Kills;
+            BoxCollider2D weapon = enemy.transform.Find("Weapon").GetComponent<BoxCollider2D>();
+            weapon.enabled = true;
+            RunFrames(10);
+            Assert.Equal(Mode.Dead, player.CharacterMode.CurrentState);
+            Assert.Equal(DieAbility.DeathType.Melee, player.GetComponent<DieAbility>().LastDeathType);
+            Assert.Equal(kills, LevelManager.Instance.TempStats.Kills);
+        }
+    }
+
+    /// <summary>Shared builders: the level with the player prefab on ground made of colliders, zones, a minimal enemy.</summary>
+    public abstract class PlayerTest : GameTest
+    {
 
         /// <summary>Boots, lets the level spawn the player prefab on a floor of colliders, and waits until he stands in Normal mode.</summary>
-        Character StartPlayer()
+        protected Character StartPlayer()
         {
             Boot();
             Prefabs.UsePlayerPrefab();
@@ -162,7 +266,7 @@ namespace SelveRa.EvbeLia.Tests
             return Play();
         }
 
-        Character Play()
+        protected Character Play()
         {
             GameManager.Instance.PlayLevel(1);
             RunUntil(() => LevelManager.Instance.PlayerInstance.activeSelf
@@ -172,7 +276,7 @@ namespace SelveRa.EvbeLia.Tests
             return LevelManager.Instance.PlayerInstance.GetComponent<Character>();
         }
 
-        bool JumpAfterRunningOffALedge(int framesAfter)
+        protected bool JumpAfterRunningOffALedge(int framesAfter)
         {
             EngineLoop.Reset();
             Boot();
@@ -192,7 +296,7 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         /// <summary>A ramp of ground rising (angle > 0) or falling from foot over width.</summary>
-        static GameObject Slope(Vector2 foot, float angle, float width)
+        protected static GameObject Slope(Vector2 foot, float angle, float width)
         {
             var go = new GameObject("Slope") { layer = GameLayersAndTags.L_GROUND, isStatic = true };
             go.transform.position = foot;
@@ -204,7 +308,7 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         /// <summary>A character trigger zone (layer CharacterTrigger) with a tag.</summary>
-        static GameObject Zone(Vector2 center, Vector2 size, string tag)
+        protected static GameObject Zone(Vector2 center, Vector2 size, string tag)
         {
             var go = new GameObject(tag) { layer = GameLayersAndTags.L_CHARACTER_TRIGGER, tag = tag };
             go.transform.position = center;
@@ -214,8 +318,62 @@ namespace SelveRa.EvbeLia.Tests
             return go;
         }
 
-        static CharacterPhysicsController Physics(Character c) => c.GetComponent<CharacterPhysicsController>();
-        static float X(Character c) => c.transform.position.x;
-        static float Y(Character c) => c.transform.position.y;
+        protected static CharacterPhysicsController Physics(Character c) => c.GetComponent<CharacterPhysicsController>();
+        protected static float X(Character c) => c.transform.position.x;
+        protected static float Y(Character c) => c.transform.position.y;
+
+        /// <summary>
+        /// A minimal enemy (an AI-layer Sentinel Character) standing at a point, as a level holds it:
+        /// grounded physics, gravity, a DieAbility killed by the player's weapon, and a weapon of its
+        /// own ("Weapon", off).
+        /// </summary>
+        protected static Character Enemy(Vector2 at)
+        {
+            var go = new GameObject("Enemy");
+            go.SetActive(false);
+            go.layer = GameLayersAndTags.L_AI_CHARACTER;
+            go.tag = GameLayersAndTags.T_AI_ENEMY_FACTION;
+            go.transform.position = at;
+            BoxCollider2D box = go.AddComponent<BoxCollider2D>();
+            box.size = new Vector2(0.8f, 2f);
+            box.offset = new Vector2(0f, 1f);
+            go.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            go.AddComponent<UUID>();
+            go.AddComponent<CharacterInputController>();
+            Host.MasterScene.Set(go.AddComponent<GroundedCharacterPhysicsController>(), "CollisionMask", (LayerMask)(1 << GameLayersAndTags.L_GROUND));
+            go.AddComponent<CharacterAnimationController>();
+            go.AddComponent<CharacterSFXController>();
+            Character character = go.AddComponent<Character>();   // brings its visual effects
+            Host.MasterScene.Set(character, "_characterType", CharacterStatus.CharacterTypes.Sentinel);
+            Host.MasterScene.Set(character, "_activeOnStart", true);
+            go.AddComponent<GravityAbility>();
+            Host.MasterScene.Set(go.AddComponent<DieAbility>(), "_collisionMask",
+                (LayerMask)((1 << GameLayersAndTags.L_PLAYABLE_CHARACTER) | (1 << GameLayersAndTags.L_CONTROLLED_CHARACTER)));
+            var weapon = new GameObject("Weapon") { layer = go.layer, tag = GameLayersAndTags.T_CHARACTER_WEAPON };
+            weapon.transform.SetParent(go.transform, false);
+            BoxCollider2D weaponBox = weapon.AddComponent<BoxCollider2D>();
+            weaponBox.offset = new Vector2(-0.8f, 1f);
+            weaponBox.enabled = false;
+            Prefabs.Finish(go);
+            go.SetActive(true);
+            return character;
+        }
+
+        /// <summary>A non-trigger area on a layer (dark zone, light zone...), as the hide ability meets them.</summary>
+        protected static GameObject Area(Vector2 center, Vector2 size, int layer)
+        {
+            var go = new GameObject("Area" + layer) { layer = layer };
+            go.transform.position = center;
+            go.AddComponent<BoxCollider2D>().size = size;
+            return go;
+        }
+
+        /// <summary>Records the events of a type raised while the test runs.</summary>
+        protected sealed class Heard<T> : MMEventListener<T> where T : struct
+        {
+            public readonly List<T> Events = new List<T>();
+            public Heard() { this.MMEventStartListening<T>(); }
+            public void OnMMEvent(T e) => Events.Add(e);
+        }
     }
 }
