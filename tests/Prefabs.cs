@@ -50,7 +50,10 @@ namespace SelveRa.EvbeLia.Tests
             Set(go.AddComponent<GroundedCharacterPhysicsController>(), "CollisionMask", (LayerMask)GroundMask);
             go.AddComponent<MainCharacterSFXController>();
             // Brings the EquipmentAbility it requires, and that the Character with its visual effects.
-            Set(go.AddComponent<MainCharacterAnimationControllerV2>(), "_skeletonAnimation", skeletonAnimation);
+            MainCharacterAnimationControllerV2 animation = go.AddComponent<MainCharacterAnimationControllerV2>();
+            Set(animation, "_skeletonAnimation", skeletonAnimation);
+            // The lever pulls it picks from (a list of clips, which Finish leaves empty).
+            Set(animation, "_interactWithLever", new List<AnimationReferenceAsset> { (AnimationReferenceAsset)Placeholder(go, "interactWithLever", typeof(AnimationReferenceAsset)) });
 
             Character character = go.GetComponent<Character>();
             Set(character, "_characterType", CharacterStatus.CharacterTypes.Seven);
