@@ -151,6 +151,65 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(Action.Walking, player.CharacterActionState.CurrentState);
         }
 
+        [Fact]
+        public void AKeyboardDrivenDroneFliesWhereTheKeysPointAndBouncesOffAWall()
+        {
+            Boot();
+            Prefabs.UsePlayerPrefab();
+            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            Prefabs.Ground(new Vector2(-6f, 5f), new Vector2(1f, 6f));   // a wall right of the drone
+            GameObject body = Body("Drone", new Vector2(-10f, 4f), GameLayersAndTags.L_CONTROLLED_CHARACTER, CharacterStatus.CharacterTypes.Drone, InputStatus.InputType.Keyboard, true);
+            Host.MasterScene.Set(body.AddComponent<FlyAbility>(), "_flySpeed", 3f);
+            Character drone = Finish(body);
+            Play();
+            Assert.Equal(Mode.Normal, drone.CharacterMode.CurrentState);
+
+            InputSystem.Press("<Keyboard>/w");
+            RunFrames(30);
+            Assert.Equal(Action.Flying, drone.CharacterActionState.CurrentState);
+            Assert.True(Y(drone) > 5f, "y = " + Y(drone));
+            InputSystem.Release("<Keyboard>/w");
+            RunFrames(40);
+            Assert.Equal(Action.Idle, drone.CharacterActionState.CurrentState);
+
+            InputSystem.Press("<Keyboard>/d");
+            bool bounced = false;
+            for (int i = 0; i < 90; i++)
+            {
+                RunFrames(1);
+                bounced |= Physics(drone).CollisionInformation.Bounced && Physics(drone).Velocity.x < 0f;
+                Assert.True(X(drone) < -6.5f - 0.39f, "x = " + X(drone));
+            }
+            Assert.True(bounced);
+        }
+
+        [Fact]
+        public void ALongJumpLeapsAFixedVectorTheWayTheCharacterFaces()
+        {
+            Boot();
+            Prefabs.UsePlayerPrefab();
+            Prefabs.Ground(new Vector2(-20f, -0.5f), new Vector2(80f, 1f));
+            GameObject body = Body("Hunter", new Vector2(-10f, 0f), GameLayersAndTags.L_CONTROLLED_CHARACTER, CharacterStatus.CharacterTypes.Hunter, InputStatus.InputType.Keyboard, false);
+            body.AddComponent<WalkAbility>();
+            body.AddComponent<GravityAbility>();
+            body.AddComponent<LongJumpAbility>();
+            Character hunter = Finish(body);
+            Play();
+            RunFrames(30);   // the time between jumps since the level start
+
+            InputSystem.Press("<Keyboard>/a");
+            RunFrames(10);
+            InputSystem.Release("<Keyboard>/a");
+            float startX = X(hunter);
+            InputSystem.Press("<Keyboard>/space");
+            RunFrames(3);
+            InputSystem.Release("<Keyboard>/space");
+            Assert.Equal(Action.Jumping, hunter.CharacterActionState.CurrentState);
+            Assert.Equal(-20f, Physics(hunter).Velocity.x, 1);
+            RunUntil(() => Physics(hunter).CollisionInformation.Below, 120);
+            Assert.True(X(hunter) < startX - 10f, "x = " + X(hunter));
+        }
+
         // ------------------------------------------------------------------ J16
 
         [Fact]
@@ -329,23 +388,8 @@ namespace SelveRa.EvbeLia.Tests
         /// </summary>
         protected static Character Enemy(Vector2 at)
         {
-            var go = new GameObject("Enemy");
-            go.SetActive(false);
-            go.layer = GameLayersAndTags.L_AI_CHARACTER;
+            GameObject go = Body("Enemy", at, GameLayersAndTags.L_AI_CHARACTER, CharacterStatus.CharacterTypes.Sentinel, null, false);
             go.tag = GameLayersAndTags.T_AI_ENEMY_FACTION;
-            go.transform.position = at;
-            BoxCollider2D box = go.AddComponent<BoxCollider2D>();
-            box.size = new Vector2(0.8f, 2f);
-            box.offset = new Vector2(0f, 1f);
-            go.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
-            go.AddComponent<UUID>();
-            go.AddComponent<CharacterInputController>();
-            Host.MasterScene.Set(go.AddComponent<GroundedCharacterPhysicsController>(), "CollisionMask", (LayerMask)(1 << GameLayersAndTags.L_GROUND));
-            go.AddComponent<CharacterAnimationController>();
-            go.AddComponent<CharacterSFXController>();
-            Character character = go.AddComponent<Character>();   // brings its visual effects
-            Host.MasterScene.Set(character, "_characterType", CharacterStatus.CharacterTypes.Sentinel);
-            Host.MasterScene.Set(character, "_activeOnStart", true);
             go.AddComponent<GravityAbility>();
             Host.MasterScene.Set(go.AddComponent<DieAbility>(), "_collisionMask",
                 (LayerMask)((1 << GameLayersAndTags.L_PLAYABLE_CHARACTER) | (1 << GameLayersAndTags.L_CONTROLLED_CHARACTER)));
@@ -354,9 +398,42 @@ namespace SelveRa.EvbeLia.Tests
             BoxCollider2D weaponBox = weapon.AddComponent<BoxCollider2D>();
             weaponBox.offset = new Vector2(-0.8f, 1f);
             weaponBox.enabled = false;
-            Prefabs.Finish(go);
-            go.SetActive(true);
-            return character;
+            return Finish(go);
+        }
+
+        /// <summary>
+        /// The body of a character other than the player (inactive until Finish): collider, kinematic
+        /// body, input (none, or the keyboard as when the player drives it), grounded or flying
+        /// physics, plain animation, effects and sound parts, and the Character.
+        /// </summary>
+        protected static GameObject Body(string name, Vector2 at, int layer, CharacterStatus.CharacterTypes type, InputStatus.InputType? input, bool flying)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            go.layer = layer;
+            go.transform.position = at;
+            BoxCollider2D box = go.AddComponent<BoxCollider2D>();
+            box.size = new Vector2(0.8f, flying ? 0.8f : 2f);
+            box.offset = new Vector2(0f, flying ? 0f : 1f);
+            go.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            go.AddComponent<UUID>();
+            if (input == null) go.AddComponent<CharacterInputController>();
+            else go.AddComponent<UniversalCharacterInputController>().InitialCharacterInputType = input.Value;
+            CharacterPhysicsController physics = flying ? go.AddComponent<FlyingCharacterPhysicsController>() : go.AddComponent<GroundedCharacterPhysicsController>();
+            Host.MasterScene.Set(physics, "CollisionMask", (LayerMask)(1 << GameLayersAndTags.L_GROUND));
+            go.AddComponent<CharacterAnimationController>();
+            go.AddComponent<CharacterSFXController>();
+            Character character = go.AddComponent<Character>();   // brings its visual effects
+            Host.MasterScene.Set(character, "_characterType", type);
+            Host.MasterScene.Set(character, "_activeOnStart", true);
+            return go;
+        }
+
+        protected static Character Finish(GameObject body)
+        {
+            Prefabs.Finish(body);
+            body.SetActive(true);
+            return body.GetComponent<Character>();
         }
 
         /// <summary>A non-trigger area on a layer (dark zone, light zone...), as the hide ability meets them.</summary>
