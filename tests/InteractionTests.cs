@@ -119,6 +119,42 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(door.Active);
         }
 
+        [Fact]
+        public void APoweredTeleportCarriesThePlayerToItsDestinationAndAnUnpoweredOneDoesNot()
+        {
+            Boot();
+            Prefabs.UsePlayerPrefab();
+            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            Teleport dead = Element<Teleport>(new Vector2(-0.6f, 1f), false);
+            Teleport live = Element<Teleport>(new Vector2(4f, 1f), false);
+            live.GetComponent<TeleportActiveWrapper>().ActiveOnStart = true;   // powered from the start
+            live.transform.Find("destination").position = new Vector3(12f, 0f, 0f);
+            dead.transform.Find("destination").position = new Vector3(-12f, 0f, 0f);
+            Character player = Play();
+            Assert.True(live.Powered);
+            Assert.False(dead.Powered);
+
+            InputSystem.Press("<Keyboard>/e");
+            RunFrames(3);
+            InputSystem.Release("<Keyboard>/e");
+            RunFrames(30);
+            Assert.Equal(Mode.Normal, player.CharacterMode.CurrentState);
+            Assert.False(dead.Teleporting);
+
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => X(player) > 3.8f, 600);
+            InputSystem.Release("<Keyboard>/d");
+            RunFrames(40);
+            InputSystem.Press("<Keyboard>/e");
+            RunFrames(3);
+            InputSystem.Release("<Keyboard>/e");
+            Assert.True(live.Teleporting);
+            RunUntil(() => !live.Teleporting, 600);
+            RunFrames(5);
+            Assert.Equal(12f, X(player), 1);
+            Assert.Equal(Mode.Normal, player.CharacterMode.CurrentState);
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>A level element on the Interactive layer, as the scene holds it, switching the given elements.</summary>
@@ -134,6 +170,14 @@ namespace SelveRa.EvbeLia.Tests
             if (typeof(T) == typeof(InteractiveSwitch)) go.AddComponent<SpriteRenderer>();
             T element = go.AddComponent<T>();
             Host.MasterScene.Set(element, "AttachedElements", new List<ActiveElement>(attached));
+            if (element is Teleport)
+            {
+                // The scene's destination camera, which a camera controller drives.
+                var camera = new GameObject("destinationCamera");
+                camera.transform.SetParent(go.transform, false);
+                Host.MasterScene.Set(element, "_destinationCamera", camera.AddComponent<Cinemachine.CinemachineVirtualCamera>());
+                camera.AddComponent<CameraBaseController>();
+            }
             if (typeof(T) != typeof(Activator)) Prefabs.Finish(go);   // a plain lever has no effects
             go.SetActive(true);
             return element;
