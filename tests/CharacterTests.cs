@@ -152,6 +152,35 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void ACurveWalkZoneSetsTheSpeedByTheCurveOverItsAnimation()
+        {
+            Character player = StartPlayer();
+            GameObject zone = Zone(new Vector2(3f, 1f), new Vector2(6f, 2f), GameLayersAndTags.T_CHARACTER_OVERRIDE_TRIGGER);
+            CharacterOverrideTrigger sneak = zone.AddComponent<CharacterOverrideTrigger>();
+            sneak.CurveWalk = true;
+            sneak.CurveBasedWalkSpeed = 2f;
+            sneak.CurveBasedWalkCurve = new AnimationCurve(new Keyframe(0f, 0.2f), new Keyframe(0.5f, 1f), new Keyframe(1f, 0.2f));
+            sneak.CurveBasedWalkStartCurve = sneak.CurveBasedWalkCurve;
+            sneak.CurveBasedWalkAnimation = Clip(FMODEventsAndParameters.SE_M_SNEAKY_WALK);
+            sneak.CurveBasedWalkIdleAnimation = Clip(FMODEventsAndParameters.SE_M_SNEAKY_WALK_IDLE);
+            RunFrames(5);
+
+            InputSystem.Press("<Keyboard>/d");
+            float fastest = 0f, slowest = float.MaxValue;
+            for (int i = 0; i < 120; i++)
+            {
+                RunFrames(1);
+                if (i < 30) continue;
+                fastest = Mathf.Max(fastest, Physics(player).Velocity.x);
+                slowest = Mathf.Min(slowest, Physics(player).Velocity.x);
+            }
+            Assert.Equal(Action.Walking, player.CharacterActionState.CurrentState);
+            Assert.True(fastest > 0.7f && fastest <= 1f, "fastest " + fastest);   // half the zone's speed at the curve's top
+            Assert.True(slowest < 0.3f, "slowest " + slowest);
+            Assert.True(X(player) > 0.5f, "x = " + X(player));
+        }
+
+        [Fact]
         public void AKeyboardDrivenDroneFliesWhereTheKeysPointAndBouncesOffAWall()
         {
             Boot();
@@ -375,6 +404,14 @@ namespace SelveRa.EvbeLia.Tests
             box.size = size;
             box.isTrigger = true;
             return go;
+        }
+
+        /// <summary>A blank Spine clip asset of a name.</summary>
+        protected static Spine.Unity.AnimationReferenceAsset Clip(string name)
+        {
+            var clip = ScriptableObject.CreateInstance<Spine.Unity.AnimationReferenceAsset>();
+            clip.name = name;
+            return clip;
         }
 
         protected static CharacterPhysicsController Physics(Character c) => c.GetComponent<CharacterPhysicsController>();
