@@ -181,6 +181,35 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void LandingOnMetalGroundPlaysTheMetalLandingSound()
+        {
+            Boot();
+            GameObject prefab = Prefabs.UsePlayerPrefab();
+            Host.MasterScene.Set(prefab.GetComponent<MainCharacterAnimationControllerV2>(), "_landNoGun", Clip(FMODEventsAndParameters.SE_M_NOGUN_LANDING));
+            MainCharacterSFXController sfx = prefab.GetComponent<MainCharacterSFXController>();
+            sfx._landGround = "event:/land/ground";
+            sfx._landMetal = "event:/land/metal";
+            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            GameObject metal = Zone(new Vector2(5f, 1f), new Vector2(4f, 2f), "Untagged");
+            GroundChangeTrigger trigger = metal.AddComponent<GroundChangeTrigger>();
+            Host.MasterScene.Set(trigger, "_newTipe", GroundChangeTrigger.GroundType.Metal);
+            Host.MasterScene.Set(trigger, "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            Character player = Play();
+            player.transform.position = new Vector3(5f, 0f, 0f);
+            RunFrames(40);
+
+            InputSystem.Press("<Keyboard>/space");
+            RunFrames(5);
+            InputSystem.Release("<Keyboard>/space");
+            RunUntil(() => Playing("event:/land/metal"), 120);
+            Assert.False(Playing("event:/land/ground"));
+        }
+
+        static bool Playing(string path) => FMODUnity.RuntimeManager.CreatedInstances.Exists(i =>
+            i.getDescription(out var d) == FMOD.RESULT.OK && d.getPath(out string p) == FMOD.RESULT.OK && p == path
+            && i.getPlaybackState(out var state) == FMOD.RESULT.OK && state == FMOD.Studio.PLAYBACK_STATE.PLAYING);
+
+        [Fact]
         public void AKeyboardDrivenDroneFliesWhereTheKeysPointAndBouncesOffAWall()
         {
             Boot();
