@@ -118,8 +118,8 @@ namespace SelveRa.EvbeLia
             if (_character.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Jumping ||
                 _character.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Falling)
             {
-                // Only Falling with coyote time left can reach the jump; Jumping, or Falling once
-                // the timer has run out, exits before the velocity is written back.
+                // Only Falling with coyote time left can reach the jump; Jumping goes on only to
+                // the early-release cut below, and Falling once the timer has run out exits.
                 if (_character.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Falling &&
                     _coyoteJumpTimer > 0f)
                 {
@@ -136,7 +136,7 @@ namespace SelveRa.EvbeLia
                         return;
                     }
                 }
-                else
+                else if (_character.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Falling)
                 {
                     return;
                 }

@@ -31,11 +31,11 @@ namespace SelveRa.EvbeLia.Tests
 
             InputSystem.Press("<Keyboard>/space");
             RunFrames(6);
-            InputSystem.Release("<Keyboard>/space");
             Assert.Equal(Action.Jumping, player.CharacterActionState.CurrentState);
             float top = 0f;
             for (int i = 0; i < 30; i++) { RunFrames(1); top = Mathf.Max(top, Y(player)); }
-            Assert.True(top > 0.6f, "apex " + top);
+            InputSystem.Release("<Keyboard>/space");
+            Assert.True(top > 0.8f, "apex " + top);
 
             RunUntil(() => Physics(player).CollisionInformation.Below, 60);
             RunFrames(5);
@@ -97,6 +97,28 @@ namespace SelveRa.EvbeLia.Tests
         {
             Assert.True(JumpAfterRunningOffALedge(3), "a jump 3 frames after the ledge");
             Assert.False(JumpAfterRunningOffALedge(15), "a jump 15 frames after the ledge");
+        }
+
+        [Fact]
+        public void LettingGoOfJumpEarlyCutsTheJumpAndAJumpWaitsTheTimeBetweenJumpsAfterLanding()
+        {
+            Character player = StartPlayer();
+            RunFrames(30);   // the time between jumps since the level start
+            InputSystem.Press("<Keyboard>/space");
+            RunFrames(3);
+            InputSystem.Release("<Keyboard>/space");
+            float top = 0f;
+            for (int i = 0; i < 30; i++) { RunFrames(1); top = Mathf.Max(top, Y(player)); }
+            Assert.True(top < 0.6f, "short jump apex " + top);
+
+            RunUntil(() => Physics(player).CollisionInformation.Below, 60);
+            InputSystem.Press("<Keyboard>/space");   // held from the landing on
+            RunFrames(20);
+            Assert.Equal(0f, Y(player), 3);
+            RunUntil(() => player.CharacterActionState.CurrentState == Action.Jumping, 30);
+            top = 0f;
+            for (int i = 0; i < 40; i++) { RunFrames(1); top = Mathf.Max(top, Y(player)); }
+            Assert.True(top > 0.8f, "held jump apex " + top);
         }
 
         [Fact]
