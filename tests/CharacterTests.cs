@@ -122,6 +122,20 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void AFallOfMoreThanThreeSecondsHoldsThePlayerStillUntilTheHardLandingEnds()
+        {
+            Character player = StartPlayer();
+            player.transform.position = new Vector3(0f, 70f, 0f);
+            RunUntil(() => player.CharacterActionState.CurrentState == Action.Falling, 10);
+            RunUntil(() => Physics(player).CollisionInformation.Below, 400);
+            InputSystem.Press("<Keyboard>/d");
+            RunFrames(30);
+            Assert.Equal(Action.Falling, player.CharacterActionState.CurrentState);
+            Assert.Equal(0f, X(player), 3);
+            RunUntil(() => player.CharacterActionState.CurrentState == Action.Running, 60);
+        }
+
+        [Fact]
         public void PlayerGrabsALedgeWhileFallingAndClimbsOntoIt()
         {
             Character player = StartPlayer();
