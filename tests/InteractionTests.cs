@@ -30,6 +30,10 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(lever.Active);
             Assert.True(door.Active);
             Assert.Equal(0.6f, X(player), 1);   // walked to the lever
+
+            GameManager.Instance.CreateDynamicLevelSave("", "");   // what a checkpoint saves
+            Assert.True(GameManager.Instance.DynamicLevelSave.InteractiveElementsDictionary[lever.ElementID]);
+            Assert.True(GameManager.Instance.DynamicLevelSave.ActiveElementsDictionary[door.ElementID]);
         }
 
         [Fact]
