@@ -309,7 +309,7 @@ namespace SelveRa.EvbeLia.Tests
         [Fact]
         public void HidingInADarkZoneSetsTheHiddenTagUntilTheKeyIsLetGo()
         {
-            var heard = new Heard<GameEvents.CharacterHideStatusChange>();
+            using var heard = new Heard<GameEvents.CharacterHideStatusChange>();
             Character player = StartPlayer();
             Area(new Vector2(0f, 1f), new Vector2(4f, 3f), GameLayersAndTags.L_DARK_ZONE);
             RunFrames(5);
@@ -331,7 +331,7 @@ namespace SelveRa.EvbeLia.Tests
         [Fact]
         public void HidingOutOfTheDarkUnderALightOrSeenOnCameraKeepsThePlayerTag()
         {
-            var light = new Heard<GameEvents.SevenUnderLight>();
+            using var light = new Heard<GameEvents.SevenUnderLight>();
             Character player = StartPlayer();
             InputSystem.Press("<Keyboard>/c");
             RunFrames(5);
@@ -363,7 +363,7 @@ namespace SelveRa.EvbeLia.Tests
         [Fact]
         public void MeleeKillsAnEnemyInReachAndCountsTheKill()
         {
-            var deaths = new Heard<GameEvents.CharacterDeathEvent>();
+            using var deaths = new Heard<GameEvents.CharacterDeathEvent>();
             Boot();
             Prefabs.UsePlayerPrefab();
             Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
@@ -547,12 +547,13 @@ namespace SelveRa.EvbeLia.Tests
             return go;
         }
 
-        /// <summary>Records the events of a type raised while the test runs.</summary>
-        protected sealed class Heard<T> : MMEventListener<T> where T : struct
+        /// <summary>Records the events of a type raised until disposed.</summary>
+        protected sealed class Heard<T> : MMEventListener<T>, System.IDisposable where T : struct
         {
             public readonly List<T> Events = new List<T>();
             public Heard() { this.MMEventStartListening<T>(); }
             public void OnMMEvent(T e) => Events.Add(e);
+            public void Dispose() => this.MMEventStopListening<T>();
         }
     }
 }
