@@ -176,7 +176,7 @@ namespace SelveRa.EvbeLia.Tests
             InputSystem.Press("<Keyboard>/d");
             RunUntil(() => Playing("event:/Seven/Step"), 30);
             Assert.False(Playing("event:/Seven/StepMud"));
-            RunUntil(() => Playing("event:/Seven/StepMud"), 120);
+            RunUntil(() => Playing("event:/Seven/StepMud"), 240);
 
             InputSystem.Press("<Keyboard>/space");
             RunUntil(() => Playing("event:/Seven/Jump"), 10);

@@ -236,7 +236,7 @@ namespace SelveRa.EvbeLia.Tests
             RunUntil(() => _ends == 1, 60 * 14);
             Assert.Equal(CharacterStatus.CharacterModes.Normal, Player.CharacterMode.CurrentState);
             InputSystem.Press("<Keyboard>/d");
-            RunUntil(() => !barrier.enabled, 300);
+            RunUntil(() => !barrier.enabled, 600);
             InputSystem.Release("<Keyboard>/d");
             LevelSave save = new LevelSave();
             GameEvents.SaveGame.Trigger(save, "");

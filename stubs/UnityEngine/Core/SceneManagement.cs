@@ -122,6 +122,7 @@ namespace UnityEngine.SceneManagement
             s_Scenes.Clear();
             s_Known.Clear();
             s_Ops.Clear();
+            s_Builders.Clear();
             s_Building = 0;
             SceneData first = NewScene("Untitled");
             first.IsLoaded = true;

@@ -7,6 +7,9 @@ namespace UnityEngine
     {
         private static System.Random _rng = new System.Random(0);
 
+        // A new engine world starts from the same seed.
+        static Random() { EngineLoop.OnReset += () => InitState(0); }
+
         public struct State { public int seed; public int draws; }
         private static int _seed;
         private static int _draws;
