@@ -29,5 +29,25 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(0f, player.transform.position.y, 2);
             Assert.True(player.GetComponent<CharacterPhysicsController>().CollisionInformation.Below);
         }
+
+        [Fact]
+        public void PlayerComesToRestWhenMoveRightIsLetGo()
+        {
+            Boot();
+            Prefabs.UsePlayerPrefab();
+            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(60f, 1f));
+            GameManager.Instance.PlayLevel(1);
+            RunUntil(() => LevelManager.Instance.PlayerInstance.activeSelf
+                && LevelManager.Instance.PlayerInstance.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
+            Character player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            InputSystem.Press("<Keyboard>/d");
+            RunFrames(30);
+            InputSystem.Release("<Keyboard>/d");
+            // No input: the walk keeps the speed and the ground friction takes it away.
+            RunUntil(() => player.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Idle, 900);
+            float x = player.transform.position.x;
+            RunFrames(30);
+            Assert.Equal(x, player.transform.position.x);
+        }
     }
 }

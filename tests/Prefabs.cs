@@ -57,7 +57,7 @@ namespace SelveRa.EvbeLia.Tests
             Set(character, "_activeOnStart", true);
 
             go.AddComponent<WalkAbility>();
-            go.AddComponent<GravityAbility>();
+            go.AddComponent<GravityAbility>().Friction = true;   // ground friction stops him when the input lets go
             go.AddComponent<JumpAbility>();
             Set(go.AddComponent<LedgeGrabAbility>(), "_collisionMask", (LayerMask)GroundMask);
             Set(go.AddComponent<HideAbility>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_DARK_ZONE));
