@@ -223,6 +223,41 @@ namespace SelveRa.EvbeLia.Tests
             Assert.All(path.path, node => Assert.Equal(EnemyPrefabs.DroneGraph, node.Graph.name));
         }
 
+        [Fact]
+        public void ArmedHunterTakesOverThePlayerWhoSelfDestructsAfterIdling()
+        {
+            AIBrain hunter = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject prefab = EnemyPrefabs.Hunter();
+                Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
+                // Its enemy drive gun, mounted at arm height; its eyes aim it.
+                GameObject mount = new GameObject("Equipment");
+                mount.transform.SetParent(prefab.transform, false);
+                mount.transform.localPosition = new Vector3(0.3f, 1.2f, 0f);
+                EquipmentAbility equipment = prefab.AddComponent<EquipmentAbility>();
+                equipment.InitialEquipment = EquipmentAbility.InitialEquipmentType.EnemyDrivegun;
+                equipment.EquipmentTransform = mount.transform;
+                Set(prefab.GetComponent<AIEnemyRaySensorV2>(), "_drivegunTransform", mount.transform);
+                prefab.GetComponent<AIBrain>().MaxDistanceDriveGun = 8f;
+                hunter = Place(prefab, new Vector3(-6f, 0f, 0f)).GetComponent<AIBrain>();
+            }, pools: () =>
+            {
+                Set(EnemyPrefabs.UsePrefab(PooledTypes.Types.EnemyDrivegun, Prefabs.DriveGun()).GetComponent<DriveGunEquipment>(), "_bulletsOnStart", 1);
+                typeof(DriveGunTests).GetMethod("UseLightBulletPrefab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            });
+            RunUntil(() => player.GetComponent<LightdriveAbility>().CurrentDriver == hunter.AICharacter
+                && player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 400);
+            Assert.Equal(InputStatus.InputType.AI, player.GetComponent<CharacterInputController>().CharacterInputType);
+            Assert.True(player.CompareTag(GameLayersAndTags.T_PLAYER));
+
+            // His own AI now idles and then destroys him.
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Dead, 400);
+            Assert.Equal(DieAbility.DeathType.Suicide, player.GetComponent<DieAbility>().LastDeathType);
+            Assert.Equal(-6f, hunter.transform.position.x, 1);
+        }
+
         // ------------------------------------------------------------------ J22 spawning, zones, fauna
 
         /// <summary>An enemy spawner as the level scene holds it: its UUID, the pooled type, spawn on start.</summary>

@@ -72,8 +72,10 @@ namespace SelveRa.EvbeLia.Tests
             Set(go.AddComponent<InteractionAbility>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_INTERACTIVE));
             Set(go.AddComponent<DieAbility>(), "_collisionMask",
                 (LayerMask)((1 << GameLayersAndTags.L_AI_CHARACTER) | (1 << GameLayersAndTags.L_CONTROLLED_CHARACTER) | (1 << GameLayersAndTags.L_DARK_LIGHT)));
-            go.AddComponent<LightdriveAbility>();
-            go.AddComponent<FactionTagAbility>();
+            // Where an enemy gun aims at him; taken over by an enemy, his AI self-destructs after idling.
+            Set(go.AddComponent<LightdriveAbility>(), "_insertionPoint", Child(go, "InsertionPoint").transform);
+            go.transform.Find("InsertionPoint").localPosition = Vector3.up;
+            go.AddComponent<AISuicide>();
 
             Finish(go);
             // The prefab assigns no fixed path and no lightdrive container collider.
