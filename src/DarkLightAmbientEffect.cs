@@ -36,8 +36,8 @@ namespace SelveRa.EvbeLia
                 if (!_spriteRenderer.material.Equals(_darkLightAmbientMaterial))
                 {
                     _spriteRenderer.material = _darkLightAmbientMaterial;
-                    _colliders++;
-                }                
+                }
+                _colliders++;
             }
         }
 

@@ -664,6 +664,42 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(far.GetComponent<Collider2D>().enabled);
         }
 
+        [Fact]
+        public void AmbientSpriteStaysDarkWhileAnyDarkLightIsInItsZone()
+        {
+            Boot();
+            GameObject zone = new GameObject("Ambient");
+            zone.SetActive(false);
+            zone.AddComponent<BoxCollider2D>().isTrigger = true;
+            zone.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            SpriteRenderer sprite = zone.AddComponent<SpriteRenderer>();
+            sprite.sharedMaterial = new Material((Shader)null);
+            Material original = sprite.material, dark = new Material((Shader)null);
+            DarkLightAmbientEffect effect = zone.AddComponent<DarkLightAmbientEffect>();
+            Set(effect, "_spriteRenderer", sprite);
+            Set(effect, "_darkLightAmbientMaterial", dark);
+            zone.SetActive(true);
+            GameObject DarkNode(float x)
+            {
+                GameObject node = EnemyPrefabs.DarkLightNode();
+                node.transform.position = new Vector3(x, 0f, 0f);
+                node.SetActive(true);
+                return node;
+            }
+            for (int round = 0; round < 2; round++)
+            {
+                GameObject a = DarkNode(0f), b = DarkNode(0.2f);
+                RunFrames(2);
+                Assert.Same(dark, sprite.material);
+                a.transform.position = new Vector3(10f, 0f, 0f);
+                RunFrames(2);
+                Assert.Same(dark, sprite.material);
+                b.transform.position = new Vector3(10f, 0f, 0f);
+                RunFrames(2);
+                Assert.Same(original, sprite.material);
+            }
+        }
+
         static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
 
         public override void Dispose()
