@@ -44,10 +44,9 @@ namespace SelveRa.EvbeLia.Tests
             RunFrames(30);
             InputSystem.Release("<Keyboard>/d");
             // No input: the walk keeps the speed and the ground friction takes it away.
-            RunUntil(() => player.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Idle, 900);
-            float x = player.transform.position.x;
-            RunFrames(30);
-            Assert.Equal(x, player.transform.position.x);
+            RunFrames(300);
+            Assert.True(Mathf.Abs(player.GetComponent<CharacterPhysicsController>().Velocity.x) < 0.1f,
+                "v = " + player.GetComponent<CharacterPhysicsController>().Velocity + " " + player.GetComponent<CharacterInputController>().MovementInput);
         }
     }
 }

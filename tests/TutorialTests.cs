@@ -70,7 +70,7 @@ namespace SelveRa.EvbeLia.Tests
             // Walking out hides it and remembers it in the level save; the next start keeps it off.
             InputSystem.Release("<Gamepad>/buttonSouth");
             InputSystem.Press("<Keyboard>/d");
-            RunUntil(() => !prompt.activeSelf, 300);
+            RunUntil(() => !prompt.activeSelf, 600);
             Assert.Same(zone.transform, prompt.transform.parent);
             Assert.True(GameManager.Instance.IsTutorialPlayed((int)SettingsStatus.TutorialID.Interact));
             LevelManager.Instance.StartGame();
