@@ -223,6 +223,41 @@ namespace SelveRa.EvbeLia.Tests
             Assert.All(path.path, node => Assert.Equal(EnemyPrefabs.DroneGraph, node.Graph.name));
         }
 
+        [Fact]
+        public void ArmedHunterTakesOverThePlayerWhoSelfDestructsAfterIdling()
+        {
+            AIBrain hunter = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject prefab = EnemyPrefabs.Hunter();
+                Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
+                // Its enemy drive gun, mounted at arm height; its eyes aim it.
+                GameObject mount = new GameObject("Equipment");
+                mount.transform.SetParent(prefab.transform, false);
+                mount.transform.localPosition = new Vector3(0.3f, 1.2f, 0f);
+                EquipmentAbility equipment = prefab.AddComponent<EquipmentAbility>();
+                equipment.InitialEquipment = EquipmentAbility.InitialEquipmentType.EnemyDrivegun;
+                equipment.EquipmentTransform = mount.transform;
+                Set(prefab.GetComponent<AIEnemyRaySensorV2>(), "_drivegunTransform", mount.transform);
+                prefab.GetComponent<AIBrain>().MaxDistanceDriveGun = 8f;
+                hunter = Place(prefab, new Vector3(-6f, 0f, 0f)).GetComponent<AIBrain>();
+            }, pools: () =>
+            {
+                Set(EnemyPrefabs.UsePrefab(PooledTypes.Types.EnemyDrivegun, Prefabs.DriveGun()).GetComponent<DriveGunEquipment>(), "_bulletsOnStart", 1);
+                typeof(DriveGunTests).GetMethod("UseLightBulletPrefab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            });
+            RunUntil(() => player.GetComponent<LightdriveAbility>().CurrentDriver == hunter.AICharacter
+                && player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 400);
+            Assert.Equal(InputStatus.InputType.AI, player.GetComponent<CharacterInputController>().CharacterInputType);
+            Assert.True(player.CompareTag(GameLayersAndTags.T_PLAYER));
+
+            // His own AI now idles and then destroys him.
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Dead, 400);
+            Assert.Equal(DieAbility.DeathType.Suicide, player.GetComponent<DieAbility>().LastDeathType);
+            Assert.Equal(-6f, hunter.transform.position.x, 1);
+        }
+
         // ------------------------------------------------------------------ J22 spawning, zones, fauna
 
         /// <summary>An enemy spawner as the level scene holds it: its UUID, the pooled type, spawn on start.</summary>
@@ -627,6 +662,42 @@ namespace SelveRa.EvbeLia.Tests
             Assert.False(near.GetComponent<Collider2D>().enabled);
             Assert.True(far.Active);
             Assert.True(far.GetComponent<Collider2D>().enabled);
+        }
+
+        [Fact]
+        public void AmbientSpriteStaysDarkWhileAnyDarkLightIsInItsZone()
+        {
+            Boot();
+            GameObject zone = new GameObject("Ambient");
+            zone.SetActive(false);
+            zone.AddComponent<BoxCollider2D>().isTrigger = true;
+            zone.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            SpriteRenderer sprite = zone.AddComponent<SpriteRenderer>();
+            sprite.sharedMaterial = new Material((Shader)null);
+            Material original = sprite.material, dark = new Material((Shader)null);
+            DarkLightAmbientEffect effect = zone.AddComponent<DarkLightAmbientEffect>();
+            Set(effect, "_spriteRenderer", sprite);
+            Set(effect, "_darkLightAmbientMaterial", dark);
+            zone.SetActive(true);
+            GameObject DarkNode(float x)
+            {
+                GameObject node = EnemyPrefabs.DarkLightNode();
+                node.transform.position = new Vector3(x, 0f, 0f);
+                node.SetActive(true);
+                return node;
+            }
+            for (int round = 0; round < 2; round++)
+            {
+                GameObject a = DarkNode(0f), b = DarkNode(0.2f);
+                RunFrames(2);
+                Assert.Same(dark, sprite.material);
+                a.transform.position = new Vector3(10f, 0f, 0f);
+                RunFrames(2);
+                Assert.Same(dark, sprite.material);
+                b.transform.position = new Vector3(10f, 0f, 0f);
+                RunFrames(2);
+                Assert.Same(original, sprite.material);
+            }
         }
 
         static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
