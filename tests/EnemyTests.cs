@@ -700,6 +700,135 @@ namespace SelveRa.EvbeLia.Tests
             }
         }
 
+        // ------------------------------------------------------------------ J23 dark light, first generation
+
+        /// <summary>
+        /// The first generation's pools: a level that uses DarkLightSpawner pools its agent and
+        /// node prefabs under the same keys as the second generation.
+        /// </summary>
+        static void UseV1DarkLightPrefabs()
+        {
+            GameObject agent = new GameObject("DarkLightAgent");
+            agent.SetActive(false);
+            agent.layer = GameLayersAndTags.L_DARK_LIGHT;
+            agent.tag = GameLayersAndTags.T_DARK_LIGHT_AGENT;
+            BoxCollider2D bounds = agent.AddComponent<BoxCollider2D>();
+            bounds.size = new Vector2(0.5f, 0.5f);
+            bounds.isTrigger = true;
+            agent.AddComponent<Pathfinding.Seeker>();
+            Set(agent.AddComponent<DarkLightAgent>(), "_boundsCollider", bounds);   // brings its visual effects and UUID
+            Prefabs.Finish(agent);
+            EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, agent);
+
+            GameObject node = new GameObject("DarkLightNode");
+            node.SetActive(false);
+            node.layer = GameLayersAndTags.L_DARK_LIGHT;
+            node.tag = GameLayersAndTags.T_DARK_LIGHT_NODE;
+            node.AddComponent<UUID>();
+            node.AddComponent<BoxCollider2D>().size = new Vector2(0.5f, 0.5f);
+            Set(node.AddComponent<DarkLightNode>(), "_lightLayerMask", (LayerMask)(1 << GameLayersAndTags.L_LIGHT_ZONE));   // brings its visual effects
+            Prefabs.Finish(node);
+            EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, node);
+        }
+
+        /// <summary>A first-generation dark light spawner as the level scene holds it: its source collider and effects.</summary>
+        static DarkLightSpawner DarkLightSpawnerV1(Vector3 position, bool spawnOnStart = true)
+        {
+            GameObject go = new GameObject("DarkLightSpawner");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<UUID>();
+            DarkLightSpawner spawner = go.AddComponent<DarkLightSpawner>();
+            Set(spawner, "_spawnOnStart", spawnOnStart);
+            Set(spawner, "_lightZoneMask", (LayerMask)(1 << GameLayersAndTags.L_LIGHT_ZONE));
+            Set(spawner, "_sourceCollider", go.AddComponent<CircleCollider2D>());
+            Prefabs.Finish(go);
+            go.SetActive(true);
+            return spawner;
+        }
+
+        static System.Collections.Generic.List<DarkLightNode> TrailV1(DarkLightAgent agent)
+        {
+            var trail = new System.Collections.Generic.List<DarkLightNode>();
+            for (DarkLightNode node = agent.GetCurrentNode(); node != null && node.Alive; node = node.FatherNode) trail.Add(node);
+            return trail;
+        }
+
+        [Fact]
+        public void FirstGenerationAgentGrowsItsTrailAlongAnAStarPathToThePlayer()
+        {
+            DarkLightSpawner spawner = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = DarkLightSpawnerV1(new Vector3(-6f, 1f, 0f));
+            }, pools: () =>
+            {
+                DarkLightGraph(new Vector3(0f, 2f, 0f), 20, 6);
+                UseV1DarkLightPrefabs();
+            });
+            DarkLightAgent agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgent>();
+            Assert.True(spawner.IsSourceActive());
+            RunUntil(() => agent.transform.position.x > -1f, 900);
+
+            System.Collections.Generic.List<DarkLightNode> trail = TrailV1(agent);
+            Assert.Same(agent.GetRootNode(), trail[^1]);
+            Assert.True(trail.Count >= 5, "trail of " + trail.Count);
+            for (int i = 1; i < trail.Count; i++)
+            {
+                Assert.Contains(trail[i - 1], trail[i].ChildrenNodes);
+                Assert.True(Vector2.Distance(trail[i].OriginalPosition, trail[i - 1].OriginalPosition) < 1.5f);
+            }
+        }
+
+        [Fact]
+        public void FirstGenerationLightCutsTheTrailBackAndOnTheRootKillsTheAgentWhichRespawnsUnlessLit()
+        {
+            DarkLightSpawner spawner = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = DarkLightSpawnerV1(new Vector3(-8f, 1f, 0f));
+                Set(spawner, "_respawnOnDeath", true);
+                spawner.GetComponent<CircleCollider2D>().radius = 0.1f;
+            }, pools: () =>
+            {
+                DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);
+                UseV1DarkLightPrefabs();
+            });
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
+            DarkLightAgent agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgent>();
+            RunUntil(() => TrailV1(agent).Count >= 6, 900);
+
+            // A light on a node of the trail cuts it there: the agent goes back to the node before.
+            System.Collections.Generic.List<DarkLightNode> trail = TrailV1(agent);
+            DarkLightNode cut = trail[trail.Count - 4];
+            GameObject light = Light(cut.transform.position, 0.1f);
+            RunFrames(1);
+            Assert.False(cut.Alive);
+            Assert.Equal(cut.FatherNode == null ? trail[^1] : trail[^3], agent.GetCurrentNode());
+            Object.Destroy(light);
+
+            // A light on the root's edge, clear of the small source: the agent dies and a new one starts.
+            light = Light(agent.GetRootNode().transform.position + new Vector3(0.28f, 0f, 0f), 0.1f);
+            RunUntil(() => _deaths.Contains(agent.DarkAgentID), 10);
+            Object.Destroy(light);
+            RunUntil(() => spawner.CurrentSpawnedObject != null && spawner.Spawned, 60);
+            agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgent>();
+            Assert.False(agent.Dead);
+            Assert.Equal(new Vector3(-8f, 1f, 0f), agent.transform.position);
+            RunUntil(() => TrailV1(agent).Count >= 2, 600);
+
+            // A light over the root and the spawner: the agent dies for good and the source goes out.
+            _deaths.Clear();
+            Light(spawner.transform.position, 2f);
+            RunUntil(() => _deaths.Contains(agent.DarkAgentID), 10);
+            RunFrames(120);
+            Assert.False(spawner.IsSpawned());
+            Assert.False(spawner.GetComponent<CircleCollider2D>().enabled);
+            Assert.Empty(Object.FindObjectsOfType<DarkLightNode>());
+        }
+
         static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
 
         public override void Dispose()
