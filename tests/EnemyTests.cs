@@ -829,6 +829,121 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Empty(Object.FindObjectsOfType<DarkLightNode>());
         }
 
+        [Fact]
+        public void FirstGenerationAgentFollowsItsDarkLightPathThenHuntsThePlayer()
+        {
+            DarkLightSpawner spawner = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = DarkLightSpawnerV1(new Vector3(-8f, 1f, 0f));
+                GameObject route = new GameObject("DarkLightPath");
+                DarkLightPath path = route.AddComponent<DarkLightPath>();
+                Set(path, "_huntAtTheEnd", true);
+                foreach (Vector3 point in new[] { new Vector3(-7f, 4f, 0f), new Vector3(-4f, 4f, 0f) })
+                {
+                    Transform at = new GameObject("Node").transform;
+                    at.SetParent(route.transform, false);
+                    at.position = point;
+                    path.GetNodes().Add(new DarkLightPath.DarkLightNode { Position = at, AgentMovementPauseTime = -1f });
+                }
+                Set(spawner, "_darkLightPath", path);
+            }, pools: () =>
+            {
+                DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);
+                UseV1DarkLightPrefabs();
+            });
+            Transform agent = spawner.CurrentSpawnedObject.transform;
+            float highest = agent.position.y;
+            RunUntil(() =>
+            {
+                highest = Mathf.Max(highest, agent.position.y);
+                return agent.position.x > -1f;
+            }, 1200);
+            Assert.True(highest > 3.3f, "highest y " + highest);
+            Assert.True(agent.position.y < 2f, "down to the player: " + agent.position);
+        }
+
+        /// <summary>A trigger zone (player layer) with the given component, as the level scene holds it.</summary>
+        static T Zone<T>(float x, Action<T> setup) where T : Component
+        {
+            GameObject go = new GameObject(typeof(T).Name);
+            go.SetActive(false);
+            go.transform.position = new Vector3(x, 1f, 0f);
+            go.AddComponent<UUID>();
+            go.AddComponent<BoxCollider2D>().isTrigger = true;
+            T zone = go.AddComponent<T>();
+            Set(zone, "_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            setup(zone);
+            Prefabs.Finish(go);
+            go.SetActive(true);
+            return zone;
+        }
+
+        [Fact]
+        public void FirstGenerationSpawnerTriggersSpawnAndRemoveTheAgentAndTheSaveKeepsWhichIsOut()
+        {
+            DarkLightSpawner spawner = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = DarkLightSpawnerV1(new Vector3(-8f, 1f, 0f), spawnOnStart: false);
+                var spawners = new System.Collections.Generic.List<DarkLightSpawner> { spawner };
+                Zone<DarkLightSpawnerTrigger>(1.5f, zone => Set(zone, "_spawners", spawners));
+                Zone<DarkLightSpawnerTrigger>(3f, zone => { Set(zone, "_spawners", spawners); Set(zone, "_kill", true); });
+            }, pools: () =>
+            {
+                DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);
+                UseV1DarkLightPrefabs();
+            });
+            Assert.False(spawner.Spawned);
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => spawner.Spawned, 120);
+            Assert.Equal(new Vector3(-8f, 1f, 0f), spawner.CurrentSpawnedObject.transform.position);
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.EnemySpawnersDictionary[spawner.SpawnerUUID]);
+
+            RunUntil(() => !spawner.Spawned, 300);
+            InputSystem.Release("<Keyboard>/d");
+            Assert.False(spawner.CurrentSpawnedObject.activeSelf);
+            LevelSave after = new LevelSave();
+            GameEvents.SaveGame.Trigger(after, "");
+            Assert.False(after.EnemySpawnersDictionary[spawner.SpawnerUUID]);
+
+            // Loading the earlier save brings it back once the graphs are scanned.
+            GameEvents.LoadGame.Trigger(save, "");
+            RunUntil(() => spawner.Spawned, 300);
+            Assert.True(spawner.CurrentSpawnedObject.activeSelf);
+        }
+
+        [Fact]
+        public void ActivationTriggerResetsItsFirstGenerationDarkLightToTheSpawner()
+        {
+            DarkLightSpawner spawner = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = DarkLightSpawnerV1(new Vector3(-8f, 1f, 0f));
+                Zone<ActivationTrigger>(2f, zone => Set(zone, "_darklightToReset", new System.Collections.Generic.List<DarkLightSpawner> { spawner }));
+            }, pools: () =>
+            {
+                DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);
+                UseV1DarkLightPrefabs();
+            });
+            DarkLightAgent agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgent>();
+            RunUntil(() => TrailV1(agent).Count >= 4, 600);
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => !spawner.Spawned, 300);
+            InputSystem.Release("<Keyboard>/d");
+            Assert.Empty(Object.FindObjectsOfType<DarkLightNode>());
+
+            RunUntil(() => spawner.Spawned, 30);
+            agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgent>();
+            Assert.Equal(new Vector3(-8f, 1f, 0f), agent.transform.position);
+            Assert.Single(TrailV1(agent));
+        }
+
         static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
 
         public override void Dispose()
