@@ -434,6 +434,93 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(next.BirdsActivatedDictionary[bird.ElementID]);
         }
 
+        /// <summary>
+        /// A flying bird as its pooled prefab holds it: a Spine skeleton with its flight animation
+        /// and two skins, and the combined skin its stream fills.
+        /// </summary>
+        static GameObject FlyingBirdPrefab()
+        {
+            GameObject go = new GameObject("FlyingBird");
+            go.SetActive(false);
+            SkeletonDataAsset asset = ScriptableObject.CreateInstance<SkeletonDataAsset>();
+            Spine.SkeletonData data = asset.GetSkeletonData(false);
+            data.Animations.Add(new Spine.Animation("fly", 1f));
+            data.Skins.Add(new Spine.Skin("red"));
+            data.Skins.Add(new Spine.Skin("blue"));
+            go.AddComponent<SkeletonAnimation>().skeletonDataAsset = asset;
+            go.AddComponent<Spine.Unity.Examples.CombinedSkin>();
+            return go;
+        }
+
+        [Fact]
+        public void ActivationTriggerStartsAStreamOfBirdGroupsThatCrossToTheEndBoxAndGoBackToThePool()
+        {
+            CharacterStreamGenerator stream = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject go = new GameObject("BirdStream");
+                go.SetActive(false);
+                BoxCollider2D start = go.AddComponent<BoxCollider2D>(), end = new GameObject("End").AddComponent<BoxCollider2D>();
+                start.isTrigger = end.isTrigger = true;
+                start.offset = new Vector2(-5f, 6f);
+                start.size = end.size = new Vector2(2f, 2f);
+                end.transform.position = new Vector3(5f, 6f, 0f);
+                stream = go.AddComponent<CharacterStreamGenerator>();
+                Prefabs.Finish(go);
+                Set(stream, "_activeOnStart", false);
+                Set(stream, "_modelCharacter", PooledTypes.Types.FlyingBird);
+                Set(stream, "_minVelocity", 4f);
+                Set(stream, "_maxVelocity", 4f);
+                Set(stream, "_normalVelocity", 2f);
+                Set(stream, "_minGroupSize", 2);
+                Set(stream, "_maxGroupSize", 2);
+                Set(stream, "_minTimeBetweenGroups", 0.5f);
+                Set(stream, "_maxTimeBetweenGroups", 0.5f);
+                Set(stream, "_minNumberSpawns", 2);
+                Set(stream, "_maxNumberSpawns", 2);
+                Set(stream, "_generatorBox", start);
+                Set(stream, "_endBox", end);
+                Set(stream, "_skinGroups", new System.Collections.Generic.List<CharacterStreamGenerator.SkinGroup> { new CharacterStreamGenerator.SkinGroup { SkinIndexes = new System.Collections.Generic.List<int> { 0, 1 } } });
+                go.SetActive(true);
+                Zone<ActivationTrigger>(1.5f, zone => Set(zone, "_characterStreamGeneratorToEnable", new System.Collections.Generic.List<CharacterStreamGenerator> { stream }));
+            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.FlyingBird, FlyingBirdPrefab()));
+            SkeletonAnimation[] Birds() => stream.GetComponentsInChildren<SkeletonAnimation>();
+            RunFrames(60);
+            Assert.Empty(Birds());
+
+            // The player starts it: a group of two comes out of the generator box.
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => Birds().Length == 2, 300);
+            InputSystem.Release("<Keyboard>/d");
+            foreach (SkeletonAnimation bird in Birds())
+            {
+                Assert.True(stream.GeneratorBox.bounds.Contains(bird.transform.position), "starts in its box: " + bird.transform.position);
+                Assert.Equal(2f, bird.timeScale);
+                Assert.Equal("fly", bird.AnimationState.GetCurrent(0).Animation.Name);
+                Assert.Contains(Assert.Single(bird.GetComponent<Spine.Unity.Examples.CombinedSkin>().skinsToCombine), new[] { "red", "blue" });
+            }
+
+            // Two groups in all fly to the end box and go back to the pool.
+            var seen = new System.Collections.Generic.HashSet<SkeletonAnimation>(Birds());
+            int spawned = 2;
+            float farthest = float.MinValue;
+            for (int frame = 0; frame < 600; frame++)
+            {
+                RunFrames(1);
+                var now = new System.Collections.Generic.HashSet<SkeletonAnimation>(Birds());
+                foreach (SkeletonAnimation bird in now)
+                {
+                    if (!seen.Contains(bird)) spawned++;
+                    farthest = Mathf.Max(farthest, bird.transform.position.x);
+                }
+                seen = now;
+            }
+            Assert.Equal(4, spawned);
+            Assert.True(farthest > 3.5f, "farthest x " + farthest);
+            Assert.Empty(Birds());
+        }
+
         // ------------------------------------------------------------------ J23 dark light
 
         /// <summary>
@@ -862,6 +949,36 @@ namespace SelveRa.EvbeLia.Tests
             }, 1200);
             Assert.True(highest > 3.3f, "highest y " + highest);
             Assert.True(agent.position.y < 2f, "down to the player: " + agent.position);
+        }
+
+        [Fact]
+        public void AlternativeFireKillsTheFirstGenerationAgentOnScreenUnlessItsSpawnerMakesItInvincible()
+        {
+            DarkLightSpawner mortal = null, invincible = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                mortal = DarkLightSpawnerV1(new Vector3(-7f, 1f, 0f));
+                Set(mortal, "_respawnOnDeath", true);
+                invincible = DarkLightSpawnerV1(new Vector3(7f, 1f, 0f));
+                Set(invincible, "_invincible", true);
+            }, pools: () =>
+            {
+                DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);
+                UseV1DarkLightPrefabs();
+            });
+            MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
+            DarkLightAgent agent = mortal.CurrentSpawnedObject.GetComponent<DarkLightAgent>(), other = invincible.CurrentSpawnedObject.GetComponent<DarkLightAgent>();
+            RunUntil(() => TrailV1(agent).Count >= 3 && TrailV1(other).Count >= 3, 600);
+
+            GameEvents.AlternativeFireExplosion.Trigger(player.transform.position);
+            RunUntil(() => _deaths.Contains(agent.DarkAgentID), 10);
+            RunFrames(60);
+            Assert.DoesNotContain(other.DarkAgentID, _deaths);
+            Assert.True(TrailV1(other).Count >= 3);
+            // Its spawner, not lit, sends a new one.
+            Assert.True(mortal.Spawned);
+            Assert.Single(TrailV1(mortal.CurrentSpawnedObject.GetComponent<DarkLightAgent>()));
         }
 
         /// <summary>A trigger zone (player layer) with the given component, as the level scene holds it.</summary>
