@@ -14,7 +14,7 @@ namespace SelveRa.EvbeLia.Tests
         static readonly string[] Spawners = { "_darklightSpawnerLeft", "_darklightSpawnerLeftTop", "_darklightSpawnerCenterTop", "_darklightSpawnerRightTop" };
 
         [Fact]
-        public void FinalBossFightRunsItsFourPhasesToTheMidSave()
+        public void FinalBossFightRunsItsFivePhasesThroughTheMidSaveToTheEnd()
         {
             Host.MasterScene.Boot(Application.persistentDataPath);
             RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
@@ -49,6 +49,17 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(Logged("START PHASE 2"));
             GameManager.Instance.SaveGame("checkpoint", "");
             Assert.Equal(1, GameManager.Instance.DynamicLevelSave.Cutscenes[fight.GetComponent<UUID>().ID]);
+
+            // Phase 5 goes on at once: Seven, exhausted, walks ten units under the player's hold, falls, and gets up free.
+            Set(fight, "_sevenExhaustedWalkRhythmCurve", AnimationCurve.Constant(0f, 1f, 1f));
+            Set(fight, "_sevenExhaustedFallsAnimationTime", 0.5f);
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 300);
+            float start = player.transform.position.x;
+            Walk(() => Get<int>(fight, "_end") == 2, 900);
+            Assert.True(player.transform.position.x - start >= 10f);
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 10);
+            GameManager.Instance.SaveGame("checkpoint", "");
+            Assert.Equal(2, GameManager.Instance.DynamicLevelSave.Cutscenes[fight.GetComponent<UUID>().ID]);
         }
 
         [Fact]
