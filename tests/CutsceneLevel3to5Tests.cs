@@ -96,6 +96,34 @@ namespace SelveRa.EvbeLia.Tests
             counter.Stop();
         }
 
+        [Fact]
+        public void LV4FLightDropDissolvesTheHumanAndLowersTheAltarToItsEnd()
+        {
+            Host.MasterScene.Boot(Application.persistentDataPath);
+            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: false);
+            KeepPlayerStandInsOut(player);
+            LV4FCutscene2 altar = Build<LV4FCutscene2>(2f);
+            Get<List<UnityEngine.Experimental.Rendering.Universal.Light2D>>(altar, "_flares").Add(CutsceneTests.Child(altar.gameObject, "Flare").AddComponent<UnityEngine.Experimental.Rendering.Universal.Light2D>());
+            altar.Human.skeletonDataAsset = Skeleton("human", "raiseHandsForLight", "raiseHandsForLightIdle");
+            Set(altar, "_raiseHandsForLightAnimation", "raiseHandsForLight");
+            Set(altar, "_raiseHandsForLightIdleAnimation", "raiseHandsForLightIdle");
+            Get<Transform>(altar, "_lightDropEndPosition").position = new Vector3(2f, -1f, 0f);
+            foreach (string f in new[] { "_delayStartFlare", "_altarSwitchOffDelay", "_altarSwitchOffTime" }) Set(altar, f, 0.5f);
+            Set(altar, "_altarSwitchOffCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            Transform top = Get<Transform>(altar, "_altarTop");
+            altar.gameObject.SetActive(true);
+            RunFrames(2);
+
+            Walk(() => !altar.GetComponent<Collider2D>().enabled, 300);
+            RunUntil(() => !altar.Human.gameObject.activeSelf, 600);   // the light drop fell and dissolved the human
+            Assert.Equal("raiseHandsForLightIdle", altar.Human.AnimationName);
+            Assert.False(Get<Transform>(altar, "_lightDrop").gameObject.activeSelf);
+            RunUntil(() => top.position.y <= 1f - 6.07f + 0.01f, 600);
+            RunFrames(5);
+            Assert.Equal(1f - 6.07f, top.position.y, 2);
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>The prefab's blank stand-in colliders (on the player's layer) stay out of the trigger zones.</summary>
