@@ -172,6 +172,7 @@ namespace SelveRa.EvbeLia
             // Script mode is set before CanHide is sent; the extra frame wait comes between the
             // two messages.
             _seven.CharacterMode.ChangeState(CharacterStatus.CharacterModes.Script);
+            _seven.NextCharacterMode = CharacterStatus.CharacterModes.Script;
 
             yield return null;
 

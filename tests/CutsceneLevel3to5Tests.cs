@@ -124,6 +124,67 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(1f - 6.07f, top.position.y, 2);
         }
 
+        [Fact]
+        public void LV4FLightBulletsAreTakenThenTheAlternativeFireTutorialChargesExplodesAndGivesControlBack()
+        {
+            Host.MasterScene.Boot(Application.persistentDataPath);
+            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: true);
+            player.GetComponent<EquipmentAbility>().EquipmentTransform.localPosition = new Vector3(0.3f, 1.2f, 0f);   // the hand, at arm height
+            player.AddEquipment();
+            DriveGunEquipment gun = (DriveGunEquipment)player.GetEquipment();
+            gun.InitializeCompanion();
+            KeepPlayerStandInsOut(player);
+            int ends = 0;
+            var counter = new CutsceneCounter(() => { }, () => ends++);
+            // The tutorial's object, switched off by cutscene 1's reset, is switched on by the activation trigger Seven crosses first.
+            LV4FCutscene4 tutorial = Build<LV4FCutscene4>(2.5f);
+            Get<Cinemachine.CinemachineVirtualCamera>(tutorial, "_camera").gameObject.AddComponent<CameraFixedController>().GetComponent<BoxCollider2D>().isTrigger = true;
+            foreach (string f in new[] { "_delayFadeToSpawnpoint", "_cameraZoomOutDelay", "_cameraZoomOutTime", "_alternativeFireDelay", "_alternativeFireTime" }) Set(tutorial, f, 0.5f);
+            ActivationTrigger activation = Build<ActivationTrigger>(1.5f);
+            activation._activationMask = 1 << GameLayersAndTags.L_PLAYABLE_CHARACTER;
+            foreach (FieldInfo f in typeof(ActivationTrigger).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+                if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>) && !f.Name.EndsWith("Delay"))
+                    f.SetValue(activation, System.Activator.CreateInstance(f.FieldType));
+            Get<List<GameObject>>(activation, "_gameObjectsToEnable").Add(tutorial.gameObject);
+            activation.gameObject.SetActive(true);
+            // Cutscene 3 hands out three light bullets on three hotspots (a ripple volume's profile holds the ripple effect).
+            LV4FCutscene3 bullets = Build<LV4FCutscene3>(3.5f);
+            Get<Transform>(bullets, "_startCutscenePosition").position = new Vector3(10f, 0f, 0f);
+            Get<UnityEngine.Rendering.PostProcessing.PostProcessVolume>(bullets, "_ppRippleVolume").profile.AddSettings<RippleEffect>();
+            var hotspots = new List<LightHotspot>();
+            foreach (var (field, x) in new[] { ("_lightHotspotC", 4f), ("_lightHotspotR", 7f), ("_lightHotspotL", 1f) })
+            {
+                LightHotspot hotspot = Hotspot(field, new Vector2(x, 5f));
+                Set(bullets, field, hotspot);
+                Set(bullets, field + "ContainerCollider", hotspot.GetComponent<Collider2D>());
+                hotspots.Add(hotspot);
+            }
+            bullets.gameObject.SetActive(true);
+            RunFrames(2);
+
+            Walk(() => player.transform.position.x > 3.8f, 300);
+            RunUntil(() => hotspots.TrueForAll(h => h.BulletsCount == 1 && h.GetComponent<Collider2D>().enabled), 300);
+            Assert.True(tutorial.gameObject.activeSelf);
+            foreach (LightHotspot h in hotspots) Hold("<Mouse>/leftButton", h.transform.position, 70);
+            Assert.Equal(3, gun.GetCurrentBulletCount());
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 60);
+            Assert.False(hotspots.Exists(h => h.gameObject.activeSelf));
+
+            // The tutorial: both buttons held charge the alternative fire until it explodes and the bullets fly off.
+            RunFrames(60 * 4);
+            Assert.Equal(CharacterStatus.CharacterModes.Script, player.CharacterMode.CurrentState);
+            InputSystem.Press("<Mouse>/leftButton");
+            InputSystem.Press("<Mouse>/rightButton");
+            RunUntil(() => gun.GetCurrentBulletCount() == 0, 120);
+            InputSystem.Release("<Mouse>/leftButton");
+            InputSystem.Release("<Mouse>/rightButton");
+            RunUntil(() => ends == 1, 600);
+            Assert.Equal(CharacterStatus.CharacterModes.Normal, player.CharacterMode.CurrentState);
+            Assert.Equal(1f, Time.timeScale);
+            counter.Stop();
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>The prefab's blank stand-in colliders (on the player's layer) stay out of the trigger zones.</summary>
@@ -155,6 +216,37 @@ namespace SelveRa.EvbeLia.Tests
                         f.SetValue(c, Placeholder.Invoke(null, new object[] { go, f.Name.TrimStart('_'), f.FieldType }));
             CutsceneTests.Finish(go);
             return c;
+        }
+
+        /// <summary>A light hotspot of the level scene (a light bullet source, empty and off until a cutscene lights it).</summary>
+        static LightHotspot Hotspot(string name, Vector2 position)
+        {
+            GameObject go = new GameObject(name);
+            go.SetActive(false);
+            go.tag = GameLayersAndTags.T_LIGHT_BULLET_SOURCE;
+            go.transform.position = position;
+            go.AddComponent<UUID>();
+            go.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1f);
+            LightHotspot hotspot = go.AddComponent<LightHotspot>();
+            Set(hotspot, "_maxBulletsCount", 1);
+            Set(hotspot, "_donutManager", go.GetComponent<DonutManager>());
+            Set(hotspot, "AttachedElements", new List<ActiveElement>());
+            CutsceneTests.Finish(go);
+            return hotspot;
+        }
+
+        /// <summary>Points the mouse at a world point and holds a button for `frames` frames.</summary>
+        static void Hold(string button, Vector3 target, int frames)
+        {
+            InputSystem.Press(button);
+            for (int i = 0; i < frames; i++)
+            {
+                Vector3 screen = CameraManager.Instance.CameraMain.WorldToScreenPoint(target);
+                InputSystem.SetValue("<Mouse>/position", new Vector2(screen.x, screen.y));
+                EngineLoop.RunFrame();
+            }
+            InputSystem.Release(button);
+            RunFrames(2);
         }
 
         static readonly MethodInfo Placeholder = typeof(Prefabs).GetMethod("Placeholder", BindingFlags.Static | BindingFlags.NonPublic);
