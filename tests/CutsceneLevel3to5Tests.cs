@@ -185,6 +185,41 @@ namespace SelveRa.EvbeLia.Tests
             counter.Stop();
         }
 
+        [Fact]
+        public void LV5ECoreEntranceLiftsSevenThroughItsVisionsToTheClosedGround()
+        {
+            Host.MasterScene.Boot(Application.persistentDataPath);
+            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+            Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: true);
+            player.AddEquipment();
+            KeepPlayerStandInsOut(player);
+            int starts = 0, ends = 0;
+            var counter = new CutsceneCounter(() => starts++, () => ends++);
+            LV5ECutscene1 core = Build<LV5ECutscene1>(1.5f);
+            Set(core, "AttachedElements", new List<ActiveElement>());
+            Set(core, "_ascentionVelocityCurve", AnimationCurve.Constant(0f, 1f, 1f));
+            foreach (string f in new[] { "_firstAscentionTime", "_ascentionAfterGoliathTime", "_ascentionAfterFourTime", "_lastAscentionTime" }) Set(core, f, 1f);
+            foreach (string f in new[] { "_accelerationTime", "_flickerTime", "_goliathProtocolTimelapseDuration", "_goliathTranquilityTimelapseDuration", "_goliathAwakeningTimelaspeDuration",
+                                         "_fourCapsuleFallTime", "_fourHologramDelayAfterFall", "_fourTimeAfterHologram", "_fourFiveSizDeathsFlickerTime", "_fourFiveSixDarkLightDelay",
+                                         "_lastAscentionFadeOutTime", "_lastAscentionCloseGroundTime" }) Set(core, f, 0.3f);
+            Get<Transform>(core, "_lastAscentionSevenJumpPosition").position = new Vector3(1.5f, 40f, 0f);
+            Get<Transform>(core, "_lastAscentionSevenFinalPosition").position = new Vector3(1.5f, 42f, 0f);
+            Transform groundL = Get<Transform>(core, "_lastAscentionGroundL");
+            // The agent the deaths vision wakes stands spawned under its spawner.
+            core.gameObject.SetActive(true);
+            RunFrames(2);
+            DarkLightAgentV2 agent = Get<DarkLightSpawnerV2>(core, "_fourFiveSixDarkLightSpawner").SpawnObject().GetComponent<DarkLightAgentV2>();
+
+            Walk(() => starts == 1, 300);
+            RunUntil(() => ends == 1, 60 * 30);
+            Assert.True(agent.Active);
+            Assert.Equal(6f, groundL.position.x - core.transform.position.x, 1);   // the ground closed in
+            Assert.True(player.transform.position.y >= 42f);
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 10);
+            counter.Stop();
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>The prefab's blank stand-in colliders (on the player's layer) stay out of the trigger zones.</summary>
