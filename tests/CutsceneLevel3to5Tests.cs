@@ -220,6 +220,68 @@ namespace SelveRa.EvbeLia.Tests
             counter.Stop();
         }
 
+        [Fact]
+        public void LV5ECoreEntranceV2WaitsForActivationThenRunsItsVisionsAndIsSaved()
+        {
+            Host.MasterScene.Boot(Application.persistentDataPath);
+            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: true);
+            player.AddEquipment();
+            ((DriveGunEquipment)player.GetEquipment()).InitializeCompanion();
+            KeepPlayerStandInsOut(player);
+            int starts = 0, ends = 0;
+            var counter = new CutsceneCounter(() => starts++, () => ends++);
+            // The core entrance: a solid interactive body Seven touches, then activates between its two marks.
+            LV5ECutscene1v2 core = Build<LV5ECutscene1v2>(2f, 2f);
+            core.gameObject.layer = GameLayersAndTags.L_INTERACTIVE;
+            core.GetComponent<BoxCollider2D>().isTrigger = false;
+            Set(core, "AttachedElements", new List<ActiveElement>());
+            Get<Transform>(core, "_leftActivatePosition").position = new Vector3(0.5f, 0f, 0f);
+            Get<Transform>(core, "_rightActivatePosition").position = new Vector3(3.5f, 0f, 0f);
+            Get<Transform>(core, "_sevenAscentionPosition").position = new Vector3(2f, 0f, 0f);
+            Get<Transform>(core, "_firstVisionPosition").position = new Vector3(2f, 10f, 0f);
+            Get<Transform>(core, "_midVisionsPosition").position = new Vector3(2f, 20f, 0f);
+            Get<Transform>(core, "_lastSevenPosition").position = new Vector3(5f, 0f, 0f);
+            foreach (string f in new[] { "_visionGoliathCamera", "_visionFourCamera", "_visionSixCamera" })
+                Get<Cinemachine.CinemachineVirtualCamera>(core, f).gameObject.AddComponent<BoxCollider2D>().isTrigger = true;
+            foreach (string f in new[] { "_firstAscentionCurve", "_midAscentionsCurve", "_enterCoreCurve" }) Set(core, f, AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            foreach (string f in new[] { "_firstAscentionDelay", "_firstAscentionDuration", "_midAscentionsDuration", "_enterCoreDuration", "_firstVisionDuration",
+                                         "_secondVisionDuration", "_thirdVisionDuration", "_fadeWhiteEaseTime", "_fadeWhiteDuration" }) Set(core, f, 0.4f);
+            core.gameObject.AddComponent<CoreAnimator>();
+            core.gameObject.SetActive(true);
+            RunFrames(2);
+
+            Walk(() => Get<Coroutine>(core, "_cutsceneCoroutine") != null, 300);   // touched: the pulses, waiting
+            RunFrames(30);
+            Assert.Equal(0, starts);
+            InputSystem.Press("<Keyboard>/e");
+            RunFrames(2);
+            InputSystem.Release("<Keyboard>/e");
+            RunUntil(() => starts == 1, 10);
+            RunUntil(() => ends == 1, 60 * 15);
+            Assert.Equal(5f, player.transform.position.x, 1);
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 10);
+            GameManager.Instance.SaveGame("checkpoint", "");
+            Assert.True(GameManager.Instance.DynamicLevelSave.InteractiveElementsDictionary[core.ElementID]);
+            counter.Stop();
+        }
+
+        /// <summary>The core entrance's animator controller (an engine asset): the beam state it reaches is tagged BeamVisible.</summary>
+        sealed class CoreAnimator : MonoBehaviour
+        {
+            void Update()
+            {
+                Animator a = Get<Animator>(GetComponent<LV5ECutscene1v2>(), "_cutsceneAnimator");
+                if (!a.GetTrigger("ShowBeamCore")) return;
+                a.ResetTrigger("ShowBeamCore");
+                a.Play("BeamCore", a.GetLayerIndex("Base Layer"));
+                var states = (System.Collections.IDictionary)typeof(Animator).GetField("m_States", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(a);
+                object state = states[a.GetLayerIndex("Base Layer")];
+                typeof(AnimatorStateInfo).GetField("m_Tag", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(state, Animator.StringToHash("BeamVisible"));
+                states[a.GetLayerIndex("Base Layer")] = state;
+            }
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>The prefab's blank stand-in colliders (on the player's layer) stay out of the trigger zones.</summary>
