@@ -14,7 +14,7 @@ namespace SelveRa.EvbeLia.Tests
         static readonly string[] Spawners = { "_darklightSpawnerLeft", "_darklightSpawnerLeftTop", "_darklightSpawnerCenterTop", "_darklightSpawnerRightTop" };
 
         [Fact]
-        public void FinalBossFightRunsItsFourPhasesToTheMidSave()
+        public void FinalBossFightRunsItsFivePhasesThroughTheMidSaveToTheEnd()
         {
             Host.MasterScene.Boot(Application.persistentDataPath);
             RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
@@ -49,6 +49,17 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(Logged("START PHASE 2"));
             GameManager.Instance.SaveGame("checkpoint", "");
             Assert.Equal(1, GameManager.Instance.DynamicLevelSave.Cutscenes[fight.GetComponent<UUID>().ID]);
+
+            // Phase 5 goes on at once: Seven, exhausted, walks ten units under the player's hold, falls, and gets up free.
+            Set(fight, "_sevenExhaustedWalkRhythmCurve", AnimationCurve.Constant(0f, 1f, 1f));
+            Set(fight, "_sevenExhaustedFallsAnimationTime", 0.5f);
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 300);
+            float start = player.transform.position.x;
+            Walk(() => Get<int>(fight, "_end") == 2, 900);
+            Assert.True(player.transform.position.x - start >= 10f);
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 10);
+            GameManager.Instance.SaveGame("checkpoint", "");
+            Assert.Equal(2, GameManager.Instance.DynamicLevelSave.Cutscenes[fight.GetComponent<UUID>().ID]);
         }
 
         [Fact]
@@ -85,6 +96,192 @@ namespace SelveRa.EvbeLia.Tests
             counter.Stop();
         }
 
+        [Fact]
+        public void LV4FLightDropDissolvesTheHumanAndLowersTheAltarToItsEnd()
+        {
+            Host.MasterScene.Boot(Application.persistentDataPath);
+            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: false);
+            KeepPlayerStandInsOut(player);
+            LV4FCutscene2 altar = Build<LV4FCutscene2>(2f);
+            Get<List<UnityEngine.Experimental.Rendering.Universal.Light2D>>(altar, "_flares").Add(CutsceneTests.Child(altar.gameObject, "Flare").AddComponent<UnityEngine.Experimental.Rendering.Universal.Light2D>());
+            altar.Human.skeletonDataAsset = Skeleton("human", "raiseHandsForLight", "raiseHandsForLightIdle");
+            Set(altar, "_raiseHandsForLightAnimation", "raiseHandsForLight");
+            Set(altar, "_raiseHandsForLightIdleAnimation", "raiseHandsForLightIdle");
+            Get<Transform>(altar, "_lightDropEndPosition").position = new Vector3(2f, -1f, 0f);
+            foreach (string f in new[] { "_delayStartFlare", "_altarSwitchOffDelay", "_altarSwitchOffTime" }) Set(altar, f, 0.5f);
+            Set(altar, "_altarSwitchOffCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            Transform top = Get<Transform>(altar, "_altarTop");
+            altar.gameObject.SetActive(true);
+            RunFrames(2);
+
+            Walk(() => !altar.GetComponent<Collider2D>().enabled, 300);
+            RunUntil(() => !altar.Human.gameObject.activeSelf, 600);   // the light drop fell and dissolved the human
+            Assert.Equal("raiseHandsForLightIdle", altar.Human.AnimationName);
+            Assert.False(Get<Transform>(altar, "_lightDrop").gameObject.activeSelf);
+            RunUntil(() => top.position.y <= 1f - 6.07f + 0.01f, 600);
+            RunFrames(5);
+            Assert.Equal(1f - 6.07f, top.position.y, 2);
+        }
+
+        [Fact]
+        public void LV4FLightBulletsAreTakenThenTheAlternativeFireTutorialChargesExplodesAndGivesControlBack()
+        {
+            Host.MasterScene.Boot(Application.persistentDataPath);
+            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: true);
+            player.GetComponent<EquipmentAbility>().EquipmentTransform.localPosition = new Vector3(0.3f, 1.2f, 0f);   // the hand, at arm height
+            player.AddEquipment();
+            DriveGunEquipment gun = (DriveGunEquipment)player.GetEquipment();
+            gun.InitializeCompanion();
+            KeepPlayerStandInsOut(player);
+            int ends = 0;
+            var counter = new CutsceneCounter(() => { }, () => ends++);
+            // The tutorial's object, switched off by cutscene 1's reset, is switched on by the activation trigger Seven crosses first.
+            LV4FCutscene4 tutorial = Build<LV4FCutscene4>(2.5f);
+            Get<Cinemachine.CinemachineVirtualCamera>(tutorial, "_camera").gameObject.AddComponent<CameraFixedController>().GetComponent<BoxCollider2D>().isTrigger = true;
+            foreach (string f in new[] { "_delayFadeToSpawnpoint", "_cameraZoomOutDelay", "_cameraZoomOutTime", "_alternativeFireDelay", "_alternativeFireTime" }) Set(tutorial, f, 0.5f);
+            ActivationTrigger activation = Build<ActivationTrigger>(1.5f);
+            activation._activationMask = 1 << GameLayersAndTags.L_PLAYABLE_CHARACTER;
+            foreach (FieldInfo f in typeof(ActivationTrigger).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+                if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>) && !f.Name.EndsWith("Delay"))
+                    f.SetValue(activation, System.Activator.CreateInstance(f.FieldType));
+            Get<List<GameObject>>(activation, "_gameObjectsToEnable").Add(tutorial.gameObject);
+            activation.gameObject.SetActive(true);
+            // Cutscene 3 hands out three light bullets on three hotspots (a ripple volume's profile holds the ripple effect).
+            LV4FCutscene3 bullets = Build<LV4FCutscene3>(3.5f);
+            Get<Transform>(bullets, "_startCutscenePosition").position = new Vector3(10f, 0f, 0f);
+            Get<UnityEngine.Rendering.PostProcessing.PostProcessVolume>(bullets, "_ppRippleVolume").profile.AddSettings<RippleEffect>();
+            var hotspots = new List<LightHotspot>();
+            foreach (var (field, x) in new[] { ("_lightHotspotC", 4f), ("_lightHotspotR", 7f), ("_lightHotspotL", 1f) })
+            {
+                LightHotspot hotspot = Hotspot(field, new Vector2(x, 5f));
+                Set(bullets, field, hotspot);
+                Set(bullets, field + "ContainerCollider", hotspot.GetComponent<Collider2D>());
+                hotspots.Add(hotspot);
+            }
+            bullets.gameObject.SetActive(true);
+            RunFrames(2);
+
+            Walk(() => player.transform.position.x > 3.8f, 300);
+            RunUntil(() => hotspots.TrueForAll(h => h.BulletsCount == 1 && h.GetComponent<Collider2D>().enabled), 300);
+            Assert.True(tutorial.gameObject.activeSelf);
+            foreach (LightHotspot h in hotspots) Hold("<Mouse>/leftButton", h.transform.position, 70);
+            Assert.Equal(3, gun.GetCurrentBulletCount());
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 60);
+            Assert.False(hotspots.Exists(h => h.gameObject.activeSelf));
+
+            // The tutorial: both buttons held charge the alternative fire until it explodes and the bullets fly off.
+            RunFrames(60 * 4);
+            Assert.Equal(CharacterStatus.CharacterModes.Script, player.CharacterMode.CurrentState);
+            InputSystem.Press("<Mouse>/leftButton");
+            InputSystem.Press("<Mouse>/rightButton");
+            RunUntil(() => gun.GetCurrentBulletCount() == 0, 120);
+            InputSystem.Release("<Mouse>/leftButton");
+            InputSystem.Release("<Mouse>/rightButton");
+            RunUntil(() => ends == 1, 600);
+            Assert.Equal(CharacterStatus.CharacterModes.Normal, player.CharacterMode.CurrentState);
+            Assert.Equal(1f, Time.timeScale);
+            counter.Stop();
+        }
+
+        [Fact]
+        public void LV5ECoreEntranceLiftsSevenThroughItsVisionsToTheClosedGround()
+        {
+            Host.MasterScene.Boot(Application.persistentDataPath);
+            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+            Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: true);
+            player.AddEquipment();
+            KeepPlayerStandInsOut(player);
+            int starts = 0, ends = 0;
+            var counter = new CutsceneCounter(() => starts++, () => ends++);
+            LV5ECutscene1 core = Build<LV5ECutscene1>(1.5f);
+            Set(core, "AttachedElements", new List<ActiveElement>());
+            Set(core, "_ascentionVelocityCurve", AnimationCurve.Constant(0f, 1f, 1f));
+            foreach (string f in new[] { "_firstAscentionTime", "_ascentionAfterGoliathTime", "_ascentionAfterFourTime", "_lastAscentionTime" }) Set(core, f, 1f);
+            foreach (string f in new[] { "_accelerationTime", "_flickerTime", "_goliathProtocolTimelapseDuration", "_goliathTranquilityTimelapseDuration", "_goliathAwakeningTimelaspeDuration",
+                                         "_fourCapsuleFallTime", "_fourHologramDelayAfterFall", "_fourTimeAfterHologram", "_fourFiveSizDeathsFlickerTime", "_fourFiveSixDarkLightDelay",
+                                         "_lastAscentionFadeOutTime", "_lastAscentionCloseGroundTime" }) Set(core, f, 0.3f);
+            Get<Transform>(core, "_lastAscentionSevenJumpPosition").position = new Vector3(1.5f, 40f, 0f);
+            Get<Transform>(core, "_lastAscentionSevenFinalPosition").position = new Vector3(1.5f, 42f, 0f);
+            Transform groundL = Get<Transform>(core, "_lastAscentionGroundL");
+            // The agent the deaths vision wakes stands spawned under its spawner.
+            core.gameObject.SetActive(true);
+            RunFrames(2);
+            DarkLightAgentV2 agent = Get<DarkLightSpawnerV2>(core, "_fourFiveSixDarkLightSpawner").SpawnObject().GetComponent<DarkLightAgentV2>();
+
+            Walk(() => starts == 1, 300);
+            RunUntil(() => ends == 1, 60 * 30);
+            Assert.True(agent.Active);
+            Assert.Equal(6f, groundL.position.x - core.transform.position.x, 1);   // the ground closed in
+            Assert.True(player.transform.position.y >= 42f);
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 10);
+            counter.Stop();
+        }
+
+        [Fact]
+        public void LV5ECoreEntranceV2WaitsForActivationThenRunsItsVisionsAndIsSaved()
+        {
+            Host.MasterScene.Boot(Application.persistentDataPath);
+            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: true);
+            player.AddEquipment();
+            ((DriveGunEquipment)player.GetEquipment()).InitializeCompanion();
+            KeepPlayerStandInsOut(player);
+            int starts = 0, ends = 0;
+            var counter = new CutsceneCounter(() => starts++, () => ends++);
+            // The core entrance: a solid interactive body Seven touches, then activates between its two marks.
+            LV5ECutscene1v2 core = Build<LV5ECutscene1v2>(2f, 2f);
+            core.gameObject.layer = GameLayersAndTags.L_INTERACTIVE;
+            core.GetComponent<BoxCollider2D>().isTrigger = false;
+            Set(core, "AttachedElements", new List<ActiveElement>());
+            Get<Transform>(core, "_leftActivatePosition").position = new Vector3(0.5f, 0f, 0f);
+            Get<Transform>(core, "_rightActivatePosition").position = new Vector3(3.5f, 0f, 0f);
+            Get<Transform>(core, "_sevenAscentionPosition").position = new Vector3(2f, 0f, 0f);
+            Get<Transform>(core, "_firstVisionPosition").position = new Vector3(2f, 10f, 0f);
+            Get<Transform>(core, "_midVisionsPosition").position = new Vector3(2f, 20f, 0f);
+            Get<Transform>(core, "_lastSevenPosition").position = new Vector3(5f, 0f, 0f);
+            foreach (string f in new[] { "_visionGoliathCamera", "_visionFourCamera", "_visionSixCamera" })
+                Get<Cinemachine.CinemachineVirtualCamera>(core, f).gameObject.AddComponent<BoxCollider2D>().isTrigger = true;
+            foreach (string f in new[] { "_firstAscentionCurve", "_midAscentionsCurve", "_enterCoreCurve" }) Set(core, f, AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            foreach (string f in new[] { "_firstAscentionDelay", "_firstAscentionDuration", "_midAscentionsDuration", "_enterCoreDuration", "_firstVisionDuration",
+                                         "_secondVisionDuration", "_thirdVisionDuration", "_fadeWhiteEaseTime", "_fadeWhiteDuration" }) Set(core, f, 0.4f);
+            core.gameObject.AddComponent<CoreAnimator>();
+            core.gameObject.SetActive(true);
+            RunFrames(2);
+
+            Walk(() => Get<Coroutine>(core, "_cutsceneCoroutine") != null, 300);   // touched: the pulses, waiting
+            RunFrames(30);
+            Assert.Equal(0, starts);
+            InputSystem.Press("<Keyboard>/e");
+            RunFrames(2);
+            InputSystem.Release("<Keyboard>/e");
+            RunUntil(() => starts == 1, 10);
+            RunUntil(() => ends == 1, 60 * 15);
+            Assert.Equal(5f, player.transform.position.x, 1);
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 10);
+            GameManager.Instance.SaveGame("checkpoint", "");
+            Assert.True(GameManager.Instance.DynamicLevelSave.InteractiveElementsDictionary[core.ElementID]);
+            counter.Stop();
+        }
+
+        /// <summary>The core entrance's animator controller (an engine asset): the beam state it reaches is tagged BeamVisible.</summary>
+        sealed class CoreAnimator : MonoBehaviour
+        {
+            void Update()
+            {
+                Animator a = Get<Animator>(GetComponent<LV5ECutscene1v2>(), "_cutsceneAnimator");
+                if (!a.GetTrigger("ShowBeamCore")) return;
+                a.ResetTrigger("ShowBeamCore");
+                a.Play("BeamCore", a.GetLayerIndex("Base Layer"));
+                var states = (System.Collections.IDictionary)typeof(Animator).GetField("m_States", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(a);
+                object state = states[a.GetLayerIndex("Base Layer")];
+                typeof(AnimatorStateInfo).GetField("m_Tag", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(state, Animator.StringToHash("BeamVisible"));
+                states[a.GetLayerIndex("Base Layer")] = state;
+            }
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>The prefab's blank stand-in colliders (on the player's layer) stay out of the trigger zones.</summary>
@@ -116,6 +313,37 @@ namespace SelveRa.EvbeLia.Tests
                         f.SetValue(c, Placeholder.Invoke(null, new object[] { go, f.Name.TrimStart('_'), f.FieldType }));
             CutsceneTests.Finish(go);
             return c;
+        }
+
+        /// <summary>A light hotspot of the level scene (a light bullet source, empty and off until a cutscene lights it).</summary>
+        static LightHotspot Hotspot(string name, Vector2 position)
+        {
+            GameObject go = new GameObject(name);
+            go.SetActive(false);
+            go.tag = GameLayersAndTags.T_LIGHT_BULLET_SOURCE;
+            go.transform.position = position;
+            go.AddComponent<UUID>();
+            go.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1f);
+            LightHotspot hotspot = go.AddComponent<LightHotspot>();
+            Set(hotspot, "_maxBulletsCount", 1);
+            Set(hotspot, "_donutManager", go.GetComponent<DonutManager>());
+            Set(hotspot, "AttachedElements", new List<ActiveElement>());
+            CutsceneTests.Finish(go);
+            return hotspot;
+        }
+
+        /// <summary>Points the mouse at a world point and holds a button for `frames` frames.</summary>
+        static void Hold(string button, Vector3 target, int frames)
+        {
+            InputSystem.Press(button);
+            for (int i = 0; i < frames; i++)
+            {
+                Vector3 screen = CameraManager.Instance.CameraMain.WorldToScreenPoint(target);
+                InputSystem.SetValue("<Mouse>/position", new Vector2(screen.x, screen.y));
+                EngineLoop.RunFrame();
+            }
+            InputSystem.Release(button);
+            RunFrames(2);
         }
 
         static readonly MethodInfo Placeholder = typeof(Prefabs).GetMethod("Placeholder", BindingFlags.Static | BindingFlags.NonPublic);
