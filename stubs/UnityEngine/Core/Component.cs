@@ -30,6 +30,9 @@ namespace UnityEngine
         // Whether the engine treats this component as switched on (Behaviour.enabled; always true otherwise).
         internal virtual bool EngineEnabled => true;
 
+        // Called by the engine as the component stops running (disabled, deactivated or destroyed), before OnDisable.
+        internal virtual void OnEngineDisabling() { }
+
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public Component GetComponent(string type) => m_GameObject.GetComponent(type);

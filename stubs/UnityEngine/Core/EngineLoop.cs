@@ -218,6 +218,7 @@ namespace UnityEngine
             if (c.m_Running)
             {
                 c.m_Running = false;
+                c.OnEngineDisabling();
                 CallMessage(c, "OnDisable");
             }
         }

@@ -66,6 +66,8 @@ namespace UnityEngine
 
         internal virtual Shape2D GetShape() => Shape2D.Circle(WorldCenter, 0f);
 
+        internal override void OnEngineDisabling() => Physics2D.EndContacts((a, b) => a == (object)this || b == (object)this);
+
         public bool OverlapPoint(Vector2 point) => Physics2D.IsLive(this) && GetShape().Contains(point);
 
         public Vector2 ClosestPoint(Vector2 position) => Physics2D.IsLive(this) ? GetShape().ClosestPoint(position) : position;

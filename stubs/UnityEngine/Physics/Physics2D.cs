@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (2D physics): Physics2D queries and the per-step trigger/collision messages; RaycastHit2D, ContactFilter2D, Collision2D, ContactPoint2D.
+// Stand-in for UnityEngine (2D physics): Physics2D queries and the per-step trigger/collision messages (exits also at once when a collider or body stops); RaycastHit2D, ContactFilter2D, Collision2D, ContactPoint2D.
 using System;
 using System.Collections.Generic;
 
@@ -449,12 +449,42 @@ namespace UnityEngine
             }
             s_Contacts.Clear();
             foreach (var kv in current) s_Contacts[kv.Key] = kv.Value;
+            Run(messages);
+        }
 
+        private static void Run(List<Action> messages)
+        {
             foreach (Action m in messages)
             {
                 try { m(); }
                 catch (Exception e) { Debug.LogException(e); }
             }
+        }
+
+        /// <summary>A collider or body stops (disabled, deactivated, destroyed): its contacts that end get their exit
+        /// messages now, while both sides are still valid (callbacksOnDisable), and are dropped.</summary>
+        internal static void EndContacts(Func<Collider2D, Collider2D, bool> ends)
+        {
+            var messages = new List<Action>();
+            foreach (var kv in new List<KeyValuePair<(Collider2D, Collider2D), bool>>(s_Contacts))
+            {
+                var (a, b) = kv.Key;
+                if (!ends(a, b)) continue;
+                s_Contacts.Remove(kv.Key);
+                if (callbacksOnDisable) Queue(messages, a, b, kv.Value, "Exit", new Dictionary<Collider2D, Shape2D>());
+            }
+            Run(messages);
+        }
+
+        /// <summary>The body the collider has once `gone` is removed.</summary>
+        internal static Rigidbody2D BodyWithout(Collider2D c, Rigidbody2D gone)
+        {
+            for (Transform t = c.transform; t != null; t = t.parent)
+            {
+                var rb = t.GetComponent<Rigidbody2D>();
+                if (rb != null && rb != gone) return rb;
+            }
+            return null;
         }
 
         private static void Queue(List<Action> messages, Collider2D a, Collider2D b, bool trigger, string phase, Dictionary<Collider2D, Shape2D> shapes)

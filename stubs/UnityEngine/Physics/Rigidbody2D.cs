@@ -41,6 +41,9 @@ namespace UnityEngine
         private Vector2? m_MovePosition;
         private float? m_MoveRotation;
 
+        // Removing the body ends the contacts whose sides then have no body left.
+        internal override void OnEngineDisabling() => Physics2D.EndContacts((a, b) => Physics2D.BodyWithout(a, this) == null && Physics2D.BodyWithout(b, this) == null);
+
         public bool isKinematic
         {
             get => bodyType == RigidbodyType2D.Kinematic;
