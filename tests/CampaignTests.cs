@@ -7,6 +7,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Host.MasterScene;
 
 namespace SelveRa.EvbeLia.Tests
 {
@@ -341,7 +342,7 @@ namespace SelveRa.EvbeLia.Tests
                 root.SetActive(false);
                 Prefabs.Ground(new Vector2(10f, -0.5f), new Vector2(40f, 1f)).transform.SetParent(root.transform, true);
                 build(root);
-                FillSerializedDefaults.Invoke(null, new object[] { root });
+                Prefabs.FillSerializedDefaults(root);
                 root.SetActive(true);
             });
         }
@@ -440,18 +441,13 @@ namespace SelveRa.EvbeLia.Tests
             GameObject root = new GameObject("LevelsMenu");
             root.SetActive(false);
             LevelsMenu menu = root.AddComponent<LevelsMenu>();
-            FinishPrefab.Invoke(null, new object[] { root });
+            Prefabs.Finish(root);
             confirm = (ConfirmMenu)typeof(LevelsMenu).GetField("_confirmMenu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu);
             ((GameObject)typeof(Menu).GetField("_menu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu)).SetActive(false);
             ((GameObject)typeof(Menu).GetField("_menu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(confirm)).SetActive(false);
             root.SetActive(true);
             return menu;
         }
-
-        static readonly MethodInfo FillSerializedDefaults = typeof(Host.MasterScene).GetMethod("FillSerializedDefaults", BindingFlags.Static | BindingFlags.NonPublic);
-        static readonly MethodInfo FinishPrefab = typeof(Prefabs).GetMethod("Finish", BindingFlags.Static | BindingFlags.NonPublic);
-
-        static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
 
         static bool PlayerInControl()
         {
@@ -477,7 +473,7 @@ namespace SelveRa.EvbeLia.Tests
             Set(menu, "_continueButton", continueButton);
             Set(menu, "_secondSelection", newGame);
             Set(menu, "_newCampaignButton", newGame);
-            FinishPrefab.Invoke(null, new object[] { root });
+            Prefabs.Finish(root);
             ((GameObject)typeof(Menu).GetField("_menu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu)).SetActive(false);
             root.SetActive(true);
             return menu;

@@ -9,6 +9,8 @@ using UnityEngine.Experimental.Rendering.Universal;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Host.MasterScene;
+using static SelveRa.EvbeLia.Tests.Prefabs;
 
 namespace SelveRa.EvbeLia.Tests
 {
@@ -290,8 +292,8 @@ namespace SelveRa.EvbeLia.Tests
                 AIBrain brain = sentinel.GetComponent<AIBrain>();   // no fixed path is assigned on the prefab
                 Object.DestroyImmediate(brain.FixedAIPath.gameObject);
                 brain.FixedAIPath = null;
-                EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, sentinel);
-                EnemyPrefabs.UsePrefab(PooledTypes.Types.EnemyDrivegun, Prefabs.DriveGun());
+                Prefabs.UsePrefab(PooledTypes.Types.Sentinel, sentinel);
+                Prefabs.UsePrefab(PooledTypes.Types.EnemyDrivegun, Prefabs.DriveGun());
             });
             Character[] enemies = Array.ConvertAll(spawners, s => s.CurrentSpawnedObject.GetComponent<Character>());
 
@@ -398,7 +400,7 @@ namespace SelveRa.EvbeLia.Tests
                 Scene<LV2DCutscene2>(new Vector3(0f, -28f, 0f), new Vector2(4f, 2f), ("_activationMask", sevenMask), ("_humanSkeleton", human),
                     ("_flipAnimation", Anim("Flip", 1f)), ("_idleAnimation", Anim("Idle", 1f)), ("_wakingFromFaintingAnimation", Anim("WakingFromFainting", 1.5f)),
                     ("_trigger", fade), ("_saveTrigger", save.GetComponent<Collider2D>()));
-            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Hunter, EnemyPrefabs.Hunter()));
+            }, pools: () => Prefabs.UsePrefab(PooledTypes.Types.Hunter, EnemyPrefabs.Hunter()));
             Character hunter = spawner.CurrentSpawnedObject.GetComponent<Character>();
 
             RunUntil(() => _starts == 1, 600);
@@ -494,11 +496,6 @@ namespace SelveRa.EvbeLia.Tests
             t.position = new Vector3(x, y, 0f);
             return t;
         }
-
-        static void Finish(GameObject root) =>
-            typeof(Prefabs).GetMethod("Finish", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { root });
-
-        static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
 
         public override void Dispose()
         {

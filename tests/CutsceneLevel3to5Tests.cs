@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Host.MasterScene;
 
 namespace SelveRa.EvbeLia.Tests
 {
@@ -18,8 +19,8 @@ namespace SelveRa.EvbeLia.Tests
         {
             Host.MasterScene.Boot(Application.persistentDataPath);
             RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
-            EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
-            EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
+            Prefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+            Prefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
             Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: true);
             player.AddEquipment();
             KeepPlayerStandInsOut(player);
@@ -28,10 +29,10 @@ namespace SelveRa.EvbeLia.Tests
             foreach (string f in Spawners) Set(Get<DarkLightSpawnerV2>(fight, f), "_pooledType", PooledTypes.Types.DarkLightAgent);
             foreach (string f in new[] { "_firstPhaseTimeline", "_secondPhaseTimeline", "_thirdPhaseTimeline", "_fourthPhaseTimeline", "_fifthPhaseTimeline" })
                 Get<UnityEngine.Timeline.TimelineAsset>(fight, f).duration = 0.5;
-            GameObject blob = CutsceneTests.Child(fight.gameObject, "Blob");
+            GameObject blob = Prefabs.Child(fight.gameObject, "Blob");
             blob.AddComponent<UUID>();
             DarkLightBlob cloud = blob.AddComponent<DarkLightBlob>();
-            CutsceneTests.Finish(blob);
+            Prefabs.Finish(blob);
             Get<List<DarkLightBlob>>(fight, "_firstPhaseBlobs").Add(cloud);
             fight.gameObject.SetActive(true);
             RunFrames(2);
@@ -104,7 +105,7 @@ namespace SelveRa.EvbeLia.Tests
             Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: false);
             KeepPlayerStandInsOut(player);
             LV4FCutscene2 altar = Build<LV4FCutscene2>(2f);
-            Get<List<UnityEngine.Experimental.Rendering.Universal.Light2D>>(altar, "_flares").Add(CutsceneTests.Child(altar.gameObject, "Flare").AddComponent<UnityEngine.Experimental.Rendering.Universal.Light2D>());
+            Get<List<UnityEngine.Experimental.Rendering.Universal.Light2D>>(altar, "_flares").Add(Prefabs.Child(altar.gameObject, "Flare").AddComponent<UnityEngine.Experimental.Rendering.Universal.Light2D>());
             altar.Human.skeletonDataAsset = Skeleton("human", "raiseHandsForLight", "raiseHandsForLightIdle");
             Set(altar, "_raiseHandsForLightAnimation", "raiseHandsForLight");
             Set(altar, "_raiseHandsForLightIdleAnimation", "raiseHandsForLightIdle");
@@ -190,7 +191,7 @@ namespace SelveRa.EvbeLia.Tests
         {
             Host.MasterScene.Boot(Application.persistentDataPath);
             RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
-            EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+            Prefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
             Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: true);
             player.AddEquipment();
             KeepPlayerStandInsOut(player);
@@ -310,8 +311,8 @@ namespace SelveRa.EvbeLia.Tests
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
                     if (f.GetCustomAttribute<HideInInspector>() != null && f.GetCustomAttribute<SerializeField>() != null
                         && typeof(Object).IsAssignableFrom(f.FieldType) && (Object)f.GetValue(c) == null)
-                        f.SetValue(c, Placeholder.Invoke(null, new object[] { go, f.Name.TrimStart('_'), f.FieldType }));
-            CutsceneTests.Finish(go);
+                        f.SetValue(c, Prefabs.Placeholder(go, f.Name.TrimStart('_'), f.FieldType));
+            Prefabs.Finish(go);
             return c;
         }
 
@@ -328,7 +329,7 @@ namespace SelveRa.EvbeLia.Tests
             Set(hotspot, "_maxBulletsCount", 1);
             Set(hotspot, "_donutManager", go.GetComponent<DonutManager>());
             Set(hotspot, "AttachedElements", new List<ActiveElement>());
-            CutsceneTests.Finish(go);
+            Prefabs.Finish(go);
             return hotspot;
         }
 
@@ -346,8 +347,6 @@ namespace SelveRa.EvbeLia.Tests
             RunFrames(2);
         }
 
-        static readonly MethodInfo Placeholder = typeof(Prefabs).GetMethod("Placeholder", BindingFlags.Static | BindingFlags.NonPublic);
-
         static T Get<T>(object target, string field)
         {
             for (Type t = target.GetType(); t != null; t = t.BaseType)
@@ -357,8 +356,6 @@ namespace SelveRa.EvbeLia.Tests
             }
             throw new MissingFieldException(target.GetType().Name, field);
         }
-
-        static void Set(object target, string field, object value) => TutorialTests.Set(target, field, value);
 
         /// <summary>A character's skeleton data asset holding the named animations (1 s each).</summary>
         static Spine.Unity.SkeletonDataAsset Skeleton(string name, params string[] animations)

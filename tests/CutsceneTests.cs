@@ -7,6 +7,8 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Host.MasterScene;
+using static SelveRa.EvbeLia.Tests.Prefabs;
 
 namespace SelveRa.EvbeLia.Tests
 {
@@ -166,10 +168,6 @@ namespace SelveRa.EvbeLia.Tests
             return player;
         }
 
-        /// <summary>Blank placeholders for what a prefab built here references (as Prefabs does).</summary>
-        internal static void Finish(GameObject prefab) =>
-            typeof(Prefabs).GetMethod("Finish", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { prefab });
-
         /// <summary>
         /// The final room of the last level: the capsule (part 1), Seven's sacrifice (part 2) and
         /// the choice, sharing the room's animator, whose controller asset is FinalRoomAnimator.
@@ -274,15 +272,6 @@ namespace SelveRa.EvbeLia.Tests
                 return true;
             }
         }
-
-        internal static GameObject Child(GameObject parent, string name)
-        {
-            GameObject go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go;
-        }
-
-        static void Set(object target, string field, object value) => TutorialTests.Set(target, field, value);
 
         public override void Dispose()
         {

@@ -224,7 +224,7 @@ namespace SelveRa.EvbeLia.Tests
                 antiLight = line.AddComponent<AntiLight>();
                 antiLight.InitiallyActive = true;
                 Host.MasterScene.Set(antiLight, "_activationMask", (LayerMask)(1 << GameLayersAndTags.L_LIGHT_BULLET));
-                FinishPrefab(line);
+                Prefabs.Finish(line);
                 line.SetActive(true);
             });
             LightBullet bullet = source.GetBullet();
@@ -349,7 +349,7 @@ namespace SelveRa.EvbeLia.Tests
             Prefabs.UsePlayerPrefab().GetComponent<EquipmentAbility>().EquipmentTransform.localPosition = new Vector3(0.3f, 1.2f, 0f);
             LevelManager.Instance.PlayerInstance.GetComponent<EquipmentAbility>().EquipmentTransform.localPosition = new Vector3(0.3f, 1.2f, 0f);
             Prefabs.UseDriveGunPrefab();
-            UseLightBulletPrefab();
+            Prefabs.UseLightBulletPrefab();
             var levels = GameManager.Instance.GetComponent<ScenesList>().Levels;
             ScenesList.ScenesLevel level = levels[0];
             level.MaxBulletCountOnStart = maxBullets;
@@ -404,34 +404,6 @@ namespace SelveRa.EvbeLia.Tests
             InputSystem.SetValue("<Mouse>/position", new Vector2(screen.x, screen.y));
         }
 
-        /// <summary>The light bullet, as the LightBullet pool's prefab holds it.</summary>
-        static GameObject LightBulletPrefab()
-        {
-            GameObject go = new GameObject("LightBullet");
-            go.SetActive(false);
-            go.layer = GameLayersAndTags.L_LIGHT_BULLET;
-            CircleCollider2D trigger = go.AddComponent<CircleCollider2D>();
-            trigger.isTrigger = true;
-            trigger.radius = 0.2f;
-            go.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
-            LightBullet bullet = go.AddComponent<LightBullet>();
-            Host.MasterScene.Set(bullet, "SpeedAccelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
-            FinishPrefab(go);
-            return go;
-        }
-
-        static void UseLightBulletPrefab()
-        {
-            foreach (ObjectManager manager in LevelManager.Instance.GetComponents<ObjectManager>())
-            {
-                if (manager.ManagerType != PooledTypes.Types.LightBullet) continue;
-                FieldInfo field = typeof(ObjectManager).GetField("_objectPrefab", BindingFlags.Instance | BindingFlags.NonPublic);
-                GameObject prefab = LightBulletPrefab();
-                prefab.transform.SetParent(((GameObject)field.GetValue(manager)).transform.parent, false);
-                field.SetValue(manager, prefab);
-            }
-        }
-
         /// <summary>A lamp (LightContainerElement, a light bullet source) of the level scene holding `bullets`.</summary>
         static LightContainerElement Lamp(string name, Vector2 position, int bullets, int max = 1, float weakLightTimer = 0f)
             => Container<LightContainerElement>(name, position, bullets, max, weakLightTimer);
@@ -465,7 +437,7 @@ namespace SelveRa.EvbeLia.Tests
                 Host.MasterScene.Set(machinery, "_mainHaloList", Parts<SpriteRenderer>(go, "MainHalo", max));
                 Host.MasterScene.Set(machinery, "_secondaryHaloList", Parts<SpriteRenderer>(go, "SecondaryHalo", max));
             }
-            FinishPrefab(go);
+            Prefabs.Finish(go);
             go.SetActive(true);
             return container;
         }
@@ -524,13 +496,9 @@ namespace SelveRa.EvbeLia.Tests
             Host.MasterScene.Set(go.AddComponent<DieAbility>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
             go.AddComponent<LightdriveAbility>();
             go.AddComponent<FactionTagAbility>();
-            FinishPrefab(go);
+            Prefabs.Finish(go);
             go.SetActive(true);
             return character;
         }
-
-        /// <summary>Fills what the asset leaves unset, as Prefabs does for its prefabs.</summary>
-        static void FinishPrefab(GameObject go)
-            => typeof(Prefabs).GetMethod("Finish", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { go });
     }
 }

@@ -1,7 +1,8 @@
-using System.Reflection;
 using Spine.Unity;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using static Host.MasterScene;
+using static SelveRa.EvbeLia.Tests.Prefabs;
 
 namespace SelveRa.EvbeLia.Tests
 {
@@ -218,34 +219,5 @@ namespace SelveRa.EvbeLia.Tests
             Finish(go);
             return go;
         }
-
-        /// <summary>Makes the prefab the one the LevelManager pools for the type (before the level start builds the pools).</summary>
-        public static GameObject UsePrefab(PooledTypes.Types type, GameObject prefab)
-        {
-            foreach (ObjectManager manager in LevelManager.Instance.GetComponents<ObjectManager>())
-            {
-                if (manager.ManagerType != type) continue;
-                FieldInfo field = typeof(ObjectManager).GetField("_objectPrefab", BindingFlags.Instance | BindingFlags.NonPublic);
-                prefab.transform.SetParent(((GameObject)field.GetValue(manager)).transform.parent, false);
-                field.SetValue(manager, prefab);
-            }
-            return prefab;
-        }
-
-        // ------------------------------------------------------------------ helpers
-
-        static GameObject Child(GameObject parent, string name)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            go.layer = parent.layer;
-            return go;
-        }
-
-        static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
-
-        /// <summary>Prefabs' own finishing: deserialized defaults, then blank placeholders for the art.</summary>
-        static void Finish(GameObject root)
-            => typeof(Prefabs).GetMethod("Finish", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { root });
     }
 }

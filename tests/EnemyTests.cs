@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
+using static Host.MasterScene;
 using Xunit;
 
 namespace SelveRa.EvbeLia.Tests
@@ -28,7 +29,7 @@ namespace SelveRa.EvbeLia.Tests
             SceneManager.RegisterSceneBuilder(Levels[level - 1], buildLevel);
             Boot();
             Prefabs.UsePlayerPrefab();
-            EnemyPrefabs.UsePrefab(PooledTypes.Types.CameraThreat, EnemyPrefabs.CameraThreat());
+            Prefabs.UsePrefab(PooledTypes.Types.CameraThreat, EnemyPrefabs.CameraThreat());
             pools?.Invoke();
             GameManager.Instance.PlayLevel(level);
             RunUntil(() =>
@@ -244,8 +245,8 @@ namespace SelveRa.EvbeLia.Tests
                 hunter = Place(prefab, new Vector3(-6f, 0f, 0f)).GetComponent<AIBrain>();
             }, pools: () =>
             {
-                Set(EnemyPrefabs.UsePrefab(PooledTypes.Types.EnemyDrivegun, Prefabs.DriveGun()).GetComponent<DriveGunEquipment>(), "_bulletsOnStart", 1);
-                typeof(DriveGunTests).GetMethod("UseLightBulletPrefab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+                Set(Prefabs.UsePrefab(PooledTypes.Types.EnemyDrivegun, Prefabs.DriveGun()).GetComponent<DriveGunEquipment>(), "_bulletsOnStart", 1);
+                Prefabs.UseLightBulletPrefab();
             });
             RunUntil(() => player.GetComponent<LightdriveAbility>().CurrentDriver == hunter.AICharacter
                 && player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 400);
@@ -283,7 +284,7 @@ namespace SelveRa.EvbeLia.Tests
             {
                 Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
                 spawner = Spawner(new Vector3(6f, 0f, 0f), PooledTypes.Types.Sentinel, true);
-            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
+            }, pools: () => Prefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
             Character sentinel = spawner.CurrentSpawnedObject.GetComponent<Character>();
             Assert.True(spawner.Spawned);
             Assert.True(sentinel.IsActive());
@@ -331,7 +332,7 @@ namespace SelveRa.EvbeLia.Tests
                 box.size = new Vector2(6f, 4f);
                 Set(zone.AddComponent<EnemyZone>(), "_enemies", new System.Collections.Generic.List<EnemyZone.Enemy> { new EnemyZone.Enemy { Spawner = spawner } });
                 zone.SetActive(true);
-            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
+            }, pools: () => Prefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
             Character sentinel = spawner.CurrentSpawnedObject.GetComponent<Character>();
             AIBrain brain = sentinel.GetComponent<AIBrain>();
             RunFrames(60);
@@ -361,7 +362,7 @@ namespace SelveRa.EvbeLia.Tests
                 Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
                 creator = EnemyPrefabs.EnemyCreator(PooledTypes.Types.Sentinel, new Vector3(6f, 0f, 0f));
                 creator.gameObject.SetActive(true);
-            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
+            }, pools: () => Prefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
             Assert.False(creator.Spawned);
 
             // Its lever switches it: after the build the enemy comes out and patrols.
@@ -484,7 +485,7 @@ namespace SelveRa.EvbeLia.Tests
                 Set(stream, "_skinGroups", new System.Collections.Generic.List<CharacterStreamGenerator.SkinGroup> { new CharacterStreamGenerator.SkinGroup { SkinIndexes = new System.Collections.Generic.List<int> { 0, 1 } } });
                 go.SetActive(true);
                 Zone<ActivationTrigger>(1.5f, zone => Set(zone, "_characterStreamGeneratorToEnable", new System.Collections.Generic.List<CharacterStreamGenerator> { stream }));
-            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.FlyingBird, FlyingBirdPrefab()));
+            }, pools: () => Prefabs.UsePrefab(PooledTypes.Types.FlyingBird, FlyingBirdPrefab()));
             SkeletonAnimation[] Birds() => stream.GetComponentsInChildren<SkeletonAnimation>();
             RunFrames(60);
             Assert.Empty(Birds());
@@ -568,8 +569,8 @@ namespace SelveRa.EvbeLia.Tests
             }, pools: () =>
             {
                 DarkLightGraph(new Vector3(0f, 2f, 0f), 20, 6);
-                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
-                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
+                Prefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+                Prefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
             });
             DarkLightAgentV2 agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgentV2>();
             // The player's dark light sense: a trigger circle on a child of his.
@@ -634,8 +635,8 @@ namespace SelveRa.EvbeLia.Tests
             }, pools: () =>
             {
                 DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);
-                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
-                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
+                Prefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+                Prefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
             });
             MoreMountains.Tools.MMEventManager.AddListener<GameEvents.CharacterDeathEvent>(this);
             DarkLightAgentV2 agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgentV2>();
@@ -688,8 +689,8 @@ namespace SelveRa.EvbeLia.Tests
             }, pools: () =>
             {
                 graph = DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);
-                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
-                EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
+                Prefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+                Prefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
             });
             Pathfinding.GraphNode AtWall() => AstarPath.active.GetNearest(new Vector3(-5f, 1.5f, 0f)).node;
             RunUntil(() => graph.nodes != null && Logged("Scanned all graphs"), 120);
@@ -805,7 +806,7 @@ namespace SelveRa.EvbeLia.Tests
             agent.AddComponent<Pathfinding.Seeker>();
             Set(agent.AddComponent<DarkLightAgent>(), "_boundsCollider", bounds);   // brings its visual effects and UUID
             Prefabs.Finish(agent);
-            EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, agent);
+            Prefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, agent);
 
             GameObject node = new GameObject("DarkLightNode");
             node.SetActive(false);
@@ -815,7 +816,7 @@ namespace SelveRa.EvbeLia.Tests
             node.AddComponent<BoxCollider2D>().size = new Vector2(0.5f, 0.5f);
             Set(node.AddComponent<DarkLightNode>(), "_lightLayerMask", (LayerMask)(1 << GameLayersAndTags.L_LIGHT_ZONE));   // brings its visual effects
             Prefabs.Finish(node);
-            EnemyPrefabs.UsePrefab(PooledTypes.Types.DarkLightNode, node);
+            Prefabs.UsePrefab(PooledTypes.Types.DarkLightNode, node);
         }
 
         /// <summary>A first-generation dark light spawner as the level scene holds it: its source collider and effects.</summary>
@@ -1060,8 +1061,6 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(new Vector3(-8f, 1f, 0f), agent.transform.position);
             Assert.Single(TrailV1(agent));
         }
-
-        static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
 
         public override void Dispose()
         {

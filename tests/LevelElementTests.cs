@@ -410,7 +410,7 @@ namespace SelveRa.EvbeLia.Tests
         /// </summary>
         static Bridge BuildBridge()
         {
-            UsePoolPrefab(PooledTypes.Types.BridgePlate, BridgePlatePrefab());
+            Prefabs.UsePrefab(PooledTypes.Types.BridgePlate, BridgePlatePrefab());
             LevelManager.Instance.SetupLevelObjectPoolers(new List<PooledTypes.Types> { PooledTypes.Types.BridgePlate });
             GameObject b = Inactive("Bridge", "bridge-1");
             b.AddComponent<BridgeSoundEffects>();
@@ -451,15 +451,8 @@ namespace SelveRa.EvbeLia.Tests
             foreach (string f in new[] { "_bottomLight", "_flashLight", "_leftHalo", "_rightHalo", "_pressureNeon", "_pressureNeonHalo" })
                 Set(plate, f, Child(p, f, Vector3.zero).AddComponent<SpriteRenderer>());
             Set(plate, "_pressureParticleSystem", Child(p, "Particles", Vector3.zero).AddComponent<ParticleSystem>());
-            typeof(Host.MasterScene).GetMethod("FillSerializedDefaults", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { p });
+            Prefabs.FillSerializedDefaults(p);
             return p;
-        }
-
-        /// <summary>Makes `prefab` the prefab of the LevelManager's pool of `type` (a prefab of the master scene).</summary>
-        static void UsePoolPrefab(PooledTypes.Types type, GameObject prefab)
-        {
-            foreach (ObjectManager manager in LevelManager.Instance.GetComponents<ObjectManager>())
-                if (manager.ManagerType == type) Set(manager, "_objectPrefab", prefab);
         }
 
         static ParticleSystem Laser(GiantBarrier giant, string name) => giant.transform.Find(name).GetComponent<ParticleSystem>();
@@ -770,8 +763,7 @@ namespace SelveRa.EvbeLia.Tests
         /// <summary>Fills the serialized defaults the scene file gives, then wakes the object.</summary>
         internal static void Wake(GameObject go)
         {
-            typeof(Host.MasterScene).GetMethod("FillSerializedDefaults", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { go });
+            Prefabs.FillSerializedDefaults(go);
             go.SetActive(true);
         }
     }

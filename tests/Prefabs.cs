@@ -4,6 +4,7 @@ using System.Reflection;
 using Spine.Unity;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using static Host.MasterScene;
 
 namespace SelveRa.EvbeLia.Tests
 {
@@ -156,31 +157,47 @@ namespace SelveRa.EvbeLia.Tests
         /// the level starts (GameManager.PlayLevel...), which builds the level's pools from their
         /// prefabs; EquipmentAbility then mounts a gun from that pool on its EquipmentTransform.
         /// </summary>
-        public static GameObject UseDriveGunPrefab()
+        public static GameObject UseDriveGunPrefab() => UsePrefab(PooledTypes.Types.DriveGun, DriveGun());
+
+        /// <summary>The light bullet, as the LightBullet pool's prefab holds it.</summary>
+        public static GameObject LightBullet()
+        {
+            GameObject go = new GameObject("LightBullet");
+            go.SetActive(false);
+            go.layer = GameLayersAndTags.L_LIGHT_BULLET;
+            CircleCollider2D trigger = go.AddComponent<CircleCollider2D>();
+            trigger.isTrigger = true;
+            trigger.radius = 0.2f;
+            go.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            Set(go.AddComponent<LightBullet>(), "SpeedAccelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+            Finish(go);
+            return go;
+        }
+
+        public static GameObject UseLightBulletPrefab() => UsePrefab(PooledTypes.Types.LightBullet, LightBullet());
+
+        /// <summary>Makes the prefab the one the LevelManager pools for the type (before the level start builds the pools).</summary>
+        public static GameObject UsePrefab(PooledTypes.Types type, GameObject prefab)
         {
             foreach (ObjectManager manager in LevelManager.Instance.GetComponents<ObjectManager>())
             {
-                if (manager.ManagerType != PooledTypes.Types.DriveGun) continue;
+                if (manager.ManagerType != type) continue;
                 FieldInfo field = typeof(ObjectManager).GetField("_objectPrefab", BindingFlags.Instance | BindingFlags.NonPublic);
-                GameObject prefab = DriveGun();
                 prefab.transform.SetParent(((GameObject)field.GetValue(manager)).transform.parent, false);
                 field.SetValue(manager, prefab);
-                return prefab;
             }
-            return null;
+            return prefab;
         }
 
         // ------------------------------------------------------------------ helpers
 
-        static GameObject Child(GameObject parent, string name)
+        internal static GameObject Child(GameObject parent, string name)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent.transform, false);
             go.layer = parent.layer;
             return go;
         }
-
-        static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
 
         /// <summary>
         /// What deserializing the prefab gives the fields left unset (as the host does for the
@@ -208,6 +225,11 @@ namespace SelveRa.EvbeLia.Tests
 
         static readonly MethodInfo FillFields = typeof(Host.MasterScene).GetMethod("FillFields", BindingFlags.Static | BindingFlags.NonPublic);
 
+        /// <summary>What deserializing the scene gives the fields left unset (as the host does for the scene), without placeholders.</summary>
+        internal static void FillSerializedDefaults(GameObject root) => FillDefaults.Invoke(null, new object[] { root });
+
+        static readonly MethodInfo FillDefaults = typeof(Host.MasterScene).GetMethod("FillSerializedDefaults", BindingFlags.Static | BindingFlags.NonPublic);
+
         static void Placeholders(Component c)
         {
             for (Type t = c.GetType(); t != null && t.Assembly == typeof(Character).Assembly; t = t.BaseType)
@@ -224,7 +246,7 @@ namespace SelveRa.EvbeLia.Tests
             }
         }
 
-        static object Placeholder(GameObject owner, string name, Type type)
+        internal static object Placeholder(GameObject owner, string name, Type type)
         {
             if (type == typeof(GameObject)) return Child(owner, name);
             if (type == typeof(Transform)) return Child(owner, name).transform;

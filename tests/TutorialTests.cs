@@ -3,6 +3,7 @@ using UnityEngine.InputSystem;
 using TMPro;
 using UnityEngine.UI;
 using Xunit;
+using static Host.MasterScene;
 
 namespace SelveRa.EvbeLia.Tests
 {
@@ -45,7 +46,8 @@ namespace SelveRa.EvbeLia.Tests
             Set(button, "_xboxImage", xbox); Set(button, "XboxText", "A");
             Set(trigger, "_ID", SettingsStatus.TutorialID.Interact);
             Set(trigger, "_tutorialUIGeneral", prompt);
-            Set(trigger, "_event", 2);   // WhenIn
+            var when = typeof(TutorialTrigger).GetField("_event", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            when.SetValue(trigger, System.Enum.ToObject(when.FieldType, 2));   // WhenIn
             Set(trigger, "_disposable", true);
             Set(trigger, "_playerMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
             zone.SetActive(true);
@@ -75,20 +77,6 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(GameManager.Instance.IsTutorialPlayed((int)SettingsStatus.TutorialID.Interact));
             LevelManager.Instance.StartGame();
             Assert.False(box.enabled);
-        }
-
-        /// <summary>Sets a serialized field as the scene holds it (an enum given by its number).</summary>
-        internal static void Set(object target, string field, object value)
-        {
-            for (System.Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                    | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
-                if (f == null) continue;
-                f.SetValue(target, f.FieldType.IsEnum && value is int i ? System.Enum.ToObject(f.FieldType, i) : value);
-                return;
-            }
-            throw new System.MissingFieldException(target.GetType().Name, field);
         }
     }
 }
