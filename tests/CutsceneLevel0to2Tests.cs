@@ -110,13 +110,7 @@ namespace SelveRa.EvbeLia.Tests
                 Finish(go);
                 go.SetActive(true);
                 Scene<LV2GCutscene4>(new Vector3(4f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER)));
-            }, pools: () =>
-            {
-                // The gun prefab holds its weaklight module.
-                GameObject gun = Prefabs.UseDriveGunPrefab();
-                gun.AddComponent<DriveGunWeaklightModule>();
-                Finish(gun);
-            });
+            }, pools: () => Prefabs.UseDriveGunPrefab());
 
             RunFrames(10);
             InputSystem.Press("<Keyboard>/e");

@@ -146,18 +146,8 @@ namespace SelveRa.EvbeLia.Tests
                 Child(seven.transform.Find("Skeleton").gameObject, OverridableBones.EYE).AddComponent<Spine.Unity.SkeletonUtilityBone>().boneName = OverridableBones.EYE;
             if (gun)
             {
-                // The gun prefab holds its weaklight module.
-                GameObject gunPrefab = Prefabs.UseDriveGunPrefab();
-                gunPrefab.AddComponent<DriveGunWeaklightModule>();
-                Finish(gunPrefab);
-                // The light bullet prefab of its pool.
-                foreach (ObjectManager manager in LevelManager.Instance.GetComponents<ObjectManager>())
-                    if (manager.ManagerType == PooledTypes.Types.LightBullet)
-                    {
-                        var bullet = (GameObject)typeof(ObjectManager).GetField("_objectPrefab", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager);
-                        bullet.AddComponent<LightBullet>();
-                        Finish(bullet);
-                    }
+                Prefabs.UseDriveGunPrefab();
+                Prefabs.UseLightBulletPrefab();
             }
             Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
             start();

@@ -99,7 +99,7 @@ namespace SelveRa.EvbeLia.Tests
 
         /// <summary>
         /// The player's drive gun, as the DriveGun pool makes it: the equipment with its donut
-        /// indicators, effects, muzzle and alternative fire.
+        /// indicators, effects, muzzle, alternative fire and weaklight module.
         /// </summary>
         public static GameObject DriveGun()
         {
@@ -112,6 +112,7 @@ namespace SelveRa.EvbeLia.Tests
             go.AddComponent<DriveGunVisualEffects>();
             go.AddComponent<DriveGunSoundEffects>();
             Set(gun, "_alternativeFire", Child(go, "AlternativeFire").AddComponent<DriveGunAlternativeFire>());
+            go.AddComponent<DriveGunWeaklightModule>();
             Finish(go);
             return go;
         }
