@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using FMOD.Studio;
 using FMODUnity;
 using Spine.Unity;
@@ -130,24 +129,19 @@ namespace SelveRa.EvbeLia.Tests
         /// </summary>
         static Character StartLevelWithSeven(GameObject zone = null, params (string field, string name, float[] steps)[] animations)
         {
-            GameObject prefab = Prefabs.UsePlayerPrefab();
+            GameObject prefab = Prefabs.UsePlayerPrefabOnGround();
             MainCharacterSFXController sfx = prefab.GetComponent<MainCharacterSFXController>();
             (sfx._footstepNormal, sfx._footstepMud, sfx._jump, sfx._landGround, sfx._landMud) =
                 ("event:/Seven/Step", "event:/Seven/StepMud", "event:/Seven/Jump", "event:/Seven/Land", "event:/Seven/LandMud");
             (sfx._deathDarkLight, sfx._darkLightDeathSound) = ("event:/Seven/DeathDarkLight", "event:/Seven/DarkLightDeath");
             foreach (var (field, name, steps) in animations)
             {
-                var asset = (AnimationReferenceAsset)typeof(MainCharacterAnimationControllerV2)
-                    .GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(prefab.GetComponent<MainCharacterAnimationControllerV2>());
+                var asset = Field<AnimationReferenceAsset>(prefab.GetComponent<MainCharacterAnimationControllerV2>(), field);
                 asset.Animation = new Spine.Animation(name, 0.6f);
                 foreach (float t in steps) asset.Animation.Events.Add(new Spine.Event(t, new Spine.EventData(FMODEventsAndParameters.SE_M_FOOTSTEP)));
             }
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
             zone?.SetActive(true);
-            GameManager.Instance.PlayLevel(1);
-            RunUntil(() => LevelManager.Instance.PlayerInstance.activeSelf && LevelManager.Instance.PlayerInstance
-                .GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
-            return LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            return Play();
         }
 
         static bool Playing(string path) => RuntimeManager.CreatedInstances.Any(i =>

@@ -94,9 +94,7 @@ namespace SelveRa.EvbeLia.Tests
         {
             Boot();
             Prefabs.UsePlayerPrefab();
-            GameManager.Instance.PlayLevel(1);
-            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play
-                && LevelManager.Instance.PlayerInstance.activeSelf, 600);
+            Play();
             CameraThreatManager threats = Object.FindObjectOfType<CameraThreatManager>();
             RunFrames(2);
             Assert.False(Logged("Exception"));   // the player is in the tracked box

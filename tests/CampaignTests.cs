@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using Cinemachine;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
@@ -77,7 +76,7 @@ namespace SelveRa.EvbeLia.Tests
                 Zone(root, "Pit", GameLayersAndTags.T_DEATH_FALL, 0, 6f);
             });
             StartCampaign();
-            Character player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            Character player = Player;
             RunWalkingRightUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Dead);
             InputSystem.Release("<Keyboard>/d");
             RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Loading, 600);
@@ -86,7 +85,7 @@ namespace SelveRa.EvbeLia.Tests
             WaitForSaves();
             FileManagement files = Object.FindObjectOfType<FileManagement>();
             float savedX = files.LevelSaveData.PlayerPosition.X;
-            player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            player = Player;
             Assert.Equal(savedX, player.transform.position.x, 2);
             Assert.Equal(1, LevelManager.Instance.TempStats.Deaths);
             Assert.Equal(1, files.GeneralSaveData.Statistics.Deaths);
@@ -96,7 +95,7 @@ namespace SelveRa.EvbeLia.Tests
             GameManager.Instance.RestartCurrentLevel();
             RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Loading || !PlayerInControl(), 300);
             RunUntil(PlayerInControl, 900);
-            player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            player = Player;
             Assert.Equal(0f, player.transform.position.x, 2);
             Assert.False(GameManager.Instance.HasLevelFile());
             Assert.Equal(1, LevelManager.Instance.ActualLevel);
@@ -221,7 +220,7 @@ namespace SelveRa.EvbeLia.Tests
             });
             GameManager.Instance.NewCampaign();
             RunUntil(PlayerInControl, 600);
-            Character player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            Character player = Player;
             Assert.Equal(1f, player.transform.position.x, 2);
 
             // Debug key 4 (a debug build) warps to the next spawn point, wrapping round to the first.
@@ -296,8 +295,8 @@ namespace SelveRa.EvbeLia.Tests
             level.MaxBulletCountOnStart = 2;
             Object.FindObjectOfType<ScenesList>().Levels[1] = level;
             GameManager.Instance.PlayLevel(2);
-            RunUntil(() => PlayerInControl() && LevelManager.Instance.PlayerInstance.GetComponent<Character>().GetEquipment() is DriveGunEquipment, 600);
-            DriveGunEquipment gun = (DriveGunEquipment)LevelManager.Instance.PlayerInstance.GetComponent<Character>().GetEquipment();
+            RunUntil(() => PlayerInControl() && Player.GetEquipment() is DriveGunEquipment, 600);
+            DriveGunEquipment gun = (DriveGunEquipment)Player.GetEquipment();
             Assert.Equal(2, gun.GetMaxBullet());
             Assert.NotNull(gun.GetCompanion());
         }
@@ -352,7 +351,7 @@ namespace SelveRa.EvbeLia.Tests
         {
             GameObject prefab = Prefabs.UsePlayerPrefab();
             DieAbility die = prefab.GetComponent<DieAbility>();
-            LayerMask mask = (LayerMask)typeof(DieAbility).GetField("_collisionMask", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(die);
+            LayerMask mask = Field<LayerMask>(die, "_collisionMask");
             Set(die, "_collisionMask", (LayerMask)(mask.value | 1));
         }
 
@@ -442,22 +441,14 @@ namespace SelveRa.EvbeLia.Tests
             root.SetActive(false);
             LevelsMenu menu = root.AddComponent<LevelsMenu>();
             Prefabs.Finish(root);
-            confirm = (ConfirmMenu)typeof(LevelsMenu).GetField("_confirmMenu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu);
-            ((GameObject)typeof(Menu).GetField("_menu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu)).SetActive(false);
-            ((GameObject)typeof(Menu).GetField("_menu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(confirm)).SetActive(false);
+            confirm = Field<ConfirmMenu>(menu, "_confirmMenu");
+            Field<GameObject>(menu, "_menu").SetActive(false);
+            Field<GameObject>(confirm, "_menu").SetActive(false);
             root.SetActive(true);
             return menu;
         }
 
-        static bool PlayerInControl()
-        {
-            GameObject player = LevelManager.Instance.PlayerInstance;
-            return player.activeSelf && player.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal
-                && GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play;
-        }
-
-        static bool MenuOpen(Menu menu) => ((GameObject)typeof(Menu).GetField("_menu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu)).activeSelf
-            && !(bool)typeof(Menu).GetField("_justOpened", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu);
+        static bool MenuOpen(Menu menu) => MenuTests.Shown(menu) && !menu.IsJustOpened();
 
         /// <summary>The main menu scene's menu, with its buttons, confirm popup and levels menu.</summary>
         static MainMenu BuildMainMenu(out Button continueButton)
@@ -474,7 +465,7 @@ namespace SelveRa.EvbeLia.Tests
             Set(menu, "_secondSelection", newGame);
             Set(menu, "_newCampaignButton", newGame);
             Prefabs.Finish(root);
-            ((GameObject)typeof(Menu).GetField("_menu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu)).SetActive(false);
+            Field<GameObject>(menu, "_menu").SetActive(false);
             root.SetActive(true);
             return menu;
         }

@@ -220,12 +220,11 @@ namespace SelveRa.EvbeLia.Tests
         public void LandingOnMetalGroundPlaysTheMetalLandingSound()
         {
             Boot();
-            GameObject prefab = Prefabs.UsePlayerPrefab();
+            GameObject prefab = Prefabs.UsePlayerPrefabOnGround();
             Host.MasterScene.Set(prefab.GetComponent<MainCharacterAnimationControllerV2>(), "_landNoGun", Clip(FMODEventsAndParameters.SE_M_NOGUN_LANDING));
             MainCharacterSFXController sfx = prefab.GetComponent<MainCharacterSFXController>();
             sfx._landGround = "event:/land/ground";
             sfx._landMetal = "event:/land/metal";
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
             GameObject metal = Zone(new Vector2(5f, 1f), new Vector2(4f, 2f), "Untagged");
             GroundChangeTrigger trigger = metal.AddComponent<GroundChangeTrigger>();
             Host.MasterScene.Set(trigger, "_newTipe", GroundChangeTrigger.GroundType.Metal);
@@ -249,8 +248,7 @@ namespace SelveRa.EvbeLia.Tests
         public void AKeyboardDrivenDroneFliesWhereTheKeysPointAndBouncesOffAWall()
         {
             Boot();
-            Prefabs.UsePlayerPrefab();
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            Prefabs.UsePlayerPrefabOnGround();
             Prefabs.Ground(new Vector2(-6f, 5f), new Vector2(1f, 6f));   // a wall right of the drone
             GameObject body = Body("Drone", new Vector2(-10f, 4f), GameLayersAndTags.L_CONTROLLED_CHARACTER, CharacterStatus.CharacterTypes.Drone, InputStatus.InputType.Keyboard, true);
             Host.MasterScene.Set(body.AddComponent<FlyAbility>(), "_flySpeed", 3f);
@@ -365,8 +363,7 @@ namespace SelveRa.EvbeLia.Tests
         {
             using var deaths = new Heard<GameEvents.CharacterDeathEvent>();
             Boot();
-            Prefabs.UsePlayerPrefab();
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            Prefabs.UsePlayerPrefabOnGround();
             Character near = Enemy(new Vector2(1.2f, 0f));
             Character far = Enemy(new Vector2(3f, 0f));
             Character player = Play();
@@ -392,8 +389,7 @@ namespace SelveRa.EvbeLia.Tests
         public void AnEnemyWeaponKillsThePlayerWithoutCountingAKill()
         {
             Boot();
-            Prefabs.UsePlayerPrefab();
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            Prefabs.UsePlayerPrefabOnGround();
             Character enemy = Enemy(new Vector2(1.2f, 0f));
             Character player = Play();
             int kills = LevelManager.Instance.TempStats.Kills;
@@ -414,19 +410,8 @@ namespace SelveRa.EvbeLia.Tests
         protected Character StartPlayer()
         {
             Boot();
-            Prefabs.UsePlayerPrefab();
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            Prefabs.UsePlayerPrefabOnGround();
             return Play();
-        }
-
-        protected Character Play()
-        {
-            GameManager.Instance.PlayLevel(1);
-            RunUntil(() => LevelManager.Instance.PlayerInstance.activeSelf
-                && LevelManager.Instance.PlayerInstance.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
-            Assert.Equal(GameStatus.GameStates.Play, GameManager.Instance.GameState.CurrentState);
-            RunFrames(10);
-            return LevelManager.Instance.PlayerInstance.GetComponent<Character>();
         }
 
         protected bool JumpAfterRunningOffALedge(int framesAfter)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using MoreMountains.Tools;
 using Spine.Unity;
 using UnityEngine.InputSystem;
@@ -428,7 +427,7 @@ namespace SelveRa.EvbeLia.Tests
             Prefabs.UsePlayerPrefab();
             pools?.Invoke();
             // The level list asset's start mode of the level.
-            var levels = (List<ScenesList.ScenesLevel>)typeof(ScenesList).GetField("_levels", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(GameManager.Instance.GetComponent<ScenesList>());
+            var levels = Field<List<ScenesList.ScenesLevel>>(GameManager.Instance.GetComponent<ScenesList>(), "_levels");
             for (int i = level - 1; i < levels.Count; i++)
             {
                 ScenesList.ScenesLevel entry = levels[i];
@@ -444,8 +443,6 @@ namespace SelveRa.EvbeLia.Tests
             CameraManager.Instance.CameraMain.transform.position = new Vector3(0f, 0f, -10f);
             return Player;
         }
-
-        static Character Player => LevelManager.Instance.PlayerInstance.GetComponent<Character>();
 
         /// <summary>
         /// A scene object with the cutscene component T: a trigger box (when size is given), its UUID, the given

@@ -17,8 +17,7 @@ namespace SelveRa.EvbeLia.Tests
         [Fact]
         public void FinalBossFightRunsItsFivePhasesThroughTheMidSaveToTheEnd()
         {
-            Host.MasterScene.Boot(Application.persistentDataPath);
-            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Boot();
             Prefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
             Prefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
             Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: true);
@@ -26,24 +25,24 @@ namespace SelveRa.EvbeLia.Tests
             KeepPlayerStandInsOut(player);
             LV5FinalBossFight fight = Build<LV5FinalBossFight>(1.5f);
             fight.gameObject.AddComponent<UnityEngine.Playables.PlayableDirector>();
-            foreach (string f in Spawners) Set(Get<DarkLightSpawnerV2>(fight, f), "_pooledType", PooledTypes.Types.DarkLightAgent);
+            foreach (string f in Spawners) Set(Field<DarkLightSpawnerV2>(fight, f), "_pooledType", PooledTypes.Types.DarkLightAgent);
             foreach (string f in new[] { "_firstPhaseTimeline", "_secondPhaseTimeline", "_thirdPhaseTimeline", "_fourthPhaseTimeline", "_fifthPhaseTimeline" })
-                Get<UnityEngine.Timeline.TimelineAsset>(fight, f).duration = 0.5;
+                Field<UnityEngine.Timeline.TimelineAsset>(fight, f).duration = 0.5;
             GameObject blob = Prefabs.Child(fight.gameObject, "Blob");
             blob.AddComponent<UUID>();
             DarkLightBlob cloud = blob.AddComponent<DarkLightBlob>();
             Prefabs.Finish(blob);
-            Get<List<DarkLightBlob>>(fight, "_firstPhaseBlobs").Add(cloud);
+            Field<List<DarkLightBlob>>(fight, "_firstPhaseBlobs").Add(cloud);
             fight.gameObject.SetActive(true);
             RunFrames(2);
 
             Walk(() => player.transform.position.x > 1.2f);
-            RunUntil(() => Get<DarkLightSpawnerV2>(fight, "_darklightSpawnerLeftTop").Spawned, 600);
+            RunUntil(() => Field<DarkLightSpawnerV2>(fight, "_darklightSpawnerLeftTop").Spawned, 600);
             // The hotspots' light kills each dark light agent the phases spawn.
-            for (int i = 0; i < 10 && Get<int>(fight, "_end") == 0; i++)
+            for (int i = 0; i < 10 && Field<int>(fight, "_end") == 0; i++)
             {
                 foreach (string f in Spawners)
-                    Get<DarkLightSpawnerV2>(fight, f).CurrentSpawnedObject?.SetActive(false);
+                    Field<DarkLightSpawnerV2>(fight, f).CurrentSpawnedObject?.SetActive(false);
                 RunFrames(200);
                 if (Logged("START PHASE 2")) Assert.True(cloud.Active);
             }
@@ -56,7 +55,7 @@ namespace SelveRa.EvbeLia.Tests
             Set(fight, "_sevenExhaustedFallsAnimationTime", 0.5f);
             RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 300);
             float start = player.transform.position.x;
-            Walk(() => Get<int>(fight, "_end") == 2, 900);
+            Walk(() => Field<int>(fight, "_end") == 2, 900);
             Assert.True(player.transform.position.x - start >= 10f);
             RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 10);
             GameManager.Instance.SaveGame("checkpoint", "");
@@ -66,8 +65,7 @@ namespace SelveRa.EvbeLia.Tests
         [Fact]
         public void LV3GVisionFlickersThePastWithItsCharactersAndGivesControlBack()
         {
-            Host.MasterScene.Boot(Application.persistentDataPath);
-            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Boot();
             Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: false);
             KeepPlayerStandInsOut(player);
             int starts = 0, ends = 0;
@@ -76,21 +74,21 @@ namespace SelveRa.EvbeLia.Tests
             // The androids' skeletons and the animation indices the custom inspector picks from them.
             var civilian = Skeleton("civilian", "pushed", "scared", "scaredLoop", "walk");
             var warrior = Skeleton("warrior", "idle", "pointing", "pointingIdle", "pushing", "walking");
-            foreach (string f in new[] { "_civilian1", "_civilian2", "_civilian3" }) Get<Spine.Unity.SkeletonAnimation>(vision, f).skeletonDataAsset = civilian;
-            foreach (string f in new[] { "_warrior1", "_warrior2", "_warrior3" }) Get<Spine.Unity.SkeletonAnimation>(vision, f).skeletonDataAsset = warrior;
+            foreach (string f in new[] { "_civilian1", "_civilian2", "_civilian3" }) Field<Spine.Unity.SkeletonAnimation>(vision, f).skeletonDataAsset = civilian;
+            foreach (string f in new[] { "_warrior1", "_warrior2", "_warrior3" }) Field<Spine.Unity.SkeletonAnimation>(vision, f).skeletonDataAsset = warrior;
             string[] indices = { "_civBeingPushedAnimationIndex", "_civBeingScaredAnimationIndex", "_civBeingScaredLoopAnimationIndex", "_civWalkCycleAnimationIndex",
                                  "_warIdleAnimationIndex", "_warPointingAnimationIndex", "_warPointingIdleAnimationIndex", "_warPushingAnimationIndex", "_warWalkingAnimationIndex" };
             for (int i = 0; i < indices.Length; i++) Set(vision, indices[i], i < 4 ? i : i - 4);
             Set(vision, "_walkTime", 1f);
             Set(vision, "_flickerOldStuffStartDuration", 1f);
             vision.gameObject.SetActive(true);
-            Get<Transform>(vision, "_playCutscenePosition").position = new Vector3(2.5f, 0f, 0f);
+            Field<Transform>(vision, "_playCutscenePosition").position = new Vector3(2.5f, 0f, 0f);
             RunFrames(2);
 
             Walk(() => starts == 1, 300);
             RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 120);
             RunUntil(() => ends == 1, 60 * 20);
-            Assert.False(Get<Spine.Unity.SkeletonAnimation>(vision, "_warrior1").GetComponent<MeshRenderer>().enabled);   // the past is gone again
+            Assert.False(Field<Spine.Unity.SkeletonAnimation>(vision, "_warrior1").GetComponent<MeshRenderer>().enabled);   // the past is gone again
             RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 10);
             GameManager.Instance.SaveGame("checkpoint", "");
             Assert.True(GameManager.Instance.DynamicLevelSave.InteractiveElementsDictionary[vision.ElementID]);
@@ -100,26 +98,25 @@ namespace SelveRa.EvbeLia.Tests
         [Fact]
         public void LV4FLightDropDissolvesTheHumanAndLowersTheAltarToItsEnd()
         {
-            Host.MasterScene.Boot(Application.persistentDataPath);
-            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Boot();
             Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: false);
             KeepPlayerStandInsOut(player);
             LV4FCutscene2 altar = Build<LV4FCutscene2>(2f);
-            Get<List<UnityEngine.Experimental.Rendering.Universal.Light2D>>(altar, "_flares").Add(Prefabs.Child(altar.gameObject, "Flare").AddComponent<UnityEngine.Experimental.Rendering.Universal.Light2D>());
+            Field<List<UnityEngine.Experimental.Rendering.Universal.Light2D>>(altar, "_flares").Add(Prefabs.Child(altar.gameObject, "Flare").AddComponent<UnityEngine.Experimental.Rendering.Universal.Light2D>());
             altar.Human.skeletonDataAsset = Skeleton("human", "raiseHandsForLight", "raiseHandsForLightIdle");
             Set(altar, "_raiseHandsForLightAnimation", "raiseHandsForLight");
             Set(altar, "_raiseHandsForLightIdleAnimation", "raiseHandsForLightIdle");
-            Get<Transform>(altar, "_lightDropEndPosition").position = new Vector3(2f, -1f, 0f);
+            Field<Transform>(altar, "_lightDropEndPosition").position = new Vector3(2f, -1f, 0f);
             foreach (string f in new[] { "_delayStartFlare", "_altarSwitchOffDelay", "_altarSwitchOffTime" }) Set(altar, f, 0.5f);
             Set(altar, "_altarSwitchOffCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
-            Transform top = Get<Transform>(altar, "_altarTop");
+            Transform top = Field<Transform>(altar, "_altarTop");
             altar.gameObject.SetActive(true);
             RunFrames(2);
 
             Walk(() => !altar.GetComponent<Collider2D>().enabled, 300);
             RunUntil(() => !altar.Human.gameObject.activeSelf, 600);   // the light drop fell and dissolved the human
             Assert.Equal("raiseHandsForLightIdle", altar.Human.AnimationName);
-            Assert.False(Get<Transform>(altar, "_lightDrop").gameObject.activeSelf);
+            Assert.False(Field<Transform>(altar, "_lightDrop").gameObject.activeSelf);
             RunUntil(() => top.position.y <= 1f - 6.07f + 0.01f, 600);
             RunFrames(5);
             Assert.Equal(1f - 6.07f, top.position.y, 2);
@@ -128,8 +125,7 @@ namespace SelveRa.EvbeLia.Tests
         [Fact]
         public void LV4FLightBulletsAreTakenThenTheAlternativeFireTutorialChargesExplodesAndGivesControlBack()
         {
-            Host.MasterScene.Boot(Application.persistentDataPath);
-            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Boot();
             Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: true);
             player.GetComponent<EquipmentAbility>().EquipmentTransform.localPosition = new Vector3(0.3f, 1.2f, 0f);   // the hand, at arm height
             player.AddEquipment();
@@ -140,19 +136,19 @@ namespace SelveRa.EvbeLia.Tests
             var counter = new CutsceneCounter(() => { }, () => ends++);
             // The tutorial's object, switched off by cutscene 1's reset, is switched on by the activation trigger Seven crosses first.
             LV4FCutscene4 tutorial = Build<LV4FCutscene4>(2.5f);
-            Get<Cinemachine.CinemachineVirtualCamera>(tutorial, "_camera").gameObject.AddComponent<CameraFixedController>().GetComponent<BoxCollider2D>().isTrigger = true;
+            Field<Cinemachine.CinemachineVirtualCamera>(tutorial, "_camera").gameObject.AddComponent<CameraFixedController>().GetComponent<BoxCollider2D>().isTrigger = true;
             foreach (string f in new[] { "_delayFadeToSpawnpoint", "_cameraZoomOutDelay", "_cameraZoomOutTime", "_alternativeFireDelay", "_alternativeFireTime" }) Set(tutorial, f, 0.5f);
             ActivationTrigger activation = Build<ActivationTrigger>(1.5f);
             activation._activationMask = 1 << GameLayersAndTags.L_PLAYABLE_CHARACTER;
             foreach (FieldInfo f in typeof(ActivationTrigger).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
                 if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>) && !f.Name.EndsWith("Delay"))
                     f.SetValue(activation, System.Activator.CreateInstance(f.FieldType));
-            Get<List<GameObject>>(activation, "_gameObjectsToEnable").Add(tutorial.gameObject);
+            Field<List<GameObject>>(activation, "_gameObjectsToEnable").Add(tutorial.gameObject);
             activation.gameObject.SetActive(true);
             // Cutscene 3 hands out three light bullets on three hotspots (a ripple volume's profile holds the ripple effect).
             LV4FCutscene3 bullets = Build<LV4FCutscene3>(3.5f);
-            Get<Transform>(bullets, "_startCutscenePosition").position = new Vector3(10f, 0f, 0f);
-            Get<UnityEngine.Rendering.PostProcessing.PostProcessVolume>(bullets, "_ppRippleVolume").profile.AddSettings<RippleEffect>();
+            Field<Transform>(bullets, "_startCutscenePosition").position = new Vector3(10f, 0f, 0f);
+            Field<UnityEngine.Rendering.PostProcessing.PostProcessVolume>(bullets, "_ppRippleVolume").profile.AddSettings<RippleEffect>();
             var hotspots = new List<LightHotspot>();
             foreach (var (field, x) in new[] { ("_lightHotspotC", 4f), ("_lightHotspotR", 7f), ("_lightHotspotL", 1f) })
             {
@@ -189,8 +185,7 @@ namespace SelveRa.EvbeLia.Tests
         [Fact]
         public void LV5ECoreEntranceLiftsSevenThroughItsVisionsToTheClosedGround()
         {
-            Host.MasterScene.Boot(Application.persistentDataPath);
-            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Boot();
             Prefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
             Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: true);
             player.AddEquipment();
@@ -204,13 +199,13 @@ namespace SelveRa.EvbeLia.Tests
             foreach (string f in new[] { "_accelerationTime", "_flickerTime", "_goliathProtocolTimelapseDuration", "_goliathTranquilityTimelapseDuration", "_goliathAwakeningTimelaspeDuration",
                                          "_fourCapsuleFallTime", "_fourHologramDelayAfterFall", "_fourTimeAfterHologram", "_fourFiveSizDeathsFlickerTime", "_fourFiveSixDarkLightDelay",
                                          "_lastAscentionFadeOutTime", "_lastAscentionCloseGroundTime" }) Set(core, f, 0.3f);
-            Get<Transform>(core, "_lastAscentionSevenJumpPosition").position = new Vector3(1.5f, 40f, 0f);
-            Get<Transform>(core, "_lastAscentionSevenFinalPosition").position = new Vector3(1.5f, 42f, 0f);
-            Transform groundL = Get<Transform>(core, "_lastAscentionGroundL");
+            Field<Transform>(core, "_lastAscentionSevenJumpPosition").position = new Vector3(1.5f, 40f, 0f);
+            Field<Transform>(core, "_lastAscentionSevenFinalPosition").position = new Vector3(1.5f, 42f, 0f);
+            Transform groundL = Field<Transform>(core, "_lastAscentionGroundL");
             // The agent the deaths vision wakes stands spawned under its spawner.
             core.gameObject.SetActive(true);
             RunFrames(2);
-            DarkLightAgentV2 agent = Get<DarkLightSpawnerV2>(core, "_fourFiveSixDarkLightSpawner").SpawnObject().GetComponent<DarkLightAgentV2>();
+            DarkLightAgentV2 agent = Field<DarkLightSpawnerV2>(core, "_fourFiveSixDarkLightSpawner").SpawnObject().GetComponent<DarkLightAgentV2>();
 
             Walk(() => starts == 1, 300);
             RunUntil(() => ends == 1, 60 * 30);
@@ -224,8 +219,7 @@ namespace SelveRa.EvbeLia.Tests
         [Fact]
         public void LV5ECoreEntranceV2WaitsForActivationThenRunsItsVisionsAndIsSaved()
         {
-            Host.MasterScene.Boot(Application.persistentDataPath);
-            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Boot();
             Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: true);
             player.AddEquipment();
             ((DriveGunEquipment)player.GetEquipment()).InitializeCompanion();
@@ -237,14 +231,14 @@ namespace SelveRa.EvbeLia.Tests
             core.gameObject.layer = GameLayersAndTags.L_INTERACTIVE;
             core.GetComponent<BoxCollider2D>().isTrigger = false;
             Set(core, "AttachedElements", new List<ActiveElement>());
-            Get<Transform>(core, "_leftActivatePosition").position = new Vector3(0.5f, 0f, 0f);
-            Get<Transform>(core, "_rightActivatePosition").position = new Vector3(3.5f, 0f, 0f);
-            Get<Transform>(core, "_sevenAscentionPosition").position = new Vector3(2f, 0f, 0f);
-            Get<Transform>(core, "_firstVisionPosition").position = new Vector3(2f, 10f, 0f);
-            Get<Transform>(core, "_midVisionsPosition").position = new Vector3(2f, 20f, 0f);
-            Get<Transform>(core, "_lastSevenPosition").position = new Vector3(5f, 0f, 0f);
+            Field<Transform>(core, "_leftActivatePosition").position = new Vector3(0.5f, 0f, 0f);
+            Field<Transform>(core, "_rightActivatePosition").position = new Vector3(3.5f, 0f, 0f);
+            Field<Transform>(core, "_sevenAscentionPosition").position = new Vector3(2f, 0f, 0f);
+            Field<Transform>(core, "_firstVisionPosition").position = new Vector3(2f, 10f, 0f);
+            Field<Transform>(core, "_midVisionsPosition").position = new Vector3(2f, 20f, 0f);
+            Field<Transform>(core, "_lastSevenPosition").position = new Vector3(5f, 0f, 0f);
             foreach (string f in new[] { "_visionGoliathCamera", "_visionFourCamera", "_visionSixCamera" })
-                Get<Cinemachine.CinemachineVirtualCamera>(core, f).gameObject.AddComponent<BoxCollider2D>().isTrigger = true;
+                Field<Cinemachine.CinemachineVirtualCamera>(core, f).gameObject.AddComponent<BoxCollider2D>().isTrigger = true;
             foreach (string f in new[] { "_firstAscentionCurve", "_midAscentionsCurve", "_enterCoreCurve" }) Set(core, f, AnimationCurve.Linear(0f, 0f, 1f, 1f));
             foreach (string f in new[] { "_firstAscentionDelay", "_firstAscentionDuration", "_midAscentionsDuration", "_enterCoreDuration", "_firstVisionDuration",
                                          "_secondVisionDuration", "_thirdVisionDuration", "_fadeWhiteEaseTime", "_fadeWhiteDuration" }) Set(core, f, 0.4f);
@@ -252,7 +246,7 @@ namespace SelveRa.EvbeLia.Tests
             core.gameObject.SetActive(true);
             RunFrames(2);
 
-            Walk(() => Get<Coroutine>(core, "_cutsceneCoroutine") != null, 300);   // touched: the pulses, waiting
+            Walk(() => Field<Coroutine>(core, "_cutsceneCoroutine") != null, 300);   // touched: the pulses, waiting
             RunFrames(30);
             Assert.Equal(0, starts);
             InputSystem.Press("<Keyboard>/e");
@@ -272,7 +266,7 @@ namespace SelveRa.EvbeLia.Tests
         {
             void Update()
             {
-                Animator a = Get<Animator>(GetComponent<LV5ECutscene1v2>(), "_cutsceneAnimator");
+                Animator a = Field<Animator>(GetComponent<LV5ECutscene1v2>(), "_cutsceneAnimator");
                 if (!a.GetTrigger("ShowBeamCore")) return;
                 a.ResetTrigger("ShowBeamCore");
                 a.Play("BeamCore", a.GetLayerIndex("Base Layer"));
@@ -331,30 +325,6 @@ namespace SelveRa.EvbeLia.Tests
             Set(hotspot, "AttachedElements", new List<ActiveElement>());
             Prefabs.Finish(go);
             return hotspot;
-        }
-
-        /// <summary>Points the mouse at a world point and holds a button for `frames` frames.</summary>
-        static void Hold(string button, Vector3 target, int frames)
-        {
-            InputSystem.Press(button);
-            for (int i = 0; i < frames; i++)
-            {
-                Vector3 screen = CameraManager.Instance.CameraMain.WorldToScreenPoint(target);
-                InputSystem.SetValue("<Mouse>/position", new Vector2(screen.x, screen.y));
-                EngineLoop.RunFrame();
-            }
-            InputSystem.Release(button);
-            RunFrames(2);
-        }
-
-        static T Get<T>(object target, string field)
-        {
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (f != null) return (T)f.GetValue(target);
-            }
-            throw new MissingFieldException(target.GetType().Name, field);
         }
 
         /// <summary>A character's skeleton data asset holding the named animations (1 s each).</summary>

@@ -103,8 +103,7 @@ namespace SelveRa.EvbeLia.Tests
         /// </summary>
         FinalRoom ReachTheChoice(int kills)
         {
-            Host.MasterScene.Boot(Application.persistentDataPath);
-            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Boot();
             FileManagement files = GameManager.Instance.GetComponent<FileManagement>();
             files.CreateCampaignFile();
             files.CampaignSaveData.ActualLevel = Host.MasterScene.LevelFirstScenes.Length;
@@ -134,28 +133,21 @@ namespace SelveRa.EvbeLia.Tests
         /// <summary>Boots, starts level 1 with the player prefab on a floor and waits for control.</summary>
         static Character StartLevelWithPlayer(bool gun = false)
         {
-            Host.MasterScene.Boot(Application.persistentDataPath);
-            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Boot();
             return StartLevel(() => GameManager.Instance.PlayLevel(1), gun);
         }
 
         /// <summary>The player prefab (with its eye bone) on a floor; starts the level and waits for control.</summary>
         internal static Character StartLevel(System.Action start, bool gun)
         {
-            foreach (GameObject seven in new[] { Prefabs.UsePlayerPrefab(), LevelManager.Instance.PlayerInstance })
+            foreach (GameObject seven in new[] { Prefabs.UsePlayerPrefabOnGround(), LevelManager.Instance.PlayerInstance })
                 Child(seven.transform.Find("Skeleton").gameObject, OverridableBones.EYE).AddComponent<Spine.Unity.SkeletonUtilityBone>().boneName = OverridableBones.EYE;
             if (gun)
             {
                 Prefabs.UseDriveGunPrefab();
                 Prefabs.UseLightBulletPrefab();
             }
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-            start();
-            Character player = null;
-            RunUntil(() => (player = LevelManager.Instance.PlayerInstance.GetComponent<Character>()).gameObject.activeSelf
-                && player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
-            RunFrames(5);
-            return player;
+            return Play(start);
         }
 
         /// <summary>
@@ -210,10 +202,10 @@ namespace SelveRa.EvbeLia.Tests
                 Set(room.Cutscene, "_destroyActionButtonImage", ButtonImage(root, "DestroyButton", InputStatus.InputActions.SUICIDE));
                 root.AddComponent<FinalRoomAnimator>().Room = room;
                 Finish(root);
-                room.FreeSentence = (TMPro.TextMeshPro)typeof(LV5EFinalCutscene).GetField("_freeSentenceText", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(room.Cutscene);
-                room.Credits = (FinalCredits)typeof(LV5EFinalCutscene).GetField("_finalCredits", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(room.Cutscene);
+                room.FreeSentence = Field<TMPro.TextMeshPro>(room.Cutscene, "_freeSentenceText");
+                room.Credits = Field<FinalCredits>(room.Cutscene, "_finalCredits");
                 room.Credits.gameObject.SetActive(false);
-                room.LightBulletAnimatorPivot = (GameObject)typeof(LV5EFinalCutscene).GetField("_lightBulletAnimatorPivot", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(room.Cutscene);
+                room.LightBulletAnimatorPivot = Field<GameObject>(room.Cutscene, "_lightBulletAnimatorPivot");
                 room.Animator.Play("CapsuleOpen", room.Animator.GetLayerIndex("Capsule"));
                 root.SetActive(true);
                 return room;

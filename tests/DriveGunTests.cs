@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Object = UnityEngine.Object;
@@ -143,7 +142,7 @@ namespace SelveRa.EvbeLia.Tests
             RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Loading, 300);
             RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play, 1200);
 
-            player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            player = Player;
             LightContainerElement lamp = Object.FindObjectOfType<LightContainerElement>();
             DriveGunEquipment gun = (DriveGunEquipment)player.GetEquipment();
             Assert.Equal(2, gun.GetMaxBullet());
@@ -165,7 +164,7 @@ namespace SelveRa.EvbeLia.Tests
                 hotspot = Container<LightHotspot>("Hotspot", new Vector2(-6f, 6f), 0);
                 machinery = Container<LightMachinery>("Machinery", new Vector2(-4f, 2f), 0, 1, 0f, hotspot);
             });
-            Collider2D cone = (Collider2D)typeof(LightHotspot).GetField("_lightConeCollider", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(hotspot);
+            Collider2D cone = Field<Collider2D>(hotspot, "_lightConeCollider");
             Assert.False(hotspot.Active);
             Assert.False(cone.enabled);
             Hold("<Mouse>/leftButton", lamp.transform.position, 70);
@@ -192,7 +191,7 @@ namespace SelveRa.EvbeLia.Tests
                 lamp = Lamp("Lamp", new Vector2(4f, 2f), 1);
                 mine = Container<Mine>("Mine", new Vector2(-4f, 2f), 0);
             });
-            Collider2D death = (Collider2D)typeof(Mine).GetField("_deathCollider", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(mine);
+            Collider2D death = Field<Collider2D>(mine, "_deathCollider");
             Assert.False(death.enabled);
             Hold("<Mouse>/leftButton", lamp.transform.position, 70);
 
@@ -363,12 +362,9 @@ namespace SelveRa.EvbeLia.Tests
                 build(scene);
             });
             GameManager.Instance.PlayLevel(1);
-            Character player = null;
-            RunUntil(() => (player = LevelManager.Instance.PlayerInstance.GetComponent<Character>()) != null
-                && LevelManager.Instance.PlayerInstance.activeSelf && player.HasEquipment() == maxBullets > 0
-                && player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 900);
+            RunUntil(() => PlayerInControl() && Player.HasEquipment() == maxBullets > 0, 900);
             RunFrames(5);
-            return player;
+            return Player;
         }
 
         public override void Dispose()
@@ -377,31 +373,11 @@ namespace SelveRa.EvbeLia.Tests
             base.Dispose();
         }
 
-        /// <summary>Points the mouse at a world point and holds a button for `frames` frames, then lets go.</summary>
-        static void Hold(string button, Vector3 target, int frames)
-        {
-            Aim(target);
-            InputSystem.Press(button);
-            for (int i = 0; i < frames; i++)
-            {
-                Aim(target);
-                EngineLoop.RunFrame();
-            }
-            InputSystem.Release(button);
-            RunFrames(2);
-        }
-
         static GeneralSave.GameStatistics Stats()
         {
             var stats = new GeneralSave.GameStatistics();
             GameManager.Instance.GetGeneralStats(ref stats);
             return stats;
-        }
-
-        static void Aim(Vector3 target)
-        {
-            Vector3 screen = CameraManager.Instance.CameraMain.WorldToScreenPoint(target);
-            InputSystem.SetValue("<Mouse>/position", new Vector2(screen.x, screen.y));
         }
 
         /// <summary>A lamp (LightContainerElement, a light bullet source) of the level scene holding `bullets`.</summary>

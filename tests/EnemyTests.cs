@@ -36,11 +36,10 @@ namespace SelveRa.EvbeLia.Tests
             {
                 HoldCamera();
                 eachFrame?.Invoke();
-                return LevelManager.Instance.PlayerInstance.activeSelf
-                    && LevelManager.Instance.PlayerInstance.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal;
+                return PlayerInControl();
             }, 600);
             HoldCamera();
-            return LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            return Player;
         }
 
         /// <summary>The live virtual camera holds the main camera over the origin, in front of the level plane.</summary>

@@ -14,8 +14,7 @@ namespace SelveRa.EvbeLia.Tests
         public void PlayerPullsALeverWithTheActivateKeyAndItsAttachedElementSwitches()
         {
             Boot();
-            Prefabs.UsePlayerPrefab();
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            Prefabs.UsePlayerPrefabOnGround();
             ActiveElement door = Attached(new Vector2(5f, 1f));
             Activator lever = Element<Activator>(new Vector2(0.6f, 1f), false, door);
             Host.MasterScene.Set(lever, "_type", ActivatorType.Seven);
@@ -40,8 +39,7 @@ namespace SelveRa.EvbeLia.Tests
         public void TheActivateKeyWorksOnlyOnTheElementTouchedAndOnlyFromTheGround()
         {
             Boot();
-            Prefabs.UsePlayerPrefab();
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            Prefabs.UsePlayerPrefabOnGround();
             InteractiveSwitch near = Element<InteractiveSwitch>(new Vector2(0.6f, 1f), false);
             InteractiveSwitch far = Element<InteractiveSwitch>(new Vector2(4f, 1f), false);
             Character player = Play();
@@ -72,8 +70,7 @@ namespace SelveRa.EvbeLia.Tests
         public void APressurePlatePressesOnceForSeveralOccupantsAndAgainAfterAllLeft()
         {
             Boot();
-            Prefabs.UsePlayerPrefab();
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            Prefabs.UsePlayerPrefabOnGround();
             ActiveElement door = Attached(new Vector2(8f, 1f));
             PressurePlate plate = Element<PressurePlate>(new Vector2(3f, 0.1f), true, door);
             Host.MasterScene.Set(plate, "_activationMask", (LayerMask)((1 << GameLayersAndTags.L_PLAYABLE_CHARACTER) | (1 << GameLayersAndTags.L_AI_CHARACTER)));
@@ -102,8 +99,7 @@ namespace SelveRa.EvbeLia.Tests
         public void AOneTimeMotionSensorSwitchesOnTheFirstVisitOnly()
         {
             Boot();
-            Prefabs.UsePlayerPrefab();
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            Prefabs.UsePlayerPrefabOnGround();
             ActiveElement door = Attached(new Vector2(8f, 1f));
             MotionSensor sensor = Element<MotionSensor>(new Vector2(3f, 1f), true, door);
             Host.MasterScene.Set(sensor, "_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
@@ -127,8 +123,7 @@ namespace SelveRa.EvbeLia.Tests
         public void APoweredTeleportCarriesThePlayerToItsDestinationAndAnUnpoweredOneDoesNot()
         {
             Boot();
-            Prefabs.UsePlayerPrefab();
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            Prefabs.UsePlayerPrefabOnGround();
             Teleport dead = Element<Teleport>(new Vector2(-0.6f, 1f), false);
             Teleport live = Element<Teleport>(new Vector2(4f, 1f), false);
             live.GetComponent<TeleportActiveWrapper>().ActiveOnStart = true;   // powered from the start

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
 using Experimental = UnityEngine.Experimental.Rendering.Universal;
 using UnityEngine;
 using UnityEngine.Playables;
@@ -505,8 +504,7 @@ namespace SelveRa.EvbeLia.Tests
             GameManager.Instance.SaveGame("checkpoint", "");
             WaitForSaves();
             EngineLoop.Reset();
-            Host.MasterScene.Boot(Application.persistentDataPath);
-            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Boot();
             T level = buildLevel();
             RunFrames(2);
             GameManager.Instance.LoadLevelSave();

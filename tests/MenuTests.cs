@@ -150,11 +150,8 @@ namespace SelveRa.EvbeLia.Tests
         /// <summary>Runs until the restarted level is in Play with Seven in control again.</summary>
         static Character Restarted()
         {
-            Character Seven() => LevelManager.Instance.PlayerInstance.GetComponent<Character>();
-            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play && Seven().gameObject.activeSelf
-                           && Seven().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal
-                           && !Object.FindObjectOfType<LoadingScreen>().IsShowingScreen, 900);
-            return Seven();
+            RunUntil(() => PlayerInControl() && !Object.FindObjectOfType<LoadingScreen>().IsShowingScreen, 900);
+            return Player;
         }
 
         // ------------------------------------------------------------------ J12 statistics
@@ -410,14 +407,11 @@ namespace SelveRa.EvbeLia.Tests
         internal static Character StartLevelWithSeven()
         {
             var finger = new GameObject(OverridableBones.LEFT_HAND_FINGER);
-            finger.transform.SetParent(Prefabs.UsePlayerPrefab().transform.Find("Skeleton"), false);
+            finger.transform.SetParent(Prefabs.UsePlayerPrefabOnGround().transform.Find("Skeleton"), false);
             finger.AddComponent<Spine.Unity.SkeletonUtilityBone>().boneName = OverridableBones.LEFT_HAND_FINGER;
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-            GameManager.Instance.PlayLevel(1);
-            Character Seven() => LevelManager.Instance.PlayerInstance.GetComponent<Character>();
-            RunUntil(() => Seven().gameObject.activeSelf && Seven().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal
-                           && !Object.FindObjectOfType<LoadingScreen>().IsShowingScreen, 900);
-            return Seven();
+            Play();
+            RunUntil(() => !Object.FindObjectOfType<LoadingScreen>().IsShowingScreen, 900);
+            return Player;
         }
 
         /// <summary>A lore container of the level (layer Interactive) holding log `index` of list `list`.</summary>
@@ -448,16 +442,6 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         internal static bool Shown(Menu menu) => Field<GameObject>(menu, "_menu").activeSelf;
-
-        internal static T Field<T>(object target, string name)
-        {
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (f != null) return (T)f.GetValue(target);
-            }
-            throw new MissingFieldException(target.GetType().Name, name);
-        }
 
         /// <summary>
         /// Builds a UI object with T as a scene would hold it: inactive until its fields are set,

@@ -149,6 +149,14 @@ namespace SelveRa.EvbeLia.Tests
             return prefab;
         }
 
+        /// <summary>UsePlayerPrefab, and a floor of ground for him from x = -20 to 20 (its top at y = 0).</summary>
+        public static GameObject UsePlayerPrefabOnGround()
+        {
+            GameObject prefab = UsePlayerPrefab();
+            Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            return prefab;
+        }
+
         /// <summary>Builds level 1's object pools as its start does, for level parts built in a booted game (the camera marks them from its pool).</summary>
         public static void UseLevelPools()
             => LevelManager.Instance.SetupLevelObjectPoolers(GameManager.Instance.GetComponent<ScenesList>().GetLevelPoolers(1));

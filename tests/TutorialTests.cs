@@ -14,8 +14,7 @@ namespace SelveRa.EvbeLia.Tests
         public void PromptShowsWhileInsideOnceAndFollowsTheDevice()
         {
             Boot();
-            Prefabs.UsePlayerPrefab();
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            Prefabs.UsePlayerPrefabOnGround();
             // The level's first checkpoint, at the spawn.
             GameObject checkpoint = new GameObject("Checkpoint");
             checkpoint.SetActive(false);
@@ -52,10 +51,7 @@ namespace SelveRa.EvbeLia.Tests
             Set(trigger, "_playerMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
             zone.SetActive(true);
 
-            GameManager.Instance.PlayLevel(1);
-            RunUntil(() => LevelManager.Instance.PlayerInstance.activeSelf
-                && LevelManager.Instance.PlayerInstance.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
-            RunFrames(10);
+            Play();
             Assert.False(prompt.activeSelf);
             InputSystem.Press("<Keyboard>/d");
             RunUntil(() => prompt.activeSelf, 300);
