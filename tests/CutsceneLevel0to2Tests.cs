@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MoreMountains.Tools;
 using Spine.Unity;
 using UnityEngine.InputSystem;
 using UnityEngine;
@@ -14,11 +13,9 @@ using static SelveRa.EvbeLia.Tests.Prefabs;
 namespace SelveRa.EvbeLia.Tests
 {
     /// <summary>J27: the cutscenes of levels 0 to 2, built as their scenes hold them and run from their triggers to their end.</summary>
-    public partial class CutsceneLevel0to2Tests : GameTest, MMEventListener<UIEvents.CutsceneStart>, MMEventListener<UIEvents.CutsceneEnd>
+    public partial class CutsceneLevel0to2Tests : GameTest
     {
-        int _starts, _ends;
-        public void OnMMEvent(UIEvents.CutsceneStart e) => _starts++;
-        public void OnMMEvent(UIEvents.CutsceneEnd e) => _ends++;
+        CutsceneCounter _cutscenes;
 
         [Fact]
         public void PrologueRunsFromTheArrivalThroughTheAmbushAndTheCollapseToTheNextLevelsAwakening()
@@ -57,12 +54,12 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(0f, i0b.transform.position.x, 1);
             // The ambush: I0b walks into its zone; the timeline's last signals end it.
             InputSystem.Press("<Keyboard>/d");
-            RunUntil(() => _starts == 1, 300);
+            RunUntil(() => _cutscenes.Starts == 1, 300);
             InputSystem.Release("<Keyboard>/d");
             RunFrames(120);
             ambush.SignalRestart();
             ambush.SignalFinish();
-            Assert.Equal(1, _ends);
+            Assert.Equal(1, _cutscenes.Ends);
             RunUntil(() => i0b.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 60 * 16);
             // The collapse, each step called by its timeline; I0b holds the gun of the pickup by then.
             i0b.AddEquipment(EquipmentAbility.InitialEquipmentType.DriveGun);
@@ -76,12 +73,12 @@ namespace SelveRa.EvbeLia.Tests
             RunFrames(30);
             collapse.LoadNextLevel();
             // The next level starts with Seven back as the player, charging his light with both equipment buttons.
-            RunUntil(() => LevelManager.Instance.ActualLevel == 2 && awakening != null && _starts == 4, 60 * 10);
+            RunUntil(() => LevelManager.Instance.ActualLevel == 2 && awakening != null && _cutscenes.Starts == 4, 60 * 10);
             Assert.True(Logged("COMPLETE_PROLOGUE"));
             Assert.Equal(CharacterStatus.CharacterTypes.Seven, Player.GetCharacterType());
             InputSystem.Press("<Mouse>/leftButton");
             InputSystem.Press("<Mouse>/rightButton");
-            RunUntil(() => _ends == 4, 60 * 70);
+            RunUntil(() => _cutscenes.Ends == 4, 60 * 70);
             Assert.Equal(CharacterStatus.CharacterModes.Normal, Player.CharacterMode.CurrentState);
         }
 
@@ -115,8 +112,8 @@ namespace SelveRa.EvbeLia.Tests
             InputSystem.Press("<Keyboard>/e");
             RunFrames(2);
             InputSystem.Release("<Keyboard>/e");
-            Assert.Equal(1, _starts);
-            RunUntil(() => _ends == 1, 60 * 30);
+            Assert.Equal(1, _cutscenes.Starts);
+            RunUntil(() => _cutscenes.Ends == 1, 60 * 30);
             Assert.True(seven.GetComponent<EquipmentAbility>().CurrentEquipment is DriveGunEquipment);
             Assert.True(Logged("OBTAIN_DRIVEGUN"));
             LevelSave save = new LevelSave();
@@ -127,7 +124,7 @@ namespace SelveRa.EvbeLia.Tests
             InputSystem.Press("<Keyboard>/d");
             RunUntil(() => seven.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 300);
             InputSystem.Release("<Keyboard>/d");
-            RunUntil(() => _ends == 2, 60 * 10);
+            RunUntil(() => _cutscenes.Ends == 2, 60 * 10);
             RunUntil(() => seven.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 300);
             Assert.False(Logged("Exception"));
         }
@@ -225,10 +222,10 @@ namespace SelveRa.EvbeLia.Tests
             });
 
             InputSystem.Press("<Keyboard>/d");
-            RunUntil(() => _starts == 1, 300);
+            RunUntil(() => _cutscenes.Starts == 1, 300);
             RunUntil(() => Player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 300);
             InputSystem.Release("<Keyboard>/d");
-            RunUntil(() => _ends == 1, 60 * 14);
+            RunUntil(() => _cutscenes.Ends == 1, 60 * 14);
             Assert.Equal(CharacterStatus.CharacterModes.Normal, Player.CharacterMode.CurrentState);
             InputSystem.Press("<Keyboard>/d");
             RunUntil(() => !barrier.enabled, 600);
@@ -396,9 +393,9 @@ namespace SelveRa.EvbeLia.Tests
             }, pools: () => Prefabs.UsePrefab(PooledTypes.Types.Hunter, EnemyPrefabs.Hunter()));
             Character hunter = spawner.CurrentSpawnedObject.GetComponent<Character>();
 
-            RunUntil(() => _starts == 1, 600);
+            RunUntil(() => _cutscenes.Starts == 1, 600);
             RunUntil(() => hunter.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 600);
-            RunUntil(() => _ends == 1, 60 * 40);
+            RunUntil(() => _cutscenes.Ends == 1, 60 * 40);
             Assert.True(Player.transform.position.y < -25f);   // fallen with the platform to the floor below
             RunUntil(() => Player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 60);
             LevelSave levelSave = new LevelSave();
@@ -434,8 +431,7 @@ namespace SelveRa.EvbeLia.Tests
                 entry.StartMode = mode;
                 levels[i] = entry;
             }
-            this.MMEventStartListening<UIEvents.CutsceneStart>();
-            this.MMEventStartListening<UIEvents.CutsceneEnd>();
+            _cutscenes = new CutsceneCounter();
             (start ?? (() => GameManager.Instance.PlayLevel(level)))();
             RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play && LevelManager.Instance.PlayerInstance.activeSelf, 600);
             if (mode == ScenesList.LevelStartMode.Normal)
@@ -486,13 +482,6 @@ namespace SelveRa.EvbeLia.Tests
             var t = new GameObject("Point").transform;
             t.position = new Vector3(x, y, 0f);
             return t;
-        }
-
-        public override void Dispose()
-        {
-            this.MMEventStopListening<UIEvents.CutsceneStart>();
-            this.MMEventStopListening<UIEvents.CutsceneEnd>();
-            base.Dispose();
         }
     }
 }

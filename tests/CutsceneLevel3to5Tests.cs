@@ -68,8 +68,7 @@ namespace SelveRa.EvbeLia.Tests
             Boot();
             Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: false);
             KeepPlayerStandInsOut(player);
-            int starts = 0, ends = 0;
-            var counter = new CutsceneCounter(() => starts++, () => ends++);
+            var cutscenes = new CutsceneCounter();
             LV3GCutscene1 vision = Build<LV3GCutscene1>(2f);
             // The androids' skeletons and the animation indices the custom inspector picks from them.
             var civilian = Skeleton("civilian", "pushed", "scared", "scaredLoop", "walk");
@@ -85,14 +84,13 @@ namespace SelveRa.EvbeLia.Tests
             Field<Transform>(vision, "_playCutscenePosition").position = new Vector3(2.5f, 0f, 0f);
             RunFrames(2);
 
-            Walk(() => starts == 1, 300);
+            Walk(() => cutscenes.Starts == 1, 300);
             RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 120);
-            RunUntil(() => ends == 1, 60 * 20);
+            RunUntil(() => cutscenes.Ends == 1, 60 * 20);
             Assert.False(Field<Spine.Unity.SkeletonAnimation>(vision, "_warrior1").GetComponent<MeshRenderer>().enabled);   // the past is gone again
             RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 10);
             GameManager.Instance.SaveGame("checkpoint", "");
             Assert.True(GameManager.Instance.DynamicLevelSave.InteractiveElementsDictionary[vision.ElementID]);
-            counter.Stop();
         }
 
         [Fact]
@@ -132,8 +130,7 @@ namespace SelveRa.EvbeLia.Tests
             DriveGunEquipment gun = (DriveGunEquipment)player.GetEquipment();
             gun.InitializeCompanion();
             KeepPlayerStandInsOut(player);
-            int ends = 0;
-            var counter = new CutsceneCounter(() => { }, () => ends++);
+            var cutscenes = new CutsceneCounter();
             // The tutorial's object, switched off by cutscene 1's reset, is switched on by the activation trigger Seven crosses first.
             LV4FCutscene4 tutorial = Build<LV4FCutscene4>(2.5f);
             Field<Cinemachine.CinemachineVirtualCamera>(tutorial, "_camera").gameObject.AddComponent<CameraFixedController>().GetComponent<BoxCollider2D>().isTrigger = true;
@@ -176,10 +173,9 @@ namespace SelveRa.EvbeLia.Tests
             RunUntil(() => gun.GetCurrentBulletCount() == 0, 120);
             InputSystem.Release("<Mouse>/leftButton");
             InputSystem.Release("<Mouse>/rightButton");
-            RunUntil(() => ends == 1, 600);
+            RunUntil(() => cutscenes.Ends == 1, 600);
             Assert.Equal(CharacterStatus.CharacterModes.Normal, player.CharacterMode.CurrentState);
             Assert.Equal(1f, Time.timeScale);
-            counter.Stop();
         }
 
         [Fact]
@@ -190,8 +186,7 @@ namespace SelveRa.EvbeLia.Tests
             Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: true);
             player.AddEquipment();
             KeepPlayerStandInsOut(player);
-            int starts = 0, ends = 0;
-            var counter = new CutsceneCounter(() => starts++, () => ends++);
+            var cutscenes = new CutsceneCounter();
             LV5ECutscene1 core = Build<LV5ECutscene1>(1.5f);
             Set(core, "AttachedElements", new List<ActiveElement>());
             Set(core, "_ascentionVelocityCurve", AnimationCurve.Constant(0f, 1f, 1f));
@@ -207,13 +202,12 @@ namespace SelveRa.EvbeLia.Tests
             RunFrames(2);
             DarkLightAgentV2 agent = Field<DarkLightSpawnerV2>(core, "_fourFiveSixDarkLightSpawner").SpawnObject().GetComponent<DarkLightAgentV2>();
 
-            Walk(() => starts == 1, 300);
-            RunUntil(() => ends == 1, 60 * 30);
+            Walk(() => cutscenes.Starts == 1, 300);
+            RunUntil(() => cutscenes.Ends == 1, 60 * 30);
             Assert.True(agent.Active);
             Assert.Equal(6f, groundL.position.x - core.transform.position.x, 1);   // the ground closed in
             Assert.True(player.transform.position.y >= 42f);
             RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 10);
-            counter.Stop();
         }
 
         [Fact]
@@ -224,8 +218,7 @@ namespace SelveRa.EvbeLia.Tests
             player.AddEquipment();
             ((DriveGunEquipment)player.GetEquipment()).InitializeCompanion();
             KeepPlayerStandInsOut(player);
-            int starts = 0, ends = 0;
-            var counter = new CutsceneCounter(() => starts++, () => ends++);
+            var cutscenes = new CutsceneCounter();
             // The core entrance: a solid interactive body Seven touches, then activates between its two marks.
             LV5ECutscene1v2 core = Build<LV5ECutscene1v2>(2f, 2f);
             core.gameObject.layer = GameLayersAndTags.L_INTERACTIVE;
@@ -248,17 +241,16 @@ namespace SelveRa.EvbeLia.Tests
 
             Walk(() => Field<Coroutine>(core, "_cutsceneCoroutine") != null, 300);   // touched: the pulses, waiting
             RunFrames(30);
-            Assert.Equal(0, starts);
+            Assert.Equal(0, cutscenes.Starts);
             InputSystem.Press("<Keyboard>/e");
             RunFrames(2);
             InputSystem.Release("<Keyboard>/e");
-            RunUntil(() => starts == 1, 10);
-            RunUntil(() => ends == 1, 60 * 15);
+            RunUntil(() => cutscenes.Starts == 1, 10);
+            RunUntil(() => cutscenes.Ends == 1, 60 * 15);
             Assert.Equal(5f, player.transform.position.x, 1);
             RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 10);
             GameManager.Instance.SaveGame("checkpoint", "");
             Assert.True(GameManager.Instance.DynamicLevelSave.InteractiveElementsDictionary[core.ElementID]);
-            counter.Stop();
         }
 
         /// <summary>The core entrance's animator controller (an engine asset): the beam state it reaches is tagged BeamVisible.</summary>
@@ -334,25 +326,6 @@ namespace SelveRa.EvbeLia.Tests
             asset.name = name;
             foreach (string a in animations) asset.GetSkeletonData(true).Animations.Add(new Spine.Animation(a, 1f));
             return asset;
-        }
-
-        sealed class CutsceneCounter : MoreMountains.Tools.MMEventListener<UIEvents.CutsceneStart>, MoreMountains.Tools.MMEventListener<UIEvents.CutsceneEnd>
-        {
-            readonly Action _start, _end;
-            public CutsceneCounter(Action start, Action end)
-            {
-                _start = start;
-                _end = end;
-                MoreMountains.Tools.EventRegister.MMEventStartListening<UIEvents.CutsceneStart>(this);
-                MoreMountains.Tools.EventRegister.MMEventStartListening<UIEvents.CutsceneEnd>(this);
-            }
-            public void OnMMEvent(UIEvents.CutsceneStart e) => _start();
-            public void OnMMEvent(UIEvents.CutsceneEnd e) => _end();
-            public void Stop()
-            {
-                MoreMountains.Tools.EventRegister.MMEventStopListening<UIEvents.CutsceneStart>(this);
-                MoreMountains.Tools.EventRegister.MMEventStopListening<UIEvents.CutsceneEnd>(this);
-            }
         }
 
         static void Walk(Func<bool> until, int frames = 600)

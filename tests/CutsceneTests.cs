@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Reflection;
-using MoreMountains.Tools;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
@@ -13,11 +12,9 @@ using static SelveRa.EvbeLia.Tests.Prefabs;
 namespace SelveRa.EvbeLia.Tests
 {
     /// <summary>J27 cutscenes and J28 the final choice and endings, run by the game's own level loop.</summary>
-    public class CutsceneTests : GameTest, MMEventListener<UIEvents.CutsceneStart>, MMEventListener<UIEvents.CutsceneEnd>
+    public class CutsceneTests : GameTest
     {
-        int _starts, _ends;
-        public void OnMMEvent(UIEvents.CutsceneStart e) => _starts++;
-        public void OnMMEvent(UIEvents.CutsceneEnd e) => _ends++;
+        CutsceneCounter _cutscenes;
 
         [Fact]
         public void DriveGunPickupWalksPicksUpArmsWithOneBulletAndIsSaved()
@@ -41,15 +38,14 @@ namespace SelveRa.EvbeLia.Tests
             Set(cutscene, "_pullDriveGunOutAnimationTime", 0.5f);
             pickup.SetActive(true);
             RunFrames(2);
-            this.MMEventStartListening<UIEvents.CutsceneStart>();
-            this.MMEventStartListening<UIEvents.CutsceneEnd>();
+            _cutscenes = new CutsceneCounter();
 
             InputSystem.Press("<Keyboard>/e");
             RunFrames(2);
             InputSystem.Release("<Keyboard>/e");
-            Assert.Equal(1, _starts);
+            Assert.Equal(1, _cutscenes.Starts);
             RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 10);
-            RunUntil(() => _ends == 1, 300);
+            RunUntil(() => _cutscenes.Ends == 1, 300);
             Assert.Equal(1f, player.transform.position.x, 1);
             Assert.False(pickup.transform.Find("DriveGunSprite").gameObject.activeSelf);
             DriveGunEquipment gun = player.GetComponent<EquipmentAbility>().CurrentEquipment as DriveGunEquipment;
@@ -84,7 +80,7 @@ namespace SelveRa.EvbeLia.Tests
             EventSystem events = EventSystem.current;
             ExecuteEvents.Execute(events.currentSelectedGameObject, new BaseEventData(events), ExecuteEvents.submitHandler);
             RunUntil(() => GameManager.Instance.IsCampaignCompleted(), 600);
-            Assert.True(_ends >= 1);
+            Assert.True(_cutscenes.Ends >= 1);
         }
 
         [Fact]
@@ -114,13 +110,12 @@ namespace SelveRa.EvbeLia.Tests
             Character player = StartLevel(() => GameManager.Instance.Continue(), gun: true);
             player.AddEquipment();
             player.GetEquipment().GetComponent<DriveGunEquipment>().InitializeCompanion();
-            this.MMEventStartListening<UIEvents.CutsceneStart>();
-            this.MMEventStartListening<UIEvents.CutsceneEnd>();
+            _cutscenes = new CutsceneCounter();
 
             InputSystem.Press("<Keyboard>/e");
             RunFrames(2);
             InputSystem.Release("<Keyboard>/e");
-            Assert.Equal(1, _starts);
+            Assert.Equal(1, _cutscenes.Starts);
             RunUntil(() => player.transform.position.x >= 1.2f, 120);
             InputSystem.Press("<Mouse>/rightButton");
             RunUntil(() => room.Animator.GetFloat("TimerNoInput") > 0f, 1500);
@@ -253,13 +248,6 @@ namespace SelveRa.EvbeLia.Tests
                 a.ResetTrigger(trigger);
                 return true;
             }
-        }
-
-        public override void Dispose()
-        {
-            this.MMEventStopListening<UIEvents.CutsceneStart>();
-            this.MMEventStopListening<UIEvents.CutsceneEnd>();
-            base.Dispose();
         }
     }
 }
