@@ -325,12 +325,6 @@ namespace SelveRa.EvbeLia.Tests
 
         readonly System.Collections.Generic.List<string> _levels = new System.Collections.Generic.List<string>();
 
-        public override void Dispose()
-        {
-            foreach (string name in _levels) UnityEngine.SceneManagement.SceneManager.RegisterSceneBuilder(name, null);
-            base.Dispose();
-        }
-
         /// <summary>A level scene: ground from x = -10 to 30 and what `build` adds under its inactive root.</summary>
         void Level(string name, System.Action<GameObject> build)
         {

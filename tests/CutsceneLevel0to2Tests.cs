@@ -246,16 +246,7 @@ namespace SelveRa.EvbeLia.Tests
                 Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
                 Prefabs.Ground(new Vector2(-6f, 2.5f), new Vector2(20f, 1f));   // the upper floor, the first enemy's
                 for (int i = 0; i < 3; i++)
-                {
-                    GameObject go = new GameObject("EnemySpawner");
-                    go.SetActive(false);
-                    go.transform.position = new Vector3(3f + 2f * i, i == 0 ? 3f : 0f, 0f);
-                    go.AddComponent<UUID>();
-                    spawners[i] = go.AddComponent<EnemySpawner>();
-                    Set(spawners[i], "_pooledType", PooledTypes.Types.Sentinel);
-                    Set(spawners[i], "_activeFromStart", true);
-                    go.SetActive(true);
-                }
+                    spawners[i] = EnemyPrefabs.Spawner(new Vector3(3f + 2f * i, i == 0 ? 3f : 0f, 0f), PooledTypes.Types.Sentinel);
                 // Their guard path (layer AITrigger, tag AI Path).
                 GameObject path = new GameObject("AIPath");
                 path.layer = GameLayersAndTags.L_AI_TRIGGER;
@@ -364,14 +355,7 @@ namespace SelveRa.EvbeLia.Tests
                 Set(sensor.GetComponent<MotionSensor>(), "AttachedElements", new List<ActiveElement> { breaking });
                 Finish(sensor);
                 sensor.SetActive(true);
-                GameObject go = new GameObject("HunterSpawner");
-                go.SetActive(false);
-                go.transform.position = new Vector3(8f, 0f, 0f);
-                go.AddComponent<UUID>();
-                spawner = go.AddComponent<EnemySpawner>();
-                Set(spawner, "_pooledType", PooledTypes.Types.Hunter);
-                Set(spawner, "_activeFromStart", true);
-                go.SetActive(true);
+                spawner = EnemyPrefabs.Spawner(new Vector3(8f, 0f, 0f), PooledTypes.Types.Hunter);
                 GameObject path = new GameObject("AIPath");
                 path.layer = GameLayersAndTags.L_AI_TRIGGER;
                 path.tag = GameLayersAndTags.T_AI_PATH;

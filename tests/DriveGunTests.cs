@@ -367,12 +367,6 @@ namespace SelveRa.EvbeLia.Tests
             return Player;
         }
 
-        public override void Dispose()
-        {
-            UnityEngine.SceneManagement.SceneManager.RegisterSceneBuilder(Host.MasterScene.LevelFirstScenes[0], null);
-            base.Dispose();
-        }
-
         static GeneralSave.GameStatistics Stats()
         {
             var stats = new GeneralSave.GameStatistics();

@@ -210,6 +210,21 @@ namespace SelveRa.EvbeLia.Tests
             return engine;
         }
 
+        /// <summary>An enemy spawner as the level scene holds it: its UUID, the pooled type, spawn on start.</summary>
+        public static EnemySpawner Spawner(Vector3 position, PooledTypes.Types type, bool respawnOnDeath = false)
+        {
+            GameObject go = new GameObject("EnemySpawner");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<UUID>();
+            EnemySpawner spawner = go.AddComponent<EnemySpawner>();
+            Set(spawner, "_pooledType", type);
+            Set(spawner, "_respawnOnDeath", respawnOnDeath);
+            Set(spawner, "_activeFromStart", true);
+            go.SetActive(true);
+            return spawner;
+        }
+
         /// <summary>The edge marker the camera shows for a threat near the screen (pooled as CameraThreat).</summary>
         public static GameObject CameraThreat()
         {

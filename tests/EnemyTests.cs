@@ -260,21 +260,6 @@ namespace SelveRa.EvbeLia.Tests
 
         // ------------------------------------------------------------------ J22 spawning, zones, fauna
 
-        /// <summary>An enemy spawner as the level scene holds it: its UUID, the pooled type, spawn on start.</summary>
-        static EnemySpawner Spawner(Vector3 position, PooledTypes.Types type, bool respawnOnDeath)
-        {
-            GameObject go = new GameObject("EnemySpawner");
-            go.SetActive(false);
-            go.transform.position = position;
-            go.AddComponent<UUID>();
-            EnemySpawner spawner = go.AddComponent<EnemySpawner>();
-            Set(spawner, "_pooledType", type);
-            Set(spawner, "_respawnOnDeath", respawnOnDeath);
-            Set(spawner, "_activeFromStart", true);
-            go.SetActive(true);
-            return spawner;
-        }
-
         [Fact]
         public void SpawnerSpawnsItsEnemyAndRespawnsItAfterItsDeath()
         {
@@ -282,7 +267,7 @@ namespace SelveRa.EvbeLia.Tests
             StartLevel(scene =>
             {
                 Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-                spawner = Spawner(new Vector3(6f, 0f, 0f), PooledTypes.Types.Sentinel, true);
+                spawner = EnemyPrefabs.Spawner(new Vector3(6f, 0f, 0f), PooledTypes.Types.Sentinel, true);
             }, pools: () => Prefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
             Character sentinel = spawner.CurrentSpawnedObject.GetComponent<Character>();
             Assert.True(spawner.Spawned);
@@ -321,7 +306,7 @@ namespace SelveRa.EvbeLia.Tests
             Character player = StartLevel(scene =>
             {
                 Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-                spawner = Spawner(new Vector3(8f, 0f, 0f), PooledTypes.Types.Sentinel, false);
+                spawner = EnemyPrefabs.Spawner(new Vector3(8f, 0f, 0f), PooledTypes.Types.Sentinel, false);
                 Set(spawner, "_activeFromStart", false);
                 GameObject zone = new GameObject("EnemyZone");
                 zone.SetActive(false);
@@ -1059,14 +1044,6 @@ namespace SelveRa.EvbeLia.Tests
             agent = spawner.CurrentSpawnedObject.GetComponent<DarkLightAgent>();
             Assert.Equal(new Vector3(-8f, 1f, 0f), agent.transform.position);
             Assert.Single(TrailV1(agent));
-        }
-
-        public override void Dispose()
-        {
-            MoreMountains.Tools.MMEventManager.RemoveListener<GameEvents.CharacterDeathEvent>(this);
-            MoreMountains.Tools.MMEventManager.RemoveListener<GameEvents.NearDarkLightEvent>(this);
-            foreach (string level in Levels) SceneManager.RegisterSceneBuilder(level, null);
-            base.Dispose();
         }
     }
 }
