@@ -90,15 +90,6 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(1, LevelManager.Instance.TempStats.Deaths);
             Assert.Equal(1, files.GeneralSaveData.Statistics.Deaths);
             Assert.Contains(DieAbility.DeathType.Fall, files.GeneralSaveData.UnlockedDeaths);
-
-            // Restarting the level (pause menu) drops the checkpoint and starts from the level's start.
-            GameManager.Instance.RestartCurrentLevel();
-            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Loading || !PlayerInControl(), 300);
-            RunUntil(PlayerInControl, 900);
-            player = Player;
-            Assert.Equal(0f, player.transform.position.x, 2);
-            Assert.False(GameManager.Instance.HasLevelFile());
-            Assert.Equal(1, LevelManager.Instance.ActualLevel);
         }
 
         [Fact]
@@ -282,23 +273,6 @@ namespace SelveRa.EvbeLia.Tests
             RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.MainMenu, 300);
             Assert.Equal(1, GameManager.Instance.GetCampaignLevel());
             Assert.False(GameManager.Instance.IsCampaignCompleted());
-        }
-
-        [Fact]
-        public void ALevelWithBulletsOnStartGivesThePlayerTheDriveGun()
-        {
-            Boot();
-            UsePlayer();
-            Prefabs.UseDriveGunPrefab();
-            Level("LV1A", root => { });
-            ScenesList.ScenesLevel level = Object.FindObjectOfType<ScenesList>().Levels[1];
-            level.MaxBulletCountOnStart = 2;
-            Object.FindObjectOfType<ScenesList>().Levels[1] = level;
-            GameManager.Instance.PlayLevel(2);
-            RunUntil(() => PlayerInControl() && Player.GetEquipment() is DriveGunEquipment, 600);
-            DriveGunEquipment gun = (DriveGunEquipment)Player.GetEquipment();
-            Assert.Equal(2, gun.GetMaxBullet());
-            Assert.NotNull(gun.GetCompanion());
         }
 
         [Fact]

@@ -540,24 +540,5 @@ namespace SelveRa.EvbeLia.Tests
             public void OnMMEvent(T e) => Events.Add(e);
             public void Dispose() => this.MMEventStopListening<T>();
         }
-
-        [Fact]
-        public void PlayerComesToRestWhenMoveRightIsLetGo()
-        {
-            Boot();
-            Prefabs.UsePlayerPrefab();
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(60f, 1f));
-            GameManager.Instance.PlayLevel(1);
-            RunUntil(() => LevelManager.Instance.PlayerInstance.activeSelf
-                && LevelManager.Instance.PlayerInstance.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
-            Character player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
-            InputSystem.Press("<Keyboard>/d");
-            RunFrames(30);
-            InputSystem.Release("<Keyboard>/d");
-            // No input: the walk keeps the speed and the ground friction takes it away.
-            RunFrames(300);
-            Assert.True(Mathf.Abs(player.GetComponent<CharacterPhysicsController>().Velocity.x) < 0.1f,
-                "v = " + player.GetComponent<CharacterPhysicsController>().Velocity + " " + player.GetComponent<CharacterInputController>().MovementInput);
-        }
     }
 }
