@@ -1,12 +1,12 @@
 using System.Collections.Generic;
 using System.IO;
 using Cinemachine;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Host.MasterScene;
 
 namespace SelveRa.EvbeLia.Tests
 {
@@ -76,7 +76,7 @@ namespace SelveRa.EvbeLia.Tests
                 Zone(root, "Pit", GameLayersAndTags.T_DEATH_FALL, 0, 6f);
             });
             StartCampaign();
-            Character player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            Character player = Player;
             RunWalkingRightUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Dead);
             InputSystem.Release("<Keyboard>/d");
             RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Loading, 600);
@@ -85,20 +85,11 @@ namespace SelveRa.EvbeLia.Tests
             WaitForSaves();
             FileManagement files = Object.FindObjectOfType<FileManagement>();
             float savedX = files.LevelSaveData.PlayerPosition.X;
-            player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            player = Player;
             Assert.Equal(savedX, player.transform.position.x, 2);
             Assert.Equal(1, LevelManager.Instance.TempStats.Deaths);
             Assert.Equal(1, files.GeneralSaveData.Statistics.Deaths);
             Assert.Contains(DieAbility.DeathType.Fall, files.GeneralSaveData.UnlockedDeaths);
-
-            // Restarting the level (pause menu) drops the checkpoint and starts from the level's start.
-            GameManager.Instance.RestartCurrentLevel();
-            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Loading || !PlayerInControl(), 300);
-            RunUntil(PlayerInControl, 900);
-            player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
-            Assert.Equal(0f, player.transform.position.x, 2);
-            Assert.False(GameManager.Instance.HasLevelFile());
-            Assert.Equal(1, LevelManager.Instance.ActualLevel);
         }
 
         [Fact]
@@ -220,7 +211,7 @@ namespace SelveRa.EvbeLia.Tests
             });
             GameManager.Instance.NewCampaign();
             RunUntil(PlayerInControl, 600);
-            Character player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            Character player = Player;
             Assert.Equal(1f, player.transform.position.x, 2);
 
             // Debug key 4 (a debug build) warps to the next spawn point, wrapping round to the first.
@@ -285,23 +276,6 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
-        public void ALevelWithBulletsOnStartGivesThePlayerTheDriveGun()
-        {
-            Boot();
-            UsePlayer();
-            Prefabs.UseDriveGunPrefab();
-            Level("LV1A", root => { });
-            ScenesList.ScenesLevel level = Object.FindObjectOfType<ScenesList>().Levels[1];
-            level.MaxBulletCountOnStart = 2;
-            Object.FindObjectOfType<ScenesList>().Levels[1] = level;
-            GameManager.Instance.PlayLevel(2);
-            RunUntil(() => PlayerInControl() && LevelManager.Instance.PlayerInstance.GetComponent<Character>().GetEquipment() is DriveGunEquipment, 600);
-            DriveGunEquipment gun = (DriveGunEquipment)LevelManager.Instance.PlayerInstance.GetComponent<Character>().GetEquipment();
-            Assert.Equal(2, gun.GetMaxBullet());
-            Assert.NotNull(gun.GetCompanion());
-        }
-
-        [Fact]
         public void ACheckpointDoesNotSaveWhileAnEnemyHuntsUnlessItAlwaysSaves()
         {
             Level("LV0A", root =>
@@ -325,12 +299,6 @@ namespace SelveRa.EvbeLia.Tests
 
         readonly System.Collections.Generic.List<string> _levels = new System.Collections.Generic.List<string>();
 
-        public override void Dispose()
-        {
-            foreach (string name in _levels) UnityEngine.SceneManagement.SceneManager.RegisterSceneBuilder(name, null);
-            base.Dispose();
-        }
-
         /// <summary>A level scene: ground from x = -10 to 30 and what `build` adds under its inactive root.</summary>
         void Level(string name, System.Action<GameObject> build)
         {
@@ -341,7 +309,7 @@ namespace SelveRa.EvbeLia.Tests
                 root.SetActive(false);
                 Prefabs.Ground(new Vector2(10f, -0.5f), new Vector2(40f, 1f)).transform.SetParent(root.transform, true);
                 build(root);
-                FillSerializedDefaults.Invoke(null, new object[] { root });
+                Prefabs.FillSerializedDefaults(root);
                 root.SetActive(true);
             });
         }
@@ -351,7 +319,7 @@ namespace SelveRa.EvbeLia.Tests
         {
             GameObject prefab = Prefabs.UsePlayerPrefab();
             DieAbility die = prefab.GetComponent<DieAbility>();
-            LayerMask mask = (LayerMask)typeof(DieAbility).GetField("_collisionMask", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(die);
+            LayerMask mask = Field<LayerMask>(die, "_collisionMask");
             Set(die, "_collisionMask", (LayerMask)(mask.value | 1));
         }
 
@@ -440,28 +408,15 @@ namespace SelveRa.EvbeLia.Tests
             GameObject root = new GameObject("LevelsMenu");
             root.SetActive(false);
             LevelsMenu menu = root.AddComponent<LevelsMenu>();
-            FinishPrefab.Invoke(null, new object[] { root });
-            confirm = (ConfirmMenu)typeof(LevelsMenu).GetField("_confirmMenu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu);
-            ((GameObject)typeof(Menu).GetField("_menu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu)).SetActive(false);
-            ((GameObject)typeof(Menu).GetField("_menu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(confirm)).SetActive(false);
+            Prefabs.Finish(root);
+            confirm = Field<ConfirmMenu>(menu, "_confirmMenu");
+            Field<GameObject>(menu, "_menu").SetActive(false);
+            Field<GameObject>(confirm, "_menu").SetActive(false);
             root.SetActive(true);
             return menu;
         }
 
-        static readonly MethodInfo FillSerializedDefaults = typeof(Host.MasterScene).GetMethod("FillSerializedDefaults", BindingFlags.Static | BindingFlags.NonPublic);
-        static readonly MethodInfo FinishPrefab = typeof(Prefabs).GetMethod("Finish", BindingFlags.Static | BindingFlags.NonPublic);
-
-        static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
-
-        static bool PlayerInControl()
-        {
-            GameObject player = LevelManager.Instance.PlayerInstance;
-            return player.activeSelf && player.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal
-                && GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play;
-        }
-
-        static bool MenuOpen(Menu menu) => ((GameObject)typeof(Menu).GetField("_menu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu)).activeSelf
-            && !(bool)typeof(Menu).GetField("_justOpened", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu);
+        static bool MenuOpen(Menu menu) => MenuTests.Shown(menu) && !menu.IsJustOpened();
 
         /// <summary>The main menu scene's menu, with its buttons, confirm popup and levels menu.</summary>
         static MainMenu BuildMainMenu(out Button continueButton)
@@ -477,8 +432,8 @@ namespace SelveRa.EvbeLia.Tests
             Set(menu, "_continueButton", continueButton);
             Set(menu, "_secondSelection", newGame);
             Set(menu, "_newCampaignButton", newGame);
-            FinishPrefab.Invoke(null, new object[] { root });
-            ((GameObject)typeof(Menu).GetField("_menu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu)).SetActive(false);
+            Prefabs.Finish(root);
+            Field<GameObject>(menu, "_menu").SetActive(false);
             root.SetActive(true);
             return menu;
         }

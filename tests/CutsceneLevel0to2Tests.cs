@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
-using MoreMountains.Tools;
 using Spine.Unity;
 using UnityEngine.InputSystem;
 using UnityEngine;
@@ -9,15 +7,15 @@ using UnityEngine.Experimental.Rendering.Universal;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Host.MasterScene;
+using static SelveRa.EvbeLia.Tests.Prefabs;
 
 namespace SelveRa.EvbeLia.Tests
 {
     /// <summary>J27: the cutscenes of levels 0 to 2, built as their scenes hold them and run from their triggers to their end.</summary>
-    public partial class CutsceneLevel0to2Tests : GameTest, MMEventListener<UIEvents.CutsceneStart>, MMEventListener<UIEvents.CutsceneEnd>
+    public partial class CutsceneLevel0to2Tests : GameTest
     {
-        int _starts, _ends;
-        public void OnMMEvent(UIEvents.CutsceneStart e) => _starts++;
-        public void OnMMEvent(UIEvents.CutsceneEnd e) => _ends++;
+        CutsceneCounter _cutscenes;
 
         [Fact]
         public void PrologueRunsFromTheArrivalThroughTheAmbushAndTheCollapseToTheNextLevelsAwakening()
@@ -56,12 +54,12 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(0f, i0b.transform.position.x, 1);
             // The ambush: I0b walks into its zone; the timeline's last signals end it.
             InputSystem.Press("<Keyboard>/d");
-            RunUntil(() => _starts == 1, 300);
+            RunUntil(() => _cutscenes.Starts == 1, 300);
             InputSystem.Release("<Keyboard>/d");
             RunFrames(120);
             ambush.SignalRestart();
             ambush.SignalFinish();
-            Assert.Equal(1, _ends);
+            Assert.Equal(1, _cutscenes.Ends);
             RunUntil(() => i0b.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 60 * 16);
             // The collapse, each step called by its timeline; I0b holds the gun of the pickup by then.
             i0b.AddEquipment(EquipmentAbility.InitialEquipmentType.DriveGun);
@@ -75,12 +73,12 @@ namespace SelveRa.EvbeLia.Tests
             RunFrames(30);
             collapse.LoadNextLevel();
             // The next level starts with Seven back as the player, charging his light with both equipment buttons.
-            RunUntil(() => LevelManager.Instance.ActualLevel == 2 && awakening != null && _starts == 4, 60 * 10);
+            RunUntil(() => LevelManager.Instance.ActualLevel == 2 && awakening != null && _cutscenes.Starts == 4, 60 * 10);
             Assert.True(Logged("COMPLETE_PROLOGUE"));
             Assert.Equal(CharacterStatus.CharacterTypes.Seven, Player.GetCharacterType());
             InputSystem.Press("<Mouse>/leftButton");
             InputSystem.Press("<Mouse>/rightButton");
-            RunUntil(() => _ends == 4, 60 * 70);
+            RunUntil(() => _cutscenes.Ends == 4, 60 * 70);
             Assert.Equal(CharacterStatus.CharacterModes.Normal, Player.CharacterMode.CurrentState);
         }
 
@@ -108,20 +106,14 @@ namespace SelveRa.EvbeLia.Tests
                 Finish(go);
                 go.SetActive(true);
                 Scene<LV2GCutscene4>(new Vector3(4f, 1f, 0f), new Vector2(1f, 2f), ("_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER)));
-            }, pools: () =>
-            {
-                // The gun prefab holds its weaklight module.
-                GameObject gun = Prefabs.UseDriveGunPrefab();
-                gun.AddComponent<DriveGunWeaklightModule>();
-                Finish(gun);
-            });
+            }, pools: () => Prefabs.UseDriveGunPrefab());
 
             RunFrames(10);
             InputSystem.Press("<Keyboard>/e");
             RunFrames(2);
             InputSystem.Release("<Keyboard>/e");
-            Assert.Equal(1, _starts);
-            RunUntil(() => _ends == 1, 60 * 30);
+            Assert.Equal(1, _cutscenes.Starts);
+            RunUntil(() => _cutscenes.Ends == 1, 60 * 30);
             Assert.True(seven.GetComponent<EquipmentAbility>().CurrentEquipment is DriveGunEquipment);
             Assert.True(Logged("OBTAIN_DRIVEGUN"));
             LevelSave save = new LevelSave();
@@ -132,7 +124,7 @@ namespace SelveRa.EvbeLia.Tests
             InputSystem.Press("<Keyboard>/d");
             RunUntil(() => seven.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 300);
             InputSystem.Release("<Keyboard>/d");
-            RunUntil(() => _ends == 2, 60 * 10);
+            RunUntil(() => _cutscenes.Ends == 2, 60 * 10);
             RunUntil(() => seven.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 300);
             Assert.False(Logged("Exception"));
         }
@@ -230,10 +222,10 @@ namespace SelveRa.EvbeLia.Tests
             });
 
             InputSystem.Press("<Keyboard>/d");
-            RunUntil(() => _starts == 1, 300);
+            RunUntil(() => _cutscenes.Starts == 1, 300);
             RunUntil(() => Player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 300);
             InputSystem.Release("<Keyboard>/d");
-            RunUntil(() => _ends == 1, 60 * 14);
+            RunUntil(() => _cutscenes.Ends == 1, 60 * 14);
             Assert.Equal(CharacterStatus.CharacterModes.Normal, Player.CharacterMode.CurrentState);
             InputSystem.Press("<Keyboard>/d");
             RunUntil(() => !barrier.enabled, 600);
@@ -254,16 +246,7 @@ namespace SelveRa.EvbeLia.Tests
                 Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
                 Prefabs.Ground(new Vector2(-6f, 2.5f), new Vector2(20f, 1f));   // the upper floor, the first enemy's
                 for (int i = 0; i < 3; i++)
-                {
-                    GameObject go = new GameObject("EnemySpawner");
-                    go.SetActive(false);
-                    go.transform.position = new Vector3(3f + 2f * i, i == 0 ? 3f : 0f, 0f);
-                    go.AddComponent<UUID>();
-                    spawners[i] = go.AddComponent<EnemySpawner>();
-                    Set(spawners[i], "_pooledType", PooledTypes.Types.Sentinel);
-                    Set(spawners[i], "_activeFromStart", true);
-                    go.SetActive(true);
-                }
+                    spawners[i] = EnemyPrefabs.Spawner(new Vector3(3f + 2f * i, i == 0 ? 3f : 0f, 0f), PooledTypes.Types.Sentinel);
                 // Their guard path (layer AITrigger, tag AI Path).
                 GameObject path = new GameObject("AIPath");
                 path.layer = GameLayersAndTags.L_AI_TRIGGER;
@@ -290,8 +273,8 @@ namespace SelveRa.EvbeLia.Tests
                 AIBrain brain = sentinel.GetComponent<AIBrain>();   // no fixed path is assigned on the prefab
                 Object.DestroyImmediate(brain.FixedAIPath.gameObject);
                 brain.FixedAIPath = null;
-                EnemyPrefabs.UsePrefab(PooledTypes.Types.Sentinel, sentinel);
-                EnemyPrefabs.UsePrefab(PooledTypes.Types.EnemyDrivegun, Prefabs.DriveGun());
+                Prefabs.UsePrefab(PooledTypes.Types.Sentinel, sentinel);
+                Prefabs.UsePrefab(PooledTypes.Types.EnemyDrivegun, Prefabs.DriveGun());
             });
             Character[] enemies = Array.ConvertAll(spawners, s => s.CurrentSpawnedObject.GetComponent<Character>());
 
@@ -372,14 +355,7 @@ namespace SelveRa.EvbeLia.Tests
                 Set(sensor.GetComponent<MotionSensor>(), "AttachedElements", new List<ActiveElement> { breaking });
                 Finish(sensor);
                 sensor.SetActive(true);
-                GameObject go = new GameObject("HunterSpawner");
-                go.SetActive(false);
-                go.transform.position = new Vector3(8f, 0f, 0f);
-                go.AddComponent<UUID>();
-                spawner = go.AddComponent<EnemySpawner>();
-                Set(spawner, "_pooledType", PooledTypes.Types.Hunter);
-                Set(spawner, "_activeFromStart", true);
-                go.SetActive(true);
+                spawner = EnemyPrefabs.Spawner(new Vector3(8f, 0f, 0f), PooledTypes.Types.Hunter);
                 GameObject path = new GameObject("AIPath");
                 path.layer = GameLayersAndTags.L_AI_TRIGGER;
                 path.tag = GameLayersAndTags.T_AI_PATH;
@@ -398,12 +374,12 @@ namespace SelveRa.EvbeLia.Tests
                 Scene<LV2DCutscene2>(new Vector3(0f, -28f, 0f), new Vector2(4f, 2f), ("_activationMask", sevenMask), ("_humanSkeleton", human),
                     ("_flipAnimation", Anim("Flip", 1f)), ("_idleAnimation", Anim("Idle", 1f)), ("_wakingFromFaintingAnimation", Anim("WakingFromFainting", 1.5f)),
                     ("_trigger", fade), ("_saveTrigger", save.GetComponent<Collider2D>()));
-            }, pools: () => EnemyPrefabs.UsePrefab(PooledTypes.Types.Hunter, EnemyPrefabs.Hunter()));
+            }, pools: () => Prefabs.UsePrefab(PooledTypes.Types.Hunter, EnemyPrefabs.Hunter()));
             Character hunter = spawner.CurrentSpawnedObject.GetComponent<Character>();
 
-            RunUntil(() => _starts == 1, 600);
+            RunUntil(() => _cutscenes.Starts == 1, 600);
             RunUntil(() => hunter.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 600);
-            RunUntil(() => _ends == 1, 60 * 40);
+            RunUntil(() => _cutscenes.Ends == 1, 60 * 40);
             Assert.True(Player.transform.position.y < -25f);   // fallen with the platform to the floor below
             RunUntil(() => Player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 60);
             LevelSave levelSave = new LevelSave();
@@ -432,15 +408,14 @@ namespace SelveRa.EvbeLia.Tests
             Prefabs.UsePlayerPrefab();
             pools?.Invoke();
             // The level list asset's start mode of the level.
-            var levels = (List<ScenesList.ScenesLevel>)typeof(ScenesList).GetField("_levels", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(GameManager.Instance.GetComponent<ScenesList>());
+            var levels = Field<List<ScenesList.ScenesLevel>>(GameManager.Instance.GetComponent<ScenesList>(), "_levels");
             for (int i = level - 1; i < levels.Count; i++)
             {
                 ScenesList.ScenesLevel entry = levels[i];
                 entry.StartMode = mode;
                 levels[i] = entry;
             }
-            this.MMEventStartListening<UIEvents.CutsceneStart>();
-            this.MMEventStartListening<UIEvents.CutsceneEnd>();
+            _cutscenes = new CutsceneCounter();
             (start ?? (() => GameManager.Instance.PlayLevel(level)))();
             RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play && LevelManager.Instance.PlayerInstance.activeSelf, 600);
             if (mode == ScenesList.LevelStartMode.Normal)
@@ -448,8 +423,6 @@ namespace SelveRa.EvbeLia.Tests
             CameraManager.Instance.CameraMain.transform.position = new Vector3(0f, 0f, -10f);
             return Player;
         }
-
-        static Character Player => LevelManager.Instance.PlayerInstance.GetComponent<Character>();
 
         /// <summary>
         /// A scene object with the cutscene component T: a trigger box (when size is given), its UUID, the given
@@ -493,18 +466,6 @@ namespace SelveRa.EvbeLia.Tests
             var t = new GameObject("Point").transform;
             t.position = new Vector3(x, y, 0f);
             return t;
-        }
-
-        static void Finish(GameObject root) =>
-            typeof(Prefabs).GetMethod("Finish", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { root });
-
-        static void Set(object target, string field, object value) => Host.MasterScene.Set(target, field, value);
-
-        public override void Dispose()
-        {
-            this.MMEventStopListening<UIEvents.CutsceneStart>();
-            this.MMEventStopListening<UIEvents.CutsceneEnd>();
-            base.Dispose();
         }
     }
 }

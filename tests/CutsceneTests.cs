@@ -1,21 +1,20 @@
 using System.Collections.Generic;
 using System.Reflection;
-using MoreMountains.Tools;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Host.MasterScene;
+using static SelveRa.EvbeLia.Tests.Prefabs;
 
 namespace SelveRa.EvbeLia.Tests
 {
     /// <summary>J27 cutscenes and J28 the final choice and endings, run by the game's own level loop.</summary>
-    public class CutsceneTests : GameTest, MMEventListener<UIEvents.CutsceneStart>, MMEventListener<UIEvents.CutsceneEnd>
+    public class CutsceneTests : GameTest
     {
-        int _starts, _ends;
-        public void OnMMEvent(UIEvents.CutsceneStart e) => _starts++;
-        public void OnMMEvent(UIEvents.CutsceneEnd e) => _ends++;
+        CutsceneCounter _cutscenes;
 
         [Fact]
         public void DriveGunPickupWalksPicksUpArmsWithOneBulletAndIsSaved()
@@ -39,15 +38,14 @@ namespace SelveRa.EvbeLia.Tests
             Set(cutscene, "_pullDriveGunOutAnimationTime", 0.5f);
             pickup.SetActive(true);
             RunFrames(2);
-            this.MMEventStartListening<UIEvents.CutsceneStart>();
-            this.MMEventStartListening<UIEvents.CutsceneEnd>();
+            _cutscenes = new CutsceneCounter();
 
             InputSystem.Press("<Keyboard>/e");
             RunFrames(2);
             InputSystem.Release("<Keyboard>/e");
-            Assert.Equal(1, _starts);
+            Assert.Equal(1, _cutscenes.Starts);
             RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Script, 10);
-            RunUntil(() => _ends == 1, 300);
+            RunUntil(() => _cutscenes.Ends == 1, 300);
             Assert.Equal(1f, player.transform.position.x, 1);
             Assert.False(pickup.transform.Find("DriveGunSprite").gameObject.activeSelf);
             DriveGunEquipment gun = player.GetComponent<EquipmentAbility>().CurrentEquipment as DriveGunEquipment;
@@ -82,7 +80,7 @@ namespace SelveRa.EvbeLia.Tests
             EventSystem events = EventSystem.current;
             ExecuteEvents.Execute(events.currentSelectedGameObject, new BaseEventData(events), ExecuteEvents.submitHandler);
             RunUntil(() => GameManager.Instance.IsCampaignCompleted(), 600);
-            Assert.True(_ends >= 1);
+            Assert.True(_cutscenes.Ends >= 1);
         }
 
         [Fact]
@@ -101,8 +99,7 @@ namespace SelveRa.EvbeLia.Tests
         /// </summary>
         FinalRoom ReachTheChoice(int kills)
         {
-            Host.MasterScene.Boot(Application.persistentDataPath);
-            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Boot();
             FileManagement files = GameManager.Instance.GetComponent<FileManagement>();
             files.CreateCampaignFile();
             files.CampaignSaveData.ActualLevel = Host.MasterScene.LevelFirstScenes.Length;
@@ -113,13 +110,12 @@ namespace SelveRa.EvbeLia.Tests
             Character player = StartLevel(() => GameManager.Instance.Continue(), gun: true);
             player.AddEquipment();
             player.GetEquipment().GetComponent<DriveGunEquipment>().InitializeCompanion();
-            this.MMEventStartListening<UIEvents.CutsceneStart>();
-            this.MMEventStartListening<UIEvents.CutsceneEnd>();
+            _cutscenes = new CutsceneCounter();
 
             InputSystem.Press("<Keyboard>/e");
             RunFrames(2);
             InputSystem.Release("<Keyboard>/e");
-            Assert.Equal(1, _starts);
+            Assert.Equal(1, _cutscenes.Starts);
             RunUntil(() => player.transform.position.x >= 1.2f, 120);
             InputSystem.Press("<Mouse>/rightButton");
             RunUntil(() => room.Animator.GetFloat("TimerNoInput") > 0f, 1500);
@@ -132,43 +128,22 @@ namespace SelveRa.EvbeLia.Tests
         /// <summary>Boots, starts level 1 with the player prefab on a floor and waits for control.</summary>
         static Character StartLevelWithPlayer(bool gun = false)
         {
-            Host.MasterScene.Boot(Application.persistentDataPath);
-            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Boot();
             return StartLevel(() => GameManager.Instance.PlayLevel(1), gun);
         }
 
         /// <summary>The player prefab (with its eye bone) on a floor; starts the level and waits for control.</summary>
         internal static Character StartLevel(System.Action start, bool gun)
         {
-            foreach (GameObject seven in new[] { Prefabs.UsePlayerPrefab(), LevelManager.Instance.PlayerInstance })
+            foreach (GameObject seven in new[] { Prefabs.UsePlayerPrefabOnGround(), LevelManager.Instance.PlayerInstance })
                 Child(seven.transform.Find("Skeleton").gameObject, OverridableBones.EYE).AddComponent<Spine.Unity.SkeletonUtilityBone>().boneName = OverridableBones.EYE;
             if (gun)
             {
-                // The gun prefab holds its weaklight module.
-                GameObject gunPrefab = Prefabs.UseDriveGunPrefab();
-                gunPrefab.AddComponent<DriveGunWeaklightModule>();
-                Finish(gunPrefab);
-                // The light bullet prefab of its pool.
-                foreach (ObjectManager manager in LevelManager.Instance.GetComponents<ObjectManager>())
-                    if (manager.ManagerType == PooledTypes.Types.LightBullet)
-                    {
-                        var bullet = (GameObject)typeof(ObjectManager).GetField("_objectPrefab", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager);
-                        bullet.AddComponent<LightBullet>();
-                        Finish(bullet);
-                    }
+                Prefabs.UseDriveGunPrefab();
+                Prefabs.UseLightBulletPrefab();
             }
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
-            start();
-            Character player = null;
-            RunUntil(() => (player = LevelManager.Instance.PlayerInstance.GetComponent<Character>()).gameObject.activeSelf
-                && player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
-            RunFrames(5);
-            return player;
+            return Play(start);
         }
-
-        /// <summary>Blank placeholders for what a prefab built here references (as Prefabs does).</summary>
-        internal static void Finish(GameObject prefab) =>
-            typeof(Prefabs).GetMethod("Finish", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { prefab });
 
         /// <summary>
         /// The final room of the last level: the capsule (part 1), Seven's sacrifice (part 2) and
@@ -222,10 +197,10 @@ namespace SelveRa.EvbeLia.Tests
                 Set(room.Cutscene, "_destroyActionButtonImage", ButtonImage(root, "DestroyButton", InputStatus.InputActions.SUICIDE));
                 root.AddComponent<FinalRoomAnimator>().Room = room;
                 Finish(root);
-                room.FreeSentence = (TMPro.TextMeshPro)typeof(LV5EFinalCutscene).GetField("_freeSentenceText", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(room.Cutscene);
-                room.Credits = (FinalCredits)typeof(LV5EFinalCutscene).GetField("_finalCredits", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(room.Cutscene);
+                room.FreeSentence = Field<TMPro.TextMeshPro>(room.Cutscene, "_freeSentenceText");
+                room.Credits = Field<FinalCredits>(room.Cutscene, "_finalCredits");
                 room.Credits.gameObject.SetActive(false);
-                room.LightBulletAnimatorPivot = (GameObject)typeof(LV5EFinalCutscene).GetField("_lightBulletAnimatorPivot", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(room.Cutscene);
+                room.LightBulletAnimatorPivot = Field<GameObject>(room.Cutscene, "_lightBulletAnimatorPivot");
                 room.Animator.Play("CapsuleOpen", room.Animator.GetLayerIndex("Capsule"));
                 root.SetActive(true);
                 return room;
@@ -273,22 +248,6 @@ namespace SelveRa.EvbeLia.Tests
                 a.ResetTrigger(trigger);
                 return true;
             }
-        }
-
-        internal static GameObject Child(GameObject parent, string name)
-        {
-            GameObject go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go;
-        }
-
-        static void Set(object target, string field, object value) => TutorialTests.Set(target, field, value);
-
-        public override void Dispose()
-        {
-            this.MMEventStopListening<UIEvents.CutsceneStart>();
-            this.MMEventStopListening<UIEvents.CutsceneEnd>();
-            base.Dispose();
         }
     }
 }

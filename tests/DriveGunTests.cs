@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Object = UnityEngine.Object;
@@ -143,7 +142,7 @@ namespace SelveRa.EvbeLia.Tests
             RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Loading, 300);
             RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play, 1200);
 
-            player = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
+            player = Player;
             LightContainerElement lamp = Object.FindObjectOfType<LightContainerElement>();
             DriveGunEquipment gun = (DriveGunEquipment)player.GetEquipment();
             Assert.Equal(2, gun.GetMaxBullet());
@@ -165,7 +164,7 @@ namespace SelveRa.EvbeLia.Tests
                 hotspot = Container<LightHotspot>("Hotspot", new Vector2(-6f, 6f), 0);
                 machinery = Container<LightMachinery>("Machinery", new Vector2(-4f, 2f), 0, 1, 0f, hotspot);
             });
-            Collider2D cone = (Collider2D)typeof(LightHotspot).GetField("_lightConeCollider", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(hotspot);
+            Collider2D cone = Field<Collider2D>(hotspot, "_lightConeCollider");
             Assert.False(hotspot.Active);
             Assert.False(cone.enabled);
             Hold("<Mouse>/leftButton", lamp.transform.position, 70);
@@ -192,7 +191,7 @@ namespace SelveRa.EvbeLia.Tests
                 lamp = Lamp("Lamp", new Vector2(4f, 2f), 1);
                 mine = Container<Mine>("Mine", new Vector2(-4f, 2f), 0);
             });
-            Collider2D death = (Collider2D)typeof(Mine).GetField("_deathCollider", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(mine);
+            Collider2D death = Field<Collider2D>(mine, "_deathCollider");
             Assert.False(death.enabled);
             Hold("<Mouse>/leftButton", lamp.transform.position, 70);
 
@@ -224,7 +223,7 @@ namespace SelveRa.EvbeLia.Tests
                 antiLight = line.AddComponent<AntiLight>();
                 antiLight.InitiallyActive = true;
                 Host.MasterScene.Set(antiLight, "_activationMask", (LayerMask)(1 << GameLayersAndTags.L_LIGHT_BULLET));
-                FinishPrefab(line);
+                Prefabs.Finish(line);
                 line.SetActive(true);
             });
             LightBullet bullet = source.GetBullet();
@@ -349,7 +348,7 @@ namespace SelveRa.EvbeLia.Tests
             Prefabs.UsePlayerPrefab().GetComponent<EquipmentAbility>().EquipmentTransform.localPosition = new Vector3(0.3f, 1.2f, 0f);
             LevelManager.Instance.PlayerInstance.GetComponent<EquipmentAbility>().EquipmentTransform.localPosition = new Vector3(0.3f, 1.2f, 0f);
             Prefabs.UseDriveGunPrefab();
-            UseLightBulletPrefab();
+            Prefabs.UseLightBulletPrefab();
             var levels = GameManager.Instance.GetComponent<ScenesList>().Levels;
             ScenesList.ScenesLevel level = levels[0];
             level.MaxBulletCountOnStart = maxBullets;
@@ -363,32 +362,9 @@ namespace SelveRa.EvbeLia.Tests
                 build(scene);
             });
             GameManager.Instance.PlayLevel(1);
-            Character player = null;
-            RunUntil(() => (player = LevelManager.Instance.PlayerInstance.GetComponent<Character>()) != null
-                && LevelManager.Instance.PlayerInstance.activeSelf && player.HasEquipment() == maxBullets > 0
-                && player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 900);
+            RunUntil(() => PlayerInControl() && Player.HasEquipment() == maxBullets > 0, 900);
             RunFrames(5);
-            return player;
-        }
-
-        public override void Dispose()
-        {
-            UnityEngine.SceneManagement.SceneManager.RegisterSceneBuilder(Host.MasterScene.LevelFirstScenes[0], null);
-            base.Dispose();
-        }
-
-        /// <summary>Points the mouse at a world point and holds a button for `frames` frames, then lets go.</summary>
-        static void Hold(string button, Vector3 target, int frames)
-        {
-            Aim(target);
-            InputSystem.Press(button);
-            for (int i = 0; i < frames; i++)
-            {
-                Aim(target);
-                EngineLoop.RunFrame();
-            }
-            InputSystem.Release(button);
-            RunFrames(2);
+            return Player;
         }
 
         static GeneralSave.GameStatistics Stats()
@@ -396,40 +372,6 @@ namespace SelveRa.EvbeLia.Tests
             var stats = new GeneralSave.GameStatistics();
             GameManager.Instance.GetGeneralStats(ref stats);
             return stats;
-        }
-
-        static void Aim(Vector3 target)
-        {
-            Vector3 screen = CameraManager.Instance.CameraMain.WorldToScreenPoint(target);
-            InputSystem.SetValue("<Mouse>/position", new Vector2(screen.x, screen.y));
-        }
-
-        /// <summary>The light bullet, as the LightBullet pool's prefab holds it.</summary>
-        static GameObject LightBulletPrefab()
-        {
-            GameObject go = new GameObject("LightBullet");
-            go.SetActive(false);
-            go.layer = GameLayersAndTags.L_LIGHT_BULLET;
-            CircleCollider2D trigger = go.AddComponent<CircleCollider2D>();
-            trigger.isTrigger = true;
-            trigger.radius = 0.2f;
-            go.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
-            LightBullet bullet = go.AddComponent<LightBullet>();
-            Host.MasterScene.Set(bullet, "SpeedAccelerationCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
-            FinishPrefab(go);
-            return go;
-        }
-
-        static void UseLightBulletPrefab()
-        {
-            foreach (ObjectManager manager in LevelManager.Instance.GetComponents<ObjectManager>())
-            {
-                if (manager.ManagerType != PooledTypes.Types.LightBullet) continue;
-                FieldInfo field = typeof(ObjectManager).GetField("_objectPrefab", BindingFlags.Instance | BindingFlags.NonPublic);
-                GameObject prefab = LightBulletPrefab();
-                prefab.transform.SetParent(((GameObject)field.GetValue(manager)).transform.parent, false);
-                field.SetValue(manager, prefab);
-            }
         }
 
         /// <summary>A lamp (LightContainerElement, a light bullet source) of the level scene holding `bullets`.</summary>
@@ -465,7 +407,7 @@ namespace SelveRa.EvbeLia.Tests
                 Host.MasterScene.Set(machinery, "_mainHaloList", Parts<SpriteRenderer>(go, "MainHalo", max));
                 Host.MasterScene.Set(machinery, "_secondaryHaloList", Parts<SpriteRenderer>(go, "SecondaryHalo", max));
             }
-            FinishPrefab(go);
+            Prefabs.Finish(go);
             go.SetActive(true);
             return container;
         }
@@ -524,13 +466,9 @@ namespace SelveRa.EvbeLia.Tests
             Host.MasterScene.Set(go.AddComponent<DieAbility>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
             go.AddComponent<LightdriveAbility>();
             go.AddComponent<FactionTagAbility>();
-            FinishPrefab(go);
+            Prefabs.Finish(go);
             go.SetActive(true);
             return character;
         }
-
-        /// <summary>Fills what the asset leaves unset, as Prefabs does for its prefabs.</summary>
-        static void FinishPrefab(GameObject go)
-            => typeof(Prefabs).GetMethod("Finish", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { go });
     }
 }

@@ -3,6 +3,7 @@ using UnityEngine.InputSystem;
 using TMPro;
 using UnityEngine.UI;
 using Xunit;
+using static Host.MasterScene;
 
 namespace SelveRa.EvbeLia.Tests
 {
@@ -13,8 +14,7 @@ namespace SelveRa.EvbeLia.Tests
         public void PromptShowsWhileInsideOnceAndFollowsTheDevice()
         {
             Boot();
-            Prefabs.UsePlayerPrefab();
-            Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+            Prefabs.UsePlayerPrefabOnGround();
             // The level's first checkpoint, at the spawn.
             GameObject checkpoint = new GameObject("Checkpoint");
             checkpoint.SetActive(false);
@@ -45,15 +45,13 @@ namespace SelveRa.EvbeLia.Tests
             Set(button, "_xboxImage", xbox); Set(button, "XboxText", "A");
             Set(trigger, "_ID", SettingsStatus.TutorialID.Interact);
             Set(trigger, "_tutorialUIGeneral", prompt);
-            Set(trigger, "_event", 2);   // WhenIn
+            var when = typeof(TutorialTrigger).GetField("_event", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            when.SetValue(trigger, System.Enum.ToObject(when.FieldType, 2));   // WhenIn
             Set(trigger, "_disposable", true);
             Set(trigger, "_playerMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
             zone.SetActive(true);
 
-            GameManager.Instance.PlayLevel(1);
-            RunUntil(() => LevelManager.Instance.PlayerInstance.activeSelf
-                && LevelManager.Instance.PlayerInstance.GetComponent<Character>().CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 600);
-            RunFrames(10);
+            Play();
             Assert.False(prompt.activeSelf);
             InputSystem.Press("<Keyboard>/d");
             RunUntil(() => prompt.activeSelf, 300);
@@ -75,20 +73,6 @@ namespace SelveRa.EvbeLia.Tests
             Assert.True(GameManager.Instance.IsTutorialPlayed((int)SettingsStatus.TutorialID.Interact));
             LevelManager.Instance.StartGame();
             Assert.False(box.enabled);
-        }
-
-        /// <summary>Sets a serialized field as the scene holds it (an enum given by its number).</summary>
-        internal static void Set(object target, string field, object value)
-        {
-            for (System.Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                    | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
-                if (f == null) continue;
-                f.SetValue(target, f.FieldType.IsEnum && value is int i ? System.Enum.ToObject(f.FieldType, i) : value);
-                return;
-            }
-            throw new System.MissingFieldException(target.GetType().Name, field);
         }
     }
 }
