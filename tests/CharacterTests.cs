@@ -505,7 +505,13 @@ namespace SelveRa.EvbeLia.Tests
             go.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
             go.AddComponent<UUID>();
             if (input == null) go.AddComponent<CharacterInputController>();
-            else go.AddComponent<UniversalCharacterInputController>().InitialCharacterInputType = input.Value;
+            else
+            {
+                go.AddComponent<UniversalCharacterInputController>().InitialCharacterInputType = input.Value;   // brings the AIBrain
+                go.AddComponent<AIAnimationController>();
+                go.AddComponent<AISoundController>();
+                if (flying) go.AddComponent<Pathfinding.Seeker>();   // the flying AI's paths
+            }
             CharacterPhysicsController physics = flying ? go.AddComponent<FlyingCharacterPhysicsController>() : go.AddComponent<GroundedCharacterPhysicsController>();
             Host.MasterScene.Set(physics, "CollisionMask", (LayerMask)(1 << GameLayersAndTags.L_GROUND));
             go.AddComponent<CharacterAnimationController>();

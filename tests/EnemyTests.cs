@@ -742,6 +742,7 @@ namespace SelveRa.EvbeLia.Tests
             Boot();
             GameObject zone = new GameObject("Ambient");
             zone.SetActive(false);
+            zone.transform.position = new Vector3(100f, 0f, 0f);   // off the menu camera, whose threat markers only a level pools
             zone.AddComponent<BoxCollider2D>().isTrigger = true;
             zone.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
             SpriteRenderer sprite = zone.AddComponent<SpriteRenderer>();
@@ -754,7 +755,7 @@ namespace SelveRa.EvbeLia.Tests
             GameObject DarkNode(float x)
             {
                 GameObject node = EnemyPrefabs.DarkLightNode();
-                node.transform.position = new Vector3(x, 0f, 0f);
+                node.transform.position = new Vector3(100f + x, 0f, 0f);
                 node.SetActive(true);
                 return node;
             }
@@ -763,10 +764,10 @@ namespace SelveRa.EvbeLia.Tests
                 GameObject a = DarkNode(0f), b = DarkNode(0.2f);
                 RunFrames(2);
                 Assert.Same(dark, sprite.material);
-                a.transform.position = new Vector3(10f, 0f, 0f);
+                a.transform.position = new Vector3(110f, 0f, 0f);
                 RunFrames(2);
                 Assert.Same(dark, sprite.material);
-                b.transform.position = new Vector3(10f, 0f, 0f);
+                b.transform.position = new Vector3(110f, 0f, 0f);
                 RunFrames(2);
                 Assert.Same(original, sprite.material);
             }

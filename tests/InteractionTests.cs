@@ -167,6 +167,7 @@ namespace SelveRa.EvbeLia.Tests
             box.isTrigger = trigger;
             go.AddComponent<UUID>();
             if (typeof(T) == typeof(InteractiveSwitch)) go.AddComponent<SpriteRenderer>();
+            if (typeof(T) == typeof(MotionSensor)) go.AddComponent<MotionSensorSFX>();
             T element = go.AddComponent<T>();
             Host.MasterScene.Set(element, "AttachedElements", new List<ActiveElement>(attached));
             if (element is Teleport)
