@@ -205,6 +205,35 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void ArmingAMineUnderAnEnemyBlowsItUpAndTheMineStaysSpentAfterALoad()
+        {
+            LightContainerElement lamp = null;
+            Mine mine = null;
+            Character enemy = null;
+            StartLevel(1, scene =>
+            {
+                lamp = Lamp("Lamp", new Vector2(4f, 2f), 1);
+                mine = Container<Mine>("Mine", new Vector2(-4f, 0.5f), 0);
+                enemy = Enemy(new Vector2(-4.8f, 0f));
+            });
+            Hold("<Mouse>/leftButton", lamp.transform.position, 70);
+            Hold("<Mouse>/rightButton", mine.transform.position, 70);
+            RunUntil(() => enemy.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Dead, 30);
+            Assert.Equal(DieAbility.DeathType.MineExplosion, enemy.GetComponent<DieAbility>().LastDeathType);
+            Transform graphics = Field<Transform>(mine.GetComponent<MineVisualEffects>(), "_mineGraphics");
+            Assert.False(graphics.gameObject.activeSelf);
+
+            // Saved and loaded by its id, it comes back spent, still holding its light.
+            GameManager.Instance.SaveGame("checkpoint", "");
+            LevelManager.Instance.RestartFromGameSave();
+            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Loading, 300);
+            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play, 1200);
+            mine = Object.FindObjectOfType<Mine>();
+            Assert.True(mine.Active);
+            Assert.False(Field<Transform>(mine.GetComponent<MineVisualEffects>(), "_mineGraphics").gameObject.activeSelf);
+        }
+
+        [Fact]
         public void AntiLightSendsABulletThatCrossesItBackToItsSource()
         {
             LightContainerElement source = null, target = null;
@@ -398,6 +427,19 @@ namespace SelveRa.EvbeLia.Tests
             }
             container.ActiveOnStart = bullets > 0;
             container.BulletsCountOnStart = bullets;
+            if (container is Mine)
+            {
+                // The death and explosion trigger: a "Death Mine" death zone that characters set off.
+                GameObject trigger = Prefabs.Child(go, "DeathCollider");
+                trigger.layer = GameLayersAndTags.L_AI_TRIGGER;
+                trigger.tag = GameLayersAndTags.T_DEATH_MINE;
+                BoxCollider2D box = trigger.AddComponent<BoxCollider2D>();
+                box.isTrigger = true;
+                MineExplosionTrigger explosion = trigger.AddComponent<MineExplosionTrigger>();
+                Host.MasterScene.Set(explosion, "_activationMask", (LayerMask)((1 << GameLayersAndTags.L_PLAYABLE_CHARACTER) | (1 << GameLayersAndTags.L_AI_CHARACTER)));
+                Host.MasterScene.Set(container, "_deathCollider", (Collider2D)box);
+                Host.MasterScene.Set(container, "_mineExplosionTrigger", explosion);
+            }
             if (go.TryGetComponent(out LightMachineryVisualEffects machinery))
             {
                 // A light, a flash and halos for each bullet the machinery holds.
@@ -463,7 +505,8 @@ namespace SelveRa.EvbeLia.Tests
             Host.MasterScene.Set(character, "_characterType", CharacterStatus.CharacterTypes.Sentinel);
             Host.MasterScene.Set(character, "_activeOnStart", true);
             go.AddComponent<GravityAbility>();
-            Host.MasterScene.Set(go.AddComponent<DieAbility>(), "_collisionMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            // Killed by the player and by the death zones (AI triggers).
+            Host.MasterScene.Set(go.AddComponent<DieAbility>(), "_collisionMask", (LayerMask)((1 << GameLayersAndTags.L_PLAYABLE_CHARACTER) | (1 << GameLayersAndTags.L_AI_TRIGGER)));
             go.AddComponent<LightdriveAbility>();
             go.AddComponent<FactionTagAbility>();
             Prefabs.Finish(go);
