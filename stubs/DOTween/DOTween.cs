@@ -34,14 +34,8 @@ namespace DG.Tweening
         public static TweenerCore<int, int, NoOptions> To(DOGetter<int> getter, DOSetter<int> setter, int endValue, float duration)
             => new TweenerCore<int, int, NoOptions>(getter, setter, endValue, duration);
 
-        public static TweenerCore<Vector2, Vector2, VectorOptions> To(DOGetter<Vector2> getter, DOSetter<Vector2> setter, Vector2 endValue, float duration)
-            => new TweenerCore<Vector2, Vector2, VectorOptions>(getter, setter, endValue, duration);
-
         public static TweenerCore<Vector3, Vector3, VectorOptions> To(DOGetter<Vector3> getter, DOSetter<Vector3> setter, Vector3 endValue, float duration)
             => new TweenerCore<Vector3, Vector3, VectorOptions>(getter, setter, endValue, duration);
-
-        public static TweenerCore<Vector4, Vector4, VectorOptions> To(DOGetter<Vector4> getter, DOSetter<Vector4> setter, Vector4 endValue, float duration)
-            => new TweenerCore<Vector4, Vector4, VectorOptions>(getter, setter, endValue, duration);
 
         public static TweenerCore<Color, Color, ColorOptions> To(DOGetter<Color> getter, DOSetter<Color> setter, Color endValue, float duration)
             => new TweenerCore<Color, Color, ColorOptions>(getter, setter, endValue, duration);
@@ -68,46 +62,12 @@ namespace DG.Tweening
             return n;
         }
 
-        public static int KillAll(bool complete = false)
-        {
-            int n = 0;
-            foreach (Tween t in TweenManager.Filter(null, false))
-            {
-                t.DoKill(complete);
-                n++;
-            }
-            return n;
-        }
-
-        public static int Complete(object targetOrId, bool withCallbacks = false)
-        {
-            int n = 0;
-            foreach (Tween t in TweenManager.Filter(targetOrId, false))
-            {
-                t.Complete(withCallbacks);
-                n++;
-            }
-            return n;
-        }
-
         public static int Pause(object targetOrId)
         {
             int n = 0;
             foreach (Tween t in TweenManager.Filter(targetOrId, true))
             {
                 t.Pause();
-                n++;
-            }
-            return n;
-        }
-
-        public static int Play(object targetOrId)
-        {
-            int n = 0;
-            foreach (Tween t in TweenManager.Filter(targetOrId, false))
-            {
-                if (t.isPlaying) continue;
-                t.Play();
                 n++;
             }
             return n;

@@ -151,23 +151,14 @@ namespace DG.Tweening
         public static TweenerCore<Vector3, Vector3, VectorOptions> DOScale(this Transform target, Vector3 endValue, float duration)
             => Shortcut.MakeVector3(target, () => target.localScale, v => target.localScale = v, endValue, duration, false);
 
-        public static TweenerCore<Vector3, Vector3, VectorOptions> DOScale(this Transform target, float endValue, float duration)
-            => target.DOScale(new Vector3(endValue, endValue, endValue), duration);
-
         public static TweenerCore<float, float, FloatOptions> DOScaleX(this Transform target, float endValue, float duration)
             => Shortcut.Axis(target, () => target.localScale, v => target.localScale = v, 0, endValue, duration, false);
 
         public static TweenerCore<float, float, FloatOptions> DOScaleY(this Transform target, float endValue, float duration)
             => Shortcut.Axis(target, () => target.localScale, v => target.localScale = v, 1, endValue, duration, false);
 
-        public static TweenerCore<float, float, FloatOptions> DOScaleZ(this Transform target, float endValue, float duration)
-            => Shortcut.Axis(target, () => target.localScale, v => target.localScale = v, 2, endValue, duration, false);
-
         public static Tweener DOPunchPosition(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f, bool snapping = false)
             => Shortcut.Punch(target, () => target.localPosition, v => target.localPosition = v, punch, duration, vibrato, elasticity, snapping);
-
-        public static Tweener DOPunchScale(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f)
-            => Shortcut.Punch(target, () => target.localScale, v => target.localScale = v, punch, duration, vibrato, elasticity, false);
 
         public static Tweener DOPunchRotation(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f)
             => Shortcut.Punch(target, () => target.localEulerAngles, v => target.localRotation = Quaternion.Euler(v), punch, duration, vibrato, elasticity, false);
@@ -175,8 +166,6 @@ namespace DG.Tweening
         // Any component / material: kill the tweens that have it as target or id
 
         public static int DOKill(this Component target, bool complete = false) => DOTween.Kill(target, complete);
-
-        public static int DOKill(this Material target, bool complete = false) => DOTween.Kill(target, complete);
 
         // RectTransform
 
@@ -189,15 +178,6 @@ namespace DG.Tweening
         }
 
         // Material
-
-        public static TweenerCore<Color, Color, ColorOptions> DOColor(this Material target, Color endValue, float duration)
-            => Shortcut.MakeColor(target, () => target.color, c => target.color = c, endValue, duration);
-
-        public static TweenerCore<Color, Color, ColorOptions> DOFade(this Material target, float endValue, float duration)
-            => Shortcut.Fade(target, () => target.color, c => target.color = c, endValue, duration);
-
-        public static TweenerCore<float, float, FloatOptions> DOFloat(this Material target, float endValue, string property, float duration)
-            => Shortcut.MakeFloat(target, () => target.GetFloat(property), v => target.SetFloat(property, v), endValue, duration);
 
         public static TweenerCore<float, float, FloatOptions> DOFloat(this Material target, float endValue, int propertyID, float duration)
             => Shortcut.MakeFloat(target, () => target.GetFloat(propertyID), v => target.SetFloat(propertyID, v), endValue, duration);
@@ -214,21 +194,12 @@ namespace DG.Tweening
 
     public static class DOTweenModuleUI
     {
-        public static TweenerCore<Color, Color, ColorOptions> DOColor(this Graphic target, Color endValue, float duration)
-            => Shortcut.MakeColor(target, () => target.color, c => target.color = c, endValue, duration);
-
         public static TweenerCore<Color, Color, ColorOptions> DOFade(this Graphic target, float endValue, float duration)
             => Shortcut.Fade(target, () => target.color, c => target.color = c, endValue, duration);
-
-        public static TweenerCore<float, float, FloatOptions> DOFade(this CanvasGroup target, float endValue, float duration)
-            => Shortcut.MakeFloat(target, () => target.alpha, a => target.alpha = a, endValue, duration);
     }
 
     public static class ShortcutExtensionsTMPText
     {
-        public static TweenerCore<Color, Color, ColorOptions> DOColor(this TMPro.TMP_Text target, Color endValue, float duration)
-            => Shortcut.MakeColor(target, () => target.color, c => target.color = c, endValue, duration);
-
         public static TweenerCore<Color, Color, ColorOptions> DOFade(this TMPro.TMP_Text target, float endValue, float duration)
             => Shortcut.Fade(target, () => target.color, c => target.color = c, endValue, duration);
     }

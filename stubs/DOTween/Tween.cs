@@ -411,23 +411,6 @@ namespace DG.Tweening
 
         internal void AppendTime(float interval) => duration += interval;
 
-        internal void PrependTime(float interval)
-        {
-            foreach (Entry e in _entries) e.time += interval;
-            duration += interval;
-        }
-
-        internal float LastTweenInsertTime => _lastTweenInsertTime;
-
-        internal void PrependTween(Tween t)
-        {
-            float d = t.delay + t.FiniteFullDuration;
-            PrependTime(d);
-            AddTween(0f, t);
-            _entries.Insert(0, _entries[_entries.Count - 1]);
-            _entries.RemoveAt(_entries.Count - 1);
-        }
-
         internal override void Startup() { }
 
         internal override void OnRewound()

@@ -6,8 +6,6 @@ namespace DG.Tweening
 {
     public static class TweenSettingsExtensions
     {
-        public static T SetAutoKill<T>(this T t) where T : Tween => t.SetAutoKill(true);
-
         public static T SetAutoKill<T>(this T t, bool autoKillOnCompletion) where T : Tween
         {
             if (t != null) t.autoKill = autoKillOnCompletion;
@@ -17,12 +15,6 @@ namespace DG.Tweening
         public static T SetId<T>(this T t, object objectId) where T : Tween
         {
             if (t != null) t.id = objectId;
-            return t;
-        }
-
-        public static T SetTarget<T>(this T t, object target) where T : Tween
-        {
-            if (t != null) t.target = target;
             return t;
         }
 
@@ -45,14 +37,6 @@ namespace DG.Tweening
             if (t == null) return t;
             t.easeType = ease;
             t.customEase = null;
-            return t;
-        }
-
-        public static T SetEase<T>(this T t, Ease ease, float overshoot) where T : Tween
-        {
-            if (t == null) return t;
-            t.SetEase(ease);
-            t.easeOvershootOrAmplitude = overshoot;
             return t;
         }
 
@@ -101,45 +85,9 @@ namespace DG.Tweening
             return t;
         }
 
-        public static T OnPlay<T>(this T t, TweenCallback action) where T : Tween
-        {
-            if (t != null) t.onPlay = action;
-            return t;
-        }
-
-        public static T OnPause<T>(this T t, TweenCallback action) where T : Tween
-        {
-            if (t != null) t.onPause = action;
-            return t;
-        }
-
-        public static T OnRewind<T>(this T t, TweenCallback action) where T : Tween
-        {
-            if (t != null) t.onRewind = action;
-            return t;
-        }
-
-        public static T OnUpdate<T>(this T t, TweenCallback action) where T : Tween
-        {
-            if (t != null) t.onUpdate = action;
-            return t;
-        }
-
-        public static T OnStepComplete<T>(this T t, TweenCallback action) where T : Tween
-        {
-            if (t != null) t.onStepComplete = action;
-            return t;
-        }
-
         public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween
         {
             if (t != null) t.onComplete = action;
-            return t;
-        }
-
-        public static T OnKill<T>(this T t, TweenCallback action) where T : Tween
-        {
-            if (t != null) t.onKill = action;
             return t;
         }
 
@@ -148,18 +96,6 @@ namespace DG.Tweening
         public static Sequence Append(this Sequence s, Tween t)
         {
             s?.AddTween(s.duration, t);
-            return s;
-        }
-
-        public static Sequence Prepend(this Sequence s, Tween t)
-        {
-            if (s != null && t != null) s.PrependTween(t);
-            return s;
-        }
-
-        public static Sequence Join(this Sequence s, Tween t)
-        {
-            s?.AddTween(s.LastTweenInsertTime, t);
             return s;
         }
 
@@ -175,12 +111,6 @@ namespace DG.Tweening
             return s;
         }
 
-        public static Sequence PrependInterval(this Sequence s, float interval)
-        {
-            s?.PrependTime(interval);
-            return s;
-        }
-
         public static Sequence AppendCallback(this Sequence s, TweenCallback callback)
         {
             if (s != null && callback != null) s.AddCallback(s.duration, callback);
@@ -192,28 +122,10 @@ namespace DG.Tweening
             if (s != null && callback != null) s.AddCallback(atPosition, callback);
             return s;
         }
-
-        public static Sequence JoinCallback(this Sequence s, TweenCallback callback)
-        {
-            if (s != null && callback != null) s.AddCallback(s.LastTweenInsertTime, callback);
-            return s;
-        }
     }
 
     public static class TweenExtensions
     {
-        public static void Complete(this Tween t) => t.Complete(false);
-
-        /// <summary>Sends the tween to its end; withCallbacks also fires a sequence's inner callbacks on the way.</summary>
-        public static void Complete(this Tween t, bool withCallbacks)
-        {
-            if (t == null || !t.active || t.isSequenced) return;
-            var s = t as Sequence;
-            if (s != null) s.muteCallbacks = !withCallbacks;
-            t.DoComplete();
-            if (s != null) s.muteCallbacks = false;
-        }
-
         public static void Kill(this Tween t, bool complete = false)
         {
             if (t == null || !t.active) return;
@@ -237,27 +149,6 @@ namespace DG.Tweening
             return t;
         }
 
-        public static void PlayForward(this Tween t)
-        {
-            if (t == null || !t.active) return;
-            t.isBackwards = false;
-            t.Play();
-        }
-
-        public static void PlayBackwards(this Tween t)
-        {
-            if (t == null || !t.active) return;
-            t.isBackwards = true;
-            t.Play();
-        }
-
-        public static void TogglePause(this Tween t)
-        {
-            if (t == null || !t.active) return;
-            if (t.isPlaying) t.Pause();
-            else t.Play();
-        }
-
         public static void Flip(this Tween t)
         {
             if (t == null || !t.active) return;
@@ -269,12 +160,6 @@ namespace DG.Tweening
             if (t == null || !t.active || t.isSequenced) return;
             if (changeDelayTo >= 0f) t.delay = changeDelayTo;
             t.DoRewind(includeDelay, true);
-        }
-
-        public static void Rewind(this Tween t, bool includeDelay = true)
-        {
-            if (t == null || !t.active || t.isSequenced) return;
-            t.DoRewind(includeDelay, false);
         }
 
         /// <summary>Sends the tween to a position (delay excluded, loops included).</summary>
@@ -300,13 +185,7 @@ namespace DG.Tweening
 
         public static bool IsComplete(this Tween t) => t != null && t.isComplete;
 
-        public static bool IsBackwards(this Tween t) => t != null && t.isBackwards;
-
         public static float Delay(this Tween t) => t?.delay ?? 0f;
-
-        public static int Loops(this Tween t) => t?.loops ?? 0;
-
-        public static int CompletedLoops(this Tween t) => t?.completedLoops ?? 0;
 
         public static float Duration(this Tween t, bool includeLoops = true)
         {
@@ -314,27 +193,8 @@ namespace DG.Tweening
             return includeLoops ? t.FullDuration : t.duration;
         }
 
-        public static float Elapsed(this Tween t, bool includeLoops = true)
-        {
-            if (t == null) return 0f;
-            if (includeLoops) return t.fullPos;
-            float inLoop = t.fullPos - t.completedLoops * t.duration;
-            return t.isComplete ? t.duration : inLoop;
-        }
-
-        public static float ElapsedPercentage(this Tween t, bool includeLoops = true)
-        {
-            if (t == null) return 0f;
-            float d = includeLoops ? t.FullDuration : t.duration;
-            if (float.IsInfinity(d)) d = t.duration;
-            return d > 0f ? t.Elapsed(includeLoops) / d : (t.isComplete ? 1f : 0f);
-        }
-
         /// <summary>A yield instruction that waits until the tween completes or is killed.</summary>
         public static CustomYieldInstruction WaitForCompletion(this Tween t) => new TweenWait(t, w => w.active && !w.isComplete);
-
-        /// <summary>A yield instruction that waits until the tween is killed.</summary>
-        public static CustomYieldInstruction WaitForKill(this Tween t) => new TweenWait(t, w => w.active);
 
         sealed class TweenWait : CustomYieldInstruction
         {
