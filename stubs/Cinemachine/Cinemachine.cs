@@ -10,8 +10,6 @@ namespace Cinemachine
     {
         string Name { get; }
         int Priority { get; set; }
-        Transform LookAt { get; set; }
-        Transform Follow { get; set; }
         GameObject VirtualCameraGameObject { get; }
         bool IsValid { get; }
     }
@@ -31,33 +29,9 @@ namespace Cinemachine
         };
     }
 
-    [Serializable]
-    public struct CinemachineBlendDefinition
-    {
-        public enum Style { Cut, EaseInOut, EaseIn, EaseOut, HardIn, HardOut, Linear, Custom }
-
-        public Style m_Style;
-        public float m_Time;
-
-        public CinemachineBlendDefinition(Style style, float time)
-        {
-            m_Style = style;
-            m_Time = time;
-        }
-    }
-
     /// <summary>Blends between named cameras (an asset).</summary>
     public class CinemachineBlenderSettings : ScriptableObject
     {
-        [Serializable]
-        public struct CustomBlend
-        {
-            public string m_From;
-            public string m_To;
-            public CinemachineBlendDefinition m_Blend;
-        }
-
-        public CustomBlend[] m_CustomBlends = null;
     }
 
     /// <summary>Base of the virtual cameras. The enabled ones are known in the order they were enabled.</summary>
@@ -76,18 +50,11 @@ namespace Cinemachine
             set => m_Priority = value;
         }
 
-        public abstract Transform LookAt { get; set; }
-        public abstract Transform Follow { get; set; }
-
         public GameObject VirtualCameraGameObject => this == null ? null : gameObject;
 
         public bool IsValid => this != null;
 
         public bool PreviousStateIsValid { get; set; }
-
-        public virtual void OnTargetObjectWarped(Transform target, Vector3 positionDelta)
-        {
-        }
 
         // Computes this camera's state for the frame (moves its transform where its components put it).
         internal virtual void UpdateCameraState()
@@ -117,21 +84,7 @@ namespace Cinemachine
     /// <summary>A virtual camera: priority, targets, lens and its pipeline components (on a child "cm" object).</summary>
     public class CinemachineVirtualCamera : CinemachineVirtualCameraBase
     {
-        public Transform m_LookAt;
-        public Transform m_Follow;
         public LensSettings m_Lens = LensSettings.Default;
-
-        public override Transform LookAt
-        {
-            get => m_LookAt;
-            set => m_LookAt = value;
-        }
-
-        public override Transform Follow
-        {
-            get => m_Follow;
-            set => m_Follow = value;
-        }
 
         internal override LensSettings Lens => m_Lens;
 
@@ -171,8 +124,6 @@ namespace Cinemachine
     /// <summary>A stage of a virtual camera's pipeline.</summary>
     public abstract class CinemachineComponentBase : MonoBehaviour
     {
-        public CinemachineVirtualCameraBase VirtualCamera => GetComponentInParent<CinemachineVirtualCameraBase>();
-
         internal virtual void MutateCameraState(CinemachineVirtualCamera vcam)
         {
         }
@@ -405,7 +356,6 @@ namespace Cinemachine
         static readonly List<CinemachineBrain> s_Brains = new List<CinemachineBrain>();
         static bool s_Hooked;
 
-        public CinemachineBlendDefinition m_DefaultBlend = new CinemachineBlendDefinition(CinemachineBlendDefinition.Style.EaseInOut, 2f);
         public CinemachineBlenderSettings m_CustomBlends;
 
         ICinemachineCamera live;
@@ -477,12 +427,9 @@ namespace Cinemachine
     [Serializable]
     public class CinemachineImpulseDefinition
     {
-        public int m_ImpulseChannel = 1;
         public float m_AmplitudeGain = 1f;
         public float m_FrequencyGain = 1f;
-        public bool m_Randomize = true;
         public CinemachineImpulseManager.EnvelopeDefinition m_TimeEnvelope = CinemachineImpulseManager.EnvelopeDefinition.Default();
-        public float m_ImpactRadius = 100f;
     }
 
     /// <summary>Keeps the impulses generated (no listener shakes anything here).</summary>
@@ -497,8 +444,6 @@ namespace Cinemachine
             public bool m_ScaleWithImpact;
 
             public static EnvelopeDefinition Default() => new EnvelopeDefinition { m_DecayTime = 0.7f, m_SustainTime = 0.2f, m_ScaleWithImpact = true };
-
-            public float Duration => m_AttackTime + m_SustainTime + m_DecayTime;
         }
 
         /// <summary>One generated impulse, as it was when generated.</summary>
@@ -554,8 +499,6 @@ namespace Cinemachine
         }
 
         public void GenerateImpulse(Vector3 velocity) => GenerateImpulseAt(transform.position, velocity);
-
-        public void GenerateImpulse(float force) => GenerateImpulseAt(transform.position, m_DefaultVelocity * force);
 
         public void GenerateImpulse() => GenerateImpulse(m_DefaultVelocity);
     }
