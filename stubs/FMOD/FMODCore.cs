@@ -7,7 +7,6 @@ namespace FMOD
         ERR_INVALID_HANDLE,
         ERR_INVALID_PARAM,
         ERR_EVENT_NOTFOUND,
-        ERR_NOTREADY,
     }
 
     public struct VECTOR

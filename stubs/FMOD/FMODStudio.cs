@@ -15,8 +15,6 @@ namespace FMOD.Studio
         SCHEDULE_LOOKAHEAD,
         MINIMUM_DISTANCE,
         MAXIMUM_DISTANCE,
-        COOLDOWN,
-        MAX,
     }
 
     public struct PARAMETER_ID
@@ -84,7 +82,6 @@ namespace FMOD.Studio
         internal bool Released;
         internal bool Destroyed;
         internal float Volume = 1f;
-        internal float Pitch = 1f;
         internal int TimelinePosition;
         internal FMOD.ATTRIBUTES_3D Attributes;
         internal readonly Dictionary<string, float> Parameters = new Dictionary<string, float>();
@@ -101,8 +98,6 @@ namespace FMOD.Studio
     {
         internal string Path;
         internal float Volume = 1f;
-        internal bool Mute;
-        internal bool Paused;
     }
 
     /// <summary>The studio system; RuntimeManager.StudioSystem gives it. Global parameters are kept here.</summary>
@@ -110,18 +105,9 @@ namespace FMOD.Studio
     {
         internal bool initialized;
 
-        public bool isValid() => initialized;
-
         public RESULT getParameterDescriptionByName(string name, out PARAMETER_DESCRIPTION parameter)
         {
             parameter = StudioData.Describe(name);
-            return RESULT.OK;
-        }
-
-        public RESULT setParameterByName(string name, float value, bool ignoreseekspeed = false)
-        {
-            StudioData.IdOf(name);
-            StudioData.GlobalParameters[name ?? ""] = value;
             return RESULT.OK;
         }
 
@@ -136,15 +122,6 @@ namespace FMOD.Studio
             string name = StudioData.NameOf(id);
             if (name == null) return RESULT.ERR_INVALID_PARAM;
             StudioData.GlobalParameters[name] = value;
-            return RESULT.OK;
-        }
-
-        public RESULT getParameterByID(PARAMETER_ID id, out float value)
-        {
-            value = 0f;
-            string name = StudioData.NameOf(id);
-            if (name == null) return RESULT.ERR_INVALID_PARAM;
-            StudioData.GlobalParameters.TryGetValue(name, out value);
             return RESULT.OK;
         }
 
@@ -253,14 +230,6 @@ namespace FMOD.Studio
             return RESULT.OK;
         }
 
-        public RESULT getPaused(out bool paused)
-        {
-            paused = false;
-            if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
-            paused = data.Paused;
-            return RESULT.OK;
-        }
-
         public RESULT getDescription(out EventDescription description)
         {
             description = default;
@@ -294,28 +263,10 @@ namespace FMOD.Studio
             return RESULT.OK;
         }
 
-        public RESULT getParameterByID(PARAMETER_ID id, out float value)
-        {
-            value = 0f;
-            if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
-            string name = StudioData.NameOf(id);
-            if (name == null) return RESULT.ERR_INVALID_PARAM;
-            data.Parameters.TryGetValue(name, out value);
-            return RESULT.OK;
-        }
-
         public RESULT set3DAttributes(FMOD.ATTRIBUTES_3D attributes)
         {
             if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
             data.Attributes = attributes;
-            return RESULT.OK;
-        }
-
-        public RESULT get3DAttributes(out FMOD.ATTRIBUTES_3D attributes)
-        {
-            attributes = default;
-            if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
-            attributes = data.Attributes;
             return RESULT.OK;
         }
 
@@ -326,29 +277,6 @@ namespace FMOD.Studio
             return RESULT.OK;
         }
 
-        public RESULT getVolume(out float volume)
-        {
-            volume = 0f;
-            if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
-            volume = data.Volume;
-            return RESULT.OK;
-        }
-
-        public RESULT setPitch(float pitch)
-        {
-            if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
-            data.Pitch = pitch;
-            return RESULT.OK;
-        }
-
-        public RESULT getPitch(out float pitch)
-        {
-            pitch = 0f;
-            if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
-            pitch = data.Pitch;
-            return RESULT.OK;
-        }
-
         public RESULT setTimelinePosition(int position)
         {
             if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
@@ -356,26 +284,10 @@ namespace FMOD.Studio
             return RESULT.OK;
         }
 
-        public RESULT getTimelinePosition(out int position)
-        {
-            position = 0;
-            if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
-            position = data.TimelinePosition;
-            return RESULT.OK;
-        }
-
         public RESULT setProperty(EVENT_PROPERTY index, float value)
         {
             if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
             data.Properties[index] = value;
-            return RESULT.OK;
-        }
-
-        public RESULT getProperty(EVENT_PROPERTY index, out float value)
-        {
-            value = -1f;
-            if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
-            if (!data.Properties.TryGetValue(index, out value)) value = -1f;
             return RESULT.OK;
         }
     }
@@ -387,12 +299,6 @@ namespace FMOD.Studio
 
         public bool isValid() => data != null;
 
-        public RESULT getPath(out string path)
-        {
-            path = data?.Path;
-            return isValid() ? RESULT.OK : RESULT.ERR_INVALID_HANDLE;
-        }
-
         public RESULT setVolume(float volume)
         {
             if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
@@ -405,36 +311,6 @@ namespace FMOD.Studio
             volume = 0f;
             if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
             volume = data.Volume;
-            return RESULT.OK;
-        }
-
-        public RESULT setMute(bool mute)
-        {
-            if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
-            data.Mute = mute;
-            return RESULT.OK;
-        }
-
-        public RESULT getMute(out bool mute)
-        {
-            mute = false;
-            if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
-            mute = data.Mute;
-            return RESULT.OK;
-        }
-
-        public RESULT setPaused(bool paused)
-        {
-            if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
-            data.Paused = paused;
-            return RESULT.OK;
-        }
-
-        public RESULT getPaused(out bool paused)
-        {
-            paused = false;
-            if (!isValid()) return RESULT.ERR_INVALID_HANDLE;
-            paused = data.Paused;
             return RESULT.OK;
         }
     }

@@ -134,7 +134,6 @@ namespace FMODUnity
         public EmitterGameEvent StopEvent = EmitterGameEvent.None;
         public bool AllowFadeout = true;
         public bool OverrideAttenuation = false;
-        public float OverrideMinDistance = -1f;
         public float OverrideMaxDistance = -1f;
         public ParamRef[] Params = new ParamRef[0];
 
