@@ -64,9 +64,6 @@ namespace UnityEngine.InputSystem
         public event Action<CallbackContext> canceled;
 
         public bool enabled => m_Enabled;
-        public InputActionPhase phase => m_Enabled ? m_Phase : InputActionPhase.Disabled;
-        public InputControl activeControl => m_Enabled && m_Phase != InputActionPhase.Waiting ? m_ActiveControl : null;
-        public bool inProgress => phase == InputActionPhase.Started || phase == InputActionPhase.Performed;
 
         /// <summary>This action's bindings (composites with their parts), in map order.</summary>
         public ReadOnlyArray<InputBinding> bindings
@@ -78,39 +75,6 @@ namespace UnityEngine.InputSystem
                 return new ReadOnlyArray<InputBinding>(result);
             }
         }
-
-        /// <summary>The controls the bindings currently resolve to.</summary>
-        public ReadOnlyArray<InputControl> controls
-        {
-            get
-            {
-                var result = new List<InputControl>();
-                foreach (var index in m_BindingIndices)
-                {
-                    var binding = m_ActionMap.m_Bindings[index];
-                    if (binding.isComposite || !PassesMask(index)) continue;
-                    foreach (var control in m_ActionMap.Resolve(binding.effectivePath))
-                        if (!result.Contains(control)) result.Add(control);
-                }
-                return new ReadOnlyArray<InputControl>(result.ToArray());
-            }
-        }
-
-        public bool triggered => WasPerformedThisFrame();
-
-        public bool WasPerformedThisFrame() => m_Enabled && m_PerformedInUpdate == InputSystem.s_UpdateCount;
-        public bool WasPressedThisFrame() => m_Enabled && m_PressedInUpdate == InputSystem.s_UpdateCount;
-        public bool WasReleasedThisFrame() => m_Enabled && m_ReleasedInUpdate == InputSystem.s_UpdateCount;
-        public bool IsPressed() => m_Enabled && m_Pressed;
-        public bool IsInProgress() => inProgress;
-
-        public TValue ReadValue<TValue>() where TValue : struct
-        {
-            if (!m_Enabled || m_Value == null) return default;
-            return ConvertValue<TValue>(m_Value, m_ActiveControl, this);
-        }
-
-        public object ReadValueAsObject() => m_Enabled ? m_Value : null;
 
         public void Enable()
         {
@@ -441,16 +405,8 @@ namespace UnityEngine.InputSystem
 
             public InputAction action => m_Action;
             public InputControl control => m_Control;
-            public InputActionPhase phase => m_Phase;
-            public bool started => m_Phase == InputActionPhase.Started;
-            public bool performed => m_Phase == InputActionPhase.Performed;
-            public bool canceled => m_Phase == InputActionPhase.Canceled;
-            public double time => m_Time;
-            public Type valueType => m_Value?.GetType() ?? m_Control?.valueType;
 
             public TValue ReadValue<TValue>() where TValue : struct => ConvertValue<TValue>(m_Value, m_Control, m_Action);
-
-            public object ReadValueAsObject() => m_Value;
 
             /// <summary>True if the value reaches the button press point (the control's, or 0.5).</summary>
             public bool ReadValueAsButton()

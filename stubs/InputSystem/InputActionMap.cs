@@ -199,16 +199,6 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public bool enabled
-        {
-            get
-            {
-                foreach (var map in m_ActionMaps)
-                    if (map.enabled) return true;
-                return false;
-            }
-        }
-
         public IEnumerable<InputBinding> bindings
         {
             get
@@ -278,13 +268,6 @@ namespace UnityEngine.InputSystem
                 if (index >= 0) return index;
             }
             action = null;
-            return -1;
-        }
-
-        public int FindControlSchemeIndex(string name)
-        {
-            for (var i = 0; i < m_ControlSchemes.Count; i++)
-                if (string.Equals(m_ControlSchemes[i].name, name, StringComparison.OrdinalIgnoreCase)) return i;
             return -1;
         }
 

@@ -34,15 +34,6 @@ namespace UnityEngine.InputSystem
             binding.overrideProcessors = bindingOverride.overrideProcessors;
         }
 
-        public static void RemoveBindingOverride(this InputAction action, int bindingIndex)
-            => ApplyBindingOverride(action, bindingIndex, default(InputBinding));
-
-        public static void RemoveAllBindingOverrides(this InputAction action)
-        {
-            if (action == null) throw new ArgumentNullException(nameof(action));
-            foreach (var index in action.m_BindingIndices) ClearOverride(action.actionMap, index);
-        }
-
         public static void RemoveAllBindingOverrides(this IInputActionCollection2 actions)
         {
             foreach (var map in Maps(actions))
@@ -69,9 +60,6 @@ namespace UnityEngine.InputSystem
                 }
             }
         }
-
-        public static void RemoveBindingOverride(this IInputActionCollection2 actions, InputBinding bindingOverride)
-            => RemoveBindingOverrides(actions, new[] { bindingOverride });
 
         static void ClearOverride(InputActionMap map, int index)
         {
@@ -127,17 +115,6 @@ namespace UnityEngine.InputSystem
             return string.Join(" | ", texts);
         }
 
-        public static string GetBindingDisplayString(this InputAction action, int bindingIndex)
-        {
-            if (action == null) throw new ArgumentNullException(nameof(action));
-            var all = action.actionMap.m_Bindings;
-            var index = action.m_BindingIndices[bindingIndex];
-            if (!all[index].isComposite) return all[index].ToDisplayString();
-            var parts = new List<string>();
-            for (var j = index + 1; j < all.Length && all[j].isPartOfComposite; j++) parts.Add(all[j].ToDisplayString());
-            return string.Join("/", parts);
-        }
-
         // ---- interactive rebinding ----
 
         /// <summary>Starts setting up an interactive rebinding of the action (call Start on the result).</summary>
@@ -173,13 +150,7 @@ namespace UnityEngine.InputSystem
             bool m_Started, m_Completed, m_Canceled, m_Disposed;
 
             public InputAction action => m_Action;
-            public int bindingIndex => m_TargetBindingIndex;
             public InputControl selectedControl => m_Candidates.Count > 0 ? m_Candidates[0] : null;
-            public ReadOnlyArray<InputControl> candidates => new ReadOnlyArray<InputControl>(m_Candidates.ToArray());
-            public bool started => m_Started;
-            public bool completed => m_Completed;
-            public bool canceled => m_Canceled;
-            public float timeout => 0f;
 
             public RebindingOperation WithAction(InputAction action)
             {
@@ -206,15 +177,6 @@ namespace UnityEngine.InputSystem
                 m_ExcludePaths.Add(path);
                 return this;
             }
-
-            public RebindingOperation WithCancelingThrough(string binding)
-            {
-                m_CancelPaths.Add(binding);
-                return this;
-            }
-
-            public RebindingOperation WithCancelingThrough(InputControl control)
-                => WithCancelingThrough(control?.path);
 
             public RebindingOperation OnMatchWaitForAnother(float seconds)
             {

@@ -14,23 +14,6 @@ namespace UnityEngine.InputSystem
 
         string m_Id;
 
-        public InputBinding(string path, string action = null, string groups = null, string processors = null,
-            string interactions = null, string name = null)
-        {
-            m_Id = null;
-            this.path = path;
-            this.action = action;
-            this.groups = groups;
-            this.processors = processors;
-            this.interactions = interactions;
-            this.name = name;
-            overridePath = null;
-            overrideInteractions = null;
-            overrideProcessors = null;
-            isComposite = false;
-            isPartOfComposite = false;
-        }
-
         public string name { get; set; }
 
         public Guid id
@@ -52,13 +35,10 @@ namespace UnityEngine.InputSystem
         public string action { get; set; }
         public bool isComposite { get; set; }
         public bool isPartOfComposite { get; set; }
-        public bool hasOverrides => overridePath != null || overrideInteractions != null || overrideProcessors != null;
 
         internal bool hasId => !string.IsNullOrEmpty(m_Id);
 
         public static InputBinding MaskByGroup(string group) => new InputBinding { groups = group };
-
-        public static InputBinding MaskByGroups(params string[] groups) => new InputBinding { groups = string.Join(Separator.ToString(), groups) };
 
         /// <summary>The binding's control as a person reads it ("Space", "Left Button").</summary>
         public string ToDisplayString()
@@ -98,9 +78,6 @@ namespace UnityEngine.InputSystem
 
         public override int GetHashCode() => (effectivePath ?? string.Empty).ToLowerInvariant().GetHashCode();
 
-        public static bool operator ==(InputBinding left, InputBinding right) => left.Equals(right);
-        public static bool operator !=(InputBinding left, InputBinding right) => !left.Equals(right);
-
         public override string ToString()
         {
             var text = action != null ? action + ":" : string.Empty;
@@ -124,14 +101,6 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
         public string bindingGroup { get; set; }
-        public ReadOnlyArray<DeviceRequirement> deviceRequirements => new ReadOnlyArray<DeviceRequirement>(m_Devices ?? Array.Empty<DeviceRequirement>());
-
-        public bool SupportsDevice(InputDevice device)
-        {
-            foreach (var requirement in m_Devices ?? Array.Empty<DeviceRequirement>())
-                if (InputControlPath.Matches(requirement.controlPath, device)) return true;
-            return false;
-        }
 
         public bool Equals(InputControlScheme other) => string.Equals(name, other.name, StringComparison.OrdinalIgnoreCase);
         public override bool Equals(object obj) => obj is InputControlScheme other && Equals(other);

@@ -28,58 +28,10 @@ namespace UnityEngine.InputSystem
 
         public string path => parent == null ? "/" + name : parent.path + "/" + name;
 
-        public ReadOnlyArray<InputControl> children => new ReadOnlyArray<InputControl>(m_Children.ToArray());
-        public ReadOnlyArray<string> aliases => new ReadOnlyArray<string>(m_Aliases.ToArray());
-
-        public abstract Type valueType { get; }
         public abstract object ReadValueAsObject();
 
         /// <summary>How far the control is actuated, 0 when at rest.</summary>
         public virtual float EvaluateMagnitude() => 0f;
-
-        public bool IsActuated(float threshold = 0f)
-        {
-            var magnitude = EvaluateMagnitude();
-            return threshold <= 0f ? magnitude > 0f : magnitude >= threshold;
-        }
-
-        /// <summary>Looks up a control below this one by relative path ("leftStick/x"), or by full path ("&lt;Keyboard&gt;/space").</summary>
-        public InputControl this[string path]
-        {
-            get
-            {
-                var control = TryGetChildControl(path);
-                if (control == null)
-                    throw new KeyNotFoundException($"Cannot find control '{path}' as child of '{this.path}'");
-                return control;
-            }
-        }
-
-        public InputControl TryGetChildControl(string path)
-        {
-            if (string.IsNullOrEmpty(path)) return null;
-            if (path[0] == '/' || path[0] == '<')
-                return InputControlPath.TryFindControl(this, path);
-            InputControl current = this;
-            foreach (var component in path.Split('/'))
-            {
-                InputControl next = null;
-                foreach (var child in current.m_Children)
-                {
-                    if (InputControlPath.MatchesName(component, child))
-                    {
-                        next = child;
-                        break;
-                    }
-                }
-                if (next == null) return null;
-                current = next;
-            }
-            return current;
-        }
-
-        public TControl TryGetChildControl<TControl>(string path) where TControl : InputControl
-            => TryGetChildControl(path) as TControl;
 
         internal TControl AddChild<TControl>(TControl control, string controlName, string controlDisplayName, params string[] aliases)
             where TControl : InputControl
@@ -106,7 +58,6 @@ namespace UnityEngine.InputSystem
     /// <summary>A control that gives values of type TValue.</summary>
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
-        public override Type valueType => typeof(TValue);
         public abstract TValue ReadValue();
         public override object ReadValueAsObject() => ReadValue();
     }

@@ -95,18 +95,6 @@ namespace UnityEngine.InputSystem
             return chain;
         }
 
-        /// <summary>True if the whole path matches the control.</summary>
-        public static bool Matches(string expected, InputControl control)
-        {
-            if (control == null || string.IsNullOrEmpty(expected)) return false;
-            var parts = Split(expected);
-            var chain = Chain(control);
-            if (parts.Length != chain.Count) return false;
-            for (var i = 0; i < parts.Length; i++)
-                if (!MatchesComponent(parts[i], chain[i])) return false;
-            return true;
-        }
-
         /// <summary>True if the path matches the control or one of its parents ("&lt;Gamepad&gt;" matches every gamepad control).</summary>
         public static bool MatchesPrefix(string expected, InputControl control)
         {
@@ -127,9 +115,6 @@ namespace UnityEngine.InputSystem
             if (indexInPath >= parts.Length) return null;
             return Find(control, parts, indexInPath);
         }
-
-        public static TControl TryFindControl<TControl>(InputControl control, string path, int indexInPath = 0) where TControl : InputControl
-            => TryFindControl(control, path, indexInPath) as TControl;
 
         static InputControl Find(InputControl control, string[] parts, int index)
         {

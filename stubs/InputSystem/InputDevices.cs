@@ -17,18 +17,14 @@ namespace UnityEngine.InputSystem
         UsageChanged,
         ConfigurationChanged,
         SoftReset,
-        HardReset,
     }
 
     /// <summary>What a device reports about itself.</summary>
     public struct InputDeviceDescription
     {
         public string interfaceName { get; set; }
-        public string deviceClass { get; set; }
         public string manufacturer { get; set; }
         public string product { get; set; }
-        public string serial { get; set; }
-        public string version { get; set; }
     }
 
     /// <summary>
@@ -59,12 +55,8 @@ namespace UnityEngine.InputSystem
         public InputDeviceDescription description { get; set; }
         public int deviceId { get; internal set; }
         public bool added => m_Added;
-        public bool enabled => m_Added;
         public double lastUpdateTime { get; internal set; }
 
-        public ReadOnlyArray<InputControl> allControls => new ReadOnlyArray<InputControl>(m_AllControls.ToArray());
-
-        public override Type valueType => typeof(byte[]);
         public override object ReadValueAsObject() => null;
 
         /// <summary>Makes this device the current one of its kind (Gamepad.current, Keyboard.current...).</summary>
@@ -146,22 +138,6 @@ namespace UnityEngine.InputSystem
         }
 
         public AnyKeyControl anyKey { get; }
-        public ReadOnlyArray<KeyControl> allKeys => new ReadOnlyArray<KeyControl>(m_Keys.ToArray());
-
-        public KeyControl spaceKey => (KeyControl)this["space"];
-        public KeyControl enterKey => (KeyControl)this["enter"];
-        public KeyControl escapeKey => (KeyControl)this["escape"];
-        public KeyControl backspaceKey => (KeyControl)this["backspace"];
-        public KeyControl tabKey => (KeyControl)this["tab"];
-        public KeyControl leftShiftKey => (KeyControl)this["leftShift"];
-        public KeyControl upArrowKey => (KeyControl)this["upArrow"];
-        public KeyControl downArrowKey => (KeyControl)this["downArrow"];
-        public KeyControl leftArrowKey => (KeyControl)this["leftArrow"];
-        public KeyControl rightArrowKey => (KeyControl)this["rightArrow"];
-        public KeyControl wKey => (KeyControl)this["w"];
-        public KeyControl aKey => (KeyControl)this["a"];
-        public KeyControl sKey => (KeyControl)this["s"];
-        public KeyControl dKey => (KeyControl)this["d"];
 
         public override void MakeCurrent() => s_Current = this;
 
@@ -262,10 +238,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl buttonEast { get; }
         public ButtonControl buttonWest { get; }
         public ButtonControl buttonNorth { get; }
-        public ButtonControl aButton => buttonSouth;
-        public ButtonControl bButton => buttonEast;
-        public ButtonControl xButton => buttonWest;
-        public ButtonControl yButton => buttonNorth;
         public ButtonControl leftShoulder { get; }
         public ButtonControl rightShoulder { get; }
         public ButtonControl leftTrigger { get; }
@@ -282,8 +254,6 @@ namespace UnityEngine.InputSystem
         public float lowFrequencyMotorSpeed => m_LowSpeed;
         /// <summary>Speed of the high-frequency (right) motor last set, 0 to 1.</summary>
         public float highFrequencyMotorSpeed => m_HighSpeed;
-        /// <summary>True between PauseHaptics and ResumeHaptics: the speeds are kept but not played.</summary>
-        public bool hapticsPaused => m_Paused;
 
         public virtual void SetMotorSpeeds(float lowFrequency, float highFrequency)
         {

@@ -46,9 +46,6 @@ namespace UnityEngine.InputSystem
 
         public static ReadOnlyArray<InputDevice> devices => new ReadOnlyArray<InputDevice>(s_Devices.ToArray());
 
-        /// <summary>Number of input updates run so far (a control was pressed "this frame" if it changed in the latest one).</summary>
-        public static int updateCount => s_UpdateCount;
-
         // ---- devices ----
 
         public static TDevice AddDevice<TDevice>(string name = null) where TDevice : InputDevice, new()
@@ -94,9 +91,6 @@ namespace UnityEngine.InputSystem
             RaiseDeviceChange(device, InputDeviceChange.Removed);
         }
 
-        /// <summary>Raises onDeviceChange for a device (e.g. Disconnected, Reconnected, SoftReset) as the host or a test decides.</summary>
-        public static void NotifyDeviceChange(InputDevice device, InputDeviceChange change) => RaiseDeviceChange(device, change);
-
         static void RaiseDeviceChange(InputDevice device, InputDeviceChange change)
         {
             var handler = onDeviceChange;
@@ -106,15 +100,6 @@ namespace UnityEngine.InputSystem
                 try { listener(device, change); }
                 catch (Exception e) { Debug.LogError(e.ToString()); }
             }
-        }
-
-        public static InputDevice GetDevice(string nameOrLayout)
-        {
-            foreach (var device in s_Devices)
-                if (string.Equals(device.name, nameOrLayout, StringComparison.OrdinalIgnoreCase)) return device;
-            foreach (var device in s_Devices)
-                if (device.HasLayout(nameOrLayout)) return device;
-            return null;
         }
 
         internal static TDevice FindDevice<TDevice>() where TDevice : InputDevice
@@ -157,13 +142,10 @@ namespace UnityEngine.InputSystem
 
         /// <summary>Presses a button (value 1) given by path, e.g. "&lt;Keyboard&gt;/space". It takes effect in the next update.</summary>
         public static void Press(string path) => SetValue(Resolve(path), 1f);
-        public static void Press(InputControl control) => SetValue(control, 1f);
 
         /// <summary>Releases a button (value 0). It takes effect in the next update.</summary>
         public static void Release(string path) => SetValue(Resolve(path), 0f);
-        public static void Release(InputControl control) => SetValue(control, 0f);
 
-        public static void SetValue(string path, float value) => SetValue(Resolve(path), value);
         public static void SetValue(string path, Vector2 value) => SetValue(Resolve(path), value);
 
         public static void SetValue(InputControl control, float value)

@@ -53,12 +53,6 @@ namespace UnityEngine.InputSystem.UI
             }
         }
 
-        public InputAction point => actionsAsset.FindAction("UI/Point");
-        public InputAction move => actionsAsset.FindAction("UI/Navigate");
-        public InputAction submit => actionsAsset.FindAction("UI/Submit");
-        public InputAction cancel => actionsAsset.FindAction("UI/Cancel");
-        public InputAction leftClick => actionsAsset.FindAction("UI/Click");
-
         void OnEnable() => actionsAsset.Enable();
 
         void OnDisable()

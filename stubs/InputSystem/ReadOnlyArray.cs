@@ -19,13 +19,6 @@ namespace UnityEngine.InputSystem.Utilities
             m_Length = array?.Length ?? 0;
         }
 
-        public ReadOnlyArray(TValue[] array, int index, int length)
-        {
-            m_Array = array;
-            m_StartIndex = index;
-            m_Length = length;
-        }
-
         public int Count => m_Length;
 
         public TValue this[int index]
@@ -38,20 +31,6 @@ namespace UnityEngine.InputSystem.Utilities
             }
         }
 
-        public TValue[] ToArray()
-        {
-            var result = new TValue[m_Length];
-            if (m_Length > 0) Array.Copy(m_Array, m_StartIndex, result, 0, m_Length);
-            return result;
-        }
-
-        public int IndexOf(Predicate<TValue> predicate)
-        {
-            for (var i = 0; i < m_Length; ++i)
-                if (predicate(m_Array[m_StartIndex + i])) return i;
-            return -1;
-        }
-
         public IEnumerator<TValue> GetEnumerator()
         {
             for (var i = 0; i < m_Length; ++i)
@@ -59,7 +38,5 @@ namespace UnityEngine.InputSystem.Utilities
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        public static implicit operator ReadOnlyArray<TValue>(TValue[] array) => new ReadOnlyArray<TValue>(array);
     }
 }
