@@ -136,9 +136,6 @@ namespace Pathfinding
                     if (g != null && g.name == graphName) return new GraphMask(1 << (int)g.graphIndex);
             return new GraphMask(0);
         }
-
-        public static implicit operator int(GraphMask mask) => mask.value;
-        public static implicit operator GraphMask(int mask) => new GraphMask(mask);
     }
 
     /// <summary>A path request and its result: the nodes and their positions, or an error.</summary>
@@ -152,8 +149,6 @@ namespace Pathfinding
 
         internal bool done;
         internal bool canceled;
-
-        public bool IsDone() => done;
 
         internal void Fail(string message)
         {
