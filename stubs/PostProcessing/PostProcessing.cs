@@ -46,36 +46,26 @@ namespace UnityEngine.Rendering.PostProcessing
         public T value;
 
         public ParameterOverride() : this(default(T), false) { }
-        public ParameterOverride(T value) : this(value, false) { }
         public ParameterOverride(T value, bool overrideState)
         {
             this.value = value;
             this.overrideState = overrideState;
         }
 
-        public void Override(T x)
-        {
-            overrideState = true;
-            value = x;
-        }
-
         public static implicit operator T(ParameterOverride<T> prop) => prop.value;
     }
 
     [Serializable] public sealed class FloatParameter : ParameterOverride<float> { }
-    [Serializable] public sealed class IntParameter : ParameterOverride<int> { }
     [Serializable] public sealed class BoolParameter : ParameterOverride<bool> { }
 
     [Serializable]
     public sealed class ColorParameter : ParameterOverride<Color>
     {
-        public static implicit operator Vector4(ColorParameter prop) => new Vector4(prop.value.r, prop.value.g, prop.value.b, prop.value.a);
     }
 
     [Serializable]
     public sealed class Vector2Parameter : ParameterOverride<Vector2>
     {
-        public static implicit operator Vector3(Vector2Parameter prop) => new Vector3(prop.value.x, prop.value.y, 0f);
         public static implicit operator Vector4(Vector2Parameter prop) => new Vector4(prop.value.x, prop.value.y, 0f, 0f);
     }
 
@@ -85,7 +75,6 @@ namespace UnityEngine.Rendering.PostProcessing
     [Serializable]
     public class PostProcessEffectSettings : ScriptableObject
     {
-        public bool active = true;
         public BoolParameter enabled = new BoolParameter { overrideState = true, value = false };
 
         /// <summary>A copy with its own parameter objects (what a volume's instance profile holds).</summary>
@@ -128,10 +117,6 @@ namespace UnityEngine.Rendering.PostProcessing
             return effect;
         }
 
-        public void RemoveSettings<T>() where T : PostProcessEffectSettings => settings.RemoveAll(s => s is T);
-
-        public bool HasSettings<T>() where T : PostProcessEffectSettings => HasSettings(typeof(T));
-
         public bool HasSettings(Type type) => settings.Exists(s => s != null && s.GetType() == type);
 
         public T GetSetting<T>() where T : PostProcessEffectSettings
@@ -153,7 +138,6 @@ namespace UnityEngine.Rendering.PostProcessing
     {
         public PostProcessProfile sharedProfile;
         public bool isGlobal;
-        public float blendDistance;
         public float weight = 1f;
         public float priority;
 
@@ -174,8 +158,6 @@ namespace UnityEngine.Rendering.PostProcessing
             }
             set => m_InternalProfile = value;
         }
-
-        public bool HasInstantiatedProfile() => m_InternalProfile != null;
     }
 
     public sealed class PostProcessManager
@@ -206,8 +188,6 @@ namespace UnityEngine.Rendering.PostProcessing
         public Shader shader { get; }
 
         internal PropertySheet(Shader shader) { this.shader = shader; }
-
-        public void ClearKeywords() { }
     }
 
     public sealed class PropertySheetFactory
@@ -234,8 +214,6 @@ namespace UnityEngine.Rendering.PostProcessing
 
     public abstract class PostProcessEffectRenderer
     {
-        public virtual void Init() { }
-        public virtual void Release() { }
         public abstract void Render(PostProcessRenderContext context);
         internal abstract void SetSettings(PostProcessEffectSettings settings);
     }
@@ -254,19 +232,6 @@ namespace UnityEngine.Rendering.PostProcessing
         {
             cmd.Record(new CommandBuffer.Command("BlitFullscreenTriangle", source, destination, propertySheet, pass));
         }
-
-        /// <summary>Destroys a volume (its object too if asked) and, if asked, its profile.</summary>
-        public static void DestroyVolume(PostProcessVolume volume, bool destroyProfile, bool destroyGameObject = false)
-        {
-            if (volume == null) return;
-            if (destroyProfile)
-            {
-                if (volume.HasInstantiatedProfile()) Object.Destroy(volume.profile);
-                if (volume.sharedProfile != null) Object.Destroy(volume.sharedProfile);
-            }
-            if (destroyGameObject) Object.Destroy(volume.gameObject);
-            else Object.Destroy(volume);
-        }
     }
 
     // The built-in effects src/ reads or writes.
@@ -280,7 +245,6 @@ namespace UnityEngine.Rendering.PostProcessing
     [Serializable]
     public sealed class Grain : PostProcessEffectSettings
     {
-        public BoolParameter colored = new BoolParameter { value = true };
         public FloatParameter intensity = new FloatParameter { value = 0f };
         public FloatParameter size = new FloatParameter { value = 1f };
     }
@@ -298,7 +262,6 @@ namespace UnityEngine.Rendering
     public struct RenderTargetIdentifier
     {
         readonly int _id;
-        public RenderTargetIdentifier(int nameID) { _id = nameID; }
         public override string ToString() => "RenderTarget(" + _id + ")";
     }
 
@@ -325,10 +288,7 @@ namespace UnityEngine.Rendering
         readonly List<Command> _commands = new List<Command>();
 
         public string name { get; set; }
-        public int sizeInBytes => _commands.Count;
 
         internal void Record(Command c) => _commands.Add(c);
-
-        public void Clear() => _commands.Clear();
     }
 }
