@@ -96,14 +96,6 @@ namespace Spine
 
     public class BoneData
     {
-        public BoneData(int index, string name, BoneData parent)
-        {
-            Index = index;
-            Name = name ?? "";
-            Parent = parent;
-        }
-
-        public int Index { get; }
         public string Name { get; }
         public BoneData Parent { get; }
         public float X { get; set; }
@@ -148,12 +140,6 @@ namespace Spine
         public Skin FindSkin(string skinName)
         {
             foreach (Skin s in Skins) if (s != null && s.Name == skinName) return s;
-            return null;
-        }
-
-        public BoneData FindBone(string boneName)
-        {
-            foreach (BoneData b in Bones) if (b != null && b.Name == boneName) return b;
             return null;
         }
 
@@ -221,7 +207,6 @@ namespace Spine
 
         public SkeletonData Data { get; }
         public ExposedList<Bone> Bones { get; }
-        public Bone RootBone => Bones.Count > 0 ? Bones.Items[0] : null;
         public Skin Skin { get; set; }
         public float X { get; set; }
         public float Y { get; set; }
@@ -238,13 +223,6 @@ namespace Spine
             return null;
         }
 
-        public void SetSkin(string skinName)
-        {
-            Skin skin = Data.FindSkin(skinName);
-            if (skin == null) throw new ArgumentException("Skin not found: " + skinName, nameof(skinName));
-            SetSkin(skin);
-        }
-
         public void SetSkin(Skin newSkin) => Skin = newSkin;
 
         public void SetToSetupPose() => SetBonesToSetupPose();
@@ -253,10 +231,6 @@ namespace Spine
         {
             foreach (Bone b in Bones) b.SetToSetupPose();
             UpdateWorldTransform();
-        }
-
-        public void SetSlotsToSetupPose()
-        {
         }
 
         public void UpdateWorldTransform()
@@ -298,7 +272,6 @@ namespace Spine
         public float TimeScale { get; set; } = 1f;
         public float Alpha { get; set; } = 1f;
         public float MixDuration { get; set; }
-        public float MixTime { get; set; }
 
         /// <summary>The time in the animation for the current TrackTime (wrapped when looping).</summary>
         public float AnimationTime
@@ -313,8 +286,6 @@ namespace Spine
                 return Math.Min(TrackTime + AnimationStart, AnimationEnd);
             }
         }
-
-        public bool IsComplete => TrackTime >= AnimationEnd - AnimationStart;
 
         public event AnimationState.TrackEntryDelegate Start, Interrupt, End, Dispose, Complete;
         public event AnimationState.TrackEntryEventDelegate Event;
@@ -391,9 +362,6 @@ namespace Spine
             return entry;
         }
 
-        public TrackEntry AddAnimation(int trackIndex, string animationName, bool loop, float delay)
-            => AddAnimation(trackIndex, FindOrAddAnimation(animationName), loop, delay);
-
         public TrackEntry AddAnimation(int trackIndex, Animation animation, bool loop, float delay)
         {
             if (animation == null) throw new ArgumentNullException(nameof(animation));
@@ -441,16 +409,6 @@ namespace Spine
             entry.MixDuration = mixDuration;
             entry.TrackEnd = mixDuration;
             return entry;
-        }
-
-        public void SetEmptyAnimations(float mixDuration)
-        {
-            bool wasDraining = draining;
-            draining = true;
-            for (int i = 0; i < tracks.Count; i++)
-                if (tracks.Items[i] != null) SetEmptyAnimation(i, mixDuration);
-            draining = wasDraining;
-            Drain();
         }
 
         public void ClearTrack(int trackIndex)

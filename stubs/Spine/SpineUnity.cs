@@ -38,8 +38,6 @@ namespace Spine.Unity
 
         Animation animation;
 
-        public SkeletonDataAsset SkeletonDataAsset => skeletonDataAsset;
-
         public Animation Animation
         {
             get
@@ -100,11 +98,6 @@ namespace Spine.Unity
         internal void InitializeIfNeeded()
         {
             if (!R.valid) Initialize(false);
-        }
-
-        public virtual void ClearState()
-        {
-            R.skeleton?.SetToSetupPose();
         }
 
         public virtual void Initialize(bool overwrite, bool quiet = false)
@@ -230,16 +223,6 @@ namespace Spine.Unity
 
         SkeletonRenderer Renderer => GetComponentInParent<SkeletonRenderer>();
 
-        /// <summary>The bone named boneName in the skeleton above (null when there is none).</summary>
-        public Bone bone
-        {
-            get
-            {
-                SkeletonRenderer r = Renderer;
-                return r == null || string.IsNullOrEmpty(boneName) ? null : r.skeleton.FindBone(boneName);
-            }
-        }
-
         void LateUpdate()
         {
             SkeletonRenderer renderer = Renderer;
@@ -271,24 +254,9 @@ namespace Spine.Unity
         public string boneName;
         public bool followXYPosition = true;
         public bool followZPosition = true;
-        public bool followBoneRotation = true;
-        public bool followSkeletonFlip = true;
-        public bool followLocalScale;
 
         /// <summary>The followed bone (null when the skeleton has no bone of that name).</summary>
         public Bone bone => skeletonRenderer == null || string.IsNullOrEmpty(boneName) ? null : skeletonRenderer.skeleton.FindBone(boneName);
-
-        public bool valid => skeletonRenderer != null && skeletonRenderer.valid;
-
-        public SkeletonRenderer SkeletonRenderer
-        {
-            get => skeletonRenderer;
-            set
-            {
-                skeletonRenderer = value;
-                Initialize();
-            }
-        }
 
         public bool SetBone(string name)
         {
