@@ -26,7 +26,6 @@ namespace TMPro
         internal string linkText;
 
         public string GetLinkID() => linkId ?? "";
-        public string GetLinkText() => linkText ?? "";
     }
 
     public struct TMP_CharacterInfo
@@ -123,15 +122,6 @@ namespace TMPro
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
             if (m_dirty || forceTextReparsing || m_textInfo == null) ParseText();
-        }
-
-        /// <summary>The text without its rich-text tags.</summary>
-        public string GetParsedText()
-        {
-            var chars = textInfo.characterInfo;
-            var sb = new StringBuilder(textInfo.characterCount);
-            for (int i = 0; i < textInfo.characterCount; i++) sb.Append(chars[i].character);
-            return sb.ToString();
         }
 
         void ParseText()
