@@ -73,8 +73,6 @@ namespace UniSense
             micButton = AddControl(new ButtonControl(), "micButton", "Mic Mute");
         }
 
-        public new static DualSenseGamepadHID current => s_Current != null && s_Current.added ? s_Current : null;
-
         public ButtonControl touchpadButton { get; }
         public ButtonControl systemButton { get; }
         public ButtonControl micButton { get; }
