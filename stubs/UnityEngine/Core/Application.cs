@@ -5,14 +5,11 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13, WindowsEditor = 7 }
-
     public enum SystemLanguage
     {
         Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English, Estonian, Faroese,
         Finnish, French, German, Greek, Hebrew, Hugarian, Icelandic, Indonesian, Italian, Japanese, Korean, Latvian, Lithuanian,
-        Norwegian, Polish, Portuguese, Romanian, Russian, SerboCroatian, Slovak, Slovenian, Spanish, Swedish, Thai, Turkish,
-        Ukrainian, Vietnamese, ChineseSimplified, ChineseTraditional, Unknown, Hungarian = 18
+        Norwegian, Polish, Portuguese, Romanian, Russian, SerboCroatian, Slovak, Slovenian, Spanish
     }
 
     public static class Application
@@ -47,8 +44,6 @@ namespace UnityEngine
                 EngineLoop.SendToAll("OnApplicationFocus", value);
             }
         }
-        public static bool runInBackground { get; set; }
-        public static RuntimePlatform platform { get; set; } = RuntimePlatform.WindowsPlayer;
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
         public static string version { get; set; } = "1.0";
         public static int targetFrameRate { get; set; } = -1;
@@ -91,21 +86,13 @@ namespace UnityEngine
         public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
-
     public static class Screen
     {
         static int s_Width = 1920, s_Height = 1080;
 
         public static int width => s_Width;
         public static int height => s_Height;
-        public static float dpi { get; set; } = 96f;
         public static bool fullScreen { get; set; } = true;
-        public static FullScreenMode fullScreenMode
-        {
-            get => fullScreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed;
-            set => fullScreen = value != FullScreenMode.Windowed;
-        }
 
         /// <summary>The monitor's mode (host sets it).</summary>
         public static Resolution currentResolution { get; set; } = new Resolution { width = 1920, height = 1080, refreshRate = 60 };
@@ -118,8 +105,6 @@ namespace UnityEngine
             new Resolution { width = 1920, height = 1080, refreshRate = 60 },
         };
 
-        public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen, 0);
-
         public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate)
         {
             s_Width = width;
@@ -128,9 +113,6 @@ namespace UnityEngine
             Display.main.SetRendering(width, height);
         }
 
-        public static void SetResolution(int width, int height, FullScreenMode mode, int preferredRefreshRate = 0)
-            => SetResolution(width, height, mode != FullScreenMode.Windowed, preferredRefreshRate);
-
         /// <summary>Host API: sets the window size without a mode change.</summary>
         public static void SetSize(int width, int height) { s_Width = width; s_Height = height; }
     }
@@ -138,7 +120,6 @@ namespace UnityEngine
     public class Display
     {
         public static Display main { get; } = new Display();
-        public static Display[] displays { get; } = { main };
 
         public int renderingWidth { get; set; } = 1920;
         public int renderingHeight { get; set; } = 1080;
@@ -166,12 +147,10 @@ namespace UnityEngine
     }
 
     public enum CursorMode { Auto = 0, ForceSoftware = 1 }
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
 
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
         /// <summary>The texture last passed to SetCursor.</summary>
         public static Texture2D CurrentTexture { get; private set; }
         public static Vector2 CurrentHotspot { get; private set; }

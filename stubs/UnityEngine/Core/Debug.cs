@@ -4,12 +4,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     public interface ILogger
     {
         bool logEnabled { get; set; }
-        LogType filterLogType { get; set; }
         void Log(LogType logType, object message);
     }
 
@@ -72,14 +71,8 @@ namespace UnityEngine
 
         public static void Log(object message) => Emit(LogType.Log, message);
         public static void Log(object message, Object context) => Emit(LogType.Log, Ctx(message, context));
-        public static void LogFormat(string format, params object[] args) => Emit(LogType.Log, string.Format(format, args));
-        public static void LogFormat(Object context, string format, params object[] args) => Emit(LogType.Log, Ctx(string.Format(format, args), context));
         public static void LogWarning(object message) => Emit(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Emit(LogType.Warning, Ctx(message, context));
-        public static void LogWarningFormat(string format, params object[] args) => Emit(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Emit(LogType.Error, message);
-        public static void LogError(object message, Object context) => Emit(LogType.Error, Ctx(message, context));
-        public static void LogErrorFormat(string format, params object[] args) => Emit(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => LogException(exception, null);
 
         public static void LogException(Exception exception, Object context)
@@ -89,35 +82,15 @@ namespace UnityEngine
             Write(LogType.Exception, Ctx(text, context));
         }
 
-        public static void Assert(bool condition)
-        {
-            if (!condition) Emit(LogType.Assert, "Assertion failed");
-        }
-
-        public static void Assert(bool condition, object message)
-        {
-            if (!condition) Emit(LogType.Assert, message);
-        }
-
-        public static void Assert(bool condition, object message, Object context)
-        {
-            if (!condition) Emit(LogType.Assert, Ctx(message, context));
-        }
-
         public static void DrawLine(Vector3 start, Vector3 end) => LinesDrawn++;
         public static void DrawLine(Vector3 start, Vector3 end, Color color) => LinesDrawn++;
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) => LinesDrawn++;
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest) => LinesDrawn++;
-        public static void DrawRay(Vector3 start, Vector3 dir) => LinesDrawn++;
         public static void DrawRay(Vector3 start, Vector3 dir, Color color) => LinesDrawn++;
         public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) => LinesDrawn++;
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration, bool depthTest) => LinesDrawn++;
     }
 
     public class UnityException : Exception
     {
         public UnityException() : base("A Unity Runtime error occurred!") { }
         public UnityException(string message) : base(message) { }
-        public UnityException(string message, Exception innerException) : base(message, innerException) { }
     }
 }

@@ -459,23 +459,11 @@ namespace UnityEngine
         sealed class InvokeEntry { public MonoBehaviour Owner; public string Method; public float Time; public float Repeat; public bool Cancelled; }
         static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
 
-        internal static void AddInvoke(MonoBehaviour owner, string method, float delay, float repeat)
-        {
-            s_Invokes.Add(new InvokeEntry { Owner = owner, Method = method, Time = Time.time + Math.Max(0f, delay), Repeat = repeat });
-        }
-
         internal static void CancelInvoke(MonoBehaviour owner, string method)
         {
             foreach (InvokeEntry e in s_Invokes)
                 if (e.Owner == (object)owner && (method == null || e.Method == method)) e.Cancelled = true;
             s_Invokes.RemoveAll(e => e.Cancelled);
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-        {
-            foreach (InvokeEntry e in s_Invokes)
-                if (!e.Cancelled && e.Owner == (object)owner && (method == null || e.Method == method)) return true;
-            return false;
         }
 
         static void RunInvokes()

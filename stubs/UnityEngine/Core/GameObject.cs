@@ -170,21 +170,9 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components) if (!c.m_Destroyed && (c.GetType().Name == type || c.GetType().FullName == type)) return c;
-            return null;
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
-            return component != null;
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
             return component != null;
         }
 
@@ -199,13 +187,6 @@ namespace UnityEngine
         {
             results.Clear();
             foreach (Component c in m_Components) if (c is T t && !c.m_Destroyed) results.Add(t);
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (Component c in m_Components) if (type.IsInstanceOfType(c) && !c.m_Destroyed) list.Add(c);
-            return list.ToArray();
         }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -223,42 +204,12 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            if (!includeInactive && !activeInHierarchy) return null;
-            Component self = GetComponent(type);
-            if (self != null) return self;
-            foreach (Transform child in m_Transform.m_Children.ToArray())
-            {
-                Component r = child.gameObject.GetComponentInChildren(type, includeInactive);
-                if (r != null) return r;
-            }
-            return null;
-        }
-
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             CollectInChildren(list, includeInactive);
-            return list.ToArray();
-        }
-
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            CollectInChildren(results, includeInactive);
-        }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            CollectInChildren(list, includeInactive, type);
             return list.ToArray();
         }
 
@@ -271,8 +222,6 @@ namespace UnityEngine
                 child.gameObject.CollectInChildren(list, includeInactive, filter);
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = m_Transform; t != null; t = t.m_Parent)
@@ -282,32 +231,6 @@ namespace UnityEngine
                 if (r != null) return r;
             }
             return default;
-        }
-
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-                Component r = t.gameObject.GetComponent(type);
-                if (r != null) return r;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var list = new List<T>();
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-                foreach (Component c in t.gameObject.m_Components) if (!c.m_Destroyed && c is T x) list.Add(x);
-            }
-            return list.ToArray();
         }
 
         // ---- finding ----
@@ -332,15 +255,6 @@ namespace UnityEngine
             }
             foreach (GameObject go in EngineLoop.AllGameObjects())
                 if (go.activeInHierarchy && go.name == name) return go;
-            return null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in EngineLoop.AllGameObjects())
-                if (go.activeInHierarchy && go.m_Tag == tag) return go;
             return null;
         }
 

@@ -64,20 +64,12 @@ namespace UnityEngine
 
         public static Object[] FindObjectsOfTypeAll(Type type) => new List<Object>(EngineLoop.EnumerateObjects(type, true, true)).ToArray();
 
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => new List<Object>(EngineLoop.EnumerateObjects(typeof(T), true, true)).ConvertAll(o => (T)o).ToArray();
-
         public static AsyncOperation UnloadUnusedAssets()
         {
             var op = new AsyncOperation();
             s_Cache.Clear();
             op.Complete();
             return op;
-        }
-
-        public static void UnloadAsset(Object assetToUnload)
-        {
-            foreach (var kv in new List<KeyValuePair<string, Object>>(s_Cache))
-                if (ReferenceEquals(kv.Value, assetToUnload)) s_Cache.Remove(kv.Key);
         }
     }
 }

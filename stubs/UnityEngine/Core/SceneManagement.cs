@@ -21,11 +21,7 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         public string name => Known?.Name;
         public string path => Known?.Path;
-        public int buildIndex => Known?.BuildIndex ?? -1;
         public bool isLoaded => Data != null && Data.IsLoaded;
-        public bool isDirty => false;
-        public bool isSubScene => false;
-        public int rootCount => GetRootGameObjects().Length;
 
         public bool IsValid() => Data != null;
 
@@ -143,31 +139,12 @@ namespace UnityEngine.SceneManagement
             return d;
         }
 
-        static string NameOfIndex(int buildIndex)
-        {
-            if (buildIndex < 0 || buildIndex >= BuildScenes.Count) throw new ArgumentException("Scene with build index " + buildIndex + " is not in the build settings");
-            return BuildScenes[buildIndex];
-        }
-
         internal static void MoveToDontDestroyOnLoad(GameObject go) { go.m_SceneHandle = -1; }
 
         // ---- queries ----
         public static int sceneCount => s_Scenes.Count;
-        public static int loadedSceneCount => s_Scenes.FindAll(s => s.IsLoaded).Count;
-        public static int sceneCountInBuildSettings => BuildScenes.Count;
 
         public static Scene GetActiveScene() => new Scene(s_Active);
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            SceneData d = GetData(scene.handle);
-            if (d == null || !d.IsLoaded || d == s_DontDestroy) return false;
-            if (d.Handle == s_Active) return true;
-            Scene old = new Scene(s_Active);
-            s_Active = d.Handle;
-            RaiseActiveChanged(old, scene);
-            return true;
-        }
 
         public static Scene GetSceneAt(int index)
         {
@@ -187,34 +164,7 @@ namespace UnityEngine.SceneManagement
             return default;
         }
 
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            foreach (SceneData d in s_Scenes) if (d.BuildIndex == buildIndex && buildIndex >= 0) return new Scene(d.Handle);
-            return default;
-        }
-
-        public static Scene CreateScene(string sceneName)
-        {
-            SceneData d = NewScene(sceneName);
-            d.IsLoaded = true;
-            return new Scene(d.Handle);
-        }
-
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (Object.IsNull(go) || GetData(scene.handle) == null) return;
-            if (go.transform.m_Parent != null) { Debug.LogError("MoveGameObjectToScene: only root GameObjects can be moved"); return; }
-            go.m_SceneHandle = scene.handle;
-        }
-
         // ---- loading ----
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadSceneAsync(sceneName, mode);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(NameOfIndex(sceneBuildIndex), LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => LoadScene(NameOfIndex(sceneBuildIndex), mode);
-
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => LoadSceneAsync(NameOfIndex(sceneBuildIndex), mode);
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
@@ -228,10 +178,7 @@ namespace UnityEngine.SceneManagement
             return op;
         }
 
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName), UnloadSceneOptions.None);
         public static AsyncOperation UnloadSceneAsync(string sceneName, UnloadSceneOptions options) => UnloadSceneAsync(GetSceneByName(sceneName), options);
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex), UnloadSceneOptions.None);
-        public static AsyncOperation UnloadSceneAsync(Scene scene) => UnloadSceneAsync(scene, UnloadSceneOptions.None);
 
         public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options)
         {

@@ -14,12 +14,8 @@ namespace UnityEngine
         public static float deltaTime => s_InFixedStep ? s_FixedDeltaTime : s_DeltaTime;
         public static float unscaledTime => s_UnscaledTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-        public static float fixedTime => s_FixedTime;
-        public static float fixedUnscaledDeltaTime => s_FixedDeltaTime;
         public static int frameCount => s_FrameCount;
         public static float realtimeSinceStartup => s_Realtime;
-        public static float timeSinceLevelLoad => s_Time - s_TimeAtLevelLoad;
-        public static bool inFixedTimeStep => s_InFixedStep;
 
         public static float timeScale
         {

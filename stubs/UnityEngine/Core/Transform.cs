@@ -63,12 +63,6 @@ namespace UnityEngine
         public Vector3 up => QRot(rotation, new Vector3(0f, 1f, 0f));
         public Vector3 forward => QRot(rotation, new Vector3(0f, 0f, 1f));
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
         // ---- conversions ----
         Vector3 LocalToParent(Vector3 p)
         {
@@ -90,21 +84,13 @@ namespace UnityEngine
             return m_Parent == null ? p : m_Parent.TransformPoint(p);
         }
 
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             Vector3 p = m_Parent == null ? position : m_Parent.InverseTransformPoint(position);
             return ParentToLocal(p);
         }
 
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-
         public Vector3 TransformDirection(Vector3 direction) => QRot(rotation, direction);
-        public Vector3 InverseTransformDirection(Vector3 direction) => QRot(QInv(rotation), direction);
-
-        public Vector3 TransformVector(Vector3 vector) => TransformPoint(vector) - TransformPoint(new Vector3(0f, 0f, 0f));
-        public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(vector) - InverseTransformPoint(new Vector3(0f, 0f, 0f));
 
         // ---- movement ----
         public void Translate(Vector3 translation) => Translate(translation, Space.Self);
@@ -113,14 +99,6 @@ namespace UnityEngine
         {
             if (relativeTo == Space.World) position = position + translation;
             else position = position + TransformDirection(translation);
-        }
-
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
-        public void Translate(float x, float y, float z, Space relativeTo) => Translate(new Vector3(x, y, z), relativeTo);
-        public void Translate(Vector3 translation, Transform relativeTo)
-        {
-            if (relativeTo != null) position = position + relativeTo.TransformDirection(translation);
-            else position = position + translation;
         }
 
         public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
@@ -133,23 +111,6 @@ namespace UnityEngine
         }
 
         public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            if (relativeTo == Space.Self) localRotation = QMul(m_LocalRotation, q);
-            else rotation = QMul(q, rotation);
-        }
-
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + QRot(q, position - point);
-            rotation = QMul(q, rotation);
-        }
 
         // ---- hierarchy ----
         public Transform parent
@@ -237,32 +198,6 @@ namespace UnityEngine
                 cur = next;
             }
             return cur;
-        }
-
-        public Transform FindChild(string n) => Find(n);
-
-        public int GetSiblingIndex()
-        {
-            if (m_Parent != null) return m_Parent.m_Children.IndexOf(this);
-            return 0;
-        }
-
-        public void SetSiblingIndex(int index)
-        {
-            if (m_Parent == null) return;
-            List<Transform> list = m_Parent.m_Children;
-            list.Remove(this);
-            if (index < 0) index = 0;
-            if (index > list.Count) index = list.Count;
-            list.Insert(index, this);
-        }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true);
         }
 
         public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
