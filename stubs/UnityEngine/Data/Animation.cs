@@ -7,20 +7,13 @@ namespace UnityEngine
     public class Motion : Object
     {
         public virtual float averageDuration => 0f;
-        public bool isLooping { get; set; }
     }
 
     public sealed class AnimationClip : Motion
     {
         /// <summary>The clip's length in seconds (there are no imported clips here: whoever makes one sets it).</summary>
         public float length { get; set; }
-        public float frameRate { get; set; } = 60f;
         public override float averageDuration => length;
-    }
-
-    public class RuntimeAnimatorController : Object
-    {
-        public AnimationClip[] animationClips { get; set; } = new AnimationClip[0];
     }
 
     public struct AnimatorStateInfo
@@ -32,16 +25,6 @@ namespace UnityEngine
         internal float m_Length;
         internal float m_Speed;
         internal bool m_Loop;
-
-        public int fullPathHash => m_FullPath;
-        public int shortNameHash => m_Name;
-        public int nameHash => m_FullPath;
-        public int tagHash => m_Tag;
-        public float normalizedTime => m_NormalizedTime;
-        public float length => m_Length;
-        public float speed => m_Speed;
-        public float speedMultiplier => 1f;
-        public bool loop => m_Loop;
 
         public bool IsName(string name)
         {
@@ -60,28 +43,16 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         readonly Dictionary<int, float> m_Floats = new Dictionary<int, float>();
-        readonly Dictionary<int, int> m_Ints = new Dictionary<int, int>();
         readonly Dictionary<int, bool> m_Bools = new Dictionary<int, bool>();
         readonly HashSet<int> m_Triggers = new HashSet<int>();
         readonly List<string> m_Layers = new List<string> { "Base Layer" };
         readonly Dictionary<int, AnimatorStateInfo> m_States = new Dictionary<int, AnimatorStateInfo>();
-
-        public float speed { get; set; } = 1f;
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public bool applyRootMotion { get; set; }
-        public bool keepAnimatorControllerStateOnDisable { get; set; }
-        public int layerCount => m_Layers.Count;
 
         // ---- parameters ----
         public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) => m_Floats[id] = value;
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => m_Floats.TryGetValue(id, out float v) ? v : 0f;
-
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
-        public void SetInteger(int id, int value) => m_Ints[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => m_Ints.TryGetValue(id, out int v) ? v : 0;
 
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => m_Bools[id] = value;
@@ -106,9 +77,6 @@ namespace UnityEngine
             return m_Layers.Count - 1;
         }
 
-        public string GetLayerName(int layerIndex) => layerIndex >= 0 && layerIndex < m_Layers.Count ? m_Layers[layerIndex] : "";
-
-        public void Play(string stateName) => Play(stateName, -1, 0f);
         public void Play(string stateName, int layer) => Play(stateName, layer, 0f);
 
         /// <summary>Makes `stateName` the current state of `layer` (-1: the base layer).</summary>
@@ -131,11 +99,6 @@ namespace UnityEngine
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
             => m_States.TryGetValue(layerIndex, out AnimatorStateInfo s) ? s : new AnimatorStateInfo { m_Length = 1f, m_Speed = 1f };
-
-        public void Rebind()
-        {
-            m_Floats.Clear(); m_Ints.Clear(); m_Bools.Clear(); m_Triggers.Clear(); m_States.Clear();
-        }
 
         /// <summary>The engine's name hash (CRC-32 of the UTF-8 name).</summary>
         public static int StringToHash(string name)

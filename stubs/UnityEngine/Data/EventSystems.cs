@@ -17,17 +17,13 @@ namespace UnityEngine.EventSystems
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IMoveHandler : IEventSystemHandler { void OnMove(AxisEventData eventData); }
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
-    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
     public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
 
     // ---------------------------------------------------------------- event data
     public abstract class AbstractEventData
     {
         protected bool m_Used;
-        public virtual bool used => m_Used;
-        public virtual void Use() => m_Used = true;
         public virtual void Reset() => m_Used = false;
     }
 
@@ -36,8 +32,6 @@ namespace UnityEngine.EventSystems
         readonly EventSystem m_EventSystem;
 
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-
-        public BaseInputModule currentInputModule => m_EventSystem != null ? m_EventSystem.currentInputModule : null;
 
         public GameObject selectedObject
         {
@@ -48,31 +42,19 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public enum InputButton { Left = 0 }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
-        public int pointerId { get; set; } = -1;
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public Vector2 scrollDelta { get; set; }
         public InputButton button { get; set; } = InputButton.Left;
-        public int clickCount { get; set; }
-        public float clickTime { get; set; }
-        public bool eligibleForClick { get; set; }
-        public bool dragging { get; set; }
-        public bool useDragThreshold { get; set; } = true;
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
     }
 
     public class AxisEventData : BaseEventData
     {
         public AxisEventData(EventSystem eventSystem) : base(eventSystem) { }
 
-        public Vector2 moveVector { get; set; }
         public MoveDirection moveDir { get; set; } = MoveDirection.None;
     }
 
@@ -81,25 +63,9 @@ namespace UnityEngine.EventSystems
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
 
-        public static T ValidateEventData<T>(BaseEventData data) where T : class
-        {
-            if (!(data is T t)) throw new ArgumentException("Invalid type: " + data?.GetType() + " passed to event expecting " + typeof(T));
-            return t;
-        }
-
         public static EventFunction<ISelectHandler> selectHandler { get; } = (h, d) => h.OnSelect(d);
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);
-        public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, d) => h.OnPointerEnter(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, d) => h.OnPointerExit(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, d) => h.OnPointerUp(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IMoveHandler> moveHandler { get; } = (h, d) => h.OnMove(ValidateEventData<AxisEventData>(d));
-        public static EventFunction<IBeginDragHandler> beginDragHandler { get; } = (h, d) => h.OnBeginDrag(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IDragHandler> dragHandler { get; } = (h, d) => h.OnDrag(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, d) => h.OnEndDrag(ValidateEventData<PointerEventData>(d));
         public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, d) => h.OnSubmit(d);
-        public static EventFunction<ICancelHandler> cancelHandler { get; } = (h, d) => h.OnCancel(d);
 
         // The components of go that handle T and are switched on (an object that is off gets no events).
         static List<T> Handlers<T>(GameObject go) where T : IEventSystemHandler
@@ -126,27 +92,6 @@ namespace UnityEngine.EventSystems
             }
             return handlers.Count > 0;
         }
-
-        /// <summary>Runs the event on the first object from root upwards that handles it, and returns that object.</summary>
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
-        {
-            GameObject go = GetEventHandler<T>(root);
-            if (go != null) Execute(go, eventData, callbackFunction);
-            return go;
-        }
-
-        public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => Handlers<T>(go).Count > 0;
-
-        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
-        {
-            Transform t = root != null ? root.transform : null;
-            while (t != null)
-            {
-                if (CanHandleEvent<T>(t.gameObject)) return t.gameObject;
-                t = t.parent;
-            }
-            return null;
-        }
     }
 
     // ---------------------------------------------------------------- behaviours
@@ -159,7 +104,6 @@ namespace UnityEngine.EventSystems
         protected virtual void OnDestroy() { }
 
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => this == null;
     }
 
     /// <summary>Keeps the selected object; changing it sends OnDeselect to the old one and OnSelect to the new one.</summary>
@@ -189,8 +133,6 @@ namespace UnityEngine.EventSystems
         }
 
         public GameObject firstSelectedGameObject { get; set; }
-        public bool sendNavigationEvents { get; set; } = true;
-        public int pixelDragThreshold { get; set; } = 10;
         public bool alreadySelecting => m_SelectionGuard;
 
         public GameObject currentSelectedGameObject => m_Selected == null ? null : m_Selected;
@@ -262,29 +204,16 @@ namespace UnityEngine.EventSystems
             finally { m_SelectionGuard = false; }
         }
 
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
-
-        public bool IsPointerOverGameObject(int pointerId)
-        {
-            BaseInputModule m = currentInputModule;
-            return m != null && m.IsPointerOverGameObject(pointerId);
-        }
-
         public override string ToString() => "Selected: " + (currentSelectedGameObject != null ? currentSelectedGameObject.name : "null");
     }
 
     public abstract class BaseInputModule : UIBehaviour
     {
-        protected EventSystem eventSystem => GetComponent<EventSystem>();
-
         /// <summary>Turns the module's input into events for the event system.</summary>
         public abstract void Process();
 
-        public virtual bool IsPointerOverGameObject(int pointerId) => false;
         public virtual bool IsModuleSupported() => true;
         public virtual bool ShouldActivateModule() => isActiveAndEnabled;
-        public virtual void ActivateModule() { }
-        public virtual void DeactivateModule() { }
         public virtual void UpdateModule() { }
     }
 
@@ -295,11 +224,6 @@ namespace UnityEngine.EventSystems
     /// <summary>The legacy-input module. The game reads its input through the Input System module; this one sends nothing.</summary>
     public class StandaloneInputModule : PointerInputModule
     {
-        public string horizontalAxis { get; set; } = "Horizontal";
-        public string verticalAxis { get; set; } = "Vertical";
-        public string submitButton { get; set; } = "Submit";
-        public string cancelButton { get; set; } = "Cancel";
-
         public override void Process() { }
     }
 }

@@ -28,20 +28,6 @@ namespace UnityEngine.Events
             m_Listeners = l;
         }
 
-        internal void Remove(Delegate d)
-        {
-            if (d == null) return;
-            var l = new List<Delegate>(m_Listeners);
-            int i = l.FindIndex(x => x.Equals(d));
-            if (i >= 0) l.RemoveAt(i);
-            m_Listeners = l;
-        }
-
-        public void RemoveAllListeners() => m_Listeners = new List<Delegate>();
-
-        /// <summary>Listeners set up in the editor; none exist here.</summary>
-        public int GetPersistentEventCount() => 0;
-
         // The listeners as they were when Invoke started (a listener may add or remove others).
         internal List<Delegate> Snapshot() => m_Listeners;
     }
@@ -50,7 +36,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Add(call);
-        public void RemoveListener(UnityAction call) => Remove(call);
 
         public void Invoke()
         {
@@ -62,7 +47,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
 
         public void Invoke(T0 arg0)
         {

@@ -13,8 +13,6 @@ namespace UnityEngine
 
         Shader(string shaderName) { name = shaderName; }
 
-        public bool isSupported => true;
-
         /// <summary>The shader of that name (one instance per name; nothing is compiled here).</summary>
         public static Shader Find(string name)
         {
@@ -45,11 +43,6 @@ namespace UnityEngine
                 return id;
             }
         }
-
-        internal static string IDToName(int id)
-        {
-            lock (s_Lock) return id >= 1 && id <= s_PropertyNames.Count ? s_PropertyNames[id - 1] : null;
-        }
     }
 
     // The property values a material or a property block keeps, by property id.
@@ -58,9 +51,6 @@ namespace UnityEngine
         internal readonly Dictionary<int, float> Floats = new Dictionary<int, float>();
         internal readonly Dictionary<int, Vector4> Vectors = new Dictionary<int, Vector4>();
         internal readonly Dictionary<int, Texture> Textures = new Dictionary<int, Texture>();
-
-        internal bool IsEmpty => Floats.Count == 0 && Vectors.Count == 0 && Textures.Count == 0;
-        internal bool Has(int id) => Floats.ContainsKey(id) || Vectors.ContainsKey(id) || Textures.ContainsKey(id);
 
         internal void Clear() { Floats.Clear(); Vectors.Clear(); Textures.Clear(); }
 
@@ -74,13 +64,11 @@ namespace UnityEngine
         }
 
         internal float GetFloat(int id) => Floats.TryGetValue(id, out float f) ? f : 0f;
-        internal Vector4 GetVector(int id) => Vectors.TryGetValue(id, out Vector4 v) ? v : Vector4.zero;
         internal Texture GetTexture(int id) => Textures.TryGetValue(id, out Texture t) ? t : null;
     }
 
     public class Material : Object
     {
-        static readonly int s_ColorId = Shader.PropertyToID("_Color");
         static readonly int s_MainTexId = Shader.PropertyToID("_MainTex");
 
         internal readonly ShaderProperties m_Properties = new ShaderProperties();
@@ -105,96 +93,40 @@ namespace UnityEngine
             foreach (string k in source.m_Keywords) m_Keywords.Add(k);
         }
 
-        public Shader shader { get => m_Shader; set => m_Shader = value; }
         public int renderQueue { get; set; } = -1;
 
-        public Color color { get => GetColor(s_ColorId); set => SetColor(s_ColorId, value); }
         public Texture mainTexture { get => GetTexture(s_MainTexId); set => SetTexture(s_MainTexId, value); }
-
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => m_Properties.Has(nameID);
 
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => m_Properties.Floats[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => m_Properties.GetFloat(nameID);
 
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public void SetColor(int nameID, Color value) => m_Properties.Vectors[nameID] = new Vector4(value.r, value.g, value.b, value.a);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID)
-        {
-            if (!m_Properties.Vectors.TryGetValue(nameID, out Vector4 v)) return nameID == s_ColorId ? Color.white : new Color(0f, 0f, 0f, 0f);
-            return new Color(v.x, v.y, v.z, v.w);
-        }
 
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => m_Properties.Vectors[nameID] = value;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => m_Properties.GetVector(nameID);
 
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => m_Properties.Textures[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => m_Properties.GetTexture(nameID);
-
-        public void EnableKeyword(string keyword) { if (keyword != null) m_Keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { if (keyword != null) m_Keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) => keyword != null && m_Keywords.Contains(keyword);
-        public string[] shaderKeywords
-        {
-            get { var a = new string[m_Keywords.Count]; m_Keywords.CopyTo(a); return a; }
-            set { m_Keywords.Clear(); if (value != null) foreach (string k in value) m_Keywords.Add(k); }
-        }
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            if (mat == null) return;
-            m_Properties.CopyFrom(mat.m_Properties);
-            m_Keywords.Clear();
-            foreach (string k in mat.m_Keywords) m_Keywords.Add(k);
-        }
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly ShaderProperties m_Properties = new ShaderProperties();
 
-        public bool isEmpty => m_Properties.IsEmpty;
-        public void Clear() => m_Properties.Clear();
-
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => m_Properties.Floats[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => m_Properties.GetFloat(nameID);
 
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => m_Properties.Vectors[nameID] = new Vector4(value.r, value.g, value.b, value.a);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) { Vector4 v = m_Properties.GetVector(nameID); return new Color(v.x, v.y, v.z, v.w); }
 
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => m_Properties.Vectors[nameID] = value;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => m_Properties.GetVector(nameID);
 
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => m_Properties.Textures[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => m_Properties.GetTexture(nameID);
-
-        public bool HasProperty(string name) => m_Properties.Has(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => m_Properties.Has(nameID);
     }
 
     public class Texture : Object
@@ -203,9 +135,6 @@ namespace UnityEngine
         protected int m_Height;
 
         protected Texture() { }
-
-        public virtual int width { get => m_Width; set => m_Width = value; }
-        public virtual int height { get => m_Height; set => m_Height = value; }
     }
 
     public sealed class Texture2D : Texture
@@ -249,9 +178,6 @@ namespace UnityEngine
 
         public Texture2D texture => m_Texture;
         public Rect rect => m_Rect;
-        public Rect textureRect => m_Rect;
-        public Vector2 pivot => m_Pivot;
-        public float pixelsPerUnit => m_PixelsPerUnit;
 
         /// <summary>The sprite's local bounds in world units, around its pivot.</summary>
         public Bounds bounds
@@ -279,8 +205,6 @@ namespace UnityEngine
         }
 
         public string text => m_Text;
-        public byte[] bytes => (byte[])m_Bytes.Clone();
-        public long dataSize => m_Bytes.Length;
 
         public override string ToString() => m_Text;
     }

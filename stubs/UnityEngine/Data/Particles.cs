@@ -5,10 +5,9 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemForceFieldShape { Sphere = 0, Hemisphere = 1, Cylinder = 2, Box = 3 }
+    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Color = 0, TwoColors = 2, TwoGradients = 3 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
 
     public sealed class ParticleSystemRenderer : Renderer
     {
@@ -16,17 +15,10 @@ namespace UnityEngine
 
     public sealed class ParticleSystemForceField : Behaviour
     {
-        public ParticleSystemForceFieldShape shape { get; set; } = ParticleSystemForceFieldShape.Sphere;
-        public float startRange { get; set; }
         public float endRange { get; set; } = 1f;
-        public float length { get; set; }
         public ParticleSystem.MinMaxCurve directionX { get; set; } = 0f;
         public ParticleSystem.MinMaxCurve directionY { get; set; } = 0f;
-        public ParticleSystem.MinMaxCurve directionZ { get; set; } = 0f;
         public ParticleSystem.MinMaxCurve gravity { get; set; } = 0f;
-        public float gravityFocus { get; set; }
-        public ParticleSystem.MinMaxCurve drag { get; set; } = 0f;
-        public ParticleSystem.MinMaxCurve rotationSpeed { get; set; } = 0f;
     }
 
     /// <summary>
@@ -55,37 +47,7 @@ namespace UnityEngine
                 m_ConstantMin = 0f; m_ConstantMax = constant;
             }
 
-            public MinMaxCurve(float min, float max)
-            {
-                m_Mode = ParticleSystemCurveMode.TwoConstants;
-                m_CurveMultiplier = 0f; m_CurveMin = null; m_CurveMax = null;
-                m_ConstantMin = min; m_ConstantMax = max;
-            }
-
-            public MinMaxCurve(float multiplier, AnimationCurve curve)
-            {
-                m_Mode = ParticleSystemCurveMode.Curve;
-                m_CurveMultiplier = multiplier; m_CurveMin = null; m_CurveMax = curve;
-                m_ConstantMin = 0f; m_ConstantMax = 0f;
-            }
-
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max)
-            {
-                m_Mode = ParticleSystemCurveMode.TwoCurves;
-                m_CurveMultiplier = multiplier; m_CurveMin = min; m_CurveMax = max;
-                m_ConstantMin = 0f; m_ConstantMax = 0f;
-            }
-
-            public ParticleSystemCurveMode mode { get => m_Mode; set => m_Mode = value; }
             public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
-            public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float curveMultiplier { get => m_CurveMultiplier; set => m_CurveMultiplier = value; }
-            public AnimationCurve curve { get => m_CurveMax; set => m_CurveMax = value; }
-            public AnimationCurve curveMin { get => m_CurveMin; set => m_CurveMin = value; }
-            public AnimationCurve curveMax { get => m_CurveMax; set => m_CurveMax = value; }
-
-            public float Evaluate(float time) => Evaluate(time, 1f);
 
             /// <summary>The value at normalised time `time`; lerpFactor picks between the two bounds of a random mode.</summary>
             public float Evaluate(float time, float lerpFactor)
@@ -142,37 +104,6 @@ namespace UnityEngine
                 m_ColorMin = Color.black; m_ColorMax = color;
             }
 
-            public MinMaxGradient(Gradient gradient)
-            {
-                m_Mode = ParticleSystemGradientMode.Gradient;
-                m_GradientMin = null; m_GradientMax = gradient;
-                m_ColorMin = Color.black; m_ColorMax = Color.black;
-            }
-
-            public MinMaxGradient(Color min, Color max)
-            {
-                m_Mode = ParticleSystemGradientMode.TwoColors;
-                m_GradientMin = null; m_GradientMax = null;
-                m_ColorMin = min; m_ColorMax = max;
-            }
-
-            public MinMaxGradient(Gradient min, Gradient max)
-            {
-                m_Mode = ParticleSystemGradientMode.TwoGradients;
-                m_GradientMin = min; m_GradientMax = max;
-                m_ColorMin = Color.black; m_ColorMax = Color.black;
-            }
-
-            public ParticleSystemGradientMode mode { get => m_Mode; set => m_Mode = value; }
-            public Color color { get => m_ColorMax; set => m_ColorMax = value; }
-            public Color colorMin { get => m_ColorMin; set => m_ColorMin = value; }
-            public Color colorMax { get => m_ColorMax; set => m_ColorMax = value; }
-            public Gradient gradient { get => m_GradientMax; set => m_GradientMax = value; }
-            public Gradient gradientMin { get => m_GradientMin; set => m_GradientMin = value; }
-            public Gradient gradientMax { get => m_GradientMax; set => m_GradientMax = value; }
-
-            public Color Evaluate(float time) => Evaluate(time, 1f);
-
             public Color Evaluate(float time, float lerpFactor)
             {
                 switch (m_Mode)
@@ -188,7 +119,6 @@ namespace UnityEngine
             }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
         public struct Particle
@@ -196,9 +126,7 @@ namespace UnityEngine
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
             public Vector3 rotation3D { get; set; }
-            public float rotation { get => rotation3D.z; set => rotation3D = new Vector3(0f, 0f, value); }
             public Vector3 angularVelocity3D { get; set; }
-            public float angularVelocity { get => angularVelocity3D.z; set => angularVelocity3D = new Vector3(0f, 0f, value); }
             public float startLifetime { get; set; }
             public float remainingLifetime { get; set; }
             public float startSize { get; set; }
@@ -223,7 +151,6 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
             public float simulationSpeed = 1f;
             public bool useUnscaledTime;
-            public bool playOnAwake = true;
             public int maxParticles = 1000;
             // emission
             public bool emissionEnabled = true;
@@ -233,11 +160,8 @@ namespace UnityEngine
             public Vector3 shapePosition = Vector3.zero;
             public Vector3 shapeRotation = Vector3.zero;
             public Vector3 shapeScale = Vector3.one;
-            public float shapeRadius = 1f;
             // noise
             public bool noiseEnabled;
-            public MinMaxCurve noiseStrength = 1f;
-            public float noiseFrequency = 0.5f;
             // collision
             public bool collisionEnabled;
             // velocity over lifetime
@@ -248,9 +172,6 @@ namespace UnityEngine
             public MinMaxCurve forceX = 0f, forceY = 0f, forceZ = 0f;
             // external forces
             public bool externalForcesEnabled;
-            public float externalForcesMultiplier = 1f;
-            // trigger
-            public bool triggerEnabled;
             public Component[] triggerColliders = new Component[0];
         }
 
@@ -263,23 +184,11 @@ namespace UnityEngine
             public float duration { get => D.duration; set => D.duration = Math.Max(0.05f, value); }
             public bool loop { get => D.loop; set => D.loop = value; }
             public bool prewarm { get => D.prewarm; set => D.prewarm = value; }
-            public MinMaxCurve startDelay { get => D.startDelay; set => D.startDelay = value; }
-            public float startDelayMultiplier { get => D.startDelay.Scalar; set => D.startDelay = D.startDelay.WithScalar(value); }
             public MinMaxCurve startLifetime { get => D.startLifetime; set => D.startLifetime = value; }
-            public float startLifetimeMultiplier { get => D.startLifetime.Scalar; set => D.startLifetime = D.startLifetime.WithScalar(value); }
-            public MinMaxCurve startSpeed { get => D.startSpeed; set => D.startSpeed = value; }
             public float startSpeedMultiplier { get => D.startSpeed.Scalar; set => D.startSpeed = D.startSpeed.WithScalar(value); }
             public MinMaxCurve startSize { get => D.startSize; set => D.startSize = value; }
-            public float startSizeMultiplier { get => D.startSize.Scalar; set => D.startSize = D.startSize.WithScalar(value); }
-            public MinMaxCurve startRotation { get => D.startRotation; set => D.startRotation = value; }
-            public MinMaxGradient startColor { get => D.startColor; set => D.startColor = value; }
             public MinMaxCurve gravityModifier { get => D.gravityModifier; set => D.gravityModifier = value; }
-            public float gravityModifierMultiplier { get => D.gravityModifier.Scalar; set => D.gravityModifier = D.gravityModifier.WithScalar(value); }
-            public ParticleSystemSimulationSpace simulationSpace { get => D.simulationSpace; set => D.simulationSpace = value; }
             public float simulationSpeed { get => D.simulationSpeed; set => D.simulationSpeed = value; }
-            public bool useUnscaledTime { get => D.useUnscaledTime; set => D.useUnscaledTime = value; }
-            public bool playOnAwake { get => D.playOnAwake; set => D.playOnAwake = value; }
-            public int maxParticles { get => D.maxParticles; set => D.maxParticles = Math.Max(0, value); }
         }
 
         public struct EmissionModule
@@ -288,8 +197,6 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem ps) { m_PS = ps; }
             ModuleData D => m_PS.m_Data;
 
-            public bool enabled { get => D.emissionEnabled; set => D.emissionEnabled = value; }
-            public MinMaxCurve rateOverTime { get => D.rateOverTime; set => D.rateOverTime = value; }
             public float rateOverTimeMultiplier { get => D.rateOverTime.Scalar; set => D.rateOverTime = D.rateOverTime.WithScalar(value); }
         }
 
@@ -299,11 +206,8 @@ namespace UnityEngine
             internal ShapeModule(ParticleSystem ps) { m_PS = ps; }
             ModuleData D => m_PS.m_Data;
 
-            public bool enabled { get => D.shapeEnabled; set => D.shapeEnabled = value; }
             public Vector3 position { get => D.shapePosition; set => D.shapePosition = value; }
-            public Vector3 rotation { get => D.shapeRotation; set => D.shapeRotation = value; }
             public Vector3 scale { get => D.shapeScale; set => D.shapeScale = value; }
-            public float radius { get => D.shapeRadius; set => D.shapeRadius = value; }
         }
 
         public struct NoiseModule
@@ -313,9 +217,6 @@ namespace UnityEngine
             ModuleData D => m_PS.m_Data;
 
             public bool enabled { get => D.noiseEnabled; set => D.noiseEnabled = value; }
-            public MinMaxCurve strength { get => D.noiseStrength; set => D.noiseStrength = value; }
-            public float strengthMultiplier { get => D.noiseStrength.Scalar; set => D.noiseStrength = D.noiseStrength.WithScalar(value); }
-            public float frequency { get => D.noiseFrequency; set => D.noiseFrequency = value; }
         }
 
         public struct CollisionModule
@@ -336,9 +237,6 @@ namespace UnityEngine
             public MinMaxCurve x { get => D.velocityX; set => D.velocityX = value; }
             public MinMaxCurve y { get => D.velocityY; set => D.velocityY = value; }
             public MinMaxCurve z { get => D.velocityZ; set => D.velocityZ = value; }
-            public float xMultiplier { get => D.velocityX.Scalar; set => D.velocityX = D.velocityX.WithScalar(value); }
-            public float yMultiplier { get => D.velocityY.Scalar; set => D.velocityY = D.velocityY.WithScalar(value); }
-            public float zMultiplier { get => D.velocityZ.Scalar; set => D.velocityZ = D.velocityZ.WithScalar(value); }
         }
 
         public struct ForceOverLifetimeModule
@@ -347,13 +245,10 @@ namespace UnityEngine
             internal ForceOverLifetimeModule(ParticleSystem ps) { m_PS = ps; }
             ModuleData D => m_PS.m_Data;
 
-            public bool enabled { get => D.forceEnabled; set => D.forceEnabled = value; }
             public MinMaxCurve x { get => D.forceX; set => D.forceX = value; }
             public MinMaxCurve y { get => D.forceY; set => D.forceY = value; }
             public MinMaxCurve z { get => D.forceZ; set => D.forceZ = value; }
             public float xMultiplier { get => D.forceX.Scalar; set => D.forceX = D.forceX.WithScalar(value); }
-            public float yMultiplier { get => D.forceY.Scalar; set => D.forceY = D.forceY.WithScalar(value); }
-            public float zMultiplier { get => D.forceZ.Scalar; set => D.forceZ = D.forceZ.WithScalar(value); }
         }
 
         public struct ExternalForcesModule
@@ -362,7 +257,6 @@ namespace UnityEngine
             internal ExternalForcesModule(ParticleSystem ps) { m_PS = ps; }
 
             public bool enabled { get => m_PS.m_Data.externalForcesEnabled; set => m_PS.m_Data.externalForcesEnabled = value; }
-            public float multiplier { get => m_PS.m_Data.externalForcesMultiplier; set => m_PS.m_Data.externalForcesMultiplier = value; }
         }
 
         public struct TriggerModule
@@ -370,9 +264,6 @@ namespace UnityEngine
             readonly ParticleSystem m_PS;
             internal TriggerModule(ParticleSystem ps) { m_PS = ps; }
             ModuleData D => m_PS.m_Data;
-
-            public bool enabled { get => D.triggerEnabled; set => D.triggerEnabled = value; }
-            public int colliderCount => D.triggerColliders.Length;
 
             public void SetCollider(int index, Component collider)
             {
@@ -390,8 +281,6 @@ namespace UnityEngine
                 if (n != c.Length) Array.Resize(ref c, n);
                 D.triggerColliders = c;
             }
-
-            public Component GetCollider(int index) => index >= 0 && index < D.triggerColliders.Length ? D.triggerColliders[index] : null;
         }
 
         // ------------------------------------------------------------------ state
@@ -420,9 +309,6 @@ namespace UnityEngine
         public bool isPlaying => m_Playing;
         public bool isPaused => m_Paused;
         public bool isStopped => !m_Playing && !m_Paused;
-        public bool isEmitting => m_Playing && m_Emitting;
-        public int particleCount => m_Particles.Count;
-        public float time { get => m_Time; set => m_Time = Math.Max(0f, value); }
         public uint randomSeed { get; set; }
 
         // ---- play / stop (overloads, not optional parameters: src passes Play and Stop as callbacks) ----
@@ -460,15 +346,6 @@ namespace UnityEngine
             foreach (ParticleSystem ps in Targets(withChildren)) ps.m_Particles.Clear();
         }
 
-        public bool IsAlive() => IsAlive(true);
-
-        public bool IsAlive(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Targets(withChildren))
-                if (ps.m_Playing || ps.m_Particles.Count > 0) return true;
-            return false;
-        }
-
         /// <summary>Emits `count` particles now, whether the system is playing or not.</summary>
         public void Emit(int count)
         {
@@ -477,7 +354,6 @@ namespace UnityEngine
         }
 
         public int GetParticles(Particle[] particles) => GetParticles(particles, particles != null ? particles.Length : 0, 0);
-        public int GetParticles(Particle[] particles, int size) => GetParticles(particles, size, 0);
 
         public int GetParticles(Particle[] particles, int size, int offset)
         {
@@ -485,15 +361,6 @@ namespace UnityEngine
             int n = Math.Min(Math.Min(size, particles.Length), m_Particles.Count - offset);
             for (int i = 0; i < n; i++) particles[i] = m_Particles[offset + i];
             return Math.Max(0, n);
-        }
-
-        public void SetParticles(Particle[] particles) => SetParticles(particles, particles != null ? particles.Length : 0);
-
-        public void SetParticles(Particle[] particles, int size)
-        {
-            m_Particles.Clear();
-            if (particles != null)
-                for (int i = 0; i < Math.Min(size, particles.Length); i++) m_Particles.Add(particles[i]);
         }
 
         IEnumerable<ParticleSystem> Targets(bool withChildren)

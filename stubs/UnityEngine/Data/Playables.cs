@@ -5,7 +5,7 @@ namespace UnityEngine.Playables
 {
     public enum PlayState { Paused = 0, Playing = 1 }
     public enum DirectorWrapMode { Hold = 0, Loop = 1, None = 2 }
-    public enum DirectorUpdateMode { DSPClock = 0, GameTime = 1, UnscaledGameTime = 2, Manual = 3 }
+    public enum DirectorUpdateMode { DSPClock = 0, GameTime = 1, Manual = 3 }
 
     public abstract class PlayableAsset : ScriptableObject
     {
@@ -46,7 +46,6 @@ namespace UnityEngine.Playables
 
         public DirectorWrapMode extrapolationMode { get; set; } = DirectorWrapMode.Hold;
         public DirectorUpdateMode timeUpdateMode { get; set; } = DirectorUpdateMode.GameTime;
-        public bool playOnAwake { get; set; } = true;
         public double initialTime { get; set; }
         public double time { get => m_Time; set => m_Time = value; }
         public double duration => m_Asset != null ? m_Asset.duration : 0d;
@@ -81,14 +80,6 @@ namespace UnityEngine.Playables
             paused?.Invoke(this);
         }
 
-        public void Resume()
-        {
-            if (m_State == PlayState.Playing || !m_GraphValid) return;
-            DataLoop.Register(this);
-            m_State = PlayState.Playing;
-            played?.Invoke(this);
-        }
-
         /// <summary>Stops playback: the time goes back to the initial time and `stopped` is raised.</summary>
         public void Stop()
         {
@@ -104,8 +95,6 @@ namespace UnityEngine.Playables
         {
             if (m_Asset != null) m_GraphValid = true;
         }
-
-        public void RebuildGraph() { if (m_Asset != null) m_GraphValid = true; }
 
         bool IDataTicked.Tick()
         {
@@ -135,13 +124,7 @@ namespace UnityEngine.Playables
 
 namespace UnityEngine.Timeline
 {
-    public enum DurationMode { BasedOnClips = 0, FixedLength = 1 }
-
     public class TimelineAsset : UnityEngine.Playables.PlayableAsset
     {
-        public DurationMode durationMode { get; set; } = DurationMode.FixedLength;
-
-        /// <summary>Same as duration: the timeline's fixed length in seconds.</summary>
-        public double fixedDuration { get => duration; set => duration = value; }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum SpriteDrawMode { Simple = 0, Sliced = 1, Tiled = 2 }
+    public enum SpriteDrawMode { Simple = 0 }
 
     public class Renderer : Component
     {
@@ -15,29 +15,13 @@ namespace UnityEngine
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
 
-        public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName
-        {
-            get => SortingLayer.IDToName(sortingLayerID);
-            set => sortingLayerID = SortingLayer.NameToID(value);
-        }
 
         // ---- materials ----
         public Material sharedMaterial
         {
             get => m_Materials.Length > 0 ? m_Materials[0] : null;
             set => SetFirst(value, false);
-        }
-
-        public Material[] sharedMaterials
-        {
-            get => (Material[])m_Materials.Clone();
-            set
-            {
-                m_Materials = value != null ? (Material[])value.Clone() : new Material[0];
-                m_Owned = new bool[m_Materials.Length];
-            }
         }
 
         /// <summary>This renderer's own material: the shared one is copied on first access, as the engine does.</summary>
@@ -101,7 +85,6 @@ namespace UnityEngine
         }
 
         // ---- property block ----
-        public bool HasPropertyBlock() => m_Block != null && !m_Block.IsEmpty;
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
@@ -111,19 +94,11 @@ namespace UnityEngine
             m_Block = copy;
         }
 
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            if (dest == null) return;
-            dest.m_Properties.CopyFrom(m_Block);
-        }
-
         // ---- bounds ----
         /// <summary>The world-space box of what this renderer shows.</summary>
         public Bounds bounds => ComputeWorldBounds();
 
         internal virtual Bounds ComputeWorldBounds() => WorldBounds(LocalBounds());
-
-        public Bounds localBounds => LocalBounds();
 
         // The shape in the renderer's own space (none by default: a point at the origin).
         internal virtual Bounds LocalBounds() => new Bounds(Vector3.zero, Vector3.zero);
@@ -180,13 +155,6 @@ namespace UnityEngine
         public bool flipY { get; set; }
         public SpriteDrawMode drawMode { get; set; } = SpriteDrawMode.Simple;
 
-        /// <summary>The drawn size in local units (the sprite's own size in Simple mode).</summary>
-        public Vector2 size
-        {
-            get => drawMode == SpriteDrawMode.Simple && m_Sprite != null ? (Vector2)m_Sprite.bounds.size : m_Size;
-            set => m_Size = value;
-        }
-
         internal override Bounds LocalBounds()
         {
             if (m_Sprite == null) return new Bounds(Vector3.zero, Vector3.zero);
@@ -204,12 +172,8 @@ namespace UnityEngine
         Vector3[] m_Positions = { new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, 1f) };
 
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
 
         public int positionCount
         {
@@ -245,22 +209,6 @@ namespace UnityEngine
             return m_Positions[index];
         }
 
-        public void SetPositions(Vector3[] positions)
-        {
-            if (positions == null) return;
-            var p = (Vector3[])m_Positions.Clone();
-            System.Array.Copy(positions, p, System.Math.Min(positions.Length, p.Length));
-            m_Positions = p;
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            if (positions == null) return 0;
-            int n = System.Math.Min(positions.Length, m_Positions.Length);
-            System.Array.Copy(m_Positions, positions, n);
-            return n;
-        }
-
         internal override Bounds LocalBounds()
         {
             if (m_Positions.Length == 0) return new Bounds(Vector3.zero, Vector3.zero);
@@ -287,17 +235,9 @@ namespace UnityEngine
         public float time { get => m_Time; set { m_Time = value; DataLoop.Register(this); } }
         public float minVertexDistance { get; set; } = 0.1f;
         public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
 
         public int positionCount => m_Points.Count;
-
-        public Vector3 GetPosition(int index) => index >= 0 && index < m_Points.Count ? m_Points[index].position : Vector3.zero;
 
         public void Clear()
         {

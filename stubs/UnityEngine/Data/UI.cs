@@ -11,31 +11,13 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour
     {
-        static Material s_DefaultUIMaterial;
-
         Color m_Color = Color.white;
-        Material m_Material;
         CanvasRenderer m_CanvasRenderer;
         AlphaFade m_Fade;
 
         public virtual Color color { get => m_Color; set => m_Color = value; }
-        public virtual bool raycastTarget { get; set; } = true;
-
-        public static Material defaultGraphicMaterial
-        {
-            get
-            {
-                if (s_DefaultUIMaterial == null) s_DefaultUIMaterial = new Material(Shader.Find("UI/Default")) { name = "Default UI Material" };
-                return s_DefaultUIMaterial;
-            }
-        }
-
-        public virtual Material defaultMaterial => defaultGraphicMaterial;
-        public virtual Material material { get => m_Material != null ? m_Material : defaultMaterial; set => m_Material = value; }
-        public virtual Texture mainTexture => null;
 
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => gameObject != null ? GetComponentInParent<Canvas>() : null;
 
         public CanvasRenderer canvasRenderer
         {
@@ -49,12 +31,6 @@ namespace UnityEngine.UI
                 return m_CanvasRenderer;
             }
         }
-
-        // Nothing is laid out or drawn here: marking the graphic for a rebuild has nothing to do.
-        public virtual void SetAllDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
 
         /// <summary>Fades the canvas renderer's alpha from its current value to `alpha` over `duration` seconds.</summary>
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
@@ -98,27 +74,14 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
-
-        float m_FillAmount = 1f;
+        public enum Type { Simple = 0 }
 
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get => m_OverrideSprite != null ? m_OverrideSprite : sprite; set => m_OverrideSprite = value; }
-        Sprite m_OverrideSprite;
         public Type type { get; set; } = Type.Simple;
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-        public bool fillClockwise { get; set; } = true;
-        public int fillOrigin { get; set; }
-        public bool preserveAspect { get; set; }
-
-        public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : null;
     }
 
     public class Text : MaskableGraphic
@@ -127,8 +90,6 @@ namespace UnityEngine.UI
 
         public virtual string text { get => m_Text; set => m_Text = value ?? ""; }
         public Font font { get; set; }
-        public int fontSize { get; set; } = 14;
-        public bool supportRichText { get; set; } = true;
     }
 
     // ---------------------------------------------------------------- navigation and selectables
@@ -175,8 +136,6 @@ namespace UnityEngine.UI
             get { s_Selectables.RemoveAll(s => s == null); return s_Selectables.ToArray(); }
         }
 
-        public static int allSelectableCount => allSelectablesArray.Length;
-
         public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
 
         public bool interactable
@@ -191,9 +150,6 @@ namespace UnityEngine.UI
                     es.SetSelectedGameObject(null);
             }
         }
-
-        public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
 
         protected bool isPointerInside { get; private set; }
         protected bool isPointerDown { get; private set; }
@@ -339,7 +295,7 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
+        public enum Direction { LeftToRight = 0, RightToLeft = 1, TopToBottom = 3 }
 
         [Serializable]
         public class SliderEvent : UnityEvent<float> { }
@@ -352,23 +308,11 @@ namespace UnityEngine.UI
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
         public Direction direction { get; set; } = Direction.LeftToRight;
 
-        public float minValue { get => m_MinValue; set { if (m_MinValue == value) return; m_MinValue = value; Set(m_Value, true); } }
-        public float maxValue { get => m_MaxValue; set { if (m_MaxValue == value) return; m_MaxValue = value; Set(m_Value, true); } }
-        public bool wholeNumbers { get => m_WholeNumbers; set { if (m_WholeNumbers == value) return; m_WholeNumbers = value; Set(m_Value, true); } }
-
         public virtual float value
         {
             get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value;
             set => Set(value, true);
         }
-
-        public float normalizedValue
-        {
-            get => Mathf.Approximately(m_MinValue, m_MaxValue) ? 0f : Mathf.InverseLerp(m_MinValue, m_MaxValue, value);
-            set => this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value);
-        }
-
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
         protected virtual void Set(float input, bool sendCallback)
         {
@@ -425,8 +369,6 @@ namespace UnityEngine.UI
         {
             public OptionData() { }
             public OptionData(string text) { this.text = text; }
-            public OptionData(Sprite image) { this.image = image; }
-            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
 
             public string text { get; set; }
             public Sprite image { get; set; }
@@ -450,8 +392,6 @@ namespace UnityEngine.UI
 
         public int value { get => m_Value; set => Set(value, true); }
 
-        public void SetValueWithoutNotify(int input) => Set(input, false);
-
         void Set(int input, bool sendCallback)
         {
             if (input == m_Value || m_Options.Count == 0) return;
@@ -470,34 +410,6 @@ namespace UnityEngine.UI
                 captionImage.sprite = data?.image;
                 captionImage.enabled = captionImage.sprite != null;
             }
-        }
-
-        public void AddOptions(List<OptionData> options)
-        {
-            if (options == null) return;
-            m_Options.AddRange(options);
-            RefreshShownValue();
-        }
-
-        public void AddOptions(List<string> options)
-        {
-            if (options == null) return;
-            foreach (string s in options) m_Options.Add(new OptionData(s));
-            RefreshShownValue();
-        }
-
-        public void AddOptions(List<Sprite> options)
-        {
-            if (options == null) return;
-            foreach (Sprite s in options) m_Options.Add(new OptionData(s));
-            RefreshShownValue();
-        }
-
-        public void ClearOptions()
-        {
-            m_Options.Clear();
-            m_Value = 0;
-            RefreshShownValue();
         }
     }
 }

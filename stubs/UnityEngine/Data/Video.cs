@@ -3,15 +3,12 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Video
 {
-    public enum VideoSource { VideoClip = 0, Url = 1 }
+    public enum VideoSource { VideoClip = 0 }
 
     public sealed class VideoClip : Object
     {
         /// <summary>The clip's length in seconds (there are no imported clips here: whoever makes one sets it).</summary>
         public double length { get; set; }
-        public double frameRate { get; set; } = 30d;
-        public ulong frameCount => (ulong)System.Math.Max(0d, System.Math.Round(length * frameRate));
-        public string originalPath { get; set; } = "";
     }
 
     /// <summary>
@@ -23,12 +20,10 @@ namespace UnityEngine.Video
         public delegate void EventHandler(VideoPlayer source);
 
         VideoClip m_Clip;
-        string m_Url = "";
         double m_Time;
         bool m_Playing;
         bool m_Paused;
         bool m_Prepared;
-        readonly Dictionary<ushort, float> m_Volumes = new Dictionary<ushort, float>();
 
         public VideoPlayer() { DataLoop.Register(this); }
 
@@ -50,32 +45,14 @@ namespace UnityEngine.Video
             }
         }
 
-        public string url
-        {
-            get => m_Url;
-            set
-            {
-                if (m_Url == (value ?? "")) return;
-                m_Url = value ?? "";
-                source = VideoSource.Url;
-                ResetPlayback();
-            }
-        }
-
-        public bool playOnAwake { get; set; } = true;
         public bool isLooping { get; set; }
-        public bool waitForFirstFrame { get; set; } = true;
-        public bool skipOnDrop { get; set; } = true;
         public float playbackSpeed { get; set; } = 1f;
 
         public bool isPlaying => m_Playing;
         public bool isPaused => m_Paused;
-        public bool isPrepared => m_Prepared;
 
         /// <summary>The length of what is played (a url's length is not known here: 0).</summary>
         public double length => source == VideoSource.VideoClip && m_Clip != null ? m_Clip.length : 0d;
-        public double frameRate => source == VideoSource.VideoClip && m_Clip != null ? m_Clip.frameRate : 0d;
-        public ulong frameCount => source == VideoSource.VideoClip && m_Clip != null ? m_Clip.frameCount : 0UL;
 
         public double time
         {
@@ -86,12 +63,6 @@ namespace UnityEngine.Video
                 double len = length;
                 if (len > 0d && m_Time > len) m_Time = len;
             }
-        }
-
-        public long frame
-        {
-            get => frameRate > 0d ? (long)System.Math.Floor(m_Time * frameRate + 1e-9) : 0L;
-            set => time = frameRate > 0d ? value / frameRate : 0d;
         }
 
         public void Prepare()
@@ -129,9 +100,6 @@ namespace UnityEngine.Video
             m_Prepared = false;
             m_Time = 0d;
         }
-
-        public void SetDirectAudioVolume(ushort trackIndex, float volume) => m_Volumes[trackIndex] = Mathf.Clamp01(volume);
-        public float GetDirectAudioVolume(ushort trackIndex) => m_Volumes.TryGetValue(trackIndex, out float v) ? v : 1f;
 
         bool IDataTicked.Tick()
         {
