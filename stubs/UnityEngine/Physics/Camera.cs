@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-
     public class Camera : Behaviour
     {
         public bool orthographic = true;
@@ -13,13 +11,6 @@ namespace UnityEngine
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
         public float farClipPlane = 1000f;
-        public float depth;
-        public int cullingMask = -1;
-        public Color backgroundColor = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
-        public CameraClearFlags clearFlags = CameraClearFlags.SolidColor;
-        public bool allowHDR;
-        public bool allowMSAA;
-        public bool useOcclusionCulling = true;
         private Rect m_Rect = new Rect(0f, 0f, 1f, 1f);
         private float m_Aspect = -1f;
 
@@ -38,8 +29,6 @@ namespace UnityEngine
             }
         }
 
-        public static Camera current => main;
-
         private static List<Camera> allCamerasOrdered()
         {
             var l = new List<Camera>();
@@ -47,9 +36,6 @@ namespace UnityEngine
                 if (c != null && c.enabled && c.gameObject.activeInHierarchy) l.Add(c);
             return l;
         }
-
-        public static Camera[] allCameras => allCamerasOrdered().ToArray();
-        public static int allCamerasCount => allCamerasOrdered().Count;
 
         /// <summary>Normalized viewport rectangle on the screen (each value clamped to 0..1).</summary>
         public Rect rect
@@ -74,8 +60,6 @@ namespace UnityEngine
 
         public int pixelWidth => (int)Math.Round(m_Rect.width * Screen.width);
         public int pixelHeight => (int)Math.Round(m_Rect.height * Screen.height);
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
 
         /// <summary>Width over height: from the pixel size unless set explicitly (ResetAspect goes back).</summary>
         public float aspect
@@ -88,7 +72,6 @@ namespace UnityEngine
             }
             set => m_Aspect = value;
         }
-        public void ResetAspect() { m_Aspect = -1f; }
 
         // -------------------------------------------------------------- conversions
         private Vector3 ToLocal(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
@@ -133,19 +116,5 @@ namespace UnityEngine
 
         public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
         public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            if (orthographic)
-            {
-                Vector3 o = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-                return new Ray(o, transform.rotation * Vector3.forward);
-            }
-            Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-            return new Ray(near, near - transform.position);
-        }
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
-
-        public void Render() { }
     }
 }

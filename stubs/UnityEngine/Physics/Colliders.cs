@@ -4,23 +4,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class PhysicsMaterial2D : Object
-    {
-        public PhysicsMaterial2D() { }
-        public PhysicsMaterial2D(string name) { this.name = name; }
-        public float friction = 0.4f;
-        public float bounciness;
-    }
-
     public class Collider2D : Behaviour
     {
         static Collider2D() { Physics2D.Init(); }
 
         public bool isTrigger;
-        public bool usedByEffector;
-        public bool usedByComposite;
-        public float density = 1f;
-        public PhysicsMaterial2D sharedMaterial;
         private Vector2 m_Offset;
 
         public Vector2 offset { get => m_Offset; set => m_Offset = value; }
@@ -50,8 +38,6 @@ namespace UnityEngine
             }
         }
 
-        public int shapeCount => 1;
-
         internal Vector2 WorldCenter => transform.TransformPoint(m_Offset);
         internal Vector2 WorldScale { get { Vector3 s = transform.lossyScale; return new Vector2(Math.Abs(s.x), Math.Abs(s.y)); } }
         internal float WorldAngle
@@ -68,32 +54,10 @@ namespace UnityEngine
 
         internal override void OnEngineDisabling() => Physics2D.EndContacts((a, b) => a == (object)this || b == (object)this);
 
-        public bool OverlapPoint(Vector2 point) => Physics2D.IsLive(this) && GetShape().Contains(point);
-
-        public Vector2 ClosestPoint(Vector2 position) => Physics2D.IsLive(this) ? GetShape().ClosestPoint(position) : position;
-
         public bool IsTouching(Collider2D collider)
         {
             if (!Physics2D.IsLive(this) || !Physics2D.IsLive(collider) || collider == this) return false;
             return Shape2D.Overlaps(GetShape(), collider.GetShape());
-        }
-
-        public bool IsTouching(Collider2D collider, ContactFilter2D contactFilter)
-            => IsTouching(collider) && contactFilter.Accepts(collider);
-
-        public bool IsTouching(ContactFilter2D contactFilter)
-        {
-            var l = new List<Collider2D>();
-            return OverlapCollider(contactFilter, l) > 0;
-        }
-
-        public bool IsTouchingLayers() => IsTouchingLayers(Physics2D.AllLayers);
-        public bool IsTouchingLayers(int layerMask)
-        {
-            var f = new ContactFilter2D();
-            f.useTriggers = true;
-            f.SetLayerMask(layerMask);
-            return IsTouching(f);
         }
 
         /// <summary>Fills results (cleared first) with the live colliders overlapping this one that pass the filter.</summary>
@@ -127,7 +91,6 @@ namespace UnityEngine
         private Vector2 m_Size = Vector2.one;
         public Vector2 size { get => m_Size; set => m_Size = value; }
         public float edgeRadius;
-        public bool autoTiling;
 
         internal override Shape2D GetShape()
         {
@@ -189,14 +152,11 @@ namespace UnityEngine
         public Vector2 pointB;
         public Vector2 normal;
         public float distance;
-        public bool isOverlapped => distance < 0f;
         public bool isValid;
     }
 
     /// <summary>3D collider: only switching on/off and bounds around the transform.</summary>
     public class Collider : Behaviour
     {
-        public bool isTrigger;
-        public Bounds bounds => gameObject != null ? new Bounds(transform.position, Vector3.zero) : new Bounds();
     }
 }

@@ -14,11 +14,9 @@ namespace UnityEngine
         internal Collider2D m_Collider;
 
         public Collider2D collider => m_Collider;
-        public Rigidbody2D rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
 
         public static implicit operator bool(RaycastHit2D hit) => hit.m_Collider != null;
-        public int CompareTo(RaycastHit2D other) => m_Collider == null ? 1 : other.m_Collider == null ? -1 : fraction.CompareTo(other.fraction);
     }
 
     public struct ContactFilter2D
@@ -35,26 +33,7 @@ namespace UnityEngine
         public float minNormalAngle;
         public float maxNormalAngle;
 
-        public const float NormalAngleUpperLimit = 359.9999f;
-
-        public static ContactFilter2D noFilter => new ContactFilter2D().NoFilter();
-
-        public ContactFilter2D NoFilter()
-        {
-            useTriggers = true; useLayerMask = false; useDepth = false; useOutsideDepth = false; useNormalAngle = false; useOutsideNormalAngle = false;
-            layerMask = Physics2D.AllLayers; minDepth = float.NegativeInfinity; maxDepth = float.PositiveInfinity;
-            minNormalAngle = 0f; maxNormalAngle = NormalAngleUpperLimit;
-            return this;
-        }
-
-        public bool isFiltering => !useTriggers || useLayerMask || useDepth || useNormalAngle;
-
         public void SetLayerMask(LayerMask mask) { layerMask = mask; useLayerMask = true; }
-        public void ClearLayerMask() { useLayerMask = false; }
-        public void SetDepth(float minDepth, float maxDepth) { this.minDepth = minDepth; this.maxDepth = maxDepth; useDepth = true; }
-        public void ClearDepth() { useDepth = false; }
-        public void SetNormalAngle(float minNormalAngle, float maxNormalAngle) { this.minNormalAngle = minNormalAngle; this.maxNormalAngle = maxNormalAngle; useNormalAngle = true; }
-        public void ClearNormalAngle() { useNormalAngle = false; }
 
         public bool IsFilteringTrigger(Collider2D collider) => !useTriggers && collider.isTrigger;
         public bool IsFilteringLayerMask(GameObject obj) => useLayerMask && (layerMask.value & (1 << obj.layer)) == 0;
@@ -95,25 +74,8 @@ namespace UnityEngine
         public Collider2D collider => m_Collider;
         public Collider2D otherCollider => m_OtherCollider;
         public Rigidbody2D rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public Rigidbody2D otherRigidbody => m_OtherCollider != null ? m_OtherCollider.attachedRigidbody : null;
         public Transform transform => rigidbody != null ? rigidbody.transform : m_Collider != null ? m_Collider.transform : null;
         public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : m_Collider != null ? m_Collider.gameObject : null;
-        public Vector2 relativeVelocity => m_RelativeVelocity;
-        public bool enabled => true;
-        public ContactPoint2D[] contacts => (ContactPoint2D[])m_Contacts.Clone();
-        public int contactCount => m_Contacts.Length;
-        public ContactPoint2D GetContact(int index) => m_Contacts[index];
-        public int GetContacts(ContactPoint2D[] contacts)
-        {
-            int n = Math.Min(contacts.Length, m_Contacts.Length);
-            Array.Copy(m_Contacts, contacts, n);
-            return n;
-        }
-        public int GetContacts(List<ContactPoint2D> contacts)
-        {
-            contacts.Clear(); contacts.AddRange(m_Contacts);
-            return m_Contacts.Length;
-        }
     }
 
     public static class Physics2D
@@ -126,7 +88,6 @@ namespace UnityEngine
         public static bool queriesHitTriggers = true;
         public static bool queriesStartInColliders = true;
         public static bool callbacksOnDisable = true;
-        public static bool autoSyncTransforms = true;
 
         private static readonly int[] s_LayerCollisionMasks = NewMatrix();
         private static readonly HashSet<(Collider2D, Collider2D)> s_IgnoredPairs = new HashSet<(Collider2D, Collider2D)>();
@@ -163,18 +124,7 @@ namespace UnityEngine
         }
 
         // ------------------------------------------------------------------ layer matrix / ignore pairs
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31) throw new ArgumentOutOfRangeException("layer");
-            if (ignore) { s_LayerCollisionMasks[layer1] &= ~(1 << layer2); s_LayerCollisionMasks[layer2] &= ~(1 << layer1); }
-            else { s_LayerCollisionMasks[layer1] |= 1 << layer2; s_LayerCollisionMasks[layer2] |= 1 << layer1; }
-        }
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => (s_LayerCollisionMasks[layer1] & (1 << layer2)) == 0;
-        public static int GetLayerCollisionMask(int layer) => s_LayerCollisionMasks[layer];
-        public static void SetLayerCollisionMask(int layer, int layerMask)
-        {
-            for (int other = 0; other < 32; other++) IgnoreLayerCollision(layer, other, (layerMask & (1 << other)) == 0);
-        }
 
         private static (Collider2D, Collider2D) Key(Collider2D a, Collider2D b)
             => a.GetInstanceID() <= b.GetInstanceID() ? (a, b) : (b, a);
@@ -184,7 +134,6 @@ namespace UnityEngine
             if (collider1 is null || collider2 is null) throw new ArgumentNullException(collider1 is null ? nameof(collider1) : nameof(collider2));
             if (ignore) s_IgnoredPairs.Add(Key(collider1, collider2)); else s_IgnoredPairs.Remove(Key(collider1, collider2));
         }
-        public static bool GetIgnoreCollision(Collider2D collider1, Collider2D collider2) => s_IgnoredPairs.Contains(Key(collider1, collider2));
 
         // ------------------------------------------------------------------ collider set
         internal static bool IsLive(Collider2D c)
@@ -232,103 +181,19 @@ namespace UnityEngine
             return hits;
         }
 
-        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction)
-            => Raycast(origin, direction, float.PositiveInfinity, DefaultRaycastLayers, float.NegativeInfinity, float.PositiveInfinity);
-        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance)
-            => Raycast(origin, direction, distance, DefaultRaycastLayers, float.NegativeInfinity, float.PositiveInfinity);
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask)
             => Raycast(origin, direction, distance, layerMask, float.NegativeInfinity, float.PositiveInfinity);
-        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask, float minDepth)
-            => Raycast(origin, direction, distance, layerMask, minDepth, float.PositiveInfinity);
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask, float minDepth, float maxDepth)
         {
             var l = RaycastList(origin, direction, distance, layerMask, minDepth, maxDepth);
             return l.Count > 0 ? l[0] : default;
-        }
-        public static int Raycast(Vector2 origin, Vector2 direction, ContactFilter2D contactFilter, RaycastHit2D[] results, float distance = float.PositiveInfinity)
-        {
-            var l = RaycastList(origin, direction, distance, AllLayers, float.NegativeInfinity, float.PositiveInfinity);
-            l.RemoveAll(h => !contactFilter.Accepts(h.collider));
-            return CopyTo(l, results);
-        }
-        public static int Raycast(Vector2 origin, Vector2 direction, ContactFilter2D contactFilter, List<RaycastHit2D> results, float distance = float.PositiveInfinity)
-        {
-            var l = RaycastList(origin, direction, distance, AllLayers, float.NegativeInfinity, float.PositiveInfinity);
-            l.RemoveAll(h => !contactFilter.Accepts(h.collider));
-            results.Clear(); results.AddRange(l);
-            return l.Count;
         }
 
         public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
             => RaycastList(origin, direction, distance, layerMask, minDepth, maxDepth).ToArray();
 
-        public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results, float distance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
-            => CopyTo(RaycastList(origin, direction, distance, layerMask, minDepth, maxDepth), results);
-
-        public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers,
-            float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
-        {
-            var l = RaycastList(start, end - start, (end - start).magnitude, layerMask, minDepth, maxDepth);
-            return l.Count > 0 ? l[0] : default;
-        }
-        public static RaycastHit2D[] LinecastAll(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers,
-            float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
-            => RaycastList(start, end - start, (end - start).magnitude, layerMask, minDepth, maxDepth).ToArray();
-
-        private static int CopyTo<T>(List<T> l, T[] results)
-        {
-            int n = Math.Min(l.Count, results.Length);
-            for (int i = 0; i < n; i++) results[i] = l[i];
-            return n;
-        }
-
         // ------------------------------------------------------------------ shape casts
-        private static List<RaycastHit2D> ShapeCastList(Shape2D moving, Vector2 origin, Vector2 direction, float distance, int layerMask, float minDepth, float maxDepth)
-        {
-            var hits = new List<RaycastHit2D>();
-            Vector2 dir = direction.normalized;
-            if (dir.sqrMagnitude < 1e-12f) return hits;
-            foreach (Collider2D c in LiveColliders())
-            {
-                if (!PassesQuery(c, layerMask, minDepth, maxDepth)) continue;
-                Shape2D target = c.GetShape();
-                if (!queriesStartInColliders && Shape2D.Overlaps(target, moving)) continue;
-                Shape2D swept = Shape2D.MinkowskiForCast(target, moving, origin);
-                if (swept.Raycast(origin, dir, distance, out float t, out Vector2 n))
-                {
-                    Vector2 centroid = origin + dir * t;
-                    hits.Add(new RaycastHit2D
-                    {
-                        m_Collider = c, centroid = centroid, point = target.ClosestPoint(centroid), normal = n, distance = t,
-                        fraction = float.IsInfinity(distance) || distance <= 0f ? (distance <= 0f ? 0f : t) : t / distance
-                    });
-                }
-            }
-            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
-            return hits;
-        }
-
-        public static RaycastHit2D CircleCast(Vector2 origin, float radius, Vector2 direction, float distance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
-        {
-            var l = ShapeCastList(Shape2D.Circle(origin, radius), origin, direction, distance, layerMask, minDepth, maxDepth);
-            return l.Count > 0 ? l[0] : default;
-        }
-        public static RaycastHit2D[] CircleCastAll(Vector2 origin, float radius, Vector2 direction, float distance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
-            => ShapeCastList(Shape2D.Circle(origin, radius), origin, direction, distance, layerMask, minDepth, maxDepth).ToArray();
-
-        public static RaycastHit2D BoxCast(Vector2 origin, Vector2 size, float angle, Vector2 direction, float distance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
-        {
-            var l = ShapeCastList(Shape2D.Box(origin, size, angle), origin, direction, distance, layerMask, minDepth, maxDepth);
-            return l.Count > 0 ? l[0] : default;
-        }
-        public static RaycastHit2D[] BoxCastAll(Vector2 origin, Vector2 size, float angle, Vector2 direction, float distance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
-            => ShapeCastList(Shape2D.Box(origin, size, angle), origin, direction, distance, layerMask, minDepth, maxDepth).ToArray();
 
         // ------------------------------------------------------------------ overlaps
         private static List<Collider2D> OverlapList(Shape2D shape, int layerMask, float minDepth, float maxDepth)
@@ -342,35 +207,11 @@ namespace UnityEngine
 
         public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
             => First(OverlapList(Shape2D.Circle(point, 0f), layerMask, minDepth, maxDepth));
-        public static Collider2D[] OverlapPointAll(Vector2 point, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
-            => OverlapList(Shape2D.Circle(point, 0f), layerMask, minDepth, maxDepth).ToArray();
-        public static int OverlapPointNonAlloc(Vector2 point, Collider2D[] results, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
-            => CopyTo(OverlapList(Shape2D.Circle(point, 0f), layerMask, minDepth, maxDepth), results);
 
         public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
             => First(OverlapList(Shape2D.Circle(point, radius), layerMask, minDepth, maxDepth));
         public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
             => OverlapList(Shape2D.Circle(point, radius), layerMask, minDepth, maxDepth).ToArray();
-        public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
-            => CopyTo(OverlapList(Shape2D.Circle(point, radius), layerMask, minDepth, maxDepth), results);
-
-        public static Collider2D OverlapBox(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
-            => First(OverlapList(Shape2D.Box(point, size, angle), layerMask, minDepth, maxDepth));
-        public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
-            => OverlapList(Shape2D.Box(point, size, angle), layerMask, minDepth, maxDepth).ToArray();
-        public static int OverlapBoxNonAlloc(Vector2 point, Vector2 size, float angle, Collider2D[] results, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
-            => CopyTo(OverlapList(Shape2D.Box(point, size, angle), layerMask, minDepth, maxDepth), results);
-
-        public static Collider2D OverlapArea(Vector2 pointA, Vector2 pointB, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
-            => First(OverlapList(Shape2D.Box((pointA + pointB) * 0.5f, pointB - pointA, 0f), layerMask, minDepth, maxDepth));
-        public static Collider2D[] OverlapAreaAll(Vector2 pointA, Vector2 pointB, int layerMask = DefaultRaycastLayers, float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
-            => OverlapList(Shape2D.Box((pointA + pointB) * 0.5f, pointB - pointA, 0f), layerMask, minDepth, maxDepth).ToArray();
-
-        public static int OverlapCollider(Collider2D collider, ContactFilter2D contactFilter, Collider2D[] results) => collider.OverlapCollider(contactFilter, results);
-        public static int OverlapCollider(Collider2D collider, ContactFilter2D contactFilter, List<Collider2D> results) => collider.OverlapCollider(contactFilter, results);
-
-        public static bool IsTouching(Collider2D collider1, Collider2D collider2) => collider1.IsTouching(collider2);
-        public static bool IsTouchingLayers(Collider2D collider, int layerMask = AllLayers) => collider.IsTouchingLayers(layerMask);
 
         public static ColliderDistance2D Distance(Collider2D colliderA, Collider2D colliderB)
         {

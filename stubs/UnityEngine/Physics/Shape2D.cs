@@ -255,13 +255,5 @@ namespace UnityEngine
         }
 
         private static float Cross(Vector2 o, Vector2 a, Vector2 b) => (a.x - o.x) * (b.y - o.y) - (a.y - o.y) * (b.x - o.x);
-
-        /// <summary>The shape swept into the target for a cast: target ⊕ (-(moving - origin)).</summary>
-        public static Shape2D MinkowskiForCast(Shape2D target, Shape2D moving, Vector2 origin)
-        {
-            var pts = new List<Vector2>();
-            foreach (Vector2 t in target.V) foreach (Vector2 m in moving.V) pts.Add(t - (m - origin));
-            return new Shape2D(Hull(pts), target.R + moving.R);
-        }
     }
 }
