@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
+    public enum WrapMode { Loop = 2, PingPong = 4, Default = 0, ClampForever = 8 }
 
     [Serializable]
     public struct Keyframe
@@ -35,14 +35,6 @@ namespace UnityEngine
         public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) { if (keys != null) { m_Keys.AddRange(keys); Sort(); } }
 
-        public Keyframe[] keys
-        {
-            get => m_Keys.ToArray();
-            set { m_Keys = new List<Keyframe>(value ?? new Keyframe[0]); Sort(); }
-        }
-        public int length => m_Keys.Count;
-        public Keyframe this[int index] => m_Keys[index];
-
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
@@ -57,29 +49,6 @@ namespace UnityEngine
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
             => new AnimationCurve(new Keyframe(timeStart, value, 0f, 0f), new Keyframe(timeEnd, value, 0f, 0f));
 
-        public int AddKey(float time, float value)
-        {
-            foreach (Keyframe k in m_Keys) if (k.time == time) return -1;
-            var key = new Keyframe(time, value);
-            int i = AddKey(key);
-            // Smooth tangent from the neighbours.
-            if (m_Keys.Count > 1)
-            {
-                Keyframe prev = m_Keys[Math.Max(0, i - 1)], next = m_Keys[Math.Min(m_Keys.Count - 1, i + 1)];
-                float dt = next.time - prev.time;
-                float slope = dt > 0f ? (next.value - prev.value) / dt : 0f;
-                key.inTangent = slope; key.outTangent = slope;
-                m_Keys[i] = key;
-            }
-            return i;
-        }
-        public int AddKey(Keyframe key)
-        {
-            foreach (Keyframe k in m_Keys) if (k.time == key.time) return -1;
-            m_Keys.Add(key);
-            Sort();
-            return m_Keys.IndexOf(key);
-        }
         public int MoveKey(int index, Keyframe key)
         {
             if (index < 0 || index >= m_Keys.Count) throw new ArgumentOutOfRangeException(nameof(index));
@@ -87,8 +56,6 @@ namespace UnityEngine
             Sort();
             return m_Keys.IndexOf(key);
         }
-        public void RemoveKey(int index) { m_Keys.RemoveAt(index); }
-        public void ClearKeys() { m_Keys.Clear(); }
 
         private void Sort() { m_Keys.Sort((a, b) => a.time.CompareTo(b.time)); }
 
@@ -152,17 +119,6 @@ namespace UnityEngine
         private GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
         public GradientMode mode = GradientMode.Blend;
-
-        public GradientColorKey[] colorKeys
-        {
-            get => (GradientColorKey[])m_ColorKeys.Clone();
-            set { m_ColorKeys = SortC(value); }
-        }
-        public GradientAlphaKey[] alphaKeys
-        {
-            get => (GradientAlphaKey[])m_AlphaKeys.Clone();
-            set { m_AlphaKeys = SortA(value); }
-        }
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {

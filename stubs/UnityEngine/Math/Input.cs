@@ -6,16 +6,14 @@ namespace UnityEngine
 {
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52, Alpha5 = 53, Alpha6 = 54, Alpha7 = 55, Alpha8 = 56, Alpha9 = 57,
+        None = 0, Backspace = 8, Tab = 9, Return = 13, Pause = 19, Space = 32,
+        Alpha2 = 50, Alpha4 = 52, Alpha5 = 53, Alpha9 = 57,
         A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, H = 104, I = 105, J = 106, K = 107, L = 108, M = 109,
         N = 110, O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116, U = 117, V = 118, W = 119, X = 120, Y = 121, Z = 122,
         Delete = 127,
-        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276, Insert = 277, Home = 278, End = 279, PageUp = 280, PageDown = 281,
+        Insert = 277, Home = 278, End = 279, PageUp = 280, PageDown = 281,
         F1 = 282, F2 = 283, F3 = 284, F4 = 285, F5 = 286, F6 = 287, F7 = 288, F8 = 289, F9 = 290, F10 = 291, F11 = 292, F12 = 293,
-        F13 = 294, F14 = 295, F15 = 296, F16 = 297, F17 = 298, F18 = 299,
-        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
-        Mouse0 = 323, Mouse1 = 324, Mouse2 = 325,
+        F13 = 294, F15 = 296, F16 = 297, F18 = 299,
     }
 
     public static class Input
@@ -40,13 +38,8 @@ namespace UnityEngine
             EngineLoop.OnReset += ResetInput;
         }
 
-        /// <summary>Makes sure the per-frame refresh is registered (the static constructor does it).</summary>
-        public static void Init() { }
-
         // ------------------------------------------------------------ host / test API
         public static void SetKey(KeyCode key, bool pressed) { if (pressed) s_Keys.Add(key); else s_Keys.Remove(key); }
-        public static void SetButton(string buttonName, bool pressed) { if (pressed) s_Buttons.Add(buttonName); else s_Buttons.Remove(buttonName); }
-        public static void SetAxis(string axisName, float value) { s_Axes[axisName] = Mathf.Clamp(value, -1f, 1f); }
         public static void SetMousePosition(Vector3 position) { mousePosition = position; }
 
         public static void ResetInput()
@@ -72,19 +65,12 @@ namespace UnityEngine
 
         // ------------------------------------------------------------ engine API
         public static Vector3 mousePosition { get; set; }
-        public static bool mousePresent { get; set; } = true;
 
-        public static bool GetKey(KeyCode key) => s_PrevKeys.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_KeysDown.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_KeysUp.Contains(key);
 
         public static bool GetButton(string buttonName) => s_PrevButtons.Contains(buttonName);
         public static bool GetButtonDown(string buttonName) => s_ButtonsDown.Contains(buttonName);
         public static bool GetButtonUp(string buttonName) => s_ButtonsUp.Contains(buttonName);
-
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         public static float GetAxis(string axisName) => s_Axes.TryGetValue(axisName, out float v) ? v : 0f;
         public static float GetAxisRaw(string axisName)
@@ -94,7 +80,6 @@ namespace UnityEngine
         }
 
         public static bool anyKey => s_PrevKeys.Count > 0 || s_PrevButtons.Count > 0;
-        public static bool anyKeyDown => s_KeysDown.Count > 0 || s_ButtonsDown.Count > 0;
 
         public static string[] GetJoystickNames() => (string[])JoystickNames.Clone();
     }

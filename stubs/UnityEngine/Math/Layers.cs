@@ -76,30 +76,8 @@ namespace UnityEngine
             return "";
         }
 
-        public static int GetLayerValueFromID(int id)
-        {
-            string n = IDToName(id);
-            int def = LayerNames.IndexOf("Default");
-            return n == "" ? 0 : LayerNames.IndexOf(n) - Math.Max(def, 0);
-        }
-
-        public static int GetLayerValueFromName(string name) => GetLayerValueFromID(NameToID(name));
-
-        public static bool IsValid(int id) => IDToName(id) != "" || id == 0;
-
-        public static SortingLayer[] layers
-        {
-            get
-            {
-                var r = new SortingLayer[LayerNames.Count];
-                for (int i = 0; i < r.Length; i++) r[i].m_Id = NameToID(LayerNames[i]);
-                return r;
-            }
-        }
-
         public int id => m_Id;
         public string name => IDToName(m_Id);
-        public int value => GetLayerValueFromID(m_Id);
 
         private static int StableId(string s)
         {
