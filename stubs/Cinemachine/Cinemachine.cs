@@ -21,7 +21,6 @@ namespace Cinemachine
         public float OrthographicSize;
         public float NearClipPlane;
         public float FarClipPlane;
-        public float Dutch;
 
         public static LensSettings Default => new LensSettings
         {
@@ -300,7 +299,6 @@ namespace Cinemachine
         public struct Waypoint
         {
             public Vector3 position;
-            public float roll;
         }
 
         public bool m_Looped;
@@ -438,7 +436,6 @@ namespace Cinemachine
         [Serializable]
         public struct EnvelopeDefinition
         {
-            public float m_AttackTime;
             public float m_SustainTime;
             public float m_DecayTime;
             public bool m_ScaleWithImpact;
