@@ -36,7 +36,7 @@ namespace DG.Tweening.Core
 namespace DG.Tweening.Plugins.Options
 {
     public struct NoOptions { }
-    public struct FloatOptions { public bool snapping; }
+    public struct FloatOptions { }
     public struct VectorOptions { public bool snapping; }
     public struct ColorOptions { public bool alphaOnly; }
     public struct QuaternionOptions { public RotateMode rotateMode; }
