@@ -218,7 +218,7 @@ namespace Spine.Unity
 
         public string boneName;
         public Mode mode;
-        public bool position = true, rotation, scale, zPosition = true;
+        public bool position = true, zPosition = true;
         public float overrideAlpha = 1f;
 
         SkeletonRenderer Renderer => GetComponentInParent<SkeletonRenderer>();
