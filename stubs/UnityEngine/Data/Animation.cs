@@ -24,7 +24,6 @@ namespace UnityEngine
         internal float m_NormalizedTime;
         internal float m_Length;
         internal float m_Speed;
-        internal bool m_Loop;
 
         public bool IsName(string name)
         {

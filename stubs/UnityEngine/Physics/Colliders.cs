@@ -110,7 +110,7 @@ namespace UnityEngine
         }
     }
 
-    public enum CapsuleDirection2D { Vertical = 0, Horizontal = 1 }
+    public enum CapsuleDirection2D { Vertical = 0 }
 
     public class CapsuleCollider2D : Collider2D
     {

@@ -25,13 +25,9 @@ namespace UnityEngine
         public bool useLayerMask;
         public bool useDepth;
         public bool useOutsideDepth;
-        public bool useNormalAngle;
-        public bool useOutsideNormalAngle;
         public LayerMask layerMask;
         public float minDepth;
         public float maxDepth;
-        public float minNormalAngle;
-        public float maxNormalAngle;
 
         public void SetLayerMask(LayerMask mask) { layerMask = mask; useLayerMask = true; }
 
@@ -53,8 +49,6 @@ namespace UnityEngine
         public Vector2 point;
         public Vector2 normal;
         public float separation;
-        public float normalImpulse;
-        public float tangentImpulse;
         public Vector2 relativeVelocity;
         public Collider2D collider;
         public Collider2D otherCollider;
