@@ -47,7 +47,6 @@ namespace UnityEngine
 
             RunPendingStarts();
             Broadcast("Update");
-            RunInvokes();
             CoroutineRunner.StepUpdate();
             Raise(PostUpdate, "PostUpdate");
             Broadcast("LateUpdate");
@@ -116,7 +115,6 @@ namespace UnityEngine
             s_PendingStart.Clear();
             s_PendingDestroy.Clear();
             s_DelayedDestroy.Clear();
-            s_Invokes.Clear();
             CoroutineRunner.Clear();
             Time.ResetTime();
             SceneManager.ResetScenes();
@@ -399,7 +397,7 @@ namespace UnityEngine
         static void DestroyComponent(Component c)
         {
             if (c.m_Destroyed) return;
-            if (c is MonoBehaviour mb) { mb.StopAllCoroutines(); CancelInvoke(mb, null); }
+            if (c is MonoBehaviour mb) { mb.StopAllCoroutines(); }
             if (c.m_GameObject != null && c.m_GameObject.m_Live)
             {
                 Deactivate(c);
@@ -423,7 +421,7 @@ namespace UnityEngine
                 foreach (GameObject g in all)
                     foreach (Component c in g.m_Components.ToArray())
                     {
-                        if (c is MonoBehaviour mb) { mb.StopAllCoroutines(); CancelInvoke(mb, null); }
+                        if (c is MonoBehaviour mb) { mb.StopAllCoroutines(); }
                         Deactivate(c);
                     }
                 foreach (GameObject g in all)
@@ -436,7 +434,7 @@ namespace UnityEngine
             {
                 foreach (Component c in g.m_Components.ToArray())
                 {
-                    if (c is MonoBehaviour mb) { mb.StopAllCoroutines(); CancelInvoke(mb, null); }
+                    if (c is MonoBehaviour mb) { mb.StopAllCoroutines(); }
                     c.m_Destroyed = true;
                     c.m_Running = false;
                     c.OnEngineDestroyed();
@@ -453,33 +451,6 @@ namespace UnityEngine
             all.Add(go);
             if (go.m_Transform == null) return;
             foreach (Transform c in go.m_Transform.m_Children.ToArray()) Collect(c.gameObject, all);
-        }
-
-        // ---------------------------------------------------------------- invoke
-        sealed class InvokeEntry { public MonoBehaviour Owner; public string Method; public float Time; public float Repeat; public bool Cancelled; }
-        static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
-
-        internal static void CancelInvoke(MonoBehaviour owner, string method)
-        {
-            foreach (InvokeEntry e in s_Invokes)
-                if (e.Owner == (object)owner && (method == null || e.Method == method)) e.Cancelled = true;
-            s_Invokes.RemoveAll(e => e.Cancelled);
-        }
-
-        static void RunInvokes()
-        {
-            if (s_Invokes.Count == 0) return;
-            foreach (InvokeEntry e in s_Invokes.ToArray())
-            {
-                if (e.Cancelled || e.Time > Time.time) continue;
-                if (e.Owner.m_Destroyed) { e.Cancelled = true; continue; }
-                if (e.Repeat > 0f) e.Time += e.Repeat;
-                else e.Cancelled = true;
-                MethodInfo m = FindMethod(e.Owner.GetType(), e.Method, null, false);
-                if (m == null) { Debug.LogError("Trying to Invoke method: " + e.Owner.GetType().Name + "." + e.Method + " couldn't be called."); continue; }
-                Call(e.Owner, m, null);
-            }
-            s_Invokes.RemoveAll(x => x.Cancelled);
         }
     }
 }
