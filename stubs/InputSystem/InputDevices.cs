@@ -196,7 +196,6 @@ namespace UnityEngine.InputSystem
         internal static readonly List<Gamepad> s_Gamepads = new List<Gamepad>();
 
         float m_LowSpeed, m_HighSpeed;
-        bool m_Paused;
 
         public Gamepad() : this(null) { }
 
@@ -261,15 +260,14 @@ namespace UnityEngine.InputSystem
             m_HighSpeed = Math.Clamp(highFrequency, 0f, 1f);
         }
 
-        public virtual void PauseHaptics() => m_Paused = true;
+        public virtual void PauseHaptics() { }
 
-        public virtual void ResumeHaptics() => m_Paused = false;
+        public virtual void ResumeHaptics() { }
 
         public virtual void ResetHaptics()
         {
             m_LowSpeed = 0f;
             m_HighSpeed = 0f;
-            m_Paused = false;
         }
 
         public override void MakeCurrent() => s_Current = this;
