@@ -8,7 +8,6 @@ namespace Cinemachine
 {
     public interface ICinemachineCamera
     {
-        string Name { get; }
         int Priority { get; set; }
         GameObject VirtualCameraGameObject { get; }
         bool IsValid { get; }
