@@ -62,17 +62,6 @@ namespace DG.Tweening
             return n;
         }
 
-        public static int Pause(object targetOrId)
-        {
-            int n = 0;
-            foreach (Tween t in TweenManager.Filter(targetOrId, true))
-            {
-                t.Pause();
-                n++;
-            }
-            return n;
-        }
-
         public static bool IsTweening(object targetOrId, bool alsoCheckIfIsPlaying = false)
             => TweenManager.Filter(targetOrId, alsoCheckIfIsPlaying).Count > 0;
 

@@ -149,12 +149,6 @@ namespace DG.Tweening
             return t;
         }
 
-        public static void Flip(this Tween t)
-        {
-            if (t == null || !t.active) return;
-            t.isBackwards = !t.isBackwards;
-        }
-
         public static void Restart(this Tween t, bool includeDelay = true, float changeDelayTo = -1f)
         {
             if (t == null || !t.active || t.isSequenced) return;
@@ -184,8 +178,6 @@ namespace DG.Tweening
         public static bool IsPlaying(this Tween t) => t != null && t.active && t.isPlaying;
 
         public static bool IsComplete(this Tween t) => t != null && t.isComplete;
-
-        public static float Delay(this Tween t) => t?.delay ?? 0f;
 
         public static float Duration(this Tween t, bool includeLoops = true)
         {
