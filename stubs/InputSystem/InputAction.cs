@@ -403,7 +403,6 @@ namespace UnityEngine.InputSystem
                 m_Time = time;
             }
 
-            public InputAction action => m_Action;
             public InputControl control => m_Control;
 
             public TValue ReadValue<TValue>() where TValue : struct => ConvertValue<TValue>(m_Value, m_Control, m_Action);

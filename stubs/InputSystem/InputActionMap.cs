@@ -51,7 +51,6 @@ namespace UnityEngine.InputSystem
         public Guid id => new Guid(m_Id);
         public InputActionAsset asset => m_Asset;
 
-        public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(m_Actions.ToArray());
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>((InputBinding[])m_Bindings.Clone());
         IEnumerable<InputBinding> IInputActionCollection2.bindings => bindings;
 

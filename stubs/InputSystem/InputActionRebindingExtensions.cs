@@ -149,7 +149,6 @@ namespace UnityEngine.InputSystem
             Action<RebindingOperation> m_OnCancel;
             bool m_Started, m_Completed, m_Canceled, m_Disposed;
 
-            public InputAction action => m_Action;
             public InputControl selectedControl => m_Candidates.Count > 0 ? m_Candidates[0] : null;
 
             public RebindingOperation WithAction(InputAction action)
@@ -233,20 +232,6 @@ namespace UnityEngine.InputSystem
                 InputSystem.s_Rebindings.Remove(this);
                 ApplySelectedControl();
                 m_OnComplete?.Invoke(this);
-            }
-
-            public RebindingOperation Reset()
-            {
-                Cancel();
-                m_Started = false;
-                m_Candidates.Clear();
-                m_IncludePaths.Clear();
-                m_ExcludePaths.Clear();
-                m_CancelPaths.Clear();
-                m_WaitSecondsAfterMatch = 0f;
-                m_TargetBindingIndex = -1;
-                m_OnPotentialMatch = m_OnComplete = m_OnCancel = null;
-                return this;
             }
 
             public void Dispose()
