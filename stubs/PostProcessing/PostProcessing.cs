@@ -287,8 +287,6 @@ namespace UnityEngine.Rendering
 
         readonly List<Command> _commands = new List<Command>();
 
-        public string name { get; set; }
-
         internal void Record(Command c) => _commands.Add(c);
     }
 }
