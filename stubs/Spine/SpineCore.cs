@@ -212,10 +212,6 @@ namespace Spine
         public float Y { get; set; }
         public float ScaleX { get; set; } = 1f;
         public float ScaleY { get; set; } = 1f;
-        public float R { get; set; } = 1f;
-        public float G { get; set; } = 1f;
-        public float B { get; set; } = 1f;
-        public float A { get; set; } = 1f;
 
         public Bone FindBone(string boneName)
         {
