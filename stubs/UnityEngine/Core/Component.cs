@@ -14,7 +14,6 @@ namespace UnityEngine
         internal bool m_Awoken;
         internal bool m_Started;
         internal bool m_Running;      // OnEnable called and OnDisable not since
-        internal int m_Order;         // registration order
 
         public Component() { m_GameObject = s_Constructing; }
 
@@ -76,7 +75,7 @@ namespace UnityEngine
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
                 return null;
             }
-            return CoroutineRunner.Start(this, routine, null);
+            return CoroutineRunner.Start(this, routine);
         }
 
         public void StopCoroutine(Coroutine routine)

@@ -9,7 +9,6 @@ namespace UnityEngine
     public interface ILogger
     {
         bool logEnabled { get; set; }
-        void Log(LogType logType, object message);
     }
 
     public class Logger : ILogger
@@ -70,7 +69,6 @@ namespace UnityEngine
         }
 
         public static void Log(object message) => Emit(LogType.Log, message);
-        public static void Log(object message, Object context) => Emit(LogType.Log, Ctx(message, context));
         public static void LogWarning(object message) => Emit(LogType.Warning, message);
         public static void LogError(object message) => Emit(LogType.Error, message);
         public static void LogException(Exception exception) => LogException(exception, null);

@@ -26,7 +26,6 @@ namespace UnityEngine
         static readonly List<Component> s_PendingStart = new List<Component>();
         static readonly List<Object> s_PendingDestroy = new List<Object>();
         static readonly List<(Object obj, float time)> s_DelayedDestroy = new List<(Object, float)>();
-        static int s_Order;
         static bool s_ComponentsDirty;
 
         // ---------------------------------------------------------------- frame
@@ -134,7 +133,6 @@ namespace UnityEngine
 
         static void RegisterComponent(Component c)
         {
-            c.m_Order = ++s_Order;
             s_Components.Add(c);
             s_Version++;
         }
@@ -270,7 +268,7 @@ namespace UnityEngine
                 c.m_Started = true;
                 object r = CallMessage(c, "Start");
                 if (r is IEnumerator routine && c is MonoBehaviour mb && !mb.m_Destroyed && mb.m_GameObject.activeInHierarchy)
-                    CoroutineRunner.Start(mb, routine, "Start");
+                    CoroutineRunner.Start(mb, routine);
             }
         }
 

@@ -233,7 +233,6 @@ namespace UnityEngine.SceneManagement
             {
                 Scene old = new Scene(s_Active);
                 s_Active = d.Handle;
-                Time.LevelLoaded();
                 RaiseActiveChanged(old, scene);
             }
             Action<Scene, LoadSceneMode> h = sceneLoaded;

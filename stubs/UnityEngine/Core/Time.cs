@@ -8,7 +8,6 @@ namespace UnityEngine
         static float s_DeltaTime, s_UnscaledDeltaTime, s_Time, s_UnscaledTime, s_FixedTime, s_Realtime;
         static int s_FrameCount;
         static bool s_InFixedStep;
-        static float s_TimeAtLevelLoad;
 
         public static float time => s_InFixedStep ? s_FixedTime : s_Time;
         public static float deltaTime => s_InFixedStep ? s_FixedDeltaTime : s_DeltaTime;
@@ -50,13 +49,12 @@ namespace UnityEngine
 
         internal static void EndFixedStep() { s_InFixedStep = false; }
 
-        internal static void LevelLoaded() { s_TimeAtLevelLoad = s_Time; }
 
         internal static void ResetTime()
         {
             s_TimeScale = 1f;
             s_FixedDeltaTime = EngineLoop.FrameStep;
-            s_DeltaTime = s_UnscaledDeltaTime = s_Time = s_UnscaledTime = s_FixedTime = s_Realtime = s_TimeAtLevelLoad = 0f;
+            s_DeltaTime = s_UnscaledDeltaTime = s_Time = s_UnscaledTime = s_FixedTime = s_Realtime = 0f;
             s_FrameCount = 0;
             s_InFixedStep = false;
         }

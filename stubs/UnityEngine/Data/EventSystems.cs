@@ -21,13 +21,7 @@ namespace UnityEngine.EventSystems
     public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
 
     // ---------------------------------------------------------------- event data
-    public abstract class AbstractEventData
-    {
-        protected bool m_Used;
-        public virtual void Reset() => m_Used = false;
-    }
-
-    public class BaseEventData : AbstractEventData
+    public class BaseEventData
     {
         readonly EventSystem m_EventSystem;
 
@@ -46,8 +40,6 @@ namespace UnityEngine.EventSystems
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
-        public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
         public InputButton button { get; set; } = InputButton.Left;
     }
 

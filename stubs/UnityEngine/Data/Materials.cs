@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine (engine data holders): Shader, Material, MaterialPropertyBlock, Texture, Texture2D, Sprite, TextAsset.
 using System.Collections.Generic;
-using System.Text;
 
 namespace UnityEngine
 {
@@ -194,14 +193,12 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         readonly string m_Text;
-        readonly byte[] m_Bytes;
 
         public TextAsset() : this("") { }
 
         public TextAsset(string text)
         {
             m_Text = text ?? "";
-            m_Bytes = Encoding.UTF8.GetBytes(m_Text);
         }
 
         public string text => m_Text;

@@ -235,8 +235,6 @@ namespace UnityEngine
 
             public bool enabled { get => D.velocityEnabled; set => D.velocityEnabled = value; }
             public MinMaxCurve x { get => D.velocityX; set => D.velocityX = value; }
-            public MinMaxCurve y { get => D.velocityY; set => D.velocityY = value; }
-            public MinMaxCurve z { get => D.velocityZ; set => D.velocityZ = value; }
         }
 
         public struct ForceOverLifetimeModule
@@ -245,9 +243,6 @@ namespace UnityEngine
             internal ForceOverLifetimeModule(ParticleSystem ps) { m_PS = ps; }
             ModuleData D => m_PS.m_Data;
 
-            public MinMaxCurve x { get => D.forceX; set => D.forceX = value; }
-            public MinMaxCurve y { get => D.forceY; set => D.forceY = value; }
-            public MinMaxCurve z { get => D.forceZ; set => D.forceZ = value; }
             public float xMultiplier { get => D.forceX.Scalar; set => D.forceX = D.forceX.WithScalar(value); }
         }
 

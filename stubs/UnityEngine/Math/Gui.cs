@@ -41,18 +41,10 @@ namespace UnityEngine
     public class GUIStyle
     {
         public GUIStyle() { }
-        public string name = "";
         public Font font;
         public int fontSize;
         public TextAnchor alignment;
         public GUIStyleState normal = new GUIStyleState();
-    }
-
-    [Serializable]
-    public class GUIContent
-    {
-        public string text = "";
-        public GUIContent() { }
     }
 
     public static class GUI
@@ -61,9 +53,6 @@ namespace UnityEngine
         public static string LastLabel;
         public static Rect LastLabelRect;
 
-        public static void Label(Rect position, string text) { LastLabel = text; LastLabelRect = position; }
         public static void Label(Rect position, string text, GUIStyle style) { LastLabel = text; LastLabelRect = position; }
-        public static void Label(Rect position, GUIContent content) { LastLabel = content?.text; LastLabelRect = position; }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { LastLabel = content?.text; LastLabelRect = position; }
     }
 }

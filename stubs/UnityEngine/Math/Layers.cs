@@ -61,23 +61,12 @@ namespace UnityEngine
             "PlayableCharacterBack", "PlayableCharacterMid", "PlayableCharacterFront", "GameElementForeground", "ParticleCollider", "Foreground"
         };
 
-        private int m_Id;
-
         /// <summary>The id of a layer: 0 for "Default", otherwise a stable number made from its name.</summary>
         public static int NameToID(string name)
         {
             if (name == null || !LayerNames.Contains(name)) return 0;
             return name == "Default" ? 0 : StableId(name);
         }
-
-        public static string IDToName(int id)
-        {
-            foreach (string n in LayerNames) if (NameToID(n) == id) return n;
-            return "";
-        }
-
-        public int id => m_Id;
-        public string name => IDToName(m_Id);
 
         private static int StableId(string s)
         {

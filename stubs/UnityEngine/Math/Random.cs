@@ -10,10 +10,9 @@ namespace UnityEngine
         // A new engine world starts from the same seed.
         static Random() { EngineLoop.OnReset += () => InitState(0); }
 
-        private static int _seed;
         private static int _draws;
 
-        public static void InitState(int seed) { _seed = seed; _draws = 0; _rng = new System.Random(seed); }
+        public static void InitState(int seed) { _draws = 0; _rng = new System.Random(seed); }
 
         private static double Next() { _draws++; return _rng.NextDouble(); }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (2D physics): Physics2D queries and the per-step trigger/collision messages (exits also at once when a collider or body stops); RaycastHit2D, ContactFilter2D, Collision2D, ContactPoint2D.
+// Stand-in for UnityEngine (2D physics): Physics2D queries and the per-step trigger/collision messages (exits also at once when a collider or body stops); RaycastHit2D, ContactFilter2D, Collision2D.
 using System;
 using System.Collections.Generic;
 
@@ -44,25 +44,11 @@ namespace UnityEngine
         internal bool Accepts(Collider2D c) => !IsFilteringTrigger(c) && !IsFilteringLayerMask(c.gameObject) && !IsFilteringDepth(c.gameObject);
     }
 
-    public struct ContactPoint2D
-    {
-        public Vector2 point;
-        public Vector2 normal;
-        public float separation;
-        public Vector2 relativeVelocity;
-        public Collider2D collider;
-        public Collider2D otherCollider;
-        public Rigidbody2D rigidbody;
-        public Rigidbody2D otherRigidbody;
-        public bool enabled;
-    }
-
     /// <summary>What a collision message receives: collider/rigidbody/gameObject are the other side's, otherCollider is the receiver's.</summary>
     public class Collision2D
     {
         internal Collider2D m_Collider;
         internal Collider2D m_OtherCollider;
-        internal ContactPoint2D[] m_Contacts = new ContactPoint2D[0];
         internal Vector2 m_RelativeVelocity;
 
         public Collider2D collider => m_Collider;
@@ -273,14 +259,14 @@ namespace UnityEngine
                 var (a, b) = kv.Key;
                 bool trigger = kv.Value;
                 bool existed = s_Contacts.TryGetValue(kv.Key, out bool wasTrigger) && wasTrigger == trigger;
-                if (s_Contacts.ContainsKey(kv.Key) && !existed) Queue(messages, a, b, wasTrigger, "Exit", shapes);
-                Queue(messages, a, b, trigger, existed ? "Stay" : "Enter", shapes);
+                if (s_Contacts.ContainsKey(kv.Key) && !existed) Queue(messages, a, b, wasTrigger, "Exit");
+                Queue(messages, a, b, trigger, existed ? "Stay" : "Enter");
             }
             foreach (var kv in s_Contacts)
             {
                 if (current.ContainsKey(kv.Key)) continue;
                 var (a, b) = kv.Key;
-                Queue(messages, a, b, kv.Value, "Exit", shapes);
+                Queue(messages, a, b, kv.Value, "Exit");
             }
             s_Contacts.Clear();
             foreach (var kv in current) s_Contacts[kv.Key] = kv.Value;
@@ -306,7 +292,7 @@ namespace UnityEngine
                 var (a, b) = kv.Key;
                 if (!ends(a, b)) continue;
                 s_Contacts.Remove(kv.Key);
-                if (callbacksOnDisable) Queue(messages, a, b, kv.Value, "Exit", new Dictionary<Collider2D, Shape2D>());
+                if (callbacksOnDisable) Queue(messages, a, b, kv.Value, "Exit");
             }
             Run(messages);
         }
@@ -322,7 +308,7 @@ namespace UnityEngine
             return null;
         }
 
-        private static void Queue(List<Action> messages, Collider2D a, Collider2D b, bool trigger, string phase, Dictionary<Collider2D, Shape2D> shapes)
+        private static void Queue(List<Action> messages, Collider2D a, Collider2D b, bool trigger, string phase)
         {
             if (trigger)
             {
@@ -333,7 +319,7 @@ namespace UnityEngine
             else
             {
                 string method = "OnCollision" + phase + "2D";
-                Collision2D ca = MakeCollision(a, b, shapes), cb = MakeCollision(b, a, shapes);
+                Collision2D ca = MakeCollision(a, b), cb = MakeCollision(b, a);
                 messages.Add(() => Send(a, method, ca));
                 messages.Add(() => Send(b, method, cb));
             }
@@ -349,26 +335,12 @@ namespace UnityEngine
             if (rb != null && rb.gameObject != go) EngineLoop.SendMessageTo(rb.gameObject, method, arg);
         }
 
-        private static Collision2D MakeCollision(Collider2D self, Collider2D other, Dictionary<Collider2D, Shape2D> shapes)
+        private static Collision2D MakeCollision(Collider2D self, Collider2D other)
         {
             var col = new Collision2D { m_Collider = other, m_OtherCollider = self };
             Rigidbody2D rs = self.attachedRigidbody, ro = other.attachedRigidbody;
             Vector2 vs = rs != null ? rs.velocity : Vector2.zero, vo = ro != null ? ro.velocity : Vector2.zero;
             col.m_RelativeVelocity = vo - vs;
-            if (shapes.TryGetValue(self, out Shape2D ss) && shapes.TryGetValue(other, out Shape2D so))
-            {
-                Vector2 p = so.ClosestPoint(ss.Centroid);
-                Vector2 n = ss.Centroid - p;
-                n = n.sqrMagnitude > 1e-12f ? n.normalized : (ss.Centroid - so.Centroid).sqrMagnitude > 1e-12f ? (ss.Centroid - so.Centroid).normalized : Vector2.up;
-                col.m_Contacts = new[]
-                {
-                    new ContactPoint2D
-                    {
-                        point = p, normal = n, separation = -Shape2D.Distance(ss, so), relativeVelocity = col.m_RelativeVelocity,
-                        collider = other, otherCollider = self, rigidbody = ro, otherRigidbody = rs, enabled = true
-                    }
-                };
-            }
             return col;
         }
     }
