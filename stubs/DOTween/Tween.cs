@@ -383,7 +383,6 @@ namespace DG.Tweening
         readonly List<Entry> _entries = new List<Entry>();
         float _lastP = -1f;
         int _renderedLoop = -1;
-        float _lastTweenInsertTime;
         internal bool muteCallbacks;
 
         internal Sequence()
@@ -398,7 +397,6 @@ namespace DG.Tweening
             t.isSequenced = true;
             if (t.loops < 0) t.loops = 1;
             _entries.Add(new Entry { time = time, tween = t });
-            _lastTweenInsertTime = time;
             float end = time + t.delay + t.FiniteFullDuration;
             if (end > duration) duration = end;
         }
