@@ -96,15 +96,12 @@ namespace FMOD.Studio
 
     internal sealed class BusData
     {
-        internal string Path;
         internal float Volume = 1f;
     }
 
     /// <summary>The studio system; RuntimeManager.StudioSystem gives it. Global parameters are kept here.</summary>
     public struct System
     {
-        internal bool initialized;
-
         public RESULT getParameterDescriptionByName(string name, out PARAMETER_DESCRIPTION parameter)
         {
             parameter = StudioData.Describe(name);
@@ -136,7 +133,7 @@ namespace FMOD.Studio
             bus = default;
             if (string.IsNullOrEmpty(path)) return RESULT.ERR_EVENT_NOTFOUND;
             if (!StudioData.Buses.TryGetValue(path, out BusData data))
-                StudioData.Buses[path] = data = new BusData { Path = path };
+                StudioData.Buses[path] = data = new BusData();
             bus = new Bus { data = data };
             return RESULT.OK;
         }

@@ -16,7 +16,7 @@ namespace FMODUnity
 
     public static class RuntimeManager
     {
-        static FMOD.Studio.System s_StudioSystem = new FMOD.Studio.System { initialized = true };
+        static FMOD.Studio.System s_StudioSystem = new FMOD.Studio.System();
 
         // Engine reset (between tests) forgets the sound state too.
         static RuntimeManager() => EngineLoop.OnReset += Reset;
