@@ -42,7 +42,6 @@ namespace UnityEngine.InputSystem
         InputControl m_ActiveControl;
         bool m_Pressed;
         bool m_WaitForRelease;
-        int m_PressedInUpdate = -1, m_ReleasedInUpdate = -1, m_PerformedInUpdate = -1;
         readonly Dictionary<(int, InputControl), object> m_PassThroughValues = new Dictionary<(int, InputControl), object>();
 
         internal InputAction(string name, InputActionType type, string id, string expectedControlType)
@@ -246,18 +245,12 @@ namespace UnityEngine.InputSystem
         internal void Process()
         {
             var candidates = Evaluate();
-            var current = InputSystem.s_UpdateCount;
 
-            // Actuation across all bound controls: the source of IsPressed/WasPressedThisFrame.
+            // Actuation across all bound controls.
             float actuation = 0f;
             foreach (var candidate in candidates) actuation = Math.Max(actuation, candidate.magnitude);
             var pressed = actuation >= ButtonControl.DefaultPressPoint;
-            if (pressed != m_Pressed)
-            {
-                if (pressed) m_PressedInUpdate = current;
-                else m_ReleasedInUpdate = current;
-                m_Pressed = pressed;
-            }
+            m_Pressed = pressed;
 
             switch (type)
             {
@@ -274,7 +267,6 @@ namespace UnityEngine.InputSystem
                         m_Value = candidate.value;
                         m_ActiveControl = candidate.control;
                         m_Phase = InputActionPhase.Performed;
-                        m_PerformedInUpdate = current;
                         Fire(performed, InputActionPhase.Performed, candidate.control, candidate.value);
                         if (!m_Enabled) return;
                     }
@@ -298,7 +290,6 @@ namespace UnityEngine.InputSystem
                         Fire(started, InputActionPhase.Started, best.control, best.value);
                         if (!m_Enabled) return;
                         m_Phase = InputActionPhase.Performed;
-                        m_PerformedInUpdate = current;
                         Fire(performed, InputActionPhase.Performed, best.control, best.value);
                     }
                     else if (!pressed && m_Phase != InputActionPhase.Waiting)
@@ -322,14 +313,12 @@ namespace UnityEngine.InputSystem
                             m_Phase = InputActionPhase.Started;
                             Fire(started, InputActionPhase.Started, best.control, best.value);
                             if (!m_Enabled) return;
-                            m_PerformedInUpdate = current;
                             Fire(performed, InputActionPhase.Performed, best.control, best.value);
                         }
                         else if (!Equals(best.value, m_Value) || best.control != m_ActiveControl)
                         {
                             m_ActiveControl = best.control;
                             m_Value = best.value;
-                            m_PerformedInUpdate = current;
                             Fire(performed, InputActionPhase.Performed, best.control, best.value);
                         }
                     }
@@ -365,7 +354,7 @@ namespace UnityEngine.InputSystem
         void Fire(Action<CallbackContext> handlers, InputActionPhase callbackPhase, InputControl control, object value)
         {
             if (handlers == null) return;
-            var context = new CallbackContext(this, control, callbackPhase, value, Time.unscaledTime);
+            var context = new CallbackContext(this, control, callbackPhase, value);
             foreach (Action<CallbackContext> handler in handlers.GetInvocationList())
             {
                 try { handler(context); }
@@ -392,15 +381,13 @@ namespace UnityEngine.InputSystem
             readonly InputControl m_Control;
             readonly InputActionPhase m_Phase;
             readonly object m_Value;
-            readonly double m_Time;
 
-            internal CallbackContext(InputAction action, InputControl control, InputActionPhase phase, object value, double time)
+            internal CallbackContext(InputAction action, InputControl control, InputActionPhase phase, object value)
             {
                 m_Action = action;
                 m_Control = control;
                 m_Phase = phase;
                 m_Value = value;
-                m_Time = time;
             }
 
             public InputControl control => m_Control;

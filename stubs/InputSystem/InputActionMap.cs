@@ -336,20 +336,7 @@ namespace UnityEngine.InputSystem
             {
                 foreach (var schemeJson in schemes.EnumerateArray())
                 {
-                    var requirements = new List<InputControlScheme.DeviceRequirement>();
-                    if (schemeJson.TryGetProperty("devices", out var devicesJson))
-                    {
-                        foreach (var deviceJson in devicesJson.EnumerateArray())
-                        {
-                            requirements.Add(new InputControlScheme.DeviceRequirement
-                            {
-                                controlPath = Text(deviceJson, "devicePath"),
-                                isOptional = Flag(deviceJson, "isOptional"),
-                                isOR = Flag(deviceJson, "isOR"),
-                            });
-                        }
-                    }
-                    asset.m_ControlSchemes.Add(new InputControlScheme(Text(schemeJson, "name"), Text(schemeJson, "bindingGroup"), requirements.ToArray()));
+                    asset.m_ControlSchemes.Add(new InputControlScheme(Text(schemeJson, "name"), Text(schemeJson, "bindingGroup")));
                 }
             }
             return asset;

@@ -90,14 +90,11 @@ namespace UnityEngine.InputSystem
     /// <summary>A control scheme: a binding group and the devices it needs.</summary>
     public struct InputControlScheme : IEquatable<InputControlScheme>
     {
-        public InputControlScheme(string name, string bindingGroup, DeviceRequirement[] devices)
+        public InputControlScheme(string name, string bindingGroup)
         {
             this.name = name;
             this.bindingGroup = bindingGroup ?? name;
-            m_Devices = devices ?? Array.Empty<DeviceRequirement>();
         }
-
-        DeviceRequirement[] m_Devices;
 
         public string name { get; }
         public string bindingGroup { get; set; }
@@ -106,12 +103,5 @@ namespace UnityEngine.InputSystem
         public override bool Equals(object obj) => obj is InputControlScheme other && Equals(other);
         public override int GetHashCode() => (name ?? string.Empty).ToLowerInvariant().GetHashCode();
         public override string ToString() => name;
-
-        public struct DeviceRequirement
-        {
-            public string controlPath { get; set; }
-            public bool isOptional { get; set; }
-            public bool isOR { get; set; }
-        }
     }
 }
