@@ -1,7 +1,6 @@
 // Stand-in for TextMeshPro (TMPro text components): TMP_Text, TextMeshProUGUI, TextMeshPro, TMP_FontAsset,
 // TMP_TextInfo, TMP_LinkInfo, TMP_TextUtilities. Nothing is drawn; the text is parsed for its characters and links.
 using System.Collections.Generic;
-using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
@@ -23,7 +22,6 @@ namespace TMPro
         public int linkTextfirstCharacterIndex;
         public int linkTextLength;
         internal string linkId;
-        internal string linkText;
 
         public string GetLinkID() => linkId ?? "";
     }
@@ -184,9 +182,6 @@ namespace TMPro
                     {
                         TMP_LinkInfo l = links[openLink];
                         l.linkTextLength = chars.Count - l.linkTextfirstCharacterIndex;
-                        var sb = new StringBuilder(l.linkTextLength);
-                        for (int i = l.linkTextfirstCharacterIndex; i < chars.Count; i++) sb.Append(chars[i].character);
-                        l.linkText = sb.ToString();
                         links[openLink] = l;
                         openLink = -1;
                     }
@@ -197,9 +192,6 @@ namespace TMPro
             {
                 TMP_LinkInfo l = links[openLink];
                 l.linkTextLength = chars.Count - l.linkTextfirstCharacterIndex;
-                var sb = new StringBuilder(l.linkTextLength);
-                for (int i = l.linkTextfirstCharacterIndex; i < chars.Count; i++) sb.Append(chars[i].character);
-                l.linkText = sb.ToString();
                 links[openLink] = l;
             }
 
