@@ -60,7 +60,6 @@ namespace UniSense
     /// </summary>
     public class DualSenseGamepadHID : Gamepad
     {
-        static DualSenseGamepadHID s_Current;
 
         public DualSenseGamepadHID() : this("DualSenseGamepadHID") { }
 
@@ -86,12 +85,6 @@ namespace UniSense
         {
             base.ResetHaptics();
             gamepadState = default;
-        }
-
-        public override void MakeCurrent()
-        {
-            base.MakeCurrent();
-            s_Current = this;
         }
     }
 }
