@@ -64,7 +64,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         bool m_IsDone;
-        float m_Progress;
         bool m_AllowSceneActivation = true;
         Action<AsyncOperation> m_Completed;
 
@@ -76,13 +75,11 @@ namespace UnityEngine
             set => m_AllowSceneActivation = value;
         }
 
-        internal void SetProgress(float p) { m_Progress = p; }
 
         internal void Complete()
         {
             if (m_IsDone) return;
             m_IsDone = true;
-            m_Progress = 1f;
             Action<AsyncOperation> c = m_Completed;
             m_Completed = null;
             if (c == null) return;

@@ -173,7 +173,6 @@ namespace UnityEngine.SceneManagement
                 name = System.IO.Path.GetFileNameWithoutExtension(name);
             SceneData d = NewScene(name);
             var op = new AsyncOperation();
-            op.SetProgress(0f);
             s_Ops.Add(new Operation { Op = op, Load = true, Name = name, Mode = mode, Handle = d.Handle, RequestFrame = Time.frameCount });
             return op;
         }
@@ -201,7 +200,7 @@ namespace UnityEngine.SceneManagement
             foreach (Operation o in s_Ops.ToArray())
             {
                 if (o.RequestFrame >= Time.frameCount) continue;
-                if (o.Load && !o.Op.allowSceneActivation) { o.Op.SetProgress(0.9f); continue; }
+                if (o.Load && !o.Op.allowSceneActivation) continue;
                 s_Ops.Remove(o);
                 if (o.Load) DoLoad(o);
                 else DoUnload(o.Handle);

@@ -21,9 +21,6 @@ namespace UnityEngine
         internal int m_FullPath;
         internal int m_Name;
         internal int m_Tag;
-        internal float m_NormalizedTime;
-        internal float m_Length;
-        internal float m_Speed;
 
         public bool IsName(string name)
         {
@@ -90,14 +87,11 @@ namespace UnityEngine
             {
                 m_Name = StringToHash(shortName),
                 m_FullPath = StringToHash(m_Layers[layer] + "." + shortName),
-                m_NormalizedTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime,
-                m_Length = 1f,
-                m_Speed = 1f,
             };
         }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
-            => m_States.TryGetValue(layerIndex, out AnimatorStateInfo s) ? s : new AnimatorStateInfo { m_Length = 1f, m_Speed = 1f };
+            => m_States.TryGetValue(layerIndex, out AnimatorStateInfo s) ? s : new AnimatorStateInfo();
 
         /// <summary>The engine's name hash (CRC-32 of the UTF-8 name).</summary>
         public static int StringToHash(string name)

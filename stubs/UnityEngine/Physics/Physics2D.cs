@@ -49,7 +49,6 @@ namespace UnityEngine
     {
         internal Collider2D m_Collider;
         internal Collider2D m_OtherCollider;
-        internal Vector2 m_RelativeVelocity;
 
         public Collider2D collider => m_Collider;
         public Collider2D otherCollider => m_OtherCollider;
@@ -338,9 +337,6 @@ namespace UnityEngine
         private static Collision2D MakeCollision(Collider2D self, Collider2D other)
         {
             var col = new Collision2D { m_Collider = other, m_OtherCollider = self };
-            Rigidbody2D rs = self.attachedRigidbody, ro = other.attachedRigidbody;
-            Vector2 vs = rs != null ? rs.velocity : Vector2.zero, vo = ro != null ? ro.velocity : Vector2.zero;
-            col.m_RelativeVelocity = vo - vs;
             return col;
         }
     }
