@@ -88,7 +88,5 @@ namespace UnityEngine
         {
             foreach (Coroutine c in m_Coroutines.ToArray()) CoroutineRunner.Stop(c);
         }
-
-        // ---- invoke ----
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (engine data holders): Animator, AnimatorStateInfo, RuntimeAnimatorController, Motion, AnimationClip.
+// Stand-in for UnityEngine (engine data holders): Animator, AnimatorStateInfo, Motion, AnimationClip.
 using System.Collections.Generic;
 using System.Text;
 

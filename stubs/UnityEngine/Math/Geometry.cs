@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (math): Rect, Bounds, Plane, Ray, Ray2D, GeometryUtility.
+// Stand-in for UnityEngine (math): Rect, Bounds, Plane, GeometryUtility.
 using System;
 
 namespace UnityEngine

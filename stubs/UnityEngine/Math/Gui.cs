@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (immediate-mode drawing): Gizmos, GL, GUI, GUIStyle, GUIStyleState, GUIContent, Font, TextAnchor, FontStyle. Nothing is drawn; calls are counted.
+// Stand-in for UnityEngine (immediate-mode drawing): Gizmos, GL, GUI, GUIStyle, GUIStyleState, Font, TextAnchor. Nothing is drawn; calls are counted.
 using System;
 
 namespace UnityEngine

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (legacy input manager): Input, KeyCode. The host or a test presses keys/buttons and sets axes.
+// Stand-in for UnityEngine (legacy input manager): Input, KeyCode. The host or a test presses keys.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (math): Vector2, Vector3, Vector4, Vector2Int, Vector3Int.
+// Stand-in for UnityEngine (math): Vector2, Vector3, Vector4.
 using System;
 
 namespace UnityEngine

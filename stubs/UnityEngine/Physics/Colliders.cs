@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (2D physics): Collider2D, BoxCollider2D, CircleCollider2D, CapsuleCollider2D, PolygonCollider2D, PhysicsMaterial2D, 3D Collider.
+// Stand-in for UnityEngine (2D physics): Collider2D, BoxCollider2D, CircleCollider2D, CapsuleCollider2D, PolygonCollider2D, 3D Collider.
 using System;
 using System.Collections.Generic;
 

@@ -172,8 +172,6 @@ namespace UnityEngine
             float minDepth = float.NegativeInfinity, float maxDepth = float.PositiveInfinity)
             => RaycastList(origin, direction, distance, layerMask, minDepth, maxDepth).ToArray();
 
-        // ------------------------------------------------------------------ shape casts
-
         // ------------------------------------------------------------------ overlaps
         private static List<Collider2D> OverlapList(Shape2D shape, int layerMask, float minDepth, float maxDepth)
         {
