@@ -383,7 +383,6 @@ namespace DG.Tweening
         readonly List<Entry> _entries = new List<Entry>();
         float _lastP = -1f;
         int _renderedLoop = -1;
-        float _lastTweenInsertTime;
         internal bool muteCallbacks;
 
         internal Sequence()
@@ -398,7 +397,6 @@ namespace DG.Tweening
             t.isSequenced = true;
             if (t.loops < 0) t.loops = 1;
             _entries.Add(new Entry { time = time, tween = t });
-            _lastTweenInsertTime = time;
             float end = time + t.delay + t.FiniteFullDuration;
             if (end > duration) duration = end;
         }
@@ -410,23 +408,6 @@ namespace DG.Tweening
         }
 
         internal void AppendTime(float interval) => duration += interval;
-
-        internal void PrependTime(float interval)
-        {
-            foreach (Entry e in _entries) e.time += interval;
-            duration += interval;
-        }
-
-        internal float LastTweenInsertTime => _lastTweenInsertTime;
-
-        internal void PrependTween(Tween t)
-        {
-            float d = t.delay + t.FiniteFullDuration;
-            PrependTime(d);
-            AddTween(0f, t);
-            _entries.Insert(0, _entries[_entries.Count - 1]);
-            _entries.RemoveAt(_entries.Count - 1);
-        }
 
         internal override void Startup() { }
 

@@ -7,7 +7,6 @@ namespace FMOD
         ERR_INVALID_HANDLE,
         ERR_INVALID_PARAM,
         ERR_EVENT_NOTFOUND,
-        ERR_NOTREADY,
     }
 
     public struct VECTOR
@@ -20,7 +19,6 @@ namespace FMOD
     public struct ATTRIBUTES_3D
     {
         public VECTOR position;
-        public VECTOR velocity;
         public VECTOR forward;
         public VECTOR up;
     }

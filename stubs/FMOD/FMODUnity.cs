@@ -16,7 +16,7 @@ namespace FMODUnity
 
     public static class RuntimeManager
     {
-        static FMOD.Studio.System s_StudioSystem = new FMOD.Studio.System { initialized = true };
+        static FMOD.Studio.System s_StudioSystem = new FMOD.Studio.System();
 
         // Engine reset (between tests) forgets the sound state too.
         static RuntimeManager() => EngineLoop.OnReset += Reset;
@@ -134,7 +134,6 @@ namespace FMODUnity
         public EmitterGameEvent StopEvent = EmitterGameEvent.None;
         public bool AllowFadeout = true;
         public bool OverrideAttenuation = false;
-        public float OverrideMinDistance = -1f;
         public float OverrideMaxDistance = -1f;
         public ParamRef[] Params = new ParamRef[0];
 

@@ -42,7 +42,6 @@ namespace UnityEngine.InputSystem
         InputControl m_ActiveControl;
         bool m_Pressed;
         bool m_WaitForRelease;
-        int m_PressedInUpdate = -1, m_ReleasedInUpdate = -1, m_PerformedInUpdate = -1;
         readonly Dictionary<(int, InputControl), object> m_PassThroughValues = new Dictionary<(int, InputControl), object>();
 
         internal InputAction(string name, InputActionType type, string id, string expectedControlType)
@@ -64,9 +63,6 @@ namespace UnityEngine.InputSystem
         public event Action<CallbackContext> canceled;
 
         public bool enabled => m_Enabled;
-        public InputActionPhase phase => m_Enabled ? m_Phase : InputActionPhase.Disabled;
-        public InputControl activeControl => m_Enabled && m_Phase != InputActionPhase.Waiting ? m_ActiveControl : null;
-        public bool inProgress => phase == InputActionPhase.Started || phase == InputActionPhase.Performed;
 
         /// <summary>This action's bindings (composites with their parts), in map order.</summary>
         public ReadOnlyArray<InputBinding> bindings
@@ -78,39 +74,6 @@ namespace UnityEngine.InputSystem
                 return new ReadOnlyArray<InputBinding>(result);
             }
         }
-
-        /// <summary>The controls the bindings currently resolve to.</summary>
-        public ReadOnlyArray<InputControl> controls
-        {
-            get
-            {
-                var result = new List<InputControl>();
-                foreach (var index in m_BindingIndices)
-                {
-                    var binding = m_ActionMap.m_Bindings[index];
-                    if (binding.isComposite || !PassesMask(index)) continue;
-                    foreach (var control in m_ActionMap.Resolve(binding.effectivePath))
-                        if (!result.Contains(control)) result.Add(control);
-                }
-                return new ReadOnlyArray<InputControl>(result.ToArray());
-            }
-        }
-
-        public bool triggered => WasPerformedThisFrame();
-
-        public bool WasPerformedThisFrame() => m_Enabled && m_PerformedInUpdate == InputSystem.s_UpdateCount;
-        public bool WasPressedThisFrame() => m_Enabled && m_PressedInUpdate == InputSystem.s_UpdateCount;
-        public bool WasReleasedThisFrame() => m_Enabled && m_ReleasedInUpdate == InputSystem.s_UpdateCount;
-        public bool IsPressed() => m_Enabled && m_Pressed;
-        public bool IsInProgress() => inProgress;
-
-        public TValue ReadValue<TValue>() where TValue : struct
-        {
-            if (!m_Enabled || m_Value == null) return default;
-            return ConvertValue<TValue>(m_Value, m_ActiveControl, this);
-        }
-
-        public object ReadValueAsObject() => m_Enabled ? m_Value : null;
 
         public void Enable()
         {
@@ -282,18 +245,12 @@ namespace UnityEngine.InputSystem
         internal void Process()
         {
             var candidates = Evaluate();
-            var current = InputSystem.s_UpdateCount;
 
-            // Actuation across all bound controls: the source of IsPressed/WasPressedThisFrame.
+            // Actuation across all bound controls.
             float actuation = 0f;
             foreach (var candidate in candidates) actuation = Math.Max(actuation, candidate.magnitude);
             var pressed = actuation >= ButtonControl.DefaultPressPoint;
-            if (pressed != m_Pressed)
-            {
-                if (pressed) m_PressedInUpdate = current;
-                else m_ReleasedInUpdate = current;
-                m_Pressed = pressed;
-            }
+            m_Pressed = pressed;
 
             switch (type)
             {
@@ -310,7 +267,6 @@ namespace UnityEngine.InputSystem
                         m_Value = candidate.value;
                         m_ActiveControl = candidate.control;
                         m_Phase = InputActionPhase.Performed;
-                        m_PerformedInUpdate = current;
                         Fire(performed, InputActionPhase.Performed, candidate.control, candidate.value);
                         if (!m_Enabled) return;
                     }
@@ -334,7 +290,6 @@ namespace UnityEngine.InputSystem
                         Fire(started, InputActionPhase.Started, best.control, best.value);
                         if (!m_Enabled) return;
                         m_Phase = InputActionPhase.Performed;
-                        m_PerformedInUpdate = current;
                         Fire(performed, InputActionPhase.Performed, best.control, best.value);
                     }
                     else if (!pressed && m_Phase != InputActionPhase.Waiting)
@@ -358,14 +313,12 @@ namespace UnityEngine.InputSystem
                             m_Phase = InputActionPhase.Started;
                             Fire(started, InputActionPhase.Started, best.control, best.value);
                             if (!m_Enabled) return;
-                            m_PerformedInUpdate = current;
                             Fire(performed, InputActionPhase.Performed, best.control, best.value);
                         }
                         else if (!Equals(best.value, m_Value) || best.control != m_ActiveControl)
                         {
                             m_ActiveControl = best.control;
                             m_Value = best.value;
-                            m_PerformedInUpdate = current;
                             Fire(performed, InputActionPhase.Performed, best.control, best.value);
                         }
                     }
@@ -401,7 +354,7 @@ namespace UnityEngine.InputSystem
         void Fire(Action<CallbackContext> handlers, InputActionPhase callbackPhase, InputControl control, object value)
         {
             if (handlers == null) return;
-            var context = new CallbackContext(this, control, callbackPhase, value, Time.unscaledTime);
+            var context = new CallbackContext(this, control, callbackPhase, value);
             foreach (Action<CallbackContext> handler in handlers.GetInvocationList())
             {
                 try { handler(context); }
@@ -428,29 +381,18 @@ namespace UnityEngine.InputSystem
             readonly InputControl m_Control;
             readonly InputActionPhase m_Phase;
             readonly object m_Value;
-            readonly double m_Time;
 
-            internal CallbackContext(InputAction action, InputControl control, InputActionPhase phase, object value, double time)
+            internal CallbackContext(InputAction action, InputControl control, InputActionPhase phase, object value)
             {
                 m_Action = action;
                 m_Control = control;
                 m_Phase = phase;
                 m_Value = value;
-                m_Time = time;
             }
 
-            public InputAction action => m_Action;
             public InputControl control => m_Control;
-            public InputActionPhase phase => m_Phase;
-            public bool started => m_Phase == InputActionPhase.Started;
-            public bool performed => m_Phase == InputActionPhase.Performed;
-            public bool canceled => m_Phase == InputActionPhase.Canceled;
-            public double time => m_Time;
-            public Type valueType => m_Value?.GetType() ?? m_Control?.valueType;
 
             public TValue ReadValue<TValue>() where TValue : struct => ConvertValue<TValue>(m_Value, m_Control, m_Action);
-
-            public object ReadValueAsObject() => m_Value;
 
             /// <summary>True if the value reaches the button press point (the control's, or 0.5).</summary>
             public bool ReadValueAsButton()

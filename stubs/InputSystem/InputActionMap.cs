@@ -51,7 +51,6 @@ namespace UnityEngine.InputSystem
         public Guid id => new Guid(m_Id);
         public InputActionAsset asset => m_Asset;
 
-        public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(m_Actions.ToArray());
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>((InputBinding[])m_Bindings.Clone());
         IEnumerable<InputBinding> IInputActionCollection2.bindings => bindings;
 
@@ -199,16 +198,6 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public bool enabled
-        {
-            get
-            {
-                foreach (var map in m_ActionMaps)
-                    if (map.enabled) return true;
-                return false;
-            }
-        }
-
         public IEnumerable<InputBinding> bindings
         {
             get
@@ -281,13 +270,6 @@ namespace UnityEngine.InputSystem
             return -1;
         }
 
-        public int FindControlSchemeIndex(string name)
-        {
-            for (var i = 0; i < m_ControlSchemes.Count; i++)
-                if (string.Equals(m_ControlSchemes[i].name, name, StringComparison.OrdinalIgnoreCase)) return i;
-            return -1;
-        }
-
         public IEnumerator<InputAction> GetEnumerator()
         {
             foreach (var map in m_ActionMaps)
@@ -354,20 +336,7 @@ namespace UnityEngine.InputSystem
             {
                 foreach (var schemeJson in schemes.EnumerateArray())
                 {
-                    var requirements = new List<InputControlScheme.DeviceRequirement>();
-                    if (schemeJson.TryGetProperty("devices", out var devicesJson))
-                    {
-                        foreach (var deviceJson in devicesJson.EnumerateArray())
-                        {
-                            requirements.Add(new InputControlScheme.DeviceRequirement
-                            {
-                                controlPath = Text(deviceJson, "devicePath"),
-                                isOptional = Flag(deviceJson, "isOptional"),
-                                isOR = Flag(deviceJson, "isOR"),
-                            });
-                        }
-                    }
-                    asset.m_ControlSchemes.Add(new InputControlScheme(Text(schemeJson, "name"), Text(schemeJson, "bindingGroup"), requirements.ToArray()));
+                    asset.m_ControlSchemes.Add(new InputControlScheme(Text(schemeJson, "name"), Text(schemeJson, "bindingGroup")));
                 }
             }
             return asset;

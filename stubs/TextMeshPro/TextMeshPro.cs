@@ -1,7 +1,6 @@
 // Stand-in for TextMeshPro (TMPro text components): TMP_Text, TextMeshProUGUI, TextMeshPro, TMP_FontAsset,
 // TMP_TextInfo, TMP_LinkInfo, TMP_TextUtilities. Nothing is drawn; the text is parsed for its characters and links.
 using System.Collections.Generic;
-using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
@@ -23,10 +22,8 @@ namespace TMPro
         public int linkTextfirstCharacterIndex;
         public int linkTextLength;
         internal string linkId;
-        internal string linkText;
 
         public string GetLinkID() => linkId ?? "";
-        public string GetLinkText() => linkText ?? "";
     }
 
     public struct TMP_CharacterInfo
@@ -125,15 +122,6 @@ namespace TMPro
             if (m_dirty || forceTextReparsing || m_textInfo == null) ParseText();
         }
 
-        /// <summary>The text without its rich-text tags.</summary>
-        public string GetParsedText()
-        {
-            var chars = textInfo.characterInfo;
-            var sb = new StringBuilder(textInfo.characterCount);
-            for (int i = 0; i < textInfo.characterCount; i++) sb.Append(chars[i].character);
-            return sb.ToString();
-        }
-
         void ParseText()
         {
             m_dirty = false;
@@ -194,9 +182,6 @@ namespace TMPro
                     {
                         TMP_LinkInfo l = links[openLink];
                         l.linkTextLength = chars.Count - l.linkTextfirstCharacterIndex;
-                        var sb = new StringBuilder(l.linkTextLength);
-                        for (int i = l.linkTextfirstCharacterIndex; i < chars.Count; i++) sb.Append(chars[i].character);
-                        l.linkText = sb.ToString();
                         links[openLink] = l;
                         openLink = -1;
                     }
@@ -207,9 +192,6 @@ namespace TMPro
             {
                 TMP_LinkInfo l = links[openLink];
                 l.linkTextLength = chars.Count - l.linkTextfirstCharacterIndex;
-                var sb = new StringBuilder(l.linkTextLength);
-                for (int i = l.linkTextfirstCharacterIndex; i < chars.Count; i++) sb.Append(chars[i].character);
-                l.linkText = sb.ToString();
                 links[openLink] = l;
             }
 

@@ -60,7 +60,6 @@ namespace UniSense
     /// </summary>
     public class DualSenseGamepadHID : Gamepad
     {
-        static DualSenseGamepadHID s_Current;
 
         public DualSenseGamepadHID() : this("DualSenseGamepadHID") { }
 
@@ -72,8 +71,6 @@ namespace UniSense
             systemButton = AddControl(new ButtonControl(), "systemButton", "System");
             micButton = AddControl(new ButtonControl(), "micButton", "Mic Mute");
         }
-
-        public new static DualSenseGamepadHID current => s_Current != null && s_Current.added ? s_Current : null;
 
         public ButtonControl touchpadButton { get; }
         public ButtonControl systemButton { get; }
@@ -88,12 +85,6 @@ namespace UniSense
         {
             base.ResetHaptics();
             gamepadState = default;
-        }
-
-        public override void MakeCurrent()
-        {
-            base.MakeCurrent();
-            s_Current = this;
         }
     }
 }

@@ -11,7 +11,6 @@ namespace UnityEngine
     {
         internal MonoBehaviour m_Owner;
         internal IEnumerator m_Routine;
-        internal string m_MethodName;
         internal bool m_Done;
         internal CoroutineRunner.Wait m_Wait;
         internal float m_ResumeTime;
@@ -62,30 +61,13 @@ namespace UnityEngine
         public override void Reset() { m_WaitUntilTime = -1f; }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         bool m_IsDone;
-        float m_Progress;
         bool m_AllowSceneActivation = true;
         Action<AsyncOperation> m_Completed;
 
         public bool isDone => m_IsDone;
-        public float progress => m_IsDone ? 1f : m_Progress;
-        public int priority { get; set; }
 
         public bool allowSceneActivation
         {
@@ -93,23 +75,11 @@ namespace UnityEngine
             set => m_AllowSceneActivation = value;
         }
 
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (m_IsDone) value?.Invoke(this);
-                else m_Completed += value;
-            }
-            remove => m_Completed -= value;
-        }
-
-        internal void SetProgress(float p) { m_Progress = p; }
 
         internal void Complete()
         {
             if (m_IsDone) return;
             m_IsDone = true;
-            m_Progress = 1f;
             Action<AsyncOperation> c = m_Completed;
             m_Completed = null;
             if (c == null) return;
@@ -124,9 +94,9 @@ namespace UnityEngine
 
         static readonly List<Coroutine> s_All = new List<Coroutine>();
 
-        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string methodName)
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
-            var c = new Coroutine { m_Owner = owner, m_Routine = routine, m_MethodName = methodName };
+            var c = new Coroutine { m_Owner = owner, m_Routine = routine };
             owner.m_Coroutines.Add(c);
             s_All.Add(c);
             Step(c);

@@ -21,11 +21,7 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         public string name => Known?.Name;
         public string path => Known?.Path;
-        public int buildIndex => Known?.BuildIndex ?? -1;
         public bool isLoaded => Data != null && Data.IsLoaded;
-        public bool isDirty => false;
-        public bool isSubScene => false;
-        public int rootCount => GetRootGameObjects().Length;
 
         public bool IsValid() => Data != null;
 
@@ -143,31 +139,12 @@ namespace UnityEngine.SceneManagement
             return d;
         }
 
-        static string NameOfIndex(int buildIndex)
-        {
-            if (buildIndex < 0 || buildIndex >= BuildScenes.Count) throw new ArgumentException("Scene with build index " + buildIndex + " is not in the build settings");
-            return BuildScenes[buildIndex];
-        }
-
         internal static void MoveToDontDestroyOnLoad(GameObject go) { go.m_SceneHandle = -1; }
 
         // ---- queries ----
         public static int sceneCount => s_Scenes.Count;
-        public static int loadedSceneCount => s_Scenes.FindAll(s => s.IsLoaded).Count;
-        public static int sceneCountInBuildSettings => BuildScenes.Count;
 
         public static Scene GetActiveScene() => new Scene(s_Active);
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            SceneData d = GetData(scene.handle);
-            if (d == null || !d.IsLoaded || d == s_DontDestroy) return false;
-            if (d.Handle == s_Active) return true;
-            Scene old = new Scene(s_Active);
-            s_Active = d.Handle;
-            RaiseActiveChanged(old, scene);
-            return true;
-        }
 
         public static Scene GetSceneAt(int index)
         {
@@ -187,34 +164,7 @@ namespace UnityEngine.SceneManagement
             return default;
         }
 
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            foreach (SceneData d in s_Scenes) if (d.BuildIndex == buildIndex && buildIndex >= 0) return new Scene(d.Handle);
-            return default;
-        }
-
-        public static Scene CreateScene(string sceneName)
-        {
-            SceneData d = NewScene(sceneName);
-            d.IsLoaded = true;
-            return new Scene(d.Handle);
-        }
-
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (Object.IsNull(go) || GetData(scene.handle) == null) return;
-            if (go.transform.m_Parent != null) { Debug.LogError("MoveGameObjectToScene: only root GameObjects can be moved"); return; }
-            go.m_SceneHandle = scene.handle;
-        }
-
         // ---- loading ----
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadSceneAsync(sceneName, mode);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(NameOfIndex(sceneBuildIndex), LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => LoadScene(NameOfIndex(sceneBuildIndex), mode);
-
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => LoadSceneAsync(NameOfIndex(sceneBuildIndex), mode);
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
@@ -223,15 +173,11 @@ namespace UnityEngine.SceneManagement
                 name = System.IO.Path.GetFileNameWithoutExtension(name);
             SceneData d = NewScene(name);
             var op = new AsyncOperation();
-            op.SetProgress(0f);
             s_Ops.Add(new Operation { Op = op, Load = true, Name = name, Mode = mode, Handle = d.Handle, RequestFrame = Time.frameCount });
             return op;
         }
 
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName), UnloadSceneOptions.None);
         public static AsyncOperation UnloadSceneAsync(string sceneName, UnloadSceneOptions options) => UnloadSceneAsync(GetSceneByName(sceneName), options);
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex), UnloadSceneOptions.None);
-        public static AsyncOperation UnloadSceneAsync(Scene scene) => UnloadSceneAsync(scene, UnloadSceneOptions.None);
 
         public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options)
         {
@@ -254,7 +200,7 @@ namespace UnityEngine.SceneManagement
             foreach (Operation o in s_Ops.ToArray())
             {
                 if (o.RequestFrame >= Time.frameCount) continue;
-                if (o.Load && !o.Op.allowSceneActivation) { o.Op.SetProgress(0.9f); continue; }
+                if (o.Load && !o.Op.allowSceneActivation) continue;
                 s_Ops.Remove(o);
                 if (o.Load) DoLoad(o);
                 else DoUnload(o.Handle);
@@ -286,7 +232,6 @@ namespace UnityEngine.SceneManagement
             {
                 Scene old = new Scene(s_Active);
                 s_Active = d.Handle;
-                Time.LevelLoaded();
                 RaiseActiveChanged(old, scene);
             }
             Action<Scene, LoadSceneMode> h = sceneLoaded;

@@ -61,45 +61,12 @@ namespace UnityEngine
             "PlayableCharacterBack", "PlayableCharacterMid", "PlayableCharacterFront", "GameElementForeground", "ParticleCollider", "Foreground"
         };
 
-        private int m_Id;
-
         /// <summary>The id of a layer: 0 for "Default", otherwise a stable number made from its name.</summary>
         public static int NameToID(string name)
         {
             if (name == null || !LayerNames.Contains(name)) return 0;
             return name == "Default" ? 0 : StableId(name);
         }
-
-        public static string IDToName(int id)
-        {
-            foreach (string n in LayerNames) if (NameToID(n) == id) return n;
-            return "";
-        }
-
-        public static int GetLayerValueFromID(int id)
-        {
-            string n = IDToName(id);
-            int def = LayerNames.IndexOf("Default");
-            return n == "" ? 0 : LayerNames.IndexOf(n) - Math.Max(def, 0);
-        }
-
-        public static int GetLayerValueFromName(string name) => GetLayerValueFromID(NameToID(name));
-
-        public static bool IsValid(int id) => IDToName(id) != "" || id == 0;
-
-        public static SortingLayer[] layers
-        {
-            get
-            {
-                var r = new SortingLayer[LayerNames.Count];
-                for (int i = 0; i < r.Length; i++) r[i].m_Id = NameToID(LayerNames[i]);
-                return r;
-            }
-        }
-
-        public int id => m_Id;
-        public string name => IDToName(m_Id);
-        public int value => GetLayerValueFromID(m_Id);
 
         private static int StableId(string s)
         {
