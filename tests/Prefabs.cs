@@ -226,18 +226,14 @@ namespace SelveRa.EvbeLia.Tests
                     if (c is SpriteRenderer sr && sr.sprite == null) sr.sprite = Sprite.CreatePlaceholder(c.name);
                 foreach (Component c in pending)
                 {
-                    FillFields.Invoke(null, new object[] { c, 0 });
+                    Host.MasterScene.FillFields(c, 0);
                     Placeholders(c);
                 }
             }
         }
 
-        static readonly MethodInfo FillFields = typeof(Host.MasterScene).GetMethod("FillFields", BindingFlags.Static | BindingFlags.NonPublic);
-
         /// <summary>What deserializing the scene gives the fields left unset (as the host does for the scene), without placeholders.</summary>
-        internal static void FillSerializedDefaults(GameObject root) => FillDefaults.Invoke(null, new object[] { root });
-
-        static readonly MethodInfo FillDefaults = typeof(Host.MasterScene).GetMethod("FillSerializedDefaults", BindingFlags.Static | BindingFlags.NonPublic);
+        internal static void FillSerializedDefaults(GameObject root) => Host.MasterScene.FillSerializedDefaults(root);
 
         static void Placeholders(Component c)
         {
