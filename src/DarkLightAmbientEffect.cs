@@ -31,8 +31,8 @@ namespace SelveRa.EvbeLia
         {
             if (collision.gameObject.layer == GameLayersAndTags.L_DARK_LIGHT)
             {
-                // The count rises only when the swap happens, so entering a second overlapping
-                // zone leaves it unchanged, while each exit lowers it.
+                // Each entered zone raises the count and each exit lowers it; the swap happens
+                // on the first one.
                 if (!_spriteRenderer.material.Equals(_darkLightAmbientMaterial))
                 {
                     _spriteRenderer.material = _darkLightAmbientMaterial;

@@ -112,6 +112,23 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void ASentinelInTheLevelLetsTheIntroScreenHideAndEscapePause()
+        {
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject prefab = EnemyPrefabs.Sentinel();
+                Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
+                Place(prefab, new Vector3(15f, 0f, 0f));   // far off, facing away
+            });
+            // Its animation controller kills its not yet started override tweens each frame.
+            RunUntil(() => !Object.FindObjectOfType<LoadingScreen>().IsShowingScreen, 900);
+            InputSystem.Press("<Keyboard>/escape");
+            RunFrames(2);
+            Assert.Equal(GameStatus.GameStates.Pause, GameManager.Instance.GameState.CurrentState);
+        }
+
+        [Fact]
         public void AHiddenPlayerIsUnseenUntilHeLeavesHiding()
         {
             Character player = StartLevel(scene =>

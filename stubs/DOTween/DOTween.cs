@@ -151,21 +151,19 @@ namespace DG.Tweening.Core
             _tweens.RemoveAll(t => !t.active || t.isSequenced);
         }
 
-        /// <summary>Active root tweens whose id or target is the given object (all of them for null).</summary>
+        /// <summary>Active root tweens whose id or target is the given object (none for null).</summary>
         internal static List<Tween> Filter(object targetOrId, bool playingOnly, bool byId = true, bool byTarget = true)
         {
             var result = new List<Tween>();
+            if (targetOrId == null) return result;
             foreach (List<Tween> list in new[] { _tweens, _pending })
                 foreach (Tween t in list)
                 {
                     if (!t.active || t.isSequenced) continue;
                     if (playingOnly && !t.isPlaying) continue;
-                    if (targetOrId != null)
-                    {
-                        bool match = (byId && t.id != null && t.id.Equals(targetOrId))
-                                     || (byTarget && t.target != null && ReferenceEquals(t.target, targetOrId));
-                        if (!match) continue;
-                    }
+                    bool match = (byId && t.id != null && t.id.Equals(targetOrId))
+                                 || (byTarget && t.target != null && ReferenceEquals(t.target, targetOrId));
+                    if (!match) continue;
                     if (!result.Contains(t)) result.Add(t);
                 }
             return result;
