@@ -113,6 +113,28 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void TheCameraReachingAMoodZoneSwapsInThatMoodsEnemyTrack()
+        {
+            Boot();
+            SoundManager.Instance.AISoundManager.AddToEnemiesOnScreen("hunter-1");
+            RunFrames(2);
+            EventInstance dreadful = RuntimeManager.CreatedInstances.First(i => i.isValid() && Track(i).Item1 == PLAYBACK_STATE.PLAYING);
+            GameObject zone = new GameObject("TribalZone");
+            zone.transform.position = new Vector3(50f, 0f, 0f);
+            zone.AddComponent<BoxCollider2D>().size = new Vector2(10f, 10f);
+            FMODEnemyTrackChangeTrigger trigger = zone.AddComponent<FMODEnemyTrackChangeTrigger>();
+            Set(trigger, "_newMood", FMODEnemyTrackChangeTrigger.TrackMood.Tribal);
+            Set(trigger, "_collisionMask", (LayerMask)~0);
+            RunFrames(2);
+            Assert.Equal(0f, Track(dreadful).Item3);
+
+            Camera.main.transform.position = new Vector3(50f, 0f, -10f);
+            RunFrames(3);
+            Assert.Equal(1f, Track(dreadful).Item3);
+            Assert.Equal(PLAYBACK_STATE.PLAYING, Track(Latest("event:/Music/Enemies/Tribal")).Item1);
+        }
+
+        [Fact]
         public void AnEnemyHuntingInAPlayedLevelSetsTheEnemyTrackToSearching()
         {
             Boot();

@@ -97,6 +97,25 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void TheCameraReachingADeviceFxZoneStartsItsEffectUntilItLeaves()
+        {
+            Boot();
+            GameObject zone = new GameObject("DeviceFXZone");
+            zone.transform.position = new Vector3(50f, 0f, 0f);
+            zone.AddComponent<BoxCollider2D>().size = new Vector2(10f, 10f);
+            DeviceFXTrigger trigger = zone.AddComponent<DeviceFXTrigger>();
+            RunFrames(2);
+            Assert.False(Field<bool>(trigger, "_effectEnabled"));
+
+            Camera.main.transform.position = new Vector3(50f, 0f, -10f);
+            RunFrames(2);
+            Assert.True(Field<bool>(trigger, "_effectEnabled"));
+            Camera.main.transform.position = new Vector3(0f, 0f, -10f);
+            RunFrames(2);
+            Assert.False(Field<bool>(trigger, "_effectEnabled"));
+        }
+
+        [Fact]
         public void RumblePresetsFollowPriorityAndTheVibrationSetting()
         {
             Boot();
