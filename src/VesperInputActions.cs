@@ -2,7 +2,9 @@
 // VesperInputActions: the actions class of the game's input actions asset, laid out as the
 // Input System's code generator lays out such classes. The asset (its "Player" and "UI" maps,
 // the default keyboard/mouse and gamepad bindings in the "Keyboard" and "Gamepad" control
-// groups, and the control schemes) is read from the JSON below.
+// groups, each gamepad binding followed by its Switch Pro and Stadia ones, and the control
+// schemes) is read from the JSON below. The Stadia pad is a HID joystick: numbered buttons,
+// "stick", "hat", and its right stick as the two axes z and rz, read through a composite.
 //------------------------------------------------------------------------------
 
 using System;
@@ -212,8 +214,52 @@ namespace SelveRa.EvbeLia
                     },
                     {
                         ""name"": """",
+                        ""id"": ""9530fcd9-d6fd-4d9b-a203-2801b65c1c28"",
+                        ""path"": ""<SwitchProControllerHID>/leftStick"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Move"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""2ad61d54-ff8f-435c-b7e0-6c7b2ebe5794"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/stick"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Move"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
                         ""id"": ""088397bb-926a-4318-abeb-e551b92d3b7e"",
                         ""path"": ""<Gamepad>/dpad"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Move"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""ae80b07a-abbf-4b84-ab5c-138b31b03dd5"",
+                        ""path"": ""<SwitchProControllerHID>/dpad"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Move"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""ffada062-c1fb-4cf7-b4b4-e566177f53c2"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/hat"",
                         ""interactions"": """",
                         ""processors"": """",
                         ""groups"": ""Gamepad"",
@@ -231,6 +277,72 @@ namespace SelveRa.EvbeLia
                         ""action"": ""AimDirection"",
                         ""isComposite"": false,
                         ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""488b09ac-b4e1-4c74-8e6f-291a26bb9d18"",
+                        ""path"": ""<SwitchProControllerHID>/rightStick"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""AimDirection"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": ""RightStick"",
+                        ""id"": ""0341123c-c414-439d-ac13-f9abb97582c6"",
+                        ""path"": ""2DVector(mode=2)"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": """",
+                        ""action"": ""AimDirection"",
+                        ""isComposite"": true,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": ""up"",
+                        ""id"": ""b895579c-dda3-426b-b7bf-23b970fe21e4"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/rz"",
+                        ""interactions"": """",
+                        ""processors"": ""clamp(min=-1,max=0),invert"",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""AimDirection"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": true
+                    },
+                    {
+                        ""name"": ""down"",
+                        ""id"": ""07362bea-1d97-4d8c-a29a-f482fce799cd"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/rz"",
+                        ""interactions"": """",
+                        ""processors"": ""clamp(min=0,max=1)"",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""AimDirection"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": true
+                    },
+                    {
+                        ""name"": ""left"",
+                        ""id"": ""7dc67e9e-f54a-4756-ab2c-bd4c84533247"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/z"",
+                        ""interactions"": """",
+                        ""processors"": ""clamp(min=-1,max=0),invert"",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""AimDirection"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": true
+                    },
+                    {
+                        ""name"": ""right"",
+                        ""id"": ""ae8de429-71b7-41cd-9860-055bbd38e7e2"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/z"",
+                        ""interactions"": """",
+                        ""processors"": ""clamp(min=0,max=1)"",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""AimDirection"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": true
                     },
                     {
                         ""name"": """",
@@ -267,6 +379,28 @@ namespace SelveRa.EvbeLia
                     },
                     {
                         ""name"": """",
+                        ""id"": ""fec0ca1d-f3f9-4aa1-bff0-32fa4dfa5465"",
+                        ""path"": ""<SwitchProControllerHID>/buttonSouth"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Jump"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""410027c7-c2b3-4b62-afee-4ee315ca51af"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/trigger"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Jump"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
                         ""id"": ""f294e911-f989-41b1-81e4-9f350fd09a3d"",
                         ""path"": ""<Keyboard>/e"",
                         ""interactions"": """",
@@ -280,6 +414,28 @@ namespace SelveRa.EvbeLia
                         ""name"": """",
                         ""id"": ""916d78c3-3301-445b-a9bc-f933374b28ac"",
                         ""path"": ""<Gamepad>/buttonNorth"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Activate"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""ae635d5f-285f-4fca-9c82-b800d7df8b33"",
+                        ""path"": ""<SwitchProControllerHID>/buttonNorth"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Activate"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""13122e61-4e2b-447a-b5d1-bfe353adcaf5"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/button5"",
                         ""interactions"": """",
                         ""processors"": """",
                         ""groups"": ""Gamepad"",
@@ -311,6 +467,28 @@ namespace SelveRa.EvbeLia
                     },
                     {
                         ""name"": """",
+                        ""id"": ""a9275e4e-5df3-4a37-a623-b9188ac6285a"",
+                        ""path"": ""<SwitchProControllerHID>/buttonWest"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Melee"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""36b6eed9-ecb4-4274-8883-ad16e4c8ea32"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/button4"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Melee"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
                         ""id"": ""d6cf8612-2f81-408e-9da3-6989370ce72e"",
                         ""path"": ""<Keyboard>/c"",
                         ""interactions"": """",
@@ -324,6 +502,28 @@ namespace SelveRa.EvbeLia
                         ""name"": """",
                         ""id"": ""e9afe54e-0dcb-4703-8b28-b41ca5c391ac"",
                         ""path"": ""<Gamepad>/buttonEast"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Hide"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""be35f399-e510-4b78-96c4-19a250f068c7"",
+                        ""path"": ""<SwitchProControllerHID>/buttonEast"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Hide"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""3ef88840-18ce-447b-8f8f-2d8811d1fd36"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/button2"",
                         ""interactions"": """",
                         ""processors"": """",
                         ""groups"": ""Gamepad"",
@@ -355,6 +555,28 @@ namespace SelveRa.EvbeLia
                     },
                     {
                         ""name"": """",
+                        ""id"": ""272689a5-cc8f-4c8e-98b2-0ad3aa45fad9"",
+                        ""path"": ""<SwitchProControllerHID>/rightShoulder"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""SlowDown"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""7d52a9c1-fdf2-4503-9903-53c6d1b3d79c"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/button8"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""SlowDown"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
                         ""id"": ""2c5db43a-2c74-4353-9ed1-94575615db62"",
                         ""path"": ""<Keyboard>/x"",
                         ""interactions"": """",
@@ -368,6 +590,28 @@ namespace SelveRa.EvbeLia
                         ""name"": """",
                         ""id"": ""823e1755-b3a0-462c-b9fe-b0b5334563bc"",
                         ""path"": ""<Gamepad>/leftShoulder"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Free"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""8ff03dcd-4433-4624-88bd-7826dc170d4a"",
+                        ""path"": ""<SwitchProControllerHID>/leftShoulder"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Free"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""32b51ef9-ecb6-4cb7-861c-7d08be272994"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/button7"",
                         ""interactions"": """",
                         ""processors"": """",
                         ""groups"": ""Gamepad"",
@@ -399,6 +643,28 @@ namespace SelveRa.EvbeLia
                     },
                     {
                         ""name"": """",
+                        ""id"": ""c8e08149-7e92-407c-938d-017a17f5d3a6"",
+                        ""path"": ""<SwitchProControllerHID>/rightStickPress"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Suicide"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""530293fb-24a2-4aa3-a71f-a220277ebc9e"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/button15"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Suicide"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
                         ""id"": ""5995e435-5c18-4d8c-b1d3-c0b9240b1334"",
                         ""path"": ""<Mouse>/leftButton"",
                         ""interactions"": """",
@@ -412,6 +678,28 @@ namespace SelveRa.EvbeLia
                         ""name"": """",
                         ""id"": ""0ed15e6d-a0dc-48c9-bcff-b32b9ca2af3c"",
                         ""path"": ""<Gamepad>/rightTrigger"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""EquipmentButton1"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""9ab52a86-ab9e-4942-b2ab-412d7ac3e463"",
+                        ""path"": ""<SwitchProControllerHID>/rightTrigger"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""EquipmentButton1"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""79d03241-21a0-45d3-8891-d109f948287f"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/button19"",
                         ""interactions"": """",
                         ""processors"": """",
                         ""groups"": ""Gamepad"",
@@ -443,6 +731,28 @@ namespace SelveRa.EvbeLia
                     },
                     {
                         ""name"": """",
+                        ""id"": ""82435919-ff53-4527-8266-66778164dc3c"",
+                        ""path"": ""<SwitchProControllerHID>/leftTrigger"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""EquipmentButton2"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""cbdbaa0e-8837-4255-b9c9-6231c3d778c5"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/button20"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""EquipmentButton2"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
                         ""id"": ""2efb0408-1731-41fb-a6cf-15675cc93d38"",
                         ""path"": ""<Keyboard>/escape"",
                         ""interactions"": """",
@@ -456,6 +766,28 @@ namespace SelveRa.EvbeLia
                         ""name"": """",
                         ""id"": ""5d481b9c-5309-4c42-8282-18df01ef287d"",
                         ""path"": ""<Gamepad>/start"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""CancelRebinding"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""22f9cab4-a187-4177-95a3-b9c13e1b76aa"",
+                        ""path"": ""<SwitchProControllerHID>/start"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""CancelRebinding"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""8ac89a22-a4d8-473a-903a-6da642ce340c"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/button12"",
                         ""interactions"": """",
                         ""processors"": """",
                         ""groups"": ""Gamepad"",
@@ -567,6 +899,28 @@ namespace SelveRa.EvbeLia
                     },
                     {
                         ""name"": """",
+                        ""id"": ""34e07c13-642a-4ead-bafb-6166a610b6be"",
+                        ""path"": ""<SwitchProControllerHID>/buttonSouth"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Confirm"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""11086159-674d-4d55-8e55-b2becb762dbf"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/trigger"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Confirm"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
                         ""id"": ""3d2c6885-961e-48db-bef7-7d42beb99c00"",
                         ""path"": ""<Keyboard>/backspace"",
                         ""interactions"": """",
@@ -580,6 +934,28 @@ namespace SelveRa.EvbeLia
                         ""name"": """",
                         ""id"": ""5ab3f0ce-1732-40ba-a26f-6575ca16c5ef"",
                         ""path"": ""<Gamepad>/buttonEast"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Return"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""53645c31-d4e5-49be-9ccf-54a27808de4e"",
+                        ""path"": ""<SwitchProControllerHID>/buttonEast"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Return"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""be3c3ee2-2f7d-488b-8644-68b94022756f"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/button2"",
                         ""interactions"": """",
                         ""processors"": """",
                         ""groups"": ""Gamepad"",
@@ -611,6 +987,28 @@ namespace SelveRa.EvbeLia
                     },
                     {
                         ""name"": """",
+                        ""id"": ""5765ce15-6f40-4ad3-9367-9f6c93091061"",
+                        ""path"": ""<SwitchProControllerHID>/start"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Pause"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""e7b4be3b-3fba-413d-a2cd-992bdfc944f9"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/button12"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""Pause"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
                         ""id"": ""b8269ca3-d7d5-4106-a649-766041386981"",
                         ""path"": ""<Mouse>/leftButton"",
                         ""interactions"": """",
@@ -624,6 +1022,28 @@ namespace SelveRa.EvbeLia
                         ""name"": """",
                         ""id"": ""69ac3c43-ca3b-4de4-9eca-f09ced219486"",
                         ""path"": ""<Gamepad>/rightTrigger"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""EquipmentButton1"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""defbb410-0ec9-4c07-88a4-5d295f0ed275"",
+                        ""path"": ""<SwitchProControllerHID>/rightTrigger"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""EquipmentButton1"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""7052ee96-5004-4b4f-b3f7-43a0736c4c80"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/button19"",
                         ""interactions"": """",
                         ""processors"": """",
                         ""groups"": ""Gamepad"",
@@ -655,6 +1075,28 @@ namespace SelveRa.EvbeLia
                     },
                     {
                         ""name"": """",
+                        ""id"": ""16f25dbb-c395-42de-896c-a8bd72dfa532"",
+                        ""path"": ""<SwitchProControllerHID>/leftTrigger"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""EquipmentButton2"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""53f68e61-fd3f-4ca2-94dc-ae860997e76c"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/button20"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""EquipmentButton2"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
                         ""id"": ""bd42fc3d-4d6e-43af-ab08-4b584b61b561"",
                         ""path"": ""<Keyboard>/e"",
                         ""interactions"": """",
@@ -677,6 +1119,28 @@ namespace SelveRa.EvbeLia
                     },
                     {
                         ""name"": """",
+                        ""id"": ""6052e567-cfb3-4067-a8bf-3949b62148d1"",
+                        ""path"": ""<SwitchProControllerHID>/rightShoulder"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""NextPage"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""863b8f43-938d-485b-bf4f-881489f0249b"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/button8"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""NextPage"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
                         ""id"": ""67b6b332-7480-4d38-8c61-a81d46c7d7c3"",
                         ""path"": ""<Keyboard>/q"",
                         ""interactions"": """",
@@ -690,6 +1154,28 @@ namespace SelveRa.EvbeLia
                         ""name"": """",
                         ""id"": ""9b064a7e-933f-42e5-9807-849c7135f046"",
                         ""path"": ""<Gamepad>/leftShoulder"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""PreviousPage"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""d697f91e-656b-4b27-99b2-cf4f68d979a0"",
+                        ""path"": ""<SwitchProControllerHID>/leftShoulder"",
+                        ""interactions"": """",
+                        ""processors"": """",
+                        ""groups"": ""Gamepad"",
+                        ""action"": ""PreviousPage"",
+                        ""isComposite"": false,
+                        ""isPartOfComposite"": false
+                    },
+                    {
+                        ""name"": """",
+                        ""id"": ""5f378898-4d90-430d-881e-c02e3886509c"",
+                        ""path"": ""<HID::Google LLC Stadia Controller rev. A>/button7"",
                         ""interactions"": """",
                         ""processors"": """",
                         ""groups"": ""Gamepad"",

@@ -74,6 +74,38 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void SwitchProAndStadiaPadsShowTheirJumpButtonAndJumpWithIt()
+        {
+            Boot();
+            Prefabs.UsePlayerPrefabOnGround();
+            Character player = Play();
+            var prompt = new GameObject("JumpPrompt").AddComponent<ActionButtonImage>();
+            prompt.Action = InputStatus.InputActions.JUMP;
+            MenuTests.FillScene(prompt);
+            Field<UnityEngine.UI.Image>(prompt, "_buttonImage").sprite = Sprite.CreatePlaceholder("blank");
+            var pads = new (InputDevice pad, string jump, InputStatus.InputDevice family)[]
+            {
+                (new Gamepad("Switch Pro Controller", "SwitchProControllerHID"), "buttonSouth", InputStatus.InputDevice.SwitchPro),
+                (new Joystick("Stadia Controller rev. A", "HID::Google LLC Stadia Controller rev. A", 20, "z", "rz"), "trigger", InputStatus.InputDevice.Stadia),
+            };
+            foreach (var (pad, jump, family) in pads)
+            {
+                InputSystem.AddDevice(pad);
+                RunFrames(30);   // the time between jumps
+                InputSystem.Press(pad.path + "/" + jump);
+                RunUntil(() => player.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Jumping, 10);
+                Assert.Equal(family, InputDeviceManager.Instance.CurrentInputDevice);
+                prompt.SetImage();
+                Assert.Equal(jump, Field<string>(prompt, "_buttonName"));
+                Assert.Equal("", Field<TMPro.TextMeshProUGUI>(prompt, "_buttonUIText").text);
+                InputSystem.Release(pad.path + "/" + jump);
+                RunUntil(() => player.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Idle, 120);
+                InputSystem.RemoveDevice(pad);
+            }
+            Assert.Equal("_xboxA", Field<UnityEngine.UI.Image>(prompt, "_buttonImage").sprite.name);   // Stadia draws with the Xbox art
+        }
+
+        [Fact]
         public void ASavedBindingOverrideIsAppliedOnTheNextBoot()
         {
             Boot();

@@ -1,6 +1,8 @@
 // Stand-in for the Input System (com.unity.inputsystem): InputAction (+CallbackContext), InputActionType, InputActionPhase.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text.RegularExpressions;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.Utilities;
 
@@ -174,7 +176,7 @@ namespace UnityEngine.InputSystem
             return result;
         }
 
-        // 2DVector/Dpad composites (parts up/down/left/right, digital normalized) and 1DAxis (negative/positive).
+        // 2DVector/Dpad composites (parts up/down/left/right, normalized) and 1DAxis (negative/positive).
         bool TryEvaluateComposite(int compositeIndex, out Candidate candidate)
         {
             candidate = default;
@@ -195,7 +197,7 @@ namespace UnityEngine.InputSystem
                 {
                     anyPart = true;
                     first ??= control;
-                    var magnitude = control.EvaluateMagnitude();
+                    var magnitude = PartValue(control, all[i].effectiveProcessors);
                     partValue = Math.Max(partValue, magnitude);
                     // The most actuated part wins; on a tie, the one pressed last.
                     if (magnitude > bestMagnitude || (magnitude > 0f && magnitude == bestMagnitude && PressedLater(control, best)))
@@ -237,6 +239,20 @@ namespace UnityEngine.InputSystem
                 return true;
             }
             return false;
+        }
+
+        // A part's actuation: the control's magnitude or, with processors (half of an axis), its value
+        // through "clamp(min=..,max=..)" and "invert".
+        static float PartValue(InputControl control, string processors)
+        {
+            if (string.IsNullOrEmpty(processors) || !(control.ReadValueAsObject() is float value)) return control.EvaluateMagnitude();
+            foreach (Match processor in Regex.Matches(processors, @"(\w+)(?:\(min=([-\d.]+),max=([-\d.]+)\))?"))
+            {
+                if (processor.Groups[1].Value == "invert") value = -value;
+                else if (processor.Groups[1].Value == "clamp")
+                    value = Math.Clamp(value, float.Parse(processor.Groups[2].Value, CultureInfo.InvariantCulture), float.Parse(processor.Groups[3].Value, CultureInfo.InvariantCulture));
+            }
+            return value;
         }
 
         static bool PressedLater(InputControl control, InputControl than)

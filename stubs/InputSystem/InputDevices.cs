@@ -1,4 +1,4 @@
-// Stand-in for the Input System (com.unity.inputsystem): InputDevice, InputDeviceChange, Keyboard, Mouse, Gamepad.
+// Stand-in for the Input System (com.unity.inputsystem): InputDevice, InputDeviceChange, Keyboard, Mouse, Gamepad, Joystick.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
@@ -202,7 +202,8 @@ namespace UnityEngine.InputSystem
         /// <param name="name">The device name and layout, e.g. "XInputControllerWindows"; "Gamepad" if null.</param>
         public Gamepad(string name) : this(name ?? "Gamepad", name ?? "Gamepad") { }
 
-        protected Gamepad(string name, string layout) : base(name, layout, layout == "Gamepad" ? Array.Empty<string>() : new[] { "Gamepad" })
+        /// <param name="layout">The pad's own layout, e.g. "SwitchProControllerHID"; it answers to "Gamepad" too.</param>
+        public Gamepad(string name, string layout) : base(name, layout, layout == "Gamepad" ? Array.Empty<string>() : new[] { "Gamepad" })
         {
             BeginControls("Gamepad");
             buttonSouth = AddControl(new ButtonControl(), "buttonSouth", "Button South", "a", "cross");
@@ -276,6 +277,23 @@ namespace UnityEngine.InputSystem
         {
             s_Gamepads.Remove(this);
             if (s_Current == this) s_Current = s_Gamepads.Count > 0 ? s_Gamepads[s_Gamepads.Count - 1] : null;
+        }
+    }
+
+    /// <summary>
+    /// A joystick, as the Input System makes one of a HID device it has no layout for (a Stadia pad):
+    /// "trigger" and "button2".."buttonN", "stick", "hat", and its other axes by name ("z", "rz").
+    /// It is no Gamepad.
+    /// </summary>
+    public class Joystick : InputDevice
+    {
+        public Joystick(string name, string layout, int buttons, params string[] axes) : base(name, layout, "Joystick")
+        {
+            AddControl(new ButtonControl(), "trigger", "Trigger");
+            for (var i = 2; i <= buttons; i++) AddControl(new ButtonControl(), "button" + i, "Button " + i);
+            AddControl(new StickControl(), "stick", "Stick");
+            AddControl(new DpadControl(), "hat", "Hat");
+            foreach (var axis in axes) AddControl(new AxisControl(), axis, axis.ToUpperInvariant());
         }
     }
 }
