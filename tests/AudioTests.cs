@@ -122,6 +122,7 @@ namespace SelveRa.EvbeLia.Tests
             GameObject zone = new GameObject("TribalZone");
             zone.transform.position = new Vector3(50f, 0f, 0f);
             zone.AddComponent<BoxCollider2D>().size = new Vector2(10f, 10f);
+            zone.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
             FMODEnemyTrackChangeTrigger trigger = zone.AddComponent<FMODEnemyTrackChangeTrigger>();
             Set(trigger, "_newMood", FMODEnemyTrackChangeTrigger.TrackMood.Tribal);
             Set(trigger, "_collisionMask", (LayerMask)~0);

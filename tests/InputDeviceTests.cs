@@ -135,6 +135,7 @@ namespace SelveRa.EvbeLia.Tests
             GameObject zone = new GameObject("DeviceFXZone");
             zone.transform.position = new Vector3(50f, 0f, 0f);
             zone.AddComponent<BoxCollider2D>().size = new Vector2(10f, 10f);
+            zone.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
             DeviceFXTrigger trigger = zone.AddComponent<DeviceFXTrigger>();
             RunFrames(2);
             Assert.False(Field<bool>(trigger, "_effectEnabled"));

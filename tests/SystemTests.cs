@@ -48,6 +48,11 @@ namespace SelveRa.EvbeLia.Tests
             Set(trigger, "_achievement", AchievementEvent.AchievementTypes.CompleteLevel3);
             Set(trigger, "_delay", 0.5f);
             GameObject body = Body();
+            body.transform.position = new Vector3(10, 0, 0);
+            Camera.main.transform.position = new Vector3(0, 0, -10);
+            RunFrames(40);
+            Assert.False(Logged("You just unlocked"));
+            body.transform.position = Vector3.zero;
             RunFrames(10);
             Assert.False(Logged("You just unlocked"));
             RunFrames(30);
