@@ -478,7 +478,10 @@ namespace SelveRa.EvbeLia
 
 			AIPerceivedWorld.Reset();
 
-			NextAIActionState = AIStatus.AIActionStates.Ready;
+			if(AIActionState.CurrentState == AIStatus.AIActionStates.Sleeping && NextAIActionState == AIStatus.AIActionStates.Sleeping)
+            {
+				NextAIActionState = AIStatus.AIActionStates.Ready;
+			}
 		}
 
 		#region Handle Other Component

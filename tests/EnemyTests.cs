@@ -210,6 +210,32 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void AnEnemyKilledWhileStunnedByTheAlternativeFireDoesNotWakeUp()
+        {
+            AIBrain sentinel = null;
+            Character player = StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject prefab = EnemyPrefabs.Sentinel();
+                Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
+                sentinel = Place(prefab, new Vector3(6f, 0f, 0f)).GetComponent<AIBrain>();   // has its back to the player
+            });
+            RunFrames(10);
+            GameEvents.AlternativeFireExplosion.Trigger(player.transform.position);
+            Assert.Equal(AIStatus.AIActionStates.Sleeping, sentinel.AIActionState.CurrentState);
+
+            // It falls into a death zone while it sleeps.
+            GameObject pit = new GameObject("DeathFall");
+            pit.layer = GameLayersAndTags.L_AI_TRIGGER;
+            pit.tag = GameLayersAndTags.T_DEATH_FALL;
+            pit.transform.position = sentinel.transform.position + Vector3.up;
+            pit.AddComponent<BoxCollider2D>().isTrigger = true;
+            RunUntil(() => sentinel.AICharacter.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Dead, 60);
+            RunFrames(120);   // past the wake delay
+            Assert.Equal(AIStatus.AIActionStates.Paused, sentinel.AIActionState.CurrentState);
+        }
+
+        [Fact]
         public void HuntingDroneFliesAlongItsOwnAStarGraph()
         {
             AIBrain drone = null;
