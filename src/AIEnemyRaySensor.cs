@@ -423,7 +423,7 @@ namespace SelveRa.EvbeLia
                 // Perceive the ground and slope
                 else
                 {
-                    PerceiveEnvironment(startPositionRay, _directionEnemyRay.x, mask);
+                    PerceiveEnvironment(startPositionRay, Mathf.Sign(_directionEnemyRay.x), mask);
                 }
                 
                 _scanCoroutine = null;
@@ -434,7 +434,7 @@ namespace SelveRa.EvbeLia
             {
                 // Started once per scan. The direction is captured now, so flipping during the
                 // scan does not mirror the remaining stops.
-                _scanCoroutine = StartCoroutine(ScanAngles(_aiBrain.TopDownScannerTime, _directionEnemyRay.x));
+                _scanCoroutine = StartCoroutine(ScanAngles(_aiBrain.TopDownScannerTime, Mathf.Sign(_directionEnemyRay.x)));
             }
         }
 
@@ -443,7 +443,7 @@ namespace SelveRa.EvbeLia
         {
             // Number of angular steps per half sweep. Accuracy 0.9 gives 10 steps and 0.99 gives
             // about 100, so each step is MaxAlphaTopScanner / _maxLoopScan degrees.
-            _maxLoopScan = (int)(1 / (1 - _accuracy));
+            _maxLoopScan = Mathf.RoundToInt(1 / (1 - _accuracy));
             float tResolution = _sensibilityOnScan;
 
             #region TOP
@@ -511,7 +511,7 @@ namespace SelveRa.EvbeLia
                     // height by more than 10%, the ground there is lower than the feet, which
                     // marks a gap or descent. From that angle on, every flatter angle is added as
                     // well.
-                    if (Mathf.Abs(Mathf.Sin(_tempAngle * Mathf.Deg2Rad)) * _rayTemp.distance > _characterHeight * 1.1f)
+                    if (Mathf.Abs(Mathf.Sin(_tempAngle * Mathf.Deg2Rad)) * (_rayTemp ? _rayTemp.distance : 300) > _characterHeight * 1.1f)
                     {
                         _bottomScanAngles.Add(_tempAngle);
                     }
