@@ -141,13 +141,22 @@ namespace SelveRa.EvbeLia
         private void CheckPermission()
         {
             bool overrideParameters = false;
+
+            // Comprobar si sobreescribe los demás parámetros
+            foreach (AIBorderTrigger borderTrigger in _aiBrain.AIPerceivedWorld.CurrentTriggers)
+            {
+                // If any current trigger asks to override parameters, the flag stays set. The
+                // result is an OR over all triggers, and false when there are none.
+                overrideParameters = overrideParameters || borderTrigger.borderInfo.OverrideParameters;
+            }
             
             // Una serie de ejceptions: jugabilidad y no puede mirar, no puede porque está en control o en escena,
             // ya ha muerto o está en pausa, y si no es ninguna de estas...
             if (gameObject.CompareTag(GameLayersAndTags.T_PLAYER) ||
                 gameObject.CompareTag(GameLayersAndTags.T_AI_TO_DEATH) ||
                 gameObject.layer == GameLayersAndTags.L_CONTROLLED_CHARACTER ||
-                _aiBrain.AIActionState.CurrentState == AIStatus.AIActionStates.WaitActivation ||
+                (_aiBrain.AIActionState.CurrentState == AIStatus.AIActionStates.WaitActivation &&
+                 !overrideParameters) ||
                 _aiBrain.AICharacter.CharacterMode.CurrentState ==
                 CharacterStatus.CharacterModes.Script ||
                 _aiBrain.AICharacter.CharacterMode.CurrentState ==
@@ -156,14 +165,6 @@ namespace SelveRa.EvbeLia
                 CharacterStatus.CharacterModes.Paused)
             {
                 return;
-            }
-
-            // Comprobar si sobreescribe los demás parámetros
-            foreach (AIBorderTrigger borderTrigger in _aiBrain.AIPerceivedWorld.CurrentTriggers)
-            {
-                // If any current trigger asks to override parameters, the flag stays set. The
-                // result is an OR over all triggers, and false when there are none.
-                overrideParameters = overrideParameters || borderTrigger.borderInfo.OverrideParameters;
             }
 
             // Comprobamos si tiene que actuar como una bala loca y está en Ready o Patrulling
