@@ -101,9 +101,9 @@ namespace SelveRa.EvbeLia {
 
             #endregion
 
-            // With accuracy 0.9 this gives (int)(1/0.1) = 10 rays; at the 0.99 maximum it gives
+            // With accuracy 0.9 this gives round(1/0.1) = 10 rays; at the 0.99 maximum it gives
             // 100, which is why accuracy is capped below 1.
-            _maxForLoop = (int)(1f / (1f - _accuracy));
+            _maxForLoop = Mathf.RoundToInt(1f / (1f - _accuracy));
             // Rays are spread over one jump length, so with JumpLenght 5 and accuracy 0.9 they sit
             // 0.5 apart.
             _distanceRays = (1f - _accuracy) * _aiBrain.JumpLenght;
