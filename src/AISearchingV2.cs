@@ -93,13 +93,18 @@ namespace SelveRa.EvbeLia
                 _aiBrain.AIActionState.CurrentState == AIStatus.AIActionStates.Searching)
             {
                 // A fresh signal starts a cooldown and a search towards the signaled enemy; the
-                // earlier search coroutine is not stopped here, so both can run side by side.
+                // earlier search coroutine is stopped first, so only one search runs at a time.
                 if (_checkSignal && !_isCheckingCooldown && _signaledPosition != null)
                 {
                     _searching = true;
                     _isCheckingCooldown = true;
                     _aiBrain.NextAIActionState = AIStatus.AIActionStates.Searching;
                     StartCoroutine(CheckSignalCoroutine());
+                    if (_coroutine != null)
+                    {
+                        StopCoroutine(_coroutine);
+                    }
+
                     _coroutine = StartCoroutine(SearchCoroutine(signaledPosition: _signaledPosition));
                 }
             }
