@@ -201,10 +201,13 @@ namespace SelveRa.EvbeLia
                 StopCoroutine(_spatializeCoroutine);
             }
 
-            // Instances are stopped with fade-out but not released here.
+            // Instances are stopped with fade-out and then released.
             _activationInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
             _idleInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
             _swingInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+            _activationInstance.release();
+            _idleInstance.release();
+            _swingInstance.release();
         }
 
     }
