@@ -275,8 +275,8 @@ namespace SelveRa.EvbeLia
                                           _delayAfterClick -
                                           _clickTime)));
 
-        // The lethal zone is armed on every frame of the move. Only the closing branch and reset
-        // disarm it.
+        // The lethal zone is armed on every frame of the move. It is disarmed once the barrier
+        // comes to rest.
         if (_deathCollider != null)
           _deathCollider.enabled = true;
 
@@ -301,6 +301,8 @@ namespace SelveRa.EvbeLia
           GameEvents.UpdateAstarGraph.Trigger(_activePositionBounds);
           GameEvents.UpdateAstarGraph.Trigger(_notActivePositionBounds);
           _visualEffects.SwitchOffContainerLights();
+          if (_deathCollider != null)
+            _deathCollider.enabled = false;
           EnterOpenState(0f, false);
         }
       }

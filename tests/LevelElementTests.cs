@@ -37,6 +37,29 @@ namespace SelveRa.EvbeLia.Tests
 
 
         [Fact]
+        public void BarrierStopsBeingLethalOnceItHasClosedThePassage()
+        {
+            Boot();
+            var (plate, barrier) = BuildPlateAndBarrier();
+            // Its crush zone, armed only while the door moves.
+            GameObject zone = Child(barrier.gameObject, "DeathCrush", Vector3.zero);
+            zone.tag = GameLayersAndTags.T_DEATH_CRUSH;
+            BoxCollider2D crush = zone.AddComponent<BoxCollider2D>();
+            crush.isTrigger = true;
+            Set(barrier, "_deathCollider", crush);
+            crush.enabled = false;
+            RunFrames(2);
+
+            GameObject walker = Walker(new Vector3(10, 0, 0));
+            walker.transform.position = plate.transform.position;
+            RunUntil(() => barrier.GetState() == Barrier.State.Opening, 400);
+            RunFrames(1);
+            Assert.True(crush.enabled);
+            RunUntil(() => barrier.GetState() == Barrier.State.Open, 400);
+            Assert.False(crush.enabled);
+        }
+
+        [Fact]
         public void MovingPlatformSwitchedByAPlateCarriesItsRiderAndIsSavedWhereItStands()
         {
             Boot();
