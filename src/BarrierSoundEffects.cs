@@ -246,6 +246,9 @@ namespace SelveRa.EvbeLia
             _barrierLockInstance.stop(STOP_MODE.ALLOWFADEOUT);
             _barrierUnlockInstance.stop(STOP_MODE.ALLOWFADEOUT);
             _barrierMovingInstance.stop(STOP_MODE.ALLOWFADEOUT);
+            _barrierLockInstance.release();
+            _barrierUnlockInstance.release();
+            _barrierMovingInstance.release();
         }
         #endregion
     }
