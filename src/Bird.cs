@@ -107,12 +107,14 @@ namespace SelveRa.EvbeLia
             yield return null;
             if (!_isInScriptMode)
             {
-                _state = State.Pecking;
+                if (_state != State.Disable)
+                    _state = State.Pecking;
                 // The pecking skeleton stays hidden until ActivateSkeleton shows it after a
                 // further random delay.
                 _peckingBirdSkeleton.gameObject.SetActive(false);
                 yield return new WaitForSeconds(Random.Range(0.1f, 2f));
-                _activateSkeletonCoroutine = StartCoroutine(ActivateSkeleton(Random.Range(0f, 0.75f)));
+                if (_state != State.Disable)
+                    _activateSkeletonCoroutine = StartCoroutine(ActivateSkeleton(Random.Range(0f, 0.75f)));
                 yield return null;
                 _flyingBirdSkeleton.gameObject.SetActive(false);
                 _initialPosition = transform.position;
