@@ -48,6 +48,8 @@ namespace SelveRa.EvbeLia
         internal void SetupSfx(BridgePlate bridgePlate)
         {
             _myObject = bridgePlate;
+            _bridgeOpeningInstance.release();
+            _bridgeClosingInstance.release();
             Initialization();
         }
         
@@ -157,10 +159,10 @@ namespace SelveRa.EvbeLia
                     _bridgeClosingInstance.setParameterByID(_bridgeClosingOnScreenAttenuation, 1);
                 }
                 _bridgeOpeningInstance.setProperty(FMOD.Studio.EVENT_PROPERTY.MAXIMUM_DISTANCE, _maxSpatializeDistance);
-                _bridgeOpeningInstance.set3DAttributes(gameObject.To3DAttributes());
+                _bridgeOpeningInstance.set3DAttributes(_myObject.gameObject.To3DAttributes());
                 
                 _bridgeClosingInstance.setProperty(FMOD.Studio.EVENT_PROPERTY.MAXIMUM_DISTANCE, _maxSpatializeDistance);
-                _bridgeClosingInstance.set3DAttributes(gameObject.To3DAttributes());
+                _bridgeClosingInstance.set3DAttributes(_myObject.gameObject.To3DAttributes());
 
                 yield return spatializeWait;
             }
@@ -192,9 +194,9 @@ namespace SelveRa.EvbeLia
                 _bridgeClosingInstance.setParameterByID(_bridgeClosingOnScreenAttenuation, 1);
                 _maxSpatializeDistance = 0;
                 _bridgeOpeningInstance.setProperty(FMOD.Studio.EVENT_PROPERTY.MAXIMUM_DISTANCE, _maxSpatializeDistance);
-                _bridgeOpeningInstance.set3DAttributes(gameObject.To3DAttributes());
+                _bridgeOpeningInstance.set3DAttributes(_myObject.gameObject.To3DAttributes());
                 _bridgeClosingInstance.setProperty(FMOD.Studio.EVENT_PROPERTY.MAXIMUM_DISTANCE, _maxSpatializeDistance);
-                _bridgeClosingInstance.set3DAttributes(gameObject.To3DAttributes());
+                _bridgeClosingInstance.set3DAttributes(_myObject.gameObject.To3DAttributes());
             }
         }
 
@@ -234,6 +236,8 @@ namespace SelveRa.EvbeLia
             // Stopping all events.
             _bridgeOpeningInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
             _bridgeClosingInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+            _bridgeOpeningInstance.release();
+            _bridgeClosingInstance.release();
         }
     }
 }
