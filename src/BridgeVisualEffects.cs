@@ -199,9 +199,9 @@ namespace SelveRa.EvbeLia
             {
                 _endLight.intensity = 0f;
                 _laserBeam.SetPosition(0, Vector3.zero);
-                // The instant path always uses the left-to-right formula, whatever the direction,
+                // The instant path uses the same tip formula as the animation for each direction,
                 // and puts no light at the tip.
-                _laserBeam.SetPosition(1, new Vector3(numberPlates * colliderPlate.size.x - (_startEmitter.transform.localPosition.x + _laserBeam.transform.localPosition.x) * 2, 0f, 0f));
+                _laserBeam.SetPosition(1, new Vector3(leftToRight == true ? numberPlates * colliderPlate.size.x - (_startEmitter.transform.localPosition.x + _laserBeam.transform.localPosition.x) * 2 : numberPlates * colliderPlate.size.x + (_startEmitter.transform.localPosition.x - _laserBeam.transform.localPosition.x) * 2, 0f, 0f));
             }
 
             // These effects start at once in both modes, while the beam is still growing. The
