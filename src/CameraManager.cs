@@ -101,9 +101,9 @@ namespace SelveRa.EvbeLia
                 _storedCameraInfo.StoredPlanes = GeometryUtility.CalculateFrustumPlanes(_cameraMain);
             }
             
-            // The controller is always taken from the brain's active camera, even when a different
-            // camera was passed in, so both must normally be the same object.
-            if (_brain.ActiveVirtualCamera.VirtualCameraGameObject.TryGetComponent(out _storedCameraInfo.Controller))
+            // The controller is taken from the camera that was just stored, whether it was passed in
+            // or is the brain's active camera.
+            if (_storedCameraInfo.VirtualCamera.VirtualCameraGameObject.TryGetComponent(out _storedCameraInfo.Controller))
             {
                 return;
             }
