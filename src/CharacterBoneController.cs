@@ -112,7 +112,7 @@ namespace SelveRa.EvbeLia
         ///</summary>
         public void SmoothStartOverride()
         {
-            DOTween.Kill(_stopOverrideTween);
+            _stopOverrideTween?.Kill();
             if (_skeletonUtilityBone.overrideAlpha < 1f)
             {
                 // A new tween starts only if none is playing, so calling this every frame does not
@@ -128,7 +128,7 @@ namespace SelveRa.EvbeLia
         {
             // The opposite tween is killed first so fade in and fade out never write overrideAlpha
             // together.
-            DOTween.Kill(_startOverrideTween);
+            _startOverrideTween?.Kill();
             if (_skeletonUtilityBone.overrideAlpha > 0f)
             {
                 if (_stopOverrideTween == null || _stopOverrideTween != null && !_stopOverrideTween.IsPlaying())
