@@ -205,7 +205,7 @@ namespace SelveRa.EvbeLia
         {
             _character = GetComponent<Character>();
 
-            // One material instance is built from the dissolve shader and assigned to every slot.
+            // A template material is built from the dissolve shader, and each slot gets its own copy of it.
             _dissolveMaterial = new Material(_dissolveShader);
 
             // Both sprites must be assigned for the initial scale, parent and position to be
@@ -318,7 +318,7 @@ namespace SelveRa.EvbeLia
                 for (int i = 0; i < _currentMaterials.Count; i++)
                 {
                     //Sets the new material with the dissolve shader
-                    _currentMaterials[i] = _dissolveMaterial;
+                    _currentMaterials[i] = new Material(_dissolveMaterial);
                     _currentMaterials[i].mainTexture = _originalCharacterTextureList[materialCount];
                     _currentMaterials[i].SetFloat(MaterialsNames.DISSOLVE_DISSOLVE_AMOUNT, 0);
                     _currentMaterials[i].DOFloat(1, MaterialsNames.DISSOLVE_DISSOLVE_AMOUNT, _dissolveTime);
@@ -337,9 +337,9 @@ namespace SelveRa.EvbeLia
                 for (int i = 0; i < _currentMaterials.Count; i++)
                 {
                     //Sets the new material with the dissolve shader
-                    _currentMaterials[i] = _dissolveMaterial;
+                    _currentMaterials[i] = new Material(_dissolveMaterial);
                     _currentMaterials[i].mainTexture = _originalCharacterTextureList[materialCount];
-                    _currentMaterials[i].SetFloat(MaterialsNames.DISSOLVE_DISSOLVE_AMOUNT, 0);
+                    _currentMaterials[i].SetFloat(MaterialsNames.DISSOLVE_DISSOLVE_AMOUNT, 1);
                     _currentMaterials[i].DOFloat(0, MaterialsNames.DISSOLVE_DISSOLVE_AMOUNT, _dissolveTime);
                     materialCount++;
                 }
