@@ -188,6 +188,8 @@ namespace SelveRa.EvbeLia
             }
             _agentMoveInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
             _agentDeathInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+            _agentMoveInstance.release();
+            _agentDeathInstance.release();
         }
     }
 }
