@@ -68,6 +68,7 @@ namespace SelveRa.EvbeLia
                 _supportNodesDictionary = new Dictionary<string, Transform>(_nearNodesDictionary);
                 foreach (var nodeTransform in _supportNodesDictionary.Values)
                 {
+                    if (nodeTransform == null) continue;
                     // The nearest distance is capped at the radius, so the ratio 1 - d/r stays in
                     // [0, 1]. For example, r = 4 and d = 1 give 0.75.
                     if (Vector2.Distance(nodeTransform.position, transform.position) < _currentMinDistance)
