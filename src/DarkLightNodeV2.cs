@@ -208,6 +208,10 @@ namespace SelveRa.EvbeLia
             {
                 _deathTween.Kill();
             }
+            _shiftTweenPosX?.Kill();
+            _shiftTweenNegX?.Kill();
+            _shiftTweenPosY?.Kill();
+            _shiftTweenNegY?.Kill();
             if (_lnCoroutine != null)
             {
                 StopCoroutine(_lnCoroutine);
@@ -462,7 +466,7 @@ namespace SelveRa.EvbeLia
                         }
                         else
                         {
-                            _shiftTweenPosX.Restart();
+                            ((Tweener)_shiftTweenPosX).ChangeStartValue(transform.position).Restart();
                         }
                         yield return _shiftTweenPosX.WaitForCompletion();
                     }
@@ -474,7 +478,7 @@ namespace SelveRa.EvbeLia
                         }
                         else
                         {
-                            _shiftTweenNegX.Restart();
+                            ((Tweener)_shiftTweenNegX).ChangeStartValue(transform.position).Restart();
                         }
                         yield return _shiftTweenNegX.WaitForCompletion();
                     }
@@ -489,7 +493,7 @@ namespace SelveRa.EvbeLia
                         }
                         else
                         {
-                            _shiftTweenPosY.Restart();
+                            ((Tweener)_shiftTweenPosY).ChangeStartValue(transform.position).Restart();
                         }
                         yield return _shiftTweenPosY.WaitForCompletion();
                     }
@@ -501,7 +505,7 @@ namespace SelveRa.EvbeLia
                         }
                         else
                         {
-                            _shiftTweenNegY.Restart();
+                            ((Tweener)_shiftTweenNegY).ChangeStartValue(transform.position).Restart();
                         }
                         yield return _shiftTweenNegY.WaitForCompletion();
                     }
@@ -524,6 +528,7 @@ namespace SelveRa.EvbeLia
             }
 
             // Sends the node back to its grid position once swaying ends.
+            _shiftTweenPosX?.Kill();
             _shiftTweenPosX = transform.DOMove(_shiftStartPosition, _shiftTime);
         }
 
@@ -735,6 +740,7 @@ namespace SelveRa.EvbeLia
         private IEnumerator EmitParticlesFromGround()
         {
             _pgContinue = true;
+            _pgRay = default;
 
             // Needs the ground to spawn
             while (_pgContinue)
@@ -847,7 +853,7 @@ namespace SelveRa.EvbeLia
 
                         case ParticleGroundState.Spawning:
 
-                            _pgTempPosition = _pgParticles[i].Particle.position;
+                            _pgTempPosition = _pgStartPosition;
                             // Only depth changes while spawning. The particle stays at the ground
                             // hit point and rises from the hidden z to 0.
                             _pgTempPosition.z = Mathf.Lerp(_pgStartPosition.z, 0, _pgSpawnCurve.Evaluate(_pgParticles[i].Timer / _pgSpawnDuration));

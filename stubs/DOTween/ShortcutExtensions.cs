@@ -62,6 +62,7 @@ namespace DG.Tweening
                 s(p);
             }, end, duration);
             t.snapping = snapping;
+            t.toStartValue = o => { Vector3 p = (Vector3)o; return axis == 0 ? p.x : axis == 1 ? p.y : p.z; };
             return t;
         }
 

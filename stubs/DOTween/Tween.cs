@@ -230,6 +230,9 @@ namespace DG.Tweening
     public abstract class Tweener : Tween
     {
         internal Tweener() { }
+
+        /// <summary>Gives the tween a new start value (and duration, if positive) and rewinds it without pausing it.</summary>
+        public abstract Tweener ChangeStartValue(object newStartValue, float newDuration = -1f);
     }
 }
 
@@ -310,6 +313,7 @@ namespace DG.Tweening.Core
         internal Func<T2, T2, T2> adjustEnd;        // (start, end) -> end, at start-up (rotation modes)
         internal Func<T2, T2, float, T2> evaluate;   // (start, end, eased t) -> value (punches)
         internal bool snapping;
+        internal Func<object, T2> toStartValue;     // a start value given as another type (the Vector3 of a one-axis move)
         readonly ValueOps<T2> _ops = ValueOps<T2>.Instance;
 
         internal TweenerCore(DOGetter<T1> getter, DOSetter<T1> setter, T2 endValue, float duration,
@@ -337,6 +341,17 @@ namespace DG.Tweening.Core
             }
             if (adjustEnd != null) endValue = adjustEnd(startValue, endValue);
             changeValue = _ops.Sub(endValue, startValue);
+        }
+
+        public override Tweener ChangeStartValue(object newStartValue, float newDuration = -1f)
+        {
+            if (!active || isSequenced) return this;
+            if (newDuration > 0f) duration = newDuration;
+            startValue = toStartValue != null ? toStartValue(newStartValue) : (T2)newStartValue;
+            changeValue = _ops.Sub(endValue, startValue);
+            startupDone = true;
+            DoRewind(false, isPlaying);
+            return this;
         }
 
         internal override void Render(int loopIndex, float localPosition)
