@@ -96,9 +96,18 @@ namespace SelveRa.EvbeLia
             // The angle is acos(x) with the sign of y, which assumes a unit-length direction: (0,
             // -1) gives -90 degrees, (-1, 0) gives 180. Rotate adds to the current rotation, so
             // calling this twice turns the systems twice.
-            _smokeParticle.transform.Rotate(0, 0, Mathf.Sign(direction.y) * Mathf.Acos(direction.x) * Mathf.Rad2Deg);
-            _whiteParticle.transform.Rotate(0, 0, Mathf.Sign(direction.y) * Mathf.Acos(direction.x) * Mathf.Rad2Deg);
-            _noiseParticle.transform.Rotate(0, 0, Mathf.Sign(direction.y) * Mathf.Acos(direction.x) * Mathf.Rad2Deg);
+            if (_smokeParticle != null)
+            {
+                _smokeParticle.transform.Rotate(0, 0, Mathf.Sign(direction.y) * Mathf.Acos(direction.x) * Mathf.Rad2Deg);
+            }
+            if (_whiteParticle != null)
+            {
+                _whiteParticle.transform.Rotate(0, 0, Mathf.Sign(direction.y) * Mathf.Acos(direction.x) * Mathf.Rad2Deg);
+            }
+            if (_noiseParticle != null)
+            {
+                _noiseParticle.transform.Rotate(0, 0, Mathf.Sign(direction.y) * Mathf.Acos(direction.x) * Mathf.Rad2Deg);
+            }
         }
 
         /// <summary>
