@@ -424,9 +424,8 @@ namespace SelveRa.EvbeLia
             // returns false, and Add alone would throw on a repeated save.
             eventType.GameSave.EnemySpawnersDictionary.Remove(SpawnerUUID);
 
-            // Stores only whether an agent is spawned now; a spawn still waiting on the scan is
-            // saved as false.
-            eventType.GameSave.EnemySpawnersDictionary.Add(SpawnerUUID, _spawned);
+            // A spawn still waiting on the scan counts as spawned.
+            eventType.GameSave.EnemySpawnersDictionary.Add(SpawnerUUID, IsSpawned());
         }
 
         /// <summary>
@@ -519,11 +518,13 @@ namespace SelveRa.EvbeLia
                     _spawnWithDelayCoroutine = null;
                 }
                 // Equals(null) filters out an agent destroyed together with the scene.
-                if (_currentAgent != null && !_currentAgent.Equals(null))
+                if (_spawned && _currentAgent != null && !_currentAgent.Equals(null))
                 {
                     _currentAgent.ResetDarkLight();
                     LevelManager.Instance.GiveBackObject(PooledTypes.Types.DarkLightAgent, _currentAgent.gameObject);
                     DismissAbandonedNodes();
+                    _currentAgent = null;
+                    _spawned = false;
                 }
             }
         }
