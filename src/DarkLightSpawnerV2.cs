@@ -421,7 +421,7 @@ namespace SelveRa.EvbeLia
                 eventType.GameSave.EnemySpawnersDictionary.Remove(SpawnerUUID);
             }
             
-            eventType.GameSave.EnemySpawnersDictionary.Add(SpawnerUUID, _spawned);
+            eventType.GameSave.EnemySpawnersDictionary.Add(SpawnerUUID, IsSpawned());
         }
 
         /// <summary>

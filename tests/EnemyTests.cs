@@ -651,6 +651,35 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void DarkLightAgentWaitingToRespawnIsSavedAsSpawnedAndComesBackOnLoad()
+        {
+            DarkLightSpawnerV2 spawner = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                spawner = DarkLightSpawner(new Vector3(-8f, 1f, 0f));
+            }, pools: () =>
+            {
+                DarkLightGraph(new Vector3(0f, 2f, 0f), 24, 6);
+                Prefabs.UsePrefab(PooledTypes.Types.DarkLightAgent, EnemyPrefabs.DarkLightAgent());
+                Prefabs.UsePrefab(PooledTypes.Types.DarkLightNode, EnemyPrefabs.DarkLightNode());
+            });
+            Assert.True(spawner.Spawned);
+
+            // Given back with a respawn pending: the save taken meanwhile counts it as spawned.
+            spawner.ResetDarkLightAgent(true);
+            Assert.False(spawner.Spawned);
+            LevelSave save = new LevelSave();
+            GameEvents.SaveGame.Trigger(save, "");
+            Assert.True(save.EnemySpawnersDictionary[spawner.SpawnerUUID]);
+
+            // Loading that save brings it back.
+            GameEvents.LoadGame.Trigger(save, "");
+            RunUntil(() => spawner.Spawned, 600);
+            Assert.True(spawner.CurrentSpawnedObject.activeSelf);
+        }
+
+        [Fact]
         public void LightOnTheTrailRootKillsTheAgentWhichRespawnsUnlessItsSpawnerIsLit()
         {
             DarkLightSpawnerV2 spawner = null;
