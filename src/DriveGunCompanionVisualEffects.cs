@@ -448,10 +448,9 @@ namespace SelveRa.EvbeLia
             if (num % 2 != 0)
                 num++;
             // The main light starts from its minimum, so the yoyo pulses between the minimum and
-            // maximum intensities. Note that each loop lasts the switch time, while the loop count
-            // is based on the flash time.
+            // maximum intensities. Each loop lasts the flash time, matching the loop count.
             _translationLightMain.intensity = _translationLightsMainMinIntensity;
-            _tweenSequenceStart.Insert(0f, DOTween.To(() => _translationLightMain.intensity, x => _translationLightMain.intensity = x, _translationLightsMainMaxIntensity, _translationLightSwitchTime).SetEase(_translationLightsCurve).SetLoops(num, LoopType.Yoyo));
+            _tweenSequenceStart.Insert(0f, DOTween.To(() => _translationLightMain.intensity, x => _translationLightMain.intensity = x, _translationLightsMainMaxIntensity, _translationLightMainFlashTime).SetEase(_translationLightsCurve).SetLoops(num, LoopType.Yoyo));
 
 
             //Translation lights
