@@ -367,7 +367,10 @@ namespace SelveRa.EvbeLia
             if (Time.time - _failBulletLastEffectTime > _failBulletCooldownEffects)
             {
                 GameEvents.FailDriveGunWithBullet.Trigger(_id, characterID);
-                _failBulletParticles.Play();
+                if (_failBulletParticles != null)
+                {
+                    _failBulletParticles.Play();
+                }
 
                 _failBulletLastEffectTime = Time.time;
 
