@@ -6,7 +6,8 @@ namespace SelveRa.EvbeLia
 {
     /// <summary>
     /// Drone sound effects. Instances are created once and reused; pause, resume, disable and
-    /// destroy act only on the four looping ones: move, free, destroy and death by mind control.
+    /// destroy stop only the four looping ones: move, free, destroy and death by mind control.
+    /// Destroy also releases every instance.
     /// </summary>
     [RequireComponent(typeof(Collider2D))]
     public class DroneCharacterSFXController : CharacterSFXController,
@@ -430,7 +431,22 @@ namespace SelveRa.EvbeLia
             _destroyInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
             _droneDeathByMindControlInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
 
-            // Stopping does not release the instances.
+            // Stopping does not release the instances, so each one is released here.
+            _droneCantReachInstance.release();
+            _droneDeathByMeleeBackInstance.release();
+            _explosionInstance.release();
+            _freeInstance.release();
+            _destroyInstance.release();
+            _droneDeathByMeleeFrontInstance.release();
+            _droneDeathByMindControlInstance.release();
+            _droneMoveInstance.release();
+            _droneMeleeAttackInstance.release();
+            _droneStunInstance.release();
+            _droneAlertingInstance.release();
+            _droneShotWithDrivegunInstance.release();
+            _droneCollisionInstance.release();
+            _droneCelebratingInstance.release();
+            _deathDarkLightInstance.release();
             _maxSpatializeDistance = 0f;
         }
     }
