@@ -38,9 +38,8 @@ namespace SelveRa.EvbeLia
         }
         private void Start()
         {
-            // The condition is inverted relative to the flag: the delayed enable runs at Start
-            // only when OnStart is off.
-            if (!OnStart)
+            // The delayed enable runs at Start only when OnStart is on.
+            if (OnStart)
             {
                 if (_enableCoroutine != null) StopCoroutine(_enableCoroutine);
                 _enableCoroutine = StartCoroutine(EnableCollider());

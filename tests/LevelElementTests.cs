@@ -60,6 +60,30 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void ColliderWithDelayTurnsOnAtStartOnlyWhenFlaggedOnStart()
+        {
+            Boot();
+            BoxCollider2D Delayed(bool onStart)
+            {
+                GameObject go = new GameObject("DelayedCollider");
+                go.SetActive(false);
+                BoxCollider2D box = go.AddComponent<BoxCollider2D>();
+                box.enabled = false;
+                EnableColliderWithDelay delayed = go.AddComponent<EnableColliderWithDelay>();
+                Set(delayed, "_delay", 0.5f);
+                Set(delayed, "OnStart", onStart);
+                go.SetActive(true);
+                return box;
+            }
+            BoxCollider2D flagged = Delayed(true), unflagged = Delayed(false);
+            RunFrames(2);
+            Assert.False(flagged.enabled);
+            RunUntil(() => flagged.enabled, 120);
+            RunFrames(60);
+            Assert.False(unflagged.enabled);
+        }
+
+        [Fact]
         public void MovingPlatformSwitchedByAPlateCarriesItsRiderAndIsSavedWhereItStands()
         {
             Boot();
