@@ -928,7 +928,7 @@ namespace SelveRa.EvbeLia {
 
                     //halo for the best character
                     if (bestCharacter.layer == GameLayersAndTags.L_AI_CHARACTER || bestCharacter.layer == GameLayersAndTags.L_CONTROLLED_CHARACTER) {
-                        _proximitySequence.Insert(0f, _halo.DOFade(_haloMaxAlpha / 255f, _haloSwitchTime));
+                        _halo.DOFade(_haloMaxAlpha / 255f, _haloSwitchTime);
                     }
 
                     //move the spear
