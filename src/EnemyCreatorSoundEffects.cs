@@ -169,6 +169,9 @@ namespace SelveRa.EvbeLia
                 StopCoroutine(_spatializeCoroutine);
             }
             _creatorMovingInstance.stop(STOP_MODE.ALLOWFADEOUT);
+            _creatorMovingInstance.release();
+            _creatorSpawningInstance.stop(STOP_MODE.ALLOWFADEOUT);
+            _creatorSpawningInstance.release();
         }
         #endregion
     }
