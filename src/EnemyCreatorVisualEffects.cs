@@ -80,6 +80,7 @@ namespace SelveRa.EvbeLia
         /// </summary>
         private Color _printerGlowOriginalColor;
         private Color _printerBackGlowOriginalColor;
+        private bool _originalColorsCaptured;
         /// <summary>
         /// Scratch colours rebuilt from the originals at the start of each fade, with only alpha
         /// changed per frame.
@@ -159,6 +160,7 @@ namespace SelveRa.EvbeLia
             InitializeEnemyCreator();
             InitializePrinter();
             InitializeSideLights();
+            _originalColorsCaptured = true;
         }
 
         private void InitializeEnemyCreator()
@@ -174,8 +176,11 @@ namespace SelveRa.EvbeLia
         {
             _printerTargetPosition = _printerBottom.position;
             _printer.position = _printerBottom.position;
-            _printerGlowOriginalColor = _printerGlow.color;
-            _printerBackGlowOriginalColor = _printerBackGlow.color;
+            if (!_originalColorsCaptured)
+            {
+                _printerGlowOriginalColor = _printerGlow.color;
+                _printerBackGlowOriginalColor = _printerBackGlow.color;
+            }
             _printerSupportBackGlowColor = _printerBackGlow.color;
             _printerLight.SetAlpha(0f);
             // Subtracting the current alpha leaves RGB intact and alpha at exactly 0, so a later
@@ -188,7 +193,10 @@ namespace SelveRa.EvbeLia
 
         private void InitializeSideLights()
         {
-            _sideLightGlowOriginalColor = _sideLightRightGlow.color;
+            if (!_originalColorsCaptured)
+            {
+                _sideLightGlowOriginalColor = _sideLightRightGlow.color;
+            }
             DeactivateSideLightsInstantly();
         }
 
