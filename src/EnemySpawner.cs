@@ -142,6 +142,7 @@ namespace SelveRa.EvbeLia
                 _currentObjectInstance.GetComponent<AIBrain>().ResetToPrefabValues();
 
                 LevelManager.Instance.GiveBackObject(_pooledType, _currentObjectInstance);
+                _currentObjectInstance = null;
 
                 _spawned = false;
             }
