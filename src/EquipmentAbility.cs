@@ -427,7 +427,7 @@ namespace SelveRa.EvbeLia
             {
                 // Only the player tag is saved, and HasGun is true only for DriveGun, so the enemy
                 // and drone gun types are never recorded.
-                eventType.GameSave.HasGun = (InitialEquipment == InitialEquipmentType.DriveGun);
+                eventType.GameSave.HasGun = (CurrentEquipment != null && InitialEquipment == InitialEquipmentType.DriveGun);
             }
 
         }
