@@ -29,6 +29,7 @@ namespace SelveRa.EvbeLia
         private bool _initialized;
         
         private Coroutine _spatializeCoroutine;
+        private BoxCollider2D _pendingSoundListener;
         
         [Space]
         [SerializeField] private List<GameObject> _volumeTriggers = new List<GameObject>();
@@ -78,6 +79,9 @@ namespace SelveRa.EvbeLia
 
             // Until this flag is set, pause, resume, spatialization and OnDestroy do nothing.
             _initialized = true;
+
+            if (_pendingSoundListener != null)
+                _spatializeCoroutine = StartCoroutine(UpdateSpatialization(_pendingSoundListener));
 
             yield return null;
         }
@@ -160,7 +164,12 @@ namespace SelveRa.EvbeLia
             
             // Volume trigger handling above runs even before setup completes;
             // ActivateVolumeTrigger waits on _initialized by itself.
-            if (!_initialized) return;
+            if (!_initialized)
+            {
+                if (other.CompareTag(GameLayersAndTags.T_CAMERA_SOUND_DESIGN_LISTENER) && _isSpatialized)
+                    _pendingSoundListener = (BoxCollider2D)other;
+                return;
+            }
             
             if (other.CompareTag(GameLayersAndTags.T_CAMERA_SOUND_DESIGN_LISTENER) && _isSpatialized)
             {
@@ -173,6 +182,7 @@ namespace SelveRa.EvbeLia
 
         private void OnTriggerExit2D(Collider2D other)
         {
+            if (other == _pendingSoundListener) _pendingSoundListener = null;
             if (other.CompareTag(GameLayersAndTags.T_CAMERA_GENERAL_LISTENER))
             {
                 if(_volumesCoroutine != null) StopCoroutine(_volumesCoroutine);
