@@ -136,10 +136,9 @@ namespace SelveRa.EvbeLia
 
                 Debug.DrawRay(_rayOrigin, Vector2.right * _rayDirectionX, Color.red);
 
-                // A zero distance means the ray started inside a collider and is ignored. Only a
-                // nearer hit than previous rays applies, and each one reverses velocity again
-                // using the already-reversed value.
-                if (_tempRay && _tempRay.distance != 0 && _tempRay.distance < _previousHit.distance)
+                // A zero distance means the ray started inside a collider and is ignored. Only the
+                // first hit of this frame reverses velocity.
+                if (_tempRay && _tempRay.distance != 0 && _tempRay.distance < _previousHit.distance && float.IsPositiveInfinity(_previousHit.distance))
                 {
                     // The bounce replaces the velocity itself, so the reversed direction persists
                     // until the bounce fades.
@@ -170,7 +169,7 @@ namespace SelveRa.EvbeLia
 
                 Debug.DrawRay(_rayOrigin, Vector2.up * _rayLength * _rayDirectionY, Color.red);
 
-                if (_tempRay && _tempRay.distance != 0 && _tempRay.distance < _previousHit.distance)
+                if (_tempRay && _tempRay.distance != 0 && _tempRay.distance < _previousHit.distance && float.IsPositiveInfinity(_previousHit.distance))
                 {
                     _bouncingVector.y = 0;
                     // Example: falling at -6 with force 0.5 sets the bounce and velocity to +3.
