@@ -196,11 +196,11 @@ namespace SelveRa.EvbeLia
                     Active = true;
                     DOTween.Kill(this);
                     FMODUnity.RuntimeManager.PlayOneShotAttached(_startSound, gameObject);
-                    DOTween.To(() => _light.color, x => _light.color = x, _queryingColor, 0.2f);
-                    DOTween.To(() => _light.intensity, x => _light.intensity = x, 1.0f, 0.2f);
+                    DOTween.To(() => _light.color, x => _light.color = x, _queryingColor, 0.2f).SetTarget(this);
+                    DOTween.To(() => _light.intensity, x => _light.intensity = x, 1.0f, 0.2f).SetTarget(this);
                     // After the delay the light turns to the active colour, and only when that
                     // tween completes are the attached elements switched and the sound played.
-                    DOTween.To(() => _light.color, x => _light.color = x, _activeColor, 0.2f).SetDelay(_activationDelay).OnComplete(() => {
+                    _activationTween = DOTween.To(() => _light.color, x => _light.color = x, _activeColor, 0.2f).SetTarget(this).SetDelay(_activationDelay).OnComplete(() => {
                         foreach (ActiveElement element in AttachedElements)
                         {
                             element.Switch(this);
@@ -209,7 +209,7 @@ namespace SelveRa.EvbeLia
                     });
                     // Fades the light out after activation; a load restores the same colour and
                     // intensity.
-                    DOTween.To(() => _light.intensity, x => _light.intensity = x, 0, 0.2f).SetDelay(_activationDelay);
+                    DOTween.To(() => _light.intensity, x => _light.intensity = x, 0, 0.2f).SetTarget(this).SetDelay(_activationDelay);
                 }
                 else if (_limitAngle && (_minAngle >= _angle || _maxAngle <= _angle))
                 {
@@ -217,12 +217,15 @@ namespace SelveRa.EvbeLia
                     if (Active && !_oneWay)
                     {
                         Active = false;
+                        // A pending activation has not switched the elements yet, so there is
+                        // nothing to switch back.
+                        bool switched = !_activationTween.IsActive();
                         DOTween.Kill(this);
-                        DOTween.To(() => _light.color, x => _light.color = x, _inactiveColor, 0.2f);
-                        DOTween.To(() => _light.intensity, x => _light.intensity = x, 0.5f, 0.2f);
+                        DOTween.To(() => _light.color, x => _light.color = x, _inactiveColor, 0.2f).SetTarget(this);
+                        DOTween.To(() => _light.intensity, x => _light.intensity = x, 0.5f, 0.2f).SetTarget(this);
                         // Switches attached elements back after the same delay used for
                         // activation, so both directions take the same time.
-                        StartCoroutine(DelayedDeactivation());
+                        if (switched) StartCoroutine(DelayedDeactivation());
                     }
                 }
             }

@@ -84,6 +84,41 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void FollowingLightLeftBeforeItsActivationEndsSwitchesNothing()
+        {
+            Boot();
+            GameObject m = Inactive("Machine", "machine-1");
+            GenericActiveElementAnimator machine = m.AddComponent<GenericActiveElementAnimator>();
+            Set(machine, "_activationTimeline", Timeline("Activation", 1));
+            Wake(m);
+            GameObject l = Inactive("FollowingLight", "light-1");
+            l.AddComponent<BoxCollider2D>().isTrigger = true;
+            FollowingRotatingLight light = l.AddComponent<FollowingRotatingLight>();
+            Set(light, "_rotateOnlyWhenVisible", false);
+            Set(light, "_limitAngle", true);
+            Set(light, "_minAngle", -45f);
+            Set(light, "_maxAngle", 45f);
+            Set(light, "_isActivator", true);
+            Set(light, "_light", l.AddComponent<Experimental.Light2D>());
+            Set(light, "AttachedElements", new List<ActiveElement> { machine });
+            Wake(l);
+            GameObject player = Walker(new Vector3(-5, 0, 0));
+            LevelManager.Instance.PlayerInstance = player;
+            RunFrames(2);
+
+            // The player steps into the light's angle and out again before the activation delay ends.
+            player.transform.position = new Vector3(5, 0, 0);
+            RunUntil(() => light.Active, 60);
+            player.transform.position = new Vector3(-5, 0, 0);
+            RunUntil(() => !light.Active, 60);
+            for (int i = 0; i < 150; i++)
+            {
+                RunFrames(1);
+                Assert.False(machine.Active);
+            }
+        }
+
+        [Fact]
         public void MovingPlatformSwitchedByAPlateCarriesItsRiderAndIsSavedWhereItStands()
         {
             Boot();
