@@ -375,11 +375,21 @@ namespace SelveRa.EvbeLia
         }
 
         /// <summary>
-        /// Unlike the other unlocks, this is neither saved to disk nor guarded: it throws if there
-        /// is no level save, and it can add duplicates if Tutorials is a list.
+        /// Unlike the other unlocks, this is neither saved to disk nor guarded: without a level
+        /// save it is kept in the dynamic save until the next checkpoint, and it can add duplicates
+        /// if Tutorials is a list.
         /// </summary>
         public void SetTutorialAsPlayed(int tutorialID)
         {
+            if (_fileManagement.LevelSaveData == null)
+            {
+                if (DynamicLevelSave == null)
+                {
+                    DynamicLevelSave = new LevelSave();
+                }
+                DynamicLevelSave.Tutorials.Add(tutorialID);
+                return;
+            }
             _fileManagement.LevelSaveData.Tutorials.Add(tutorialID);
         }
 
