@@ -83,6 +83,7 @@ namespace SelveRa.EvbeLia
                 // leaves the flag unchanged.
                 _played = true;
                 _playableDirector.Stop();
+                _playableDirector.playableAsset = _activationTimeline;
                 // Jumping to the end of the activation timeline and evaluating it shows its final
                 // pose at once, without replaying the start animation.
                 _playableDirector.time = _activationTimeline.duration;
