@@ -259,6 +259,7 @@ namespace SelveRa.EvbeLia
             }
             // Allows the event to fade out instead of cutting off when the barrier is destroyed.
             _barrierOpeningInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+            _barrierOpeningInstance.release();
         }
     }
 }
