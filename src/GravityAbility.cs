@@ -198,7 +198,7 @@ namespace SelveRa.EvbeLia
                 _targetVelocity.x = _characterPhysicsController.Velocity.x - _frictionVelocitySmoothing * Mathf.Sign(_characterPhysicsController.Velocity.x);
 
                 // Speeds within 0.001 snap to zero so the exponential decay actually ends.
-                _targetVelocity = Mathf.Abs(_targetVelocity.x) > 0.001f ? _targetVelocity : new Vector2(0, _characterPhysicsController.Velocity.y);
+                _targetVelocity = Mathf.Abs(_targetVelocity.x) > 0.001f ? _targetVelocity : new Vector2(0, _targetVelocity.y);
             }
         }
         /// <summary>
