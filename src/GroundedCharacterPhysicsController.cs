@@ -217,6 +217,7 @@ namespace SelveRa.EvbeLia
                         {
                             _targetMovement.x = _targetMovement.y / Mathf.Tan(CollisionInformation.SlopeAngle * Mathf.Deg2Rad) * Mathf.Sign(_targetMovement.x);
                         }
+                        _previousHitY = _tempRay;
                     }
                     // Contact flags are set for any hit, including a zero-distance one, so
                     // touching surfaces still count.
@@ -228,7 +229,6 @@ namespace SelveRa.EvbeLia
                         CollisionInformation.SlopeAngle = Vector2.Angle(_tempRay.normal, Vector2.up);
                         CollisionInformation.SlopeSignedAngle = Vector2.SignedAngle(_tempRay.normal, Vector2.up);
                     }
-                    _previousHitY = _tempRay;
                 }
             }
 
