@@ -29,7 +29,7 @@ namespace SelveRa.EvbeLia {
 
 		private void OnEnable()
 		{
-			_ppVolume.weight = 1;
+			_ppVolume.weight = 0;
 			_tween?.Kill();
 			_tween = DOTween.To(() => _ppVolume.weight, x => _ppVolume.weight = x, _ppMaxWeight, _enableTime)
 				.SetEase(_enableCurve);
@@ -50,10 +50,10 @@ namespace SelveRa.EvbeLia {
 		}
 		private void OnDisable()
 		{
-			_ppVolume.weight = 1;
+			_ppVolume.weight = _ppMaxWeight;
 			_tween?.Kill();
-			_tween = DOTween.To(() => _ppVolume.weight, x => _ppVolume.weight = x, _ppMaxWeight, _enableTime)
-				.SetEase(_enableCurve);
+			_tween = DOTween.To(() => _ppVolume.weight, x => _ppVolume.weight = x, 0, _disableTime)
+				.SetEase(_disableCurve);
 
 			if (_ppVolume != null)
 			{
