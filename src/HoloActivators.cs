@@ -454,8 +454,10 @@ namespace SelveRa.EvbeLia
         {
             if(IsOnCamera())
             {
-                // Each in-camera event starts another coroutine. _explosionCoroutine holds only
-                // the newest one, so Reset stops only that one.
+                // Each in-camera event stops any running effect and starts a new coroutine, held
+                // in _explosionCoroutine so Reset can stop it.
+                if(_explosionCoroutine != null) StopCoroutine(_explosionCoroutine);
+                if(_resetExplosionSequence != null) _resetExplosionSequence.Kill();
                 _explosion = true;
                 _explosionCoroutine = StartCoroutine(StartExplosionEffects());
             }
