@@ -266,8 +266,8 @@ namespace SelveRa.EvbeLia
             }
             else if (trackEntry.Animation.Name.Equals(FMODEventsAndParameters.SE_H_HOWLING))
             {
-                SetAttenuation(_hunterYielpInstance, _hunterHowlingOnScreenAttenuation);
-                _hunterYielpInstance.start();
+                SetAttenuation(_hunterHowlingInstance, _hunterHowlingOnScreenAttenuation);
+                _hunterHowlingInstance.start();
             }
             else if (trackEntry.Animation.Name.Equals(FMODEventsAndParameters.SE_H_PRESTATE) || trackEntry.Animation.Name.Equals(FMODEventsAndParameters.SE_H_PRESTATE_2))
             {
@@ -518,6 +518,31 @@ namespace SelveRa.EvbeLia
             _freeInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
             _destroyInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
             _beingShootInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+
+            _hunterBarkingInstance.release();
+            _hunterDeathMindControlInstance.release();
+            _hunterFootstepGroundInstance.release();
+            _hunterFootstepMetalInstance.release();
+            _hunterFootstepMudInstance.release();
+            _hunterHissingInstance.release();
+            _hunterHowlingInstance.release();
+            _hunterJumpInstance.release();
+            _hunterLandingGroundInstance.release();
+            _hunterLandingMetalInstance.release();
+            _hunterLandingMudInstance.release();
+            _hunterYielpInstance.release();
+            _hunterScratchingInstance.release();
+            _hunterMindControlInstance.release();
+            _explosionInstance.release();
+            _stunAfterMindControlInstance.release();
+            _meleeAttackInstance.release();
+            _freeInstance.release();
+            _destroyInstance.release();
+            _meleeDeathInstance.release();
+            _beingShootInstance.release();
+            _deathByFallInstance.release();
+            _fallSoundInstance.release();
+            _deathDarkLightInstance.release();
 
             _maxSpatializeDistance = 0f;
         }
