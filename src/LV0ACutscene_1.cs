@@ -82,6 +82,8 @@ namespace SelveRa.EvbeLia
         /// </summary>
         public void OnMMEvent(GameEvents.LoadGame eventType)
         {
+            StopAllCoroutines();
+            _saveCollider.enabled = true;
             _i0bInstance = Instantiate(_i0bPrefab, LevelManager.Instance.PlayerInstance.transform.position, Quaternion.identity);
             _i0bCharacter = _i0bInstance.GetComponent<Character>();
             _sevenInstance = LevelManager.Instance.PlayerInstance;
@@ -143,6 +145,8 @@ namespace SelveRa.EvbeLia
         {
             // Restores the original player before destroying the spawned one so PlayerInstance
             // never points at a destroyed object.
+            StopAllCoroutines();
+            _saveCollider.enabled = true;
             LevelManager.Instance.PlayerInstance = _sevenInstance;
             GameEvents.ChangeTargetOnCamera.Trigger(_sevenInstance);
             Destroy(_i0bInstance);
