@@ -276,9 +276,10 @@ namespace SelveRa.EvbeLia
                     }
                 }
 
-                // Cleared on any masked exit, not only the I0b one, so a later cutscene needs a
-                // fresh contact.
-                _seven = null;
+                // Cleared on any masked exit while not active, not only the I0b one, so a later
+                // cutscene needs a fresh contact.
+                if (!Active)
+                    _seven = null;
             }
         }
         #endregion COLLISION/TRIGGER DETECTIONS

@@ -20,25 +20,8 @@ namespace SelveRa.EvbeLia.Tests
         public void DriveGunPickupWalksPicksUpArmsWithOneBulletAndIsSaved()
         {
             Character player = StartLevelWithPlayer(gun: true);
-            // The drive gun lying on the ground, interacted with through the Activate button.
-            GameObject pickup = new GameObject("DriveGunPickup");
-            pickup.SetActive(false);
-            pickup.layer = GameLayersAndTags.L_INTERACTIVE;
-            pickup.transform.position = new Vector3(0.85f, 1f, 0f);
-            pickup.AddComponent<BoxCollider2D>().size = new Vector2(1f, 2f);
-            pickup.AddComponent<UUID>();
-            LV0ACutscene_3 cutscene = pickup.AddComponent<LV0ACutscene_3>();
-            Set(cutscene, "AttachedElements", new List<ActiveElement>());
-            Set(cutscene, "_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
-            Set(cutscene, "_driveGunSprite", Child(pickup, "DriveGunSprite"));
-            Transform spot = Child(pickup, "SevenPosition").transform;
-            spot.position = new Vector3(1f, 0f, 0f);
-            Set(cutscene, "_sevenPosition", spot);
-            Set(cutscene, "_pickUpDriveGunAnimationTime", 0.5f);
-            Set(cutscene, "_pullDriveGunOutAnimationTime", 0.5f);
-            pickup.SetActive(true);
-            RunFrames(2);
-            _cutscenes = new CutsceneCounter();
+            LV0ACutscene_3 cutscene = DriveGunPickup(1f);
+            GameObject pickup = cutscene.gameObject;
 
             InputSystem.Press("<Keyboard>/e");
             RunFrames(2);
@@ -55,6 +38,46 @@ namespace SelveRa.EvbeLia.Tests
 
             GameManager.Instance.SaveGame("checkpoint", "");
             Assert.True(GameManager.Instance.DynamicLevelSave.InteractiveElementsDictionary[cutscene.ElementID]);
+        }
+
+        [Fact]
+        public void DriveGunPickupKeepsSevenWhenHisWalkLeavesThePickup()
+        {
+            Character player = StartLevelWithPlayer(gun: true);
+            // The spot Seven walks to lies beyond the pickup's box, so the walk ends the contact.
+            DriveGunPickup(3f);
+
+            InputSystem.Press("<Keyboard>/e");
+            RunFrames(2);
+            InputSystem.Release("<Keyboard>/e");
+            RunUntil(() => _cutscenes.Ends == 1, 400);
+            Assert.Equal(3f, player.transform.position.x, 1);
+            Assert.True(player.GetComponent<EquipmentAbility>().CurrentEquipment is DriveGunEquipment);
+            RunUntil(() => player.CharacterMode.CurrentState == CharacterStatus.CharacterModes.Normal, 10);
+        }
+
+        /// <summary>The drive gun lying on the ground, interacted with through the Activate button; Seven walks to x = spotX.</summary>
+        LV0ACutscene_3 DriveGunPickup(float spotX)
+        {
+            GameObject pickup = new GameObject("DriveGunPickup");
+            pickup.SetActive(false);
+            pickup.layer = GameLayersAndTags.L_INTERACTIVE;
+            pickup.transform.position = new Vector3(0.85f, 1f, 0f);
+            pickup.AddComponent<BoxCollider2D>().size = new Vector2(1f, 2f);
+            pickup.AddComponent<UUID>();
+            LV0ACutscene_3 cutscene = pickup.AddComponent<LV0ACutscene_3>();
+            Set(cutscene, "AttachedElements", new List<ActiveElement>());
+            Set(cutscene, "_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            Set(cutscene, "_driveGunSprite", Child(pickup, "DriveGunSprite"));
+            Transform spot = Child(pickup, "SevenPosition").transform;
+            spot.position = new Vector3(spotX, 0f, 0f);
+            Set(cutscene, "_sevenPosition", spot);
+            Set(cutscene, "_pickUpDriveGunAnimationTime", 0.5f);
+            Set(cutscene, "_pullDriveGunOutAnimationTime", 0.5f);
+            pickup.SetActive(true);
+            RunFrames(2);
+            _cutscenes = new CutsceneCounter();
+            return cutscene;
         }
 
 
