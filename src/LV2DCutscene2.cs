@@ -84,14 +84,17 @@ namespace SelveRa.EvbeLia
             yield return null;
         }
 
+        private bool _cutsceneStarted = false;
+
         //TRIGGERS
         private void OnTriggerEnter2D(Collider2D other)
         {
             // Layer test: bit N of the mask must be set for layer N, e.g. layer 8 passes only if
             // value & 256 is non-zero. Only the Seven character type starts the cutscene, and
-            // nothing here stops a second entry from starting it again.
-            if ((_activationMask.value & (1 << other.gameObject.layer)) != 0 && other.GetComponent<Character>().GetCharacterType() == CharacterStatus.CharacterTypes.Seven)
+            // it starts only once.
+            if (!_cutsceneStarted && (_activationMask.value & (1 << other.gameObject.layer)) != 0 && other.GetComponent<Character>().GetCharacterType() == CharacterStatus.CharacterTypes.Seven)
             {
+                _cutsceneStarted = true;
                 StartCoroutine(CutsceneCoroutine(other.GetComponent<Character>()));
             }
         }
