@@ -511,9 +511,9 @@ namespace SelveRa.EvbeLia
             {
                 var characterScript = other.gameObject.GetComponent<Character>();
                 if (characterScript != null) if (characterScript.GetCharacterType() == CharacterStatus.CharacterTypes.Seven) HideIcon();
-                // Any collider on a masked layer clears _seven on exit, even one that is not
-                // Seven.
-                _seven = null;
+                // While not Active, any collider on a masked layer clears _seven on exit, even
+                // one that is not Seven.
+                if (!Active) _seven = null;
             }
         }
     }
