@@ -63,7 +63,7 @@ namespace SelveRa.EvbeLia
             }
             // The light may still be parented to enemy 2's equipment if its coroutine was stopped
             // before reaching its own cleanup.
-            _lightSightEnemy2.transform.SetParent(transform);
+            _lightSightEnemy2.transform.SetParent(transform, false);
             _lightSightEnemy2.intensity = 0;
         }
 
@@ -182,7 +182,7 @@ namespace SelveRa.EvbeLia
                 yield return w;
             }
             
-            _lightSightEnemy2.transform.SetParent(transform);
+            _lightSightEnemy2.transform.SetParent(transform, false);
             _lightSightEnemy2.intensity = 0f;
         }
         
