@@ -112,6 +112,11 @@ namespace SelveRa.EvbeLia
             // Restores camera and sprite alpha so a replay starts from the same poses, because the
             // camera move below is relative to the current position.
             _initialized = false;
+            StopAllCoroutines();
+            DOTween.Kill(_ppVolume);
+            _cameraCutscene.transform.DOKill();
+            _visualObjects.SetActive(false);
+            _triggerCollider.enabled = true;
             _cameraCutscene.transform.position = _cameraInitialPosition;
             for (int i = 0; _reflectiveObjects != null && i < _reflectiveObjects.Length; i++)
             {
