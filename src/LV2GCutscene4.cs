@@ -63,6 +63,7 @@ namespace SelveRa.EvbeLia
         protected override void ResetElement()
         {
             _initialized = false;
+            _triggerCollider.enabled = true;
         }
         
         public override void Switch(InteractiveElement activator)
@@ -192,7 +193,10 @@ namespace SelveRa.EvbeLia
             }
             
             // _cameraLevel can be null if no camera was live when Switch ran.
-            _cameraLevel.Priority = CameraPriorityConstants.ACTIVE;
+            if (_cameraLevel != null)
+            {
+                _cameraLevel.Priority = CameraPriorityConstants.ACTIVE;
+            }
             
             DOTween.To(() => _ppVolumeGeneral.weight, x => _ppVolumeGeneral.weight = x, 0f, _ppVolumeGeneralTimeSwitch);
                 
