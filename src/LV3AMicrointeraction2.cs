@@ -20,6 +20,7 @@ namespace SelveRa.EvbeLia
 
         private PlayableDirector _playableDirector;
         private Collider2D _collider;
+        private Coroutine _cutsceneCoroutine;
         
         private Character _seven;
 
@@ -65,7 +66,7 @@ namespace SelveRa.EvbeLia
                 Active              = true;
                 // Trigger is turned off while active, so the cutscene starts only once.
                 _collider.enabled   = false;
-                StartCoroutine(CutsceneCoroutine());
+                _cutsceneCoroutine  = StartCoroutine(CutsceneCoroutine());
             }
             else
             {
@@ -80,6 +81,8 @@ namespace SelveRa.EvbeLia
             FMOD.Studio.EventInstance _audioInstance = FMODUnity.RuntimeManager.CreateInstance(_audioEvent);
             _audioInstance.set3DAttributes(FMODUnity.RuntimeUtils.To3DAttributes(_villagerSkeleton.transform.position));
             _audioInstance.start();
+            // Release lets the sound finish playing and frees the instance afterward.
+            _audioInstance.release();
             _walkZoneCollider.enabled = true;
             _playableDirector.Play();
 
@@ -89,8 +92,6 @@ namespace SelveRa.EvbeLia
 
             _villagerSkeleton.gameObject.SetActive(false);
             _walkZoneCollider.enabled = false;
-            // Release lets the sound finish playing and frees the instance afterward.
-            _audioInstance.release();
             yield return null;
         }
 
@@ -112,6 +113,12 @@ namespace SelveRa.EvbeLia
                 }
             }
 
+            if (_cutsceneCoroutine != null)
+            {
+                StopCoroutine(_cutsceneCoroutine);
+                _cutsceneCoroutine = null;
+            }
+
             // Reset then reinitialise so the element starts inactive when the save holds no entry
             // for it.
             ResetElement();
@@ -120,11 +127,11 @@ namespace SelveRa.EvbeLia
             if (eventType.GameSave.ActiveElementsDictionary.TryGetValue(ElementID, out bool activeState))
             {
                 Active              = activeState;
-                // A saved active state means the scene has played: trigger off and villager
-                // hidden.
-                _collider.enabled   = !Active;
-                _villagerSkeleton.gameObject.SetActive(!Active);
             }
+            // An active state means the scene has played: trigger off and villager
+            // hidden.
+            _collider.enabled   = !Active;
+            _villagerSkeleton.gameObject.SetActive(!Active);
         }
     }
 }
