@@ -109,7 +109,7 @@ namespace SelveRa.EvbeLia
         {
             // Only the playable character's layer starts the cutscene; any other collider is
             // ignored.
-            if (collision.gameObject.layer == GameLayersAndTags.L_PLAYABLE_CHARACTER)
+            if (collision.gameObject.layer == GameLayersAndTags.L_PLAYABLE_CHARACTER && _cutsceneCoroutine == null)
             {
                 _seven = collision.gameObject.GetComponent<Character>();
                 _cutsceneCoroutine = StartCoroutine(PlayCutscene());
