@@ -141,8 +141,13 @@ namespace SelveRa.EvbeLia
             _ppTween.Kill();
             _ppVolume.weight = 0f;
             _seven = null;
-            // Old sprites are hidden again.
+            // Old sprites are hidden again and the present version is restored.
             DeactivateOldSprites();
+            DeactivateOldAnimator();
+            ActivatePresentSprites();
+            ActivatePresentParticles();
+            _presentVideoPlayer.gameObject.SetActive(true);
+            _oldVideoPlayer.gameObject.SetActive(false);
         }
 
         #endregion class inherited functions
