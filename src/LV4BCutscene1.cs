@@ -149,6 +149,7 @@ namespace SelveRa.EvbeLia
             // leaves it inactive with the trigger enabled.
             ResetElement();
             LateInitialization();
+            _collider.enabled = !Active;
             
             if (eventType.GameSave.ActiveElementsDictionary.TryGetValue(ElementID, out bool active))
             {

@@ -94,6 +94,24 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void LV4BHardLandingTriggerIsArmedAgainByALoadThatDoesNotHoldIt()
+        {
+            Boot();
+            Character player = CutsceneTests.StartLevel(() => GameManager.Instance.PlayLevel(1), gun: false);
+            KeepPlayerStandInsOut(player);
+            LV4BCutscene1 landing = Build<LV4BCutscene1>(1.5f);
+            landing.gameObject.SetActive(true);
+            RunFrames(2);
+
+            Walk(() => landing.Active, 300);
+            Assert.False(landing.GetComponent<Collider2D>().enabled);
+            // A save made before this element was saved: it loads inactive, so its trigger is armed again.
+            GameEvents.LoadGame.Trigger(new LevelSave(), "");
+            Assert.False(landing.Active);
+            Assert.True(landing.GetComponent<Collider2D>().enabled);
+        }
+
+        [Fact]
         public void LV4FLightDropDissolvesTheHumanAndLowersTheAltarToItsEnd()
         {
             Boot();
