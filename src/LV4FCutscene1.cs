@@ -51,6 +51,7 @@ namespace SelveRa.EvbeLia
         {
             base.ResetElement();
             _cutsceneLV4F4.SetActive(false);
+            _collider.enabled = true;
         }
 
         private IEnumerator PlayCutscene()
