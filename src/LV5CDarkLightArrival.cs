@@ -12,17 +12,24 @@ namespace SelveRa.EvbeLia
         private WaitForEndOfFrame _w = new WaitForEndOfFrame();
         private AnimationStructs.AnimationRequest _darkLightReactionRequest = new AnimationStructs.AnimationRequest(CharacterStatus.CharacterAnimationStates.DarkLightReaction, false, 0f, 1f, 0.2f, 1f, false, false);
         private AnimationStructs.AnimationRequest _emptyAnimationRequest = new AnimationStructs.AnimationRequest(CharacterStatus.CharacterAnimationStates.Empty, false, 0f, 1f, 0.2f, 1f, true, false);
+        private Coroutine _runningCoroutine;
 
         /// <summary>
-        /// Called from outside; each call starts a new coroutine, and nothing stops an earlier one.
+        /// Called from outside; each call starts a new coroutine, and SevenReactsToDarkLight stops
+        /// the one started last.
         /// </summary>
         public void SevenKeepsRunning()
         {
-            StartCoroutine(SevenKeepsRunningCoroutine());
+            _runningCoroutine = StartCoroutine(SevenKeepsRunningCoroutine());
         }
 
         public void SevenReactsToDarkLight()
         {
+            if (_runningCoroutine != null)
+            {
+                StopCoroutine(_runningCoroutine);
+                _runningCoroutine = null;
+            }
             StartCoroutine(SevenReactsToDarkLightCoroutine());
         }
 
