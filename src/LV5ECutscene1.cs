@@ -300,9 +300,9 @@ namespace SelveRa.EvbeLia
             float timerFlicker = 0f;
             float timerFlash = 0f;
             // Flash length runs inverted along the curve: a curve value of 0 gives maxFlashTime
-            // and 1 gives minFlashTime. With 0.03 and 0.07, a value of 0.5 gives 0.07 - (0.5 *
-            // 0.04 + 0.03) = 0.02, so the sum only maps back into the range at the curve's ends.
-            float flashTime = maxFlashTime - (_flashTimeCurve.Evaluate(timerFlicker / flickerTime) * (maxFlashTime - minFlashTime) + minFlashTime);
+            // and 1 gives minFlashTime. With 0.03 and 0.07, a value of 0.5 gives 0.07 - 0.5 *
+            // 0.04 = 0.05.
+            float flashTime = maxFlashTime - _flashTimeCurve.Evaluate(timerFlicker / flickerTime) * (maxFlashTime - minFlashTime);
 
             // Update the flicking
 
@@ -327,7 +327,7 @@ namespace SelveRa.EvbeLia
                         newCamera.Priority = CameraPriorityConstants.DISABLED;
                     }
                     timerFlash = 0;
-                    flashTime = maxFlashTime - (_flashTimeCurve.Evaluate(timerFlicker / flickerTime) * (maxFlashTime - minFlashTime) + minFlashTime);
+                    flashTime = maxFlashTime - _flashTimeCurve.Evaluate(timerFlicker / flickerTime) * (maxFlashTime - minFlashTime);
                 }
 
                 yield return new WaitForEndOfFrame();
@@ -368,10 +368,10 @@ namespace SelveRa.EvbeLia
             {
                 var j = i;
 
-                _coreSprites[j].Sprite.SetAlpha(_coreSprites[j].MinAlpha);
+                _coreSprites[j].Sprite.SetAlpha(_coreSprites[j].MinAlpha / 255);
 
                 // MaxAlpha is stored on a 0–255 scale and DOFade expects 0–1, hence the division.
-                // MinAlpha is passed to SetAlpha unscaled.
+                // MinAlpha is scaled the same way for SetAlpha.
                 _coreSpriteSequence.Insert(0, _coreSprites[j].Sprite.DOFade(_coreSprites[j].MaxAlpha / 255, _coreSpritesImpulseTime / 2)
                     .SetEase(_coreSpriteImpulseCurve)
                     .SetLoops(2, LoopType.Yoyo));
@@ -543,7 +543,7 @@ namespace SelveRa.EvbeLia
 
                 // Start the camera fade to white
 
-                if(!fadeOut && _lastAscentionTime - timer > _lastAscentionFadeOutTime)
+                if(!fadeOut && _lastAscentionTime - timer < _lastAscentionFadeOutTime)
                 {
                     UIEvents.CameraFadeEvent.Trigger(UIEvents.UIEventTypes.FadeToColor, Color.white, _lastAscentionFadeOutTime);
                     fadeOut = true;
