@@ -905,9 +905,8 @@ namespace SelveRa.EvbeLia
             DarkLightAgentV2 darkLightAgent = _darklightSpawnerCenterTop.CurrentSpawnedObject.GetComponent<DarkLightAgentV2>();
             DarkLightAgentV2 darkLightAgent2 = _darklightSpawnerLeftTop.CurrentSpawnedObject.GetComponent<DarkLightAgentV2>();
 
-            // Ends as soon as either of the two agents is no longer active and enabled, not when
-            // both are gone.
-            while (darkLightAgent.isActiveAndEnabled && darkLightAgent2.isActiveAndEnabled)
+            // Ends only when both agents are no longer active and enabled.
+            while (darkLightAgent.isActiveAndEnabled || darkLightAgent2.isActiveAndEnabled)
             {
                 yield return _waitForEndOfFrame;
             }
