@@ -268,12 +268,14 @@ namespace SelveRa.EvbeLia
         /// </summary>
         private void OnDestroy()
         {
-            // The event instances are stopped with fade-out rather than released here.
+            // The event instances are stopped with fade-out and then released here.
             if (_spatializeCoroutine != null)
                 StopCoroutine(_spatializeCoroutine);
 
             _laserSensorMovingInstance.stop(STOP_MODE.ALLOWFADEOUT);
             _laserSensorActiveInstance.stop(STOP_MODE.ALLOWFADEOUT);
+            _laserSensorMovingInstance.release();
+            _laserSensorActiveInstance.release();
         }
 
         #endregion
