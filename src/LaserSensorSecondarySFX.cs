@@ -87,6 +87,14 @@ namespace SelveRa.EvbeLia
             }
         }
 
+        /// <summary>
+        /// Method that release the disintegrate event.
+        /// </summary>
+        private void OnDestroy()
+        {
+            _lightningDisintegrateInstance.release();
+        }
+
         #endregion
 
         #endregion
