@@ -798,11 +798,16 @@ namespace SelveRa.EvbeLia
                 if (_climbCoroutine != null)
                 {
                     StopCoroutine(_climbCoroutine);
+                    _climbCoroutine = null;
                 }
 
                 if (_dropDownCoroutine != null)
                 {
                     StopCoroutine(_dropDownCoroutine);
+                    _dropDownCoroutine = null;
+                    _dropping = false;
+                    _character.NextCharacterMode = CharacterStatus.CharacterModes.Normal;
+                    _characterCollider.offset = new Vector2(_colliderInitialXOffset, _colliderInitialYOffset);
                 }
             }
             else if (message == CharacterMessages.AbilityMessages.StopSuicide ||
