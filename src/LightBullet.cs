@@ -241,8 +241,8 @@ namespace SelveRa.EvbeLia
                         this.StopCoroutine(routine: this._bulletMovementCoroutine);
                     }
 
-                    // IsMoving is set before the check, so the inactive branch leaves it true;
-                    // only a finished MoveBullet, a stop on load or a reset clears it.
+                    // IsMoving is set before the check; the inactive branch clears it again
+                    // because no flight runs there.
                     this.IsMoving = true;
 
                     // Coroutines cannot start on an inactive object. An inactive bullet is placed
@@ -255,6 +255,8 @@ namespace SelveRa.EvbeLia
                     }
                     else
                     {
+                        this.IsMoving = false;
+
                         this.transform.position = insertionPoint.position;
 
                         if (this.VisualEffects != null && !VisualEffects.Equals(null))
@@ -396,6 +398,11 @@ namespace SelveRa.EvbeLia
         /// <param name="destination">Destination.</param>
         public void MoveBulletTo(Transform destination)
         {
+            if (this._bulletMovementCoroutine != null)
+            {
+                this.StopCoroutine(routine: this._bulletMovementCoroutine);
+            }
+
             this.IsMoving = true;
 
             this._bulletMovementCoroutine = this.StartCoroutine(routine: this.MoveBullet(destination: destination));
