@@ -89,6 +89,12 @@ namespace SelveRa.EvbeLia
             _i0bFreeLightBulletSoundInstance.set3DAttributes(transform.position.To3DAttributes());
         }
 
+        private void OnDestroy()
+        {
+            _i0bFreeLightBulletSoundInstance.stop(STOP_MODE.ALLOWFADEOUT);
+            _i0bFreeLightBulletSoundInstance.release();
+        }
+
         private void Start()
         {
             // Needs a BoxCollider2D on the same object.
@@ -170,19 +176,19 @@ namespace SelveRa.EvbeLia
             // Calculate the velocity based on the user input
             Vector2 deltaMove = _velocity * Time.deltaTime;
 
-            // While the bounce is above 0.1, the move blends from bounce toward input as the
-            // bounce decays; the lerp factor is clamped to 0..1, so early frames are mostly
+            // While the bounce is above 0.1 either way, the move blends from bounce toward input
+            // as the bounce decays; the lerp factor is clamped to 0..1, so early frames are mostly
             // bounce.
-            if (_bouncingVector.x > .1f)
+            if (Mathf.Abs(_bouncingVector.x) > .1f)
             {
                 deltaMove.x = Mathf.Lerp(_bouncingVector.x * Time.deltaTime,
-                    _velocity.x * Time.deltaTime, _currentMaxBounce.x - _bouncingVector.x);
+                    _velocity.x * Time.deltaTime, Mathf.Abs(_currentMaxBounce.x - _bouncingVector.x));
             }
 
-            if (_bouncingVector.y > .1f)
+            if (Mathf.Abs(_bouncingVector.y) > .1f)
             {
                 deltaMove.y = Mathf.Lerp(_bouncingVector.y * Time.deltaTime,
-                    _velocity.y * Time.deltaTime, _currentMaxBounce.y - _bouncingVector.y);
+                    _velocity.y * Time.deltaTime, Mathf.Abs(_currentMaxBounce.y - _bouncingVector.y));
             }
 
             // Decays after use, so this frame still applies the full bounce set by a previous hit.
@@ -195,6 +201,7 @@ namespace SelveRa.EvbeLia
 
             RaycastHit2D closestHitX = new RaycastHit2D();
             closestHitX.distance = Mathf.Infinity;
+            float incomingVelocityX = _velocity.x;
 
             // A near-zero move still probes two skins ahead, so walls are detected while hovering.
             if (Mathf.Abs(deltaMove.x) < GameConstants.SKIN_WIDTH)
@@ -217,7 +224,7 @@ namespace SelveRa.EvbeLia
                 if (hitX && hitX.distance != 0 && hitX.distance < closestHitX.distance)
                 {
                     _bouncingVector.x = 0;
-                    _bouncingVector.x = -_velocity.x * _bouncingForce;
+                    _bouncingVector.x = -incomingVelocityX * _bouncingForce;
 
                     // Stores the peak bounce so the lerp in later frames can measure how far it
                     // has decayed.
@@ -237,6 +244,7 @@ namespace SelveRa.EvbeLia
 
             RaycastHit2D closestHitY = new RaycastHit2D();
             closestHitY.distance = Mathf.Infinity;
+            float incomingVelocityY = _velocity.y;
 
             for (int i = 0; i < _raycastController.VerticalRayCount; i++)
             {
@@ -251,7 +259,7 @@ namespace SelveRa.EvbeLia
                 if (hitY && hitY.distance != 0 && hitY.distance < closestHitY.distance)
                 {
                     _bouncingVector.y = 0;
-                    _bouncingVector.y = -_velocity.y * _bouncingForce;
+                    _bouncingVector.y = -incomingVelocityY * _bouncingForce;
 
                     _currentMaxBounce.y = _bouncingVector.y;
                     _velocity.y = _bouncingVector.y;
