@@ -237,7 +237,7 @@ namespace SelveRa.EvbeLia
                 // The first bullet with no source, or one whose source's insertion point differs
                 // from this container's, is evicted; bullets that came from this container are
                 // kept.
-                if (existingBullet.OriginalSource == null || !existingBullet.OriginalSource.GetInsertionPoint().Equals(GetInsertionPoint(false)))
+                if (existingBullet.OriginalSource == null || !existingBullet.OriginalSource.GetInsertionPoint().Equals(GetInsertionPoint()))
                 {
                     return ForceAddLightBullet(bullet, existingBullet);
                 }

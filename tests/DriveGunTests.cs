@@ -101,6 +101,34 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void WeakLightBackInItsFullLampPushesOutTheForeignLightAndKeepsTheLampsOwn()
+        {
+            LightContainerElement lamp = null, other = null;
+            Character player = StartLevel(2, scene =>
+            {
+                lamp = Lamp("Lamp", new Vector2(4f, 2f), 2, 2, weakLightTimer: 4f, donuts: 2);
+                other = Lamp("Other", new Vector2(-4f, 2f), 1);
+            });
+            DriveGunEquipment gun = (DriveGunEquipment)player.GetEquipment();
+            LightBullet foreign = other.GetBullet();
+            Hold("<Mouse>/leftButton", other.transform.position, 70);
+            Hold("<Mouse>/leftButton", lamp.transform.position, 70);
+            Assert.Equal(2, gun.GetCurrentBulletCount());
+            Hold("<Mouse>/rightButton", lamp.transform.position, 70);
+            Assert.Same(lamp, foreign.ActualOwner);
+            Assert.Equal(2, lamp.BulletsCount);
+
+            // The weak light left in the gun times out and goes home to its full lamp.
+            LightBullet weak = gun.GetBullet();
+            Assert.Equal(LightBulletStatus.LightBulletType.Weak, weak.Type);
+            RunUntil(() => weak.ActualOwner == (LightBulletContainer)lamp, 300);
+            Assert.Equal(2, lamp.BulletsCount);
+            Assert.Contains(weak, lamp.Bullets);
+            Assert.Same(other, foreign.ActualOwner);
+            Assert.Equal(1, other.BulletsCount);
+        }
+
+        [Fact]
         public void AlternativeFireWithThreeBulletsSendsThemBackToTheirLamp()
         {
             LightContainerElement lamp = null;
@@ -404,11 +432,15 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         /// <summary>A lamp (LightContainerElement, a light bullet source) of the level scene holding `bullets`.</summary>
-        static LightContainerElement Lamp(string name, Vector2 position, int bullets, int max = 1, float weakLightTimer = 0f)
-            => Container<LightContainerElement>(name, position, bullets, max, weakLightTimer);
+        static LightContainerElement Lamp(string name, Vector2 position, int bullets, int max = 1, float weakLightTimer = 0f, int donuts = 1)
+            => Container<LightContainerElement>(name, position, bullets, max, weakLightTimer, donuts);
 
         /// <summary>A light container of the level scene (a light bullet source) holding `bullets`.</summary>
         static T Container<T>(string name, Vector2 position, int bullets, int max = 1, float weakLightTimer = 0f, params ActiveElement[] attached) where T : LightContainerElement
+            => Container<T>(name, position, bullets, max, weakLightTimer, 1, attached);
+
+        /// <summary>The same with `donuts` bullet indicators (DonutVisualEffects), one per bullet slot.</summary>
+        static T Container<T>(string name, Vector2 position, int bullets, int max, float weakLightTimer, int donuts, params ActiveElement[] attached) where T : LightContainerElement
         {
             GameObject go = new GameObject(name);
             go.SetActive(false);
@@ -417,6 +449,7 @@ namespace SelveRa.EvbeLia.Tests
             Host.MasterScene.Set(go.AddComponent<UUID>(), "_id", "container-" + name);
             go.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1f);
             T container = go.AddComponent<T>();
+            for (int i = 1; i < donuts; i++) go.AddComponent<DonutVisualEffects>();
             Host.MasterScene.Set(container, "_maxBulletsCount", max);
             Host.MasterScene.Set(container, "_donutManager", go.GetComponent<DonutManager>());
             Host.MasterScene.Set(container, "AttachedElements", new List<ActiveElement>(attached));
