@@ -385,8 +385,8 @@ namespace SelveRa.EvbeLia
         /// <returns>true if the bullet was removed and false if the bullet wasn't in the container</returns>
         public bool TryRemoveLightBullet(LightBullet bullet)
         {
-            // Throws if no bullet is held, since Equals is called on the stored bullet.
-            if (_controllingBullet.Equals(bullet))
+            // Returns false if no bullet is held.
+            if (_controllingBullet != null && _controllingBullet.Equals(bullet))
             {
                 _controllingBullet = null;
                 return true;
@@ -1219,14 +1219,18 @@ namespace SelveRa.EvbeLia
                 lightBullet.ChangeOwnerAndMove(null);
             }
 
-            if (IsThePlayerAndControlledCharacter(CurrentDriver))
+            if (CurrentDriver != null && IsThePlayerAndControlledCharacter(CurrentDriver))
             {
                 GameEvents.LightdriveEvent.Trigger(LightdriveEventStatus.LightdriveCompletionStatus.Completed, LightdriveEventStatus.LightdriveEventType.Free, _character.gameObject.layer, _durationSuicideFreeAction);
                 GameEvents.StopFollowingTargetOnCamera.Trigger();
             }
             // RemoveDriver restores this character's input type and layer and returns the former
             // driver, which then gets control back after the delay.
-            _giveBackControlCoroutine = StartCoroutine(ReturnControlToDriver(RemoveDriver()));
+            Character formerDriver = RemoveDriver();
+            if (formerDriver != null)
+            {
+                _giveBackControlCoroutine = StartCoroutine(ReturnControlToDriver(formerDriver));
+            }
 
             _vfx.StopChanges = false;
             _vfx.StopAimLockEffect();
