@@ -187,6 +187,8 @@ namespace SelveRa.EvbeLia
             // cutting off.
             _lightningDisintegrateInstance.stop(STOP_MODE.ALLOWFADEOUT);
             _lightningStaticInstance.stop(STOP_MODE.ALLOWFADEOUT);
+            _lightningDisintegrateInstance.release();
+            _lightningStaticInstance.release();
         }
         #endregion
     }
