@@ -43,8 +43,8 @@ namespace SelveRa.EvbeLia
                 }
             }
 
-            // _loaded is never reset, so after the first load the wait below falls through at once
-            // on later entries.
+            // LoadScenes reports false through the callback before it starts, so the wait below
+            // lasts until this load completes.
             SceneLevelManager.Instance.LoadScenes(notLoadedScenes, (bool result) => _loaded = result, UnityEngine.SceneManagement.LoadSceneMode.Additive, false);
 
             while (!_loaded)
