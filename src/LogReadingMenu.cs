@@ -123,9 +123,9 @@ namespace SelveRa.EvbeLia
             WaitForSecondsRealtime _delay = new WaitForSecondsRealtime(0.1f);
 
             _text.SetAlpha(1f);
-            // Unlike the scrollbar fades, this fade has no SetUpdate(true), so it follows
+            // Like the scrollbar fades, this fade uses SetUpdate(true), so it ignores
             // timeScale.
-            _text.DOFade(0f, 0.2f);
+            _text.DOFade(0f, 0.2f).SetUpdate(true);
             yield return _delay;
             // The title starts removing itself 0.1 s after the text starts fading.
             _title.RemoveString();
