@@ -230,8 +230,7 @@ namespace SelveRa.EvbeLia {
         }
 
         /// <summary>
-        /// The weak light sound is not paused with the game and is not stopped in OnDestroy, unlike
-        /// the other four.
+        /// The weak light sound is not paused with the game, unlike the other four.
         /// </summary>
         public void PlayWeakLightSound() {
             _weaklightInstance.start();
@@ -369,7 +368,7 @@ namespace SelveRa.EvbeLia {
         }
 
         /// <summary>
-        /// Four of the instances get an allow-fadeout stop so their sounds tail off.
+        /// All five instances get an allow-fadeout stop so their sounds tail off, then are released.
         /// </summary>
         private void OnDestroy() {
             if (_spatializeCoroutine!=null)
@@ -379,6 +378,13 @@ namespace SelveRa.EvbeLia {
             _partialSwitchOnInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
             _fullSwitchOffInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
             _partialSwitchOffInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+            _weaklightInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+
+            _fullSwitchOnInstance.release();
+            _partialSwitchOnInstance.release();
+            _fullSwitchOffInstance.release();
+            _partialSwitchOffInstance.release();
+            _weaklightInstance.release();
         }
     }
 }
