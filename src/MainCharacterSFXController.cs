@@ -429,8 +429,7 @@ namespace SelveRa.EvbeLia
             }
             else if (soundName == FMODEventsAndParameters.RequestableSounds.DeathFall)
             {
-                // Started without refreshing its 3D position, so it plays at the last position set
-                // on this instance.
+                _fallSoundInstance.set3DAttributes(FMODUnity.RuntimeUtils.To3DAttributes(gameObject));
                 _fallSoundInstance.start();
 
             } else if (soundName == FMODEventsAndParameters.RequestableSounds.SlopeStart)
@@ -471,6 +470,37 @@ namespace SelveRa.EvbeLia
         
             this.MMEventStopListening<UIEvents.PauseGameEvent>();
             this.MMEventStopListening<UIEvents.ResumeGameEvent>();
+        }
+
+        private void OnDestroy()
+        {
+            StopAndRelease(_footstepNormalInstance);
+            StopAndRelease(_footstepMudInstance);
+            StopAndRelease(_footstepMetalInstance);
+            StopAndRelease(_jumpInstance);
+            StopAndRelease(_landGroundInstance);
+            StopAndRelease(_landMetalInstance);
+            StopAndRelease(_landMudInstance);
+            StopAndRelease(_climbingInstance);
+            StopAndRelease(_climbingDownInstance);
+            StopAndRelease(_hangingInstance);
+            StopAndRelease(_deathByMeleeInstance);
+            StopAndRelease(_deathByCrusherInstance);
+            StopAndRelease(_deathByDarkLightInstance);
+            StopAndRelease(_freezingMindControlInstance);
+            StopAndRelease(_reactivatingMindControlInstance);
+            StopAndRelease(_explosionInstance);
+            StopAndRelease(_fallSoundInstance);
+            StopAndRelease(_slopeSoundInstance);
+            StopAndRelease(_deathDarkLightInstance);
+            StopAndRelease(_freeInstance);
+            StopAndRelease(_destroyInstance);
+        }
+
+        private static void StopAndRelease(FMOD.Studio.EventInstance instance)
+        {
+            instance.stop(STOP_MODE.ALLOWFADEOUT);
+            instance.release();
         }
 
         /// <summary>
