@@ -132,8 +132,8 @@ namespace SelveRa.EvbeLia
             SetVelocity(_path.path.Count);
 
             // True for most of the path; the straight-flight and arrival branches below are
-            // reached only once _currentWaypoint reaches path.path.Count.
-            if (_currentWaypoint < _path.path.Count)
+            // reached only once the drone is within the radius of the last waypoint.
+            if (!_reachedEndOfPath)
             {
 
                 controller.MoveInAllDirections(_velocity);
