@@ -562,9 +562,8 @@ namespace SelveRa.EvbeLia
 
             if (currentPerceivedWorld.ObstacleInfo.ActualState == AIStatus.SensorObstacle.None)
             {
-                // Obstacle distance is compared here although no obstacle is sensed; the gap
-                // branches below compare gap distance.
-                if (Vector2.Distance(characterPosition, destination) < currentPerceivedWorld.ObstacleInfo.Distance) {
+                // No obstacle is sensed, so the destination is compared with the gap distance.
+                if (Vector2.Distance(characterPosition, destination) < currentPerceivedWorld.GapInfo.Distance) {
                     controller.MoveHorizontally(movement);
                 }
 
@@ -579,7 +578,7 @@ namespace SelveRa.EvbeLia
             {
                 if (currentPerceivedWorld.ObstacleInfo.Distance > currentPerceivedWorld.GapInfo.Distance)
                 {
-                    if (Vector2.Distance(characterPosition, destination) < currentPerceivedWorld.ObstacleInfo.Distance) {
+                    if (Vector2.Distance(characterPosition, destination) < currentPerceivedWorld.GapInfo.Distance) {
                         controller.MoveHorizontally(movement);
                     }
 

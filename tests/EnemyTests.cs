@@ -191,6 +191,30 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void AWalkingEnemyStopsAtTheEdgeOfAGapItCannotCross()
+        {
+            var go = new GameObject("Walker");
+            go.SetActive(false);
+            AIBrain brain = go.AddComponent<AIBrain>();
+            brain.GapProximity = 0.5f;
+            brain.AIPerceivedWorld = new AIPerceivedWorld();
+            AIPerceivedWorld world = brain.AIPerceivedWorld;
+            world.Reset();
+            world.CollisionInfo.Below = true;
+            world.CollisionInfo.IsFlip = 1;
+            world.AddObstacleCheck(AIStatus.SensorObstacle.Jumpable, 8f, 0f);   // a wall seen far ahead earlier
+            world.AddObstacleCheck(AIStatus.SensorObstacle.None, 0f, 0f);
+            world.AddObstacleCheck(AIStatus.SensorObstacle.None, 0f, 0f);
+            for (int i = 0; i < 3; i++) world.AddGapCheck(AIStatus.SensorGap.NotJumpable, 0.3f, 4f);
+            var output = new AIOutputController(brain);
+            var collision = new CharacterPhysicsController.CollisionInfo { Below = true, IsFlip = 1 };
+
+            // The destination lies beyond the gap at the enemy's feet: it stops there.
+            Assert.False(new ManagementWalkingToDestination(brain).Move(new Vector2(5f, 0f), Vector2.zero, collision, false, output));
+            Assert.Equal(0f, output.HorizontalMovementOutput);
+        }
+
+        [Fact]
         public void AnAlertedEnemysAlarmShowsThePlayerToAnotherFacingAway()
         {
             AIBrain watcher = null, other = null;
