@@ -171,10 +171,9 @@ namespace SelveRa.EvbeLia
                 _skeletonAnimation.AnimationName = _skeletonAnimation.skeletonDataAsset.GetAnimationStateData().SkeletonData.Animations.Items[_flowerAnimationIndex].Name;
                 _timeDelay = -1f;
             }
-            // The take-off wait is measured against the shy animation's duration, not the take-off
-            // animation's duration. The take-off branch is checked first, so it wins when both
-            // timers are armed.
-            if (_takeOffTime != -1f && Time.time - _takeOffTime >= _skeletonAnimation.skeletonDataAsset.GetAnimationStateData().SkeletonData.Animations.Items[_shyAnimationIndex].Duration)
+            // The take-off wait is measured against the take-off animation's duration. The
+            // take-off branch is checked first, so it wins when both timers are armed.
+            if (_takeOffTime != -1f && Time.time - _takeOffTime >= _skeletonAnimation.skeletonDataAsset.GetAnimationStateData().SkeletonData.Animations.Items[_takeOffAnimationIndex].Duration)
             {
                 _skeletonAnimation.loop = true;
                 _skeletonAnimation.AnimationName = _skeletonAnimation.skeletonDataAsset.GetAnimationStateData().SkeletonData.Animations.Items[_flyIdleAnimationIndex].Name;
@@ -212,12 +211,12 @@ namespace SelveRa.EvbeLia
         #region Private Functions
 
         /// <summary>
-        /// Resets the flower time scale to 1 for the rest of the Mantar's life, including after
-        /// later resets, since ResetMantar never restores the serialized value.
+        /// Plays the shy animation at normal speed; the configured flower time scale is kept for
+        /// later blooms.
         /// </summary>
         private void GoToShy()
         {
-            _timeScaleFlower = 1f;
+            _skeletonAnimation.timeScale = 1f;
             _skeletonAnimation.loop = false;
             _skeletonAnimation.AnimationName = _skeletonAnimation.skeletonDataAsset.GetAnimationStateData().SkeletonData.Animations.Items[_shyAnimationIndex].Name;
             _shyTime = Time.time;
