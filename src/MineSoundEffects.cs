@@ -30,6 +30,12 @@ namespace SelveRa.EvbeLia
             Initialization();
         }
 
+        private void OnDestroy()
+        {
+            _spikesSwirlInstance.release();
+            _mineExplosionInstance.release();
+        }
+
         /// <summary>
         /// Both events look up the same attenuation parameter by name; the resulting IDs are stored
         /// separately, one for each event.
