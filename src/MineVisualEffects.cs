@@ -117,6 +117,7 @@ namespace SelveRa.EvbeLia
 
         //Tweens
         private Tween _flashExplostionTween;
+        private Tween _lightdriveLightTween;
 
         //Turning times
         private float _transitionTime;
@@ -138,6 +139,11 @@ namespace SelveRa.EvbeLia
             // the state set here.
             StopAllCoroutines();
             StopParticles();
+            _lightdriveParticles.Stop();
+            _lightdriveSparks.Stop();
+            _mineGraphics.DOKill();
+            _mineGraphics.localPosition = Vector3.zero;
+            _mineGraphics.localRotation = Quaternion.identity;
 
             //Effects On or Off
             if (active)
@@ -316,7 +322,9 @@ namespace SelveRa.EvbeLia
             //Lights
             _lightdriveLight.gameObject.SetActive(true);
             //Turn on
-            DOTween.To(() => _lightdriveLight.intensity,
+            if (_lightdriveLightTween != null)
+                _lightdriveLightTween.Kill();
+            _lightdriveLightTween = DOTween.To(() => _lightdriveLight.intensity,
                 x => _lightdriveLight.intensity = x, 1, _rotationTime);
 
             //Animation duration
@@ -341,7 +349,9 @@ namespace SelveRa.EvbeLia
             _lightdriveSparks.Stop();
 
             //Turn off
-            DOTween.To(() => _lightdriveLight.intensity,
+            if (_lightdriveLightTween != null)
+                _lightdriveLightTween.Kill();
+            _lightdriveLightTween = DOTween.To(() => _lightdriveLight.intensity,
                 x => _lightdriveLight.intensity = x, 0, _rotationTime).OnComplete(() => _lightdriveLight.gameObject.SetActive(false));
 
             _mineGraphics.DOLocalMove(Vector3.zero, _rotationTime);
@@ -386,7 +396,9 @@ namespace SelveRa.EvbeLia
             //Lights
             _lightdriveLight.gameObject.SetActive(true);
             //Turn on
-            DOTween.To(() => _lightdriveLight.intensity,
+            if (_lightdriveLightTween != null)
+                _lightdriveLightTween.Kill();
+            _lightdriveLightTween = DOTween.To(() => _lightdriveLight.intensity,
                 x => _lightdriveLight.intensity = x, 1, _rotationTime);
 
             //Animation duration
@@ -413,7 +425,9 @@ namespace SelveRa.EvbeLia
             _lightdriveSparks.Stop();
 
             //Light turn off
-            DOTween.To(() => _lightdriveLight.intensity,
+            if (_lightdriveLightTween != null)
+                _lightdriveLightTween.Kill();
+            _lightdriveLightTween = DOTween.To(() => _lightdriveLight.intensity,
                 x => _lightdriveLight.intensity = x, 0, _rotationTime).OnComplete(() => _lightdriveLight.gameObject.SetActive(false));
 
             _isOn = false;
@@ -454,7 +468,9 @@ namespace SelveRa.EvbeLia
             _lightdriveSparks.Stop();
 
             //Light turn off
-            DOTween.To(() => _lightdriveLight.intensity,
+            if (_lightdriveLightTween != null)
+                _lightdriveLightTween.Kill();
+            _lightdriveLightTween = DOTween.To(() => _lightdriveLight.intensity,
                 x => _lightdriveLight.intensity = x, 0, _rotationTime).OnComplete(() => _lightdriveLight.gameObject.SetActive(false));
 
             //Revert depending on if it is on or off.
