@@ -8,8 +8,8 @@ using UnityEngine.Experimental.Rendering.Universal;
 namespace SelveRa.EvbeLia
 {
     /// <summary>
-    /// Drives the platform node, its lights, particles and the two shield lights; every tween is
-    /// started without a target id, so DOTween.Kill(gameObject) is the only bulk stop used.
+    /// Drives the platform node, its lights, particles and the two shield lights; the node light and
+    /// node movement tweens carry the game object as id, so DOTween.Kill(gameObject) stops them.
     /// </summary>
     [RequireComponent(typeof(MovingPlatformSoundEffects))]
     public class MovingPlatformVisualEffects : MonoBehaviour
@@ -100,14 +100,14 @@ namespace SelveRa.EvbeLia
                     // and not once per light.
                     if (!first)
                     {
-                        DOTween.To(() => light.intensity, x => light.intensity = x, 1, _nodeEffectsSwitchTime).SetEase(_nodeEffectsSwitchCurve).
+                        DOTween.To(() => light.intensity, x => light.intensity = x, 1, _nodeEffectsSwitchTime).SetId(gameObject).SetEase(_nodeEffectsSwitchCurve).
                             OnComplete(() => MoveNodeUp());
                         first = true;
                     }
 
                     else
                     {
-                        DOTween.To(() => light.intensity, x => light.intensity = x, 1, _nodeEffectsSwitchTime).SetEase(_nodeEffectsSwitchCurve);
+                        DOTween.To(() => light.intensity, x => light.intensity = x, 1, _nodeEffectsSwitchTime).SetId(gameObject).SetEase(_nodeEffectsSwitchCurve);
                     }
                 }
             }
@@ -157,14 +157,14 @@ namespace SelveRa.EvbeLia
                     if (!first)
                     {
                         // The node lowers only after the lights have faded, and only once.
-                        DOTween.To(() => light.intensity, x => light.intensity = x, 0, _nodeEffectsSwitchTime).SetEase(_nodeEffectsSwitchCurve).
+                        DOTween.To(() => light.intensity, x => light.intensity = x, 0, _nodeEffectsSwitchTime).SetId(gameObject).SetEase(_nodeEffectsSwitchCurve).
                             OnComplete(() => MoveNodeDown());
                         first = true;
                     }
 
                     else
                     {
-                        DOTween.To(() => light.intensity, x => light.intensity = x, 0, _nodeEffectsSwitchTime).SetEase(_nodeEffectsSwitchCurve);
+                        DOTween.To(() => light.intensity, x => light.intensity = x, 0, _nodeEffectsSwitchTime).SetId(gameObject).SetEase(_nodeEffectsSwitchCurve);
                     }
                 }
             }
@@ -179,7 +179,7 @@ namespace SelveRa.EvbeLia
         {
             if (!instantly)
             {
-                _nodeTransform.DOLocalMoveY(_nodeHeight, _nodeMovementTime).SetEase(_nodeMovementCurve);
+                _nodeTransform.DOLocalMoveY(_nodeHeight, _nodeMovementTime).SetId(gameObject).SetEase(_nodeMovementCurve);
             }
             
             else
@@ -194,7 +194,7 @@ namespace SelveRa.EvbeLia
         {
             if (!instantly)
             {
-                _nodeTransform.DOLocalMoveY(_initialNodeHeight, _nodeMovementTime).SetEase(_nodeMovementCurve);
+                _nodeTransform.DOLocalMoveY(_initialNodeHeight, _nodeMovementTime).SetId(gameObject).SetEase(_nodeMovementCurve);
             }
 
             else
