@@ -126,6 +126,7 @@ namespace SelveRa.EvbeLia
             if (_spawned)
             {
                 LevelManager.Instance.GiveBackObject(_pooledType, _currentObjectInstance);
+                _currentObjectInstance = null;
                 _spawned = false;
             }
 
@@ -140,6 +141,8 @@ namespace SelveRa.EvbeLia
             {
                 if (_currentObjectInstance != null && !_currentObjectInstance.Equals(null))
                     LevelManager.Instance.GiveBackObject(_pooledType, _currentObjectInstance);
+                _currentObjectInstance = null;
+                _spawned = false;
             }
         }
         #endregion
