@@ -69,8 +69,8 @@ namespace SelveRa.EvbeLia
                 return;
             }
 
-            // Before a live virtual camera exists, setup is retried every frame.
-            if (_cameraTransform == null)
+            // Before a live virtual camera with a ParallaxCamera exists, setup is retried every frame.
+            if (_cameraTransform == null || _parallaxCamera == null)
             {
                 SetupParallaxCamera();
                 return;
@@ -138,7 +138,7 @@ namespace SelveRa.EvbeLia
 
             _cameraTransform = _camera.transform;
             // Can assign null when the live virtual camera has no ParallaxCamera; LateUpdate then
-            // throws on _parallaxCamera.
+            // retries setup.
             _parallaxCamera = _camera.GetComponent<CinemachineBrain>().ActiveVirtualCamera.VirtualCameraGameObject.GetComponent<ParallaxCamera>();
 
             if (_cameraTransform != null && _parallaxCamera != null)
