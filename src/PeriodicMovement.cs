@@ -11,16 +11,21 @@ namespace SelveRa.EvbeLia
         [SerializeField, Tooltip("Can be null")] private Transform _objectToSynchronize;
 
         public bool IsActive = true;
+
+        private float _lastOffset;
         
         private void OnEnable()
         {
             if (_objectToSynchronize != null)
+            {
                 transform.position = _objectToSynchronize.transform.position;
+                _lastOffset = 0f;
+            }
         }
 
         /// <summary>
-        /// Adds a sine offset each frame instead of setting a position, so the motion depends on
-        /// frame rate and can drift.
+        /// Adds the change of a sine offset each frame instead of setting a position, so other
+        /// movement of the object is kept.
         /// </summary>
         void Update()
         {
@@ -28,7 +33,9 @@ namespace SelveRa.EvbeLia
             
             if (IsActive)
             {
-                transform.localPosition += _direction * Mathf.Sin((Time.time + _delay) * _frequency) * _amplitude;
+                float offset = Mathf.Sin((Time.time + _delay) * _frequency) * _amplitude;
+                transform.localPosition += _direction * (offset - _lastOffset);
+                _lastOffset = offset;
             }
         }
     }
