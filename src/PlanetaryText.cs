@@ -198,6 +198,7 @@ namespace SelveRa.EvbeLia
             // Building from any loaded state restarts the animation from the current partial text.
             if (_state != State.NotLoaded)
             {
+                _disable = false;
                 BuildString();
                 _state = State.Building;
             }
@@ -292,7 +293,7 @@ namespace SelveRa.EvbeLia
                 // Each new character cycles through random glyphs for about _timePerCharBuilding;
                 // with the defaults, 0.07 already exceeds 0.014, so there is one random frame per
                 // character.
-                while(timer < _timePerCharBuilding)
+                while(timer < _timePerCharBuilding && _timePerRandomCharOnScreenBuilding > 0)
                 {
                     // Realtime wait, so the effect keeps running while Time.timeScale is 0.
                     yield return new WaitForSecondsRealtime(_timePerRandomCharOnScreenBuilding);
@@ -343,7 +344,7 @@ namespace SelveRa.EvbeLia
                 _actualText = _actualText.Remove(_actualText.Length - 1);
                 _actualText += _chars[Random.Range(0, _chars.Length)].ToString();
 
-                while (timer < _timePerCharRemoving)
+                while (timer < _timePerCharRemoving && _timePerRandomCharOnScreenRemoving > 0)
                 {
                     yield return new WaitForSecondsRealtime(_timePerRandomCharOnScreenRemoving);
 
