@@ -129,6 +129,7 @@ namespace SelveRa.EvbeLia
         private Tween _ppInDarkZoneTween;
         private Tween _ppOutDarkZoneTween;
         private Tween _ppImpactTween;
+        private Tween _ppHuntedAberrationTween;
 
         /// <summary>
         /// Frame of the most recent observation event. PlayHuntingEffects treats the player as seen
@@ -511,11 +512,18 @@ namespace SelveRa.EvbeLia
         private void ResetPostProcess()
         {
             // StopAllCoroutines also stops the hunting and distance loops. Their handles are not
-            // nulled here, apart from the hunting one below.
+            // nulled here, apart from the hunting one below and the distance one.
             StopAllCoroutines();
+            if (_distanceCoroutine != null)
+            {
+                Time.timeScale = 1;
+                InputDeviceManager.Instance.DeviceFXManager.ResetVibration();
+                _distanceCoroutine = null;
+            }
             if (_ppOutDarkZoneTween != null) _ppOutDarkZoneTween.Kill();
             if (_ppInDarkZoneTween != null) _ppInDarkZoneTween.Kill();
             if (_ppImpactTween != null) _ppImpactTween.Kill();
+            if (_ppHuntedAberrationTween != null) _ppHuntedAberrationTween.Kill();
 
             _ppControlFullVolume.weight = 0;
             _ppControlOngoingVolume.weight = 0;
@@ -652,7 +660,7 @@ namespace SelveRa.EvbeLia
             {
                 // The aberration pulses toward 0.2 and back every 0.6 s. With -1 loops it repeats
                 // until the tween is killed.
-                DOTween.To(
+                _ppHuntedAberrationTween = DOTween.To(
                     () => abberration.intensity.value,
                     x => abberration.intensity.value = x,
                     0.2f,
