@@ -94,6 +94,8 @@ namespace SelveRa.EvbeLia
         {
             if (_activationMask == (_activationMask | (1 << other.gameObject.layer)))
             {
+                // An object that was already on the plate when the element was reset is not counted.
+                if (_bystanders == 0) { return; }
                 _bystanders--;
 
                 // Releases only once the last allowed object has left.

@@ -96,6 +96,28 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void APressurePlateResetUnderThePlayerPressesAgainOnHisNextVisit()
+        {
+            Boot();
+            Prefabs.UsePlayerPrefabOnGround();
+            ActiveElement door = Attached(new Vector2(8f, 1f));
+            PressurePlate plate = Element<PressurePlate>(new Vector2(3f, 0.1f), true, door);
+            Host.MasterScene.Set(plate, "_activationMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            Character player = Play();
+            player.transform.position = new Vector3(3f, 0f, 0f);
+            RunFrames(5);
+            Assert.True(plate.Active);
+
+            GameEvents.LoadGame.Trigger(new LevelSave(), "");   // a checkpoint load resets the plate under him
+            Assert.False(plate.Active);
+            player.transform.position = new Vector3(-2f, 0f, 0f);
+            RunFrames(5);
+            player.transform.position = new Vector3(3f, 0f, 0f);
+            RunFrames(5);
+            Assert.True(plate.Active);
+        }
+
+        [Fact]
         public void AOneTimeMotionSensorSwitchesOnTheFirstVisitOnly()
         {
             Boot();
