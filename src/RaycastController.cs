@@ -49,11 +49,11 @@ namespace SelveRa.EvbeLia
 			float boundsHeight = bounds.size.y;
 
 			// One ray roughly per 0.15 units: a height of 0.9 gives 6 rays spaced 0.18 apart.
-			HorizontalRayCount = Mathf.RoundToInt(boundsHeight / _DST_BETWEEN_RAYS);
-			VerticalRayCount = Mathf.RoundToInt(boundsWidth / _DST_BETWEEN_RAYS);
+			HorizontalRayCount = Mathf.Max(2, Mathf.RoundToInt(boundsHeight / _DST_BETWEEN_RAYS));
+			VerticalRayCount = Mathf.Max(2, Mathf.RoundToInt(boundsWidth / _DST_BETWEEN_RAYS));
 
-			// A count of 1 divides by zero here and a count of 0 gives a negative spacing; sizes
-			// under about 0.225 round to such counts.
+			// Counts are kept at 2 or more, so one ray always sits on each edge and the spacing
+			// stays finite and non-negative.
 			HorizontalRaySpacing = bounds.size.y / (HorizontalRayCount - 1);
 			VerticalRaySpacing = bounds.size.x / (VerticalRayCount - 1);
 		}
