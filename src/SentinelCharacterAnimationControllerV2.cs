@@ -366,28 +366,30 @@ namespace SelveRa.EvbeLia
             }
 
             // Apply animation
+            TrackEntry requestedEntry = null;
             if (state == CharacterStatus.CharacterAnimationStates.Empty && !add)
-                _skeletonAnimation.AnimationState.SetEmptyAnimation(track, mixTime);
+                requestedEntry = _skeletonAnimation.AnimationState.SetEmptyAnimation(track, mixTime);
             else if (state == CharacterStatus.CharacterAnimationStates.Empty & add)
-                _skeletonAnimation.AnimationState.AddEmptyAnimation(track, mixTime, delay);
+                requestedEntry = _skeletonAnimation.AnimationState.AddEmptyAnimation(track, mixTime, delay);
             else if (state == CharacterStatus.CharacterAnimationStates.Clear)
                 _skeletonAnimation.AnimationState.ClearTrack(track);
             else if (!add && _nextAnimation != null)
-                _skeletonAnimation.AnimationState.SetAnimation(track, _nextAnimation, loop).TimeScale = timeScale;
+                requestedEntry = _skeletonAnimation.AnimationState.SetAnimation(track, _nextAnimation, loop);
             else if (_nextAnimation != null)
-                _skeletonAnimation.AnimationState.AddAnimation(track, _nextAnimation, loop, delay).TimeScale = timeScale;
+                requestedEntry = _skeletonAnimation.AnimationState.AddAnimation(track, _nextAnimation, loop, delay);
+            if (requestedEntry != null)
+                requestedEntry.MixDuration = mixTime;
 
             // Clear TrackEntry when finish
             if (clearOnEnd)
                 _skeletonAnimation.AnimationState.GetCurrent(track).End += ClearDictionaryEntry;
 
-            // For the plain Empty case the current entry may be the previous animation, since an
-            // added entry is queued and not current yet; the alpha and time scale then fall on
-            // whichever entry is current.
-            if (_skeletonAnimation.AnimationState.GetCurrent(track) != null)
-                _skeletonAnimation.AnimationState.GetCurrent(track).Alpha = alphaOverride;
-            if (_skeletonAnimation.AnimationState.GetCurrent(track) != null)
-                _skeletonAnimation.AnimationState.GetCurrent(track).TimeScale = timeScale;
+            // The alpha and time scale fall on the entry just set or added, even when an added
+            // entry is queued and not current yet.
+            if (requestedEntry != null)
+                requestedEntry.Alpha = alphaOverride;
+            if (requestedEntry != null)
+                requestedEntry.TimeScale = timeScale;
 
             // Save the state and animation into the dictionaries
             _character.CurrentAnimationStateDictionary[track] = state;
