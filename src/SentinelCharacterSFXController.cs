@@ -506,10 +506,24 @@ namespace SelveRa.EvbeLia
                 StopCoroutine(_spatializeCoroutine);
             }
 
+            _maxSpatializeDistance = 0f;
             SetAttenuation(_freeInstance, _freeOnScreenAttenuation);
             SetAttenuation(_destroyInstance, _destroyOnScreenAttenuation);
             SetAttenuation(_sentinelShotWithDrivegunInstance, _sentinelShotWithDrivegunOnScreenAttenuation);
-            _maxSpatializeDistance = 0f;
+
+            foreach (FMOD.Studio.EventInstance instance in new FMOD.Studio.EventInstance[] {
+                _sentinelFootstepGroundInstance, _sentinelFootstepMetalInstance, _sentinelFootstepMudInstance,
+                _sentinelRunGroundInstance, _sentinelRunMetalInstance, _sentinelRunMudInstance,
+                _sentinelLandingGroundInstance, _sentinelLandingMetalInstance, _sentinelLandingMudInstance,
+                _explosionInstance, _freeInstance, _destroyInstance,
+                _sentinelMeleeAttackInstance, _sentinelStunAfterMindControlInstance, _sentinelShotWithDrivegunInstance,
+                _sentinelBeinDestroyedInstance, _sentinelDeathByMeleeInstance, _deathByFallInstance,
+                _sentinelAlertingInstance, _fallSoundInstance, _cannotReachInstance, _celebrateInstance,
+                _deathDarkLightInstance })
+            {
+                instance.stop(FMOD.Studio.STOP_MODE.IMMEDIATE);
+                instance.release();
+            }
         }
     }
 }
