@@ -244,6 +244,8 @@ namespace SelveRa.EvbeLia
                  // right after the spear reaches its active position, so the switch stays usable.
                  _activationSequence.Insert(_spearMovementDelay + _spearMovementTime, _button.DOLocalMoveY(0, _buttonMovementTime));
                  _activationSequence.Insert(_spearMovementDelay + _spearMovementTime,
+                     _buttonLight.DOFade(_initialButtonLightAlpha, _buttonLightSwitchTime));
+                 _activationSequence.Insert(_spearMovementDelay + _spearMovementTime,
                      _spear.DOLocalMoveY(0, _spearMovementTime).SetEase(_spearMovementCurve));
              }
              
