@@ -24,6 +24,12 @@ namespace SelveRa.EvbeLia
             _weaklightSoundInstance.set3DAttributes(RuntimeUtils.To3DAttributes(transform.position));
         }
 
+        private void OnDestroy()
+        {
+            _weaklightSoundInstance.stop(FMOD.Studio.STOP_MODE.IMMEDIATE);
+            _weaklightSoundInstance.release();
+        }
+
         #endregion
         #region WeaklightEffectsModule
 
