@@ -122,6 +122,7 @@ namespace SelveRa.EvbeLia
             if (_updateCoroutine != null)
             {
                 StopCoroutine(_updateCoroutine);
+                _updateCoroutine = null;
             }
 
             _showSpawnPointMenu = false;
