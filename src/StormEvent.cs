@@ -101,12 +101,14 @@ namespace SelveRa.EvbeLia
         private void StartStorm()
         {
             StopAllCoroutines();
+            DOTween.Kill(this);
             StartCoroutine(StormCoroutine());
         }
 
         private void EndStorm()
         {
             StopAllCoroutines();
+            DOTween.Kill(this);
             StartCoroutine(EndStormCoroutine());
         }
 
@@ -122,6 +124,13 @@ namespace SelveRa.EvbeLia
 
             var snowHorizontalForce = _snowParticlesHorizontal.forceOverLifetime;
             var snowVerticalForce = _snowParticlesVertical.forceOverLifetime;
+
+            windMain.startSpeedMultiplier = _minWindSpeed;
+            windEmission.rateOverTimeMultiplier = _minWindRate;
+            snowHorizontalEmission.rateOverTimeMultiplier = _minSnowRate;
+            snowVerticalEmission.rateOverTimeMultiplier = _minSnowRate;
+            snowHorizontalForce.xMultiplier = _minSnowSpeed;
+            snowVerticalForce.xMultiplier = _minSnowSpeed;
 
             _snowParticlesHorizontal.Play();
 
@@ -140,14 +149,14 @@ namespace SelveRa.EvbeLia
 
                     // Build-up takes a third of _timeStorm and the peak the other two thirds; with
                     // 10 s that is about 3.3 s and 6.7 s.
-                    DOTween.To(() => windMain.startSpeedMultiplier, x => windMain.startSpeedMultiplier = x, _maxWindSpeed, _timeStorm / 3f);
-                    DOTween.To(() => windEmission.rateOverTimeMultiplier, x => windEmission.rateOverTimeMultiplier = x, _maxWindRate, _timeStorm / 3f);
+                    DOTween.To(() => windMain.startSpeedMultiplier, x => windMain.startSpeedMultiplier = x, _maxWindSpeed, _timeStorm / 3f).SetTarget(this);
+                    DOTween.To(() => windEmission.rateOverTimeMultiplier, x => windEmission.rateOverTimeMultiplier = x, _maxWindRate, _timeStorm / 3f).SetTarget(this);
 
-                    DOTween.To(() => snowHorizontalEmission.rateOverTimeMultiplier, x => snowHorizontalEmission.rateOverTimeMultiplier = x, _maxSnowRate, _timeStorm / 3f);
-                    DOTween.To(() => snowVerticalEmission.rateOverTimeMultiplier, x => snowVerticalEmission.rateOverTimeMultiplier = x, _maxSnowRate, _timeStorm / 3f);
+                    DOTween.To(() => snowHorizontalEmission.rateOverTimeMultiplier, x => snowHorizontalEmission.rateOverTimeMultiplier = x, _maxSnowRate, _timeStorm / 3f).SetTarget(this);
+                    DOTween.To(() => snowVerticalEmission.rateOverTimeMultiplier, x => snowVerticalEmission.rateOverTimeMultiplier = x, _maxSnowRate, _timeStorm / 3f).SetTarget(this);
 
-                    DOTween.To(() => snowHorizontalForce.xMultiplier, x => snowHorizontalForce.xMultiplier = x, _maxSnowSpeed, _timeStorm / 3f);
-                    DOTween.To(() => snowVerticalForce.xMultiplier, x => snowVerticalForce.xMultiplier = x, _maxSnowSpeed, _timeStorm / 3f);
+                    DOTween.To(() => snowHorizontalForce.xMultiplier, x => snowHorizontalForce.xMultiplier = x, _maxSnowSpeed, _timeStorm / 3f).SetTarget(this);
+                    DOTween.To(() => snowVerticalForce.xMultiplier, x => snowVerticalForce.xMultiplier = x, _maxSnowSpeed, _timeStorm / 3f).SetTarget(this);
 
                     InputDeviceManager.Instance.DeviceFXManager.StartVibrationWave
                         (InputStatus.VibrationWaveType.NormalIncrease, InputStatus.VibrationPriority.Cutscene, _timeStorm / 3f, .5f);
@@ -195,14 +204,14 @@ namespace SelveRa.EvbeLia
 
             // Single-storm path: ramps over the whole _timeStorm and has no wind-down, so only
             // EndStorm ends it.
-            DOTween.To(() => windMain.startSpeedMultiplier, x => windMain.startSpeedMultiplier = x, _maxWindSpeed, _timeStorm);
-            DOTween.To(() => windEmission.rateOverTimeMultiplier, x => windEmission.rateOverTimeMultiplier = x, _maxWindRate, _timeStorm);
+            DOTween.To(() => windMain.startSpeedMultiplier, x => windMain.startSpeedMultiplier = x, _maxWindSpeed, _timeStorm).SetTarget(this);
+            DOTween.To(() => windEmission.rateOverTimeMultiplier, x => windEmission.rateOverTimeMultiplier = x, _maxWindRate, _timeStorm).SetTarget(this);
 
-            DOTween.To(() => snowHorizontalEmission.rateOverTimeMultiplier, x => snowHorizontalEmission.rateOverTimeMultiplier = x, _maxSnowRate, _timeStorm);
-            DOTween.To(() => snowVerticalEmission.rateOverTimeMultiplier, x => snowVerticalEmission.rateOverTimeMultiplier = x, _maxSnowRate, _timeStorm);
+            DOTween.To(() => snowHorizontalEmission.rateOverTimeMultiplier, x => snowHorizontalEmission.rateOverTimeMultiplier = x, _maxSnowRate, _timeStorm).SetTarget(this);
+            DOTween.To(() => snowVerticalEmission.rateOverTimeMultiplier, x => snowVerticalEmission.rateOverTimeMultiplier = x, _maxSnowRate, _timeStorm).SetTarget(this);
 
-            DOTween.To(() => snowHorizontalForce.xMultiplier, x => snowHorizontalForce.xMultiplier = x, _maxSnowSpeed, _timeStorm);
-            DOTween.To(() => snowVerticalForce.xMultiplier, x => snowVerticalForce.xMultiplier = x, _maxSnowSpeed, _timeStorm);
+            DOTween.To(() => snowHorizontalForce.xMultiplier, x => snowHorizontalForce.xMultiplier = x, _maxSnowSpeed, _timeStorm).SetTarget(this);
+            DOTween.To(() => snowVerticalForce.xMultiplier, x => snowVerticalForce.xMultiplier = x, _maxSnowSpeed, _timeStorm).SetTarget(this);
 
             InputDeviceManager.Instance.DeviceFXManager.StartVibrationWave
                 (InputStatus.VibrationWaveType.NormalIncrease, InputStatus.VibrationPriority.Cutscene, _timeStorm, .5f);
@@ -231,14 +240,14 @@ namespace SelveRa.EvbeLia
             // Disabled first, so the peak trigger cannot fire during the wind-down.
             _characterTrigger.enabled = false;
 
-            DOTween.To(() => windMain.startSpeedMultiplier, x => windMain.startSpeedMultiplier = x, 0f, .2f);
-            DOTween.To(() => windEmission.rateOverTimeMultiplier, x => windEmission.rateOverTimeMultiplier = x, 0f, .2f);
+            DOTween.To(() => windMain.startSpeedMultiplier, x => windMain.startSpeedMultiplier = x, 0f, .2f).SetTarget(this);
+            DOTween.To(() => windEmission.rateOverTimeMultiplier, x => windEmission.rateOverTimeMultiplier = x, 0f, .2f).SetTarget(this);
 
-            DOTween.To(() => snowHorizontalEmission.rateOverTimeMultiplier, x => snowHorizontalEmission.rateOverTimeMultiplier = x, 0f, .2f);
-            DOTween.To(() => snowVerticalEmission.rateOverTimeMultiplier, x => snowVerticalEmission.rateOverTimeMultiplier = x, 0f, .2f);
+            DOTween.To(() => snowHorizontalEmission.rateOverTimeMultiplier, x => snowHorizontalEmission.rateOverTimeMultiplier = x, 0f, .2f).SetTarget(this);
+            DOTween.To(() => snowVerticalEmission.rateOverTimeMultiplier, x => snowVerticalEmission.rateOverTimeMultiplier = x, 0f, .2f).SetTarget(this);
 
-            DOTween.To(() => snowHorizontalForce.xMultiplier, x => snowHorizontalForce.xMultiplier = x, 0f, .2f);
-            DOTween.To(() => snowVerticalForce.xMultiplier, x => snowVerticalForce.xMultiplier = x, 0f, .2f);
+            DOTween.To(() => snowHorizontalForce.xMultiplier, x => snowHorizontalForce.xMultiplier = x, 0f, .2f).SetTarget(this);
+            DOTween.To(() => snowVerticalForce.xMultiplier, x => snowVerticalForce.xMultiplier = x, 0f, .2f).SetTarget(this);
 
             yield return new WaitForSeconds(1f);
 
@@ -279,6 +288,7 @@ namespace SelveRa.EvbeLia
         private void OnDestroy()
         {
             _soundEvent.stop(STOP_MODE.ALLOWFADEOUT);
+            _soundEvent.release();
         }
     }
 }
