@@ -66,9 +66,9 @@ namespace SelveRa.EvbeLia
             base.Initialization();
 
             _brain = Camera.main.GetComponent<CinemachineBrain>();
-            // Throws if _destinationCamera is unset, even though ChangeCameraAfterTeleporting
+            // Left null if _destinationCamera is unset, since ChangeCameraAfterTeleporting
             // allows a null camera.
-            _controller = _destinationCamera.GetComponent<CameraBaseController>();
+            _controller = _destinationCamera != null ? _destinationCamera.GetComponent<CameraBaseController>() : null;
             _visualEffects = GetComponent<TeleportVisualEffects>();
             _soundEffects = GetComponent<TeleportSoundEffects>();
             Teleporting = false;
@@ -148,6 +148,7 @@ namespace SelveRa.EvbeLia
 
             if (IsCharacterInControlOrDeath(activator))
             {
+                FinishTeleporting(activator);
                 activator.transform.SetParent(originalParent, true);
                 yield break;
             }
@@ -155,10 +156,11 @@ namespace SelveRa.EvbeLia
             //STEP 1: Character positionate on center
             yield return StartCoroutine(ShiftCharacterToCenter(activator));
 
-            // The first two aborts happen before any effects start, so only the parent needs
-            // restoring.
+            // The first two aborts happen before any effects start, so only Active, Teleporting
+            // and the parent need restoring.
             if (IsCharacterInControlOrDeath(activator))
             {
+                FinishTeleporting(activator);
                 activator.transform.SetParent(originalParent, true);
                 yield break;
             }

@@ -176,6 +176,27 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(Mode.Normal, player.CharacterMode.CurrentState);
         }
 
+        [Fact]
+        public void ATeleportWhoseTravellerIsKilledOnThePadEndsItsRun()
+        {
+            Boot();
+            Prefabs.UsePlayerPrefabOnGround();
+            Teleport pad = Element<Teleport>(new Vector2(-0.6f, 1f), false);
+            pad.GetComponent<TeleportActiveWrapper>().ActiveOnStart = true;
+            pad.transform.Find("destination").position = new Vector3(12f, 0f, 0f);
+            Character enemy = Enemy(new Vector2(1.2f, 0f));
+            Character player = Play();
+
+            InputSystem.Press("<Keyboard>/e");
+            RunFrames(3);
+            InputSystem.Release("<Keyboard>/e");
+            Assert.True(pad.Teleporting);
+            enemy.transform.Find("Weapon").GetComponent<BoxCollider2D>().enabled = true;   // struck while walking onto the pad
+            RunUntil(() => player.CharacterMode.CurrentState == Mode.Dead, 30);
+            RunUntil(() => !pad.Teleporting, 60);
+            Assert.False(pad.Active);
+        }
+
         // ------------------------------------------------------------------ builders
 
         /// <summary>A level element on the Interactive layer, as the scene holds it, switching the given elements.</summary>
