@@ -219,6 +219,10 @@ namespace SelveRa.EvbeLia
             _teleportOnInstance.stop(STOP_MODE.ALLOWFADEOUT);
             _teleportOffInstance.stop(STOP_MODE.ALLOWFADEOUT);
             _teleportEndInstance.stop(STOP_MODE.ALLOWFADEOUT);
+            _teleportStartInstance.release();
+            _teleportOnInstance.release();
+            _teleportOffInstance.release();
+            _teleportEndInstance.release();
             _hearable = false;
         }
     }
