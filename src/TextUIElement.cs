@@ -53,13 +53,15 @@ namespace SelveRa.EvbeLia
 
         void TranslateText()
         {
-            // The key text is skipped until texts are loaded, but the font branch below still
-            // calls UITextsManager.Instance.
+            // The key text is skipped until texts are loaded, but the font branch below only
+            // needs UITextsManager.Instance to exist.
             if (UITextsManager.Instance != null && UITextsManager.Instance.TextsLoaded)
                 text.text = UITextsManager.Instance.GetTextMenu(UIIdMenuTexts.textKeysArray[(int)keyText]);
 
             if (_useDefaultFonts)
             {
+                if (UITextsManager.Instance == null)
+                    return;
                 if (_useDefaultLanguage)
                     text.font = UITextsManager.Instance.GetFontForCurrentLanguage().sourceFontFile;
                 else
