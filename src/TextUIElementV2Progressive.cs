@@ -124,8 +124,9 @@ namespace SelveRa.EvbeLia
 
         protected override void OnDisable()
         {
-            // Only stops listening; base.OnDisable is not called.
+            // Stops listening here and lets the base class release its own listeners.
             this.MMEventStopListening<UIEvents.HidingMenu>();
+            base.OnDisable();
         }
 
         public void OnMMEvent(UIEvents.HidingMenu eventType)
@@ -267,7 +268,7 @@ namespace SelveRa.EvbeLia
                 // Each outer step shows one flickering placeholder for about _timePerCharBuilding
                 // seconds, swapping it every _timePerRandomCharOnScreenBuilding seconds before the
                 // real character replaces it.
-                while (timer < _timePerCharBuilding)
+                while (timer < _timePerCharBuilding && _timePerRandomCharOnScreenBuilding > 0)
                 {
                     // Realtime waits keep the effect running while Time.timeScale is zero, such as
                     // in a paused menu.
@@ -330,7 +331,7 @@ namespace SelveRa.EvbeLia
                 _actualText = _actualText.Remove(_actualText.Length - 1);
                 _actualText += _chars[Random.Range(0, _chars.Length)].ToString();
 
-                while (timer < _timePerCharRemoving)
+                while (timer < _timePerCharRemoving && _timePerRandomCharOnScreenRemoving > 0)
                 {
                     yield return new WaitForSecondsRealtime(_timePerRandomCharOnScreenRemoving);
 
