@@ -20,9 +20,7 @@ namespace SelveRa.EvbeLia
             base.Start();
             _seven = LevelManager.Instance.PlayerInstance.GetComponent<Character>();
             _ability = _seven.GetComponent<EquipmentAbility>();
-            // The cast assumes any current equipment is a drive gun; other equipment would throw
-            // an invalid cast.
-            _equipment = _ability.CurrentEquipment != null ? (DriveGunEquipment)_ability.CurrentEquipment : null;
+            _equipment = _ability.CurrentEquipment as DriveGunEquipment;
             _timerHidden = 0f;
             _completeWithExternalEvent = true;
         }
@@ -36,7 +34,7 @@ namespace SelveRa.EvbeLia
         {
             // Looked up again each check because the equipment can change after Start.
             _ability = _seven.GetComponent<EquipmentAbility>();
-            _equipment = _ability.CurrentEquipment != null ? (DriveGunEquipment)_ability.CurrentEquipment : null;
+            _equipment = _ability.CurrentEquipment as DriveGunEquipment;
             if (_equipment != null)
             {
                 if (_equipment.GetCurrentBulletCount() > 0) return true;
