@@ -49,6 +49,7 @@ namespace SelveRa.EvbeLia
         protected Character _player;
         
         private Sequence _fadeSequence;
+        private bool _fadingOut = false;
         
         private enum EventCollider
         {
@@ -256,7 +257,7 @@ namespace SelveRa.EvbeLia
             
             if (_shown && !_completed)
             {
-                if (ExternalHideEvent())
+                if (ExternalHideEvent() && !_fadingOut)
                 {
                     HideTutorial();
                 }
@@ -323,6 +324,7 @@ namespace SelveRa.EvbeLia
             // _shown is set immediately, not when the fade ends, so hide logic in exit and Update
             // can run during the fade-in.
             FadeIn();
+            _fadingOut = false;
             
             _shown = true;
         }
@@ -432,6 +434,7 @@ namespace SelveRa.EvbeLia
             bool effectsToDo = _textMeshesUI.Count > 0 || _textMeshes.Count > 0 || _images.Count > 0 || _sprites.Count > 0; 
             if (effectsToDo)
             {
+                _fadingOut = true;
                 _fadeSequence.OnComplete(DisableElements);
                 _fadeSequence.Play();
             }

@@ -74,5 +74,39 @@ namespace SelveRa.EvbeLia.Tests
             LevelManager.Instance.StartGame();
             Assert.False(box.enabled);
         }
+
+        [Fact]
+        public void APromptShownInsideFadesOutWhenItsHideCueComes()
+        {
+            Boot();
+            Prefabs.UsePlayerPrefabOnGround();
+            // A tutorial zone (OnEnter / Show) around the player's spawn whose prompt the level hides on a cue.
+            GameObject zone = new GameObject("TutorialCue");
+            zone.SetActive(false);
+            BoxCollider2D box = zone.AddComponent<BoxCollider2D>();
+            box.isTrigger = true;
+            box.size = new Vector2(4f, 4f);
+            HiddenOnCue trigger = zone.AddComponent<HiddenOnCue>();
+            GameObject prompt = new GameObject("Prompt");
+            prompt.transform.SetParent(zone.transform, false);
+            Image glyph = new GameObject("Glyph").AddComponent<Image>();
+            glyph.transform.SetParent(prompt.transform, false);
+            Set(trigger, "_tutorialUIGeneral", prompt);
+            Set(trigger, "_images", new System.Collections.Generic.List<Image> { glyph });
+            Set(trigger, "_playerMask", (LayerMask)(1 << GameLayersAndTags.L_PLAYABLE_CHARACTER));
+            zone.SetActive(true);
+
+            Play();
+            RunUntil(() => prompt.activeSelf, 300);
+            trigger.Cue = true;
+            RunUntil(() => !prompt.activeSelf, 120);
+        }
+
+        /// <summary>A tutorial trigger whose hide event is a plain cue.</summary>
+        class HiddenOnCue : TutorialTrigger
+        {
+            public bool Cue;
+            protected override bool ExternalHideEvent() => Cue;
+        }
     }
 }
