@@ -12,7 +12,7 @@ namespace SelveRa.EvbeLia
 /// Slider wrapper that sends focus back to its button when return or confirm is pressed, and plays
 /// the slider sound.
 /// </summary>
-public class UISlider : MonoBehaviour, ISelectHandler, IBeginDragHandler, IEndDragHandler, IMoveHandler
+public class UISlider : MonoBehaviour, ISelectHandler, IDeselectHandler, IBeginDragHandler, IEndDragHandler, IMoveHandler
 {
 
 	#region Variables
@@ -55,6 +55,11 @@ public class UISlider : MonoBehaviour, ISelectHandler, IBeginDragHandler, IEndDr
 		_selected = true;
 		_justSelected = true;
 		StartCoroutine(EndJustSelected());
+	}
+
+	public void OnDeselect(BaseEventData eventData)
+	{
+		_selected = false;
 	}
 		
 	public void OnBeginDrag (PointerEventData eventData)
