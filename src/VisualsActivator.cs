@@ -156,6 +156,7 @@ namespace SelveRa.EvbeLia
             if (eventType.PathScene.Equals(gameObject.scene.path) && !_active)
             {
                 _active = true;
+                StopAllCoroutines();
                 StartCoroutine(ActivateObjects());
                 Debug.Log("Start visuals activation for scene: " + gameObject.scene.name);
             }
@@ -166,6 +167,8 @@ namespace SelveRa.EvbeLia
             if (eventType.PathScene.Equals(gameObject.scene.path) && _active)
             {
                 _active = false;
+                StopAllCoroutines();
+                _instantly = false;
                 StartCoroutine(DeactivateObject(_visualsContainer));
                 Debug.Log("Start visuals deactivation for scene: " + gameObject.scene.name);
             }
