@@ -691,7 +691,7 @@ namespace SelveRa.EvbeLia
                 {
                     // Example with a walk speed of 0.5 and input right: at a curve value of 0.6
                     // this gives 0.25 * 0.6 = 0.15.
-                    _horizontalTargetVector = Mathf.Lerp(0, Mathf.Sign(_characterWalkInput.x) * _walkSpeed / 2, _walkCurve.Evaluate(_curveTime / animationRef.Animation.Duration));
+                    _horizontalTargetVector = Mathf.Lerp(0, Mathf.Sign(_characterWalkInput.x) * _walkSpeed / 2, (animationRef.name.Equals(SE_M_LIMPING_WALK_START) ? _walkStartCurve : _walkCurve).Evaluate(_curveTime / animationRef.Animation.Duration));
                     _curveTime += Time.deltaTime;
 
                     if (_curveTime > animationRef.Animation.Duration)
