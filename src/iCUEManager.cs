@@ -44,8 +44,8 @@ namespace SelveRa.EvbeLia
 
         private void Awake()
         {
-            // Destroy is deferred, so a duplicate still makes the SDK calls below.
-            if (Instance == null) { Instance = this; } else { Destroy(gameObject); }
+            // Destroy is deferred, so a duplicate returns here before the SDK calls below.
+            if (Instance == null) { Instance = this; } else { Destroy(gameObject); return; }
 
             iCUEWrapper.CgSdkPerformProtocolHandshake();
             var error = iCUEWrapper.CgSdkGetLastError();

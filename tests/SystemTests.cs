@@ -241,9 +241,14 @@ namespace SelveRa.EvbeLia.Tests
         public void ICueManagerShakesHandsWithTheLibraryAndDropsAnUnknownGame()
         {
             Boot();
-            Assert.True(iCUEManager.Instance.Initialized);
+            iCUEManager first = iCUEManager.Instance;
+            Assert.True(first.Initialized);
+            // a duplicate leaves the library to the first manager
+            Assert.False(new GameObject("iCUE 2").AddComponent<iCUEManager>().Initialized);
 
-            var other = new GameObject("iCUE 2");
+            Object.Destroy(first.gameObject);
+            RunFrames(1);
+            var other = new GameObject("iCUE 3");
             other.SetActive(false);
             iCUEManager second = other.AddComponent<iCUEManager>();
             Set(second, "_gameName", null);
