@@ -135,8 +135,11 @@ namespace SelveRa.EvbeLia
         public virtual void ReleaseSaveListening()
         {
             _forceSaveListening = false;
-            this.MMEventStopListening<GameEvents.SaveGame>();
-            this.MMEventStopListening<GameEvents.LoadGame>();
+            if (!isActiveAndEnabled)
+            {
+                this.MMEventStopListening<GameEvents.SaveGame>();
+                this.MMEventStopListening<GameEvents.LoadGame>();
+            }
         }
 
         protected virtual  void OnEnable()
