@@ -77,6 +77,11 @@ namespace SelveRa.EvbeLia
             // _initialized is cleared so the LateInitialization call that follows a load sets
             // Active to false again.
             _initialized = false;
+            StopAllCoroutines();
+            DOTween.Kill(_ppVolume);
+            _cameraCutscene.transform.DOKill();
+            _visualObjects.SetActive(false);
+            _triggerCollider.enabled = true;
             _cameraCutscene.transform.position = _cameraInitialPosition;
             for (int i = 0; _reflectiveObjects != null && i < _reflectiveObjects.Length; i++)
             {
