@@ -136,6 +136,7 @@ namespace SelveRa.EvbeLia
         protected override void ResetElement()
         {
             _initialized = false;
+            _triggerCollider.enabled = true;
         }
 
         #endregion
