@@ -28,6 +28,10 @@ namespace SelveRa.EvbeLia
         {
             Initialization();
         }
+        private void OnDestroy()
+        {
+            _sensorActivatedInstance.release();
+        }
         #endregion
         #region Initialization
         private void Initialization()
