@@ -306,6 +306,11 @@ namespace SelveRa.EvbeLia
             _activatorOneTimeInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
             _errorActivationInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
             _activatorEnemyInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+            _activatorActiveInstance.release();
+            _activatorInactiveInstance.release();
+            _activatorOneTimeInstance.release();
+            _errorActivationInstance.release();
+            _activatorEnemyInstance.release();
         }
     }
 }
