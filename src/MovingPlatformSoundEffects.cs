@@ -231,7 +231,7 @@ namespace SelveRa.EvbeLia
         #endregion
 
         /// <summary>
-        /// Instances are stopped with fade-out but never released here.
+        /// Instances are stopped with fade-out and then released here.
         /// </summary>
         private void OnDestroy()
         {
@@ -242,6 +242,9 @@ namespace SelveRa.EvbeLia
             _movingPlatformMovingInstance.stop(STOP_MODE.ALLOWFADEOUT);
             _movingPlatformStartInstance.stop(STOP_MODE.ALLOWFADEOUT);
             _movingPlatformEndInstance.stop(STOP_MODE.ALLOWFADEOUT);
+            _movingPlatformMovingInstance.release();
+            _movingPlatformStartInstance.release();
+            _movingPlatformEndInstance.release();
         }
     }
 }
