@@ -39,6 +39,12 @@ namespace SelveRa.EvbeLia
             _weaklightSoundInstance.set3DAttributes(RuntimeUtils.To3DAttributes(transform.position));
         }
 
+        private void OnDestroy()
+        {
+            _weaklightSoundInstance.stop(FMOD.Studio.STOP_MODE.IMMEDIATE);
+            _weaklightSoundInstance.release();
+        }
+
         /// <summary>
         /// Modifies the light sight when the drivegun weaklights a bullet.
         /// 
