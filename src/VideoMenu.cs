@@ -143,7 +143,8 @@ namespace SelveRa.EvbeLia
 
 			if (Screen.fullScreen == false)
 			{
-				// Leaving fullscreen tries every mode with a ratio strictly between 1.6 and 1.9
+				// The toggle takes effect at the end of the frame, so this branch is the switch to
+				// fullscreen. It tries every mode with a ratio strictly between 1.6 and 1.9
 				// (16:10 at 1.6 is out, 16:9 at about 1.78 is in) that fits the display. Each
 				// match calls SetResolution, so the last one that fits wins.
 				for (int i = 0; i < Screen.resolutions.Length; i++)
@@ -153,7 +154,7 @@ namespace SelveRa.EvbeLia
 						&& res.width <= Display.main.renderingWidth && res.height <= Display.main.renderingHeight && res.width <= widestResolution.width)
 					{
 						// !Screen.fullScreen is true in this branch, so this call asks for
-						// fullscreen again.
+						// the fullscreen mode just requested.
 						Screen.SetResolution(res.width, res.height, (!Screen.fullScreen), Screen.currentResolution.refreshRate);
 						// Grain is re-sent after a resolution change so it can adapt to the new
 						// size.

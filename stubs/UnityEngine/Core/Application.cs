@@ -92,7 +92,11 @@ namespace UnityEngine
 
         public static int width => s_Width;
         public static int height => s_Height;
-        public static bool fullScreen { get; set; } = true;
+        static bool s_FullScreen = true;
+        static bool? s_RequestedFullScreen;
+
+        /// <summary>As in the engine, a mode change asked for here or by SetResolution takes effect at the end of the frame.</summary>
+        public static bool fullScreen { get => s_FullScreen; set => s_RequestedFullScreen = value; }
 
         /// <summary>The monitor's mode (host sets it).</summary>
         public static Resolution currentResolution { get; set; } = new Resolution { width = 1920, height = 1080, refreshRate = 60 };
@@ -111,6 +115,12 @@ namespace UnityEngine
             s_Height = height;
             fullScreen = fullscreen;
             Display.main.SetRendering(width, height);
+        }
+
+        internal static void ApplyRequestedMode()
+        {
+            if (s_RequestedFullScreen is bool requested) s_FullScreen = requested;
+            s_RequestedFullScreen = null;
         }
 
         /// <summary>Host API: sets the window size without a mode change.</summary>

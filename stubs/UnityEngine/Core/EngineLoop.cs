@@ -52,6 +52,7 @@ namespace UnityEngine
             Broadcast("OnGUI");
             RunDestroys();
             CoroutineRunner.StepEndOfFrame();
+            Screen.ApplyRequestedMode();
             CompactComponents();
         }
 
