@@ -101,7 +101,7 @@ namespace SelveRa.EvbeLia {
             // Rays reach 10% past the jump length, so an obstacle just beyond a jump still
             // registers.
             _rayLenght = _aiBrain.JumpLenght * 1.1f;
-            _maxForLoop = (int)(1f / (1f - _accuracy));
+            _maxForLoop = Mathf.RoundToInt(1f / (1f - _accuracy));
             // Rays are spaced over the collider height above _minHeight; with height 2, min 0.1
             // and accuracy 0.9 the step is 0.19.
             _distanceRays = (1f - _accuracy) * (_characterCollider.bounds.size.y - _minHeight); //Distance between the rays less than the height of the char for accuracy.
