@@ -796,6 +796,7 @@ namespace SelveRa.EvbeLia
         private void OnDestroy()
         {
             _darkLightSoundInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+            _darkLightSoundInstance.release();
         }
 
         /// <summary>
