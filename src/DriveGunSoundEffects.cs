@@ -187,10 +187,14 @@ namespace SelveRa.EvbeLia
 
         private void OnDestroy()
         {
-            // Only these two instances are handled on destroy; the others stay as they are when
-            // the object goes away.
+            // The preparation loop is stopped with fade-out; every instance is released.
             _shotInstance.release();
             _alternativeFirePreparationInstance.stop(STOP_MODE.ALLOWFADEOUT);
+            _failLightdriveInstance.release();
+            _alternativeFirePreparationInstance.release();
+            _alternativeFireExplosionInstance.release();
+            _companionSwitchOnInstance.release();
+            _companionSwitchOffInstance.release();
         }
     }
 }
