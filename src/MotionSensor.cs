@@ -134,8 +134,9 @@ namespace SelveRa.EvbeLia
         {
             if (((1 << other.gameObject.layer) & _activationMask) != 0)
             {
-                // Must stay paired with the enter count; an exit with no matching enter would
-                // drive it negative and stop the 0 check from firing again.
+                // An exit with no matching enter (a body already on the sensor when it was
+                // reset) is not counted.
+                if (_bystanders == 0) { return; }
                 _bystanders--;
                 if (_bystanders == 0)
                 {
