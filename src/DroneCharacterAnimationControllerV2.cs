@@ -434,13 +434,14 @@ namespace SelveRa.EvbeLia
 
             // Empty fades the track out over mixTime instead of cutting it. With add it waits for
             // delay after the queued entries.
+            TrackEntry requestedEntry = null;
             if (state == CharacterStatus.CharacterAnimationStates.Empty & !add)
             {
-                _skeletonAnimation.AnimationState.SetEmptyAnimation(track, mixTime);
+                requestedEntry = _skeletonAnimation.AnimationState.SetEmptyAnimation(track, mixTime);
             }
             else if (state == CharacterStatus.CharacterAnimationStates.Empty & add)
             {
-                _skeletonAnimation.AnimationState.AddEmptyAnimation(track, mixTime, delay);
+                requestedEntry = _skeletonAnimation.AnimationState.AddEmptyAnimation(track, mixTime, delay);
             }
             else if (state == CharacterStatus.CharacterAnimationStates.Clear)
             {
@@ -448,11 +449,15 @@ namespace SelveRa.EvbeLia
             }
             else if (!add && _nextAnimation != null)
             {
-                _skeletonAnimation.AnimationState.SetAnimation(track, _nextAnimation, loop).TimeScale = timeScale;
+                requestedEntry = _skeletonAnimation.AnimationState.SetAnimation(track, _nextAnimation, loop);
             }
             else if(_nextAnimation != null)
             {
-                _skeletonAnimation.AnimationState.AddAnimation(track, _nextAnimation, loop, delay).TimeScale = timeScale;
+                requestedEntry = _skeletonAnimation.AnimationState.AddAnimation(track, _nextAnimation, loop, delay);
+            }
+            if (requestedEntry != null)
+            {
+                requestedEntry.MixDuration = mixTime;
             }
 
             // With clearOnEnd the track forgets its state when the entry ends. The next request
@@ -462,16 +467,12 @@ namespace SelveRa.EvbeLia
                 _skeletonAnimation.AnimationState.GetCurrent(track).End += ClearDictionaryEntry;
             }
 
-            // GetCurrent is the entry playing now. When add is true this can be the older entry
-            // rather than the one just queued.
-            if (_skeletonAnimation.AnimationState.GetCurrent(track) != null)
+            // The alpha and time scale go on the entry just set or added, even when an added
+            // entry is queued and not current yet.
+            if (requestedEntry != null)
             {
-                _skeletonAnimation.AnimationState.GetCurrent(track).Alpha = alphaOverride;
-            }
-
-            if (_skeletonAnimation.AnimationState.GetCurrent(track) != null)
-            {
-                _skeletonAnimation.AnimationState.GetCurrent(track).TimeScale = timeScale;
+                requestedEntry.Alpha = alphaOverride;
+                requestedEntry.TimeScale = timeScale;
             }
 
             _character.CurrentAnimationStateDictionary[track] = state;
