@@ -480,13 +480,14 @@ namespace SelveRa.EvbeLia
             // DieFromExplosion it also stays null, so no clip is set and only the bone scatter
             // runs. Any state with no branch above is recorded in the dictionaries below with a
             // null clip and leaves the track untouched.
+            Spine.TrackEntry requestedEntry = null;
             if (state == CharacterStatus.CharacterAnimationStates.Empty && !add)
             {
-                _skeletonAnimation.AnimationState.SetEmptyAnimation(track, mixTime);
+                requestedEntry = _skeletonAnimation.AnimationState.SetEmptyAnimation(track, mixTime);
             }
             else if ((state == CharacterStatus.CharacterAnimationStates.Empty) && add)
             {
-                _skeletonAnimation.AnimationState.AddEmptyAnimation(track, mixTime, delay);
+                requestedEntry = _skeletonAnimation.AnimationState.AddEmptyAnimation(track, mixTime, delay);
             }
             else if (state == CharacterStatus.CharacterAnimationStates.Clear)
             {
@@ -494,11 +495,15 @@ namespace SelveRa.EvbeLia
             }
             else if (!add && _nextAnimation != null)
             {
-                _skeletonAnimation.AnimationState.SetAnimation(track, _nextAnimation, loop);
+                requestedEntry = _skeletonAnimation.AnimationState.SetAnimation(track, _nextAnimation, loop);
             }
             else if (_nextAnimation != null)
             {
-                _skeletonAnimation.AnimationState.AddAnimation(track, _nextAnimation, loop, delay);
+                requestedEntry = _skeletonAnimation.AnimationState.AddAnimation(track, _nextAnimation, loop, delay);
+            }
+            if (requestedEntry != null)
+            {
+                requestedEntry.MixDuration = mixTime;
             }
 
             if (clearOnEnd)
@@ -509,14 +514,10 @@ namespace SelveRa.EvbeLia
                 _skeletonAnimation.AnimationState.GetCurrent(track).End += ClearDictionaryEntry;
             }
 
-            if (_skeletonAnimation.AnimationState.GetCurrent(track) != null)
+            if (requestedEntry != null)
             {
-                _skeletonAnimation.AnimationState.GetCurrent(track).Alpha = alphaOverride;
-            }
-
-            if (_skeletonAnimation.AnimationState.GetCurrent(track) != null)
-            {
-                _skeletonAnimation.AnimationState.GetCurrent(track).TimeScale = timeScale;
+                requestedEntry.Alpha = alphaOverride;
+                requestedEntry.TimeScale = timeScale;
             }
 
             // The state is stored even when nothing was played, so ProcessAnimation will not ask
