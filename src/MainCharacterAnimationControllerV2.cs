@@ -886,13 +886,14 @@ namespace SelveRa.EvbeLia
             // Empty and Clear reach this point with _nextAnimation null, so they are handled
             // before the clip branches. An empty animation fades the track out over mixTime
             // instead of cutting it.
+            TrackEntry requestedEntry = null;
             if (state == CharacterStatus.CharacterAnimationStates.Empty && !add)
             {
-                _skeletonAnimation.AnimationState.SetEmptyAnimation(track, mixTime);
+                requestedEntry = _skeletonAnimation.AnimationState.SetEmptyAnimation(track, mixTime);
             }
             else if (state == CharacterStatus.CharacterAnimationStates.Empty && add)
             {
-                _skeletonAnimation.AnimationState.AddEmptyAnimation(track, mixTime, delay);
+                requestedEntry = _skeletonAnimation.AnimationState.AddEmptyAnimation(track, mixTime, delay);
             }
             else if (state == CharacterStatus.CharacterAnimationStates.Clear)
             {
@@ -900,13 +901,17 @@ namespace SelveRa.EvbeLia
             }
             else if (!add && _nextAnimation != null)
             {
-                _skeletonAnimation.AnimationState.SetAnimation(track, _nextAnimation, loop).TimeScale = timeScale;
+                requestedEntry = _skeletonAnimation.AnimationState.SetAnimation(track, _nextAnimation, loop);
             }
             else if (_nextAnimation != null)
             {
                 // AddAnimation queues after the current entry, and delay is measured from that
-                // entry. The TimeScale set here belongs to the queued entry.
-                _skeletonAnimation.AnimationState.AddAnimation(track, _nextAnimation, loop, delay).TimeScale = timeScale;
+                // entry.
+                requestedEntry = _skeletonAnimation.AnimationState.AddAnimation(track, _nextAnimation, loop, delay);
+            }
+            if (requestedEntry != null)
+            {
+                requestedEntry.MixDuration = mixTime;
             }
             if (clearOnEnd)
             {
@@ -915,13 +920,12 @@ namespace SelveRa.EvbeLia
                 // a current entry on the track.
                 _skeletonAnimation.AnimationState.GetCurrent(track).End += ClearDictionaryEntry;
             }
-            // The track can be empty here, for example after a Free state cleared it.
-            if (_skeletonAnimation.AnimationState.GetCurrent(track) != null)
+            // Alpha and TimeScale go on the entry just set or added, even when an added entry is
+            // queued and not current yet.
+            if (requestedEntry != null)
             {
-                // Alpha and TimeScale go on the current entry. After an add, that entry is the one
-                // already playing, not the queued one.
-                _skeletonAnimation.AnimationState.GetCurrent(track).Alpha = alphaOverride;
-                _skeletonAnimation.AnimationState.GetCurrent(track).TimeScale = timeScale;
+                requestedEntry.Alpha = alphaOverride;
+                requestedEntry.TimeScale = timeScale;
             }
 
             // The recorded animation is null for the Empty, Free and explosion states. Code
