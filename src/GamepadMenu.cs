@@ -302,11 +302,10 @@ namespace SelveRa.EvbeLia
                                 keyPath = _STADIA_NEW_PATH + operation.selectedControl.name;
 
                                 //find if the key is already used in order to swap
-                                bool found;
                                 // The current binding of the action being edited is read before
                                 // anything changes, because its effective path is what the other
                                 // action receives in the swap.
-                                InputDeviceManager.Instance.GetKeyBinding(actionButtonImage.Action, InputStatus.InputDevice.Stadia, out InputBinding inputBinding, out found);
+                                InputDeviceManager.Instance.GetKeyBinding(actionButtonImage.Action, InputStatus.InputDevice.Stadia, out InputBinding inputBinding, out _);
                                 // If another action already uses the new key, that action takes
                                 // the edited action's old key, so no two actions end up sharing
                                 // one button.
@@ -364,8 +363,7 @@ namespace SelveRa.EvbeLia
                                 keyPath = _GAMEPAD_NEW_PATH + operation.selectedControl.name;
 
                                 //find if the key is already used in order to swap
-                                bool found;
-                                InputDeviceManager.Instance.GetKeyBinding(actionButtonImage.Action, InputStatus.InputDevice.Gamepad, out InputBinding inputBinding, out found);
+                                InputDeviceManager.Instance.GetKeyBinding(actionButtonImage.Action, InputStatus.InputDevice.Gamepad, out InputBinding inputBinding, out _);
                                 if (InputDeviceManager.Instance.IsKeyAlreadyBinded(actionButtonImage.Action, InputStatus.InputDevice.Gamepad, keyPath))
                                 {
                                     InputStatus.InputActions action = InputDeviceManager.Instance.GetControlButtonFromKey(keyPath);
@@ -632,7 +630,6 @@ namespace SelveRa.EvbeLia
         private bool CheckOverridedKeys()
         {
             InputBinding inputBinding;
-            bool found;
             InputStatus.InputDevice inputDevice;
 
             if (InputDeviceManager.Instance.CurrentInputDevice == InputStatus.InputDevice.Xbox ||
@@ -651,49 +648,49 @@ namespace SelveRa.EvbeLia
                 inputDevice = InputStatus.InputDevice.Gamepad;
             }
 
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.JUMP, inputDevice, out inputBinding, out found);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.JUMP, inputDevice, out inputBinding, out _);
             if (inputBinding.effectivePath.Equals(inputBinding.path) == false)
             {
                 return true;
             }
 
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.ACTIVATE, inputDevice, out inputBinding, out found);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.ACTIVATE, inputDevice, out inputBinding, out _);
             if (inputBinding.effectivePath.Equals(inputBinding.path) == false)
             {
                 return true;
             }
 
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.MELEE, inputDevice, out inputBinding, out found);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.MELEE, inputDevice, out inputBinding, out _);
             if (inputBinding.effectivePath.Equals(inputBinding.path) == false)
             {
                 return true;
             }
 
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.HIDE, inputDevice, out inputBinding, out found);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.HIDE, inputDevice, out inputBinding, out _);
             if (inputBinding.effectivePath.Equals(inputBinding.path) == false)
             {
                 return true;
             }
 
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.SUICIDE, inputDevice, out inputBinding, out found);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.SUICIDE, inputDevice, out inputBinding, out _);
             if (inputBinding.effectivePath.Equals(inputBinding.path) == false)
             {
                 return true;
             }
 
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.FREE, inputDevice, out inputBinding, out found);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.FREE, inputDevice, out inputBinding, out _);
             if (inputBinding.effectivePath.Equals(inputBinding.path) == false)
             {
                 return true;
             }
 
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.EQUIPMENT_BUTTON_1, inputDevice, out inputBinding, out found);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.EQUIPMENT_BUTTON_1, inputDevice, out inputBinding, out _);
             if (inputBinding.effectivePath.Equals(inputBinding.path) == false)
             {
                 return true;
             }
 
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.EQUIPMENT_BUTTON_2, inputDevice, out inputBinding, out found);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.EQUIPMENT_BUTTON_2, inputDevice, out inputBinding, out _);
             if (inputBinding.effectivePath.Equals(inputBinding.path) == false)
             {
                 return true;

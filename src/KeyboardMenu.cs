@@ -458,83 +458,82 @@ namespace SelveRa.EvbeLia
         private bool CheckOverridedKeys()
         {
             InputBinding currentBinding;
-            bool minus;
             
             // Move
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.MOVE, InputStatus.InputDevice.Keyboard, out currentBinding, out minus);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.MOVE, InputStatus.InputDevice.Keyboard, out currentBinding, out _);
             if (!currentBinding.effectivePath.Equals(currentBinding.path))
             {
                 return true;
             }
             // Move up
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.MOVE_UP, InputStatus.InputDevice.Keyboard, out currentBinding, out minus);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.MOVE_UP, InputStatus.InputDevice.Keyboard, out currentBinding, out _);
             if (!currentBinding.effectivePath.Equals(currentBinding.path))
             {
                 return true;
             }
             // Move down
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.MOVE_DOWN, InputStatus.InputDevice.Keyboard, out currentBinding, out minus);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.MOVE_DOWN, InputStatus.InputDevice.Keyboard, out currentBinding, out _);
             if (!currentBinding.effectivePath.Equals(currentBinding.path))
             {
                 return true;
             }
             // Move left
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.MOVE_LEFT, InputStatus.InputDevice.Keyboard, out currentBinding, out minus);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.MOVE_LEFT, InputStatus.InputDevice.Keyboard, out currentBinding, out _);
             if (!currentBinding.effectivePath.Equals(currentBinding.path))
             {
                 return true;
             }
             // Move right
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.MOVE_RIGHT, InputStatus.InputDevice.Keyboard, out currentBinding, out minus);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.MOVE_RIGHT, InputStatus.InputDevice.Keyboard, out currentBinding, out _);
             if (!currentBinding.effectivePath.Equals(currentBinding.path))
             {
                 return true;
             }
             
             // Jump
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.JUMP, InputStatus.InputDevice.Keyboard, out currentBinding, out minus);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.JUMP, InputStatus.InputDevice.Keyboard, out currentBinding, out _);
             if (!currentBinding.effectivePath.Equals(currentBinding.path))
             {
                 return true;
             }
             // Activate
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.ACTIVATE, InputStatus.InputDevice.Keyboard, out currentBinding, out minus);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.ACTIVATE, InputStatus.InputDevice.Keyboard, out currentBinding, out _);
             if (!currentBinding.effectivePath.Equals(currentBinding.path))
             {
                 return true;
             }
             // Melee
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.MELEE, InputStatus.InputDevice.Keyboard, out currentBinding, out minus);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.MELEE, InputStatus.InputDevice.Keyboard, out currentBinding, out _);
             if (!currentBinding.effectivePath.Equals(currentBinding.path))
             {
                 return true;
             }
             // Hide
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.HIDE, InputStatus.InputDevice.Keyboard, out currentBinding, out minus);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.HIDE, InputStatus.InputDevice.Keyboard, out currentBinding, out _);
             if (!currentBinding.effectivePath.Equals(currentBinding.path))
             {
                 return true;
             }
             // Suicide
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.SUICIDE, InputStatus.InputDevice.Keyboard, out currentBinding, out minus);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.SUICIDE, InputStatus.InputDevice.Keyboard, out currentBinding, out _);
             if (!currentBinding.effectivePath.Equals(currentBinding.path))
             {
                 return true;
             }
             // Free
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.FREE, InputStatus.InputDevice.Keyboard, out currentBinding, out minus);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.FREE, InputStatus.InputDevice.Keyboard, out currentBinding, out _);
             if (!currentBinding.effectivePath.Equals(currentBinding.path))
             {
                 return true;
             }
             // Equipment 1
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.EQUIPMENT_BUTTON_1, InputStatus.InputDevice.Keyboard, out currentBinding, out minus);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.EQUIPMENT_BUTTON_1, InputStatus.InputDevice.Keyboard, out currentBinding, out _);
             if (!currentBinding.effectivePath.Equals(currentBinding.path))
             {
                 return true;
             }
             // Equipment 2
-            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.EQUIPMENT_BUTTON_2, InputStatus.InputDevice.Keyboard, out currentBinding, out minus);
+            InputDeviceManager.Instance.GetKeyBinding(InputStatus.InputActions.EQUIPMENT_BUTTON_2, InputStatus.InputDevice.Keyboard, out currentBinding, out _);
             if (!currentBinding.effectivePath.Equals(currentBinding.path))
             {
                 return true;
