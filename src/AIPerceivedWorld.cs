@@ -136,7 +136,7 @@ namespace SelveRa.EvbeLia
         }
         public GapInformation GapInfo;
         
-        private Queue<AIStatus.SensorGap>                       _gapStateArray;
+        private Queue<AIStatus.SensorGap>                       _gapStateQueue;
         private Dictionary<AIStatus.SensorGap, int>             _gapCounters;
         private AIStatus.SensorGap                              _gapTempState;
 
@@ -155,7 +155,7 @@ namespace SelveRa.EvbeLia
         }
         public ObstacleInformation ObstacleInfo;
         
-        private Queue<AIStatus.SensorObstacle>                  _obstacleStateArray;
+        private Queue<AIStatus.SensorObstacle>                  _obstacleStateQueue;
         private Dictionary<AIStatus.SensorObstacle, int>        _obstacleCounters;
         private AIStatus.SensorObstacle                         _obstacleTempState;
         
@@ -202,12 +202,12 @@ namespace SelveRa.EvbeLia
             
             // The window holds at most three samples; the oldest one's count is removed before the
             // new sample is added.
-            if (_gapStateArray.Count >= _DIMENSION_STREAM)
+            if (_gapStateQueue.Count >= _DIMENSION_STREAM)
             {
-                _gapCounters[_gapStateArray.Dequeue()]--;
+                _gapCounters[_gapStateQueue.Dequeue()]--;
             }
             
-            _gapStateArray.Enqueue(state);
+            _gapStateQueue.Enqueue(state);
             _gapCounters[state]++;
             
             // Distance and length are updated only by non-None samples, so the last real
@@ -240,12 +240,12 @@ namespace SelveRa.EvbeLia
             
             _obstacleTempState = AIStatus.SensorObstacle.None;
             
-            if (_obstacleStateArray.Count >= _DIMENSION_STREAM)
+            if (_obstacleStateQueue.Count >= _DIMENSION_STREAM)
             {
-                _obstacleCounters[_obstacleStateArray.Dequeue()]--;
+                _obstacleCounters[_obstacleStateQueue.Dequeue()]--;
             }
             
-            _obstacleStateArray.Enqueue(state);
+            _obstacleStateQueue.Enqueue(state);
             _obstacleCounters[state]++;
 
             if (state != AIStatus.SensorObstacle.None)
@@ -306,7 +306,7 @@ namespace SelveRa.EvbeLia
         private void ResetStream()
         {
             GapInfo.Reset();
-            _gapStateArray = new Queue<AIStatus.SensorGap>();
+            _gapStateQueue = new Queue<AIStatus.SensorGap>();
             _gapCounters = new Dictionary<AIStatus.SensorGap, int>();
             
             foreach(AIStatus.SensorGap s in Enum.GetValues(typeof(AIStatus.SensorGap)))
@@ -315,7 +315,7 @@ namespace SelveRa.EvbeLia
             }
 
             ObstacleInfo.Reset();
-            _obstacleStateArray = new Queue<AIStatus.SensorObstacle>();
+            _obstacleStateQueue = new Queue<AIStatus.SensorObstacle>();
             _obstacleCounters = new Dictionary<AIStatus.SensorObstacle, int>();
             
             foreach(AIStatus.SensorObstacle s in Enum.GetValues(typeof(AIStatus.SensorObstacle)))
