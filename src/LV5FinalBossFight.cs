@@ -152,7 +152,7 @@ namespace SelveRa.EvbeLia
         private readonly float _WALK_MIN_INPUT = 0.1f;
 
         //scales of lightHotspots reference
-        private float _lightHotspotLockSprite;
+        private float _lightHotspotLockSpriteScale;
 
         //saved parameters of darkLightSpawner
         private float _agentMovementPauseTimeAgentLeft;
@@ -200,7 +200,7 @@ namespace SelveRa.EvbeLia
         private void Start()
         {
             //Set starting values
-            _lightHotspotLockSprite = _lightHotspotLLockSprite.transform.localScale.x;
+            _lightHotspotLockSpriteScale = _lightHotspotLLockSprite.transform.localScale.x;
             _agentMovementPauseTimeAgentLeft = _darklightSpawnerLeft.AgentMovementPauseTime;
             _agentMovementPauseTimeAgentLeftTop = _darklightSpawnerLeftTop.AgentMovementPauseTime;
             _agentMovementPauseTimeAgentCenterTop = _darklightSpawnerCenterTop.AgentMovementPauseTime;
@@ -1299,9 +1299,9 @@ namespace SelveRa.EvbeLia
             yield return _waitForEndOfFrame;
 
             // Restores the lock sprites to the scale captured in Start. Z is set to 0.
-            _lightHotspotLLockSprite.transform.localScale = new Vector3(_lightHotspotLockSprite, _lightHotspotLockSprite, 0);
-            _lightHotspotCLockSprite.transform.localScale = new Vector3(_lightHotspotLockSprite, _lightHotspotLockSprite, 0);
-            _lightHotspotRLockSprite.transform.localScale = new Vector3(_lightHotspotLockSprite, _lightHotspotLockSprite, 0);
+            _lightHotspotLLockSprite.transform.localScale = new Vector3(_lightHotspotLockSpriteScale, _lightHotspotLockSpriteScale, 0);
+            _lightHotspotCLockSprite.transform.localScale = new Vector3(_lightHotspotLockSpriteScale, _lightHotspotLockSpriteScale, 0);
+            _lightHotspotRLockSprite.transform.localScale = new Vector3(_lightHotspotLockSpriteScale, _lightHotspotLockSpriteScale, 0);
 
             // Each frame, hides an invisible hotspot once its bullet has been taken. The loop ends
             // when none of the four spawned agents is still active and enabled.
