@@ -315,7 +315,7 @@ namespace SelveRa.EvbeLia
                 }
                 // The next target is chosen even while waiting, so the direction is ready when the
                 // wait ends.
-                GetNextNodeIndex();
+                AdvanceToNextNode();
                 ChangeNode();
                 if (_deactivationAtNextNode)
                 {
@@ -388,7 +388,7 @@ namespace SelveRa.EvbeLia
             _lastDistance = float.MaxValue;
         }
 
-        private void GetNextNodeIndex()
+        private void AdvanceToNextNode()
         {
             PreviousIndexNode = CurrentIndexNode;
             if (_pathIsInverse) { CurrentIndexNode--; } else { CurrentIndexNode++; }
@@ -424,7 +424,7 @@ namespace SelveRa.EvbeLia
 
         /// <summary>
         /// Derives the previous node from _initialNode and the direction, using the same wrap or
-        /// bounce rules as GetNextNodeIndex.
+        /// bounce rules as AdvanceToNextNode.
         /// </summary>
         private void InitializationIndexes()
         {
