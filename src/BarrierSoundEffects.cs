@@ -55,23 +55,23 @@ namespace SelveRa.EvbeLia
             _barrierLockInstance.set3DAttributes(RuntimeUtils.To3DAttributes(gameObject.transform.position));
             // One description and one parameter description are reused for all three events; each
             // id is copied out before the next lookup overwrites them.
-            EventDescription descr2 = default;
-            _barrierLockInstance.getDescription(out descr2);
-            PARAMETER_DESCRIPTION pd2;
-            descr2.getParameterDescriptionByName(FMODEventsAndParameters.P_DISTANCE_ATTENUATION_ACTIVE, out pd2);
-            _barrierLockOnScreenAttenuation = pd2.id;
+            EventDescription description;
+            _barrierLockInstance.getDescription(out description);
+            PARAMETER_DESCRIPTION parameterDescription;
+            description.getParameterDescriptionByName(FMODEventsAndParameters.P_DISTANCE_ATTENUATION_ACTIVE, out parameterDescription);
+            _barrierLockOnScreenAttenuation = parameterDescription.id;
 
             _barrierUnlockInstance = RuntimeManager.CreateInstance(_barrierUnlock);
             _barrierUnlockInstance.set3DAttributes(RuntimeUtils.To3DAttributes(gameObject.transform.position));
-            _barrierUnlockInstance.getDescription(out descr2);
-            descr2.getParameterDescriptionByName(FMODEventsAndParameters.P_DISTANCE_ATTENUATION_ACTIVE, out pd2);
-            _barrierUnlockOnScreenAttenuation = pd2.id;
+            _barrierUnlockInstance.getDescription(out description);
+            description.getParameterDescriptionByName(FMODEventsAndParameters.P_DISTANCE_ATTENUATION_ACTIVE, out parameterDescription);
+            _barrierUnlockOnScreenAttenuation = parameterDescription.id;
 
             _barrierMovingInstance = RuntimeManager.CreateInstance(_barrierMoving);
             _barrierMovingInstance.set3DAttributes(RuntimeUtils.To3DAttributes(gameObject.transform.position));
-            _barrierMovingInstance.getDescription(out descr2);
-            descr2.getParameterDescriptionByName(FMODEventsAndParameters.P_DISTANCE_ATTENUATION_ACTIVE, out pd2);
-            _barrierMovingOnScreenAttenuation = pd2.id;
+            _barrierMovingInstance.getDescription(out description);
+            description.getParameterDescriptionByName(FMODEventsAndParameters.P_DISTANCE_ATTENUATION_ACTIVE, out parameterDescription);
+            _barrierMovingOnScreenAttenuation = parameterDescription.id;
 
             //Distance Spatialization
             _maxSpatializeDistance = 0.0f;
