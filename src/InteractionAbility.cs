@@ -82,14 +82,12 @@ namespace SelveRa.EvbeLia
 
                 // Teleporting is announced only for a powered teleport; activating an unpowered
                 // one is still sent to the element but nothing else follows.
-                if(_interactiveElement is Teleport)
+                if(_interactiveElement is Teleport teleport)
                 {
-                    Teleport Tele = _interactiveElement as Teleport;
-
-                    if(Tele.Powered)
+                    if(teleport.Powered)
                     {
                         _character.SendMessageToConnectedAbilites(this, CharacterMessages.AbilityMessages.StartTeleporting);
-                        _teleport = Tele;
+                        _teleport = teleport;
                     }
                 }
             }
