@@ -638,8 +638,7 @@ namespace SelveRa.EvbeLia {
             if (gameObject.CompareTag(GameLayersAndTags.T_PLAYER)) {
                 // The companion is moved first, while the character's position is still the old
                 // one.
-                if (GetEquipment() is DriveGunEquipment) {
-                    DriveGunEquipment equipment = GetEquipment() as DriveGunEquipment;
+                if (GetEquipment() is DriveGunEquipment equipment) {
                     equipment.TeleportCompanionWithCharacter(eventType.SpawnPointPosition);
                 }
                 transform.position = eventType.SpawnPointPosition;
