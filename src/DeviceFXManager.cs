@@ -314,9 +314,9 @@ namespace SelveRa.EvbeLia
         {
             if (Gamepad.current != null)
             {
-                if (Gamepad.current is DualSenseGamepadHID)
+                if (Gamepad.current is DualSenseGamepadHID dualSense)
                 {
-                    (Gamepad.current as DualSenseGamepadHID).SetGamepadState(InputStatus.DualsenseGamepadPresets[(int)state]);
+                    dualSense.SetGamepadState(InputStatus.DualsenseGamepadPresets[(int)state]);
                 }
             }
         }
@@ -334,9 +334,9 @@ namespace SelveRa.EvbeLia
 
             if (Gamepad.current != null)
             {
-                if (Gamepad.current is DualSenseGamepadHID && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
+                if (Gamepad.current is DualSenseGamepadHID dualSense && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
                 {
-                    (Gamepad.current as DualSenseGamepadHID).PauseHaptics();
+                    dualSense.PauseHaptics();
                 }
             }
 
@@ -353,9 +353,9 @@ namespace SelveRa.EvbeLia
 
             if (Gamepad.current != null)
             {
-                if (Gamepad.current is DualSenseGamepadHID && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
+                if (Gamepad.current is DualSenseGamepadHID dualSense && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
                 {
-                    (Gamepad.current as DualSenseGamepadHID).ResumeHaptics();
+                    dualSense.ResumeHaptics();
                 }
             }
         }
@@ -364,9 +364,9 @@ namespace SelveRa.EvbeLia
         {
             if (Gamepad.current != null)
             {
-                if (Gamepad.current is DualSenseGamepadHID)
+                if (Gamepad.current is DualSenseGamepadHID dualSense)
                 {
-                    (Gamepad.current as DualSenseGamepadHID).ResetHaptics();
+                    dualSense.ResetHaptics();
                 }
             }
         }
@@ -393,9 +393,9 @@ namespace SelveRa.EvbeLia
             foreach (Gamepad gamepad in Gamepad.all)
             {
                 gamepad.SetMotorSpeeds(0, 0);
-                if (gamepad is DualSenseGamepadHID)
+                if (gamepad is DualSenseGamepadHID dualSense)
                 {
-                    (gamepad as DualSenseGamepadHID).ResetHaptics();
+                    dualSense.ResetHaptics();
                 }
             }
         }
