@@ -176,7 +176,7 @@ namespace SelveRa.EvbeLia
             soundDescription.getLength(out int soundLength);
 
             /// 1. Start Companion sequence.
-            StartCoroutine(PlayCompanion(seven, (seven.GetEquipment() as DriveGunEquipment).GetCompanion()));
+            StartCoroutine(PlayCompanion(seven, seven_drive_gun_equipment.GetCompanion()));
             // Get seven eye.
             foreach (SkeletonUtilityBone skeletonUtilityBone in seven.GetComponentsInChildren<SkeletonUtilityBone>())
             {
