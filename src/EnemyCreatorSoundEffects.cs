@@ -64,7 +64,7 @@ namespace SelveRa.EvbeLia
         {
             // Checked once when the sound starts: 0 means on screen and plays unattenuated, 1
             // applies attenuation.
-            if (GeometryUtility.TestPlanesAABB((Plane[])CameraManager.Instance.StoredCameraInfo.Planes, _collider.bounds))
+            if (GeometryUtility.TestPlanesAABB(CameraManager.Instance.StoredCameraInfo.Planes, _collider.bounds))
             {
                 _creatorSpawningInstance.setParameterByID(_creatorSpawningOnScreenAttenuation, 0, false);
             }
@@ -94,7 +94,7 @@ namespace SelveRa.EvbeLia
                 // The listener box width becomes the audible range, for example a width of 20
                 // gives a maximum distance of 20.
                 _maxSpatializeDistance = boxCollider2D.size.x;
-                if (GeometryUtility.TestPlanesAABB((Plane[])CameraManager.Instance.StoredCameraInfo.Planes, _collider.bounds))
+                if (GeometryUtility.TestPlanesAABB(CameraManager.Instance.StoredCameraInfo.Planes, _collider.bounds))
                 {
                     _creatorMovingInstance.setParameterByID(_creatorMovingOnScreenAttenuation, 0, false);
                 }
