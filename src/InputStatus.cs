@@ -393,7 +393,7 @@ namespace SelveRa.EvbeLia
                     EffectType = DualSenseTriggerEffectType.Continuous,
                     Continuous = new ContinuousParamState()
                     {
-                        StartPosition = (byte)112,
+                        StartPosition = 112,
                         Force = 255,
                     }
                 },
@@ -402,7 +402,7 @@ namespace SelveRa.EvbeLia
                     EffectType = DualSenseTriggerEffectType.Continuous,
                     Continuous = new ContinuousParamState()
                     {
-                        StartPosition = (byte)112,
+                        StartPosition = 112,
                         Force = 255,
                     }
                 },
