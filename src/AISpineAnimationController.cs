@@ -487,8 +487,6 @@ namespace SelveRa.EvbeLia
 		/// </summary>
 		private IEnumerator CelebrationIdleCoroutine()
 		{
-			WaitForEndOfFrame w = new WaitForEndOfFrame();
-			
 			yield return new WaitForSeconds(_celebrationStartDelay + Random.Range(0.0f, 0.5f));
 			if (_brain.AICharacter.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Idle)
 			{

@@ -28,7 +28,6 @@ namespace SelveRa.EvbeLia
 
         private IEnumerator ActivateObjects()
         {
-            WaitForEndOfFrame w = new WaitForEndOfFrame();
             _objectCount = 0;
             
             _visualsContainer.SetActive(true);
