@@ -345,8 +345,7 @@ namespace UnityEngine.InputSystem
         static string Text(JsonElement element, string property)
         {
             if (!element.TryGetProperty(property, out var value) || value.ValueKind != JsonValueKind.String) return null;
-            var text = value.GetString();
-            return text;
+            return value.GetString();
         }
 
         static bool Flag(JsonElement element, string property)

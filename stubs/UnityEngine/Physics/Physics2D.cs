@@ -334,8 +334,7 @@ namespace UnityEngine
 
         private static Collision2D MakeCollision(Collider2D self, Collider2D other)
         {
-            var col = new Collision2D { m_Collider = other, m_OtherCollider = self };
-            return col;
+            return new Collision2D { m_Collider = other, m_OtherCollider = self };
         }
     }
 }
