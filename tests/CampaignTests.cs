@@ -226,7 +226,7 @@ namespace SelveRa.EvbeLia.Tests
             InputSystem.Release("<Keyboard>/d");
             RunFrames(30);
             Assert.Equal(20f, player.transform.position.x, 1);
-            Assert.Equal(CameraPriorityConstants.ACTIVE, ((FadeToSpawnpointTrigger)Object.FindObjectOfType<FadeToSpawnpointTrigger>()).NewVirtualCamera.Priority);
+            Assert.Equal(CameraPriorityConstants.ACTIVE, Object.FindObjectOfType<FadeToSpawnpointTrigger>().NewVirtualCamera.Priority);
         }
 
         [Fact]

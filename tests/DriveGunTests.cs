@@ -470,7 +470,7 @@ namespace SelveRa.EvbeLia.Tests
                 box.isTrigger = true;
                 MineExplosionTrigger explosion = trigger.AddComponent<MineExplosionTrigger>();
                 Host.MasterScene.Set(explosion, "_activationMask", (LayerMask)((1 << GameLayersAndTags.L_PLAYABLE_CHARACTER) | (1 << GameLayersAndTags.L_AI_CHARACTER)));
-                Host.MasterScene.Set(container, "_deathCollider", (Collider2D)box);
+                Host.MasterScene.Set(container, "_deathCollider", box);
                 Host.MasterScene.Set(container, "_mineExplosionTrigger", explosion);
             }
             if (go.TryGetComponent(out LightMachineryVisualEffects machinery))
