@@ -1,20 +1,20 @@
 // Stand-in for UnityEngine namespaces src/ only imports (Unity.Collections, UnityEngine.Animations, UnityEngine.SocialPlatforms, UnityEngine.Rendering.Universal).
 namespace Unity.Collections
 {
-    internal static class E2CollectionsNamespacePlaceholder { }
+    internal static class CollectionsNamespacePlaceholder { }
 }
 
 namespace UnityEngine.Animations
 {
-    internal static class E2AnimationsNamespacePlaceholder { }
+    internal static class AnimationsNamespacePlaceholder { }
 }
 
 namespace UnityEngine.SocialPlatforms
 {
-    internal static class E2SocialPlatformsNamespacePlaceholder { }
+    internal static class SocialPlatformsNamespacePlaceholder { }
 }
 
 namespace UnityEngine.Rendering.Universal
 {
-    internal static class E2UniversalNamespacePlaceholder { }
+    internal static class UniversalNamespacePlaceholder { }
 }
