@@ -630,9 +630,9 @@ namespace SelveRa.EvbeLia
         /// </summary>
         private bool ContainsNode(DarkLightNodeV2 node)
         {
-            foreach (DarkLightNodeKiller _dke in _darkLightNodes)
+            foreach (DarkLightNodeKiller nodeKiller in _darkLightNodes)
             {
-                if(_dke.Node == node)
+                if(nodeKiller.Node == node)
                 {
                     return true;
                 }
