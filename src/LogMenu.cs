@@ -402,9 +402,9 @@ namespace SelveRa.EvbeLia
 
             while (_pageButtons.Count < numberPages)
             {
-                UIPageLogButton aux = Instantiate(_pageButtonPrefab).GetComponent<UIPageLogButton>();
-                aux.transform.SetParent(_pageBarButtons, false);
-                _pageButtons.Add(aux);
+                UIPageLogButton pageButton = Instantiate(_pageButtonPrefab).GetComponent<UIPageLogButton>();
+                pageButton.transform.SetParent(_pageBarButtons, false);
+                _pageButtons.Add(pageButton);
             }
 
             // Each button gets an equal share of the bar through its anchors. Example: with 4
