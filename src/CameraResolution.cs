@@ -11,7 +11,7 @@ namespace SelveRa.EvbeLia
         private float scaleheight;
         private Rect _rect;
         private Rect _oldRect;
-        private Rect nr = new Rect(0, 0, 1, 1);
+        private Rect _fullScreenRect = new Rect(0, 0, 1, 1);
 
         void RescaleCamera()
         {
@@ -58,7 +58,7 @@ namespace SelveRa.EvbeLia
             // letterbox bars show black; the viewport rect is restored right after.
             if (Application.isEditor) return;
             _oldRect = Camera.main.rect;
-            Camera.main.rect = nr;
+            Camera.main.rect = _fullScreenRect;
             GL.Clear(true, true, Color.black);
             Camera.main.rect = _oldRect;
         }
