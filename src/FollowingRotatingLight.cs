@@ -66,7 +66,7 @@ namespace SelveRa.EvbeLia
         private bool _underLight = false;
         private bool _isActive = false;
 
-        private Quaternion _q;
+        private Quaternion _targetRotation;
 
         private Coroutine _movingLightCoroutine;
         private Coroutine _activatingLightCoroutine;
@@ -167,17 +167,17 @@ namespace SelveRa.EvbeLia
                 // light back to its rest angle.
                 if ((_limitAngle && _minAngle < _angle && _maxAngle > _angle) || !_limitAngle)
                 {
-                    _q = Quaternion.AngleAxis(_angle, Vector3.forward);
+                    _targetRotation = Quaternion.AngleAxis(_angle, Vector3.forward);
                     // Slerp with deltaTime times speed eases toward the target, covering a larger
                     // share of the remaining angle when it is far.
-                    transform.rotation = Quaternion.Slerp(transform.rotation, _q, Time.deltaTime * _speed);
+                    transform.rotation = Quaternion.Slerp(transform.rotation, _targetRotation, Time.deltaTime * _speed);
                 }
                 else if (_limitAngle)
                 {
                     if (_minAngle >= _angle || _maxAngle <= _angle)
                     {
-                        _q = Quaternion.AngleAxis(_startingAngle, Vector3.forward);
-                        transform.rotation = Quaternion.Slerp(transform.rotation, _q, Time.deltaTime * _speed);
+                        _targetRotation = Quaternion.AngleAxis(_startingAngle, Vector3.forward);
+                        transform.rotation = Quaternion.Slerp(transform.rotation, _targetRotation, Time.deltaTime * _speed);
                     }
                 }
             }
