@@ -77,7 +77,7 @@ namespace SelveRa.EvbeLia
 
         private RaycastController _raycastController;
 
-        private PLAYBACK_STATE _pb;
+        private PLAYBACK_STATE _playbackState;
 
         /// <summary>
         /// The sound instance is created here so Update can query it from the first frame.
@@ -115,7 +115,7 @@ namespace SelveRa.EvbeLia
         {
             // The state is read once per frame, so start and stop are called only on a change
             // instead of every frame.
-            _i0bFreeLightBulletSoundInstance.getPlaybackState(out _pb);
+            _i0bFreeLightBulletSoundInstance.getPlaybackState(out _playbackState);
 
             // While inactive, the velocity is kept and nothing moves until Active is set again.
             if (Active)
@@ -141,7 +141,7 @@ namespace SelveRa.EvbeLia
                         _targetVector = _characterFlyInput * _flySpeed;
                     }
 
-                    if ((_pb != PLAYBACK_STATE.PLAYING) && (_pb != PLAYBACK_STATE.STARTING)) // Because 0 is playing, and 3 is starting
+                    if ((_playbackState != PLAYBACK_STATE.PLAYING) && (_playbackState != PLAYBACK_STATE.STARTING)) // Because 0 is playing, and 3 is starting
                     {
                         _i0bFreeLightBulletSoundInstance.start();
                     }
@@ -152,7 +152,7 @@ namespace SelveRa.EvbeLia
 
                     _targetVector.y = Mathf.Sin(Time.time * _idleMovementFrequency) * _idleMovementAmplitude;
 
-                    if ((_pb == PLAYBACK_STATE.PLAYING) || (_pb == PLAYBACK_STATE.STARTING))
+                    if ((_playbackState == PLAYBACK_STATE.PLAYING) || (_playbackState == PLAYBACK_STATE.STARTING))
                     {
                         _i0bFreeLightBulletSoundInstance.stop(STOP_MODE.ALLOWFADEOUT);
                     }
