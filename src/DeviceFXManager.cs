@@ -12,7 +12,7 @@ namespace SelveRa.EvbeLia
     /// </summary>
     public class DeviceFXManager : MonoBehaviour, MMEventListener<GameEvents.JoyconSwitchReset>
     {
-        private WaitForEndOfFrame _w = new WaitForEndOfFrame();
+        private WaitForEndOfFrame _waitForEndOfFrame = new WaitForEndOfFrame();
 
         private float _supportCoroutineTimer;
         private float _supportWaveTimer;
@@ -180,7 +180,7 @@ namespace SelveRa.EvbeLia
                 _supportCoroutineTimer += Time.deltaTime;
                 // The timer counts scaled deltaTime, so a time scale of zero keeps the pulse going
                 // indefinitely.
-                yield return _w;
+                yield return _waitForEndOfFrame;
             }
 
             if (Gamepad.current != null && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
@@ -293,7 +293,7 @@ namespace SelveRa.EvbeLia
 
                     _supportCoroutineTimer += Time.deltaTime;
                 }
-                yield return _w;
+                yield return _waitForEndOfFrame;
             }
 
             // On exit the motors are zeroed without the keyboard check, and the stored speeds are

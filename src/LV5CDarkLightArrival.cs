@@ -9,7 +9,7 @@ namespace SelveRa.EvbeLia
     {
         [SerializeField] private AnimationReferenceAsset _darkLightReaction;
 
-        private WaitForEndOfFrame _w = new WaitForEndOfFrame();
+        private WaitForEndOfFrame _waitForEndOfFrame = new WaitForEndOfFrame();
         private AnimationStructs.AnimationRequest _darkLightReactionRequest = new AnimationStructs.AnimationRequest(CharacterStatus.CharacterAnimationStates.DarkLightReaction, false, 0f, 1f, 0.2f, 1f, false, false);
         private AnimationStructs.AnimationRequest _emptyAnimationRequest = new AnimationStructs.AnimationRequest(CharacterStatus.CharacterAnimationStates.Empty, false, 0f, 1f, 0.2f, 1f, true, false);
         private Coroutine _runningCoroutine;
@@ -44,7 +44,7 @@ namespace SelveRa.EvbeLia
             while (seven.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Jumping 
                    || seven.CharacterActionState.CurrentState == CharacterStatus.CharacterActionStates.Falling)
             {
-                yield return _w;
+                yield return _waitForEndOfFrame;
             }
             
             sevenInput.ChangeInputType(InputStatus.InputType.Script);
