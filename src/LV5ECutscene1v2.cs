@@ -354,7 +354,7 @@ namespace SelveRa.EvbeLia
             yield return _dotweenSequence.WaitForCompletion();
 
             // SE CAMBIA A LA ULTIMA CAMARA
-            Vector3 lastCameraTransform = _lastCamera.transform.position;
+            Vector3 lastCameraPosition = _lastCamera.transform.position;
             _lastAscentionCamera.Priority = CameraPriorityConstants.DISABLED;
             _lastCamera.Priority = CameraPriorityConstants.ACTIVE;
 
@@ -370,7 +370,7 @@ namespace SelveRa.EvbeLia
             _lastCamera.transform.position = CameraManager.Instance.CameraMain.transform.position;
 
             _dotweenSequence = DG.Tweening.DOTween.Sequence();
-            _dotweenSequence.Insert(0f, _lastCamera.transform.DOMoveY(lastCameraTransform.y, 2f));
+            _dotweenSequence.Insert(0f, _lastCamera.transform.DOMoveY(lastCameraPosition.y, 2f));
             _dotweenSequence.Play();
 
             _cutsceneAnimator.SetTrigger(_CLOSE_GROUND);
