@@ -557,17 +557,17 @@ namespace SelveRa.EvbeLia
             // back, so the trail lags behind the tip; any other parent starts a new trail branch.
             if (_newDarkNode.FatherNode != null && _newDarkNode.FatherNode.Equals(_lastNewDarkNode))
             {
-                DarkLightNode oldPosition = _currentDarkNode.FatherNode;
+                DarkLightNode trailNode = _currentDarkNode.FatherNode;
                 int delayTrailInNode = 0;
-                while (delayTrailInNode < _delayTrailInNode && oldPosition != null)
+                while (delayTrailInNode < _delayTrailInNode && trailNode != null)
                 {
-                    oldPosition = oldPosition.FatherNode;
+                    trailNode = trailNode.FatherNode;
                     delayTrailInNode++;
                 }
 
-                if (oldPosition != null)
+                if (trailNode != null)
                 {
-                    _visualEffects.AddTrailTailsPosition(oldPosition.OriginalPosition, oldPosition.ShiftedPosition);
+                    _visualEffects.AddTrailTailsPosition(trailNode.OriginalPosition, trailNode.ShiftedPosition);
                 }
             }
             else
