@@ -424,15 +424,15 @@ namespace SelveRa.EvbeLia {
             // RestartGameTimer is in scaled seconds and is not reset by ResetLoadingTimes.
             yield return new WaitForSeconds(RestartGameTimer);
 
-            if(maxBulletDriveGun > 0 && PlayerInstance.TryGetComponent(out Character pe)) {
-                pe.AddEquipment(EquipmentAbility.InitialEquipmentType.DriveGun);
+            if(maxBulletDriveGun > 0 && PlayerInstance.TryGetComponent(out Character playerCharacter)) {
+                playerCharacter.AddEquipment(EquipmentAbility.InitialEquipmentType.DriveGun);
 
-                if(pe.GetEquipment() is DriveGunEquipment dge) {
-                    dge.SetMaxBullet(maxBulletDriveGun);
+                if(playerCharacter.GetEquipment() is DriveGunEquipment driveGun) {
+                    driveGun.SetMaxBullet(maxBulletDriveGun);
 
                     // Two or more starting bullets also bring the companion.
                     if(maxBulletDriveGun >= 2) {
-                        dge.InitializeCompanion();
+                        driveGun.InitializeCompanion();
                     }
                 }
             }
