@@ -387,9 +387,10 @@ namespace SelveRa.EvbeLia
             // The alpha and time scale fall on the entry just set or added, even when an added
             // entry is queued and not current yet.
             if (requestedEntry != null)
+            {
                 requestedEntry.Alpha = alphaOverride;
-            if (requestedEntry != null)
                 requestedEntry.TimeScale = timeScale;
+            }
 
             // Save the state and animation into the dictionaries
             _character.CurrentAnimationStateDictionary[track] = state;
