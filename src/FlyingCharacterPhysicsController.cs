@@ -138,7 +138,7 @@ namespace SelveRa.EvbeLia
 
                 // A zero distance means the ray started inside a collider and is ignored. Only the
                 // first hit of this frame reverses velocity.
-                if (_tempRay && _tempRay.distance != 0 && _tempRay.distance < _previousHit.distance && float.IsPositiveInfinity(_previousHit.distance))
+                if (_tempRay && _tempRay.distance != 0 && float.IsPositiveInfinity(_previousHit.distance))
                 {
                     // The bounce replaces the velocity itself, so the reversed direction persists
                     // until the bounce fades.
@@ -169,7 +169,7 @@ namespace SelveRa.EvbeLia
 
                 Debug.DrawRay(_rayOrigin, Vector2.up * _rayLength * _rayDirectionY, Color.red);
 
-                if (_tempRay && _tempRay.distance != 0 && _tempRay.distance < _previousHit.distance && float.IsPositiveInfinity(_previousHit.distance))
+                if (_tempRay && _tempRay.distance != 0 && float.IsPositiveInfinity(_previousHit.distance))
                 {
                     _bouncingVector.y = 0;
                     // Example: falling at -6 with force 0.5 sets the bounce and velocity to +3.
