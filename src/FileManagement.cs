@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using UnityEngine;
 using System.Collections.Generic;
@@ -283,6 +284,7 @@ namespace SelveRa.EvbeLia
         private object LoadFromFile(string path)
         {
             BinaryFormatter formatter = new BinaryFormatter();
+            formatter.Binder = new SaveTypesBinder();
             object obj = null;
 
             //open the file
@@ -308,6 +310,41 @@ namespace SelveRa.EvbeLia
                 return obj;
             }
             return obj;
+        }
+
+        /// <summary>
+        /// Lets a save file name only this game's own types and the plain values and collections
+        /// that the saves hold, so a changed file cannot make an object of any other type.
+        /// </summary>
+        private sealed class SaveTypesBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !IsSaveType(type))
+                {
+                    throw new SerializationException("Type not allowed in a save file: " + typeName);
+                }
+                return type;
+            }
+
+            private static bool IsSaveType(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return IsSaveType(type.GetElementType());
+                }
+                if (type.IsGenericType)
+                {
+                    // A dictionary is stored as its key-value pairs and its default comparer, the
+                    // generic comparer of its key type.
+                    Type definition = type.GetGenericTypeDefinition();
+                    return (definition == typeof(List<>) || definition == typeof(Dictionary<,>) || definition == typeof(KeyValuePair<,>)
+                            || definition == EqualityComparer<Guid>.Default.GetType().GetGenericTypeDefinition())
+                           && Array.TrueForAll(type.GetGenericArguments(), IsSaveType);
+                }
+                return type.Assembly == typeof(FileManagement).Assembly || type.IsPrimitive || type == typeof(string) || type == typeof(Guid);
+            }
         }
 
         /* Coroutine to hidde the SaveLoadIcon when the data are saved on file*/

@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using Cinemachine;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -65,6 +68,25 @@ namespace SelveRa.EvbeLia.Tests
             Vector3 position = LevelManager.Instance.PlayerInstance.transform.position;
             Assert.Equal(save.PlayerPosition.X, position.x, 2);
             Assert.Equal(1, LevelManager.Instance.ActualLevel);
+        }
+
+        [Serializable]
+        public sealed class OtherData
+        {
+            public static bool Made;
+            [OnDeserialized] void OnDeserialized(StreamingContext context) => Made = true;
+        }
+
+        [Fact]
+        public void ALevelFileOfAnotherTypeIsRefusedBeforeThatTypeIsMade()
+        {
+            Boot();
+            using (FileStream stream = File.Create(Path.Combine(SaveFolder, "LevelSave.save")))
+                new BinaryFormatter().Serialize(stream, new OtherData());
+            FileManagement files = Object.FindObjectOfType<FileManagement>();
+            files.LoadLevelFile();
+            Assert.Null(files.LevelSaveData);
+            Assert.False(OtherData.Made);
         }
 
         [Fact]
