@@ -225,7 +225,8 @@ namespace SelveRa.EvbeLia
         }
 
         /// <summary>
-        /// The leftRight argument is not read.
+        /// The leftRight argument is not read. While the game is paused the motors are left off,
+        /// and only the stored speeds follow the wave.
         /// </summary>
         private IEnumerator VibrationWaveCoroutine(InputStatus.VibrationWavePreset vibrationWavePreset, float duration, float gainMultiplier, int leftRight)
         {
@@ -238,7 +239,8 @@ namespace SelveRa.EvbeLia
             {
                 if (duration == -1.0f)
                 {
-                    if (Gamepad.current != null && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
+                    if (Gamepad.current != null && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard
+                        && GameManager.Instance.GameState.CurrentState != GameStatus.GameStates.Pause)
                     {
                         Gamepad.current.SetMotorSpeeds(
                             Mathf.Lerp(
@@ -266,7 +268,8 @@ namespace SelveRa.EvbeLia
                 }
                 else
                 {
-                    if (Gamepad.current != null && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard)
+                    if (Gamepad.current != null && InputDeviceManager.Instance.CurrentInputDevice != InputStatus.InputDevice.Keyboard
+                        && GameManager.Instance.GameState.CurrentState != GameStatus.GameStates.Pause)
                     {
                         Gamepad.current.SetMotorSpeeds(
                             Mathf.Lerp(
@@ -296,12 +299,14 @@ namespace SelveRa.EvbeLia
                 yield return _waitForEndOfFrame;
             }
 
-            // On exit the motors are zeroed without the keyboard check, and the stored speeds are
-            // left at their last wave value.
+            // On exit the motors are zeroed without the keyboard check, and the stored speeds with
+            // them.
             if (Gamepad.current != null)
             {
                 Gamepad.current.SetMotorSpeeds(0, 0);
             }
+            _currentMotorSpeedLeft = 0.0f;
+            _currentMotorSpeedRight = 0.0f;
             _currentVibrationPriority = (int)InputStatus.VibrationPriority.None;
             yield return null;
         }
@@ -346,8 +351,8 @@ namespace SelveRa.EvbeLia
         {
             if (Gamepad.current != null)
             {
-                // Restores the last stored speeds, which are zero after a finished pulse or a
-                // reset.
+                // Restores the last stored speeds, which are zero after a finished pulse or wave,
+                // or a reset.
                 Gamepad.current.SetMotorSpeeds(_currentMotorSpeedLeft, _currentMotorSpeedRight);
             }
 

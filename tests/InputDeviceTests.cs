@@ -197,5 +197,37 @@ namespace SelveRa.EvbeLia.Tests
             InputSystem.Release("<Gamepad>/start");
             Assert.Equal((0.4f, 0.6f), (pad.lowFrequencyMotorSpeed, pad.highFrequencyMotorSpeed));
         }
+
+        [Fact]
+        public void APausedWaveLeavesTheMotorsOffAndAFinishedWaveIsNotResumed()
+        {
+            Boot();
+            Gamepad pad = PlugPad("XInputControllerWindows");
+            GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
+            InputDeviceManager.Instance.DeviceFXManager.StartVibrationWave(InputStatus.VibrationWaveType.ConstantHigh, InputStatus.VibrationPriority.High, 2f);
+            RunFrames(3);
+            Assert.Equal(1f, pad.lowFrequencyMotorSpeed);
+
+            TogglePause(GameStatus.GameStates.Pause);
+            RunFrames(10);
+            Assert.Equal((0f, 0f), (pad.lowFrequencyMotorSpeed, pad.highFrequencyMotorSpeed));
+            TogglePause(GameStatus.GameStates.Play);
+            RunFrames(3);
+            Assert.Equal(1f, pad.lowFrequencyMotorSpeed);
+
+            RunFrames(90);
+            Assert.Equal(0f, pad.lowFrequencyMotorSpeed);
+            TogglePause(GameStatus.GameStates.Pause);
+            TogglePause(GameStatus.GameStates.Play);
+            Assert.Equal((0f, 0f), (pad.lowFrequencyMotorSpeed, pad.highFrequencyMotorSpeed));
+        }
+
+        static void TogglePause(GameStatus.GameStates state)
+        {
+            InputSystem.Press("<Gamepad>/start");
+            RunUntil(() => GameManager.Instance.GameState.CurrentState == state, 5);
+            InputSystem.Release("<Gamepad>/start");
+            RunFrames(60);
+        }
     }
 }
