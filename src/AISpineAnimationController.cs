@@ -282,7 +282,7 @@ namespace SelveRa.EvbeLia
 			{
 				// The end clip matches the side the head is facing, back or front, before the
 				// channel returns to empty.
-				if (_searchInitialFlip != _brain.AIPerceivedWorld.SearchingInfo.ForceRayDirection)
+				if (_searchInitialFlip != _searchCurrentFlip)
 				{
 					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Clear();
 					_brain.AICharacter.NextAnimationDictionary[(int)AnimationConstants.Tracks.OVERRIDE_LOW_1].Add(_searchBackEndAnimationRequest);

@@ -129,6 +129,31 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void ASearchWhoseHeadNeverTurnedBackEndsWithTheFrontClip()
+        {
+            AIBrain sentinel = null;
+            Character caller = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                GameObject prefab = EnemyPrefabs.Sentinel();
+                Set(prefab.GetComponent<Character>(), "_activeOnStart", true);
+                prefab.GetComponent<AIBrain>().CanRotateHeadOnSearch = true;
+                sentinel = Place(prefab, new Vector3(5f, 0f, 0f)).GetComponent<AIBrain>();   // on screen, facing away
+                caller = Place(prefab, new Vector3(9f, 0f, 0f)).GetComponent<Character>();  // ahead of it
+            });
+            sentinel.GetComponent<SentinelCharacterAnimationControllerV2>().Debugging = true;
+            sentinel.GetComponent<AIEnemyRaySensorV2>().enabled = false;   // sees no one: the alarm only sends it searching
+            GameEvents.EnemyAlarmSignal.Trigger(caller, Player);
+            RunUntil(() => sentinel.AIActionState.CurrentState == AIStatus.AIActionStates.Searching, 5);
+            RunUntil(() => sentinel.AIActionState.CurrentState != AIStatus.AIActionStates.Searching, 300);
+            RunFrames(2);
+            Assert.True(Logged(nameof(CharacterStatus.CharacterAnimationStates.SearchStart)));
+            Assert.True(Logged(nameof(CharacterStatus.CharacterAnimationStates.SearchFrontEnd)));
+            Assert.False(Logged(nameof(CharacterStatus.CharacterAnimationStates.SearchBackEnd)));
+        }
+
+        [Fact]
         public void AHiddenPlayerIsUnseenUntilHeLeavesHiding()
         {
             Character player = StartLevel(scene =>
