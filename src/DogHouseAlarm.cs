@@ -46,22 +46,15 @@ namespace SelveRa.EvbeLia
         {
             base.Switch();
             
-            // Lights are faded in only on switch-on; switching off leaves them at their current
-            // intensity.
-            if (Active)
-            {
-                ChangeLightStatus();
-            }
+            // Lights fade in on switch-on and out on switch-off.
+            ChangeLightStatus();
         }
 
         public override void Switch(ActiveElement activator)
         {
             base.Switch();
             
-            if (Active)
-            {
-                ChangeLightStatus();
-            }
+            ChangeLightStatus();
         }
 
         /// <summary>
@@ -71,10 +64,7 @@ namespace SelveRa.EvbeLia
         {
             base.Switch();
 
-            if (Active)
-            {
-                ChangeLightStatus();
-            }
+            ChangeLightStatus();
         }
 
         void Update()

@@ -275,6 +275,34 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void AlarmSwitchedOffByItsPlateOrAnotherElementFadesItsLightOut()
+        {
+            Boot();
+            var (alarm, sound) = BuildAlarmAndSound();
+            PressurePlate plate = BuildPlate(alarm, "plate-1", new Vector3(10, 0, 0));
+            RunFrames(2);
+            Experimental.Light2D light = alarm.GetComponentInChildren<Experimental.Light2D>();
+            GameObject walker = Walker(plate.transform.position);
+            RunFrames(30);
+            Assert.Equal(1f, light.intensity, 3);
+
+            walker.transform.position = new Vector3(20, 0, 0);
+            RunFrames(5);
+            walker.transform.position = plate.transform.position;
+            RunFrames(30);
+            Assert.False(alarm.Active);
+            Assert.Equal(0f, light.intensity, 3);
+
+            alarm.Switch(plate);
+            RunFrames(30);
+            Assert.Equal(1f, light.intensity, 3);
+            alarm.Switch(sound);
+            RunFrames(30);
+            Assert.False(alarm.Active);
+            Assert.Equal(0f, light.intensity, 3);
+        }
+
+        [Fact]
         public void GiantBarrierOpenedByAPlateHidesItsMachineryAndStaysOpenAfterLoad()
         {
             Boot();
