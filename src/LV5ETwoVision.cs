@@ -53,6 +53,8 @@ namespace SelveRa.EvbeLia
 
             yield return new WaitForSeconds(1.5f);
             _twoCapsule.color = Color.black;
+            // Again here, for a sequence that an earlier entry built during this run's wait.
+            _fourSequence?.Kill();
             _fourSequence = DOTween.Sequence();
 
             _fourSequence.Insert(0f, _twoCapsule.transform.DOMove(_twoCapsuleDestination.position, _twoCapsuleFallTime).SetEase(_twoCapsuleFallCurve));

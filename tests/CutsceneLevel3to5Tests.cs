@@ -229,6 +229,29 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void LV5ETwoVisionEnteredAgainDuringItsDelayDropsTheCapsuleOnce()
+        {
+            Boot();
+            LV5ETwoVision vision = Build<LV5ETwoVision>(5f);
+            GameObject go = vision.gameObject;
+            Set(vision, "_twoCapsule", Prefabs.Child(go, "Capsule").AddComponent<SpriteRenderer>());
+            Set(vision, "_twoCapsuleDestination", Prefabs.Child(go, "Destination").transform);
+            Set(vision, "_twoHologram", Prefabs.Child(go, "Hologram").transform);
+            Set(vision, "_twoHunterAnimator", Prefabs.Child(go, "Hunter").AddComponent<Animator>());
+            go.SetActive(true);
+            var impacts = Cinemachine.CinemachineImpulseManager.Instance.m_GeneratedEvents;
+            int before = impacts.Count;
+
+            GameObject walker = LevelElementTests.Walker(new Vector3(5f, 0f, 0f));
+            RunFrames(30);
+            walker.transform.position = new Vector3(20f, 0f, 0f);
+            RunFrames(2);
+            walker.transform.position = new Vector3(5f, 0f, 0f);
+            RunFrames(240);
+            Assert.Equal(1, impacts.Count - before);
+        }
+
+        [Fact]
         public void LV5ECoreEntranceV2WaitsForActivationThenRunsItsVisionsAndIsSaved()
         {
             Boot();
