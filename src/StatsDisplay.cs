@@ -98,12 +98,12 @@ namespace SelveRa.EvbeLia
             _stats = new GeneralSave.GameStatistics();
             if (_showLevelStatistics)
             {
-                _stats = LevelManager.Instance.TempStats;
-
                 _text += "Level statistics";
 
                 if (LevelManager.Instance != null)
                 {
+                    _stats = LevelManager.Instance.TempStats;
+
                     // When torero jumps change, the popup is placed 200 pixels above the player on
                     // screen. GUI y grows downward while screen-point y grows upward, hence the
                     // Screen.height subtraction.
