@@ -181,6 +181,13 @@ namespace SelveRa.EvbeLia
                 return;
             }
 
+            if (trackEntry.Animation.Name.Equals(FMODEventsAndParameters.SE_D_BEING_SHOOT))
+            {
+                SetAttenuation(_droneShotWithDrivegunInstance, _droneShotWithDrivegunOnScreenAttenuation);
+                _droneShotWithDrivegunInstance.start();
+                return;
+            }
+
             if (trackEntry.Animation.Name.Equals(FMODEventsAndParameters.SE_D_PRE_HUNT))
             {
                 SetAttenuation(_droneAlertingInstance, _droneAlertingOnScreenAttenuation);

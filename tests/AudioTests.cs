@@ -203,6 +203,21 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void ADroneShotWithTheDriveGunPlaysItsShotSound()
+        {
+            Boot();
+            StartLevelWithSeven();
+            GameObject prefab = EnemyPrefabs.Drone();
+            prefab.GetComponent<DroneCharacterSFXController>()._droneShotWithDrivegun = "event:/Drone/ShotWithDrivegun";
+            GameObject drone = Object.Instantiate(prefab, new Vector3(3f, 2f, 0f), Quaternion.identity);
+            drone.SetActive(true);
+            RunFrames(5);
+            drone.GetComponentInChildren<SkeletonAnimation>().AnimationState.SetAnimation(0, FMODEventsAndParameters.SE_D_BEING_SHOOT, false);
+            RunFrames(2);
+            Assert.True(Playing("event:/Drone/ShotWithDrivegun"));
+        }
+
+        [Fact]
         public void TouchingADarkLightBlobPlaysSevensDarkLightDeathSound()
         {
             Boot();
