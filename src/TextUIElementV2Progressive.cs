@@ -136,7 +136,7 @@ namespace SelveRa.EvbeLia
 
         public override void TranslateText()
         {
-            if (_useTranslation)
+            if (_useTranslation && UITextsManager.Instance != null && UITextsManager.Instance.TextsLoaded)
             {
                 SetCustomText(UITextsManager.Instance.GetTextMenu(UIIdMenuTexts.textKeysArray[(int)keyText]));
             }

@@ -280,6 +280,22 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Same(korean, label.font);
         }
 
+        [Fact]
+        public void AProgressiveLabelEnabledBeforeTheTextsLoadIsTranslatedOnceTheyDo()
+        {
+            TextUIElementV2Progressive label = null;
+            Host.MasterScene.Boot(Application.persistentDataPath);
+            UnityEngine.SceneManagement.SceneManager.RegisterSceneBuilder(Host.MasterScene.Name, scene =>
+            {
+                Host.MasterScene.Build(scene);   // a label of the master scene, enabled before the texts manager starts
+                label = Make<TextUIElementV2Progressive>("Settings label", t => t.SetKeyText(UIIdMenuTexts.Keys.SETTINGS));
+            });
+            RunUntil(() => GameManager.Instance != null && GameManager.Instance.FilesLoaded, 300);
+            Assert.False(Logged("NullReferenceException"));
+            GameManager.Instance.ChangeLanguage(SettingsStatus.Language.en);
+            Assert.Equal("Settings", Field<string>(label, "_originalText"));
+        }
+
         // ------------------------------------------------------------------ J11 logs
 
         [Fact]
