@@ -94,6 +94,9 @@ namespace SelveRa.EvbeLia
             {
                 Active = false;
 
+                // The trigger is armed with it, also again after a load that leaves the scene unplayed.
+                _collider.enabled = true;
+
                 _initialized = true;
             }
         }

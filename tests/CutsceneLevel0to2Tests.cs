@@ -297,6 +297,29 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void TheFirstEnemysSceneIsArmedAgainByALoadThatDoesNotHoldIt()
+        {
+            LV1CCutsceneEnemy scene1C = null;
+            StartLevel(scene =>
+            {
+                Prefabs.Ground(new Vector2(0f, -0.5f), new Vector2(40f, 1f));
+                EnemySpawner spawner = EnemyPrefabs.Spawner(new Vector3(14f, 0f, 0f), PooledTypes.Types.Sentinel);
+                scene1C = Scene<LV1CCutsceneEnemy>(new Vector3(1.5f, 1f, 0f), new Vector2(1f, 2f), ("_enemySpawner", spawner),
+                    ("_searchPoint", Point(9f)), ("_hidePoint", Point(4f)), ("_forceWalkCollider", ForceWalk(3f)));
+            }, pools: () => Prefabs.UsePrefab(PooledTypes.Types.Sentinel, EnemyPrefabs.Sentinel()));
+            Collider2D trigger = scene1C.GetComponent<Collider2D>();
+            InputSystem.Press("<Keyboard>/d");
+            RunUntil(() => _cutscenes.Starts == 1, 120);
+            InputSystem.Release("<Keyboard>/d");
+            Assert.True(scene1C.Active);
+            Assert.False(trigger.enabled);
+
+            GameEvents.LoadGame.Trigger(new LevelSave(), "");
+            Assert.False(scene1C.Active);
+            Assert.True(trigger.enabled);
+        }
+
+        [Fact]
         public void HuntersReactToSevenOnceUntilALoadReArmsTheirZone()
         {
             Animator hunter = null;
