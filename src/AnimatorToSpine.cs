@@ -3,8 +3,8 @@ using UnityEngine;
 
 namespace SelveRa.EvbeLia {
 /// <summary>
-/// Watches public fields each frame and pushes only changed values into the SkeletonAnimation, so
-/// it can be keyed from an Animator or timeline.
+/// Watches public fields each frame and pushes only changed values into the SkeletonAnimation, or
+/// all of them when UpdateState is toggled, so it can be keyed from an Animator or timeline.
 /// </summary>
 [RequireComponent(typeof(SkeletonAnimation))]
 public class AnimatorToSpine : MonoBehaviour {
@@ -59,14 +59,14 @@ public class AnimatorToSpine : MonoBehaviour {
             TimeScale = _oldTimeScale;
         }
 
-        // Toggling UpdateState in either direction re-baselines the cached values without applying
-        // them, so the current fields are accepted silently.
+        // Toggling UpdateState in either direction marks the cached values as out of date, so the
+        // current fields are applied below, also those keyed in the same frame.
         if (UpdateState != _oldUpdateState)
         {
             _oldUpdateState = UpdateState;
-            _oldIndex = IndexAnimation;
-            _oldLoop = Loop;
-            _oldTimeScale = TimeScale;
+            _oldIndex = -1;
+            _oldLoop = !Loop;
+            _oldTimeScale = -1f;
         }
 
         if (_oldIndex != IndexAnimation)

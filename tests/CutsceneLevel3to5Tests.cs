@@ -229,6 +229,27 @@ namespace SelveRa.EvbeLia.Tests
         }
 
         [Fact]
+        public void AnimatorToSpineAppliesAChangeKeyedTogetherWithAnUpdateToggle()
+        {
+            Boot();
+            GameObject go = new GameObject("Android");
+            go.SetActive(false);
+            Spine.Unity.SkeletonAnimation skeleton = go.AddComponent<Spine.Unity.SkeletonAnimation>();
+            skeleton.skeletonDataAsset = Skeleton("android", "idle", "walk");
+            AnimatorToSpine keys = go.AddComponent<AnimatorToSpine>();
+            Set(keys, "_maxIndex", 1);
+            go.SetActive(true);
+            RunFrames(2);
+
+            keys.IndexAnimation = 1;
+            keys.TimeScale = 0.5f;
+            keys.UpdateState = true;
+            RunFrames(1);
+            Assert.Equal("walk", skeleton.AnimationName);
+            Assert.Equal(0.5f, skeleton.timeScale);
+        }
+
+        [Fact]
         public void LV5ETwoVisionEnteredAgainDuringItsDelayDropsTheCapsuleOnce()
         {
             Boot();
