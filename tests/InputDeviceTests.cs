@@ -186,15 +186,11 @@ namespace SelveRa.EvbeLia.Tests
             GameManager.Instance.GameState.ChangeState(GameStatus.GameStates.Play);
             InputDeviceManager.Instance.DeviceFXManager.SetSimpleVibration(0.4f, 0.6f);
 
-            InputSystem.Press("<Gamepad>/start");
-            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Pause, 5);
-            InputSystem.Release("<Gamepad>/start");
+            TogglePause(GameStatus.GameStates.Pause);
             Assert.Equal((0f, 0f), (pad.lowFrequencyMotorSpeed, pad.highFrequencyMotorSpeed));
 
             RunFrames(60);
-            InputSystem.Press("<Gamepad>/start");
-            RunUntil(() => GameManager.Instance.GameState.CurrentState == GameStatus.GameStates.Play, 5);
-            InputSystem.Release("<Gamepad>/start");
+            TogglePause(GameStatus.GameStates.Play);
             Assert.Equal((0.4f, 0.6f), (pad.lowFrequencyMotorSpeed, pad.highFrequencyMotorSpeed));
         }
 
@@ -209,25 +205,26 @@ namespace SelveRa.EvbeLia.Tests
             Assert.Equal(1f, pad.lowFrequencyMotorSpeed);
 
             TogglePause(GameStatus.GameStates.Pause);
-            RunFrames(10);
+            RunFrames(60);
             Assert.Equal((0f, 0f), (pad.lowFrequencyMotorSpeed, pad.highFrequencyMotorSpeed));
             TogglePause(GameStatus.GameStates.Play);
             RunFrames(3);
             Assert.Equal(1f, pad.lowFrequencyMotorSpeed);
 
-            RunFrames(90);
+            RunFrames(150);
             Assert.Equal(0f, pad.lowFrequencyMotorSpeed);
             TogglePause(GameStatus.GameStates.Pause);
+            RunFrames(60);
             TogglePause(GameStatus.GameStates.Play);
             Assert.Equal((0f, 0f), (pad.lowFrequencyMotorSpeed, pad.highFrequencyMotorSpeed));
         }
 
+        /// <summary>Presses the pad's start button until the game reaches the state, as pausing or resuming does.</summary>
         static void TogglePause(GameStatus.GameStates state)
         {
             InputSystem.Press("<Gamepad>/start");
             RunUntil(() => GameManager.Instance.GameState.CurrentState == state, 5);
             InputSystem.Release("<Gamepad>/start");
-            RunFrames(60);
         }
     }
 }
